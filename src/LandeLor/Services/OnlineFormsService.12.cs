@@ -1,0 +1,8 @@
+using LandeLor.Interfaces;
+
+namespace LandeLor.Services
+{
+    public partial class OnlineFormsService : IOnlineFormsService
+    {
+    }
+}

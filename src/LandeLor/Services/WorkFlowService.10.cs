@@ -1,0 +1,416 @@
+using DevExtreme.AspNet.Core;
+using SyviTecDB.Models;
+using Microsoft.EntityFrameworkCore;
+using LandeLor.Configuration;
+using LandeLor.Interfaces;
+using SyviTecDB.Models.ContextGeneral;
+
+using Microsoft.Extensions.Hosting;
+using DocumentFormat.OpenXml.Packaging;
+using DocumentFormat.OpenXml.Wordprocessing;
+using LandeLor.Services.PdfDrawing;
+using LandeLor.Services.PdfTables;
+using Aspose.Words;
+using Aspose.Words.Saving;
+using System.Text.Json;
+using System.Net.Mail;
+using System.Text.RegularExpressions;
+using System.Security.Cryptography;
+
+namespace LandeLor.Services
+{
+    public class WorkFlowService : IWorkFlowService
+    {
+        private readonly IApplicationDbContext _dmsDB;
+        private const string InitiatorFixStepType = "InitiatorFix";
+        internal const string ExternalSigningType = "Semnare externă";
+        private Dictionary<int, ExternalSigningConfiguration> _externalSigningRecipients = new();
+
+        /// <summary>
+        /// The copy maps categories by name into the target unit and fails when a required category
+        /// has no match there. Assignees (person and department) and the SendWorkflow settings are
+        /// not copied.
+        /// </summary>
+        public async Task<int> CloneFlowTemplateToUnitAsync(int sourceTemplateId, int targetUnitId)
+        {
+            var source = await _dmsDB.DmsFlowTamplates
+                .Include(t => t.DmsFlowTamplateSteps)
+                .Include(t => t.DmsFlowTemplateDeliverables)
+                .FirstOrDefaultAsync(t => t.Id == sourceTemplateId && t.IsDeleted != true);
+            if (source == null) throw new Exception("Template sursă negăsit.");
+
+            // Find by name in target unit.
+            int? targetCategoryId = null;
+            if(source.CategoryId != null)
+            {
+                var sourceCategoryName = await _dmsDB.DmsCategories.Where(c => c.Id == source.CategoryId.Value).Select(c => c.Name).FirstOrDefaultAsync();
+                targetCategoryId = await _dmsDB.DmsCategories
+                    .Where(c => c.Name == sourceCategoryName && c.UnitId == targetUnitId)
+                    .Select(c => (int?)c.Id).FirstOrDefaultAsync();
+                // The primary category lookup does not filter on DeletedDate, unlike the
+                // CategoryIds lookup below, so a deleted category with the same name can match
+                // here.
+                if (targetCategoryId == null) throw new Exception($"Categoria '{sourceCategoryName}' nu există în unitatea destinație. Creați mai întâi categoria.");
+            }
+
+            // CategoryIds takes precedence; the single CategoryId is used only when that list is
+            // empty, and a template with neither maps to an empty list.
+            var sourceCategoryIds = source.CategoryIds.Count > 0 ? source.CategoryIds.ToArray() : (source.CategoryId.HasValue ? new[] { source.CategoryId.Value } : Array.Empty<int>());
+            var mappedCategoryIds = new List<int>();
+            foreach (var sourceId in sourceCategoryIds)
+            {
+                // SingleAsync throws if a listed source category id no longer exists, so the whole
+                // clone fails.
+                var sourceName = await _dmsDB.DmsCategories.Where(c => c.Id == sourceId).Select(c => c.Name).SingleAsync();
+                var mappedId = await _dmsDB.DmsCategories
+                    .Where(c => c.UnitId == targetUnitId && c.Name == sourceName && c.DeletedDate == null)
+                    .Select(c => (int?)c.Id)
+                    .FirstOrDefaultAsync();
+                if (mappedId == null) throw new ArgumentException($"Categoria '{sourceName}' nu există în unitatea destinație.");
+                mappedCategoryIds.Add(mappedId.Value);
+            }
+
+            var newTemplate = new DmsFlowTamplate
+            {
+                Name = source.Name,
+                DeadlineHours = source.DeadlineHours,
+                AiDossierCheckPrompt = source.AiDossierCheckPrompt,
+                CategoryId = targetCategoryId,
+                CategoryIds = mappedCategoryIds,
+                // Nu copiem SendWorkflow.
+                SendWorkflowTargetType = null,
+                SendWorkflowTargeIds = null,
+            };
+            _dmsDB.DmsFlowTamplates.Add(newTemplate);
+            // The first save is needed so that newTemplate.Id is assigned before steps and
+            // deliverables reference it.
+            await _dmsDB.Instance.SaveChangesAsync();
+
+            // Copy steps without assignees.
+            foreach (var step in source.DmsFlowTamplateSteps.OrderBy(s => s.OrderIndex))
+            {
+                _dmsDB.DmsFlowTamplateSteps.Add(new DmsFlowTamplateStep
+                {
+                    Name = step.Name,
+                    OrderIndex = step.OrderIndex,
+                    StepType = step.StepType,
+                    ExternalSigningJson = step.ExternalSigningJson,
+                    DepartmentId = null,
+                    PersonId = null,
+                    Tags = step.Tags,
+                    Observations = step.Observations,
+                    FlowTamplateId = newTemplate.Id,
+                    DeadlineHours = step.DeadlineHours,
+                    ApprovalType = step.ApprovalType,
+                    WasPersonManuallySelected = false,
+                    IsParallel = step.IsParallel,
+                    AdvancePolicy = step.AdvancePolicy ?? "all",
+                    ReturnPolicy = step.ReturnPolicy ?? "any",
+                    SendEmailOnEnter = step.SendEmailOnEnter
+                });
+            }
+
+            // Copy deliverables — map categoryId by name in target unit.
+            foreach (var del in source.DmsFlowTemplateDeliverables)
+            {
+                var delCatName = await _dmsDB.DmsCategories.Where(c => c.Id == del.CategoryId).Select(c => c.Name).FirstOrDefaultAsync();
+                if (delCatName == null) continue;
+                var targetDelCatId = await _dmsDB.DmsCategories
+                    .Where(c => c.Name == delCatName && c.UnitId == targetUnitId)
+                    .Select(c => (int?)c.Id).FirstOrDefaultAsync();
+                // Deliverables whose category is missing in either unit are skipped; the template
+                // is still created.
+                if (targetDelCatId == null) continue; // skip mismatched — don't fail the whole clone
+                _dmsDB.DmsFlowTemplateDeliverables.Add(new DmsFlowTemplateDeliverable
+                {
+                    FlowTemplateId = newTemplate.Id,
+                    CategoryId = targetDelCatId.Value,
+                    CreatedAt = OraRomaniei()
+                });
+            }
+
+            await _dmsDB.Instance.SaveChangesAsync();
+            return newTemplate.Id;
+        }
+
+        public async Task<IEnumerable<object>> GetFlowTemplatesByUnitAsync(int unitId)
+        {
+            var templates = await _dmsDB.DmsFlowTamplates
+                .Where(t => (t.DmsCategory.UnitId == unitId || t.DmsCategories.Any(c => c.UnitId == unitId)) && t.IsDeleted != true)
+                .ToListAsync();
+            return templates.Select(t => new { value = t.Id, text = t.Name, categoryId = t.CategoryId, categoryIds = t.CategoryIds, deadlineHours = t.DeadlineHours });
+        }
+
+        /// <summary>
+        /// Resolves a user's unit from the users view.
+        /// </summary>
+        private async Task<int?> DirectoryUnitForUserAsync(int userId)
+        {
+            return await _dmsDB.UsersViews
+                .Where(u => u.Id == userId)
+                .Select(u => (int?)u.UnitId)
+                .SingleOrDefaultAsync();
+        }
+
+        /// <summary>
+        /// Resolves a department's unit from the departments view.
+        /// </summary>
+        private async Task<int?> DirectoryUnitForDepartmentAsync(int departmentId)
+        {
+            return await _dmsDB.DepartmentsViews
+                .Where(d => d.Id == departmentId)
+                .Select(d => (int?)d.UnitId)
+                .SingleOrDefaultAsync();
+        }
+
+        private static string SerializeExternalSigning(FlowTemplateStepRequest step) => null;
+
+        /// <summary>
+        /// Resets external signing steps to a fixed shape: no assignees, not parallel, advance on
+        /// "any", no entry email. It recurses into every transition's branch steps, and a null list
+        /// is treated as empty.
+        /// </summary>
+        private static void NormalizeExternalSigning(IEnumerable<FlowTemplateStepRequest> steps)
+        {
+            foreach (var step in steps ?? Array.Empty<FlowTemplateStepRequest>())
+            {
+                if (step.StepType == ExternalSigningType)
+                {
+                    step.ExternalSigning = null;
+                    step.PersonId = null;
+                    step.DepartmentId = null;
+                    step.Assignees = new List<FlowTemplateAssigneeRequest>();
+                    step.IsParallel = false;
+                    step.AdvancePolicy = "any";
+                    step.SendEmailOnEnter = false;
+                }
+                foreach (var transition in step.Transitions ?? new List<FlowStepTransitionRequest>())
+                    NormalizeExternalSigning(transition.BranchSteps);
+            }
+        }
+
+        /// <summary>
+        /// Trims both fields in place. At least one must be non-empty, and each non-empty one must
+        /// be valid: an email of up to 254 characters that parses to exactly itself, or a phone
+        /// with an optional leading '+', 7 to 32 allowed characters and 7 to 15 digits. For
+        /// example, "+40 (21) 123-4567" has 10 digits and passes.
+        /// </summary>
+        internal static void ValidateExternalSigningRecipient(ExternalSigningConfiguration config)
+        {
+            config.Email = (config.Email ?? "").Trim();
+            config.Phone = (config.Phone ?? "").Trim();
+            var email = config.Email;
+            var emailValid = email.Length == 0 || (email.Length <= 254 && MailAddress.TryCreate(email, out var address) && address.Address == email);
+            var phone = config.Phone;
+            var digits = phone.Count(char.IsDigit);
+            var phoneValid = phone.Length == 0 || (Regex.IsMatch(phone, @"^\+?[0-9 ()\-]{7,32}$") && digits >= 7 && digits <= 15);
+            if (!emailValid || !phoneValid || (email.Length == 0 && phone.Length == 0))
+                throw new ArgumentException("Completează cel puțin un email sau un telefon valid pentru semnarea externă.");
+        }
+
+        private async Task<List<DmsFlowTamplateStep>> ResolveNextCompletionStepsAsync(DmsFlowTamplateStep current, int newFolderId, int previousFolderId)
+        {
+            var templateId = current.FlowTamplateId;
+            if (current.StepType == InitiatorFixStepType)
+            {
+                // An InitiatorFix step may have no FlowTamplateId of its own; it then belongs to
+                // the template named by SystemForTemplateId. With neither, there is nothing to
+                // advance to.
+                templateId ??= current.SystemForTemplateId;
+                if (templateId == null) return new List<DmsFlowTamplateStep>();
+                // The next steps after the initiator are the lowest OrderIndex on the main path,
+                // skipping InitiatorFix steps. Several steps can share that index (a parallel
+                // group), so all of them are returned, ordered by Id.
+                var firstOrder = await _dmsDB.DmsFlowTamplateSteps.Where(s => s.FlowTamplateId == templateId && s.IsMainPath && s.StepType != InitiatorFixStepType).MinAsync(s => (int?)s.OrderIndex);
+                return await _dmsDB.DmsFlowTamplateSteps.Where(s => s.FlowTamplateId == templateId && s.IsMainPath && s.OrderIndex == firstOrder).OrderBy(s => s.Id).ToListAsync();
+            }
+            if (templateId == null) return new List<DmsFlowTamplateStep>();
+
+            // A matching conditional transition wins over the default order. A match with a null
+            // Step means the flow ends here, so an empty list is returned rather than falling
+            // through.
+            var conditional = await ResolveConditionalTargetStepAsync(current.Id, newFolderId, previousFolderId);
+            if (conditional.Matched) return conditional.Step == null ? new List<DmsFlowTamplateStep>() : new List<DmsFlowTamplateStep> { conditional.Step };
+
+            // Branch steps are off the main path and do not use OrderIndex to advance; they only
+            // continue at ResumeFlowTemplateStepId, or end if that is unset or the step no longer
+            // exists.
+            if (!current.IsMainPath)
+            {
+                if (current.ResumeFlowTemplateStepId == null) return new List<DmsFlowTamplateStep>();
+                var resume = await _dmsDB.DmsFlowTamplateSteps.FirstOrDefaultAsync(s => s.Id == current.ResumeFlowTemplateStepId.Value);
+                return resume == null ? new List<DmsFlowTamplateStep>() : new List<DmsFlowTamplateStep> { resume };
+            }
+
+            // FirstOrDefaultAsync yields 0 when no later main-path step exists, so a result of 0
+            // or less means the current step was the last one. For example, indexes 1, 2, 2, 3
+            // from step 1 give 2, and both steps at 2 come back.
+            var order = await _dmsDB.DmsFlowTamplateSteps.Where(s => s.FlowTamplateId == templateId && s.IsMainPath && s.OrderIndex > current.OrderIndex).Select(s => s.OrderIndex).OrderBy(s => s).FirstOrDefaultAsync();
+            if (order <= 0) return new List<DmsFlowTamplateStep>();
+            return await _dmsDB.DmsFlowTamplateSteps.Where(s => s.FlowTamplateId == templateId && s.IsMainPath && s.OrderIndex == order).OrderBy(s => s.Id).ToListAsync();
+        }
+
+        private async Task<CompleteStepResult> CheckExternalSigningRecipientsAsync(DmsFilesStep instance, DmsFlowTamplateStep current, int newFolderId, int previousFolderId, int userId)
+        {
+            var mainFile = await _dmsDB.DmsFilesDatas.Where(f => f.Id == instance.Processable.DmsFilesDataId).FirstOrDefaultAsync();
+            if (mainFile == null) return new CompleteStepResult { Error = "Documentul principal nu fost găsit", IssueId = "EXR" };
+
+            var externalEngagements = await _dmsDB.DmsFilesEngagements.Where(e => e.DmsFilesStepId == instance.Id && e.StepUserType == ExternalSigningType && e.AssignmentIntent == "declanșat de sistem" && e.IsDeleted != true).ToListAsync();
+            // The signing job is queued only when this step has no system-triggered external
+            // engagement yet, so repeated completion checks do not enqueue the recipient twice.
+            if (externalEngagements.Count == 0) await QueueExternalSigningAsync(instance);
+
+            var signingEngagements = await _dmsDB.DmsFilesEngagements.Where(e => e.DmsFilesStepId == instance.Id && e.IsDeleted != true && e.StepUserType == ExternalSigningType && e.ValidatedAt != null).ToListAsync();
+            // Only engagements the external party has validated count towards the ReturnPolicy
+            // threshold; until it is reached the step stays open and an error result is returned.
+            if (ApprovalThresholdReached(current.ReturnPolicy, mainFile, signingEngagements, userId, out var rejected))
+            {
+                if (rejected)
+                {
+                    // On rejection the return target is ClientStepIdFalse if set, otherwise
+                    // ReturnTargetFlowTemplateStepId; with neither, the rejection falls through to
+                    // the terminal handling below.
+                    var targetTemplateStepId = current.ClientStepIdFalse ?? current.ReturnTargetFlowTemplateStepId;
+                    var returned = false;
+                    
+                    if (targetTemplateStepId.HasValue)
+                    {
+                        var returnEntries = instance.FilesStepToBeReturnedTo ?? new List<DmsFilesStep>();
+                        // markers[0] is appended to the re-activated step's Notes and markers[1]
+                        // is logged on it; markers[1] is also what the returnEntries check below
+                        // looks for in Notes.
+                        var markers = new[] { $"[sibling-return:{instance.Id}]", $"[user-return:{userId}:{instance.Id}]" };
+                        // The preferred target is the most recently started, not-completed,
+                        // non-deleted instance of the target template step in the same workflow,
+                        // excluding this one.
+                        var candidate = instance.WorkflowId == null ? null : await _dmsDB.DmsFilesSteps
+                            .Where(s => s.Id != instance.Id && s.WorkflowId == instance.WorkflowId && s.IsCompleted != true
+                                        && s.IsDeleted != true && s.FlowTamplateStepId == targetTemplateStepId.Value)
+                            .OrderByDescending(s => s.InitiateNextStepDate ?? s.InitiatedDate ?? s.CreateDate)
+                            .FirstOrDefaultAsync();
+                        
+                        // Poate exista o instanta anterior tocmai inchisa
+                        if (candidate == null)
+                        {
+                            // Completed steps of the workflow, oldest first by
+                            // InitiateNextStepDate, then InitiatedDate, then CreateDate. This
+                            // order is the path the workflow took.
+                            var orderPath = instance.WorkflowId == null ? null : await _dmsDB.DmsFilesSteps
+                                .Where(s => s.WorkflowId == instance.WorkflowId && s.IsCompleted == true && s.IsDeleted != true)
+                                .OrderBy(s => s.InitiateNextStepDate ?? s.InitiatedDate ?? s.CreateDate)
+                                .Select(s => s.FlowTamplateStepId).ToListAsync();
+                            if (orderPath != null)
+                            {
+                                var lastIndex = orderPath.FindLastIndex(id => id == targetTemplateStepId.Value);
+                                // If the target template step never ran, the search falls back to
+                                // this step's own last position in the path.
+                                if (lastIndex < 0) lastIndex = orderPath.FindLastIndex(id => id == instance.FlowTamplateStepId);
+                                if (lastIndex >= 0)
+                                {
+                                    // The walk starts one position before the found index, so the
+                                    // candidate is the latest instance of the step that ran just
+                                    // before it, not the step itself.
+                                    for (var index = lastIndex - 1; index >= 0; index--)
+                                    {
+                                        var stepId = orderPath[index];
+                                        var earlier = await _dmsDB.DmsFilesSteps
+                                            .Where(s => s.Id != instance.Id && s.WorkflowId == instance.WorkflowId && s.IsDeleted != true
+                                                        && s.FlowTamplateStepId == stepId)
+                                            .OrderByDescending(s => s.InitiateNextStepDate ?? s.InitiatedDate ?? s.CreateDate)
+                                            .FirstOrDefaultAsync();
+                                        if (earlier != null) { candidate = earlier; break; }
+                                    }
+                                }
+                            }
+                        }
+
+                        // The return is redirected only onto a completed sibling whose assigned
+                        // tasks are not all finished; any other candidate leads to the plain
+                        // rejection below.
+                        if (candidate != null && candidate.IsCompleted == true && candidate.AssignedTasksAreFinished != true)
+                        {
+                            // An empty return list is accepted too, so a rejection with no
+                            // recorded return entries can still re-activate the sibling.
+                            if (returnEntries.Any(s => s.Id == candidate.Id || (s.Notes ?? "").Contains(markers[1])) || returnEntries.Count == 0)
+                            {
+                                // Symmetric-step return: instead of undoing this step, apply the return on the completed
+                                // sibling so that it is re-activated and the external flow can be triggered again.
+                                instance.FilesStepToBeReturnedTo = new List<DmsFilesStep>();
+                                // A stub entity carrying only Id links the candidate back to this
+                                // step; no other fields of it are set.
+                                candidate.FilesStepToBeReturnedTo = new List<DmsFilesStep> { new DmsFilesStep { Id = instance.Id } };
+                                candidate.Notes = (candidate.Notes + " " + markers[0]).Trim();
+                                var returnNote = $"Semnarea externă a eșuat — re-inițiere pentru {candidate.StepName} (nu se ocolește pașii parcurși).";
+                                LogEngagement(instance, "SEN", returnNote, userId, markers[0], null, GetCachedUserName(userId));
+                                LogEngagement(candidate, "SEN", $"Re-inițiere din {instance.StepName}.", userId, markers[1], null, GetCachedUserName(userId));
+                                // The discard on the OrganisationsAutoFile result means its
+                                // outcome is not awaited before the flag is set and the method
+                                // continues.
+                                _ = OrganisationsAutoFile(new DmsOrganisationDatum { ActionCode = "SEN", Operation = "update", MessageDescriptionRo = returnNote, JsonFile = JsonSerializer.Serialize(new DataComponser { FirstDataType = "DmsFilesSteps", FirstDataId = new List<int> { instance.Id }, SecondDataType = "DmsFilesDatas", SecondDataId = new List<int> { mainFile.Id } }), Host = "localhost" });
+                                returned = true;
+                            }
+                        }
+                    }
+                    
+                    if (!returned)
+                    {
+                        // Without a usable return path the document's FilesStatusId is set to 1
+                        // and this step is closed as rejected.
+                        mainFile.FilesStatusId = 1;
+                        instance.AssignedTasksAreFinished = true;
+                        LogEngagement(instance, "SEN", "Respins semnarea externă", userId, "respins");
+                        // The answer saved on the step comes from the newest positive engagement
+                        // with a non-blank QueryAnswer. If there is none, the newest engagement
+                        // with any non-blank answer is used. If there is still none, both fields
+                        // become null.
+                        var positiveResponse = signingEngagements.Where(x => x.EngagementIsPositive == true).OrderByDescending(x => x.ValidatedAt).FirstOrDefault(x => !string.IsNullOrWhiteSpace(x.QueryAnswer))
+                                               ?? signingEngagements.OrderByDescending(x => x.ValidatedAt).FirstOrDefault(x => !string.IsNullOrWhiteSpace(x.QueryAnswer));
+                        instance.QueryAnswer = positiveResponse?.QueryAnswer;
+                        instance.SignedFilesIds = positiveResponse?.SignedFilesIds;
+                        var prog = ProgressForwarding(instance, mainFile, false);
+                        _ = OrganisationsAutoFile(new DmsOrganisationDatum { ActionCode = "SEN", Operation = "update", MessageDescriptionRo = "Procesul de semnare externă a fost respins.", JsonFile = JsonSerializer.Serialize(prog.composite), Host = "localhost" });
+                        await _dmsDB.Instance.SaveChangesAsync();
+                        // A refund is attempted only when TrimmitereExternaTransfer is set;
+                        // otherwise RefundedAccount stays null.
+                        return new CompleteStepResult { Error = "A fost respins semnarea externă și nu poate continua la următoarea etapă",  IssueId = "EXR", File = mainFile, RefundedAccount = TrimmitereExternaTransfer != null ? await TryRefundExternalCharge() : null };
+                    }
+                }
+                else
+                {
+                    instance.AssignedTasksAreFinished = true;
+                    LogEngagement(instance, "SEN", "Semnare externă completată", userId, "aprobat");
+                    
+                    var positiveResponse = signingEngagements.Where(x => x.EngagementIsPositive == true).OrderByDescending(x => x.ValidatedAt).FirstOrDefault(x => !string.IsNullOrWhiteSpace(x.QueryAnswer))
+                                           ?? signingEngagements.OrderByDescending(x => x.ValidatedAt).FirstOrDefault(x => !string.IsNullOrWhiteSpace(x.QueryAnswer));
+                    instance.QueryAnswer = positiveResponse?.QueryAnswer;
+                    instance.SignedFilesIds = positiveResponse?.SignedFilesIds;
+
+                    var prog = ProgressForwarding(instance, mainFile, false);
+                    _ = OrganisationsAutoFile(new DmsOrganisationDatum { ActionCode = "SEN", Operation = "update", MessageDescriptionRo = "Procesul de semnare externă a fost completat.", JsonFile = JsonSerializer.Serialize(prog.composite), Host = "localhost" });
+                    
+                    await _dmsDB.Instance.SaveChangesAsync();
+                }
+            }
+            else
+            {
+                // Saving here keeps engagements and status from QueueExternalSigningAsync and
+                // earlier changes even though the step is not yet complete.
+                await _dmsDB.Instance.SaveChangesAsync();
+                return new CompleteStepResult { Error = "Semnarea externă nu este completată.", File = mainFile };
+            }
+            // Null means success, and it is also returned after a successful sibling return, which
+            // skips the terminal rejection block.
+            return null; // Nu întoarce eroare
+        }
+
+        private async Task QueueExternalSigningAsync(DmsFilesStep step, string clientPublicBaseUrl = null)
+        {
+            // Nothing is queued unless the step's template step is of the external signing type.
+            if (!await _dmsDB.DmsFlowTamplateSteps.AnyAsync(x => x.Id == step.FlowTamplateStepId && x.StepType == ExternalSigningType)) return;
+            var publicBase = clientPublicBaseUrl ?? ResolveClientPublicBaseUrl();
+            // A missing entry leaves recipient null, and null is passed to the job as is.
+            _externalSigningRecipients.TryGetValue(step.FlowTamplateStepId, out var recipient);
+            Hangfire.BackgroundJob.Enqueue<ExternalSigningService>(svc => svc.PrepareForRecipientAsync(step.Id, publicBase, recipient));
+        }
+    }
+}

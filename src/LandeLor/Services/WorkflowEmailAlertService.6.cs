@@ -1,0 +1,148 @@
+using Microsoft.EntityFrameworkCore;
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
+using LandeLor.Interfaces;
+using SyviTecDB.Models.ContextGeneral;
+
+namespace LandeLor.Services
+{
+    public partial class WorkflowEmailAlertService : IWorkflowEmailAlertService
+    {
+        /// <summary>
+        /// Despite the name, this walks upward: it returns the starting folder and then each
+        /// ancestor up to the top, nearest first. Example: a file row whose parent is folder 12,
+        /// under 5, under 1, gives [12, 5, 1].
+        /// </summary>
+        private async Task<List<int>> GetAllCurrentFileFolderIdsUnderFolderAsync(int anyFileFolderId)
+        {
+            var ids = new List<int>();
+
+            // Find current root
+            var rootInfo = await _dmsDB.DmsFilesFolders
+                .Where(f => f.Id == anyFileFolderId)
+                .Select(f => new { f.Id, f.ParentId, f.FileId })
+                .FirstOrDefaultAsync();
+
+            if (rootInfo == null)
+                return ids;
+
+            // A file row is swapped for its parent folder so that only folders are collected; a
+            // file row with no parent is kept as it is.
+            int current =
+                rootInfo.FileId == null
+                    ? rootInfo.Id
+                    : (rootInfo.ParentId != null ? rootInfo.ParentId.Value : rootInfo.Id);
+
+            var stack = new HashSet<int>();
+
+            // Ids of zero or below end the walk. A revisited id stops the loop, so a looping chain
+            // is listed only once.
+            while (current > 0 && !stack.Contains(current)) // cycle guard
+            {
+                stack.Add(current);
+
+                ids.Add(current);
+
+                var parentId = await _dmsDB.DmsFilesFolders
+                    .Where(f => f.Id == current)
+                    .Select(f => f.ParentId)
+                    .FirstOrDefaultAsync();
+
+                // A missing row also comes back as null here, so it ends the walk the same way a
+                // top-level folder does.
+                if (parentId == null || parentId.Value <= 0)
+                    break;
+
+                current = parentId.Value;
+            }
+
+            return ids;
+        }
+
+        /// <summary>
+        /// Gets filenames + direct URLs for a selected file category (same UnitId),
+        /// limited to the folder chain of the registered system root.
+        /// Only returns rows where FileId is not null (real file attachment).
+        /// </summary>
+        private async Task<List<(string Name, string WebUrl, string MimeType)>> GetRegisteredSystemFileAttachmentsAsync(
+            int anyFileFolderIdInFlow,
+            int unitId,
+            List<int> categoryIds)
+        {
+            // No categories would match nothing, so the database is not queried.
+            if (categoryIds == null || categoryIds.Count == 0)
+                return new List<(string, string, string)>();
+
+            var registeredSystemRootId = await GetRegisteredSystemRootAsync(anyFileFolderIdInFlow);
+
+            var fileFolderIds = await GetAllCurrentFileFolderIdsUnderFolderAsync(registeredSystemRootId);
+
+            var rows = await _dmsDB.DmsFilesFolders
+                .Include(x => x.File)
+                .Where(x =>
+                    fileFolderIds.Contains(x.Id) &&
+                    x.UnitId == unitId &&
+                    x.FileId != null &&              // only real attachments
+                    x.File != null &&
+                    x.DeletedDate == null &&
+                    x.IsCurrentVersion == true &&
+                    x.CategoryId != null &&
+                    categoryIds.Contains(x.CategoryId.Value)
+                )
+                .Select(x => new
+                {
+                    FileName = x.File!.Name,
+                    WebUrl = x.File!.Url,
+                    MimeType = x.File!.Type
+                })
+                .ToListAsync();
+
+            // Rows without a link cannot be sent, so they are dropped. A blank type falls back to
+            // the generic binary type.
+            return rows
+                .Where(r => !string.IsNullOrWhiteSpace(r.WebUrl))
+                .Select(r => (r.FileName, r.WebUrl!, string.IsNullOrWhiteSpace(r.MimeType) ? "application/octet-stream" : r.MimeType!))
+                .ToList();
+        }
+
+        /// <summary>
+        /// Climbs from the given row until it reaches a file row or a row with no parent. If a row
+        /// is missing, or no stop is found within 100 steps, the input id is returned unchanged.
+        /// </summary>
+        private async Task<int> GetRegisteredSystemRootAsync(int anyFileFolderId)
+        {
+            var currentId = anyFileFolderId;
+
+            // Small safety cap so no circular/broken chains hang forever
+            for (int i = 0; i < 100; i++)
+            {
+                var row = await _dmsDB.DmsFilesFolders
+                    .Where(f => f.Id == currentId)
+                    .Select(f => new
+                    {
+                        f.Id,
+                        f.ParentId,
+                        f.FileId
+                    })
+                    .FirstOrDefaultAsync();
+
+                if (row == null)
+                    return anyFileFolderId;
+
+                // Found actual file-version row
+                if (row.FileId != null)
+                    return row.Id;
+
+                // Reached tree root
+                if (row.ParentId == null)
+                    return row.Id;
+
+                currentId = row.ParentId.Value;
+            }
+
+            return anyFileFolderId;
+        }
+    }
+}

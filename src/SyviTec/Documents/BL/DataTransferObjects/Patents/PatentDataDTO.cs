@@ -1,0 +1,55 @@
+using System;
+
+namespace SyviTec.Documents.BL.DataTransferObjects.Patents
+{
+    /// <summary>
+    /// DTO carrying patent data.
+    /// </summary>
+    public class PatentDataDTO
+    {
+        /// <summary>
+        /// Patent Id.
+        /// </summary>
+        public int? PetentId { get; set; }
+
+        /// <summary>
+        /// Representative Id associated with the patent.
+        /// </summary>
+        public int? PetentRepresentativeId { get; set; }
+
+        /// <summary>
+        /// Patent outgoing number.
+        /// </summary>
+        public string PetentOutgoingNumber { get; set; }
+
+        /// <summary>
+        /// Deadline days for the patent.
+        /// </summary>
+        public int? DeadlineDays { get; set; }
+
+        /// <summary>
+        /// Deadline date for the patent.
+        /// </summary>
+        public DateTime? DeadlineDate { get; set; }
+
+        /// <summary>
+        /// Page count for the patent.
+        /// </summary>
+        public int? PageCount { get; set; }
+
+        /// <summary>
+        /// Observations or comments for the patent.
+        /// </summary>
+        public string PetentObservations { get; set; }
+
+        /// <summary>
+        /// Array of deliverable category ids.
+        /// </summary>
+        public int[] DeliverableCategoryIds { get; set; }
+
+        /// <summary>
+        /// Base URL of the client public site.
+        /// </summary>
+        public string ClientPublicBaseUrl { get; set; }
+    }
+}
