@@ -1,5 +1,5 @@
 using System.Text.Json;
-using LandeLor_Service.Services;
+using IxroNex.Services;
 
 namespace LandeLor.Interfaces;
 

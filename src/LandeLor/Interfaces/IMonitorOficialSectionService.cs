@@ -1,4 +1,4 @@
-using LandeLor_Service.Models.MonitorOficialSection;
+using IxroNex.Models.MonitorOficialSection;
 
 namespace LandeLor.Interfaces
 {

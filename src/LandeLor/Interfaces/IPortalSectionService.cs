@@ -1,4 +1,4 @@
-using LandeLor_Service.Models.PortalSection;
+using IxroNex.Models.PortalSection;
 
 namespace LandeLor.Interfaces
 {

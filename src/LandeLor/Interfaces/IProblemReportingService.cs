@@ -1,5 +1,5 @@
 using Microsoft.AspNetCore.Http;
-using LandeLor_Service.Models.ProblemReporting;
+using IxroNex.Models.ProblemReporting;
 
 namespace LandeLor.Interfaces
 {

@@ -3,7 +3,7 @@ using Microsoft.Extensions.DependencyInjection;
 using System.Net.Http.Headers;
 using System.Text;
 using LandeLor.Interfaces;
-using LandeLor_Service.Services.ProblemReporting;
+using IxroNex.Services.ProblemReporting;
 
 namespace LandeLor.Configurations.DependencyInjection
 {

@@ -1,0 +1,42 @@
+using Hangfire;
+using Hangfire.PostgreSql;
+using Microsoft.AspNetCore.DataProtection;
+using Microsoft.EntityFrameworkCore;
+using SyviTecDB.Models;
+
+var builder = WebApplication.CreateBuilder(args);
+
+// The environment-style key wins over the AppSettings key, as in AddDmsAuthViews.
+var connectionString = builder.Configuration["DB_PGSQL_SYVITEC_CONNECTION_STRING"];
+if (string.IsNullOrWhiteSpace(connectionString))
+    connectionString = builder.Configuration["AppSettings:ConnectionStringDocumentManagementPG"];
+
+builder.Services.AddDbContext<ApplicationDbContext>(options => options.UseNpgsql(connectionString));
+builder.Services.AddScoped<IApplicationDbContext>(sp => sp.GetRequiredService<ApplicationDbContext>());
+builder.Services.AddScoped<IDbContext>(sp => sp.GetRequiredService<ApplicationDbContext>());
+
+builder.Services.AddHangfire(config => config
+    .UseSimpleAssemblyNameTypeSerializer()
+    .UseRecommendedSerializerSettings()
+    .UsePostgreSqlStorage(options => options.UseNpgsqlConnection(connectionString)));
+builder.Services.AddHangfireServer();
+
+builder.Services.AddHttpContextAccessor();
+builder.Services.AddMemoryCache();
+builder.Services.AddDataProtection();
+builder.Services.AddHttpClient();
+
+var app = builder.Build();
+
+using (var scope = app.Services.CreateScope())
+{
+    scope.ServiceProvider.GetRequiredService<ApplicationDbContext>().Database.EnsureCreated();
+}
+
+app.MapGet("/", () => Results.Ok(new { name = "LandeLor" }));
+
+app.Run();
+
+public partial class Program
+{
+}

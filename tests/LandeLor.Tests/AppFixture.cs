@@ -1,0 +1,54 @@
+using Microsoft.AspNetCore.Mvc.Testing;
+using Npgsql;
+using Stubs.Hosts;
+
+namespace LandeLor.Tests;
+
+/// <summary>
+/// One per test run: a fresh PostgreSQL database, the stand-in hosts in-process and the program
+/// through WebApplicationFactory.
+/// </summary>
+public sealed class AppFixture : IAsyncLifetime
+{
+    private const string Server = "Host=127.0.0.1;Port=5432;Username=landelor;Password=landelor";
+    private readonly string _database = "landelor_test_" + Guid.NewGuid().ToString("N")[..12];
+    private WebApplication? _hosts;
+
+    public WebApplicationFactory<Program> Factory { get; private set; } = null!;
+    public HttpClient Client { get; private set; } = null!;
+    public string ConnectionString => $"{Server};Database={_database}";
+
+    public async Task InitializeAsync()
+    {
+        await using (var connection = new NpgsqlConnection($"{Server};Database=postgres"))
+        {
+            await connection.OpenAsync();
+            await using var create = new NpgsqlCommand($"CREATE DATABASE \"{_database}\"", connection);
+            await create.ExecuteNonQueryAsync();
+        }
+
+        _hosts = StandInHosts.Build(Array.Empty<string>(), "http://127.0.0.1:0");
+        await _hosts.StartAsync();
+
+        Environment.SetEnvironmentVariable("DB_PGSQL_SYVITEC_CONNECTION_STRING", ConnectionString);
+        Factory = new WebApplicationFactory<Program>();
+        Client = Factory.CreateClient();
+    }
+
+    public async Task DisposeAsync()
+    {
+        Client.Dispose();
+        await Factory.DisposeAsync();
+        if (_hosts != null) await _hosts.DisposeAsync();
+        NpgsqlConnection.ClearAllPools();
+        await using var connection = new NpgsqlConnection($"{Server};Database=postgres");
+        await connection.OpenAsync();
+        await using var drop = new NpgsqlCommand($"DROP DATABASE IF EXISTS \"{_database}\" WITH (FORCE)", connection);
+        await drop.ExecuteNonQueryAsync();
+    }
+}
+
+[CollectionDefinition(nameof(AppCollection))]
+public sealed class AppCollection : ICollectionFixture<AppFixture>
+{
+}
