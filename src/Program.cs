@@ -1,8 +1,12 @@
 using Hangfire;
 using Hangfire.PostgreSql;
+using LandeLor.Configurations;
 using Microsoft.AspNetCore.DataProtection;
 using Microsoft.EntityFrameworkCore;
 using SyviTecDB.Models;
+
+// The services write both local and UTC DateTime values; store them as plain timestamps.
+AppContext.SetSwitch("Npgsql.EnableLegacyTimestampBehavior", true);
 
 var builder = WebApplication.CreateBuilder(args);
 
@@ -25,6 +29,8 @@ builder.Services.AddHttpContextAccessor();
 builder.Services.AddMemoryCache();
 builder.Services.AddDataProtection();
 builder.Services.AddHttpClient();
+builder.Services.AddTransient<OutsideHostsHandler>();
+builder.Services.ConfigureHttpClientDefaults(http => http.AddHttpMessageHandler<OutsideHostsHandler>());
 
 var app = builder.Build();
 

@@ -8,18 +8,35 @@ namespace SyviTecDB.Models
         DbContext Instance { get; }
     }
 
-    /// <summary>The DbSets the services read and write.</summary>
-    public interface IApplicationDbContext : IDbContext
+    /// <summary>The DbSets the services read and write; each area's entity file adds its sets.</summary>
+    public partial interface IApplicationDbContext : IDbContext
     {
         Task<int> SaveChangesAsync(CancellationToken cancellationToken = default);
     }
 
-    public class ApplicationDbContext : DbContext, IApplicationDbContext
+    public partial class ApplicationDbContext : DbContext, IApplicationDbContext
     {
         public ApplicationDbContext(DbContextOptions<ApplicationDbContext> options) : base(options)
         {
         }
 
         public DbContext Instance => this;
+
+        protected override void OnModelCreating(ModelBuilder modelBuilder)
+        {
+            ConfigureFiles(modelBuilder);
+            ConfigureWorkflowTemplates(modelBuilder);
+            ConfigureWorkflowRuns(modelBuilder);
+            ConfigureCategories(modelBuilder);
+            ConfigureAi(modelBuilder);
+            ConfigureAnnouncementsReports(modelBuilder);
+        }
+
+        partial void ConfigureFiles(ModelBuilder modelBuilder);
+        partial void ConfigureWorkflowTemplates(ModelBuilder modelBuilder);
+        partial void ConfigureWorkflowRuns(ModelBuilder modelBuilder);
+        partial void ConfigureCategories(ModelBuilder modelBuilder);
+        partial void ConfigureAi(ModelBuilder modelBuilder);
+        partial void ConfigureAnnouncementsReports(ModelBuilder modelBuilder);
     }
 }

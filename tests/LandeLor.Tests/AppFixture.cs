@@ -1,3 +1,5 @@
+using Microsoft.AspNetCore.Hosting.Server;
+using Microsoft.AspNetCore.Hosting.Server.Features;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Npgsql;
 using Stubs.Hosts;
@@ -16,6 +18,7 @@ public sealed class AppFixture : IAsyncLifetime
 
     public WebApplicationFactory<Program> Factory { get; private set; } = null!;
     public HttpClient Client { get; private set; } = null!;
+    public string HostsAddress { get; private set; } = "";
     public string ConnectionString => $"{Server};Database={_database}";
 
     public async Task InitializeAsync()
@@ -29,6 +32,9 @@ public sealed class AppFixture : IAsyncLifetime
 
         _hosts = StandInHosts.Build(Array.Empty<string>(), "http://127.0.0.1:0");
         await _hosts.StartAsync();
+        HostsAddress = _hosts.Services.GetRequiredService<IServer>().Features
+            .Get<IServerAddressesFeature>()!.Addresses.First();
+        Environment.SetEnvironmentVariable("OutsideHosts__Address", HostsAddress);
 
         Environment.SetEnvironmentVariable("DB_PGSQL_SYVITEC_CONNECTION_STRING", ConnectionString);
         Factory = new WebApplicationFactory<Program>();
