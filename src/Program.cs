@@ -3,6 +3,8 @@ using Hangfire.PostgreSql;
 using LandeLor.Configurations;
 using Microsoft.AspNetCore.DataProtection;
 using Microsoft.EntityFrameworkCore;
+using PELVAVIOPelrelin.Authenticator.Client;
+using PELVAVIOPelrelin.Authenticator.TokenValidation;
 using SyviTecDB.Models;
 
 // The services write both local and UTC DateTime values; store them as plain timestamps.
@@ -31,6 +33,7 @@ builder.Services.AddDataProtection();
 builder.Services.AddHttpClient();
 builder.Services.AddTransient<OutsideHostsHandler>();
 builder.Services.ConfigureHttpClientDefaults(http => http.AddHttpMessageHandler<OutsideHostsHandler>());
+builder.Services.AddAuthenticatorClient(builder.Configuration);
 
 var app = builder.Build();
 
@@ -38,6 +41,8 @@ using (var scope = app.Services.CreateScope())
 {
     scope.ServiceProvider.GetRequiredService<ApplicationDbContext>().Database.EnsureCreated();
 }
+
+app.UseAuthenticatorTokenValidation();
 
 app.MapGet("/", () => Results.Ok(new { name = "LandeLor" }));
 

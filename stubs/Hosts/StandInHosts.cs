@@ -9,8 +9,9 @@ public static class StandInHosts
     public static WebApplication Build(string[] args, string url = DefaultUrl)
     {
         var builder = WebApplication.CreateBuilder(args);
-        builder.WebHost.UseUrls(url);
+        if (string.IsNullOrEmpty(builder.Configuration["urls"])) builder.WebHost.UseUrls(url);
         var app = builder.Build();
+        app.MapSignInHost();
         return app;
     }
 

@@ -35,6 +35,7 @@ public sealed class AppFixture : IAsyncLifetime
         HostsAddress = _hosts.Services.GetRequiredService<IServer>().Features
             .Get<IServerAddressesFeature>()!.Addresses.First();
         Environment.SetEnvironmentVariable("OutsideHosts__Address", HostsAddress);
+        Environment.SetEnvironmentVariable("AuthService__BaseUrl", HostsAddress);
 
         Environment.SetEnvironmentVariable("DB_PGSQL_SYVITEC_CONNECTION_STRING", ConnectionString);
         Factory = new WebApplicationFactory<Program>();
