@@ -24,7 +24,7 @@ using PELVAVIOAuthService.Models.User;
 using PELVAVIOAuthService.Services;
 using PELVAVIOAuthService.Utils;
 using PELVAVIOAuthService.Utils.ModelValidations;
-using LandeLor_Service.Models.DocumentManageement;
+using IxroNex.Models.DocumentManageement;
 using static Microsoft.AspNetCore.Http.StatusCodes;
 using static PELVAVIOAuthService.Models.ResponseCodes;
 

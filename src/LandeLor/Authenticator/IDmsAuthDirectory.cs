@@ -1,4 +1,4 @@
-using LandeLor_Service.Models.DocumentManageement;
+using IxroNex.Models.DocumentManageement;
 
 namespace LandeLor.Authenticator;
 
@@ -17,7 +17,7 @@ public interface IDmsAuthDirectory
     /// <summary>
     /// Unlike the list lookups, this takes a required unit id and returns a single record.
     /// </summary>
-    System.Threading.Tasks.Task<LandeLor_Service.Models.DocumentManageement.UnitInfoDTO> GetUnitInfoAsync(int unitId);
+    System.Threading.Tasks.Task<IxroNex.Models.DocumentManageement.UnitInfoDTO> GetUnitInfoAsync(int unitId);
     System.Threading.Tasks.Task<System.Collections.Generic.List<DirectoryUser>> GetUsersAsync(int? unitId = null);
     System.Threading.Tasks.Task<System.Collections.Generic.List<DirectoryUserDepartment>> GetUserDepartmentsAsync(int? unitId = null);
     System.Threading.Tasks.Task<System.Collections.Generic.List<DirectoryUserGroup>> GetUserGroupsAsync(int? unitId = null);

@@ -1,7 +1,7 @@
 using Microsoft.AspNetCore.Http;
 using System.Threading;
 using System.Threading.Tasks;
-using LandeLor_Service.Models.Plugin;
+using IxroNex.Models.Plugin;
 
 namespace LandeLor.Interfaces
 {

@@ -1,4 +1,4 @@
-using LandeLor_Service.Models;
+using IxroNex.Models;
 using DevExtreme.AspNet.Data;
 
 namespace LandeLor.Interfaces

@@ -1,4 +1,4 @@
-using LandeLor_Service.Models.DocumentManageement;
+using IxroNex.Models.DocumentManageement;
 
 namespace LandeLor.Interfaces
 {

@@ -1,5 +1,5 @@
 using Microsoft.AspNetCore.Http;
-using LandeLor_Service.Models.Plugin;
+using IxroNex.Models.Plugin;
 
 namespace LandeLor.Interfaces
 {

@@ -1,5 +1,5 @@
 using Microsoft.AspNetCore.Http;
-using LandeLor_Service.Models.DocumentManageement;
+using IxroNex.Models.DocumentManageement;
 using SyviTecDB.Models.ContextGeneral;
 
 namespace LandeLor.Interfaces

@@ -1,5 +1,5 @@
 using LandeLor.Models.DocumentManageement;
-using LandeLor_Service.Models.DocumentManageement;
+using IxroNex.Models.DocumentManageement;
 
 namespace LandeLor.Interfaces
 {

@@ -1,4 +1,4 @@
-using LandeLor_Service.Models.ExternalApis;
+using IxroNex.Models.ExternalApis;
 
 namespace LandeLor.Interfaces
 {

@@ -3,7 +3,7 @@ using Microsoft.EntityFrameworkCore;
 using System.Text.Json;
 using LandeLor.Interfaces;
 using LandeLor.Models.ContextGeneral;
-using LandeLor_Service.Models.DocumentManageement;
+using IxroNex.Models.DocumentManageement;
 
 namespace LandeLor.Services
 {

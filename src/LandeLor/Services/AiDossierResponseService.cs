@@ -4,7 +4,7 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Caching.Memory;
 using Microsoft.Extensions.Logging;
 using LandeLor.Interfaces;
-using LandeLor_Service.Models.DocumentManageement;
+using IxroNex.Models.DocumentManageement;
 using SyviTecDB.Models;
 using SyviTecDB.Models.ContextGeneral;
 using System.Security;

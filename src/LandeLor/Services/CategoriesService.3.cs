@@ -14,10 +14,10 @@ using System.Text.Json;
 using System.Threading.Tasks;
 using LandeLor.Interfaces;
 using LandeLor.Models.DocumentManageement;
-using LandeLor_Service.Models.DocumentManageement;
+using IxroNex.Models.DocumentManageement;
 using SyviTecDB.Models;
 using SyviTecDB.Models.ContextGeneral;
-using static LandeLor_Service.Models.DocumentManageement.Permissions;
+using static IxroNex.Models.DocumentManageement.Permissions;
 
 namespace LandeLor.Services
 {

@@ -9,7 +9,7 @@ using LandeLor.Interfaces;
 using LandeLor.Models;
 using LandeLor.Models.DocumentManageement;
 using LandeLor.Models.DocumentManageement.OnlineForm;
-using LandeLor_Service.Models.DocumentManageement;
+using IxroNex.Models.DocumentManageement;
 using SyviTecDB.Models;
 using SyviTecDB.Models.ContextGeneral;
 

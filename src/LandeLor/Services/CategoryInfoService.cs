@@ -10,8 +10,8 @@ using System.Runtime.InteropServices;
 using SyviTecDB.Models;
 using SyviTecDB.Models.ContextGeneral;
 using LandeLor.Interfaces;
-using LandeLor_Service.Models;
-using LandeLor_Service.Models.DocumentManageement;
+using IxroNex.Models;
+using IxroNex.Models.DocumentManageement;
 
 
 namespace LandeLor.Services

@@ -10,7 +10,7 @@ using SendGrid.Helpers.Mail;
 using LandeLor.Configurations;
 using LandeLor.Helpers;
 using LandeLor.Interfaces;
-using LandeLor_Service.Models.DocumentManageement;
+using IxroNex.Models.DocumentManageement;
 using SyviTecDB.Models;
 using SyviTecDB.Models.ContextGeneral;
 

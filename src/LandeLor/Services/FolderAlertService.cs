@@ -8,7 +8,7 @@ using Microsoft.Extensions.Logging;
 using SendGrid.Helpers.Mail;
 using LandeLor.Authenticator;
 using LandeLor.Interfaces;
-using LandeLor_Service.Models.DocumentManageement;
+using IxroNex.Models.DocumentManageement;
 using SyviTecDB.Models;
 using SyviTecDB.Models.ContextGeneral;
 using TimeZoneConverter;

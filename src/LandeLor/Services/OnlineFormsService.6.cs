@@ -9,11 +9,11 @@ using UglyToad.PdfPig;
 using UglyToad.PdfPig.Writer;
 using Newtonsoft.Json;
 using LandeLor.Interfaces;
-using LandeLor_Service.Models.DocumentManageement;
-using LandeLor_Service.Models.DTOs;
-using LandeLor_Service.Services.Encryption.DocumentSigning;
-using LandeLor_Service.Services.Encryption.PDFSealingService;
-using LandeLor_Service.Services.Encryption.SealEmbedding.SealPlacementService;
+using IxroNex.Models.DocumentManageement;
+using IxroNex.Models.DTOs;
+using IxroNex.Services.Encryption.DocumentSigning;
+using IxroNex.Services.Encryption.PDFSealingService;
+using IxroNex.Services.Encryption.SealEmbedding.SealPlacementService;
 using SyviTecDB.Models.ContextGeneral;
 
 namespace LandeLor.Services

@@ -8,7 +8,7 @@ using System.Threading.Tasks;
 using SyviTecDB.Models;
 using SyviTecDB.Models.ContextGeneral;
 using LandeLor.Interfaces;
-using LandeLor_Service.Models.DocumentManageement;
+using IxroNex.Models.DocumentManageement;
 
 namespace LandeLor.Services
 {

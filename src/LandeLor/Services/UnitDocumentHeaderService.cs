@@ -11,7 +11,7 @@ using iText.IO.Image;
 using iText.Kernel.Pdf;
 using iText.Kernel.Pdf.Xobject;
 using iText.Kernel.Pdf.Canvas;
-using LandeLor_Service.Models.DocumentManageement;
+using IxroNex.Models.DocumentManageement;
 using SyviTecDB.Models;
 using PdfDocument = iText.Kernel.Pdf.PdfDocument;
 namespace LandeLor.Services;

@@ -9,14 +9,14 @@ public static class UnitDocumentWatermark
     /// Blank or whitespace-only JSON yields null rather than throwing, so callers must handle a
     /// missing watermark.
     /// </summary>
-    public static LandeLor_Service.Models.DocumentManageement.UnitDocumentWatermarkDto Deserialize(string json) =>
-        string.IsNullOrWhiteSpace(json) ? null : JsonSerializer.Deserialize<LandeLor_Service.Models.DocumentManageement.UnitDocumentWatermarkDto>(json);
+    public static IxroNex.Models.DocumentManageement.UnitDocumentWatermarkDto Deserialize(string json) =>
+        string.IsNullOrWhiteSpace(json) ? null : JsonSerializer.Deserialize<IxroNex.Models.DocumentManageement.UnitDocumentWatermarkDto>(json);
 
     /// <summary>
     /// Validates before serializing, so stored JSON always passes the same opacity, angle, text and
     /// image rules; validation also trims text and clears image fields on text watermarks.
     /// </summary>
-    public static string Serialize(LandeLor_Service.Models.DocumentManageement.UnitDocumentWatermarkDto value)
+    public static string Serialize(IxroNex.Models.DocumentManageement.UnitDocumentWatermarkDto value)
     {
         if (value == null) return null;
         Validate(value);
@@ -27,7 +27,7 @@ public static class UnitDocumentWatermark
     /// Returns the decoded image bytes for image watermarks and null for text, which lets Render
     /// reuse the decode instead of parsing base64 twice.
     /// </summary>
-    private static byte[] Validate(LandeLor_Service.Models.DocumentManageement.UnitDocumentWatermarkDto value)
+    private static byte[] Validate(IxroNex.Models.DocumentManageement.UnitDocumentWatermarkDto value)
     { if (value.Opacity < 5 || value.Opacity > 40 || value.Angle < -45 || value.Angle > 45) throw new ArgumentException("Transparența watermark-ului trebuie să fie între 5 și 40%, iar unghiul între -45 și 45 de grade.");
       // Text kind is normalized in place: trimmed, 1 to 120 characters, no control characters, and
       // any leftover image data is dropped.
@@ -44,7 +44,7 @@ public static class UnitDocumentWatermark
     /// Turns an upload into an image watermark DTO: checks type and size, downscales to fit 900
     /// pixels, and re-encodes as PNG.
     /// </summary>
-    public static LandeLor_Service.Models.DocumentManageement.UnitDocumentWatermarkDto PrepareImage(byte[] bytes, string fileName)
+    public static IxroNex.Models.DocumentManageement.UnitDocumentWatermarkDto PrepareImage(byte[] bytes, string fileName)
     {
         // Header dimensions are checked before decoding so a huge image is rejected without
         // allocating its pixels; 40,000,000 pixels caps e.g. 8000x5000.
@@ -54,13 +54,13 @@ public static class UnitDocumentWatermark
         using var resized=source.Resize(new SKImageInfo(Math.Max(1,(int)(source.Width*scale)),Math.Max(1,(int)(source.Height*scale))),SKFilterQuality.High);using var image=SKImage.FromBitmap(resized);using var output=image.Encode(SKEncodedImageFormat.Png,100);
         // Opacity is not set here, so the result only passes Validate if the DTO's default opacity
         // is within 5 to 40.
-        var result=new LandeLor_Service.Models.DocumentManageement.UnitDocumentWatermarkDto{Kind="image",Angle=0,FileName=Path.GetFileName(fileName),ImageBase64=Convert.ToBase64String(output.ToArray())};Validate(result);return result;
+        var result=new IxroNex.Models.DocumentManageement.UnitDocumentWatermarkDto{Kind="image",Angle=0,FileName=Path.GetFileName(fileName),ImageBase64=Convert.ToBase64String(output.ToArray())};Validate(result);return result;
     }
     /// <summary>
     /// Draws on a 1200x1200 transparent canvas with the origin moved to the centre, so rotation
     /// turns about the middle.
     /// </summary>
-    public static byte[] Render(LandeLor_Service.Models.DocumentManageement.UnitDocumentWatermarkDto value)
+    public static byte[] Render(IxroNex.Models.DocumentManageement.UnitDocumentWatermarkDto value)
     { var bytes=Validate(value);using var bitmap=new SKBitmap(new SKImageInfo(1200,1200));using var canvas=new SKCanvas(bitmap);canvas.Clear(SKColors.Transparent);canvas.Translate(600,600);canvas.RotateDegrees(value.Angle);
       // Opacity percent maps to alpha, e.g. 40 gives 255*40/100 = 102.
       using var paint=new SKPaint{IsAntialias=true,Color=new SKColor(71,85,105,(byte)(255*value.Opacity/100))};

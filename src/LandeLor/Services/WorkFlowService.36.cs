@@ -17,7 +17,7 @@ using Newtonsoft.Json.Linq;
 using SyviTecDB.Models.DTO.OnlyOffice;
 using static LandeLor.Services.DocumentService;
 
-using LandeLor_Service.Models.Plugin;
+using IxroNex.Models.Plugin;
 
 namespace LandeLor.Services
 {

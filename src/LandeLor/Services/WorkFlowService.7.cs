@@ -49,7 +49,7 @@ namespace LandeLor.Services
 			// user.
 			int effectiveUserId = copyingUserId ?? original.UserId ?? 0;
 			bool isPublicOrigin = effectiveUserId <= 0;
-			var formFile = new LandeLor_Service.Models.DocumentManageement.FormFileLikeDTO
+			var formFile = new IxroNex.Models.DocumentManageement.FormFileLikeDTO
 			{
 				FileBytes = bytes,
 				ContentType = file.Type,
@@ -62,7 +62,7 @@ namespace LandeLor.Services
 			if (isPublicOrigin)
 			{
 				var (fileId, folderId) = await _publicDocumentManagementService.UploadFilesToAzureForPublicAsync(
-					parentId, unitId, new List<LandeLor_Service.Models.DocumentManageement.FormFileLikeDTO> { formFile },
+					parentId, unitId, new List<IxroNex.Models.DocumentManageement.FormFileLikeDTO> { formFile },
 					original.CategoryId, null);
 				newFileId = fileId;
 				newFileFolderId = folderId;
@@ -70,7 +70,7 @@ namespace LandeLor.Services
 			else
 			{
 				var (fileId, folderId) = await _documentManagementServices.UploadFilesToAzure(
-					parentId, effectiveUserId, new List<LandeLor_Service.Models.DocumentManageement.FormFileLikeDTO> { formFile },
+					parentId, effectiveUserId, new List<IxroNex.Models.DocumentManageement.FormFileLikeDTO> { formFile },
 					original.CategoryId, null, false, false);
 				newFileId = fileId;
 				newFileFolderId = folderId;

@@ -1,5 +1,5 @@
 using LandeLor.Interfaces;
-using LandeLor_Service.Models.DocumentManageement;
+using IxroNex.Models.DocumentManageement;
 using SyviTecDB.Models;
 using SyviTecDB.Models.ContextGeneral;
 using Microsoft.AspNetCore.Http;

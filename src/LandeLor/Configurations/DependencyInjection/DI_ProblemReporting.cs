@@ -2,7 +2,7 @@ using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using System.Net.Http.Headers;
 using LandeLor.Interfaces;
-using LandeLor_Service.Services.ProblemReporting;
+using IxroNex.Services.ProblemReporting;
 
 namespace LandeLor.Configurations.DependencyInjection
 {
