@@ -1,6 +1,8 @@
 using Hangfire;
 using Hangfire.PostgreSql;
 using LandeLor.Configurations;
+using LandeLor.Configurations.DependencyInjection;
+using LandeLor.Endpoints;
 using Microsoft.AspNetCore.DataProtection;
 using Microsoft.EntityFrameworkCore;
 using PELVAVIOPelrelin.Authenticator.Client;
@@ -34,6 +36,15 @@ builder.Services.AddHttpClient();
 builder.Services.AddTransient<OutsideHostsHandler>();
 builder.Services.ConfigureHttpClientDefaults(http => http.AddHttpMessageHandler<OutsideHostsHandler>());
 builder.Services.AddAuthenticatorClient(builder.Configuration);
+builder.Services.AddSharedModule(builder.Configuration);
+builder.Services.AddWorkflowModule(builder.Configuration);
+builder.Services.AddWorkflowSideModule(builder.Configuration);
+builder.Services.AddCategoriesModule(builder.Configuration);
+builder.Services.AddRegistrationModule(builder.Configuration);
+builder.Services.AddAiModule(builder.Configuration);
+builder.Services.AddCategoryListingsModule(builder.Configuration);
+builder.Services.AddAnnouncementsModule(builder.Configuration);
+builder.Services.AddProblemReportingAreaModule(builder.Configuration);
 
 var app = builder.Build();
 
@@ -42,9 +53,19 @@ using (var scope = app.Services.CreateScope())
     scope.ServiceProvider.GetRequiredService<ApplicationDbContext>().Database.EnsureCreated();
 }
 
+app.UseDmsErrors();
 app.UseAuthenticatorTokenValidation();
 
 app.MapGet("/", () => Results.Ok(new { name = "LandeLor" }));
+app.MapDirectoryEndpoints();
+app.MapWorkflowEndpoints();
+app.MapWorkflowSideEndpoints();
+app.MapCategoriesEndpoints();
+app.MapRegistrationEndpoints();
+app.MapAiEndpoints();
+app.MapCategoryListingsEndpoints();
+app.MapAnnouncementsEndpoints();
+app.MapProblemReportingAreaEndpoints();
 
 app.Run();
 

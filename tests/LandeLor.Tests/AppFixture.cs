@@ -1,6 +1,9 @@
 using Microsoft.AspNetCore.Hosting.Server;
 using Microsoft.AspNetCore.Hosting.Server.Features;
 using Microsoft.AspNetCore.Mvc.Testing;
+using System.Net.Http.Headers;
+using System.Net.Http.Json;
+using System.Text.Json;
 using Npgsql;
 using Stubs.Hosts;
 
@@ -40,6 +43,18 @@ public sealed class AppFixture : IAsyncLifetime
         Environment.SetEnvironmentVariable("DB_PGSQL_SYVITEC_CONNECTION_STRING", ConnectionString);
         Factory = new WebApplicationFactory<Program>();
         Client = Factory.CreateClient();
+    }
+
+    /// <summary>A client of the program signed in at the sign-in stand-in (seed users: see stubs/Hosts/signin-seed.json).</summary>
+    public async Task<HttpClient> SignInAsync(string userName = "admin", string password = "admin123")
+    {
+        using var hosts = new HttpClient { BaseAddress = new Uri(HostsAddress) };
+        var response = await hosts.PostAsJsonAsync("/api/Auth/login", new { userName, password });
+        response.EnsureSuccessStatusCode();
+        var token = (await response.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("token").GetString();
+        var client = Factory.CreateClient();
+        client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", token);
+        return client;
     }
 
     public async Task DisposeAsync()

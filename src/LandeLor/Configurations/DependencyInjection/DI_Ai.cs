@@ -1,0 +1,14 @@
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace LandeLor.Configurations.DependencyInjection
+{
+    public static class DI_Ai
+    {
+        /// <summary>AI import, dossiers and keys: the services of the area.</summary>
+        public static IServiceCollection AddAiModule(this IServiceCollection services, IConfiguration configuration)
+        {
+            return services;
+        }
+    }
+}

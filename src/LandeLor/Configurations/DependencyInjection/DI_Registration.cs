@@ -1,0 +1,14 @@
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace LandeLor.Configurations.DependencyInjection
+{
+    public static class DI_Registration
+    {
+        /// <summary>Registration and online forms: the services of the area.</summary>
+        public static IServiceCollection AddRegistrationModule(this IServiceCollection services, IConfiguration configuration)
+        {
+            return services;
+        }
+    }
+}
