@@ -4,7 +4,7 @@ using LandeLor.Models;
 using LandeLor.Models.DocumentManageement;
 using LandeLor.Services;
 using IxroNex.Models.DocumentManageement;
-using IxroNex.Models.documentManagement;
+using LandeLor.DTOs;
 using IxroNex.Models.Plugin;
 using SyviTecDB.Models.ContextGeneral;
 using SyviTecDB.Models.ContextVerManagement;

@@ -1,17 +1,11 @@
-using DevExtreme.AspNet.Core;
 using SyviTecDB.Models;
 using Microsoft.EntityFrameworkCore;
-using LandeLor.Configuration;
 using LandeLor.Interfaces;
 using SyviTecDB.Models.ContextGeneral;
 
 using Microsoft.Extensions.Hosting;
 using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Wordprocessing;
-using LandeLor.Services.PdfDrawing;
-using LandeLor.Services.PdfTables;
-using Aspose.Words;
-using Aspose.Words.Saving;
 using System.Text.Json;
 using System.Net.Mail;
 using System.Text.RegularExpressions;
@@ -19,9 +13,8 @@ using System.Security.Cryptography;
 
 namespace LandeLor.Services
 {
-    public class WorkFlowService : IWorkFlowService
+    public partial class WorkFlowService : IWorkFlowService
     {
-        private readonly IApplicationDbContext _dmsDB;
         private const string InitiatorFixStepType = "InitiatorFix";
         internal const string ExternalSigningType = "Semnare externă";
         private Dictionary<int, ExternalSigningConfiguration> _externalSigningRecipients = new();

@@ -1,13 +1,5 @@
-using LandeLor.DTO;
 using LandeLor.Interfaces;
 using SyviTecDB.Models.ContextGeneral;
-using SyviTecDB.Models.ContextDataEntry;
-using SyviTecDB.Models.DataEntry.DEPersoane;
-using SyviTecDB.Models.DataEntry.DEPersoane.Asociatii;
-using SyviTecDB.Models.DataEntry.DEPersoane.OnoareInstitutie;
-using SyviTecDB.Models.DataEntry.DEPersoane.PF;
-using SyviTecDB.Models.DataEntry.DEPersoane.PJ;
-using SyviTecDB.Models.DataEntry.DEPersoane.Redresa;
 using Microsoft.EntityFrameworkCore.Storage;
 using Microsoft.EntityFrameworkCore;
 using Newtonsoft.Json;

@@ -2,18 +2,13 @@ using System.ComponentModel.DataAnnotations;
 using LandeLor.Interfaces;
 using SyviTecDB.Models;
 using SyviTecDB.Models.ContextGeneral;
-using LandeLor.Services.Handlers;
-using LandeLor.Utilities;
-using LandeLor.Services.Models;
 using DevExtreme.AspNet.Data;
-using DevExpress.XtraSpreadsheet;
 using DocumentFormat.OpenXml.Office2010.Excel;
 using DocumentFormat.OpenXml;
 using Microsoft.EntityFrameworkCore;
 using System.Net.Mail;
 using System.Collections.Concurrent;
 using iText.Signatures;
-using Aspose.Words.MailMerging;
 
 namespace LandeLor.Services;
 

@@ -1,12 +1,6 @@
 using System.Text.Json;
 using LandeLor.Interfaces;
 using Microsoft.EntityFrameworkCore;
-using LandeLor.VirtualModels;
-using NetDevPack.Security.JwtExtensions;
-using Aspose.Words;
-using Aspose.Words.Reporting;
-using static LandeLor.Initializers.PermissionsInitializer;
-using LandeLor.Hubs;
 using Microsoft.AspNetCore.SignalR;
 using SyviTecDB.Models.ContextGeneral;
 using Microsoft.Extensions.Primitives;

@@ -1,8 +1,6 @@
 using System.Text.Json;
 using LandeLor.Authenticator;
-using LandeLor.Helpers;
 using LandeLor.Interfaces;
-using LandeLor.Responses.Shared;
 using SyviTecDB.Models.ContextGeneral;
 
 namespace LandeLor.Services

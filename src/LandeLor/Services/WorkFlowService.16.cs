@@ -4,10 +4,8 @@ using System.Collections.Generic;
 using System.Threading.Tasks;
 using Microsoft.EntityFrameworkCore;
 using System.Xml.Serialization;
-using TLAuthenticationSchemeApp.Interfaces;
 using SyviTecDB.Models.ContextGeneral;
 using LandeLor.Interfaces;
-using LandeLor.Contoso;
 using Newtonsoft.Json;
 using System.Text.Json;
 using Microsoft.AspNetCore.Http;
@@ -16,18 +14,11 @@ using System.Net.Http;
 using System.Net.Http.Headers;
 using Microsoft.Extensions.Configuration;
 using PELVAVIOKronosys.Authenticator.Client;
-using PELVAVIOKronosys.Authenticator.Client.Exceptions;
-using PELVAVIOKronosys.Authenticator.Client.Models;
 using DocumentFormat.OpenXml.Wordprocessing;
 using UglyToad.PdfPig;
 using UglyToad.PdfPig.Content;
 using iText.Kernel.Pdf.Canvas.Parser;
 using iText.Kernel.Pdf;
-using LandeLor.Models.SigningAssignments;
-using LandeLor.Models.Archives;
-using SyviTecDB.Models.ServiceEntroprise;
-using LandeLor.Models.OkNok;
-using LandeLor.Models.FileFolderCopyPermission;
 
 namespace LandeLor.Services
 {

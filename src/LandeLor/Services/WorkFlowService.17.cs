@@ -1,6 +1,3 @@
-using DevExpress.Office.Utils;
-using DevExpress.Utils;
-using DevExpress.XtraPrinting;
 using Microsoft.AspNetCore.Mvc.Diagnostics;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Storage;
@@ -8,10 +5,7 @@ using System.Drawing.Printing;
 using System.Linq;
 using LandeLor.Authenticator;
 using LandeLor.DTOs;
-using LandeLor.DTOs.RequestObjects;
-using LandeLor.Extensions;
 using LandeLor.Interfaces;
-using LandeLor.Services.DMS;
 using SyviTecDB;
 using SyviTecDB.Models.ContextGeneral;
 namespace LandeLor.Services;

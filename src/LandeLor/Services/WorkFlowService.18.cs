@@ -8,7 +8,6 @@ using SyviTecDB.Models.ContextGeneral;
 using Microsoft.EntityFrameworkCore;
 using Hangfire;
 using LandeLor.Models;
-using LandeLor.Services.Infrastructure.Storage;
 using Microsoft.AspNetCore.Http;
 
 namespace LandeLor.Services

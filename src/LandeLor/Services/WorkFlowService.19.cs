@@ -5,11 +5,7 @@ using LandeLor.Interfaces;
 using LandeLor.Models;
 using SyviTecDB;
 using SyviTecDB.Models.ContextGeneral;
-using SyviTecDB.Models.ContextGeneralDTO;
-using SyviTecDB.Models.Response;
 using PELVAVIOKronosys.Authenticator.Client;
-using PELVAVIOKronosys.Authenticator.Client.Models;
-using PELVAVIOKronosys.Authenticator.TokenValidation.Models;
 using Microsoft.EntityFrameworkCore;
 
 namespace LandeLor.Services

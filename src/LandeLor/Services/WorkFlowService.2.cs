@@ -1,5 +1,4 @@
 using Microsoft.EntityFrameworkCore;
-using LandeLor.DTO.Response.Workflow;
 using LandeLor.Interfaces;
 using SyviTecDB.Models;
 using SyviTecDB.Models.ContextGeneral;

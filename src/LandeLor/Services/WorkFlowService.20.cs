@@ -4,13 +4,9 @@ using Microsoft.Extensions.Configuration;
 using Newtonsoft.Json;
 using System.Web;
 using LandeLor.Authenticator;
-using LandeLor.GraphQLQueries;
-using LandeLor.Helpers;
 using LandeLor.Interfaces;
 using LandeLor.Models;
-using LandeLor.Models.Business;
 using SyviTecDB.Models.ContextGeneral;
-using PELVAVIOKronosys.Authenticator.Client.Models.Directory;
 
 namespace LandeLor.Services;
 

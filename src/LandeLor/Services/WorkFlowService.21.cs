@@ -1,8 +1,6 @@
 using Microsoft.EntityFrameworkCore;
 using LandeLor.Authenticator;
-using LandeLor.DTO;
 using LandeLor.Interfaces;
-using SyviTecDB.Enums;
 using SyviTecDB.Models.ContextGeneral;
 
 namespace LandeLor.Services

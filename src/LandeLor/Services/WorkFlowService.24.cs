@@ -1,6 +1,4 @@
-using DevExpress.Utils;
 using DocumentFormat.OpenXml.Drawing;
-using DevExpress.Data;
 using System;
 using System.ComponentModel.Design;
 using System.Collections.Generic;

@@ -6,13 +6,9 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
-using LandeLor.Config;
-using LandeLor.Exceptions;
 using LandeLor.Interfaces;
-using LandeLor.utils;
 using SyviTecDB.Models;
 using SyviTecDB.Models.ContextGeneral;
-using PELVAVIOPelrelin.Authenticator.Facade.ContextGeneral;
 
 namespace LandeLor.Services
 {

@@ -6,8 +6,6 @@ using System.Text.Json.Serialization;
 using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
 using DevExtreme.AspNet.Mvc;
-using LandeLor.Dtos.DmsFlowInstance;
-using LandeLor.Dtos.PaginatedResult;
 using LandeLor.Interfaces;
 using LandeLor.Models;
 using SyviTecDB.Models;

@@ -1,17 +1,9 @@
-using Aspose.Words;
 using Azure.Core;
-using DevExpress.XtraRichEdit.Commands;
-using DevExpress.XtraRichEdit.Layout.Engine;
 using DevExtreme.AspNet.Mvc;
 using DocumentFormat.OpenXml.Spreadsheet;
 using DocumentFormat.OpenXml.Wordprocessing;
 using iText.Kernel.Pdf;
-using iText.Kernel.Pdf.Action;
-using iText.Kernel.Pdf.Annot;
 using iText.Kernel.Pdf.Xobject;
-using iText.Layout;
-using iText.Layout.Element;
-using iText.Layout.Properties;
 using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
 using SendGrid;
@@ -22,14 +14,9 @@ using System.Security.Principal;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Threading.Tasks;
-using PELVAVIOAuthenticationApi.Models.Authenticator;
 using LandeLor.Authenticator;
-using LandeLor.HelperClasses;
 using LandeLor.Interfaces;
 using LandeLor.Models;
-using LandeLor.Models.Configuration;
-using LandeLor.Models.Queries;
-using LandeLor.Resources.Localization;
 using SyviTecDB.Models.ContextGeneral;
 
 namespace LandeLor.Services

@@ -8,16 +8,8 @@ using System.Threading.Tasks;
 using LandeLor;
 using LandeLor.Authenticator;
 using LandeLor.Interfaces;
-using LandeLor.Repository.Files;
-using LandeLor.Services.Files;
-using LandeLor.Services.Workflow;
-using LandeLor.Services.Workflow.Steps;
-using LandeLor.TransferObjects.Files;
-using LandeLor.Utilities;
 using SyviTecDB.Models;
 using SyviTecDB.Models.ContextGeneral;
-using SyviTecDB.Models.WorkFlowModels;
-using SyviTecDB.Models.WorkFlowModels.Enums;
 
 namespace LandeLor.Services
 {

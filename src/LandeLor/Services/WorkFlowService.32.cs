@@ -4,14 +4,8 @@ using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using Microsoft.EntityFrameworkCore;
 using LandeLor.Authenticator;
-using LandeLor.Echad;
 using LandeLor.Interfaces;
 using SyviTecDB.Models.ContextGeneral;
-using LandeLor.Transform;
-using LandeLor.Transform.FileSaveServicesProviders;
-using LandeLor.Transform.FileViewServicesProviders;
-using static LandeLor.FileAccess.FileSessionManager;
-using static LandeLor.Interfaces.ICounterService;
 namespace LandeLor.Services
 {
     public partial class WorkFlowService:IWorkFlowService

@@ -2,10 +2,7 @@ using Microsoft.EntityFrameworkCore;
 using Newtonsoft.Json;
 using System.ComponentModel.Design;
 using LandeLor.Interfaces;
-using LandeLor.Models.DTOs;
-using SyviTecDB.Context;
 using SyviTecDB.Models.ContextGeneral;
-using PELVAVIOPelrelin_Authenticator.Interfaces;
 
 namespace LandeLor.Services
 {

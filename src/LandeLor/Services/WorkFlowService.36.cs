@@ -2,20 +2,14 @@ using DocumentFormat.OpenXml.Spreadsheet;
 using SyviTecDB.Models.ContextGeneral;
 using System.Linq;
 using DocumentFormat.OpenXml.EMMA;
-using TNTDMS_EsignService.Models;
 using LandeLor.Interfaces;
 using LandeLor.Models;
 using Microsoft.EntityFrameworkCore;
 using System.ComponentModel.DataAnnotations;
-using PELVAVIOKronosys.Authenticator.TokenValidation.ModelsMainUI;
-using PELVAVIOKronosys.Authenticator.TokenValidation;
-using LandeLor.Config;
 using Microsoft.Extensions.Options;
 using DocumentFormat.OpenXml.Office2010.Excel;
 using Microsoft.AspNetCore.Mvc;
 using Newtonsoft.Json.Linq;
-using SyviTecDB.Models.DTO.OnlyOffice;
-using static LandeLor.Services.DocumentService;
 
 using IxroNex.Models.Plugin;
 

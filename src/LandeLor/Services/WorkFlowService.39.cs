@@ -1,6 +1,5 @@
 using Microsoft.EntityFrameworkCore;
 using LandeLor.Authenticator;
-using LandeLor.DTO;
 using LandeLor.Interfaces;
 using SyviTecDB.Models;
 using SyviTecDB.Models.ContextGeneral;

@@ -1,15 +1,10 @@
 using Azure;
-using DevExpress.Utils.Extensions;
-using DevExpress.XtraRichEdit.Model;
-using DevExpress.XtraRichEdit.Utils;
 using DocumentFormat.OpenXml.Office2010.Excel;
 using DocumentFormat.OpenXml.Office2016.Excel;
 using DocumentFormat.OpenXml.Spreadsheet;
 using DocumentFormat.OpenXml.Wordprocessing;
 using Hangfire;
 using iText.Kernel.Geom;
-using iText.Kernel.Pdf.Annot;
-using iText.Kernel.Pdf.Canvas.Parser.ClipperLib;
 using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
@@ -38,25 +33,8 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Threading.Tasks;
 using System.Xml.XPath;
-using LandeLor.Helpers;
 using LandeLor.Interfaces;
-using LandeLor.Models.AppSettings;
-using LandeLor.Models.DTOs;
-using LandeLor.Models.GetRequestsOrResponses;
-using LandeLor.Models.PostRequests;
-using LandeLor.Models.ResponseHelper;
-using LandeLor.Models.Settings;
-using LandeLor.Models.SpReadResponse;
-using LandeLor.Models.ViewModels;
-using SyviTecDB.Constants;
 using SyviTecDB.Models.ContextGeneral;
-using static LandeLor.Services.AiService;
-using static LandeLor.Services.CaenStatisticsService;
-using static LandeLor.Services.LiveViewService;
-using static LandeLor.Services.NotificationService;
-using static LandeLor.Services.WelcomeService;
-using static LandeLor.Models.SpReadResponse.SpStatisticsLicensingResponse;
-using static LandeLor.Services.WorkerEmailService;
 #pragma warning disable CS8601
 #pragma warning disable CS8602
 #pragma warning disable CS8603

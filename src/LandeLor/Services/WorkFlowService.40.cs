@@ -1,7 +1,5 @@
 using Microsoft.EntityFrameworkCore;
 using LandeLor.Interfaces;
-using LandeLor.RequestAndResponseModels.LeftMenu;
-using LandeLor.RequestAndResponseModels.Workflow;
 using SyviTecDB.Models;
 using SyviTecDB.Models.ContextGeneral;
 

@@ -2,10 +2,8 @@ using DevExtreme.AspNet.Data;
 using DevExtreme.AspNet.Mvc;
 using Microsoft.EntityFrameworkCore;
 using LandeLor.DTOs;
-using LandeLor.DTOs.Common;
 using LandeLor.Interfaces;
 using SyviTecDB.Models.ContextGeneral;
-using TNTKronosys.Authenticator.Client.Models;
 
 namespace LandeLor.Services;
 

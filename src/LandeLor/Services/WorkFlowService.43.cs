@@ -3,9 +3,7 @@ using Hangfire;
 using Microsoft.AspNetCore.Http.HttpResults;
 using Microsoft.AspNetCore.SignalR.Protocol;
 using Microsoft.EntityFrameworkCore;
-using Microsoft.IdentityModel.Tokens;
 using LandeLor.Interfaces;
-using LandeLor.ManualModel.WorkInbox;
 using SyviTecDB.Models;
 using SyviTecDB.Models.ContextGeneral;
 

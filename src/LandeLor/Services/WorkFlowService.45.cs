@@ -2,8 +2,6 @@ using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
 using LandeLor.DTOs;
 using LandeLor.Interfaces;
-using LandeLor.Resources;
-using LandeLor.Types;
 using SyviTecDB.Models.ContextGeneral;
 
 namespace LandeLor.Services

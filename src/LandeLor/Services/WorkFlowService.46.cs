@@ -4,11 +4,9 @@ using Newtonsoft.Json.Linq;
 using DocumentFormat.OpenXml.Wordprocessing;
 using LandeLor.DTOs;
 using LandeLor.Interfaces;
-using PELVAVIOKronosys.Authenticator.Client.DTOs;
 using SyviTecDB.Models.ContextGeneral;
 using DocumentFormat.OpenXml;
 using System.Resources;
-using SyviTecDB.Migrations.ContextGeneralMigrations;
 
 namespace LandeLor.Services
 {

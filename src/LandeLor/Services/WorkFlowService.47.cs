@@ -1,5 +1,4 @@
 using Microsoft.EntityFrameworkCore;
-using LandeLor.DTOs.EDocService;
 using LandeLor.Interfaces;
 using SyviTecDB.Models.ContextGeneral;
 

@@ -1,9 +1,7 @@
 using Microsoft.EntityFrameworkCore;
 using PdfSharpCore.Pdf.IO;
-using SyviTecDB.DTO;
 using SyviTecDB.Models.ContextGeneral;
 using LandeLor.Interfaces;
-using LandeLor.Others;
 using SixLabors.ImageSharp;
 using SixLabors.ImageSharp.Formats;
 using SixLabors.ImageSharp.PixelFormats;

@@ -3,8 +3,6 @@ using System.Linq.Expressions;
 using LandeLor.Interfaces;
 using SyviTecDB.Models;
 using SyviTecDB.Models.ContextGeneral;
-using TNTKronosys.Authenticator.Client;
-using TNTKronosys.Authenticator.Client.Models;
 
 namespace LandeLor.Services
 {

@@ -2,7 +2,6 @@ using System.Data;
 using Microsoft.EntityFrameworkCore;
 using SyviTecDB.Models.ContextGeneral;
 using LandeLor.Authenticator;
-using LandeLor.DataContractsDTO;
 using LandeLor.Interfaces;
 
 namespace LandeLor.Services;

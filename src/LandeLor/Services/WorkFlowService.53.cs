@@ -3,12 +3,6 @@ using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json;
 using System.ComponentModel.Design;
-using static LandeLor.Controllers.DmsFileController;
-using static LandeLor.Controllers.DmsFilesFolderController;
-using static LandeLor.Controllers.FlowController;
-using static LandeLor.Controllers.WorkflowController;
-using static LandeLor.Utils.FileListBuilder;
-using static LandeLor.Utils.WorkFlowUtils;
 
 namespace LandeLor.Services
 {

@@ -3,7 +3,6 @@ using Microsoft.EntityFrameworkCore;
 using Newtonsoft.Json;
 using System.Collections.Generic;
 using System.Threading.Tasks;
-using LandeLor.Helpers;
 using LandeLor.Interfaces;
 using SyviTecDB.Models.ContextGeneral;
 

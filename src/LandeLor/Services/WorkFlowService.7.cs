@@ -27,6 +27,35 @@ namespace LandeLor.Services
 		private readonly LandeLor.Interfaces.IDocumentManagementServices _documentManagementServices;
 		private readonly LandeLor.Interfaces.IRegistrationService _registrationService;
 		private readonly LandeLor.Interfaces.IPublicDocumentManagementService _publicDocumentManagementService;
+		private readonly LandeLor.Workflow.IWorkflowStepTaskService _workflowStepTaskService;
+		private readonly LandeLor.Interfaces.IWorkflowEmailAlertService _workflowEmailAlertService;
+		private readonly LandeLor.Interfaces.IWorkflowApiTriggerService _workflowApiTriggerService;
+		private readonly LandeLor.Interfaces.IPermissionsService _permissionsService;
+		private readonly PELVAVIOPelrelin.Authenticator.Client.IUserService _authUserService;
+		private readonly IHttpContextAccessor _httpContextAccessor;
+		// The external signer acts without a user account.
+		private const int _publicActorUserId = 0;
+		private bool _completingExternalSigning;
+
+		public WorkFlowService(IApplicationDbContext dmsDB, LandeLor.Authenticator.IDmsAuthDirectory authDirectory, LandeLor.Interfaces.IAzureBlobService azureBlobService,
+			LandeLor.Interfaces.IDocumentManagementServices documentManagementServices, LandeLor.Interfaces.IRegistrationService registrationService,
+			LandeLor.Interfaces.IPublicDocumentManagementService publicDocumentManagementService, LandeLor.Workflow.IWorkflowStepTaskService workflowStepTaskService,
+			LandeLor.Interfaces.IWorkflowEmailAlertService workflowEmailAlertService, LandeLor.Interfaces.IWorkflowApiTriggerService workflowApiTriggerService,
+			LandeLor.Interfaces.IPermissionsService permissionsService, PELVAVIOPelrelin.Authenticator.Client.IUserService authUserService, IHttpContextAccessor httpContextAccessor)
+		{
+			_dmsDB = dmsDB;
+			_authDirectory = authDirectory;
+			_azureBlobService = azureBlobService;
+			_documentManagementServices = documentManagementServices;
+			_registrationService = registrationService;
+			_publicDocumentManagementService = publicDocumentManagementService;
+			_workflowStepTaskService = workflowStepTaskService;
+			_workflowEmailAlertService = workflowEmailAlertService;
+			_workflowApiTriggerService = workflowApiTriggerService;
+			_permissionsService = permissionsService;
+			_authUserService = authUserService;
+			_httpContextAccessor = httpContextAccessor;
+		}
 		/// <summary>
 		/// Copies one file entry into parentId, with a new blob upload, copied extra-field values
 		/// and the same tag entities (not new tags). Returns the new entry id and throws if the

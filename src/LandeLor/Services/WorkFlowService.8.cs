@@ -1,17 +1,13 @@
-using LandeLor.Exceptions;
 using LandeLor.Interfaces;
-using LandeLor.ModelsDTO;
 using SyviTecDB.Models;
 using SyviTecDB.Models.ContextGeneral;
 using Microsoft.EntityFrameworkCore;
 using System.IO.Compression;
 using System.Text.Json;
 using System.Threading.Tasks;
-using LandeLor.Helpers;
 using Hangfire;
 using System.Data;
 using System.Threading.Channels;
-using TNTKronosys.Authenticator.Client.Helpers;
 using LandeLor.Authenticator;
 
 namespace LandeLor.Services

@@ -22,10 +22,8 @@ using LandeLor.Authenticator;
 using LandeLor.Interfaces;
 using SyviTecDB.Models;
 using SyviTecDB.Models.ContextGeneral;
-using SyviTecDB.Models.ContextGeneral.Dto;
 using ZXing;
 using ZXing.Common;
-using ZXing.ImageSharp;
 
 namespace LandeLor.Services;
 

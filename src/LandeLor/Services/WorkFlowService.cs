@@ -11,7 +11,6 @@ using System.Xml.Linq;
 using UglyToad.PdfPig;
 using UglyToad.PdfPig.Content;
 using DocumentFormat.OpenXml.Packaging;
-using LandeLor.Utils;
 using DevExtreme.AspNet.Data;
 
 namespace LandeLor.Services

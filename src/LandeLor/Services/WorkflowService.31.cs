@@ -3,7 +3,6 @@ using Microsoft.Extensions.Configuration;
 using System.Xml.XPath;
 using System.Collections.Concurrent;
 using SyviTecDB;
-using SyviTecDB.Models.ArchiveDB;
 using SyviTecDB.Models.ContextGeneral;
 using LandeLor.Authenticator;
 using LandeLor.Interfaces;
