@@ -62,8 +62,6 @@ namespace IxroNex.Services
                     folderId: folderId,
                     userId: userId,
                     files: new List<FormFileLikeDTO> { formFileDto },
-                    annoucementId: null,
-                    enrollmentId: null,
                     isTemplateFile: false,
                     isTestFile: false
                 );

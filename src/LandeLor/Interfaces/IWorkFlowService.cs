@@ -1,5 +1,6 @@
 using DevExtreme.AspNet.Data;
 using DevExtreme.AspNet.Data.ResponseModel;
+using LandeLor.Authenticator;
 using LandeLor.Models;
 using LandeLor.Models.DocumentManageement;
 using LandeLor.Services;

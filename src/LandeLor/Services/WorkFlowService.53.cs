@@ -2,6 +2,7 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json;
+using LandeLor.Authenticator;
 using System.ComponentModel.Design;
 using static LandeLor.Controllers.DmsFileController;
 using static LandeLor.Controllers.DmsFilesFolderController;

@@ -1,5 +1,6 @@
 using SyviTecDB.Models;
 using SyviTecDB.Models.ContextGeneral;
+using LandeLor.Workflow;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Configuration;

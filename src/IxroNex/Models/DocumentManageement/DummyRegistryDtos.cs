@@ -1,3 +1,4 @@
+using LandeLor.Authenticator;
 using LandeLor.Models.DocumentManageement;
 
 namespace IxroNex.Models.DocumentManageement;

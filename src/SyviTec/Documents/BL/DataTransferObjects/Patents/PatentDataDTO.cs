@@ -1,16 +1,21 @@
 using System;
 
-namespace SyviTec.Documents.BL.DataTransferObjects.Patents
+namespace LandeLor.Authenticator
 {
     /// <summary>
-    /// DTO carrying patent data.
+    /// DTO carrying petent data.
     /// </summary>
-    public class PatentDataDTO
+    public class PetentDataDTO
     {
         /// <summary>
         /// Patent Id.
         /// </summary>
         public int? PetentId { get; set; }
+
+        /// <summary>
+        /// Directory kind of the petent ("person" or "company").
+        /// </summary>
+        public string? PetentType { get; set; }
 
         /// <summary>
         /// Representative Id associated with the patent.
@@ -46,6 +51,11 @@ namespace SyviTec.Documents.BL.DataTransferObjects.Patents
         /// Array of deliverable category ids.
         /// </summary>
         public int[] DeliverableCategoryIds { get; set; }
+
+        /// <summary>
+        /// Further files started in the same flow with the primary one.
+        /// </summary>
+        public int[]? AdditionalFileFolderIds { get; set; }
 
         /// <summary>
         /// Base URL of the client public site.

@@ -1,0 +1,6 @@
+namespace LandeLor.Interfaces;
+
+public interface IAnnouncementService
+{
+    Task ProcessScheduledFacebookPublicationAsync(int publicationId);
+}

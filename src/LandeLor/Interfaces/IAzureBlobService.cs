@@ -1,0 +1,20 @@
+namespace LandeLor.Interfaces;
+
+public interface IAzureBlobService
+{
+    /// <summary>
+    /// Null when the blob cannot be read.
+    /// </summary>
+    Task<byte[]?> ReadBlobInByteArray(string url);
+    Task WriteBlobFromByteArray(string url, byte[] content);
+    /// <summary>
+    /// Joins the path segments and the file name into a blob name, optionally with a timestamp
+    /// that keeps equal names apart.
+    /// </summary>
+    string GenerateFileName(string[] pathSegments, string fileName, bool includeTimestamp);
+    /// <summary>
+    /// Returns the blob's URL, or an empty string when the upload failed.
+    /// </summary>
+    Task<string> UploadFileToBlob(string fileName, byte[] content, int unitId);
+    string GetBlobSasUri(string url);
+}

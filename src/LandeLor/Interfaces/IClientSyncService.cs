@@ -1,0 +1,6 @@
+namespace LandeLor.Interfaces;
+
+public interface IClientSyncService
+{
+    Task NotifyStepCreatedAsync(int stepId, List<int> userIds, bool isGroupStep);
+}
