@@ -829,20 +829,17 @@ namespace SyviTecDB.Models
 
         partial void ConfigureCategories(ModelBuilder modelBuilder)
         {
-            // The other side's inverse navigations are used when their classes declare them.
-            static string? Nav<T>(string name) => typeof(T).GetProperty(name) != null ? name : null;
-
             // Optional settings of a category are cleared when the row they point at is deleted.
             modelBuilder.Entity<DmsCategory>(e =>
             {
-                e.HasOne(c => c.FlowTamplate).WithMany(Nav<DmsFlowTamplate>("DmsCategories")).HasForeignKey(c => c.FlowTamplateId).OnDelete(DeleteBehavior.SetNull);
+                e.HasOne(c => c.FlowTamplate).WithMany(t => t.DmsCategories).HasForeignKey(c => c.FlowTamplateId).OnDelete(DeleteBehavior.SetNull);
                 e.HasOne(c => c.TemplateFile).WithMany().HasForeignKey(c => c.TemplateFileId).OnDelete(DeleteBehavior.SetNull);
                 e.HasOne(c => c.DocumentTypes).WithMany().HasForeignKey(c => c.DocumentTypesId).OnDelete(DeleteBehavior.SetNull);
                 e.HasOne(c => c.SecondaryRegister).WithMany().HasForeignKey(c => c.SecondaryRegisterId).OnDelete(DeleteBehavior.SetNull);
                 e.HasOne(c => c.OnlineFormPaymentFee).WithMany().HasForeignKey(c => c.OnlineFormPaymentFeeId).OnDelete(DeleteBehavior.SetNull);
                 e.HasOne(c => c.Classification).WithMany().HasForeignKey(c => c.ClassificationId).OnDelete(DeleteBehavior.SetNull);
                 e.HasOne(c => c.Group).WithMany().HasForeignKey(c => c.GroupId).OnDelete(DeleteBehavior.SetNull);
-                e.HasMany(c => c.DmsSecondaryRegisters).WithOne(Nav<DmsSecondaryRegister>("Category")).HasForeignKey("CategoryId");
+                e.HasMany(c => c.DmsSecondaryRegisters).WithOne().HasForeignKey(r => r.CategoryId);
 
                 // Rows that belong to a category go with it.
                 e.HasMany(c => c.DmsExtraFields).WithOne(f => f.Category).HasForeignKey(f => f.CategoryId).OnDelete(DeleteBehavior.Cascade);
