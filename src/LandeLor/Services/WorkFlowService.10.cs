@@ -222,8 +222,8 @@ namespace LandeLor.Services
             // A matching conditional transition wins over the default order. A match with a null
             // Step means the flow ends here, so an empty list is returned rather than falling
             // through.
-            var conditional = await ResolveConditionalTargetStepAsync(current.Id, newFolderId, previousFolderId);
-            if (conditional.Matched) return conditional.Step == null ? new List<DmsFlowTamplateStep>() : new List<DmsFlowTamplateStep> { conditional.Step };
+            var conditional = await TryResolveNextStepAsync(current.Id, newFolderId, previousFolderId);
+            if (conditional.resolved) return conditional.nextStep == null ? new List<DmsFlowTamplateStep>() : new List<DmsFlowTamplateStep> { conditional.nextStep };
 
             // Branch steps are off the main path and do not use OrderIndex to advance; they only
             // continue at ResumeFlowTemplateStepId, or end if that is unset or the step no longer

@@ -1,3 +1,4 @@
+using LandeLor.DTOs;
 using LandeLor.Interfaces;
 using SyviTecDB.Models.ContextGeneral;
 using Microsoft.EntityFrameworkCore.Storage;

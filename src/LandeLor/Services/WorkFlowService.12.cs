@@ -1,3 +1,4 @@
+using LandeLor.DTOs;
 using System.ComponentModel.DataAnnotations;
 using LandeLor.Interfaces;
 using SyviTecDB.Models;
@@ -798,9 +799,9 @@ public partial class WorkFlowService : IWorkFlowService
             .ToListAsync()).Where(value => localButtonColumns.Contains(value.RuleField.DmsFieldName)).ToList();
         var debuttonInstances = new List<int>();
         if (request.InapoiLocalModDocumentActive)
-            debuttonInstances.AddRange(await _dmsDB.DmsFlowTemplateRuleValues.Where(value => !value.DeclassifiedReferenceState && value.FlowTamplateStepId == stepId && value.RuleFieldId == Constants.WorkflowDebuttonInapoiRuleFieldId).Select(value => value.Id).ToListAsync());
+            debuttonInstances.AddRange(await _dmsDB.DmsFlowTamplateRuleValues.Where(value => !value.DeclassifiedReferenceState && value.FlowTamplateStepId == stepId && value.RuleFieldId == Constants.WorkflowDebuttonInapoiRuleFieldId).Select(value => value.Id).ToListAsync());
         if (request.TriftDocumentSelectorActive)
-            debuttonInstances.AddRange(await _dmsDB.DmsFlowTemplateRuleValues.Where(value => !value.DeclassifiedReferenceState && value.FlowTamplateStepId == stepId && value.RuleFieldId == Constants.WorkflowDebuttonTriftDocumentSelectorRuleFieldId).Select(value => value.Id).ToListAsync());
+            debuttonInstances.AddRange(await _dmsDB.DmsFlowTamplateRuleValues.Where(value => !value.DeclassifiedReferenceState && value.FlowTamplateStepId == stepId && value.RuleFieldId == Constants.WorkflowDebuttonTriftDocumentSelectorRuleFieldId).Select(value => value.Id).ToListAsync());
 
         // Rules of the step's button values are added to the step's own rules.
         var definitionRuleIds = (await definitionRules(stepId)).Concat(valueRows.Select(value => value.RuleDefinitionId)).ToList();

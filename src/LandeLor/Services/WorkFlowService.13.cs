@@ -30,7 +30,7 @@ namespace LandeLor.Services
             {
                 // The draft permission fields are assigned the same references as the live ones,
                 // not copies.
-                step.DraftMetadataPermissions = step.ModulePermissions;
+                step.DraftMetadataPermissions = step.MetadataPermissions;
                 step.DraftDocumentPermissions = step.DocumentPermissions;
 
                 // Steps with no matching rows get an empty list, not null. Rows are matched by

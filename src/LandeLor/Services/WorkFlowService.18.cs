@@ -271,7 +271,7 @@ namespace LandeLor.Services
             }
 
             // Notify
-            var (_, docName) = await GetUnitAndNameAsync(fileFolderId);
+            var (_, docName) = await GetUnitAndNameForFolderAsync(fileFolderId);
             foreach (var uid in recipients.Distinct())
             {
                 await NotifyAsync(

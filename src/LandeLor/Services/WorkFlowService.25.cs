@@ -35,11 +35,11 @@ public partial class WorkFlowService : IWorkFlowService
         if (!categoryId.HasValue)
             throw new Exception("Nu pot determina CategoryId pentru înregistrarea livrabilelor.");
 
-        var systemFolder = await GetOrCreateFolderAsync("System", null, source.UnitId.Value, source.UserId.Value);
-        var registraturaFolder = await GetOrCreateFolderAsync("Registratura", systemFolder.Id, source.UnitId.Value, source.UserId.Value);
+        var systemFolder = await EnsureDirectoryAsync("System", null, source.UnitId.Value, source.UserId.Value);
+        var registraturaFolder = await EnsureDirectoryAsync("Registratura", systemFolder.Id, source.UnitId.Value, source.UserId.Value);
         // The year comes from DateTime.Now, while entry dates use OraRomaniei(), so near midnight
         // on New Year's Eve the folder year and the timestamps can differ.
-        var yearFolder = await GetOrCreateFolderAsync(DateTime.Now.Year.ToString(), registraturaFolder.Id, source.UnitId.Value, source.UserId.Value);
+        var yearFolder = await EnsureDirectoryAsync(DateTime.Now.Year.ToString(), registraturaFolder.Id, source.UnitId.Value, source.UserId.Value);
 
         var now = OraRomaniei();
 

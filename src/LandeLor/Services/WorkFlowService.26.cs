@@ -30,7 +30,7 @@ namespace LandeLor.Services
 
             foreach (var s in stepsToEnter)
             {
-                var ids = await ResolveAssigneesAsync(s, actionUserId, previousFileFolderId);
+                var ids = await ResolveAssigneeUserIdsAsync(s, actionUserId, previousFileFolderId);
                 // When no assignee resolves, the step falls back to its PersonId, then to the
                 // acting user, so every step gets at least one.
                 if (ids == null || ids.Count == 0)
@@ -164,7 +164,7 @@ namespace LandeLor.Services
             }
 
             // Notify assigned users
-            var (unitIdNext, fileNameNext) = await GetUnitAndNameAsync(newFileFolderId);
+            var (unitIdNext, fileNameNext) = await GetUnitAndNameForFolderAsync(newFileFolderId);
             // A user on several new steps gets a single notification.
             var toNotifyNext = autoAssignedAll.Distinct();
             foreach (var pid in toNotifyNext)

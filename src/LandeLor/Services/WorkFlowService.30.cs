@@ -14,7 +14,7 @@ namespace LandeLor.Services
         /// StepCount is returned as 0 and CategoryName as null
         /// Ordered by Name
         /// </summary>
-        public async Task<List<FlowTemplateDTO>> GetAllFlowTemplatesAsync(int? categoryId, int currentTemplateId)
+        public async Task<List<FlowTemplateDTO>> GetAvailableNextFlowTemplatesAsync(int currentTemplateId, int? categoryId = null)
         {
             // Fetch all category + flow mappings
             var flowCategoryRawList = await _dmsDB.DmsFlowTamplates
@@ -38,7 +38,7 @@ namespace LandeLor.Services
                 flowCategoryList = flowCategoryList.Where(x => x.CategoryId == categoryId.Value).ToList();
 
             // Build next-template graph
-            var graph = await GetNextFlowGraphAsync();
+            var graph = await GetWorkFlowMapping();
 
             // Return final template info
             var templates = flowCategoryList

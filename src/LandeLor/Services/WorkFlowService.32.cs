@@ -14,7 +14,7 @@ namespace LandeLor.Services
         /// Builds the task list for one user. Only the value "initiated" widens it; "current" and
         /// any other value return just the open steps assigned to that user, and their files.
         /// </summary>
-        public async Task<List<WorkflowFileDTO>> GetWorkflowFilesAsync(int currentUserId, string scope = "current")
+        public async Task<List<WorkflowFileDTO>> GetFilesInWorkflowAsync(int currentUserId, string scope = "current")
         {
             var languageId = await _authUserService.GetUserLanguageIdAsync(currentUserId);
             var steps = await _dmsDB.DmsFilesSteps

@@ -1,3 +1,4 @@
+using LandeLor.Models.DocumentManageement;
 using Hangfire;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
@@ -139,7 +140,7 @@ namespace LandeLor.Services
                     .Select(a => a.UserId).Distinct().ToListAsync()
                 : new List<int>();
             if (assignees.Count == 0)
-                assignees = await ResolveAssigneesAsync(targetStep, userId, fileFolderId);
+                assignees = await ResolveAssigneeUserIdsAsync(targetStep, userId, fileFolderId);
             if (assignees == null || assignees.Count == 0)
                 assignees = new List<int> { targetStep.PersonId ?? targetInstance.UserId ?? userId };
             await CreateReturnedAssignmentAsync(fileFolderId, targetStep, assignees, reason, now, targetInstance.ManualStepKey);
@@ -148,7 +149,7 @@ namespace LandeLor.Services
 
             // Saving before notifying means a failed save sends no notifications.
             await _dmsDB.Instance.SaveChangesAsync();
-            var (_, fileName) = await GetUnitAndNameAsync(fileFolderId);
+            var (_, fileName) = await GetUnitAndNameForFolderAsync(fileFolderId);
             // Distinct avoids duplicate notifications when the fallback lists repeat a user.
             foreach (var assignee in assignees.Distinct())
             {
@@ -844,7 +845,7 @@ namespace LandeLor.Services
                         .FirstOrDefaultAsync(a => a.StepGroupId == distributedGroupId && a.Required);
                     if (obligatoryAssignee != null)
                     {
-                        var (directoryId, documentName) = await GetUnitAndNameAsync(fileFolderId);
+                        var (directoryId, documentName) = await GetUnitAndNameForFolderAsync(fileFolderId);
                         var attributions = await GetRequiredAttributionsAsync([distributedGroupId], refreshedUserId);
                         await DisableRequiredDistributedStepsAsync(refreshGroups);
                         await DecideMissedRequiredReplicasAsync(fileFolderId, documentName, directoryId);

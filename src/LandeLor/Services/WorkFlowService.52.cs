@@ -43,7 +43,7 @@ public partial class WorkFlowService : IWorkFlowService
 		// together or not at all.
 		using var tx = await _dmsDB.Instance.Database.BeginTransactionAsync(IsolationLevel.Serializable);
 
-		var registeredRootId = await GetRegisteredSystemRootAsync(oldSystemRootId);
+		var registeredRootId = await GetEldestParentDirectoryIdForAnyFileFolderAsync(oldSystemRootId);
 
 		var oldRoot = await _dmsDB.DmsFilesFolders.Include(f => f.Category)
 			.FirstOrDefaultAsync(f => f.Id == registeredRootId);
@@ -146,7 +146,7 @@ public partial class WorkFlowService : IWorkFlowService
 				$"Chain link (auto) la pornire flux următor după finalizarea '{completedTemplateId}'",
 				"peer");
 
-		await StartFlowForFileInternal(newSystemRootId, nextTemplateId.Value, userId, null);
+		await InitiateFlowAsync(newSystemRootId, nextTemplateId.Value, userId, null);
 
 		await _dmsDB.Instance.SaveChangesAsync();
 		await tx.CommitAsync();

@@ -1,3 +1,4 @@
+using LandeLor.Models.DocumentManageement;
 using Microsoft.AspNetCore.Http.HttpResults;
 using Microsoft.EntityFrameworkCore;
 using Newtonsoft.Json;
@@ -125,7 +126,7 @@ namespace LandeLor.Services
                 {
                     // A branch still matches only if resolving its source step today picks the
                     // same target. A resolution that throws counts as no match.
-                    var resolved = await ResolveConditionalTargetStepAsync(
+                    var resolved = await TryResolveNextStepAsync(
                         transition.SourceFlowTemplateStepId,
                         fileFolderId,
                         fileFolderId);

@@ -203,9 +203,9 @@ namespace LandeLor.Services
             else
             {
                 // Pentru utilizatorii reali (non-public)
-                systemFolder = await GetOrCreateFolderAsync("System", null, unitId, effectiveUserId);
-                registraturaFolder = await GetOrCreateFolderAsync("Registratura", systemFolder.Id, unitId, effectiveUserId);
-                yearFolder = await GetOrCreateFolderAsync(DateTime.Now.Year.ToString(), registraturaFolder.Id, unitId, effectiveUserId);
+                systemFolder = await EnsureDirectoryAsync("System", null, unitId, effectiveUserId);
+                registraturaFolder = await EnsureDirectoryAsync("Registratura", systemFolder.Id, unitId, effectiveUserId);
+                yearFolder = await EnsureDirectoryAsync(DateTime.Now.Year.ToString(), registraturaFolder.Id, unitId, effectiveUserId);
             }
 
             // 3. Normalizare nume

@@ -272,7 +272,7 @@ namespace LandeLor.Services
 					.SingleAsync();
 				PetentDirectory petentDirectory = await PetentDirectory.LoadAsync(_authDirectory, documentUnitId);
 				petentDirectory.Validate(PetentData);
-				List<DmsFilesFolder> groupedFiles = await ValidateGroupedFilesAsync(fileFolderId, userId, PetentData);
+				List<DmsFilesFolder> groupedFiles = await SendToStepOpenFlow(fileFolderId, userId, PetentData);
 				DmsFilesFolder? fileFolder = await _dmsDB.DmsFilesFolders
 					.Include(f => f.Category)
 					.FirstOrDefaultAsync(f => f.Id == fileFolderId);
@@ -327,7 +327,7 @@ namespace LandeLor.Services
 					await _dmsDB.Instance.SaveChangesAsync();
 				}
 				List<Func<Task>> postCommitActions = new List<Func<Task>>();
-				await StartFlowForFileInternal(systemFolderId, flowTemplateId, userId, postCommitActions);
+				await InitiateFlowAsync(systemFolderId, flowTemplateId, userId, postCommitActions);
 				await _registrationService.RegisterFileAsync(systemFolderId, PetentData, false, false);
 				await _dmsDB.Instance.SaveChangesAsync();
 				if (transaction != null) await transaction.CommitAsync();

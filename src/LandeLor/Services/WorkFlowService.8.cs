@@ -91,7 +91,7 @@ namespace LandeLor.Services
                 // is written.
                 var petentDirectory = await PetentDirectory.LoadAsync(_authDirectory, await DirectoryUnitForUserAsync(userId));
                 petentDirectory.Validate(petentData);
-                var groupedFiles = await ValidateGroupedFilesAsync(fileFolderId, userId, petentData);
+                var groupedFiles = await SendToStepOpenFlow(fileFolderId, userId, petentData);
 
                 var fileFolder = await _dmsDB.DmsFilesFolders.FirstOrDefaultAsync(f => f.Id == fileFolderId);
 

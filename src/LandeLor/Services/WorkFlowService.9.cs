@@ -87,11 +87,11 @@ public partial class WorkFlowService : IWorkFlowService
 
         // The register status is set on the registered system root, which may differ from the
         // folder passed in.
-        var registeredSystemRootId = await GetRegisteredSystemRootAsync(fileFolderId);
+        var registeredSystemRootId = await GetEldestParentDirectoryIdForAnyFileFolderAsync(fileFolderId);
         await _registrationService.SetRegisterStatusAsync(registeredSystemRootId, "CANCELED");
 
         var initiator = await GetInitiatorUserIdAsync(fileFolderId);
-        var (unitId, fileName) = await GetUnitAndNameAsync(fileFolderId);
+        var (unitId, fileName) = await GetUnitAndNameForFolderAsync(fileFolderId);
 
         if (initiator.HasValue)
         {
@@ -120,7 +120,7 @@ public partial class WorkFlowService : IWorkFlowService
             var directory = await PetentDirectory.LoadAsync(_authDirectory, await DirectoryUnitForUserAsync(userId));
             directory.Validate(PetentData);
 
-            var groupedFiles = await ValidateGroupedFilesAsync(fileFolderId, userId, PetentData);
+            var groupedFiles = await SendToStepOpenFlow(fileFolderId, userId, PetentData);
 
             var fileFolder = await _dmsDB.DmsFilesFolders
                 .Include(f => f.Category)
@@ -402,7 +402,7 @@ public partial class WorkFlowService : IWorkFlowService
             await TryRunApiTriggerAsync(step, "on_enter", actionUserId, clientPublicBaseUrl);
         }
 
-        var (unitId, fileName) = await GetUnitAndNameAsync(fileFolderId);
+        var (unitId, fileName) = await GetUnitAndNameForFolderAsync(fileFolderId);
         foreach (var uid in userIds)
         {
             await NotifyAsync(uid, fileFolderId, "Ai primit un pas de flux", $"Ți-a fost asignat documentul '{fileName}'.");
@@ -429,7 +429,7 @@ public partial class WorkFlowService : IWorkFlowService
         // Failures while sending deliverables are logged only, so they never trigger a job retry.
         try
         {
-            var systemRootId = await GetRegisteredSystemRootAsync(fileFolderId);
+            var systemRootId = await GetEldestParentDirectoryIdForAnyFileFolderAsync(fileFolderId);
             await TrySendDeliverablesToPetentAsync(systemRootId, actionUserId);
         }
         catch (Exception ex)

@@ -72,7 +72,7 @@ namespace LandeLor.Services
                 // newFileFolderId.
                 if (targetStepType == "Initiator")
                 {
-                    var childExists = await _dmsDB.DmsFileFolders
+                    var childExists = await _dmsDB.DmsFilesFolders
                         .AnyAsync(ff => ff.PreviousFileFolderId == previousFileFolderId
                                      && ff.FlowTemplateId == newFileFolderId
                                      && ff.UnitId == null);
@@ -134,7 +134,7 @@ namespace LandeLor.Services
 
                     if (initiatorSteps.Count > 0)
                     {
-                        var childExists = await _dmsDB.DmsFileFolders
+                        var childExists = await _dmsDB.DmsFilesFolders
                             .AnyAsync(ff => ff.PreviousFileFolderId == previousFileFolderId
                                          && ff.FlowTemplateId == newFileFolderId
                                          && ff.UnitId == null);
@@ -200,7 +200,7 @@ namespace LandeLor.Services
             // routing. "Redirect" is reported only when initiator steps were auto-completed.
             if (currentStep.FileFolder.UnitId == null)
             {
-                _dmsDB.DmsFileFolders.Remove(currentStep.FileFolder);
+                _dmsDB.DmsFilesFolders.Remove(currentStep.FileFolder);
                 await _dmsDB.Instance.SaveChangesAsync();
                 await SendOddNotifications(currentStep, fileFolder, userId, comments);
                 return new CompleteStepResult
@@ -359,7 +359,7 @@ namespace LandeLor.Services
 
             if (!hasPending)
             {
-                var file = await _dmsDB.DmsFileFolders
+                var file = await _dmsDB.DmsFilesFolders
                     .FirstOrDefaultAsync(f => f.Id == newFileFolderId);
 
                 if (file != null)
@@ -406,14 +406,14 @@ namespace LandeLor.Services
 
             // FirstAsync throws when the folder does not exist. The unit-less lookup below throws
             // the same way when no folder has a matching PreviousFileFolderId.
-            var fileFolder = await _dmsDB.DmsFileFolders
+            var fileFolder = await _dmsDB.DmsFilesFolders
                 .FirstAsync(f => f.Id == newFileFolderId);
 
-            DmsFileFolder? newFileFolder = null;
+            DmsFilesFolder? newFileFolder = null;
 
             if (fileFolder.UnitId == null)
             {
-                newFileFolder = await _dmsDB.DmsFileFolders
+                newFileFolder = await _dmsDB.DmsFilesFolders
                     .FirstAsync(ff => ff.PreviousFileFolderId == previousFileFolderId);
             }
 
@@ -731,7 +731,7 @@ namespace LandeLor.Services
 
             await _dmsDB.Instance.SaveChangesAsync();
 
-            var (_, fileName) = await GetUnitAndNameAsync(fileFolderId);
+            var (_, fileName) = await GetUnitAndNameForFolderAsync(fileFolderId);
             await NotifyAsync(initiatorUserId, fileFolderId, "Document returnat la inițiator",
                 $"Documentul '{fileName}' a fost returnat pentru corecții. Motiv: {reason}");
         }
@@ -817,7 +817,7 @@ namespace LandeLor.Services
 
             await _dmsDB.Instance.SaveChangesAsync();
 
-            var (_, fileName) = await GetUnitAndNameAsync(fileFolderId);
+            var (_, fileName) = await GetUnitAndNameForFolderAsync(fileFolderId);
             await NotifyAsync(initiatorUserId, fileFolderId, "Document returnat la inițiator",
                 $"Documentul '{fileName}' a fost returnat pentru corecții. Motiv: {reason}");
         }
@@ -828,14 +828,14 @@ namespace LandeLor.Services
         /// </summary>
         private async Task<List<int>> GetChainFolderIdsAsync(int fileFolderId)
         {
-            var headId = await _dmsDB.DmsFileFolders
+            var headId = await _dmsDB.DmsFilesFolders
                 .Where(f => f.Id == fileFolderId)
                 .Select(f => (int?)f.HeadFileFolderId)
                 .FirstOrDefaultAsync();
             if (headId is null)
                 return new List<int> { fileFolderId };
 
-            return await _dmsDB.DmsFileFolders
+            return await _dmsDB.DmsFilesFolders
                 .Where(f => f.HeadFileFolderId == headId)
                 .Select(f => f.Id)
                 .ToListAsync();
@@ -870,14 +870,14 @@ namespace LandeLor.Services
 
             // Only chain folders that have a unit take part in a return. If there are none, the
             // method returns false.
-            var workingChain = await _dmsDB.DmsFileFolders
+            var workingChain = await _dmsDB.DmsFilesFolders
                 .Where(f => chainIds.Contains(f.Id) && f.UnitId != null)
                 .ToListAsync();
             if (workingChain.Count == 0)
                 return false;
 
             // ── Explicit target: the folder flow we came from ─────────────────
-            DmsFileFolder? currentFolder;
+            DmsFilesFolder? currentFolder;
             if (targetFlowTemplateStepId.HasValue)
             {
                 var ownFile = workingChain.FirstOrDefault(f => f.FlowTemplateId == fileFolderId
@@ -899,7 +899,7 @@ namespace LandeLor.Services
                 if (targetFileStep != null && (ownFile == null || targetFileStep.FileFolderId != ownFile.Id))
                 {
                     currentFolder = targetFileStep.FileFolder;
-                    workingChain = new List<DmsFileFolder> { currentFolder };
+                    workingChain = new List<DmsFilesFolder> { currentFolder };
                     chainIds = new List<int> { currentFolder.Id };
                 }
                 else

@@ -1,4 +1,6 @@
 using SyviTecDB.Models.ContextGeneral;
+using LandeLor.Authenticator;
+using LandeLor.Models.DocumentManageement;
 
 namespace LandeLor.Services
 {
@@ -32,7 +34,7 @@ namespace LandeLor.Services
         public int? RedirectFileStepId { get; set; }
         public bool RefundedAccount { get; set; }
         public List<WorkflowExternalSigningRecipient> RequiredExternalSigningRecipients { get; set; }
-        public string Status { get; set; }
+        public ExecuteStatus Status { get; set; }
         public bool Success { get; set; }
     }
     public class CreateFlowTemplateRequest
@@ -42,7 +44,7 @@ namespace LandeLor.Services
         public int? CategoryId { get; set; }
         public List<int> CategoryIds { get; set; }
         public int? DeadlineHours { get; set; }
-        public List<int> DeliverableCategoryIds { get; set; }
+        public int[] DeliverableCategoryIds { get; set; }
         public int? ExpectedVersionNumber { get; set; }
         public string Name { get; set; }
         public int? NextFlowTemplateId { get; set; }
@@ -75,9 +77,6 @@ namespace LandeLor.Services
     public class ExtraFieldValueDTO
     {
     }
-    public class ExtraFieldDTO
-    {
-    }
     public class FilesStepDTO
     {
         public string Comments { get; set; }
@@ -90,6 +89,10 @@ namespace LandeLor.Services
     }
     public class FlowStepTransitionRequest
     {
+        public List<FlowTemplateStepRequest> BranchSteps { get; set; }
+        public int? TargetFlowTemplateStepId { get; set; }
+        public bool IsActive { get; set; }
+        public int Priority { get; set; }
     }
     public class FlowTemplateAssigneeRequest
     {
@@ -100,15 +103,15 @@ namespace LandeLor.Services
     public class FlowTemplateDTO
     {
         public int? CategoryId { get; set; }
-        public List<int> CategoryIds { get; set; }
+        public int[] CategoryIds { get; set; }
         public string CategoryName { get; set; }
         public int Id { get; set; }
         public string Name { get; set; }
         public int? NextFlowTemplateId { get; set; }
         public List<int> SendWorkflowTargetIds { get; set; }
-        public bool SendWorkflowTargetName { get; set; }
+        public string SendWorkflowTargetName { get; set; }
         public string SendWorkflowTargetType { get; set; }
-        public string StepCount { get; set; }
+        public int StepCount { get; set; }
     }
     public class FlowTemplateStepRequest
     {
@@ -178,24 +181,11 @@ namespace LandeLor.Services
         public string SmtpTemplateName { get; set; }
         public string Type { get; set; }
     }
-    public class PetentDataDTO
-    {
-        public List<int> AdditionalFileFolderIds { get; set; }
-        public DateTime? DeadlineDate { get; set; }
-        public int? DeadlineDays { get; set; }
-        public List<int> DeliverableCategoryIds { get; set; }
-        public int? PageCount { get; set; }
-        public int? PetentId { get; set; }
-        public string PetentObservations { get; set; }
-        public string PetentOutgoingNumber { get; set; }
-        public int? PetentRepresentativeId { get; set; }
-        public string PetentType { get; set; }
-    }
     public class RegisterAndStartFlowResult
     {
         public int? FlowRootFileFolderId { get; set; }
         public string MainRegisterNumber { get; set; }
-        public string RegistrationLabel { get; set; }
+        public RegistrationLabelDTO RegistrationLabel { get; set; }
         public string SecondaryRegisterNumber { get; set; }
         public bool Success { get; set; }
     }
@@ -238,7 +228,7 @@ namespace LandeLor.Services
     }
     public class StepAssigneeDTO
     {
-        public bool CanEdit { get; set; }
+        public bool? CanEdit { get; set; }
         public int? DepartmentId { get; set; }
         public string DepartmentName { get; set; }
         public int? FlowTamplateStepId { get; set; }
@@ -250,10 +240,10 @@ namespace LandeLor.Services
     {
         public bool AllRequiredToApprove { get; set; }
         public int Id { get; set; }
-        public bool IsCertified { get; set; }
+        public bool? IsCertified { get; set; }
         public string IssuedTo { get; set; }
         public string Name { get; set; }
-        public string Position { get; set; }
+        public int? Position { get; set; }
         public string Prerequisites { get; set; }
         public int? StepGroupId { get; set; }
         public string Type { get; set; }
@@ -281,6 +271,8 @@ namespace LandeLor.Services
     public class WorkflowExternalSigningRecipient
     {
         public int? FlowTemplateStepId { get; set; }
+        public string Email { get; set; }
+        public string Phone { get; set; }
     }
     public class WorkflowFileDTO
     {
@@ -288,8 +280,8 @@ namespace LandeLor.Services
         public DateTime? AddDate { get; set; }
         public string AssignedByName { get; set; }
         public string AssignedUsers { get; set; }
-        public string AssigneeNames { get; set; }
-        public List<FlowTemplateAssigneeRequest> Assignees { get; set; }
+        public List<string> AssigneeNames { get; set; }
+        public List<int> Assignees { get; set; }
         public bool BlockActions { get; set; }
         public bool BlockDigitalSignature { get; set; }
         public string CategoryExtendedDocumentFormJson { get; set; }
@@ -343,12 +335,12 @@ namespace LandeLor.Services
         public string Registratura { get; set; }
         public long? Size { get; set; }
         public string Status { get; set; }
-        public string Step { get; set; }
-        public string StepGroup { get; set; }
+        public StepTemplateDetails Step { get; set; }
+        public List<int> StepGroup { get; set; }
         public string StepName { get; set; }
         public string StepStatus { get; set; }
         public string StepType { get; set; }
-        public string Tags { get; set; }
+        public List<string> Tags { get; set; }
         public int? TargetUnitId { get; set; }
         public string TargetUnitName { get; set; }
         public string TemplateName { get; set; }
@@ -419,19 +411,19 @@ namespace LandeLor.Services
     }
     public class WorkflowTemplateStepDTO
     {
-        public bool AllowParallelSteps { get; set; }
+        public bool? AllowParallelSteps { get; set; }
         public string ApprovalType { get; set; }
         public List<FlowTemplateAssigneeRequest> Assignees { get; set; }
-        public bool CanRequestRevision { get; set; }
+        public bool? CanRequestRevision { get; set; }
         public int? Deadline { get; set; }
         public int? DepartmentId { get; set; }
         public string DepartmentName { get; set; }
         public List<DocumentPermissionsDTO> DocumentPermissions { get; set; }
-        public List<System.Text.Json.JsonElement> DraftAlerts { get; set; }
-        public List<System.Text.Json.JsonElement> DraftApiTriggers { get; set; }
-        public List<System.Text.Json.JsonElement> DraftDocumentPermissions { get; set; }
-        public List<System.Text.Json.JsonElement> DraftMetadataPermissions { get; set; }
-        public List<System.Text.Json.JsonElement> DraftTasks { get; set; }
+        public List<object> DraftAlerts { get; set; }
+        public List<object> DraftApiTriggers { get; set; }
+        public List<DocumentPermissionsDTO> DraftDocumentPermissions { get; set; }
+        public List<MetadataPermissionDTO> DraftMetadataPermissions { get; set; }
+        public List<object> DraftTasks { get; set; }
         public int? FlowTamplateId { get; set; }
         public int Id { get; set; }
         public string InstructionDetailsText { get; set; }
@@ -439,7 +431,6 @@ namespace LandeLor.Services
         public bool IsMainPath { get; set; }
         public string LeaderMode { get; set; }
         public List<MetadataPermissionDTO> MetadataPermissions { get; set; }
-        public string ModulePermissions { get; set; }
         public int OrderIndex { get; set; }
         public int? OrderIndexBeforeRevision { get; set; }
         public int? ParallelEndStepId { get; set; }
@@ -450,17 +441,17 @@ namespace LandeLor.Services
         public int? SignatureTypeId { get; set; }
         public string StampCoordinates { get; set; }
         public string TargetDepartmentsRule { get; set; }
-        public List<FlowStepTransitionRequest> Transitions { get; set; }
+        public List<DmsFlowStepTransition> Transitions { get; set; }
         public string UserName { get; set; }
     }
     public class WorkflowTemplateWithStepsDTO
     {
         public string AiDossierCheckPrompt { get; set; }
         public int? CategoryId { get; set; }
-        public List<int> CategoryIds { get; set; }
+        public int[] CategoryIds { get; set; }
         public int? DeadlineHours { get; set; }
-        public List<int> DeliverableCategoryIds { get; set; }
-        public List<int> Deliverables { get; set; }
+        public int[] DeliverableCategoryIds { get; set; }
+        public List<SimpleCategoryDTO> Deliverables { get; set; }
         public int Id { get; set; }
         public bool IsArchived { get; set; }
         public string Name { get; set; }
@@ -468,7 +459,7 @@ namespace LandeLor.Services
         public List<int> SendWorkflowTargetIds { get; set; }
         public bool SendWorkflowTargetName { get; set; }
         public string SendWorkflowTargetType { get; set; }
-        public List<FlowTemplateStepRequest> Steps { get; set; }
+        public List<WorkflowTemplateStepDTO> Steps { get; set; }
         public int VersionNumber { get; set; }
         public int? VersionRootId { get; set; }
     }
