@@ -12,13 +12,9 @@ using LandeLor.Interfaces;
 using SyviTecDB.Models.ContextGeneral;
 using Color = DocumentFormat.OpenXml.Wordprocessing.Color;
 using DocumentFormat.OpenXml.Packaging;
-using ListOverrideLevel = DocumentFormat.OpenXml.Wordprocessing.ListOverrideLevel;
 using NumberingInstance = DocumentFormat.OpenXml.Wordprocessing.NumberingInstance;
-using NumberingLevel = DocumentFormat.OpenXml.Wordprocessing.NumberingLevel;
 using Paragraph = DocumentFormat.OpenXml.Wordprocessing.Paragraph;
 using RunProperties = DocumentFormat.OpenXml.Wordprocessing.RunProperties;
-using StartValue = DocumentFormat.OpenXml.Drawing.Diagrams.StartValue;
-using TableRow = DocumentFormat.OpenXml.Spreadsheet.TableRow;
 using UglyToad.PdfPig;
 using UglyToad.PdfPig.Content;
 using DevExtreme.AspNet.Data;
@@ -282,7 +278,7 @@ namespace LandeLor.Services
                 NextFlowTemplateId = template.NextFlowTemplateId,
                 SendWorkflowTargetType = template.SendWorkflowTargetType,
                 SendWorkflowTargetIds = targetIds,
-                SendWorkflowTargetName = GetSendTargetDisplayName(targetIds),
+                SendWorkflowTargetName = GetSendTargetDisplayName(template.SendWorkflowTargetType, targetIds),
             };
 
             // Builds a step DTO from the batch-loaded lookups. A step with no transitions,
@@ -351,8 +347,6 @@ namespace LandeLor.Services
                     // Gather just the target-step IDs from this step’s transitions
                     var outgoingIds = current.Transitions
                         .Select(t => t.TargetFlowTemplateStepId)
-                        .Where(id => id.HasValue)
-                        .Select(id => id!.Value)
                         .Distinct()
                         .ToList();
 

@@ -214,12 +214,12 @@ namespace LandeLor.Services
                 // Referenced steps represent finished work history. Their audit rows are immutable,
                 // so clear only future-only references created before modern version snapshots.
                 var historicalStepIds = (await _dmsDB.DmsFilesSteps
-                    .Where(s => idsToDelete.Contains(s.FlowTamplateStepId))
+                    .Where(s => idsToDelete.Contains(s.FlowTamplateStepId ?? 0))
                     .Select(s => s.FlowTamplateStepId)
                     .Distinct()
                     .ToListAsync())
                     .Concat(await _dmsDB.DmsStepGroups
-                        .Where(g => idsToDelete.Contains(g.FlowTamplateStepId))
+                        .Where(g => idsToDelete.Contains(g.FlowTamplateStepId ?? 0))
                         .Select(g => g.FlowTamplateStepId)
                         .Distinct()
                         .ToListAsync())
@@ -292,7 +292,7 @@ namespace LandeLor.Services
             await _dmsDB.Instance.SaveChangesAsync();
             // Transitions are rebuilt only after the save above, so they can refer to the final
             // step ids.
-            await ReplaceFlowStepTransitionsAsync(template.Id, request.UnitId, requestSteps, resolvedStepIds);
+            await UpdateFlowTransitionsAsync(template.Id, requestSteps, resolvedStepIds, request.UnitId);
             foreach (var step in requestSteps)
             {
                 // Looks up by the same key RegisterResolvedStepId used: the trimmed ClientKey, or

@@ -39,10 +39,10 @@ namespace LandeLor.Services
     }
     public class CreateFlowTemplateRequest
     {
-        public int? ActorUserId { get; set; }
+        public int ActorUserId { get; set; }
         public string AiDossierCheckPrompt { get; set; }
         public int? CategoryId { get; set; }
-        public List<int> CategoryIds { get; set; }
+        public int[] CategoryIds { get; set; }
         public int? DeadlineHours { get; set; }
         public int[] DeliverableCategoryIds { get; set; }
         public int? ExpectedVersionNumber { get; set; }
@@ -51,7 +51,7 @@ namespace LandeLor.Services
         public List<int> SendWorkflowTargetIds { get; set; }
         public string SendWorkflowTargetType { get; set; }
         public List<FlowTemplateStepRequest> Steps { get; set; }
-        public int? UnitId { get; set; }
+        public int UnitId { get; set; }
     }
     public class DMSPersonDTO
     {
@@ -93,6 +93,10 @@ namespace LandeLor.Services
         public int? TargetFlowTemplateStepId { get; set; }
         public bool IsActive { get; set; }
         public int Priority { get; set; }
+        public List<FlowStepTransitionConditionDTO> Conditions { get; set; }
+        public bool IsDefault { get; set; }
+        public string MatchMode { get; set; }
+        public string Name { get; set; }
     }
     public class FlowTemplateAssigneeRequest
     {
@@ -137,11 +141,19 @@ namespace LandeLor.Services
         public bool RuleExecuteAllwaysOnSubmit { get; set; }
         public bool RuleExecuteOnBackEnd { get; set; }
         public bool RuleExecuteOnFrontEnd { get; set; }
-        public bool SendEmailOnEnter { get; set; }
+        public bool? SendEmailOnEnter { get; set; }
         public string StepType { get; set; }
         public bool SubmitLocalModDocumentActive { get; set; }
         public List<FlowStepTransitionRequest> Transitions { get; set; }
         public bool TriftDocumentSelectorActive { get; set; }
+        public int OrderIndex { get; set; }
+        public string Tags { get; set; }
+        public string Operations { get; set; }
+        public int? DeadlineHours { get; set; }
+        public int? NextFlowTemplateId { get; set; }
+        public string ApprovalType { get; set; }
+        public bool WasPersonManuallySelected { get; set; }
+        public string ReturnPolicy { get; set; }
     }
     public class IndividualAssigneeDTO
     {
@@ -357,7 +369,7 @@ namespace LandeLor.Services
     public class WorkflowPersonDto
     {
         public string EmailAddress { get; set; }
-        public int Id { get; set; }
+        public int? Id { get; set; }
         public int? PersonId { get; set; }
         public int? UnitId { get; set; }
         public string UserName { get; set; }
@@ -413,7 +425,7 @@ namespace LandeLor.Services
     {
         public bool? AllowParallelSteps { get; set; }
         public string ApprovalType { get; set; }
-        public List<FlowTemplateAssigneeRequest> Assignees { get; set; }
+        public List<StepAssigneeDTO> Assignees { get; set; }
         public bool? CanRequestRevision { get; set; }
         public int? Deadline { get; set; }
         public int? DepartmentId { get; set; }
@@ -457,7 +469,7 @@ namespace LandeLor.Services
         public string Name { get; set; }
         public int? NextFlowTemplateId { get; set; }
         public List<int> SendWorkflowTargetIds { get; set; }
-        public bool SendWorkflowTargetName { get; set; }
+        public string SendWorkflowTargetName { get; set; }
         public string SendWorkflowTargetType { get; set; }
         public List<WorkflowTemplateStepDTO> Steps { get; set; }
         public int VersionNumber { get; set; }
@@ -486,5 +498,17 @@ namespace LandeLor.Services
     }
     public class FlowStepTransitionConditionDTO
     {
+        public int ExtraFieldId { get; set; }
+        public string Operator { get; set; }
+        public string StringValue { get; set; }
+        public decimal? NumberValue { get; set; }
+        public bool? BooleanValue { get; set; }
+        public DateTime? DateTimeValue { get; set; }
+        public int? IntValue { get; set; }
+        public string StringValueTo { get; set; }
+        public decimal? NumberValueTo { get; set; }
+        public DateTime? DateTimeValueTo { get; set; }
+        public int? IntValueTo { get; set; }
+        public int SortOrder { get; set; }
     }
 }

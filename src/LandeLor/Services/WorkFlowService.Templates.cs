@@ -1,0 +1,117 @@
+using System.Text.Json;
+using Microsoft.EntityFrameworkCore;
+using LandeLor.Interfaces;
+using SyviTecDB.Models.ContextGeneral;
+
+namespace LandeLor.Services
+{
+    // Helpers of the template editor that the pieces call and none of them writes.
+    public partial class WorkFlowService : IWorkFlowService
+    {
+        internal static string ToJsonIds(IEnumerable<int> ids) => JsonSerializer.Serialize(ids);
+
+        internal static List<int> FromJsonIds(string? json) =>
+            string.IsNullOrWhiteSpace(json) ? new() : JsonSerializer.Deserialize<List<int>>(json) ?? new();
+
+        private Task NormalizeTemplateCategoriesAsync(CreateFlowTemplateRequest request)
+        {
+            request.CategoryIds = WorkflowTemplateCategoryPolicy.Normalize(request.CategoryIds, request.CategoryId);
+            if (request.CategoryId == null || !request.CategoryIds.Contains(request.CategoryId.Value)) request.CategoryId = request.CategoryIds[0];
+            return Task.CompletedTask;
+        }
+
+        private async Task ValidateNextFlowTargetsAsync(int templateId, CreateFlowTemplateRequest request)
+        {
+            var ids = (request.Steps ?? new()).Select(s => s.NextFlowTemplateId).Append(request.NextFlowTemplateId)
+                .Where(id => id.HasValue).Select(id => id!.Value).Distinct().ToList();
+            if (ids.Contains(templateId)) throw new ArgumentException("Un șablon nu se poate continua cu el însuși.");
+            var found = await _dmsDB.DmsFlowTamplates.CountAsync(t => ids.Contains(t.Id) && t.IsDeleted != true && !t.IsArchived);
+            if (found != ids.Count) throw new ArgumentException("Șablonul următor nu există.");
+        }
+
+        private async Task ValidateSendWorkflowTargetAsync(CreateFlowTemplateRequest request)
+        {
+            if (request.SendWorkflowTargetType == null) return;
+            var ids = request.SendWorkflowTargetIds ?? new();
+            if (ids.Count == 0) throw new ArgumentException("Selectează cel puțin un destinatar pentru trimiterea fluxului.");
+            var found = request.SendWorkflowTargetType switch
+            {
+                "department" => await _dmsDB.DepartmentsViews.CountAsync(d => ids.Contains(d.Id!.Value)),
+                "group" => await _dmsDB.GroupsViews.CountAsync(g => ids.Contains(g.Id!.Value)),
+                _ => throw new ArgumentException("Tipul destinatarului trebuie să fie departament sau grup.")
+            };
+            if (found != ids.Count) throw new ArgumentException("Destinatarul selectat nu există.");
+        }
+
+        private string? GetSendTargetDisplayName(string? targetType, List<int> ids)
+        {
+            if (ids.Count == 0) return null;
+            var names = targetType == "group"
+                ? _dmsDB.GroupsViews.Where(g => ids.Contains(g.Id!.Value)).Select(g => g.Name).ToList()
+                : _dmsDB.DepartmentsViews.Where(d => ids.Contains(d.Id!.Value)).Select(d => d.Name).ToList();
+            return string.Join(", ", names);
+        }
+
+        // The main steps in order, each followed by its branch steps; a main step's branches
+        // resume at the next main step.
+        private static List<FlowTemplateStepRequest> FlattenFlowStepRequests(List<FlowTemplateStepRequest> steps)
+        {
+            EnsureClientKeys(steps);
+            var ordered = steps.OrderBy(s => s.OrderIndex).ToList();
+            var result = new List<FlowTemplateStepRequest>();
+            for (var i = 0; i < ordered.Count; i++)
+                FlattenBranchSteps(ordered[i], isMainPath: true, i + 1 < ordered.Count ? ordered[i + 1].ClientKey : null, result);
+            return result;
+        }
+
+        private static void RegisterResolvedStepId(Dictionary<string, int> resolved, FlowTemplateStepRequest step, int stepId)
+        {
+            resolved[!string.IsNullOrWhiteSpace(step.ClientKey) ? step.ClientKey.Trim() : $"id:{step.Id}"] = stepId;
+            if (step.Id > 0) resolved[$"id:{step.Id}"] = stepId;
+        }
+
+        internal static int ResolveRequestedStepId(int id, string? clientKey, IReadOnlyDictionary<string, int> resolved, IEnumerable<int> templateStepIds, string label)
+        {
+            if (!string.IsNullOrWhiteSpace(clientKey) && resolved.TryGetValue(clientKey.Trim(), out var byKey)) return byKey;
+            if (resolved.TryGetValue($"id:{id}", out var byId)) return byId;
+            if (id > 0 && templateStepIds.Contains(id)) return id;
+            throw new InvalidOperationException($"Nu a putut fi identificat {label}.");
+        }
+
+        private static string? NormalizeStepAssigneeApprovalType(FlowTemplateAssigneeRequest assignee) =>
+            string.IsNullOrWhiteSpace(assignee.ApprovalType) ? null : assignee.ApprovalType.Trim().ToLowerInvariant();
+
+        // Branch steps continue at the step their ResumeStepClientKey names; main-path steps have none.
+        private void ApplyResumeTargets(List<FlowTemplateStepRequest> steps, Dictionary<string, int> resolved, int templateId)
+        {
+            foreach (var step in steps)
+            {
+                var entity = _dmsDB.DmsFlowTamplateSteps.Local.FirstOrDefault(s => s.Id == resolved[step.ClientKey!.Trim()] && s.FlowTamplateId == templateId);
+                if (entity == null) continue;
+                entity.ResumeFlowTemplateStepId = !step.IsMainPath && step.ResumeStepClientKey != null && resolved.TryGetValue(step.ResumeStepClientKey, out var resumeId) ? resumeId : null;
+            }
+        }
+
+        internal static string BuildConditionSignature(FlowStepTransitionConditionDTO c) =>
+            string.Join("|", c.ExtraFieldId, NormalizeConditionOperator(c.Operator), c.StringValue?.Trim().ToLowerInvariant(), c.NumberValue, c.BooleanValue, c.DateTimeValue, c.IntValue,
+                c.StringValueTo?.Trim().ToLowerInvariant(), c.NumberValueTo, c.DateTimeValueTo, c.IntValueTo);
+
+        private static readonly string[] ConditionOperators = { "eq", "neq", "gt", "gte", "lt", "lte", "between", "contains", "empty", "notempty" };
+
+        internal static string NormalizeConditionOperator(string? op)
+        {
+            var normalized = (op ?? "").Trim().ToLowerInvariant();
+            if (!ConditionOperators.Contains(normalized)) throw new InvalidOperationException($"Operatorul „{op}” nu este suportat.");
+            return normalized;
+        }
+
+        // Without a default branch only a yes/no field whose branches test both values covers
+        // every document.
+        internal static bool TransitionsCoverAllValues(List<FlowStepTransitionRequest> branches)
+        {
+            var single = branches.Select(b => b.Conditions ?? new()).Where(c => c.Count == 1).Select(c => c[0])
+                .Where(c => NormalizeConditionOperator(c.Operator) == "eq" && c.BooleanValue.HasValue).ToList();
+            return single.GroupBy(c => c.ExtraFieldId).Any(g => g.Any(c => c.BooleanValue == true) && g.Any(c => c.BooleanValue == false));
+        }
+    }
+}
