@@ -129,7 +129,7 @@ namespace LandeLor.Services
         public async Task<IEnumerable<object>> GetFlowTemplatesByUnitAsync(int unitId)
         {
             var templates = await _dmsDB.DmsFlowTamplates
-                .Where(t => (t.DmsCategory.UnitId == unitId || t.DmsCategories.Any(c => c.UnitId == unitId)) && t.IsDeleted != true)
+                .Where(t => (t.Category.UnitId == unitId || t.DmsCategories.Any(c => c.UnitId == unitId)) && t.IsDeleted != true)
                 .ToListAsync();
             return templates.Select(t => new { value = t.Id, text = t.Name, categoryId = t.CategoryId, categoryIds = t.CategoryIds, deadlineHours = t.DeadlineHours });
         }
@@ -156,7 +156,7 @@ namespace LandeLor.Services
                 .SingleOrDefaultAsync();
         }
 
-        private static string SerializeExternalSigning(FlowTemplateStepRequest step) => null;
+        private static string SerializeExternalSigning(FlowTemplateStepRequest step) => step.ExternalSigning == null ? null : JsonSerializer.Serialize(step.ExternalSigning);
 
         /// <summary>
         /// Resets external signing steps to a fixed shape: no assignees, not parallel, advance on
