@@ -214,13 +214,26 @@ public partial class WorkFlowService : IWorkFlowService
             .Where(r => r.FlowTemplateId == current.Id)
             .ExecuteDeleteAsync();
 
-        // The template row itself is kept and only flagged. Versions are listed by this flag and
-        // by VersionRootId.
-        current.IsArchived = true;
+        // The live row keeps its id and goes on as the newest version; the archive is a copy of
+        // it and of its steps with their configuration. Versions are listed by this flag and by
+        // VersionRootId.
+        current.VersionRootId ??= current.Id;
+        var archive = CopyConfigurationRow(current);
+        archive.CategoryIds = current.CategoryIds.ToList();
+        archive.IsArchived = true;
         // Local server time is used, not UTC.
-        current.ArchivedAt = DateTime.Now;
+        archive.ArchivedAt = DateTime.Now;
+        _dmsDB.DmsFlowTamplates.Add(archive);
         await _dmsDB.Instance.SaveChangesAsync();
-        return current;
+        foreach (var step in await _dmsDB.DmsFlowTamplateSteps.Where(s => s.FlowTamplateId == current.Id).AsNoTracking().ToListAsync())
+        {
+            var stepCopy = step;
+            stepCopy.Id = 0;
+            stepCopy.FlowTamplateId = archive.Id;
+            _dmsDB.DmsFlowTamplateSteps.Add(stepCopy);
+        }
+        await _dmsDB.Instance.SaveChangesAsync();
+        return archive;
     }
 
     /// <summary>Stamps every in-flight document (a non-terminal DmsFilesStep) that
@@ -389,6 +402,9 @@ public partial class WorkFlowService : IWorkFlowService
             for (var index = 0; index < newRuleHeaders.Count; index++)
             {
                 var (copy, rule) = newRuleHeaders[index];
+                var entityKind = rule.DefinitionScope == "FlowTemplateSubstep" ? Constants.FlowTemplateStepRuleKind
+                    : (string.Equals(rule.StepType, "signstp", StringComparison.OrdinalIgnoreCase) ? Constants.SemnaturiRuleKind : Constants.FlowTemplateRuleKind);
+                var entityId = rule.DefinitionScope == "FlowTemplateSubstep" ? targetStep.Id : targetStep.FlowTamplateId;
                 // Output bindings are copied for every rule.
                 foreach (var row in await _dmsDB.DmsRuleOutputBindings.Where(r => r.RuleDefinitionId == rule.Id).AsNoTracking().ToListAsync())
                     _dmsDB.DmsRuleOutputBindings.Add(new DmsRuleOutputBinding { RuleDefinitionId = copy.Id, RuleFieldId = row.RuleFieldId, DmsFieldName = row.DmsFieldName, RuleFieldInnerRequired = row.RuleFieldInnerRequired });
@@ -399,7 +415,7 @@ public partial class WorkFlowService : IWorkFlowService
                 if (blob == null)
                     throw new ValidationException($"Regulă containerstp #{rule.Id} ({(rule.DefinitionScope == "FlowTemplateSubstep" ? "la pas" : "la nivel de șablon")}) nu are programul kernel în baza de date; publicarea versiunii este blocată.");
                 _dmsDB.DmsRuleKernelPrograms.Add(new DmsRuleKernelProgram { RuleId = copy.Id, EntityKind = blob.EntityKind, ProgramFormatVersion = blob.ProgramFormatVersion, StructuralFormatVersion = blob.StructuralFormatVersion, ProgramCanonicalHash = blob.ProgramCanonicalHash, SchemaCompatibilityHash = blob.SchemaCompatibilityHash, DagBytes = blob.DagBytes, ProgramBytes = blob.ProgramBytes, KernelVersion = blob.KernelVersion, CompiledAtUtc = blob.CompiledAtUtc, CompilerIdentity = blob.CompilerIdentity, EntityId = copy.Id, EntityKind2 = entityKind, EntityId2 = entityId });
-                foreach (var value in await _dmsDB.DmsRuleFieldValues.Where(v => v.RuleDefinitionId == rule.Id).AsNoTracking().ToListAsync()) _dmsDB.DmsRuleFieldValues.Add(new DmsRuleFieldValue { RuleDefinitionId = copy.Id, FlowStepTamplateId = sourceStep.Id, RuleFieldId = value.RuleFieldId, RuleValuesDescription = value.RuleValuesDescription, RuleValuesDescriptionOrder = value.RuleValuesDescriptionOrder, RuleValuesDescriptionVisible = value.RuleValuesDescriptionVisible, RuleValuesFormat = value.RuleValuesFormat, Rulevalues = value.Rulevalues, RuleValuesOrder = value.RuleValuesOrder, RuleValuesVisible = value.RuleValuesVisible, RuleValues = value.RuleValues });
+                foreach (var value in await _dmsDB.DmsRuleFieldValues.Where(v => v.RuleDefinitionId == rule.Id).AsNoTracking().ToListAsync()) _dmsDB.DmsRuleFieldValues.Add(new DmsRuleFieldValue { RuleDefinitionId = copy.Id, FlowStepTamplateId = sourceStep.Id, RuleFieldId = value.RuleFieldId, RuleValuesDescription = value.RuleValuesDescription, RuleValuesDescriptionOrder = value.RuleValuesDescriptionOrder, RuleValuesDescriptionVisible = value.RuleValuesDescriptionVisible, RuleValuesFormat = value.RuleValuesFormat, RuleValuesOrder = value.RuleValuesOrder, RuleValuesVisible = value.RuleValuesVisible, RuleValues = value.RuleValues });
                 created++;
             }
         }
@@ -414,7 +430,7 @@ public partial class WorkFlowService : IWorkFlowService
                     FlowTamplate = destination,
                     FlowTamplateId = destination.Id,
                     StepId = step.StepId,
-                    Order = step.Order,
+                    OrderIndex = step.OrderIndex,
                     FileTamplateId = step.FileTamplateId,
                     FileFolderId = step.FileFolderId,
                     MultipleDocumentsAllowed = step.MultipleDocumentsAllowed,
@@ -684,12 +700,12 @@ public partial class WorkFlowService : IWorkFlowService
         }
         var currentAnchors = oldCurrent.DmsFlowTamplateSteps.Where(s => s.FileTamplateId == null && s.ParentFlowTamplateStepId == null && s.FileFolderId != null && s.FileFolder!.Status != "Deleted").ToList();
         // ToDictionary throws if two anchors of the new root share an Order.
-        var newChildren = newRoot.DmsFlowTamplateSteps.Where(s => s.FileTamplateId == null && s.ParentFlowTamplateStepId == null && s.FileFolderId != null).ToDictionary(s => s.Order);
+        var newChildren = newRoot.DmsFlowTamplateSteps.Where(s => s.FileTamplateId == null && s.ParentFlowTamplateStepId == null && s.FileFolderId != null).ToDictionary(s => s.OrderIndex);
         foreach (var old in currentAnchors)
         {
             // Anchors with no counterpart of the same Order in the restored graph keep their
             // folder.
-            if (!newChildren.TryGetValue(old.Order, out var child)) continue;
+            if (!newChildren.TryGetValue(old.OrderIndex, out var child)) continue;
             child.FileFolderId = old.FileFolderId;
             var folder = currentFolders.Single(f => f.Id == old.FileFolderId);
             // The reused folder now points to the restored version.
@@ -701,25 +717,25 @@ public partial class WorkFlowService : IWorkFlowService
         {
             if (oldStep.FileTamplateId == null && oldStep.ParentFlowTamplateStepId == null)
             {
-                if (newChildren.TryGetValue(oldStep.Order, out var child))
+                if (newChildren.TryGetValue(oldStep.OrderIndex, out var child))
                 {
                     var newFolder = await _dmsDB.FileFolders.SingleAsync(f => f.Id == child.FileFolderId);
-                    newFolder.ParentFileFolderId = child.ParentFlowTamplateStep!.FileFolderId; newFolder.Level = child.Order + 1; newFolder.Order = child.Order;
+                    newFolder.ParentFileFolderId = child.ParentFlowTamplateStep!.FileFolderId; newFolder.Level = child.OrderIndex + 1; newFolder.Order = child.OrderIndex;
                     newFolder.Status = oldStep.FileFolder!.Status; newFolder.CurrentLevel = oldStep.FileFolder.CurrentLevel; newFolder.CompletedAt = oldStep.FileFolder.CompletedAt; newFolder.TemplatesStepsToCopy = oldStep.FileFolder.TemplatesStepsToCopy; newFolder.DmsProcessingClassifierId = oldStep.FileFolder.DmsProcessingClassifierId; newFolder.IsComplexProcessing = oldStep.FileFolder.IsComplexProcessing;
                     newFolder.IntrareDocumentId = oldStep.FileFolder.IntrareDocumentId; newFolder.DmsMetadata = oldStep.FileFolder.DmsMetadata;
                 }
                 continue;
             }
             var oldParent = currentSteps.Single(s => s.Id == oldStep.ParentFlowTamplateStepId);
-            var matches = newGraphSteps.Where(s => s.FileTamplateId == oldStep.FileTamplateId && s.Order == oldStep.Order &&
+            var matches = newGraphSteps.Where(s => s.FileTamplateId == oldStep.FileTamplateId && s.OrderIndex == oldStep.OrderIndex &&
                 s.ParentFlowTamplateStep!.FileTamplateId == (oldParent.FileTamplateId == null && oldParent.ParentFlowTamplateStepId == null ? null : oldParent.FileTamplateId) &&
-                s.ParentFlowTamplateStep.Order == Constants.AnchorOrder(s => s.FileTamplateId == null && s.ParentFlowTamplateStepId == null && s.FileFolderId != null && s.FileFolder!.Status != "Deleted")(currentSteps.Single(s => s.Id == oldParent.ParentFlowTamplateStepId) is var o ? o : null) && s.ParentFlowTamplateStep.ParentFlowTamplateStep?.Order == o.ParentFlowTamplateStep?.Order).ToList();
+                s.ParentFlowTamplateStep.OrderIndex == Constants.AnchorOrder(s => s.FileTamplateId == null && s.ParentFlowTamplateStepId == null && s.FileFolderId != null && s.FileFolder!.Status != "Deleted")(currentSteps.Single(s => s.Id == oldParent.ParentFlowTamplateStepId) is var o ? o : null) && s.ParentFlowTamplateStep.ParentFlowTamplateStep?.OrderIndex == o.ParentFlowTamplateStep?.OrderIndex).ToList();
             // When matching on the parent chain is not unique, matching falls back to template and
             // order alone. If that is not unique either, a ValidationException is thrown.
             if (matches.Count != 1)
             {
-                var templateMatches = newGraphSteps.Where(s => s.FileTamplateId == oldStep.FileTamplateId && s.Order == oldStep.Order).ToList();
-                if (templateMatches.Count != 1) throw new ValidationException($"Pasul versiunii {archived.VersionNumber} (șablon {oldStep.FileTamplateId}, ordine {oldStep.Order}) nu poate fi pereche unică în versiunea {oldCurrent.VersionNumber}.");
+                var templateMatches = newGraphSteps.Where(s => s.FileTamplateId == oldStep.FileTamplateId && s.OrderIndex == oldStep.OrderIndex).ToList();
+                if (templateMatches.Count != 1) throw new ValidationException($"Pasul versiunii {archived.VersionNumber} (șablon {oldStep.FileTamplateId}, ordine {oldStep.OrderIndex}) nu poate fi pereche unică în versiunea {oldCurrent.VersionNumber}.");
                 matches = templateMatches;
             }
             // A matched step is removed from the candidates, so no new step is paired with two old
@@ -734,7 +750,7 @@ public partial class WorkFlowService : IWorkFlowService
             // An expression containing a cycle blocks the restore.
             if (!await TrustedWorkflowExpressionLoader.ValidateAcyclicAsync(_dmsDB, expression.Fields ?? "[]")) throw new ValidationException("Expresia activă a versiunii restaurate conține ciclu.");
             DmsFlowTamplateRuleValue entity;
-            if (expression.StepId is int anchorId) { var stepEntity = await _dmsDB.DmsFlowTamplateSteps.Include(s => s.DmsRuleValues).SingleAsync(s => s.Id == newRoot.DmsFlowTamplateSteps.Single(c => c.ParentFlowTamplateStepId == null && c.FileTamplateId == null && c.FileFolderId != null && c.FileFolder!.Status != "Deleted" && c.Order == Constants.AnchorOrder(a => a.ParentFlowTamplateStepId == null && a.FileTamplateId == null && a.FileFolderId != null && a.FileFolder!.Status != "Deleted")(_dmsDB.DmsFlowTamplateSteps.Single(s => s.Id == anchorId))).Id); entity = await TrustedWorkflowExpressionLoader.GetSingleAsync(_dmsDB, stepEntity.DmsRuleValues); }
+            if (expression.StepId is int anchorId) { var stepEntity = await _dmsDB.DmsFlowTamplateSteps.Include(s => s.DmsRuleValues).SingleAsync(s => s.Id == newRoot.DmsFlowTamplateSteps.Single(c => c.ParentFlowTamplateStepId == null && c.FileTamplateId == null && c.FileFolderId != null && c.FileFolder!.Status != "Deleted" && c.OrderIndex == Constants.AnchorOrder(a => a.ParentFlowTamplateStepId == null && a.FileTamplateId == null && a.FileFolderId != null && a.FileFolder!.Status != "Deleted")(_dmsDB.DmsFlowTamplateSteps.Single(s => s.Id == anchorId))).Id); entity = await TrustedWorkflowExpressionLoader.GetSingleAsync(_dmsDB, stepEntity.DmsRuleValues); }
             else entity = await TrustedWorkflowExpressionLoader.GetSingleAsync(_dmsDB, _dmsDB.DmsFlowTamplateRuleValues.Where(v => v.FlowTemplateId == archived.Id));
             // The restored expression text replaces the current value, and its structure is
             // recomputed from it.

@@ -78,39 +78,5 @@ namespace LandeLor.Services
                 Deliverables = deliverables
             };
         }
-
-
-        /// <summary>
-        /// Lists the metadata field permissions of one workflow step, each with its field, metadata
-        /// template and linked e-mail template. Rows whose field or metadata template is not found
-        /// are dropped by the inner joins.
-        /// </summary>
-        public async Task<List<MetadataPermissionDTO>> GetMetadataPermissionsAsync(int stepId)
-        {
-            var metadataPermissions = await (from f in _dmsDB.DmsFlowTemplateMetadataFieldPermissions
-                                             join spt in _dmsDB.SmtpTemplates on f.SmtpTemplateId equals spt.Id into sptGroup
-                                             from spt in sptGroup.DefaultIfEmpty()
-                                             join mf in _dmsDB.DmsMetadataFilds on f.MetadataFieldId equals mf.Id
-                                             join mt in _dmsDB.DmsMetadataTamplates on mf.MetadataTemplateId equals mt.Id
-                                             where f.FlowTamplateStepId == stepId
-                                             select new MetadataPermissionDTO
-                                             {
-                                                 MetadataFieldId = mf.Id,
-                                                 MetadataFieldName = mf.Name,
-                                                 MetadataTemplateId = mt.Id,
-                                                 MetadataTemplateName = mt.Name,
-                                                 MetadataType = mf.MetadataType,
-                                                 IsMandatory = f.DmsPersmission == 1 ? true : false,
-                                                 IsSelectable = f.DmsPersmission == 2 ? true : false,
-                                                 IsHidden = f.DmsPersmission == 3 ? true : false,
-                                                 SmtpTemplateName = spt != null ? spt.TemplateName : null,
-                                                 Email = spt != null ? spt.EmailAddress : null,
-                                                 Type = spt != null ? spt.Type : null,
-                                                 Content = spt != null ? spt.Content : null,
-                                                 ShowAtLoad = f.ShowAtLoad,
-                                             }).ToListAsync();
-
-            return metadataPermissions;
-        }
     }
 }

@@ -19,7 +19,7 @@ namespace LandeLor.Services
 {
     public partial class WorkFlowService : IWorkFlowService
     {
-        public async Task<List<MetadataPermissionDTO>> LoadWorkFlowStepMetaData(int stepId)
+        public async Task<List<MetadataPermissionDTO>> GetMetadataPermissionsByStepIdAsync(int stepId)
         {
             // Inner join: permissions whose extra field no longer exists are dropped. An unknown
             // stepId yields an empty list, not null.

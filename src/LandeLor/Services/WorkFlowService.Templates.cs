@@ -1,6 +1,8 @@
 using System.Text.Json;
 using Microsoft.EntityFrameworkCore;
 using LandeLor.Interfaces;
+using LandeLor.Models.DocumentManageement;
+using IxroNex.Models.Plugin;
 using SyviTecDB.Models.ContextGeneral;
 
 namespace LandeLor.Services
@@ -112,6 +114,98 @@ namespace LandeLor.Services
             var single = branches.Select(b => b.Conditions ?? new()).Where(c => c.Count == 1).Select(c => c[0])
                 .Where(c => NormalizeConditionOperator(c.Operator) == "eq" && c.BooleanValue.HasValue).ToList();
             return single.GroupBy(c => c.ExtraFieldId).Any(g => g.Any(c => c.BooleanValue == true) && g.Any(c => c.BooleanValue == false));
+        }
+
+        public Task<WorkflowTemplateWithStepsDTO> GetFlowTemplateByIdAsync(int tamplateId) => GetWorkflowTemplateWithStepsAsync(tamplateId);
+
+        // A new template starts as version 1 and gets its steps, branches and deliverables through
+        // the same save as an edit.
+        public async Task<int> CreateFlowTemplateAsync(CreateFlowTemplateRequest request)
+        {
+            var tx = await BeginTemplateVersionTransactionAsync();
+            try
+            {
+                await NormalizeTemplateCategoriesAsync(request);
+                if (!await _dmsDB.DmsCategories.AnyAsync(c => c.Id == request.CategoryId && c.UnitId == request.UnitId))
+                    throw new ArgumentException("Categoria nu aparține unității curente.");
+                var template = new DmsFlowTamplate { Name = request.Name, CategoryId = request.CategoryId, CategoryIds = request.CategoryIds.ToList(), VersionNumber = 0, VersionCreatedAt = OraRomaniei(), VersionCreatedByUserId = request.ActorUserId > 0 ? request.ActorUserId : null };
+                _dmsDB.DmsFlowTamplates.Add(template);
+                await _dmsDB.Instance.SaveChangesAsync();
+                await UpdateFlowTemplateCoreAsync(template.Id, request);
+                // The empty version 0 that the save archived is no version of the template.
+                await _dmsDB.DmsFlowTamplates.Where(t => t.VersionRootId == template.Id && t.IsArchived && t.VersionNumber == 0).ExecuteDeleteAsync();
+                if (tx != null) await tx.CommitAsync();
+                return template.Id;
+            }
+            finally
+            {
+                if (tx != null) await tx.DisposeAsync();
+            }
+        }
+
+        public Task<bool> IsFlowTemplateInUseAsync(int templateId) =>
+            _dmsDB.DmsFilesSteps.AnyAsync(s => s.FlowTamplateId == templateId || s.FlowTamplateStep.FlowTamplateId == templateId);
+
+        public async Task<DmsDocumentsPermissionsOnFlowStep> AddFilePermissionAsync(DocumentPermissionsDTO dto, int unitId)
+        {
+            var row = new DmsDocumentsPermissionsOnFlowStep { FlowTemplateStepId = dto.FlowTemplateStepId, UnitId = unitId, CategoryId = dto.CategoryId, CanView = dto.CanView, CanAddEdit = dto.CanAdd, CanSign = dto.CanSign, IsAddMandatory = dto.IsRequired };
+            _dmsDB.DmsDocumentsPermissionsOnFlowSteps.Add(row);
+            await _dmsDB.Instance.SaveChangesAsync();
+            return row;
+        }
+
+        public async Task<bool> DeleteFilePermissionAsync(int id, int unitId) =>
+            await _dmsDB.DmsDocumentsPermissionsOnFlowSteps.Where(p => p.Id == id && p.UnitId == unitId).ExecuteDeleteAsync() > 0;
+
+        public async Task<bool> AddMetadataPermissionAsync(MetadataPermissionDTO dto, int unitId)
+        {
+            _dmsDB.DmsMetadataPermissionsOnFlowSteps.Add(new DmsMetadataPermissionsOnFlowStep { FlowTemplateStepId = dto.FlowTemplateStepId, UnitId = unitId, ExtraFieldId = dto.ExtraFieldId, CanView = dto.CanView, CanAdd = dto.CanAdd });
+            return await _dmsDB.Instance.SaveChangesAsync() > 0;
+        }
+
+        public async Task<bool> DeleteMetadataPermissionAsync(int id, int unitId) =>
+            await _dmsDB.DmsMetadataPermissionsOnFlowSteps.Where(p => p.Id == id && p.UnitId == unitId).ExecuteDeleteAsync() > 0;
+
+        // The metadata fields of the template's categories; with a step, only those the step may see.
+        public async Task<List<ExtraFieldDTO>> GetExtraFieldsByFlowTemplateIdAsync(int templateId, int? stepId)
+        {
+            var template = await _dmsDB.DmsFlowTamplates.AsNoTracking().FirstOrDefaultAsync(t => t.Id == templateId);
+            if (template == null) return new();
+            var categoryIds = template.CategoryIds.Append(template.CategoryId ?? 0).ToList();
+            var fields = _dmsDB.DmsExtraFields.Where(f => f.CategoryId != null && categoryIds.Contains(f.CategoryId.Value));
+            if (stepId.HasValue)
+                fields = fields.Where(f => _dmsDB.DmsMetadataPermissionsOnFlowSteps.Any(p => p.FlowTemplateStepId == stepId.Value && p.ExtraFieldId == f.Id && p.CanView));
+            return await fields.OrderBy(f => f.DisplayOrder).Select(f => new ExtraFieldDTO { Id = f.Id, ExtraFieldId = f.Id, UnitId = f.UnitId, CategoryId = f.CategoryId ?? 0, Name = f.Name, Label = f.Name, TypeCode = f.TypeCode, UiTypeCode = f.UiTypeCode, Required = f.Required, FileFolderTab = f.FileFolderTab, DisplayOrder = f.DisplayOrder }).ToListAsync();
+        }
+
+        public Task<List<WorkflowActionTypeDTO>> GetActionTypesAsync(int unitId) =>
+            _dmsDB.DmsWorkflowActionTypes.Where(a => a.UnitId == unitId && a.IsDeleted != true).OrderBy(a => a.ActionName)
+                .Select(a => new WorkflowActionTypeDTO { Id = a.ActionId, Name = a.ActionName }).ToListAsync();
+
+        public async Task<WorkflowActionTypeDTO> SaveActionTypeAsync(int unitId, int? id, string name)
+        {
+            if (string.IsNullOrWhiteSpace(name)) throw new ArgumentException("Numele acțiunii este obligatoriu.");
+            var row = id.HasValue
+                ? await _dmsDB.DmsWorkflowActionTypes.FirstOrDefaultAsync(a => a.ActionId == id.Value && a.UnitId == unitId && a.IsDeleted != true) ?? throw new KeyNotFoundException("Acțiunea nu a fost găsită.")
+                : _dmsDB.DmsWorkflowActionTypes.Add(new DmsWorkflowActionType { UnitId = unitId, IsDeleted = false }).Entity;
+            row.ActionName = name.Trim();
+            await _dmsDB.Instance.SaveChangesAsync();
+            return new WorkflowActionTypeDTO { Id = row.ActionId, Name = row.ActionName };
+        }
+
+        public async Task<bool> DeleteActionTypeAsync(int unitId, int id)
+        {
+            var row = await _dmsDB.DmsWorkflowActionTypes.FirstOrDefaultAsync(a => a.ActionId == id && a.UnitId == unitId && a.IsDeleted != true);
+            if (row == null) return false;
+            row.IsDeleted = true;
+            await _dmsDB.Instance.SaveChangesAsync();
+            return true;
+        }
+
+        public async Task<WorkflowContextMenuApiModel> GetItemDetailsForActions(int itemId, int unitId)
+        {
+            if (!await _dmsDB.DmsFilesFolders.AnyAsync(f => f.Id == itemId && f.UnitId == unitId)) throw new KeyNotFoundException("Documentul nu a fost găsit.");
+            return await WorkFlowToolTipAsync(itemId);
         }
     }
 }

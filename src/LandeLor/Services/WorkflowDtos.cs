@@ -63,9 +63,9 @@ namespace LandeLor.Services
         public bool CanAdd { get; set; }
         public bool CanSign { get; set; }
         public bool CanView { get; set; }
-        public int? CategoryId { get; set; }
+        public int CategoryId { get; set; }
         public string CategoryName { get; set; }
-        public int? FlowTemplateStepId { get; set; }
+        public int FlowTemplateStepId { get; set; }
         public int Id { get; set; }
         public bool IsRequired { get; set; }
     }
@@ -175,23 +175,10 @@ namespace LandeLor.Services
     {
         public bool CanAdd { get; set; }
         public bool CanView { get; set; }
-        public string Content { get; set; }
-        public string Email { get; set; }
-        public int? ExtraFieldId { get; set; }
+        public int ExtraFieldId { get; set; }
         public string ExtraFieldName { get; set; }
-        public int? FlowTemplateStepId { get; set; }
+        public int FlowTemplateStepId { get; set; }
         public int Id { get; set; }
-        public bool IsHidden { get; set; }
-        public bool IsMandatory { get; set; }
-        public bool IsSelectable { get; set; }
-        public int? MetadataFieldId { get; set; }
-        public string MetadataFieldName { get; set; }
-        public int? MetadataTemplateId { get; set; }
-        public string MetadataTemplateName { get; set; }
-        public string MetadataType { get; set; }
-        public string ShowAtLoad { get; set; }
-        public string SmtpTemplateName { get; set; }
-        public string Type { get; set; }
     }
     public class RegisterAndStartFlowResult
     {
@@ -274,6 +261,8 @@ namespace LandeLor.Services
     }
     public class WorkflowActionTypeDTO
     {
+        public int Id { get; set; }
+        public string Name { get; set; }
     }
     public class WorkflowAssignedPersonDTO
     {

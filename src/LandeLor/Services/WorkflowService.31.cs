@@ -15,7 +15,7 @@ public partial class WorkFlowService : IWorkFlowService
         /// Returns one entry per permission row of the given workflow step; an unknown step id
         /// yields an empty list, not null.
         /// </summary>
-        public async Task<List<DocumentPermissionsDTO>> GetDocumentPermissionsByStepId(int stepId)
+        public async Task<List<DocumentPermissionsDTO>> GetDocumentPermissionsByStepIdAsync(int stepId)
         {
             // Inner join: a permission row whose CategoryId matches no category is left out, so
             // the result can hold fewer rows than the step has.
