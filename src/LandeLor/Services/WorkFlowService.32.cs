@@ -75,8 +75,8 @@ namespace LandeLor.Services
             var assignedByPlan = steps.Where(fs => !fs.StepGroupId.HasValue
                     && (fs.UserId == currentUserId
                         || (!fs.UserId.HasValue
-                            && stepIdsAssignedToUser.Contains(fs.FlowTamplateStepId)
-                            && !initiatorStepIds.Contains(fs.FlowTamplateStepId))))
+                            && stepIdsAssignedToUser.Contains(fs.FlowTamplateStepId ?? 0)
+                            && !initiatorStepIds.Contains(fs.FlowTamplateStepId ?? 0))))
                 .Select(fs => fs.Id).ToHashSet();
             // Groups of all open steps, not only mine, so pending and full membership can be
             // looked up for any visible step.
@@ -326,7 +326,7 @@ namespace LandeLor.Services
                 var d = s.StepGroupId == null ? null : allByGroup.GetValueOrDefault(s.StepGroupId.Value);
                 // Plain steps list every person named on the template step. Group steps list only
                 // the members who have not decided yet, so the names shrink as decisions come in.
-                var assignees = s.StepGroupId == null ? assigneesByStep.GetValueOrDefault(s.FlowTamplateStepId) : pendingByGroup.GetValueOrDefault(s.StepGroupId.Value);
+                var assignees = s.StepGroupId == null ? assigneesByStep.GetValueOrDefault(s.FlowTamplateStepId ?? 0) : pendingByGroup.GetValueOrDefault(s.StepGroupId.Value);
                 var templateId = templateIdByFolder.GetValueOrDefault(s.FileFolderId);
                 // Null when the file has no template or the template row was not found. Version
                 // and current version are then both null.
@@ -379,7 +379,7 @@ namespace LandeLor.Services
                     RegisterPetentType = regByFolder.TryGetValue(s.FileFolderId, out reg)
                         ? reg.PetentType : null,
                     RegisterPetentName = regByFolder.TryGetValue(s.FileFolderId, out reg) && reg.PetentId.HasValue
-                        ? petentDirectory.GetDisplayName(reg.PetentId.Value, reg.PetentType) : null,
+                        ? petentDirectory.Resolve(reg.PetentType, reg.PetentId.Value)?.Name : null,
                 };
             }
         }

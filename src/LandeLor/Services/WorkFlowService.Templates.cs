@@ -207,5 +207,30 @@ namespace LandeLor.Services
             if (!await _dmsDB.DmsFilesFolders.AnyAsync(f => f.Id == itemId && f.UnitId == unitId)) throw new KeyNotFoundException("Documentul nu a fost găsit.");
             return await WorkFlowToolTipAsync(itemId);
         }
+
+        // The graph DuplicateFlowTemplateAsync copies: templates by source id, their steps, and
+        // the copies made of them.
+        private Dictionary<int, DmsFlowTamplate> graph = new();
+        private Dictionary<int, List<DmsFlowTamplateStep>> steps = new();
+        private Dictionary<int, DmsFlowTamplate> templates = new();
+        private Dictionary<int, int> stepMap = new();
+
+        // The template, its steps, and every template that it or its steps continue with.
+        private async Task FillTemplateGraphAsync(int templateId)
+        {
+            if (graph.ContainsKey(templateId)) return;
+            var template = await _dmsDB.DmsFlowTamplates.AsNoTracking().SingleAsync(t => t.Id == templateId);
+            graph[templateId] = template;
+            steps[templateId] = await _dmsDB.DmsFlowTamplateSteps.AsNoTracking().Where(s => s.FlowTamplateId == templateId).OrderBy(s => s.Id).ToListAsync();
+            foreach (var next in steps[templateId].Select(s => s.NextFlowTemplateId).Append(template.NextFlowTemplateId).Where(id => id.HasValue).Distinct())
+                await FillTemplateGraphAsync(next!.Value);
+        }
+
+        private string DescribeGraphEntry(KeyValuePair<int, DmsFlowTamplate> entry) =>
+            $"{entry.Key}:{entry.Value.Name}:{entry.Value.VersionNumber}:{entry.Value.NextFlowTemplateId}:" +
+            string.Join(",", steps[entry.Key].Select(s => $"{s.Id}/{s.Name}/{s.OrderIndex}/{s.StepType}/{s.NextFlowTemplateId}/{s.ResumeFlowTemplateStepId}"));
+
+        private int? MapOptionalTemplateReference(int? templateId) =>
+            templateId.HasValue && templates.TryGetValue(templateId.Value, out var copy) ? copy.Id : templateId;
     }
 }

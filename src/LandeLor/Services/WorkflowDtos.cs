@@ -238,7 +238,7 @@ namespace LandeLor.Services
     public class StepTemplateDetails
     {
         public bool AllRequiredToApprove { get; set; }
-        public int Id { get; set; }
+        public int? Id { get; set; }
         public bool? IsCertified { get; set; }
         public string IssuedTo { get; set; }
         public string Name { get; set; }
