@@ -125,8 +125,8 @@ namespace LandeLor.Services
 
             var stepGroupAssignees = userIds.Select(uid => new DmsStepGroupAssignee
             {
-                DmsStepGroupId = group.Id,
-                PersonId = uid
+                StepGroupId = group.Id,
+                UserId = uid
             }).ToList();
             _dmsDB.DmsStepGroupAssignees.AddRange(stepGroupAssignees);
 

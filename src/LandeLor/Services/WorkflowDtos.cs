@@ -271,7 +271,7 @@ namespace LandeLor.Services
     }
     public class WorkflowExternalSigningRecipient
     {
-        public int? FlowTemplateStepId { get; set; }
+        public int FlowTemplateStepId { get; set; }
         public string Email { get; set; }
         public string Phone { get; set; }
     }
