@@ -250,7 +250,7 @@ namespace LandeLor.Services
             if (!await _dmsDB.DmsFlowTamplateSteps.AnyAsync(x => x.Id == step.FlowTamplateStepId && x.StepType == ExternalSigningType)) return;
             var publicBase = clientPublicBaseUrl ?? ResolveClientPublicBaseUrl();
             // A missing entry leaves recipient null, and null is passed to the job as is.
-            _externalSigningRecipients.TryGetValue(step.FlowTamplateStepId, out var recipient);
+            _externalSigningRecipients.TryGetValue(step.FlowTamplateStepId ?? 0, out var recipient);
             Hangfire.BackgroundJob.Enqueue<ExternalSigningService>(svc => svc.PrepareForRecipientAsync(step.Id, publicBase, recipient));
         }
     }

@@ -128,7 +128,7 @@ namespace LandeLor.Services
             {
                 // Steps whose template is not found or has SendEmailOnEnter null or false send no
                 // e-mail.
-                if (emailOnEnterStepIds.TryGetValue(newStep.FlowTamplateStepId, out var on) && on)
+                if (emailOnEnterStepIds.TryGetValue(newStep.FlowTamplateStepId ?? 0, out var on) && on)
                 {
                     // An e-mail failure is only logged, so the remaining steps, tasks, triggers
                     // and notifications still run.

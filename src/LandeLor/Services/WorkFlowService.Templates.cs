@@ -234,3 +234,52 @@ namespace LandeLor.Services
             templateId.HasValue && templates.TryGetValue(templateId.Value, out var copy) ? copy.Id : templateId;
     }
 }
+
+namespace LandeLor.Services
+{
+    // One branch condition against the document's metadata: the primary folder's newest value of
+    // the field, else the other folder's. A field outside the document's categories never matches.
+    internal static class ConditionMatches
+    {
+        internal static bool IsMatch(DmsFlowStepTransitionCondition cond, List<DmsExtraFieldValue> values, HashSet<int> applicableFieldIds, int primaryFileFolderId)
+        {
+            if (!applicableFieldIds.Contains(cond.ExtraFieldId)) return false;
+            var value = values.Where(v => v.ExtraFieldId == cond.ExtraFieldId).OrderByDescending(v => v.FileFolderId == primaryFileFolderId).FirstOrDefault();
+            var op = WorkFlowService.NormalizeConditionOperator(cond.Operator);
+            var text = value?.StringValue;
+            var empty = value == null || (string.IsNullOrWhiteSpace(text) && value.IntValue == null && value.NumberValue == null && value.DateTimeValue == null && value.BooleanValue == null);
+            if (op == "empty") return empty;
+            if (op == "notempty") return !empty;
+            if (empty) return false;
+            if (cond.BooleanValue.HasValue)
+            {
+                var b = value.BooleanValue ?? (bool.TryParse(text, out var pb) ? pb : text == "1");
+                return op == "neq" ? b != cond.BooleanValue : b == cond.BooleanValue;
+            }
+            int? Compare<T>(T? actual, T? expected) where T : struct, IComparable<T> => actual.HasValue && expected.HasValue ? actual.Value.CompareTo(expected.Value) : null;
+            decimal? number = value.NumberValue ?? value.IntValue ?? (decimal.TryParse(text, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out var n) ? n : (decimal?)null);
+            DateTime? date = value.DateTimeValue ?? (DateTime.TryParse(text, out var d) ? d : (DateTime?)null);
+            int? from, to = null;
+            if (cond.NumberValue.HasValue || cond.IntValue.HasValue) { from = Compare(number, cond.NumberValue ?? cond.IntValue); to = Compare(number, cond.NumberValueTo ?? cond.IntValueTo); }
+            else if (cond.DateTimeValue.HasValue) { from = Compare(date, cond.DateTimeValue); to = Compare(date, cond.DateTimeValueTo); }
+            else
+            {
+                if (op == "contains") return text?.Contains(cond.StringValue ?? "", StringComparison.OrdinalIgnoreCase) == true;
+                from = string.Compare(text?.Trim(), cond.StringValue?.Trim(), StringComparison.OrdinalIgnoreCase);
+                if (cond.StringValueTo != null) to = string.Compare(text?.Trim(), cond.StringValueTo.Trim(), StringComparison.OrdinalIgnoreCase);
+            }
+            if (from == null) return false;
+            return op switch
+            {
+                "eq" => from == 0,
+                "neq" => from != 0,
+                "gt" => from > 0,
+                "gte" => from >= 0,
+                "lt" => from < 0,
+                "lte" => from <= 0,
+                "between" => from >= 0 && to <= 0,
+                _ => false
+            };
+        }
+    }
+}
