@@ -1,10 +1,13 @@
 using Hangfire;
 using Hangfire.PostgreSql;
+using LandeLor.Authenticator;
 using LandeLor.Configurations;
 using LandeLor.Configurations.DependencyInjection;
 using LandeLor.Endpoints;
 using Microsoft.AspNetCore.DataProtection;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Storage;
 using PELVAVIOPelrelin.Authenticator.Client;
 using PELVAVIOPelrelin.Authenticator.TokenValidation;
 using SyviTecDB.Models;
@@ -36,6 +39,7 @@ builder.Services.AddHttpClient();
 builder.Services.AddTransient<OutsideHostsHandler>();
 builder.Services.ConfigureHttpClientDefaults(http => http.AddHttpMessageHandler<OutsideHostsHandler>());
 builder.Services.AddAuthenticatorClient(builder.Configuration);
+builder.Services.AddDmsAuthViews(builder.Configuration);
 builder.Services.AddSharedModule(builder.Configuration);
 builder.Services.AddWorkflowModule(builder.Configuration);
 builder.Services.AddWorkflowSideModule(builder.Configuration);
@@ -51,6 +55,14 @@ var app = builder.Build();
 using (var scope = app.Services.CreateScope())
 {
     scope.ServiceProvider.GetRequiredService<ApplicationDbContext>().Database.EnsureCreated();
+    // The directory views' context shares the database: its tables when missing, and a plain
+    // table for each view it reads.
+    var views = scope.ServiceProvider.GetRequiredService<DmsAuthViewsContext>();
+    try { views.GetService<IRelationalDatabaseCreator>().CreateTables(); }
+    catch (Npgsql.PostgresException e) when (e.SqlState == "42P07") { }
+    foreach (var view in views.Model.GetRelationalModel().Views)
+        views.Database.ExecuteSqlRaw("CREATE TABLE IF NOT EXISTS \"" + view.Name + "\" ("
+            + string.Join(", ", view.Columns.Select(c => $"\"{c.Name}\" {c.StoreType}{(c.IsNullable ? "" : " NOT NULL")}")) + ")");
 }
 
 app.UseDmsErrors();

@@ -10,11 +10,11 @@ namespace LandeLor.Authenticator
     {
         public int Id { get; set; }
         public int? UnitId { get; set; }
-        public string FirstName { get; set; }
-        public string LastName { get; set; }
-        public string PersonalIdentificationNumber { get; set; }
-        public string EmailAddress { get; set; }
-        public string PhoneNumber { get; set; }
+        public string? FirstName { get; set; }
+        public string? LastName { get; set; }
+        public string? PersonalIdentificationNumber { get; set; }
+        public string? EmailAddress { get; set; }
+        public string? PhoneNumber { get; set; }
         public bool? IsActive { get; set; }
         public int? PaperId { get; set; }
         public int? GenderId { get; set; }
@@ -23,14 +23,14 @@ namespace LandeLor.Authenticator
     {
         public int Id { get; set; }
         public int? UnitId { get; set; }
-        public string Name { get; set; }
-        public string Cif { get; set; }
-        public string Website { get; set; }      
-        public string EmailAddress { get; set; }
-        public string PhoneNumber { get; set; }
+        public string? Name { get; set; }
+        public string? Cif { get; set; }
+        public string? Website { get; set; }      
+        public string? EmailAddress { get; set; }
+        public string? PhoneNumber { get; set; }
         public int? BankId { get; set; }
         public decimal? SocialCapital { get; set; }
-        public string Nirc { get; set; }
+        public string? Nirc { get; set; }
         public bool? IsActive { get; set; }
        
     }
@@ -58,11 +58,37 @@ namespace LandeLor.Authenticator
     {
         public int Id { get; set; }
         public int? UnitId { get; set; }
-        public string Cif { get; set; }
+        public string? Cif { get; set; }
         public int? AddressId { get; set; }
         public int? CompanyId { get; set; }
         public DirectoryAddress Address { get; set; }
 
+    }
+    public class DirectoryAddress : IDmsAuthWritable
+    {
+        public int Id { get; set; }
+        public int? UnitId { get; set; }
+        public string? Country { get; set; }
+        public string? County { get; set; }
+        public string? Settlement { get; set; }
+        public string? Village { get; set; }
+        public string? Street { get; set; }
+        public string? Number { get; set; }
+        public string? Block { get; set; }
+        public string? Stair { get; set; }
+        public string? Sector { get; set; }
+        public string? Floor { get; set; }
+        public string? Apartment { get; set; }
+        public string? PostalCode { get; set; }
+    }
+    /// <summary>
+    /// Filter of IDmsAuthDirectory.GetUsersAsync(DirectoryQuery): the given user ids (all when
+    /// null), inactive users only when asked for.
+    /// </summary>
+    public class DirectoryQuery
+    {
+        public IEnumerable<int>? Ids { get; set; }
+        public bool IncludeInactive { get; set; }
     }
     /// <summary>
     /// Unlike most records here, this has no UnitId property.

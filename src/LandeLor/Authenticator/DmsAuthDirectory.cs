@@ -8,22 +8,12 @@ using DevExtreme.AspNet.Data.ResponseModel;
 using DocumentFormat.OpenXml.Office2010.ExcelAc;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Http.HttpResults;
-using Microsoft.AspNetCore.SignalR;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Options;
 using SendGrid.Helpers.Mail;
 using PELVAVIOAuthenticatorDB.Models;
-using PELVAVIOAuthenticatorDB.Models.ContextGeneral;
-using PELVAVIOAuthenticatorDB.Models.DocumentManagementSystem;
-using PELVAVIOAuthenticatorDB.Models.Setting;
 using PELVAVIOAuthenticatorDB.Models.User;
 using PELVAVIOAuthService.Models;
-using PELVAVIOAuthService.Models.ParameterModel;
-using PELVAVIOAuthService.Models.Settings;
-using PELVAVIOAuthService.Models.User;
-using PELVAVIOAuthService.Services;
-using PELVAVIOAuthService.Utils;
-using PELVAVIOAuthService.Utils.ModelValidations;
 using IxroNex.Models.DocumentManageement;
 using static Microsoft.AspNetCore.Http.StatusCodes;
 using static PELVAVIOAuthService.Models.ResponseCodes;
@@ -174,6 +164,9 @@ public sealed class DmsAuthDirectory(
             return result;
         }, () => GetUsersFromViewsAsync(unit));
     }
+    public async Task<List<DirectoryUser>> GetUsersAsync(DirectoryQuery query) =>
+        (await GetUsersAsync(unitId: null)).Where(u => (query.Ids is null || query.Ids.Contains(u.Id)) && (query.IncludeInactive || u.IsActive != false)).ToList();
+    public Task<List<DirectoryUser>> GetUsersByIdsAsync(params int[] ids) => GetUsersAsync(new DirectoryQuery { Ids = ids, IncludeInactive = true });
     public async Task<int> SavePersonAsync(DirectoryPerson value, int? unitId = null)
     {
         var unit = Unit(unitId ?? value.UnitId);

@@ -19,6 +19,8 @@ public interface IDmsAuthDirectory
     /// </summary>
     System.Threading.Tasks.Task<IxroNex.Models.DocumentManageement.UnitInfoDTO> GetUnitInfoAsync(int unitId);
     System.Threading.Tasks.Task<System.Collections.Generic.List<DirectoryUser>> GetUsersAsync(int? unitId = null);
+    System.Threading.Tasks.Task<System.Collections.Generic.List<DirectoryUser>> GetUsersAsync(DirectoryQuery query);
+    System.Threading.Tasks.Task<System.Collections.Generic.List<DirectoryUser>> GetUsersByIdsAsync(params int[] ids);
     System.Threading.Tasks.Task<System.Collections.Generic.List<DirectoryUserDepartment>> GetUserDepartmentsAsync(int? unitId = null);
     System.Threading.Tasks.Task<System.Collections.Generic.List<DirectoryUserGroup>> GetUserGroupsAsync(int? unitId = null);
     System.Threading.Tasks.Task<System.Collections.Generic.List<DirectoryDepartment>> GetDepartmentsAsync(int? unitId = null);
