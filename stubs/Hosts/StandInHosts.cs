@@ -6,10 +6,11 @@ public static class StandInHosts
 {
     public const string DefaultUrl = "http://127.0.0.1:5090";
 
-    public static WebApplication Build(string[] args, string url = DefaultUrl)
+    public static WebApplication Build(string[] args, string? url = null)
     {
         var builder = WebApplication.CreateBuilder(args);
-        if (string.IsNullOrEmpty(builder.Configuration["urls"])) builder.WebHost.UseUrls(url);
+        // An explicit address wins; else --urls; else the default.
+        if (url != null || string.IsNullOrEmpty(builder.Configuration["urls"])) builder.WebHost.UseUrls(url ?? DefaultUrl);
         var app = builder.Build();
         app.MapSignInHost();
         return app;
