@@ -1,4 +1,6 @@
 using IxroNex.Models.ExternalApis;
+using IxroNex.Services.Contracts;
+using LandeLor.Models.DocumentManageement;
 
 namespace LandeLor.Interfaces
 {

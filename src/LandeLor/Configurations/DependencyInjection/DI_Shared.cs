@@ -1,3 +1,5 @@
+using LandeLor.Interfaces;
+using LandeLor.Services;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 
@@ -8,6 +10,9 @@ namespace LandeLor.Configurations.DependencyInjection
         /// <summary>Shared services used by every area: the services of the area.</summary>
         public static IServiceCollection AddSharedModule(this IServiceCollection services, IConfiguration configuration)
         {
+            services.AddScoped<IMessagingService, MessagingService>();
+            services.AddScoped<INotificationService, NotificationService>();
+            services.AddScoped<IAiUsageService, AiUsageService>();
             return services;
         }
     }
