@@ -52,7 +52,6 @@ namespace IxroNex.Services
             IDmsAuthDirectory authDB,
             IAzureBlobService azureBlobService,
             IHttpContextAccessor httpContextAccessor,
-            IFileService fileService,
             IConfiguration configuration,
             IMessagingService messagingService,
             IServiceScopeFactory scopeFactory,
@@ -64,7 +63,6 @@ namespace IxroNex.Services
             _authDirectory = authDB;
             _azureBlobService = azureBlobService;
             _httpContextAccessor = httpContextAccessor;
-            _fileService = fileService;
             _configuration = configuration;
             _messagingService = messagingService;
             _scopeFactory = scopeFactory;
