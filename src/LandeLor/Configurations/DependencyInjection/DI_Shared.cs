@@ -13,6 +13,8 @@ namespace LandeLor.Configurations.DependencyInjection
             services.AddScoped<IMessagingService, MessagingService>();
             services.AddScoped<INotificationService, NotificationService>();
             services.AddScoped<IAiUsageService, AiUsageService>();
+            services.AddSingleton<IAzureBlobService, AzureBlobService>();
+            services.AddScoped<IDocumentManagementServices, DocumentManagementServices>();
             return services;
         }
     }
