@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Text.Json.Serialization;
 using IxroNex.DTOs;
+using LandeLor.Services;
 
 namespace IxroNex.Services.Contracts;
 
