@@ -13,6 +13,8 @@ public static class StandInHosts
         if (url != null || string.IsNullOrEmpty(builder.Configuration["urls"])) builder.WebHost.UseUrls(url ?? DefaultUrl);
         var app = builder.Build();
         app.MapSignInHost();
+        app.MapSendGridHost();
+        app.MapOptivoiceHost();
         return app;
     }
 
