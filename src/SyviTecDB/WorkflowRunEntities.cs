@@ -596,6 +596,41 @@ namespace SyviTecDB.Models.ContextGeneral
 
         public string ButtonType { get; set; } = null!;
     }
+
+    /// <summary>An occasional approver configured on a template step.</summary>
+    public partial class DmsOccasionalApproversByStep
+    {
+        public int Id { get; set; }
+        public int FlowTemplateStepId { get; set; }
+        public int? OccasionalApproverId { get; set; }
+        public bool? IsActive { get; set; }
+    }
+
+    /// <summary>A calendar year row of the registry.</summary>
+    public partial class DmsYear
+    {
+        public int Id { get; set; }
+        public int Year { get; set; }
+    }
+
+    /// <summary>The external signer of one file version at an external signing step, with the link token.</summary>
+    public partial class DmsExternalSigningUser
+    {
+        public int Id { get; set; }
+        public int FileFolderId { get; set; }
+        public int FlowTemplateStepId { get; set; }
+        public int? FileVersionId { get; set; }
+        public int ExternalSigningUserId { get; set; }
+        public string? UserName { get; set; }
+        public string? UserEmail { get; set; }
+        public string? UserPhone { get; set; }
+        public string? Token { get; set; }
+        public DateTime? ExpirationDate { get; set; }
+        public string? Status { get; set; }
+        public int? SignedFileVersionId { get; set; }
+        public DateTime? SignedAt { get; set; }
+        public string? CloudSignAccessCode { get; set; }
+    }
 }
 
 namespace SyviTecDB.Models
@@ -610,6 +645,9 @@ namespace SyviTecDB.Models
         DbSet<DmsRegisterUnitSecondaryRegister> DmsRegisterUnitSecondaryRegisters { get; set; }
         DbSet<DmsNotification> DmsNotifications { get; set; }
         DbSet<DmsExternalSigningListUser> DmsExternalSigningListUsers { get; set; }
+        DbSet<DmsOccasionalApproversByStep> DmsOccasionalApproversByStep { get; set; }
+        DbSet<DmsYear> DmsYears { get; set; }
+        DbSet<DmsExternalSigningUser> DmsExternalSigningUsers { get; set; }
         DbSet<DmsPublicWorkflowAction> DmsPublicWorkflowActions { get; set; }
         DbSet<DmsFowSignFlow> DmsFowSignFlows { get; set; }
         DbSet<DmsManualStepFeedback> DmsManualStepFeedbacks { get; set; }
@@ -633,6 +671,9 @@ namespace SyviTecDB.Models
         public DbSet<DmsRegisterUnitSecondaryRegister> DmsRegisterUnitSecondaryRegisters { get; set; }
         public DbSet<DmsNotification> DmsNotifications { get; set; }
         public DbSet<DmsExternalSigningListUser> DmsExternalSigningListUsers { get; set; }
+        public DbSet<DmsOccasionalApproversByStep> DmsOccasionalApproversByStep { get; set; }
+        public DbSet<DmsYear> DmsYears { get; set; }
+        public DbSet<DmsExternalSigningUser> DmsExternalSigningUsers { get; set; }
         public DbSet<DmsPublicWorkflowAction> DmsPublicWorkflowActions { get; set; }
         public DbSet<DmsFowSignFlow> DmsFowSignFlows { get; set; }
         public DbSet<DmsManualStepFeedback> DmsManualStepFeedbacks { get; set; }

@@ -74,7 +74,7 @@ namespace LandeLor.Services
                 var leaderRows = await _authDirectory.GetUserDepartmentsAsync(
                     await DirectoryUnitForUserAsync(starterUserId));
                 var leaderIds = leaderRows
-                    .Where(ud => ud.Role == "Leader" && ud.DepartmentId.HasValue && deptIdsForLeader.Contains(ud.DepartmentId!.Value))
+                    .Where(ud => ud.IsLeader == true && ud.DepartmentId.HasValue && deptIdsForLeader.Contains(ud.DepartmentId!.Value))
                     .Select(ud => ud.UserId)
                     .Distinct()
                     .ToList();
@@ -118,7 +118,7 @@ namespace LandeLor.Services
                     var starterLeaderRows = await _authDirectory.GetUserDepartmentsAsync(
                         await DirectoryUnitForUserAsync(starterUserId));
                     var starterLeaderIds = starterLeaderRows
-                        .Where(ud => ud.Role == "Leader" && ud.DepartmentId.HasValue && starterDeptIds.Contains(ud.DepartmentId!.Value))
+                        .Where(ud => ud.IsLeader == true && ud.DepartmentId.HasValue && starterDeptIds.Contains(ud.DepartmentId!.Value))
                         .Select(ud => ud.UserId)
                         .Distinct()
                         .ToList();
