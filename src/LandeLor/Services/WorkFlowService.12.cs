@@ -227,10 +227,15 @@ public partial class WorkFlowService : IWorkFlowService
         await _dmsDB.Instance.SaveChangesAsync();
         foreach (var step in await _dmsDB.DmsFlowTamplateSteps.Where(s => s.FlowTamplateId == current.Id).AsNoTracking().ToListAsync())
         {
-            var stepCopy = step;
-            stepCopy.Id = 0;
-            stepCopy.FlowTamplateId = archive.Id;
-            _dmsDB.DmsFlowTamplateSteps.Add(stepCopy);
+            var sourceId = step.Id;
+            step.Id = 0;
+            step.FlowTamplateId = archive.Id;
+            _dmsDB.DmsFlowTamplateSteps.Add(step);
+            await _dmsDB.Instance.SaveChangesAsync();
+            foreach (var a in await _dmsDB.DmsFlowTamplateStepAssignees.Where(a => a.FlowTamplateStepId == sourceId).AsNoTracking().ToListAsync()) { a.Id = 0; a.FlowTamplateStepId = step.Id; _dmsDB.DmsFlowTamplateStepAssignees.Add(a); }
+            foreach (var p in await _dmsDB.DmsDocumentsPermissionsOnFlowSteps.Where(p => p.FlowTemplateStepId == sourceId).AsNoTracking().ToListAsync()) { p.Id = 0; p.FlowTemplateStepId = step.Id; _dmsDB.DmsDocumentsPermissionsOnFlowSteps.Add(p); }
+            foreach (var p in await _dmsDB.DmsMetadataPermissionsOnFlowSteps.Where(p => p.FlowTemplateStepId == sourceId).AsNoTracking().ToListAsync()) { p.Id = 0; p.FlowTemplateStepId = step.Id; _dmsDB.DmsMetadataPermissionsOnFlowSteps.Add(p); }
+            await CopyStepConfigurationAsync(sourceId, step.Id);
         }
         await _dmsDB.Instance.SaveChangesAsync();
         return archive;
