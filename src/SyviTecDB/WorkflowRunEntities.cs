@@ -597,6 +597,11 @@ namespace SyviTecDB.Models.ContextGeneral
         public string ButtonType { get; set; } = null!;
     }
 
+    public partial class DmsStepGroup
+    {
+        public virtual List<DmsFilesStep> DmsFilesSteps { get; set; } = new List<DmsFilesStep>();
+    }
+
     /// <summary>An occasional approver configured on a template step.</summary>
     public partial class DmsOccasionalApproversByStep
     {

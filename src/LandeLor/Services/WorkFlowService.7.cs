@@ -33,6 +33,7 @@ namespace LandeLor.Services
 		private readonly LandeLor.Interfaces.IPermissionsService _permissionsService;
 		private readonly PELVAVIOPelrelin.Authenticator.Client.IUserService _authUserService;
 		private readonly IHttpContextAccessor _httpContextAccessor;
+		private readonly LandeLor.Interfaces.IMessagingService _messagingService;
 		// The external signer acts without a user account.
 		private const int _publicActorUserId = 0;
 		private bool _completingExternalSigning;
@@ -41,7 +42,8 @@ namespace LandeLor.Services
 			LandeLor.Interfaces.IDocumentManagementServices documentManagementServices, LandeLor.Interfaces.IRegistrationService registrationService,
 			LandeLor.Interfaces.IPublicDocumentManagementService publicDocumentManagementService, LandeLor.Workflow.IWorkflowStepTaskService workflowStepTaskService,
 			LandeLor.Interfaces.IWorkflowEmailAlertService workflowEmailAlertService, LandeLor.Interfaces.IWorkflowApiTriggerService workflowApiTriggerService,
-			LandeLor.Interfaces.IPermissionsService permissionsService, PELVAVIOPelrelin.Authenticator.Client.IUserService authUserService, IHttpContextAccessor httpContextAccessor)
+			LandeLor.Interfaces.IPermissionsService permissionsService, PELVAVIOPelrelin.Authenticator.Client.IUserService authUserService, IHttpContextAccessor httpContextAccessor,
+			LandeLor.Interfaces.IMessagingService messagingService)
 		{
 			_dmsDB = dmsDB;
 			_authDirectory = authDirectory;
@@ -55,6 +57,7 @@ namespace LandeLor.Services
 			_permissionsService = permissionsService;
 			_authUserService = authUserService;
 			_httpContextAccessor = httpContextAccessor;
+			_messagingService = messagingService;
 		}
 		/// <summary>
 		/// Copies one file entry into parentId, with a new blob upload, copied extra-field values

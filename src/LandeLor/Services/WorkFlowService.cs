@@ -618,10 +618,10 @@ namespace LandeLor.Services
                     foreach (var positiveApproverId in groupSteps.Select(fs => fs.UserId).Distinct().Where(x => x.HasValue))
                     {
                         // The user Id is appended to a pipe-separated string unless the string
-                        // already contains it. A null value plus user 5 gives "|5", and then user
+                        // already lists it. A null value plus user 5 gives "|5", and then user
                         // 8 gives "|5|8".
                         fileFolder.CurrentPelvavioTeSystemUserAdmins = positiveApproverId.HasValue
-                            ? fileFolder.CurrentPelvavioTeSystemUserAdmins?.Contains(positiveApproverId.Value) == true
+                            ? fileFolder.CurrentPelvavioTeSystemUserAdmins?.Split('|').Contains(positiveApproverId.Value.ToString()) == true
                                 ? fileFolder.CurrentPelvavioTeSystemUserAdmins
                                 : $"{fileFolder.CurrentPelvavioTeSystemUserAdmins}|{positiveApproverId.Value}"
                             : fileFolder.CurrentPelvavioTeSystemUserAdmins;
