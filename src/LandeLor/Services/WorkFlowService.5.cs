@@ -174,9 +174,9 @@ namespace LandeLor.Services
                 return new ReturnStepValidationDTO { Success = false, Message = "Nu există pas activ pentru returnare." };
 
             var templateStep = currentStep.FlowTamplateStep;
-            var templateId = currentStep.FlowTemplateId ?? templateStep.FlowTemplateId
+            var templateId = currentStep.FlowTamplateId ?? templateStep.FlowTamplateId
                 ?? await _dmsDB.DmsFlowTamplateSteps.Where(step => step.Id == targetFlowTemplateStepId)
-                    .Select(step => step.FlowTemplateId).FirstOrDefaultAsync();
+                    .Select(step => step.FlowTamplateId).FirstOrDefaultAsync();
             // Merged steps are validated against their branch source instead of the step itself.
             var source = templateStep.MergeWithPreviousStepId.HasValue || templateStep.MergeWithNextStepId.HasValue
                 ? await ResolveBranchSourceStepAsync(templateStep, templateId)
@@ -189,7 +189,7 @@ namespace LandeLor.Services
             var nodeIds = new HashSet<int> { source.Id };
             if (source.MergeWithNextStepId.HasValue) nodeIds.Add(source.MergeWithNextStepId.Value);
             else if (source.MergeWithPreviousStepId.HasValue) nodeIds.Add(source.MergeWithPreviousStepId.Value);
-            var branchSteps = await _dmsDB.DmsFlowTamplateSteps.Where(step => step.FlowTemplateId == templateId && nodeIds.Contains(step.Id))
+            var branchSteps = await _dmsDB.DmsFlowTamplateSteps.Where(step => step.FlowTamplateId == templateId && nodeIds.Contains(step.Id))
                 .Select(step => new { step.Id, step.Name }).ToListAsync();
             // Returned rows receive a completion date when closed, so they pass this filter and
             // still cut the route.
@@ -226,7 +226,7 @@ namespace LandeLor.Services
         /// </summary>
         private async Task<DmsFlowTamplateStep?> ResolveBranchSourceStepAsync(DmsFlowTamplateStep currentStep, int templateId)
         {
-            var steps = await _dmsDB.DmsFlowTamplateSteps.Where(step => step.FlowTemplateId == templateId)
+            var steps = await _dmsDB.DmsFlowTamplateSteps.Where(step => step.FlowTamplateId == templateId)
                 .Select(step => new { step.Id, step.MergeWithPreviousStepId, step.MergeWithNextStepId }).ToListAsync();
             
             var stepMap = steps.ToDictionary(step => step.Id);
@@ -274,7 +274,7 @@ namespace LandeLor.Services
 
             var users = (await _authDirectory.GetUsersAsync(new DirectoryQuery
                 { IncludeInactive = true, Ids = userIds.Count > 0 ? userIds : null }))
-                .ToDictionary(u => u.Id, u => $"{u.FirstName} {u.LastName}".Trim());
+                .ToDictionary(u => u.Id, u => u.UserName);
 
             // Precedence: a time-limited group that is past due and completed shows
             // "Auto-advanced". Otherwise a completed step shows its assignee's decision only for
@@ -312,7 +312,7 @@ namespace LandeLor.Services
                     ? s.NextStepTemplateNames
                     : (s.NextStepTemplateIds != null && s.NextStepTemplateIds.Contains("|") && s.FlowTamplate != null
                         ? await _dmsDB.DmsFlowTamplateSteps
-                            .Where(fs => fs.FlowTemplateId == s.FlowTamplate.Id)
+                            .Where(fs => fs.FlowTamplateId == s.FlowTamplate.Id)
                             .OrderBy(fs => fs.Id)
                             .Select(fs => fs.Name)
                             .FirstOrDefaultAsync() ?? s.NextStepTemplateNames ?? s.NextStepTemplateIds
@@ -328,8 +328,8 @@ namespace LandeLor.Services
                 {
                     Id = s.Id,
                     FileFolderId = s.FileFolderId,
-                    FlowTemplateId = s.FlowTemplateId,
-                    FlowTemplateStepId = s.FlowTemplateStepId,
+                    FlowTemplateId = s.FlowTamplateId,
+                    FlowTemplateStepId = s.FlowTamplateStepId,
                     StepName = s.FlowTamplateStep?.Name,
                     DepartmentId = s.FlowTamplateStep?.DmsDepartmentId,
                     DepartmentName = s.FlowTamplateStep?.DmsDepartment?.Name,
@@ -341,7 +341,7 @@ namespace LandeLor.Services
                     CompletionDate = s.CompletionDate,
                     Comments = s.Comments,
                     Status = s.Status,
-                    StepKey = s.StepGroupId.HasValue ? $"group:{s.StepGroupId}:{s.UserId}" : s.ManualStepKey,
+                    StepKey = s.StepGroupId.HasValue ? $"group:{s.StepGroupId}:{s.UserId}" : s.ManualStepKey?.ToString(),
                     StepState = s.Status == "DeclinedStep" ? "Bypassed" : await resolveStepState(s, _dmsDB, users),
                     ChosenNextStepTemplateName = chosenName,
                     ManualFeedbacks = manualRows
@@ -371,7 +371,7 @@ namespace LandeLor.Services
                 .ToList();
             var users = (await _authDirectory.GetUsersAsync(new DirectoryQuery
                 { IncludeInactive = true, Ids = userIds.Count > 0 ? userIds : null }))
-                .ToDictionary(u => u.Id, u => $"{u.FirstName} {u.LastName}".Trim());
+                .ToDictionary(u => u.Id, u => u.UserName);
 
             var result = new List<WorkflowStepPreviewDTO>();
             foreach (var s in steps)
@@ -380,8 +380,8 @@ namespace LandeLor.Services
                 {
                     Id = s.Id,
                     FileFolderId = s.FileFolderId,
-                    FlowTemplateId = s.FlowTemplateId,
-                    FlowTemplateStepId = s.FlowTemplateStepId,
+                    FlowTemplateId = s.FlowTamplateId,
+                    FlowTemplateStepId = s.FlowTamplateStepId,
                     StepName = s.FlowTamplateStep?.Name,
                     DepartmentId = s.FlowTamplateStep?.DmsDepartmentId,
                     DepartmentName = s.FlowTamplateStep?.DmsDepartment?.Name,

@@ -103,4 +103,23 @@ internal static class WorkflowAddedFilePolicy
 		(original.ManualStepKey != null || current.ManualStepKey != null
 			? current.ManualStepKey == original.ManualStepKey
 			: current.FlowTamplateStepId == original.FlowTamplateStepId);
+	/// <summary>Ids of the file rows directly under <paramref name="folderId"/>, inside the workflow
+	/// folder, that the user added since entering the step they now hold there; only those may be
+	/// deleted again.</summary>
+	internal static async Task<HashSet<int>> DeletableIdsAsync(IApplicationDbContext db, int folderId, int workflowFolderId, int userId, int unitId)
+	{
+		if (!await IsInsideAsync(db, folderId, workflowFolderId, unitId)) return new HashSet<int>();
+		var step = (await WritableStepsAsync(db, workflowFolderId, userId, unitId)).FirstOrDefault();
+		if (step?.EntryDate == null) return new HashSet<int>();
+		return (await db.DmsFilesFolders.AsNoTracking()
+			.Where(f => f.ParentId == folderId && f.UnitId == unitId && f.DeletedDate == null && f.FileId != null
+				&& f.UserId == userId && f.EntryDate >= step.EntryDate)
+			.Select(f => f.Id).ToListAsync()).ToHashSet();
+	}
+
+	internal static async Task<bool> CanDeleteAsync(IApplicationDbContext db, int workflowFolderId, int fileFolderId, int userId, int unitId)
+	{
+		var parentId = await db.DmsFilesFolders.AsNoTracking().Where(f => f.Id == fileFolderId).Select(f => f.ParentId).FirstOrDefaultAsync();
+		return parentId.HasValue && (await DeletableIdsAsync(db, parentId.Value, workflowFolderId, userId, unitId)).Contains(fileFolderId);
+	}
 }

@@ -1,5 +1,7 @@
 using System.Collections.Generic;
 
+using LandeLor.Services;
+
 namespace LandeLor.Models.DocumentManageement
 {
     public class ReturnStepValidationDTO
@@ -14,6 +16,9 @@ namespace LandeLor.Models.DocumentManageement
         /// </summary>
         public bool ConditionsStillMatch { get; set; } = true;
         public List<ReturnStepBranchValidationDTO> Branches { get; set; } = new();
+        public bool Success { get; set; }
+        public string Message { get; set; }
+        public List<ReturnCandidateStepDTO> ExecutedSteps { get; set; } = new();
     }
 
     public class ReturnStepBranchValidationDTO
