@@ -373,7 +373,7 @@ public partial class WorkFlowService : IWorkFlowService
     }
 
     /// <summary>Copies the graph of a flow template version inside the caller's
-    /// transaction and returns the number of copied rows.</summary>
+    /// transaction and returns the id of the template the flow runs on.</summary>
     private async Task<int> FreezeTemplateGraphAsync(int templateId)
     {
         // created counts copied rows. A frozen step copy increments it twice: from 0,
@@ -420,7 +420,7 @@ public partial class WorkFlowService : IWorkFlowService
                 if (blob == null)
                     throw new ValidationException($"Regulă containerstp #{rule.Id} ({(rule.DefinitionScope == "FlowTemplateSubstep" ? "la pas" : "la nivel de șablon")}) nu are programul kernel în baza de date; publicarea versiunii este blocată.");
                 _dmsDB.DmsRuleKernelPrograms.Add(new DmsRuleKernelProgram { RuleId = copy.Id, EntityKind = blob.EntityKind, ProgramFormatVersion = blob.ProgramFormatVersion, StructuralFormatVersion = blob.StructuralFormatVersion, ProgramCanonicalHash = blob.ProgramCanonicalHash, SchemaCompatibilityHash = blob.SchemaCompatibilityHash, DagBytes = blob.DagBytes, ProgramBytes = blob.ProgramBytes, KernelVersion = blob.KernelVersion, CompiledAtUtc = blob.CompiledAtUtc, CompilerIdentity = blob.CompilerIdentity, EntityId = copy.Id, EntityKind2 = entityKind, EntityId2 = entityId });
-                foreach (var value in await _dmsDB.DmsRuleFieldValues.Where(v => v.RuleDefinitionId == rule.Id).AsNoTracking().ToListAsync()) _dmsDB.DmsRuleFieldValues.Add(new DmsRuleFieldValue { RuleDefinitionId = copy.Id, FlowStepTamplateId = sourceStep.Id, RuleFieldId = value.RuleFieldId, RuleValuesDescription = value.RuleValuesDescription, RuleValuesDescriptionOrder = value.RuleValuesDescriptionOrder, RuleValuesDescriptionVisible = value.RuleValuesDescriptionVisible, RuleValuesFormat = value.RuleValuesFormat, RuleValuesOrder = value.RuleValuesOrder, RuleValuesVisible = value.RuleValuesVisible, RuleValues = value.RuleValues });
+                foreach (var value in await _dmsDB.DmsRuleFieldValues.Where(v => v.RuleDefinitionId == rule.Id).AsNoTracking().ToListAsync()) _dmsDB.DmsRuleFieldValues.Add(new DmsRuleFieldValue { RuleDefinitionId = copy.Id, FlowStepTamplateId = targetStep.Id, RuleFieldId = value.RuleFieldId, RuleValuesDescription = value.RuleValuesDescription, RuleValuesDescriptionOrder = value.RuleValuesDescriptionOrder, RuleValuesDescriptionVisible = value.RuleValuesDescriptionVisible, RuleValuesFormat = value.RuleValuesFormat, RuleValuesOrder = value.RuleValuesOrder, RuleValuesVisible = value.RuleValuesVisible, RuleValues = value.RuleValues });
                 created++;
             }
         }
@@ -450,7 +450,7 @@ public partial class WorkFlowService : IWorkFlowService
                 // Panel steps carry no step configuration or container rules.
                 if (step.StepType != "panelstp")
                 {
-                    await CopyStepConfigurationAsync(step.StepId, copy.StepId);
+                    await CopyStepConfigurationAsync(step.Id, copy.Id);
                     if (step.StepType == "containerstp")
                         await CopyContainerRules(step, copy);
                 }
@@ -606,11 +606,12 @@ public partial class WorkFlowService : IWorkFlowService
                 value.RuleValuesStructure = ComputeStructure(remappedRaw);
                 await _dmsDB.Instance.SaveChangesAsync();
             }
-            return created;
+            return destination.Id;
         }
-        // The destination is the template of the newest entity body of templateId. It is null when
-        // there is no body.
-        return await CopyGraph(await _dmsDB.DmsFlowTamplates.SingleAsync(t => t.Id == templateId), await _dmsDB.DmsFlowTamplates.Where(t => t.Id == templateId).Select(t => t.DmsFlowTemplateEntityBodies.OrderByDescending(b => b.CreatedAt).Select(b => (DmsFlowTamplate?)b.FlowTamplate).FirstOrDefault()).SingleAsync());
+        // The destination is the template of the newest entity body of templateId. Without a body
+        // the flow runs on the template itself.
+        var frozen = await _dmsDB.DmsFlowTamplates.Where(t => t.Id == templateId).Select(t => t.DmsFlowTemplateEntityBodies.OrderByDescending(b => b.CreatedAt).Select(b => (DmsFlowTamplate?)b.FlowTamplate).FirstOrDefault()).SingleAsync();
+        return frozen == null ? templateId : await CopyGraph(await _dmsDB.DmsFlowTamplates.SingleAsync(t => t.Id == templateId), frozen);
     }
 
     /// <summary>Lists the versions of a template, one row per version number, newest first.</summary>
