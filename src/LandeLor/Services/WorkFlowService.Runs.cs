@@ -162,6 +162,19 @@ namespace LandeLor.Services
             }
             await _messagingService.SendEmail(msg);
         }
+
+        // The user may open the file when it is theirs, its permissions let them preview it, or
+        // they hold a step of its flow.
+        private async Task<bool> userCanAccessFileAsync(int fileFolderId, int userId)
+        {
+            var effective = await _permissionsService.GetEffectivePermissions(fileFolderId, userId);
+            if (effective != null && (effective.IsOwner || effective.CanPreview == true)) return true;
+            var parentId = await _dmsDB.DmsFilesFolders.Where(f => f.Id == fileFolderId).Select(f => f.ParentId).FirstOrDefaultAsync();
+            var ids = await GetChainFolderIdsAsync(parentId ?? fileFolderId);
+            ids.Add(parentId ?? fileFolderId);
+            return await _dmsDB.DmsFilesSteps.AnyAsync(s => ids.Contains(s.FileFolderId)
+                && (s.UserId == userId || (s.StepGroupId != null && _dmsDB.DmsStepGroupAssignees.Any(a => a.StepGroupId == s.StepGroupId && a.UserId == userId))));
+        }
     }
 
     // Saves one row of a flow: a new row is added, a detached one attached as changed.

@@ -284,12 +284,12 @@ namespace LandeLor.Services
         public List<string> AssigneeNames { get; set; }
         public List<int> Assignees { get; set; }
         public bool BlockActions { get; set; }
-        public bool BlockDigitalSignature { get; set; }
+        public bool? BlockDigitalSignature { get; set; }
         public string CategoryExtendedDocumentFormJson { get; set; }
         public int? CategoryId { get; set; }
         public string CategoryName { get; set; }
         public string Comments { get; set; }
-        public int? ConfidentialityLevel { get; set; }
+        public string ConfidentialityLevel { get; set; }
         public string CreatedByUserName { get; set; }
         public int? CurrentTemplateVersionNumber { get; set; }
         public DateTime? Date { get; set; }
