@@ -102,6 +102,20 @@ namespace SyviTecDB.Models.ContextGeneral
 
         public int? FlowTemplateRuleSnapshotId { get; set; }
 
+        // Individual (manual) step options.
+        public bool? BypassPermissionValidation { get; set; }
+        public string? AdvancePolicy { get; set; }
+        public bool? AllowOthersToAdd { get; set; }
+        public bool? NeedHelp { get; set; }
+        public string? OtherFeedback { get; set; }
+        public string? Commentt3 { get; set; }
+        public DateTime? EndDate { get; set; }
+        public int? MaxNumberOfJobs { get; set; }
+        public int? IntervalValueHours { get; set; }
+
+        [System.ComponentModel.DataAnnotations.Schema.ForeignKey(nameof(FlowTemplateRuleSnapshotId))]
+        public virtual DmsFlowTemplateRuleSnapshot? OwnedRuleSnapshot { get; set; }
+
         public virtual DmsFilesFolder FileFolder { get; set; } = null!;
 
         public virtual DmsFlowTamplate? FlowTamplate { get; set; }
@@ -611,6 +625,18 @@ namespace SyviTecDB.Models.ContextGeneral
         public bool? IsActive { get; set; }
     }
 
+    /// <summary>A user of a distributed (parallel) manual step group and the user's decision.</summary>
+    public partial class DmsDistributedWorkflowAssignee
+    {
+        public int Id { get; set; }
+        public int DistributedWorkflowId { get; set; }
+        public int UserId { get; set; }
+        public bool? IsInitialized { get; set; }
+        public string? Decision { get; set; }
+        public DateTime? DecisionDate { get; set; }
+        public string? Comments { get; set; }
+    }
+
     /// <summary>A calendar year row of the registry.</summary>
     public partial class DmsYear
     {
@@ -652,6 +678,7 @@ namespace SyviTecDB.Models
         DbSet<DmsExternalSigningListUser> DmsExternalSigningListUsers { get; set; }
         DbSet<DmsOccasionalApproversByStep> DmsOccasionalApproversByStep { get; set; }
         DbSet<DmsYear> DmsYears { get; set; }
+        DbSet<DmsDistributedWorkflowAssignee> DmsDistributedWorkflowAssignees { get; set; }
         DbSet<DmsExternalSigningUser> DmsExternalSigningUsers { get; set; }
         DbSet<DmsPublicWorkflowAction> DmsPublicWorkflowActions { get; set; }
         DbSet<DmsFowSignFlow> DmsFowSignFlows { get; set; }
@@ -678,6 +705,7 @@ namespace SyviTecDB.Models
         public DbSet<DmsExternalSigningListUser> DmsExternalSigningListUsers { get; set; }
         public DbSet<DmsOccasionalApproversByStep> DmsOccasionalApproversByStep { get; set; }
         public DbSet<DmsYear> DmsYears { get; set; }
+        public DbSet<DmsDistributedWorkflowAssignee> DmsDistributedWorkflowAssignees { get; set; }
         public DbSet<DmsExternalSigningUser> DmsExternalSigningUsers { get; set; }
         public DbSet<DmsPublicWorkflowAction> DmsPublicWorkflowActions { get; set; }
         public DbSet<DmsFowSignFlow> DmsFowSignFlows { get; set; }

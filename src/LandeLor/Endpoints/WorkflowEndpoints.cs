@@ -1,11 +1,15 @@
 namespace LandeLor.Endpoints
 {
-    public static class WorkflowEndpoints
+    public static partial class WorkflowEndpoints
     {
         /// <summary>Workflow engine: routes under /api/...</summary>
         public static IEndpointRouteBuilder MapWorkflowEndpoints(this IEndpointRouteBuilder app)
         {
+            MapTemplates(app);
             return app;
         }
+
+        /// <summary>The template routes (WorkflowEndpoints.Templates.cs, joined with WorkFlowService).</summary>
+        static partial void MapTemplates(IEndpointRouteBuilder app);
     }
 }

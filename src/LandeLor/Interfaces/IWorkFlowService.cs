@@ -8,7 +8,6 @@ using IxroNex.Models.DocumentManageement;
 using LandeLor.DTOs;
 using IxroNex.Models.Plugin;
 using SyviTecDB.Models.ContextGeneral;
-using SyviTecDB.Models.ContextVerManagement;
 
 namespace LandeLor.Interfaces
 {

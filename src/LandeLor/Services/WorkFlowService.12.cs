@@ -3,6 +3,7 @@ using System.ComponentModel.DataAnnotations;
 using LandeLor.Interfaces;
 using SyviTecDB.Models;
 using SyviTecDB.Models.ContextGeneral;
+using LandeLor.Utilities;
 using DevExtreme.AspNet.Data;
 using DocumentFormat.OpenXml.Office2010.Excel;
 using DocumentFormat.OpenXml;
@@ -325,7 +326,7 @@ public partial class WorkFlowService : IWorkFlowService
                 CapturedAt = snapshotSource.CapturedAt,
                 FieldsRaw = snapshotSource.FieldsRaw,
                 IsOwned = true,
-                StepId = doc.SubstepId,
+                StepId = doc.FlowTamplateStepId,
                 FlowTamplateId = doc.FlowTamplateId!.Value
             };
             _dmsDB.DmsFlowTemplateRuleSnapshots.Add(snapshot);

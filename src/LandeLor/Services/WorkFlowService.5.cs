@@ -224,7 +224,7 @@ namespace LandeLor.Services
         /// Walks previous-merge links back to the first node that has a next link and returns that
         /// next step. A node with neither link, or a cycle detected through visited, yields null.
         /// </summary>
-        private async Task<DmsFlowTamplateStep?> ResolveBranchSourceStepAsync(DmsFlowTamplateStep currentStep, int templateId)
+        private async Task<DmsFlowTamplateStep?> ResolveBranchSourceStepAsync(DmsFlowTamplateStep currentStep, int? templateId)
         {
             var steps = await _dmsDB.DmsFlowTamplateSteps.Where(step => step.FlowTamplateId == templateId)
                 .Select(step => new { step.Id, step.MergeWithPreviousStepId, step.MergeWithNextStepId }).ToListAsync();
@@ -520,13 +520,13 @@ namespace LandeLor.Services
             // Previous contributions are manual-keyed steps, minus those closed as Canceled or
             // DeclinedStep.
             var previousContributions = await _dmsDB.DmsFilesSteps
-                .Where(s => s.FileFolderId == fileFolderId && !string.IsNullOrEmpty(s.ManualStepKey)
+                .Where(s => s.FileFolderId == fileFolderId && s.ManualStepKey != null
                     && !(s.CompletionDate != null && (s.Status == "Canceled" || s.Status == "DeclinedStep")))
                 .ToListAsync();
             // The publish handoff row is kept out of the choice of start date. It is used only
             // when it is the sole previous contribution.
             var previousContributionsBeforeSubmission = previousContributions
-                .Where(s => s.ManualStepKey != $"handoff:{fileFolderId}:publish")
+                .Where(s => s.ManualStepKey != WorkflowSubmissionLink.HandoffKey(fileFolderId))
                 .ToList();
             // New steps reuse the entry date of an existing contribution so they line up with the
             // earlier round. With no usable row, the current Bucharest time set above is kept.
@@ -715,20 +715,20 @@ namespace LandeLor.Services
                 // argument and skip the superseded check.
                 var isDistributedReplica = !published && assignee.DistributedStepGroupId != null && assignee.Required;
                 var isLeadChainStep = !published && assignee.ChildDistributedStepName != null && chainIds.Contains(assigneeUserId);
-                var request = new FlowStep
+                var request = new DmsFilesStep
                 {
                     FlowTamplateStepId = null,
                     FileFolderId = fileFolderId,
-                    FlowTemplateId = null,
+                    FlowTamplateId = null,
                     UserId = assigneeUserId,
                     DmsDepartmentId = departmentId ?? assignee.DepartmentId,
-                    DepartmentLevelId = personId ?? assignee.LevelId,
+                    DepartmentLevelId = personId ?? assignee.PersonId,
                     BypassPermissionValidation = assignee.BypassPermissionValidation.GetValueOrDefault(),
                     EntryDate = startedAt,
                     Status = "In Progress",
                     Tags = tagList.Count > 0 ? string.Join(", ", tagList) : null,
                     Comments = comments,
-                    PersonId = (isDistributedReplica || isLeadChainStep) ? personId ?? assignee.LevelId : assignee.LevelId.GetValueOrDefault(),
+                    PersonId = (isDistributedReplica || isLeadChainStep) ? personId ?? assignee.PersonId : assignee.PersonId.GetValueOrDefault(),
                     AdvancePolicy = normalizedPolicy,
                     RequireComment = assignee.RequireComment || publicManualResponse,
                     AllowOthersToAdd = !published &&
@@ -798,8 +798,8 @@ namespace LandeLor.Services
                 }
             }
 
-            // The chosen user gets a separate manual-action assignment. The tick-based key
-            // separates it from keys built in other calls.
+            // The chosen user gets a separate manual-action assignment. A new key separates it
+            // from keys built in other calls.
             if (chosenChildGroupId is int observedChildGroupId)
             {
                 await CreateAssignmentTaskAndNotifyAsync(steps, new DmsFilesStep
@@ -812,7 +812,7 @@ namespace LandeLor.Services
                     EntryDate = startedAt,
                     Status = "In Progress",
                     RequireComment = publicManualResponse,
-                    ManualStepKey = $"manual-action:{fileFolderId}:{DateTime.UtcNow.Ticks}"
+                    ManualStepKey = Guid.NewGuid()
                 }, fileFolderId, chosenChildGroupId.Value, null, observedGroupIds);
             }
             // Required observed assignees other than the chosen one are advanced and declined.
@@ -869,7 +869,7 @@ namespace LandeLor.Services
                         EntryDate = startedAt,
                         Status = "In Progress",
                         RequireComment = publicManualResponse,
-                        ManualStepKey = $"manual-action:{fileFolderId}:{DateTime.UtcNow.Ticks}"
+                        ManualStepKey = Guid.NewGuid()
                     }, parentFileFolderId, refreshedUserId, null, [distributedGroupId]);
                 }
             }

@@ -155,11 +155,11 @@ namespace LandeLor.Services
         public bool WasPersonManuallySelected { get; set; }
         public string ReturnPolicy { get; set; }
     }
-    public class IndividualAssigneeDTO
+    public record IndividualAssigneeDTO
     {
         public bool AllowOthersToAdd { get; set; }
         public string ApprovalType { get; set; }
-        public bool BypassPermissionValidation { get; set; }
+        public bool? BypassPermissionValidation { get; set; }
         public string ChildDistributedStepName { get; set; }
         public int? DepartmentId { get; set; }
         public int? DistributedStepGroupId { get; set; }
@@ -169,7 +169,7 @@ namespace LandeLor.Services
         public int? PersonId { get; set; }
         public bool RequireComment { get; set; }
         public bool Required { get; set; }
-        public int? UserId { get; set; }
+        public int UserId { get; set; }
     }
     public class MetadataPermissionDTO
     {

@@ -3,12 +3,16 @@ using Microsoft.Extensions.DependencyInjection;
 
 namespace LandeLor.Configurations.DependencyInjection
 {
-    public static class DI_Workflow
+    public static partial class DI_Workflow
     {
         /// <summary>Workflow engine: the services of the area.</summary>
         public static IServiceCollection AddWorkflowModule(this IServiceCollection services, IConfiguration configuration)
         {
+            AddWorkFlowServices(services);
             return services;
         }
+
+        /// <summary>WorkFlowService (DI_Workflow.Service.cs, joined with it).</summary>
+        static partial void AddWorkFlowServices(IServiceCollection services);
     }
 }
