@@ -119,6 +119,7 @@ namespace SyviTecDB.Models.ContextGeneral
 
         [ForeignKey(nameof(FlowTamplateId))]
         [InverseProperty(nameof(ContextGeneral.DmsFlowTamplate.DmsFlowTamplateSteps))]
+        [System.Text.Json.Serialization.JsonIgnore]
         public DmsFlowTamplate? FlowTamplate { get; set; }
 
         [ForeignKey(nameof(ParentFlowTamplateStepId))]

@@ -677,7 +677,8 @@ public partial class WorkFlowService : IWorkFlowService
         // Preservation runs under the unit lock, before the current version's associations are
         // deleted below.
         await PreserveLegacyDocumentsAsync(archived.Id, unitId);
-        await ArchiveCurrentTemplateAsync(oldCurrent);
+        // The current version is archived as it stands; the restored version takes its place.
+        oldCurrent.VersionRootId ??= oldCurrent.Id; oldCurrent.IsArchived = true; oldCurrent.ArchivedAt = DateTime.Now;
         // Activations of other versions that are still effective in the unit are reconciled.
         var supersedingActivationIds = await _dmsDB.DmsWorkflowTemplateActivations.Where(a => a.WholeEffectiveUnitId == unitId && a.FlowTamplateId != archived.Id && a.EffectiveThrough == null).OrderBy(a => a.Id).Select(a => a.Id).ToListAsync();
         var addedTax = LandeLor.Utilities.WorkflowTaxPointReconciliation.Reconcile(supersedingActivationIds);
@@ -698,9 +699,10 @@ public partial class WorkFlowService : IWorkFlowService
         }
         var currentFolders = await _dmsDB.FileFolders.Where(f => f.FlowTamplateId == oldCurrent.Id && f.Status != "Deleted").ToListAsync();
         var currentIds = currentFolders.Select(f => f.Id).ToHashSet();
+        // The root is the first of the version's top-level steps.
         var newRoot = await _dmsDB.DmsFlowTamplateSteps.Include(s => s.DmsFlowTamplateSteps)
-            .SingleAsync(s => s.FlowTamplateId == archived.Id && s.ParentFlowTamplateStepId == null);
-        newRoot.FileFolderId = oldCurrent.RootFolderId ?? currentIds.FirstOrDefault();
+            .Where(s => s.FlowTamplateId == archived.Id && s.ParentFlowTamplateStepId == null).OrderBy(s => s.OrderIndex).FirstAsync();
+        newRoot.FileFolderId = oldCurrent.RootFolderId ?? currentIds.Cast<int?>().FirstOrDefault();
         if (newRoot.FileFolderId == null)
         {
             var folder = new FileFolder { Status = "In Progress", CreatedAt = DateTime.Now }; _dmsDB.FileFolders.Add(folder); newRoot.FileFolder = folder;
@@ -789,7 +791,7 @@ public partial class WorkFlowService : IWorkFlowService
         }
         else {
             // Without a donor, the new activation starts at the root step of the restored version.
-            var startStep = await _dmsDB.DmsFlowTamplateSteps.SingleAsync(s => s.FlowTamplateId == archived.Id && s.ParentFlowTamplateStepId == null);
+            var startStep = newRoot;
             _dmsDB.DmsFlowTemplateStepActivations.Add(new DmsFlowTemplateStepActivation { WorkflowActivationId = activation.Id, FlowTamplateStepId = startStep.Id, Order = 1, FileSessionKey = Guid.NewGuid(), VersionCreatedAt = startStep.VersionCreatedAt, VersionCreatedByUserId = startStep.VersionCreatedByUserId });
         }
         await _dmsDB.Instance.SaveChangesAsync();

@@ -1,0 +1,171 @@
+using System.Net;
+using System.Net.Http.Json;
+using System.Text.Json.Nodes;
+using Microsoft.Extensions.DependencyInjection;
+using SyviTecDB.Models;
+using SyviTecDB.Models.ContextGeneral;
+
+namespace LandeLor.Tests;
+
+[Collection(nameof(AppCollection))]
+public class WorkflowTests(AppFixture app)
+{
+    private async Task<T> AddAsync<T>(T row) where T : class
+    {
+        using var scope = app.Factory.Services.CreateScope();
+        var db = scope.ServiceProvider.GetRequiredService<ApplicationDbContext>();
+        db.Add(row);
+        await db.SaveChangesAsync();
+        return row;
+    }
+
+    private Task<DmsCategory> CategoryAsync(int unitId = 1, string name = "Cereri") => AddAsync(new DmsCategory { UnitId = unitId, Name = name });
+
+    // Two main steps: the first assigned to a person, with a default branch of one step that resumes at the second.
+    private static object Template(string name, int categoryId, int personId = 7) => new
+    {
+        name,
+        categoryIds = new[] { categoryId },
+        steps = new object[]
+        {
+            new { clientKey = "s1", name = "Verificare", stepType = "System", orderIndex = 1, isMainPath = true,
+                  assignees = new[] { new { personId } },
+                  transitions = new[] { new { name = "corectare", isDefault = true, isActive = true, priority = 1,
+                      branchSteps = new[] { new { clientKey = "b1", name = "Corectare", stepType = "System", orderIndex = 1 } } } } },
+            new { clientKey = "s2", name = "Aprobare", stepType = "System", orderIndex = 2, isMainPath = true },
+        }
+    };
+
+    private static async Task<JsonNode> JsonAsync(HttpResponseMessage response)
+    {
+        Assert.True(response.IsSuccessStatusCode, await response.Content.ReadAsStringAsync());
+        return JsonNode.Parse(await response.Content.ReadAsStringAsync())!;
+    }
+
+    private static async Task<int> CreateAsync(HttpClient client, object body) =>
+        (int)await JsonAsync(await client.PostAsJsonAsync("/api/workflow/templates", body));
+
+    [Fact]
+    public async Task A_created_template_is_read_with_its_steps_and_listed_in_the_unit()
+    {
+        var client = await app.SignInAsync();
+        var category = await CategoryAsync();
+        var id = await CreateAsync(client, Template("Cerere concediu", category.Id));
+
+        var template = await JsonAsync(await client.GetAsync($"/api/workflow/templates/{id}"));
+        Assert.Equal("Cerere concediu", (string)template["name"]!);
+        // The editor reads the main steps in order; a branch step is read through its transition.
+        var steps = template["steps"]!.AsArray();
+        Assert.Equal(new[] { 1, 2 }, steps.Select(s => (int)s!["orderIndex"]!));
+        Assert.Equal(7, (int)steps[0]!["assignees"]![0]!["personId"]!);
+        Assert.Equal("Corectare", (string)steps[0]!["transitions"]![0]!["targetFlowTemplateStep"]!["name"]!);
+
+        Assert.Contains((await JsonAsync(await client.GetAsync($"/api/workflow/templates?categoryId={category.Id}"))).AsArray(), t => (int)t!["id"]! == id);
+        Assert.Contains((await JsonAsync(await client.GetAsync("/api/workflow/templates/dx?skip=0&take=50")))["data"]!.AsArray(), t => (int)t!["id"]! == id);
+        Assert.Contains((await JsonAsync(await client.GetAsync("/api/workflow/templates/byunit"))).AsArray(), t => (int)t!["value"]! == id);
+    }
+
+    [Fact]
+    public async Task A_template_needs_a_category_of_the_callers_unit()
+    {
+        var client = await app.SignInAsync();
+        var other = await CategoryAsync(unitId: 2);
+        Assert.Equal(HttpStatusCode.BadRequest, (await client.PostAsJsonAsync("/api/workflow/templates", Template("Străin", other.Id))).StatusCode);
+        Assert.Equal(HttpStatusCode.BadRequest, (await client.PostAsJsonAsync("/api/workflow/templates", Template("Fără categorie", 0))).StatusCode);
+    }
+
+    [Fact]
+    public async Task Saving_keeps_the_old_version_which_can_be_restored()
+    {
+        var client = await app.SignInAsync();
+        var category = await CategoryAsync();
+        var id = await CreateAsync(client, Template("Contract", category.Id));
+        Assert.True((bool)await JsonAsync(await client.PutAsJsonAsync($"/api/workflow/templates/{id}", Template("Contract v2", category.Id, personId: 8))));
+
+        var versions = (await JsonAsync(await client.GetAsync($"/api/workflow/templates/{id}/versions"))).AsArray();
+        Assert.Equal(2, versions.Count);
+        var old = versions.Single(v => !(bool)v!["isCurrent"]!);
+        Assert.Equal(7, (int)(await JsonAsync(await client.GetAsync($"/api/workflow/templates/{(int)old!["id"]!}")))["steps"]![0]!["assignees"]![0]!["personId"]!);
+
+        var restore = $"/api/workflow/templates/{id}/versions/{(int)old["id"]!}/restore?expectedVersionNumber=";
+        Assert.False((await client.PostAsync(restore + ((int)old["versionNumber"]! + 5), null)).IsSuccessStatusCode);
+        await JsonAsync(await client.PostAsync(restore + (int)old["versionNumber"]!, null));
+        var current = (await JsonAsync(await client.GetAsync($"/api/workflow/templates/{id}/versions"))).AsArray().Where(v => (bool)v!["isCurrent"]!).ToList();
+        Assert.Equal("Contract", (string)Assert.Single(current)!["name"]!);
+    }
+
+    [Fact]
+    public async Task A_template_is_deleted_when_no_flow_uses_it()
+    {
+        var client = await app.SignInAsync();
+        var category = await CategoryAsync();
+        var id = await CreateAsync(client, Template("De șters", category.Id));
+        Assert.False((bool)await JsonAsync(await client.GetAsync($"/api/workflow/templates/{id}/inuse")));
+        Assert.True((bool)await JsonAsync(await client.DeleteAsync($"/api/workflow/templates/{id}")));
+        Assert.DoesNotContain((await JsonAsync(await client.GetAsync($"/api/workflow/templates?categoryId={category.Id}"))).AsArray(), t => (int)t!["id"]! == id);
+    }
+
+    [Fact]
+    public async Task A_template_is_cloned_to_another_unit_and_duplicated_as_an_archived_copy()
+    {
+        var client = await app.SignInAsync();
+        var id = await CreateAsync(client, Template("Circulară", (await CategoryAsync(name: "Circulare")).Id));
+        // The copy goes into the target unit's category of the same name, which must exist.
+        Assert.False((await client.PostAsync($"/api/workflow/templates/{id}/clone?targetUnitId=2", null)).IsSuccessStatusCode);
+        await CategoryAsync(unitId: 2, name: "Circulare");
+
+        var clone = (int)await JsonAsync(await client.PostAsync($"/api/workflow/templates/{id}/clone?targetUnitId=2", null));
+        Assert.NotEqual(id, clone);
+        using (var scope = app.Factory.Services.CreateScope())
+        {
+            var db = scope.ServiceProvider.GetRequiredService<ApplicationDbContext>();
+            var copy = db.DmsFlowTamplates.Single(t => t.Id == clone);
+            Assert.Equal((2, "Circulară"), (db.DmsCategories.Single(c => c.Id == copy.CategoryId).UnitId, copy.Name));
+            Assert.Equal(3, db.DmsFlowTamplateSteps.Count(s => s.FlowTamplateId == clone));
+        }
+
+        var duplicate = (int)await JsonAsync(await client.PostAsync($"/api/workflow/templates/{id}/duplicate", null));
+        var read = await JsonAsync(await client.GetAsync($"/api/workflow/templates/{duplicate}"));
+        Assert.True((bool)read["isArchived"]!);
+        Assert.Equal(2, read["steps"]!.AsArray().Count);
+    }
+
+    [Fact]
+    public async Task Step_permissions_and_template_fields_are_kept_per_step()
+    {
+        var client = await app.SignInAsync();
+        var category = await CategoryAsync();
+        var field = await AddAsync(new DmsExtraField { UnitId = 1, CategoryId = category.Id, Name = "Suma" });
+        var id = await CreateAsync(client, Template("Plată", category.Id));
+        var step = (int)(await JsonAsync(await client.GetAsync($"/api/workflow/templates/{id}")))["steps"]![0]!["id"]!;
+
+        var permission = (int)(await JsonAsync(await client.PostAsJsonAsync("/api/workflow/documentpermissions", new { flowTemplateStepId = step, categoryId = category.Id, canView = true, canAdd = true })))["id"]!;
+        Assert.Single((await JsonAsync(await client.GetAsync($"/api/workflow/steps/{step}/documentpermissions"))).AsArray());
+        Assert.True((bool)await JsonAsync(await client.DeleteAsync($"/api/workflow/documentpermissions/{permission}")));
+        Assert.Empty((await JsonAsync(await client.GetAsync($"/api/workflow/steps/{step}/documentpermissions"))).AsArray());
+
+        Assert.Empty((await JsonAsync(await client.GetAsync($"/api/workflow/templates/{id}/extrafields?stepId={step}"))).AsArray());
+        Assert.True((bool)await JsonAsync(await client.PostAsJsonAsync("/api/workflow/metadatapermissions", new { flowTemplateStepId = step, extraFieldId = field.Id, canView = true })));
+        var metadata = Assert.Single((await JsonAsync(await client.GetAsync($"/api/workflow/steps/{step}/metadatapermissions"))).AsArray());
+        Assert.Equal("Suma", (string)Assert.Single((await JsonAsync(await client.GetAsync($"/api/workflow/templates/{id}/extrafields?stepId={step}"))).AsArray())!["name"]!);
+
+        // Templates that may follow a flow: those of the category that continue with no other template.
+        var next = await CreateAsync(client, Template("Urmează", category.Id));
+        var available = (await JsonAsync(await client.GetAsync($"/api/workflow/templates/0/next?categoryId={category.Id}"))).AsArray();
+        Assert.Equal(new[] { id, next }.Order(), available.Select(t => (int)t!["id"]!).Order());
+    }
+
+    [Fact]
+    public async Task Action_types_are_saved_renamed_and_deleted_per_unit()
+    {
+        var client = await app.SignInAsync();
+        var saved = await JsonAsync(await client.PostAsync("/api/workflow/actiontypes?name=Avizare", null));
+        var id = (int)saved["id"]!;
+        await JsonAsync(await client.PostAsync($"/api/workflow/actiontypes?id={id}&name=Aprobare", null));
+        Assert.Contains((await JsonAsync(await client.GetAsync("/api/workflow/actiontypes"))).AsArray(), a => (string)a!["name"]! == "Aprobare");
+        Assert.Equal(HttpStatusCode.BadRequest, (await client.PostAsync("/api/workflow/actiontypes?name=%20", null)).StatusCode);
+        Assert.True((bool)await JsonAsync(await client.DeleteAsync($"/api/workflow/actiontypes/{id}")));
+        Assert.DoesNotContain((await JsonAsync(await client.GetAsync("/api/workflow/actiontypes"))).AsArray(), a => (int)a!["id"]! == id);
+        Assert.Equal(HttpStatusCode.NotFound, (await client.PostAsync($"/api/workflow/actiontypes?id={id}&name=X", null)).StatusCode);
+    }
+}
