@@ -19,6 +19,13 @@ namespace LandeLor.Services
   /// Invariant culture and "0.####" give a dot separator and no trailing zeros, e.g. 12.5000
   /// becomes "12.5".
   /// </summary>
+  /// <summary>The ids of the summed fields: a JSON array, or an object with "sourceIds".</summary>
+  public static int[] SourceIds(string configuration)
+  {
+   if (string.IsNullOrWhiteSpace(configuration)) return [];
+   using var doc = JsonDocument.Parse(configuration); var ids = doc.RootElement.ValueKind == JsonValueKind.Object && doc.RootElement.TryGetProperty("sourceIds", out var p) ? p : doc.RootElement;
+   return ids.ValueKind == JsonValueKind.Array ? ids.EnumerateArray().Select(x => x.GetInt32()).ToArray() : [];
+  }
   public static string Format(decimal value) => value.ToString("0.####", CultureInfo.InvariantCulture);
   public static async Task ValidateSourcesAsync(IApplicationDbContext db, int unitId, int? categoryId, int fieldId, string configuration)
   {

@@ -53,7 +53,7 @@ foreach (var t in texts.Skip(1)) t.Text="";
 static string NormalizeName(string name) => Regex.Replace(name.Replace("*","").Trim(), @"\s+", " ");
 
 
-static Table CreateTable( List<Column> columns, JsonElement rows)
+static Table CreateTable( List<ExtendedMetadata.Column> columns, JsonElement rows)
 {
 var table=new Table(new TableProperties(new TableWidth{Width="5000",Type=TableWidthUnitValues.Pct},new TableBorders(new TopBorder{Val=BorderValues.Single,Size=4},new LeftBorder{Val=BorderValues.Single,Size=4},new BottomBorder{Val=BorderValues.Single,Size=4},new RightBorder{Val=BorderValues.Single,Size=4},new InsideHorizontalBorder{Val=BorderValues.Single,Size=4},new InsideVerticalBorder{Val=BorderValues.Single,Size=4})),new TableGrid(columns.Select(_ => new GridColumn()).ToArray()));
 var header=new TableRow(new TableRowProperties(new TableHeader()));header.Append(columns.Select(c=>Cell(c.Name,true)));table.Append(header);

@@ -1,3 +1,5 @@
+using LandeLor.Interfaces;
+using LandeLor.Services;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 
@@ -8,6 +10,8 @@ namespace LandeLor.Configurations.DependencyInjection
         /// <summary>Categories and metadata: the services of the area.</summary>
         public static IServiceCollection AddCategoriesModule(this IServiceCollection services, IConfiguration configuration)
         {
+            services.AddSingleton<EnvironmentUnitStorageSettingsProvider>();
+            services.AddSingleton<IUnitStorageSettingsProvider>(sp => sp.GetRequiredService<EnvironmentUnitStorageSettingsProvider>());
             return services;
         }
     }
