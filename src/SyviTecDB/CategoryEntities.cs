@@ -750,6 +750,17 @@ namespace SyviTecDB.Models.ContextGeneral
         public string? Description { get; set; }
         public string? Value1 { get; set; }
     }
+
+    /// <summary>A document type required (XetId) alongside a document type.</summary>
+    public partial class DmsDocumentTypeXed
+    {
+        public int Id { get; set; }
+        public int? DocumentTypeId { get; set; }
+        public int XetId { get; set; }
+        public bool? Archived { get; set; }
+
+        public virtual DmsDocumentType? DocumentType { get; set; }
+    }
 }
 
 namespace SyviTecDB.Models
@@ -789,6 +800,7 @@ namespace SyviTecDB.Models
         DbSet<DmsCustomer> DmsCustomers { get; set; }
         DbSet<GeneralSetting> GeneralSettings { get; set; }
         DbSet<TblSetup> TblSetups { get; set; }
+        DbSet<DmsDocumentTypeXed> DmsDocumentTypeXeds { get; set; }
     }
 
     public partial class ApplicationDbContext
@@ -826,6 +838,7 @@ namespace SyviTecDB.Models
         public DbSet<DmsCustomer> DmsCustomers { get; set; }
         public DbSet<GeneralSetting> GeneralSettings { get; set; }
         public DbSet<TblSetup> TblSetups { get; set; }
+        public DbSet<DmsDocumentTypeXed> DmsDocumentTypeXeds { get; set; }
 
         partial void ConfigureCategories(ModelBuilder modelBuilder)
         {

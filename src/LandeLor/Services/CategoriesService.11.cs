@@ -3,12 +3,8 @@ using System.Linq.Expressions;
 using LandeLor.Interfaces;
 using LandeLor.Models;
 using LandeLor.Models.DocumentManageement;
-using LandeLor.Models.QueryParams;
-using LandeLor.Models.TrackConfig;
-using LandeLor.Utilities;
 using SyviTecDB.Models;
 using SyviTecDB.Models.ContextGeneral;
-using PELVAVIOKronosys.Authenticator.TokenValidation;
 
 namespace LandeLor.Services
 {

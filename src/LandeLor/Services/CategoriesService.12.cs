@@ -1,7 +1,5 @@
 using LandeLor.Models;
 using LandeLor.Models.DocumentManageement;
-using LandeLor.Helpers;
-using LandeLor.Validators;
 using LandeLor.Interfaces;
 using SyviTecDB.Models.ContextGeneral;
 using Microsoft.EntityFrameworkCore;

@@ -5,10 +5,7 @@ using LandeLor.Interfaces;
 using LandeLor.Models;
 using LandeLor.Models.DocumentManageement;
 using LandeLor.Models.Enums;
-using LandeLor.Utils;
 using SyviTecDB.Models.ContextGeneral;
-using SyviTecDB.Repositories;
-using PELVAVIOVoucherSystem_BackEnd.Models;
 
 namespace LandeLor.Services
 {

@@ -1,5 +1,4 @@
 using Microsoft.EntityFrameworkCore;
-using PELVAVIOAuthorizationService.ApplicationContextM;
 using LandeLor.Interfaces;
 using LandeLor.Models;
 using LandeLor.Models.DocumentManageement;

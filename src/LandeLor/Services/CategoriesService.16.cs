@@ -64,7 +64,7 @@ namespace LandeLor.Services
 
                 // Called before anything is collected or removed, so if it throws the catch rolls
                 // back a transaction that has changed nothing yet.
-                await EnsureSecondaryRegisterCanBeDeletedAsync(categoryId);
+                await EnsureCategoryRegistersUnusedAsync(categoryId);
 
                 // --- Collect IDs of all to-be-deleted data ---
 

@@ -242,15 +242,13 @@ namespace LandeLor.Services
                     IsDirectoryCreate = c.IsDirectoryCreate,
                     CreateConditionRule = c.CreateConditionRule,
                     FilePrefixRule = c.FilePrefixRule,
-                    DocumentTypeId = c.DocumentTypes == null
-                        ? null
-                        : c.DocumentTypes.Id,
+                    DocumentTypeId = c.DocumentTypesId,
 
                     DocumentTypeXRequired =
     _dmsDB.DmsDocumentTypeXeds
         .Where(xed =>
             xed.Archived != true &&
-            xed.DocumentType.Id == c.DocumentTypes.Id)
+            xed.DocumentTypeId == c.DocumentTypesId)
         .Select(xed => xed.XetId)
         .ToList()
 
@@ -267,7 +265,7 @@ namespace LandeLor.Services
                 var template = await _dmsDB.DmsCategories
       .Where(cc => cc.Id == c.Id)
       .Join(
-          _dmsDB.DmsDocumentFileVersions,
+          _dmsDB.DmsFiles,
           cc => cc.TemplateFileId,
           v => v.Id,
           (cc, v) => v
@@ -278,7 +276,7 @@ namespace LandeLor.Services
                 if (template != null)
                 {
                     categoryDto.TemplateFileId = template.Id;
-                    categoryDto.TemplateFileName = template.Filename;
+                    categoryDto.TemplateFileName = template.Name;
                 }
 
                 Console.WriteLine(JsonConvert.SerializeObject(categoryDto, Newtonsoft.Json.Formatting.Indented));
@@ -466,5 +464,8 @@ namespace LandeLor.Services
         }
 
 
+
+        /// <summary>Soft-deletes the category's files past its retention period; returns how many.</summary>
+        private Task<int> ApplyRetentionForCategory(DmsCategory category) => DeleteExpiredFilesAsync(category.Id);
     }
 }

@@ -17,7 +17,6 @@ using LandeLor.Models.DocumentManageement;
 using IxroNex.Models.DocumentManageement;
 using SyviTecDB.Models;
 using SyviTecDB.Models.ContextGeneral;
-using static IxroNex.Models.DocumentManageement.Permissions;
 
 namespace LandeLor.Services
 {
@@ -196,7 +195,7 @@ namespace LandeLor.Services
             return d.TryGetValue(selector, out var v) ? v : null;
         }
 
-        private object ResolvePublicPreviewFilter(DataSourceLoadOptions loadOptions)
+        private object ResolvePublicPreviewFilter(DataSourceLoadOptionsBase loadOptions)
         {
             // The bound load options take precedence. The raw "filter" query parameter is read
             // only when they do not normalise. With no HTTP context or an empty parameter, there

@@ -1,3 +1,4 @@
+using LandeLor.Models.DocumentManageement;
 using System.Dynamic;
 using System.Linq.Expressions;
 using DevExtreme.AspNet.Data;
@@ -154,7 +155,10 @@ public partial class CategoriesService : ICategoriesService
 
 		var queryable = (IEnumerable<ExpandoObject>)rows;
 
-		var pfProbe = ResolvePublicPreviewFilter(loadOptions);
+		// The normalised filter is a [field, operation, value] list.
+		var pfProbe = ResolvePublicPreviewFilter(loadOptions) is List<object> { Count: 3 } pf && pf[0] is string field
+			? new { Field = field, FilterOperation = pf[1]?.ToString(), FilterValue = pf[2] }
+			: null;
 		if (pfProbe != null)
 		{
 			queryable = queryable.Where(row =>
@@ -216,4 +220,24 @@ public partial class CategoriesService : ICategoriesService
 		return DataSourceLoader.Load(queryable, loadOptions);
 	}
 
+	/// <summary>The general registry is category 0 (stored as no category).</summary>
+	private static bool IsGeneral(int categoryId) => categoryId <= 0;
+
+	/// <summary>
+	/// The columns a public registry can show: the register's own fields ("reg:" codes) and the
+	/// category's metadata fields ("meta:" codes), labelled in the requested language.
+	/// </summary>
+	private async Task<List<PublicFieldOptionDto>> GetPublicFieldOptionsAsync(int categoryId, int unitId, int languageId)
+	{
+		var options = new[] { "RegistrationNumber", "Number", "Year", "Date", "PetentName", "PetentOutgoingNumber", "DeadlineDays", "DeadlineDate", "PageCount", "PetentObservations" }
+			.Select(k => new PublicFieldOptionDto { Code = "reg:" + k, Label = k, Type = "register" }).ToList();
+		int? catId = IsGeneral(categoryId) ? null : categoryId;
+		options.AddRange(await _dmsDB.DmsExtraFields.AsNoTracking()
+			.Where(f => f.UnitId == unitId && f.CategoryId == catId)
+			.OrderBy(f => f.DisplayOrder).ThenBy(f => f.Id)
+			.Select(f => new PublicFieldOptionDto { Code = "meta:" + f.Id, SourceId = f.Id, Type = "metadata",
+				Label = f.DmsExtraFieldsTranslations.Where(t => t.LanguageId == languageId).Select(t => t.Name).FirstOrDefault() ?? f.Name })
+			.ToListAsync());
+		return options;
+	}
 }

@@ -2,8 +2,6 @@ using Microsoft.EntityFrameworkCore;
 using Newtonsoft.Json;
 using System.Text.Json;
 using System.Text.RegularExpressions;
-using LandeLor.DataTransferObjects.UserRelated;
-using LandeLor.Extensions;
 using LandeLor.Interfaces;
 using SyviTecDB.Models;
 using SyviTecDB.Models.ContextGeneral;
@@ -140,7 +138,7 @@ public partial class CategoriesService : ICategoriesService
 
             this._dmsDB.DmsPublicViewConfigs.Add(new DmsPublicViewConfig
             {
-                Key = await this._dmsSQLFilters.GenerateUniqueConfigKeyForCategory(config.Key, clone.Id),
+                Key = await this.GenerateUniqueConfigKeyForCategory(config.Key, clone.Id),
                 UnitId = targetUnitId,
                 CategoryId = clone.Id,
                 SelectedCodesJson = config.SelectedCodesJson,
@@ -158,6 +156,7 @@ public partial class CategoriesService : ICategoriesService
             });
         }
 
+        var clonedFields = new Dictionary<int, DmsExtraField>();
         foreach (DmsExtraField field in source.DmsExtraFields)
         {
             DmsExtraField newField = new DmsExtraField
@@ -195,6 +194,7 @@ public partial class CategoriesService : ICategoriesService
                 AlertChannels = field.AlertChannels
             };
             this._dmsDB.DmsExtraFields.Add(newField);
+            clonedFields[field.Id] = newField;
             // Saved per field because the translations below need newField.Id, which exists only
             // after the insert. A failure here throws before CommitAsync, and disposing the
             // transaction rolls back everything written so far, including the category.
@@ -210,6 +210,10 @@ public partial class CategoriesService : ICategoriesService
                 });
             }
         }
+
+        // A Sum field's sources point at the cloned fields of the new category.
+        foreach (DmsExtraField sum in clonedFields.Values.Where(f => f.TypeCode == ExtendedMetadata.Sum))
+            sum.DataSourceProperties = System.Text.Json.JsonSerializer.Serialize(CalculatedMetadata.SourceIds(sum.DataSourceProperties).Select(id => clonedFields.TryGetValue(id, out var f) ? f.Id : id));
 
         // Category translations are read with a separate query because they are not part of the
         // source graph loaded above.
@@ -234,5 +238,52 @@ public partial class CategoriesService : ICategoriesService
         await this._dmsDB.Instance.SaveChangesAsync();
         await transaction.CommitAsync();
         return true;
+    }
+
+    /// <summary>The target unit's fee with the same code, else a copy of the fee in the target unit.</summary>
+    private async Task<int?> CloneOrGetPaymentFee(DmsPaymentFee? fee, int targetUnitId)
+    {
+        if (fee is null) return null;
+        var existing = await this._dmsDB.DmsPaymentFees.FirstOrDefaultAsync(f => f.UnitId == targetUnitId && f.Code == fee.Code);
+        if (existing is not null) return existing.Id;
+        var copy = new DmsPaymentFee { UnitId = targetUnitId, Code = fee.Code, Name = fee.Name, Amount = fee.Amount, PaymentNotice = fee.PaymentNotice, IsActive = fee.IsActive };
+        this._dmsDB.DmsPaymentFees.Add(copy);
+        await this._dmsDB.Instance.SaveChangesAsync();
+        return copy.Id;
+    }
+
+    /// <summary>A copy of the file, its bytes written to a new blob, owned by the target unit.</summary>
+    private async Task<int?> CloneFileToUnit(DmsFile? file, int targetUnitId)
+    {
+        if (file is null) return null;
+        string? url = file.Url;
+        if (!string.IsNullOrEmpty(file.Url))
+        {
+            url = file.Url[..(file.Url.LastIndexOf('/') + 1)] + Guid.NewGuid().ToString("N") + Path.GetExtension(file.Url);
+            await _azureBlobService.WriteBlobFromByteArray(url, await _azureBlobService.ReadBlobInByteArray(file.Url));
+        }
+        var copy = new DmsFile { Name = file.Name, Url = url, FilePath = file.FilePath, Type = file.Type, Size = file.Size, UnitId = targetUnitId, Date = DateTime.Now, EntryDate = DateTime.Now, FileExtension = file.FileExtension };
+        this._dmsDB.DmsFiles.Add(copy);
+        await this._dmsDB.Instance.SaveChangesAsync();
+        return copy.Id;
+    }
+
+    /// <summary>A copy of the folder row and its file in the target unit, under the new category.</summary>
+    private async Task<int?> CloneFolderToUnit(DmsFilesFolder? folder, int targetUnitId, int categoryId)
+    {
+        if (folder is null) return null;
+        var copy = new DmsFilesFolder { Name = folder.Name, UnitId = targetUnitId, CategoryId = categoryId, IsFolder = folder.IsFolder, IsPublic = folder.IsPublic, IsCurrentVersion = folder.IsCurrentVersion, EntryDate = DateTime.Now, FileId = await CloneFileToUnit(folder.File, targetUnitId) };
+        this._dmsDB.DmsFilesFolders.Add(copy);
+        await this._dmsDB.Instance.SaveChangesAsync();
+        return copy.Id;
+    }
+
+    /// <summary>The source key suffixed with the new category id, made unique among the stored keys.</summary>
+    private async Task<string> GenerateUniqueConfigKeyForCategory(string key, int categoryId)
+    {
+        var candidate = $"{key}-{categoryId}";
+        while (await this._dmsDB.DmsPublicViewConfigs.AnyAsync(c => c.Key == candidate))
+            candidate = $"{key}-{categoryId}-{Guid.NewGuid().ToString("N")[..6]}";
+        return candidate;
     }
 }

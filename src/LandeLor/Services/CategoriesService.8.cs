@@ -1,7 +1,6 @@
 using Microsoft.EntityFrameworkCore;
 using SyviTecDB.Models;
 using SyviTecDB.Models.ContextGeneral;
-using LandeLor.DTOs.Categories;
 using LandeLor.Interfaces;
 
 namespace LandeLor.Services

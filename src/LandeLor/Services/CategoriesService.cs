@@ -2,7 +2,6 @@ using Microsoft.EntityFrameworkCore;
 using System.Linq;
 using System.Linq.Expressions;
 using System.Text.Json;
-using TNTDMSModel.Modules.DocumentManagement.Models.System;
 using LandeLor.Interfaces;
 using LandeLor.Models;
 using LandeLor.Models.DocumentManageement;
@@ -13,6 +12,24 @@ namespace LandeLor.Services
 {
     public partial class CategoriesService : ICategoriesService
     {
+        private readonly IApplicationDbContext _dmsDB;
+        private readonly IHttpContextAccessor _httpContextAccessor;
+        private readonly OnlineFormTaxService _onlineFormTaxService;
+        private readonly PELVAVIOPelrelin.Authenticator.Client.IUnitService _authUnitService;
+        private readonly LandeLor.Authenticator.IDmsAuthDirectory _authDirectory;
+        private readonly IAzureBlobService _azureBlobService;
+
+        public CategoriesService(IApplicationDbContext dmsDB, IHttpContextAccessor httpContextAccessor, OnlineFormTaxService onlineFormTaxService,
+            PELVAVIOPelrelin.Authenticator.Client.IUnitService authUnitService, LandeLor.Authenticator.IDmsAuthDirectory authDirectory, IAzureBlobService azureBlobService)
+        {
+            _dmsDB = dmsDB;
+            _httpContextAccessor = httpContextAccessor;
+            _onlineFormTaxService = onlineFormTaxService;
+            _authUnitService = authUnitService;
+            _authDirectory = authDirectory;
+            _azureBlobService = azureBlobService;
+        }
+
         public async Task<List<ConfigCategoryDTO>> GetSimpleCategoryList(int unitId)
         {
             // Ordering by Id after Name keeps categories with the same name in a fixed order
@@ -78,13 +95,13 @@ namespace LandeLor.Services
                 // 搜尋
                 if (!string.IsNullOrWhiteSpace(search))
                 {
-                    // Escape LIKE wildcards with brackets so user text matches literally. "[" must
-                    // be replaced first, or the brackets added for "%" and "_" would be escaped
-                    // again. Example: "5%_a" becomes "%5[%][_]a%".
+                    // Escape LIKE wildcards with PostgreSQL's default escape character so user text
+                    // matches literally. "\" must be replaced first, or the escapes added for "%"
+                    // and "_" would be escaped again. Example: "5%_a" becomes "%5\%\_a%".
                     var pattern = (search ?? string.Empty).ToLower();
-                    pattern = pattern.Replace("[", "[[]")
-                                    .Replace("%", "[%]")
-                                    .Replace("_", "[_]");
+                    pattern = pattern.Replace("\\", "\\\\")
+                                    .Replace("%", "\\%")
+                                    .Replace("_", "\\_");
                     pattern = "%" + pattern + "%";
 
                     // Both sides are lower-cased, so the match ignores case whatever the column
@@ -112,7 +129,7 @@ namespace LandeLor.Services
                     .Include(o => o.DocumentTypes)
                     .Include(o => o.Classification)
                     .Include(o => o.SecondaryRegister)
-                    .Include(o => o.CategoryFileFolder)
+                    .Include(o => o.DmsFilesFolders)
                     .Select(o => new ConfigCategoryDTO
                     {
                         Id = o.Id,
@@ -131,13 +148,13 @@ namespace LandeLor.Services
                         ClassificationId = o.ClassificationId,
                         ClassificationName = o.Classification != null ? o.Classification.Name : null,
                         SecondaryRegisterId = o.SecondaryRegisterId,
-                        SecondaryRegisterName = o.SecondaryRegister != null ? o.SecondaryRegister.Name : null,
+                        SecondaryRegisterName = o.SecondaryRegister != null ? o.SecondaryRegister.RegisterName : null,
                         CreatedPerson = o.CreatedBy.ToString(),
                         CreatedDate = o.CreatedDate,
                         Active = o.Active,
                         ActStartDate = o.ActStartDate,
                         ActEndDate = o.ActEndDate,
-                        FileFolderCount = o.CategoryFileFolder.Where(o => o.UnitId == unitId && o.DeletedDate == null).Count(),
+                        FileFolderCount = o.DmsFilesFolders.Where(o => o.UnitId == unitId && o.DeletedDate == null).Count(),
                         HasOnlineForm = o.HasOnlineForm,
                         OnlineFormRequiresPayment = o.OnlineFormRequiresPayment, 
                         OnlineFormPaymentFeeId = o.OnlineFormPaymentFeeId, 
@@ -295,5 +312,12 @@ namespace LandeLor.Services
                 _ => ""
             };
         }
+    }
+
+    internal static class CategoryExpressionExtensions
+    {
+        /// <summary>Either condition, on the same row.</summary>
+        public static Expression<Func<T, bool>> Or<T>(this Expression<Func<T, bool>> left, Expression<Func<T, bool>> right) =>
+            Expression.Lambda<Func<T, bool>>(Expression.OrElse(left.Body, Expression.Invoke(right, left.Parameters[0])), left.Parameters);
     }
 }

@@ -5,7 +5,6 @@ using LandeLor.Models.DocumentManageement;
 using LandeLor.Services.DocumentManagement;
 using SyviTecDB.Models.ContextGeneral;
 using PELVAVIOPelrelin.Authenticator.Client;
-using PELVAVIOPelrelinDMS.Config;
 
 namespace LandeLor.Services
 {

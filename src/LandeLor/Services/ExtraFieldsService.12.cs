@@ -9,8 +9,6 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Caching.Memory;
 using LandeLor.Interfaces;
 using LandeLor.Models.DocumentManageement;
-using LandeLor.Models.DocumentManagement;
-using LandeLor.Models.DTOs;
 using SyviTecDB.Models.ContextGeneral;
 
 namespace LandeLor.Services

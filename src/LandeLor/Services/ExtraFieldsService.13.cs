@@ -1,4 +1,3 @@
-using DevExpress.Docs;
 using DocumentFormat.OpenXml.Office2010.Excel;
 using DocumentFormat.OpenXml.Wordprocessing;
 using Microsoft.AspNetCore.Http;
@@ -10,14 +9,10 @@ using SendGrid.Helpers.Mail;
 using LandeLor.Authenticator;
 using LandeLor.Interfaces;
 using LandeLor.Models;
-using LandeLor.Models.ContextStaffDS;
 using SyviTecDB.Models.ContextGeneral;
-using PELVAVIOInfraTools_Backend.Helpers;
 using static LandeLor.Services.CompleteHistoryService;
 using static LandeLor.Services.ExtraFieldsService;
-using static PELVAVIOCore_Backend.Services.FilesFolderService;
 using static LandeLor.Services.ManageDocumentService;
-using DevExpress.Pdf.Native;
 
 namespace LandeLor.Services
 {

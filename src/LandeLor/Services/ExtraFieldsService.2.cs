@@ -1,4 +1,3 @@
-using DevExpress.Data.Filtering.Exceptions;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
 using Newtonsoft.Json.Linq;

@@ -4,7 +4,6 @@ using System.Text.Json;
 using LandeLor.Interfaces;
 using LandeLor.Models;
 using LandeLor.Models.DocumentManageement;
-using LandeLor.Models.UnitOfWork;
 using SyviTecDB.Models.ContextGeneral;
 
 namespace LandeLor.Services

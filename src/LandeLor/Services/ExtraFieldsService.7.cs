@@ -1,7 +1,6 @@
 using Microsoft.EntityFrameworkCore;
 using LandeLor.Interfaces;
 using LandeLor.Models.DocumentManageement;
-using SyviTecDB.Data;
 using SyviTecDB.Models.ContextGeneral;
 
 namespace LandeLor.Services

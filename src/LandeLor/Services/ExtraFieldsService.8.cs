@@ -1,4 +1,3 @@
-using DevExpress.Data.ExpressionEditor;
 using DocumentFormat.OpenXml.Math;
 using DocumentFormat.OpenXml.Spreadsheet;
 using Microsoft.EntityFrameworkCore;
@@ -6,14 +5,10 @@ using Microsoft.Extensions.Configuration;
 using SendGrid.Helpers.Mail;
 using SixLabors.ImageSharp;
 using System.Net.Mail;
-using LandeLor.Common.DL;
 using LandeLor.Interfaces;
 using LandeLor.Models.DocumentManageement;
-using LandeLor.Models.UsersManagement;
 using SyviTecDB;
-using SyviTecDB.Interfaces;
 using SyviTecDB.Models.ContextGeneral;
-using PELVAVIOKronosys.Authenticator.Client.Models.IPSecurityManger;
 
 namespace LandeLor.Services
 {

@@ -1,10 +1,7 @@
 using Microsoft.EntityFrameworkCore;
-using LandeLor.Extentions;
 using LandeLor.Interfaces;
 using LandeLor.Models;
-using LandeLor.Models.AdminManageement;
 using LandeLor.Models.DocumentManageement;
-using LandeLor.Models.General;
 using SyviTecDB.Models.ContextGeneral;
 
 namespace LandeLor.Services

@@ -1,8 +1,5 @@
 using Azure;
-using LandeLor.Helpers;
 using LandeLor.Interfaces;
-using SyviTecDB.Entities;
-using SyviTecDB.Entities.Views;
 using Microsoft.EntityFrameworkCore;
 using System;
 using System.Collections.Generic;

@@ -1,6 +1,5 @@
 using Microsoft.EntityFrameworkCore;
 using LandeLor.Authenticator;
-using LandeLor.Helpers;
 using LandeLor.Interfaces;
 using SyviTecDB.Models.ContextGeneral;
 using LandeLor.Models;
