@@ -110,6 +110,13 @@ public class ConfigCategoryDTO
     public bool UseAutomaticNumbering { get; set; }
 }
 
+/// <summary>An id with its display name (languages, units, document types ...).</summary>
+public class GeneralObjDTO
+{
+    public int Id { get; set; }
+    public string? Name { get; set; }
+}
+
 public class CategoryTrDTO
 {
     public int Id { get; set; }
