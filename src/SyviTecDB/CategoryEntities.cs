@@ -751,6 +751,15 @@ namespace SyviTecDB.Models.ContextGeneral
         public string? Value1 { get; set; }
     }
 
+    /// <summary>One run of a daily operation (such as ProcessDailyAlerts) for a unit on a date.</summary>
+    public partial class DmsDmsDailyOperationLog
+    {
+        public int Id { get; set; }
+        public int UnitId { get; set; }
+        public string OperationType { get; set; } = "";
+        public DateOnly RunDate { get; set; }
+    }
+
     /// <summary>A document type required (XetId) alongside a document type.</summary>
     public partial class DmsDocumentTypeXed
     {
@@ -801,6 +810,7 @@ namespace SyviTecDB.Models
         DbSet<GeneralSetting> GeneralSettings { get; set; }
         DbSet<TblSetup> TblSetups { get; set; }
         DbSet<DmsDocumentTypeXed> DmsDocumentTypeXeds { get; set; }
+        DbSet<DmsDmsDailyOperationLog> DmsDmsDailyOperationLogs { get; set; }
     }
 
     public partial class ApplicationDbContext
@@ -839,6 +849,7 @@ namespace SyviTecDB.Models
         public DbSet<GeneralSetting> GeneralSettings { get; set; }
         public DbSet<TblSetup> TblSetups { get; set; }
         public DbSet<DmsDocumentTypeXed> DmsDocumentTypeXeds { get; set; }
+        public DbSet<DmsDmsDailyOperationLog> DmsDmsDailyOperationLogs { get; set; }
 
         partial void ConfigureCategories(ModelBuilder modelBuilder)
         {

@@ -85,7 +85,7 @@ namespace LandeLor.Services
             // field has at most one value per folder.
             var existingFields = await _dmsDB.DmsExtraFieldValues
                 .Include(x => x.ExtraField)
-                .Where(x => x.FilesFoldersId == filesFolderId)
+                .Where(x => x.FileFolderId == filesFolderId)
                 .ToDictionaryAsync(x => x.ExtraFieldId, x => x);
 
             // The user may be null, and then ChangedByUserId stays null in every history row.
@@ -98,28 +98,28 @@ namespace LandeLor.Services
                     // === EDITAR existente ===
                     var extra = await _dmsDB.DmsExtraFields.FirstOrDefaultAsync(x => x.Id == existing.ExtraFieldId);
                     if (extra == null)
-                        throw new BusinessException($"The metadata field {existing.ExtraFieldId} was not found");
+                        throw new InvalidOperationException($"The metadata field {existing.ExtraFieldId} was not found");
 
                     // Validar que el valor realmente haya cambiado (name + type + value)
                     bool valueChanged =
                         extra.Name != item.Name ||
-                        extra.TypeId != item.TypeId ||
-                        existing.Value != item.Value;
+                        extra.TypeCode != item.TypeId ||
+                        existing.StringValue != item.Value;
 
                     // Captured before the value is overwritten below, so the "before" history row
                     // keeps the old value.
-                    var valueBefore = existing.Value;
+                    var valueBefore = existing.StringValue;
 
                     // Editar el campo no genera historial
                     extra.Name = item.Name;
-                    extra.TypeId = item.TypeId;
+                    extra.TypeCode = item.TypeId;
                     extra.SelectJsonData = item.SelectJsonData;
                     extra.ShowInAdvancedSearch = item.ShowInAdvancedSearch;
                     extra.ShowAsColumnInTable = item.ShowAsColumnInTable;
                     extra.AdvancedFilterOrder = item.AdvancedFilterOrder;
 
                     existing.ExtraField = extra;
-                    existing.Value = item.Value;
+                    existing.StringValue = item.Value;
                     existing.UpdatedAt = DateTime.UtcNow;
                     if (item.NewAlertConfigurationDateValue != null)
                     {
@@ -202,18 +202,18 @@ namespace LandeLor.Services
                     // definition as well. That definition has no CategoryId and no DisplayOrder.
                     var newField = new DmsExtraFieldValue
                     {
-                        FilesFoldersId = filesFolderId,
+                        FileFolderId = filesFolderId,
                         ExtraField = new DmsExtraField
                         {
                             UnitId = unitId,
                             Name = item.Name,
-                            TypeId = item.TypeId,
+                            TypeCode = item.TypeId,
                             SelectJsonData = item.SelectJsonData,
                             ShowInAdvancedSearch = item.ShowInAdvancedSearch,
                             ShowAsColumnInTable = item.ShowAsColumnInTable,
                             AdvancedFilterOrder = item.AdvancedFilterOrder
                         },
-                        Value = item.Value,
+                        StringValue = item.Value,
                         UpdatedAt = DateTime.UtcNow,
                         AlertConfigurationDateValue = item.NewAlertConfigurationDateValue,
                         AlertConfigurationDateUnit = item.NewAlertConfigurationDateUnit,
@@ -284,14 +284,14 @@ namespace LandeLor.Services
                         UnitId = unitId,
                         CategoryId = categoryId,
                         Name = item.Name,
-                        TypeId = item.TypeId,
+                        TypeCode = item.TypeId,
                         SelectJsonData = item.SelectJsonData,
                         ShowInAdvancedSearch = item.ShowInAdvancedSearch,
                         ShowAsColumnInTable = item.ShowAsColumnInTable,
                         AdvancedFilterOrder = item.AdvancedFilterOrder,
                         DisplayOrder = item.DisplayOrder
                     },
-                    Value = item.Value,
+                    StringValue = item.Value,
                     UpdatedAt = DateTime.UtcNow,
                     AlertConfigurationDateValue = item.NewAlertConfigurationDateValue,
                     AlertConfigurationDateUnit = item.NewAlertConfigurationDateUnit,
@@ -322,20 +322,20 @@ namespace LandeLor.Services
                     EntityName = nameof(DmsExtraField),
                     EntityId = newField.ExtraField.Id,
                     Action = "CREATE",
-                    Description = $"El campo extra '{newField.ExtraField.Name}' fue creado con el tipo '{newField.ExtraField.TypeId}'.",
+                    Description = $"El campo extra '{newField.ExtraField.Name}' fue creado con el tipo '{newField.ExtraField.TypeCode}'.",
                     Success = true
                 };
                 _dmsDB.AuditLogs.Add(auditLog);
 
                 // History for initial value if present
-                if (!string.IsNullOrEmpty(newField.Value))
+                if (!string.IsNullOrEmpty(newField.StringValue))
                 {
                     var history = new DmsExtraFieldValueMetadataHistory
                     {
                         ExtraFieldValue = newField,
                         ChangedByUserId = currentUser?.Id,
                         ValueBefore = null,
-                        ValueAfter = newField.Value
+                        ValueAfter = newField.StringValue
                     };
                     _dmsDB.DmsExtraFieldValueMetadataHistories.Add(history);
                 }
@@ -399,11 +399,11 @@ namespace LandeLor.Services
 
             foreach (var item in extraList)
             {
-                if (existingFields.TryGetValue(item.ExtraFieldId, out var existing))
+                if (existingFields.TryGetValue(item.ExtraFieldId ?? 0, out var existing))
                 {
                     // Guardar el estado ANTES de aplicar los cambios
                     string? nameBefore = existing.Name;
-                    int? typeBefore = existing.TypeId;
+                    int? typeBefore = existing.TypeCode;
                     string? selectJsonDataBefore = existing.SelectJsonData;
                     bool showInAdvancedSearchBefore = existing.ShowInAdvancedSearch;
                     bool showAsColumnInTableBefore = existing.ShowAsColumnInTable;
@@ -451,7 +451,7 @@ namespace LandeLor.Services
 
                     // Editar el campo no genera historial
                     existing.Name = item.Name;
-                    existing.TypeId = item.TypeId;
+                    existing.TypeCode = item.TypeId;
                     existing.SelectJsonData = item.SelectJsonData;
                     existing.ShowInAdvancedSearch = item.ShowInAdvancedSearch;
                     existing.ShowAsColumnInTable = item.ShowAsColumnInTable;
@@ -569,9 +569,9 @@ namespace LandeLor.Services
                 // Mantener el INSERT aquí en vez de hacer un UPDATE para obtener la fecha de alta exacta del filesfolder
                 var newField = new DmsExtraFieldValue
                 {
-                    FilesFoldersId = filesFolderId,
+                    FileFolderId = filesFolderId,
                     ExtraFieldId = item.ExtraFieldId,
-                    Value = item.Value,
+                    StringValue = item.Value,
                     UpdatedAt = DateTime.UtcNow
                 };
 
@@ -596,7 +596,7 @@ namespace LandeLor.Services
         {
             var existingFields = await _dmsDB.DmsExtraFieldValues
                 .Include(x => x.ExtraField)
-                .Where(x => x.FilesFoldersId == filesFolderId)
+                .Where(x => x.FileFolderId == filesFolderId)
                 .ToDictionaryAsync(x => x.ExtraFieldId, x => x);
 
             var result = new List<ExtraFieldDTO>();
@@ -606,8 +606,8 @@ namespace LandeLor.Services
                 {
                     ExtraFieldId = extra.Id,
                     Name = extra.ExtraField.Name,
-                    Value = extra.Value,
-                    TypeId = extra.ExtraField.TypeId,
+                    Value = extra.StringValue,
+                    TypeId = extra.ExtraField.TypeCode,
                     SelectJsonData = extra.ExtraField.SelectJsonData,
                     ShowInAdvancedSearch = extra.ExtraField.ShowInAdvancedSearch,
                     ShowAsColumnInTable = extra.ExtraField.ShowAsColumnInTable,
@@ -629,7 +629,7 @@ namespace LandeLor.Services
                 .ToListAsync();
 
             var existingValues = await _dmsDB.DmsExtraFieldValues
-                .Where(x => x.FilesFoldersId == filesFolderId)
+                .Where(x => x.FileFolderId == filesFolderId)
                 .ToDictionaryAsync(x => x.ExtraFieldId, x => x);
 
             var resultDict = new Dictionary<int, ExtraFieldDTO>();
@@ -640,14 +640,14 @@ namespace LandeLor.Services
                 {
                     ExtraFieldId = extra.Id,
                     Name = extra.Name,
-                    TypeId = extra.TypeId,
+                    TypeId = extra.TypeCode,
                     SelectJsonData = extra.SelectJsonData,
                     ShowInAdvancedSearch = extra.ShowInAdvancedSearch,
                     ShowAsColumnInTable = extra.ShowAsColumnInTable,
                     AdvancedFilterOrder = extra.AdvancedFilterOrder,
                     DisplayOrder = extra.DisplayOrder,
                     Value = existingValues.ContainsKey(extra.Id)
-                            ? existingValues[extra.Id].Value
+                            ? existingValues[extra.Id].StringValue
                             : null
                 };
 
@@ -673,7 +673,7 @@ namespace LandeLor.Services
 
                     ExtraFieldId = x.Id,
                     Name = x.Name,
-                    TypeId = x.TypeId,
+                    TypeId = x.TypeCode,
                     SelectJsonData = x.SelectJsonData,
                     ShowInAdvancedSearch = x.ShowInAdvancedSearch,
                     ShowAsColumnInTable = x.ShowAsColumnInTable,
@@ -712,7 +712,7 @@ namespace LandeLor.Services
                 {
                     ExtraFieldId = metadataField.Id,
                     Name = metadataField.Name,
-                    TypeId = metadataField.TypeId,
+                    TypeId = metadataField.TypeCode,
                     SelectJsonData = metadataField.SelectJsonData,
                     ShowInAdvancedSearch = metadataField.ShowInAdvancedSearch,
                     ShowAsColumnInTable = metadataField.ShowAsColumnInTable,
@@ -815,6 +815,25 @@ namespace LandeLor.Services
                     }
                 }
             }
+        }
+        /// <summary>The field's settings as one audit line (name, type, filters); the "before" state when given.</summary>
+        private static string GenerateExtraFieldDescription(DmsExtraField? before, DmsExtraField after) =>
+            (before == null ? "" : $"Înainte: '{before.Name}', tip {before.TypeCode}. ")
+            + $"Nume: '{after.Name}', tip {after.TypeCode}, căutare avansată: {after.ShowInAdvancedSearch}, coloană: {after.ShowAsColumnInTable}, ordine filtru: {after.AdvancedFilterOrder}.";
+
+        /// <summary>The next advanced-filter position among the category's columns.</summary>
+        private async Task<int> GetNextAdvancedFilterOrder(int unitId, int? categoryId) =>
+            (await _dmsDB.DmsExtraFields.Where(x => x.UnitId == unitId && x.CategoryId == categoryId && x.ShowAsColumnInTable).MaxAsync(x => x.AdvancedFilterOrder) ?? 0) + 1;
+
+        /// <summary>Count, sum, minimum and maximum of the stored numbers of one field.</summary>
+        private async Task<List<SummaryExtraFieldForStatsDto>> GetExtraFieldForStatsAsync(int extraFieldId, int unitId, int? order)
+        {
+            var field = await _dmsDB.DmsExtraFields.AsNoTracking().FirstOrDefaultAsync(x => x.Id == extraFieldId && x.UnitId == unitId);
+            if (field == null) return new List<SummaryExtraFieldForStatsDto>();
+            var numbers = (await _dmsDB.DmsExtraFieldValues.AsNoTracking().Where(v => v.ExtraFieldId == extraFieldId && v.UnitId == unitId)
+                .Select(v => v.NumberValue ?? v.IntValue).ToListAsync()).Where(n => n.HasValue).Select(n => n!.Value).ToList();
+            return new List<SummaryExtraFieldForStatsDto> { new() { ExtraFieldId = field.Id, Name = field.Name, Order = order, Count = numbers.Count,
+                Sum = numbers.Sum(), Min = numbers.Count > 0 ? numbers.Min() : null, Max = numbers.Count > 0 ? numbers.Max() : null } };
         }
     }
 }

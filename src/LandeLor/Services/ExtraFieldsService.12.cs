@@ -358,5 +358,19 @@ namespace LandeLor.Services
                 throw new Exception($"ModifyExtraFieldsValues: eroare la salvarea metadatelor. FileFolderId={fileFolderId}, UnitId={unitId}. Message: {e.Message}. InnerException: {e.InnerException?.Message}", e);
             }
         }
+        /// <summary>
+        /// Sets the pending alert of a date value to the due date less the field's lead days; an
+        /// alert-enabled field without one gets it.
+        /// </summary>
+        private async Task UpdatePendingAlertAsync(int extraFieldId, int fileFolderId, int unitId, DateTime dueDate)
+        {
+            var field = await _dmsDB.DmsExtraFields.AsNoTracking().FirstOrDefaultAsync(x => x.Id == extraFieldId && x.UnitId == unitId);
+            if (field?.AlertEnabled != true) return;
+            var pending = await _dmsDB.DmsExtraFieldPendingAlerts.FirstOrDefaultAsync(a => a.ExtraFieldId == extraFieldId && a.FileFolderId == fileFolderId);
+            if (pending == null)
+                _dmsDB.DmsExtraFieldPendingAlerts.Add(pending = new DmsExtraFieldPendingAlert { UnitId = unitId, ExtraFieldId = extraFieldId, FileFolderId = fileFolderId, Channels = field.AlertChannels });
+            pending.AlertDate = dueDate.Date.AddDays(-(field.AlertDaysBefore ?? 0));
+            pending.UpdatedAt = DateTime.UtcNow;
+        }
     }
 }

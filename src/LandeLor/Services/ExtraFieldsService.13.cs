@@ -9,10 +9,9 @@ using SendGrid.Helpers.Mail;
 using LandeLor.Authenticator;
 using LandeLor.Interfaces;
 using LandeLor.Models;
+using LandeLor.Models.DocumentManageement;
 using SyviTecDB.Models.ContextGeneral;
-using static LandeLor.Services.CompleteHistoryService;
 using static LandeLor.Services.ExtraFieldsService;
-using static LandeLor.Services.ManageDocumentService;
 
 namespace LandeLor.Services
 {

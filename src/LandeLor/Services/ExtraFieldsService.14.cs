@@ -74,14 +74,14 @@ namespace LandeLor.Services
                     // The unit's full user and person lists are fetched again for every alert that
                     // has an owner.
                     var users = await _authDirectory.GetUsersAsync(unitId);
-                    authUser = users.FirstOrDefault(u => u.UserId == fileOwnerId.Value);
+                    authUser = users.FirstOrDefault(u => u.Id == fileOwnerId.Value);
                 }
 
                 DirectoryPerson? authPerson = null;
                 if (authUser?.PersonId != null)
                 {
                     var persons = await _authDirectory.GetPersonsAsync(unitId);
-                    authPerson = persons.FirstOrDefault(p => p.PersonId == authUser.PersonId.Value);
+                    authPerson = persons.FirstOrDefault(p => p.Id == authUser.PersonId.Value);
                 }
 
                 // email
@@ -199,10 +199,10 @@ namespace LandeLor.Services
                         // so it can still go out when no e-mail or phone is found.
                         await _notificationService.AddAsync(
                             unitId: unitId,
-                            touserid: fileOwnerId.Value,
-                            subject: $"Alertă scadență: {fieldName} — {fileName}",
-                            description: $"Fișierul '{fileName}': câmpul '{fieldName}' ajunge la scadență pe {dueDate}.",
-                            linkToMain: alert.FileFolderId
+                            userId: fileOwnerId.Value,
+                            title: $"Alertă scadență: {fieldName} — {fileName}",
+                            message: $"Fișierul '{fileName}': câmpul '{fieldName}' ajunge la scadență pe {dueDate}.",
+                            fileFolderId: alert.FileFolderId
                         );
                     }
                     catch (Exception ex)
@@ -228,6 +228,22 @@ namespace LandeLor.Services
             // remain and the next call sends them again.
             await _dmsDB.Instance.SaveChangesAsync();
             return true;
+        }
+        /// <summary>The client's My Documents search for the item; null when no client address is set.</summary>
+        private string? BuildMyDocumentsSearchUrl(string itemName)
+        {
+            var baseUrl = (_configuration["AppSettings:ClientBaseUrl"] ?? _configuration["AppSettings:ClientPublicBaseUrl"] ?? string.Empty).Trim().TrimEnd('/');
+            return string.IsNullOrWhiteSpace(baseUrl) ? null : baseUrl + "/#/my-documents?search=" + Uri.EscapeDataString(itemName);
+        }
+
+        /// <summary>The alert e-mail: a title, the given HTML and, with a URL, a button to it.</summary>
+        private static string BuildModernEmailHtml(string title, string contentHtml, string actionText, string? actionUrl)
+        {
+            var button = string.IsNullOrWhiteSpace(actionUrl) ? string.Empty
+                : $@"<p style=""text-align:center;margin:24px 0;""><a href=""{WebUtility.HtmlEncode(actionUrl)}"" style=""background:#4c1d95;color:#ffffff;padding:12px 24px;text-decoration:none;border-radius:9px;font-weight:700;"">{WebUtility.HtmlEncode(actionText)}</a></p>";
+            return $@"<!DOCTYPE html><html><head><meta charset=""UTF-8"" /><title>{WebUtility.HtmlEncode(title)}</title></head>
+<body style=""margin:0;padding:24px;background:#f4f6f8;font-family:Arial,Helvetica,sans-serif;""><div style=""max-width:600px;margin:0 auto;background:#ffffff;border-radius:14px;padding:30px;color:#172033;"">
+<h2 style=""margin:0 0 16px;"">{WebUtility.HtmlEncode(title)}</h2>{contentHtml}{button}</div></body></html>";
         }
     }
 }

@@ -337,7 +337,7 @@ public partial class ExtraFieldsService : IExtraFieldsService
 
         var sourceFields = currentFields != null && currentFields.Any()
             ? currentFields
-            : await GetExtraFieldByCategory(categoryId, unitId, fileFolderId ?? 0);
+            : await GetExtraFieldsByCategoryAsync(unitId, categoryId, null, fileFolderId ?? 0);
 
         foreach (var field in sourceFields)
         {
@@ -466,7 +466,7 @@ public partial class ExtraFieldsService : IExtraFieldsService
             ? ExtendedMetadata.Normalize(extraField.TypeCode!.Value,
                                          extractedValue,
                                          extraField.DataSourceProperties,
-                                         strict: false)
+                                         false)
             : NormalizeApiValueForFieldType(extractedValue, extraField.TypeCode ?? 1);
         return normalizedValue;
     }

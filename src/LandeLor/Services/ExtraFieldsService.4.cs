@@ -1,3 +1,4 @@
+using System.Globalization;
 using Microsoft.EntityFrameworkCore;
 using LandeLor.Interfaces;
 using LandeLor.Models.DocumentManageement;
@@ -208,7 +209,7 @@ public partial class ExtraFieldsService : IExtraFieldsService
                     .Where(v => v.UnitId == unitId && sourceIds.Contains(v.ExtraFieldId ?? 0))
                     .Select(v => v.FileFolderId).Distinct().ToListAsync();
                 foreach (var folderId in folderIds)
-                    await CalculatedMetadata.UpdateStoredAsync(_dmsDB, folderId, unitId, extraField.Id);
+                    await CalculatedMetadata.UpdateStoredAsync(_dmsDB, folderId, unitId, new[] { extraField.Id });
                 await _dmsDB.Instance.SaveChangesAsync();
             }
 
@@ -217,5 +218,93 @@ public partial class ExtraFieldsService : IExtraFieldsService
 
         // No field with this id exists in the unit, so nothing is created or saved.
         return false;
+    }
+    /// <summary>Refuses to change or delete a field that a Sum field of the unit adds up.</summary>
+    private async Task EnsureNotSumSourceAsync(int extraFieldId, int unitId)
+    {
+        var sums = await _dmsDB.DmsExtraFields.AsNoTracking()
+            .Where(x => x.UnitId == unitId && x.TypeCode == (int)ExtraFieldTypeCode.Calculated && x.Id != extraFieldId)
+            .ToListAsync();
+        var sum = sums.FirstOrDefault(x => CalculatedMetadata.SourceIds(x.DataSourceProperties).Contains(extraFieldId));
+        if (sum != null)
+            throw new ArgumentException($"Metadata este folosită de suma '{sum.Name}'. Scoate-o mai întâi din sumă.");
+    }
+
+    /// <summary>The stored value as text, read from the column of its type.</summary>
+    private static string? GetExtraFieldValueAsString(DmsExtraFieldValue value, int? typeCode) => typeCode switch
+    {
+        (int)ExtraFieldTypeCode.Integer => value.IntValue?.ToString(CultureInfo.InvariantCulture),
+        (int)ExtraFieldTypeCode.Decimal or (int)ExtraFieldTypeCode.Calculated => value.NumberValue?.ToString(CultureInfo.InvariantCulture),
+        (int)ExtraFieldTypeCode.DateTime => value.DateTimeValue?.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture),
+        (int)ExtraFieldTypeCode.YesNo => value.BooleanValue?.ToString(),
+        _ => value.StringValue
+    };
+
+    /// <summary>
+    /// The text in the canonical form of the type; false when it cannot be read as that type.
+    /// An empty value converts to null.
+    /// </summary>
+    private static bool TryNormalizeExtraFieldValue(string? value, int? typeCode, out string? newValue)
+    {
+        newValue = null;
+        if (string.IsNullOrWhiteSpace(value)) return true;
+        var inv = CultureInfo.InvariantCulture;
+        switch (typeCode)
+        {
+            case (int)ExtraFieldTypeCode.Integer:
+                if (!decimal.TryParse(value, NumberStyles.Number, inv, out var i) || i != decimal.Truncate(i) || i < long.MinValue || i > long.MaxValue) return false;
+                newValue = ((long)i).ToString(inv); return true;
+            case (int)ExtraFieldTypeCode.Decimal:
+                if (!decimal.TryParse(value, NumberStyles.Number, inv, out var d)) return false;
+                newValue = d.ToString(inv); return true;
+            case (int)ExtraFieldTypeCode.DateTime:
+                if (!DateTime.TryParse(value, inv, DateTimeStyles.None, out var date)) return false;
+                newValue = date.ToString("yyyy-MM-dd", inv); return true;
+            case (int)ExtraFieldTypeCode.YesNo:
+                if (!bool.TryParse(value, out var b)) return false;
+                newValue = b.ToString(); return true;
+            default:
+                newValue = value; return true;
+        }
+    }
+
+    /// <summary>Stores the converted text in the column of the new type and clears the others.</summary>
+    private static void ApplyConvertedExtraFieldValue(DmsExtraFieldValue value, string? newValue, int? typeCode)
+    {
+        var inv = CultureInfo.InvariantCulture;
+        value.StringValue = null; value.IntValue = null; value.NumberValue = null; value.DateTimeValue = null; value.BooleanValue = null;
+        if (newValue == null) return;
+        switch (typeCode)
+        {
+            case (int)ExtraFieldTypeCode.Integer: value.IntValue = long.Parse(newValue, inv); break;
+            case (int)ExtraFieldTypeCode.Decimal: value.NumberValue = decimal.Parse(newValue, inv); break;
+            case (int)ExtraFieldTypeCode.DateTime: value.DateTimeValue = DateTime.Parse(newValue, inv); break;
+            case (int)ExtraFieldTypeCode.YesNo: value.BooleanValue = bool.Parse(newValue); break;
+            default: value.StringValue = newValue; break;
+        }
+    }
+
+    /// <summary>
+    /// Refuses a value that breaks the field's rules: required, length, pattern, type; an extended
+    /// value is replaced by its canonical form.
+    /// </summary>
+    private static void ValidateExtraFieldValue(ExtraFieldDTO e)
+    {
+        if (ExtendedMetadata.IsExtended(e.TypeCode))
+        {
+            e.Value = ExtendedMetadata.Normalize(e.TypeCode!.Value, e.Value, e.DataSourceProperties, e.Required ?? false);
+            return;
+        }
+        if (string.IsNullOrWhiteSpace(e.Value))
+        {
+            if (e.Required == true) throw new ArgumentException($"Metadata '{e.Name}' este obligatorie.");
+            return;
+        }
+        if (e.MinLength > e.Value.Length || e.MaxLength < e.Value.Length)
+            throw new ArgumentException($"Lungimea valorii metadatei '{e.Name}' nu este permisă.");
+        if (!string.IsNullOrEmpty(e.Regex) && !System.Text.RegularExpressions.Regex.IsMatch(e.Value, e.Regex))
+            throw new ArgumentException(e.MatchErrorMessage ?? $"Valoarea metadatei '{e.Name}' nu are formatul cerut.");
+        if (!TryNormalizeExtraFieldValue(e.Value, e.TypeCode, out _))
+            throw new ArgumentException($"Valoarea '{e.Value}' nu corespunde tipului metadatei '{e.Name}'.");
     }
 }

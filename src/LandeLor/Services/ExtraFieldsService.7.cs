@@ -20,11 +20,10 @@ namespace LandeLor.Services
             int categId, int unitId, int? fileFolderId, int entityType, int? languageId)
         {
             // Fetch all extra field definitions that apply to this category + unit
-            var query = from ef in _db.DmsExtraField
-                               .Include(e => e.DmsExtraFieldCateg)
-                               .Include(e => e.DmsExtraFieldLang)
-                        where ef.DmsExtraFieldCateg.Any(c => c.CategId == categId)
-                           && ef.DmsExtraFieldLang.Any(l => l.UnitId == unitId)
+            var query = from ef in _dmsDB.DmsExtraFields
+                               .Include(e => e.DmsExtraFieldsTranslations)
+                        where ef.CategoryId == categId
+                           && ef.UnitId == unitId
                         select ef;
 
             // entityType: 1=documents, 2=folders, 3=briefcases
@@ -32,9 +31,8 @@ namespace LandeLor.Services
             else if (entityType == 2) query = query.Where(ef => ef.Folder == true);
             else if (entityType == 3) query = query.Where(ef => ef.Briefcase == true);
 
-            // The category and unit filters run in the database, but the Include loads every
-            // language row of each matching field, not just the rows for unitId, so the label
-            // lookups below search that full set in memory.
+            // The category and unit filters run in the database; the Include loads every
+            // translation of each matching field, so the label lookups below run in memory.
             var extraFields = await query.ToListAsync();
 
             // For each field resolve its label and existing value for this entity
@@ -42,21 +40,19 @@ namespace LandeLor.Services
 
             foreach (var ef in extraFields)
             {
-                // Get label for the requested language; fall back to unit default
+                // Get label for the requested language; fall back to the field's name
                 string label = null;
                 if (languageId.HasValue)
                 {
-                    // When several language rows exist for the unit, the first match wins; with no
-                    // requested language, or no row for it, the label falls back to any row for
-                    // the unit.
-                    var lang = ef.DmsExtraFieldLang
-                                 .FirstOrDefault(l => l.UnitId == unitId && l.NameLanguageId == languageId.Value);
-                    label = lang?.LabelFieldName;
+                    // When several translations exist for the language, the first match wins; with no
+                    // requested language, or no translation for it, the label is the field's name.
+                    var lang = ef.DmsExtraFieldsTranslations
+                                 .FirstOrDefault(l => l.LanguageId == languageId.Value);
+                    label = lang?.Name;
                 }
                 if (label == null)
                 {
-                    var lang = ef.DmsExtraFieldLang.FirstOrDefault(l => l.UnitId == unitId);
-                    label = lang?.LabelFieldName;
+                    label = ef.Name;
                 }
 
                 // Load saved value for this specific entity
@@ -66,7 +62,7 @@ namespace LandeLor.Services
                 {
                     // This builds one or two value queries for each field definition, so a
                     // category with many fields makes many round trips to the database.
-                    var valueQuery = from efv in _db.DmsExtraFieldValue
+                    var valueQuery = from efv in _dmsDB.DmsExtraFieldValues
                                      where efv.ExtraFieldId == ef.Id && efv.FileFolderId == fileFolderId.Value
                                      select efv;
 
@@ -76,7 +72,7 @@ namespace LandeLor.Services
                         var tv = await (from t in valueQuery
                                         where t.NameLanguageId == languageId.Value
                                         select t).FirstOrDefaultAsync();
-                        savedValue = tv?.FieldValue;
+                        savedValue = tv?.StringValue;
 
                         // Fall back to generic value (no language filter) if not found for this language
                         if (savedValue == null)
@@ -85,13 +81,13 @@ namespace LandeLor.Services
                             // this field and entity comes first, which may belong to another
                             // language rather than a language-neutral one.
                             var generic = await valueQuery.FirstOrDefaultAsync();
-                            savedValue = generic?.FieldValue;
+                            savedValue = generic?.StringValue;
                         }
                     }
                     else
                     {
                         var generic = await valueQuery.FirstOrDefaultAsync();
-                        savedValue = generic?.FieldValue;
+                        savedValue = generic?.StringValue;
                     }
                 }
 
@@ -132,7 +128,7 @@ namespace LandeLor.Services
                 int langId = extraField.LanguageId ?? 1;
 
                 // Check whether a value already exists for this field + entity + language
-                var valueQuery = from efv in _db.DmsExtraFieldValue
+                var valueQuery = from efv in _dmsDB.DmsExtraFieldValues
                                  where efv.ExtraFieldId == extraField.ExtraFieldId
                                     && efv.FileFolderId == fileFolderId
                                     && efv.NameLanguageId == langId
@@ -151,17 +147,17 @@ namespace LandeLor.Services
                         ExtraFieldId = extraField.ExtraFieldId ?? 0,
                         FileFolderId = fileFolderId ?? 0,
                         NameLanguageId = langId,
-                        FieldValue = extraField.FieldValue,
+                        StringValue = extraField.FieldValue,
                         Username = addUser?.ToString(),
                         AddUser = addUser,
                         AddDate = now,
                     };
-                    _db.DmsExtraFieldValue.Add(newValue);
+                    _dmsDB.DmsExtraFieldValues.Add(newValue);
                 }
                 else
                 {
                     // Update
-                    existing.FieldValue = extraField.FieldValue;
+                    existing.StringValue = extraField.FieldValue;
                     // On update the row's author and date are replaced with the latest saver, so
                     // the original creator is not kept.
                     existing.Username = addUser?.ToString();
@@ -172,7 +168,7 @@ namespace LandeLor.Services
 
             // All inserts and updates are written in one SaveChangesAsync call; if it throws, none
             // of the pending changes are written.
-            await _db.SaveChangesAsync();
+            await _dmsDB.Instance.SaveChangesAsync();
         }
     }
 }

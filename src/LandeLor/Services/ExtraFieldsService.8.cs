@@ -134,5 +134,13 @@ namespace LandeLor.Services
             }
             return list;
         }
+        /// <summary>An empty value takes the field's default: today for a date field set so, else its default value.</summary>
+        private static void ApplyDefaultToDto(ExtraFieldDTO dto)
+        {
+            if (!string.IsNullOrEmpty(dto.Value)) return;
+            dto.Value = dto.DefaultUseCurrentDate == true && dto.TypeCode == (int)ExtraFieldTypeCode.DateTime
+                ? DateTime.Today.ToString("yyyy-MM-dd")
+                : dto.DefaultValue;
+        }
     }
 }

@@ -1,4 +1,3 @@
-using Azure;
 using LandeLor.Interfaces;
 using Microsoft.EntityFrameworkCore;
 using System;
@@ -6,6 +5,9 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using LandeLor.Authenticator;
+using LandeLor.Models.DocumentManageement;
+using SyviTecDB.Models;
+using SyviTecDB.Models.ContextGeneral;
 
 namespace LandeLor.Services
 {
@@ -16,7 +18,7 @@ namespace LandeLor.Services
             // Only positions above 6 count, and deleted fields are ignored. A null IsDeleted
             // counts as not deleted. If no field qualifies, the max is null, so 0 is used and the
             // result is 1. For example, live positions 7 and 9 give 10.
-            var minimumAvailablePosition = await _context.ExtraFields.Where(ef => ef.ArchivalUnitClassTypeId == unitId && ef.ExtraFieldPosition > 6 && ef.IsDeleted != true).MaxAsync(ef => (int?)ef.ExtraFieldPosition) ?? 0;
+            var minimumAvailablePosition = await _dmsDB.DmsExtraFields.Where(ef => ef.UnitId == unitId && ef.DisplayOrder > 6 && ef.IsDeleted != true).MaxAsync(ef => ef.DisplayOrder) ?? 0;
 
             return minimumAvailablePosition + 1;
         }
@@ -38,8 +40,8 @@ namespace LandeLor.Services
 
                 // Rows with a null FileFolderId also match, so they are overwritten along with
                 // this folder's rows. The Keys.Contains filter turns into an IN list in SQL.
-                var existingcutsomValues = await _context.CustomFieldValues
-                    .Where(cf => (cf.FileFolderId == fileFolderId || cf.FileFolderId == null) && extraFieldsDict.Keys.Contains(cf.ExtraFieldId) && cf.IsDeleted != true)
+                var existingcutsomValues = await _dmsDB.DmsExtraFieldValues
+                    .Where(cf => (cf.FileFolderId == fileFolderId || cf.FileFolderId == null) && extraFieldsDict.Keys.Contains(cf.ExtraFieldId.Value) && cf.IsDeleted != true)
                     .ToListAsync();
 
                 var modifiedValueIds = new List<int?>();
@@ -49,14 +51,14 @@ namespace LandeLor.Services
                 // update existing value for each extrafield
                 foreach (var cf in existingcutsomValues)
                 {
-                    var extraFieldValue = extraFieldsDict[cf.ExtraFieldId];
+                    var extraFieldValue = extraFieldsDict[cf.ExtraFieldId.Value];
                     // Changes made by a workflow are always stamped with user id 1.
                     cf.ModifiedByUserId = 1;
                     cf.ModifiedDate = DateTime.Now;
                     
                     // Choice values are stored as sent. Every other range type goes through
                     // extractValueFromRule.
-                    cf.Value = extraFieldValue.ExtraFieldRangeTypeId == (int)GeneralStatuses.RangeType.Choice
+                    cf.StringValue = extraFieldValue.ExtraFieldRangeTypeId == (int)GeneralStatuses.RangeType.Choice
                         ? extraFieldValue.Value
                         : extractValueFromRule(extraFieldValue);
                         
@@ -66,7 +68,7 @@ namespace LandeLor.Services
                     modifiedValueIds.Add(cf.ExtraFieldId);
                 }
 
-                var valuesToAdd = new List<CustomFieldValue>();
+                var valuesToAdd = new List<DmsExtraFieldValue>();
 
                 // add missing extrafields values to db
                 foreach (var extraFieldId in extraFieldKeys)
@@ -76,12 +78,12 @@ namespace LandeLor.Services
                         var extraFieldValue = extraFieldsDict[extraFieldId];
                         bool isChoice = extraFieldValue.ExtraFieldRangeTypeId == (int)GeneralStatuses.RangeType.Choice;
                         
-                        valuesToAdd.Add(new CustomFieldValue
+                        valuesToAdd.Add(new DmsExtraFieldValue
                         {
                             FileFolderId = fileFolderId,
                             UnitId = unitId,
                             ExtraFieldId = extraFieldId,
-                            Value = isChoice ? extraFieldValue.Value : extractValueFromRule(extraFieldValue),
+                            StringValue = isChoice ? extraFieldValue.Value : extractValueFromRule(extraFieldValue),
                             CreationDate = DateTime.Now,
                             CreatedByUserId = 1,
                             IsDeleted = false
@@ -91,12 +93,12 @@ namespace LandeLor.Services
 
                 if (valuesToAdd.Any())
                 {
-                    _context.CustomFieldValues.AddRange(valuesToAdd);
+                    _dmsDB.DmsExtraFieldValues.AddRange(valuesToAdd);
                 }
 
                 // Updates and inserts are saved in one call. Any exception, including one from
                 // extractValueFromRule, is swallowed, and the caller only sees false.
-                await _context.SaveChangesAsync();
+                await _dmsDB.Instance.SaveChangesAsync();
 
                 return true;
             }
@@ -220,5 +222,20 @@ namespace LandeLor.Services
                     return new List<LookupOptionDTO>();
             }
         }
+        /// <summary>The value a workflow rule sets: the rule's value, trimmed.</summary>
+        private static string? extractValueFromRule(ExtraFieldWorkflowDTO rule) => rule.Value?.Trim();
+    }
+
+    /// <summary>Directory entries as one line of text for metadata choices.</summary>
+    internal static class MetadataDirectoryFormatter
+    {
+        /// <summary>"Street Number, bl. .., sc. .., et. .., ap. .., Settlement, County"; the empty parts are left out.</summary>
+        public static string Address(DirectoryAddress a) => string.Join(", ", new[]
+        {
+            $"{a.Street} {a.Number}".Trim(), Part("bl.", a.Block), Part("sc.", a.Stair), Part("et.", a.Floor), Part("ap.", a.Apartment),
+            a.Settlement ?? a.Village, a.County
+        }.Where(p => !string.IsNullOrWhiteSpace(p)));
+
+        static string? Part(string label, string? value) => string.IsNullOrWhiteSpace(value) ? null : $"{label} {value}";
     }
 }

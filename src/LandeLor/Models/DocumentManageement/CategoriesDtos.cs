@@ -176,3 +176,109 @@ public enum ConfigCategoryStatus
     ACTIVE,
     INACTIVE
 }
+
+/// <summary>One choice of a data-source field (a person, user, building, address or company).</summary>
+public class LookupOptionDTO
+{
+    public string Id { get; set; } = "";
+    public string? Name { get; set; }
+}
+
+/// <summary>A metadata value set by a workflow (rule or form), typed as the field.</summary>
+public class ExtraFieldWorkflowDTO
+{
+    public int Id { get; set; }
+    public int ExtraFieldId { get; set; }
+    public int? ExtraFieldTypeCode { get; set; }
+    public int? ExtraFieldRangeTypeId { get; set; }
+    public bool? IsRequired { get; set; }
+    public string? DataSourceProperties { get; set; }
+    public string? Value { get; set; }
+    public string? StringValue { get; set; }
+    public long? IntValue { get; set; }
+    public decimal? NumberValue { get; set; }
+    public DateTime? DateTimeValue { get; set; }
+    public bool? BooleanValue { get; set; }
+}
+
+public class ExtraFieldTrDTO
+{
+    public int Id { get; set; }
+    public string? Name { get; set; }
+    public int? ExtraFieldId { get; set; }
+    public GeneralObjDTO? Language { get; set; }
+}
+
+/// <summary>Count, sum, minimum and maximum of a numeric field's stored values.</summary>
+public class SummaryExtraFieldForStatsDto
+{
+    public int ExtraFieldId { get; set; }
+    public string? Name { get; set; }
+    public int? Order { get; set; }
+    public int Count { get; set; }
+    public decimal Sum { get; set; }
+    public decimal? Min { get; set; }
+    public decimal? Max { get; set; }
+}
+
+public static class GeneralStatuses
+{
+    /// <summary>How a workflow rule gives a metadata value: a range rule or one of the choices.</summary>
+    public enum RangeType
+    {
+        Range = 1,
+        Choice = 2
+    }
+}
+
+public static class AppConstants
+{
+    /// <summary>The language of the default translations.</summary>
+    public const string DefaultLanguageSymbol = "ro";
+}
+
+/// <summary>The metadata field types (DmsExtraField.TypeCode).</summary>
+public enum ExtraFieldTypeCode
+{
+    Text = 1,
+    Integer = 2,
+    Decimal = 3,
+    DateTime = 4,
+    File = 5,
+    YesNo = 6,
+    List = 7,
+    DataSource = 8,
+    Calculated = 9,
+    Multiline = 10,
+    Table = 11
+}
+
+/// <summary>The extended metadata types (see ExtendedMetadata).</summary>
+public enum ExtendedMetadataTypeCode
+{
+    Sum = 9,
+    Multiline = 10,
+    Table = 11
+}
+
+/// <summary>The value types of a workflow's metadata list; Number is the calculated (Sum) number.</summary>
+public enum DynamicListDataType
+{
+    Text = 1,
+    Integer = 2,
+    Decimal = 3,
+    DateTime = 4,
+    YesNo = 6,
+    Number = 9
+}
+
+/// <summary>Where a data-source field (DataSourceCode) takes its choices from.</summary>
+public enum ExtraFieldDataSource
+{
+    Persons = 1,
+    Users = 2,
+    Buildings = 3,
+    Addresses = 4,
+    Companies = 5,
+    GpsLocation = 6
+}

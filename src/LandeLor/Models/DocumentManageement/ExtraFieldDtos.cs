@@ -30,7 +30,8 @@ namespace LandeLor.Models.DocumentManageement
         public bool? Required { get; set; }
         public string? Value { get; set; }
         public string? FieldValue { get; set; }
-        public string[]? ValueList { get; set; }
+        public List<string>? ValueList { get; set; }
+        public ConfigCategoryDTO? Category { get; set; }
         public string? FileFolderTab { get; set; }
         public int? DisplayOrder { get; set; }
         public int OrderNumber { get; set; }
