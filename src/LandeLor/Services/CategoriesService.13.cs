@@ -1,3 +1,4 @@
+using PELVAVIOAuthenticatorDB.Models;
 using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
 using System.Linq.Expressions;

@@ -1,3 +1,4 @@
+using PELVAVIOAuthenticatorDB.Models;
 using Microsoft.EntityFrameworkCore;
 using LandeLor.Interfaces;
 using LandeLor.Models;

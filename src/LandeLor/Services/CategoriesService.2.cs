@@ -1,3 +1,4 @@
+using PELVAVIOAuthenticatorDB.Models;
 using System.Linq;
 using System.Linq.Expressions;
 using System.Text.Json;
@@ -399,7 +400,7 @@ namespace LandeLor.Services
                 Name = cPosition.Name,
                 Language = new GeneralObjDTO
                 {
-                    Id = cPosition.LanguageId
+                    Id = cPosition.LanguageId ?? 0
                 },
             };
 

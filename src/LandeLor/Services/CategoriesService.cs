@@ -1,3 +1,4 @@
+using PELVAVIOAuthenticatorDB.Models;
 using Microsoft.EntityFrameworkCore;
 using System.Linq;
 using System.Linq.Expressions;

@@ -2,7 +2,6 @@ using System.Text.Json;
 using Microsoft.EntityFrameworkCore;
 using LandeLor.Interfaces;
 using LandeLor.Models.DocumentManageement;
-using LandeLor.Services.DocumentManagement;
 using SyviTecDB.Models.ContextGeneral;
 using PELVAVIOPelrelin.Authenticator.Client;
 

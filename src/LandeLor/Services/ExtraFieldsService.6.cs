@@ -1,3 +1,4 @@
+using PELVAVIOAuthenticatorDB.Models;
 using DevExtreme.AspNet.Data;
 using Microsoft.EntityFrameworkCore;
 using System.Text.Json;

@@ -2,6 +2,7 @@ using LandeLor.Interfaces;
 using LandeLor.Services;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.DependencyInjection.Extensions;
 
 namespace LandeLor.Configurations.DependencyInjection
 {
@@ -10,8 +11,14 @@ namespace LandeLor.Configurations.DependencyInjection
         /// <summary>Categories and metadata: the services of the area.</summary>
         public static IServiceCollection AddCategoriesModule(this IServiceCollection services, IConfiguration configuration)
         {
+            services.TryAddScoped<OnlineFormTaxService>();
+            services.AddScoped<CategoriesService>();
+            services.AddScoped<ICategoriesService>(sp => sp.GetRequiredService<CategoriesService>());
+            services.AddScoped<ExtraFieldsService>();
+            services.AddScoped<IExtraFieldsService>(sp => sp.GetRequiredService<ExtraFieldsService>());
+            services.AddScoped<ICategoryInfoService, CategoryInfoService>();
             services.AddSingleton<EnvironmentUnitStorageSettingsProvider>();
-            services.AddSingleton<IUnitStorageSettingsProvider>(sp => sp.GetRequiredService<EnvironmentUnitStorageSettingsProvider>());
+            services.AddScoped<IUnitStorageSettingsProvider, AuthenticatorUnitStorageSettingsProvider>();
             return services;
         }
     }
