@@ -96,7 +96,7 @@ namespace LandeLor.Services
                 // 搜尋
                 if (!string.IsNullOrWhiteSpace(search))
                 {
-                    // Escape LIKE wildcards with PostgreSQL's default escape character so user text
+                    // Escape LIKE wildcards with a backslash, named as the escape character, so user text
                     // matches literally. "\" must be replaced first, or the escapes added for "%"
                     // and "_" would be escaped again. Example: "5%_a" becomes "%5\%\_a%".
                     var pattern = (search ?? string.Empty).ToLower();
@@ -107,13 +107,13 @@ namespace LandeLor.Services
 
                     // Both sides are lower-cased, so the match ignores case whatever the column
                     // collation is.
-                    Expression<Func<DmsCategory, bool>> searchCondition = o => EF.Functions.Like(o.Name.ToLower(), pattern);
+                    Expression<Func<DmsCategory, bool>> searchCondition = o => EF.Functions.Like(o.Name.ToLower(), pattern, "\\");
 
                     // Also matches on abbreviation or classification name. The null checks skip
                     // categories that have no abbreviation or classification.
                     searchCondition = searchCondition.Or(o =>
-                        (o.Abbreviation != null && EF.Functions.Like(o.Abbreviation.ToLower(), pattern)) ||
-                        (o.Classification != null && o.Classification.Name != null && EF.Functions.Like(o.Classification.Name.ToLower(), pattern)));
+                        (o.Abbreviation != null && EF.Functions.Like(o.Abbreviation.ToLower(), pattern, "\\")) ||
+                        (o.Classification != null && o.Classification.Name != null && EF.Functions.Like(o.Classification.Name.ToLower(), pattern, "\\")));
 
                     dmsCategory = dmsCategory.Where(searchCondition);
                 }
