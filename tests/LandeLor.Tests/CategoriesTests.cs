@@ -334,8 +334,6 @@ public class CategoriesTests(AppFixture app)
         using (var scope = app.Factory.Services.CreateScope())
         {
             var views = scope.ServiceProvider.GetRequiredService<DmsAuthViewsContext>();
-            // The authenticator's units view is not part of the program's schema: the test plays it.
-            await views.Database.ExecuteSqlRawAsync("CREATE TABLE IF NOT EXISTS dms_auth_units_view (\"Id\" int PRIMARY KEY, \"Uniqueidentifier\" text, \"CompanyId\" int, \"IsActive\" boolean, \"LanguageId\" int)");
             await views.Database.ExecuteSqlRawAsync("INSERT INTO dms_auth_units_view (\"Id\", \"Uniqueidentifier\", \"CompanyId\", \"IsActive\", \"LanguageId\") VALUES (1, 'unit-primaria-exemplu', 1, true, 1), (2, 'unit-consiliul-exemplu', 2, true, 1) ON CONFLICT DO NOTHING");
         }
         var signedIn = await app.SignInAsync();
