@@ -1,4 +1,3 @@
-using PELVAVIOAuthenticatorDB.Models;
 using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
 using System.Linq.Expressions;

@@ -1,4 +1,3 @@
-using PELVAVIOAuthenticatorDB.Models;
 using Microsoft.EntityFrameworkCore;
 using LandeLor.Interfaces;
 using LandeLor.Models;

@@ -1,4 +1,3 @@
-using PELVAVIOAuthenticatorDB.Models;
 using System.Linq;
 using System.Linq.Expressions;
 using System.Text.Json;

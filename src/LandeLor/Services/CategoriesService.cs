@@ -1,4 +1,3 @@
-using PELVAVIOAuthenticatorDB.Models;
 using Microsoft.EntityFrameworkCore;
 using System.Linq;
 using System.Linq.Expressions;

@@ -1,4 +1,3 @@
-using PELVAVIOAuthenticatorDB.Models;
 using DevExtreme.AspNet.Data;
 using Microsoft.EntityFrameworkCore;
 using System.Text.Json;
