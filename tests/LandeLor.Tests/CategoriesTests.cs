@@ -149,6 +149,9 @@ public class CategoriesTests(AppFixture app)
         Assert.False(await Db(db => db.DmsFilesFolders.AnyAsync(f => f.Id == folder.Id)));
         Assert.True(await (await client.DeleteAsync($"/api/categories/{category.Id}")).Content.ReadFromJsonAsync<bool>());
         Assert.False(await Db(db => db.DmsCategories.AnyAsync(c => c.Id == category.Id)));
+        var plain = await Category("FaraDate");
+        Assert.True(await (await client.DeleteAsync($"/api/categories/{plain.Id}/hard")).Content.ReadFromJsonAsync<bool>());
+        Assert.False(await Db(db => db.DmsCategories.AnyAsync(c => c.Id == plain.Id)));
 
         var used = await Category("Folosita");
         var register = await Add(new DmsSecondaryRegister { UnitId = 1, CategoryId = used.Id, RegisterName = "R", IsActive = true });
@@ -228,11 +231,15 @@ public class CategoriesTests(AppFixture app)
 
         var saved = await client.PostAsJsonAsync($"/api/extrafields/values/{folder.Id}", new[] { new { id = a.Id, typeCode = 2, value = "2" }, new { id = b.Id, typeCode = 3, value = "3.5" }, new { id = total.Id, typeCode = 9, value = "999" } });
         Assert.True(await saved.Content.ReadFromJsonAsync<bool>());
-        Assert.Equal(5.5m, await Db(db => db.DmsExtraFieldValues.Where(v => v.ExtraFieldId == total.Id && v.FileFolderId == folder.Id).Select(v => v.NumberValue).SingleAsync()));
+        Task<decimal?> Total() => Db(db => db.DmsExtraFieldValues.Where(v => v.ExtraFieldId == total.Id && v.FileFolderId == folder.Id).Select(v => v.NumberValue).SingleAsync());
+        Assert.Equal(5.5m, await Total());
 
-        var workflow = await client.PostAsJsonAsync($"/api/extrafields/sync-values/{folder.Id}", new[] { new { extraFieldId = a.Id, intValue = 4 } });
+        var workflow = await client.PostAsJsonAsync($"/api/extrafields/workflow-values/{folder.Id}", new[] { new { id = b.Id, extraFieldTypeCode = 3, value = "1.5" } });
         Assert.True(await workflow.Content.ReadFromJsonAsync<bool>());
-        Assert.Equal(4, await Db(db => db.DmsExtraFieldValues.Where(v => v.ExtraFieldId == a.Id && v.FileFolderId == folder.Id).Select(v => v.IntValue).SingleAsync()));
+        Assert.Equal(3.5m, await Total());
+        var synced = await client.PostAsJsonAsync($"/api/extrafields/sync-values/{folder.Id}", new[] { new { extraFieldId = a.Id, intValue = 4 } });
+        Assert.True(await synced.Content.ReadFromJsonAsync<bool>());
+        Assert.Equal(5.5m, await Total());
     }
 
     [Fact] // C12: a Sum adds only numeric fields of its category, and its sources cannot be deleted

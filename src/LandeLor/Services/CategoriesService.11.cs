@@ -27,6 +27,7 @@ namespace LandeLor.Services
                 .Include(c => c.Classification)
                 .Include(c => c.FlowTamplate)
                 .Include(c => c.DmsFilesFolders)
+                .Include(c => c.DmsExtraFields)
                 .Include(c => c.TemplateFile)
                 .Include(x => x.OnlineFormPaymentFee)
                 .FirstOrDefaultAsync(c => c.Id == categId && c.UnitId == unitId);

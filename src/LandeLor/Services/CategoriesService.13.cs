@@ -28,7 +28,7 @@ namespace LandeLor.Services
             // translation matches; FileFolderCount skips deleted files and folders.
             return new PELVAVIODataSource<ConfigCategoryDTO>
             {
-                Data = await _dmsDB.DmsCategories.Include(c => c.DmsFilesFolders).Include(c => c.DmsCategoriesTranslations).Where(c => c.UnitId == unitId && ((c.Name ?? "").ToLower() == name.ToLower())).Select(x => new ConfigCategoryDTO
+                Data = await _dmsDB.DmsCategories.Include(c => c.DmsFilesFolders).Include(c => c.DmsCategoriesTranslations).Where(c => c.UnitId == unitId && c.DeletedDate == null && ((c.Name ?? "").ToLower() == name.ToLower())).Select(x => new ConfigCategoryDTO
                 {
                     Id = x.Id,
                     Name = languageId.HasValue ? (x.DmsCategoriesTranslations.FirstOrDefault(t => (int?)t.LanguageId == languageId.Value)!.Name ?? x.Name) : x.Name,

@@ -481,7 +481,7 @@ namespace LandeLor.Services
                 PublicFilesEnabled = entity.PublicFilesEnabled,
                 IsActive = entity.IsActive,
                 AnonymizePublicFiles = entity.AnonymizePublicFiles,
-                PublicConnectionsEnabled = (System.Text.Json.JsonSerializer.Deserialize<List<string>>(entity.SelectedCodesJson) ?? new List<string>()).Contains("__public_connections__"),
+                PublicConnectionsEnabled = (System.Text.Json.JsonSerializer.Deserialize<List<string>>(entity.SelectedCodesJson ?? "[]") ?? new List<string>()).Contains("__public_connections__"),
                 Version = entity.Version
             };
         }

@@ -524,6 +524,7 @@ namespace LandeLor.Services
             _dmsDB.DmsCategoryDefaultUserLinkAssignments.RemoveRange(linkAssignments);
             Debug.WriteLine($"[HardDeleteCategory] Ștersi {linkAssignments.Count} link-uri assignment");
 
+                _dmsDB.DmsCategories.Remove(category);
                 await _dmsDB.Instance.SaveChangesAsync();
 
                 Debug.WriteLine($"[HardDeleteCategory] Ștergere completă categoria {categoryId} din unitatea {unitId} + {linkAssignments.Count} link-uri");

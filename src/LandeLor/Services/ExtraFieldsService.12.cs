@@ -346,8 +346,9 @@ namespace LandeLor.Services
                         _dmsDB.DmsExtraFieldValues.Add(newValue);
                     }
                 }
-                // Everything staged in the loop is committed in one save. No recalculation of
-                // derived values runs in this overload.
+                // Sum fields are recalculated from the staged values, then everything staged in the
+                // loop is committed in one save.
+                await CalculatedMetadata.UpdateStoredAsync(_dmsDB, fileFolderId, unitId, extraFieldsList.Select(x => x.Id));
                 await _dmsDB.SaveChangesAsync();
                 return true;
             }
