@@ -335,6 +335,34 @@ public class CategoriesTests(AppFixture app)
             { new StringContent("Produse"), "name" }, { new StringContent(value), "value" }, { new StringContent(Columns), "configuration" } };
     }
 
+    [Fact] // C18
+    public async Task Perspective_is_made_listed_and_its_files_read_as_a_tree()
+    {
+        if (!await Db(db => db.DmsUserAdmins.AnyAsync(a => a.UserId == 1))) await Add(new DmsUserAdmin { UserId = 1, UnitId = 1 });
+        var category = await Category("Perspectiva");
+        var root = await Add(new DmsFilesFolder { UnitId = 1, Name = "Dosare", IsFolder = true, UserId = 1 });
+        var file = await Add(new DmsFilesFolder { UnitId = 1, ParentId = root.Id, CategoryId = category.Id, Name = "contract.pdf", IsFolder = false, IsCurrentVersion = true, UserId = 1 });
+        var client = await app.SignInAsync();
+
+        var made = await Json(await client.PostAsJsonAsync("/api/perspectives", new { name = "Contracte", systemId = root.Id }));
+        var id = made.GetProperty("id").GetInt32();
+        var listed = await client.GetFromJsonAsync<JsonElement>("/api/perspectives");
+        Assert.Contains(listed.EnumerateArray(), p => p.GetProperty("id").GetInt32() == id);
+        var tree = await client.GetFromJsonAsync<JsonElement>($"/api/perspectives/{id}/tree");
+        var node = tree.EnumerateArray().Single(n => n.GetProperty("categoryId").GetInt32() == category.Id);
+        Assert.Equal(category.Name, node.GetProperty("name").GetString());
+        Assert.Equal([file.Id], node.GetProperty("items").EnumerateArray().Select(f => f.GetProperty("id").GetInt32()));
+        var flat = await client.GetFromJsonAsync<JsonElement>($"/api/perspectives/{id}/files");
+        Assert.Contains(flat.EnumerateArray(), f => f.GetProperty("id").GetInt32() == file.Id);
+
+        await Json(await client.PutAsJsonAsync($"/api/perspectives/{id}", new { name = "Contracte 2026", systemId = root.Id }));
+        Assert.Equal("Contracte 2026", (await client.GetFromJsonAsync<JsonElement>($"/api/perspectives/{id}")).GetProperty("name").GetString());
+        var notAdmin = await app.SignInAsync("ana.popescu", "parola123");
+        Assert.Equal(HttpStatusCode.Forbidden, (await notAdmin.PostAsJsonAsync("/api/perspectives", new { name = "X" })).StatusCode);
+        Assert.Empty((await notAdmin.GetFromJsonAsync<JsonElement>($"/api/perspectives/{id}/files")).EnumerateArray());
+        Assert.True(await (await client.DeleteAsync($"/api/perspectives/{id}")).Content.ReadFromJsonAsync<bool>());
+    }
+
     [Fact] // C19
     public async Task Unit_storage_is_read_from_the_authenticator_by_the_unit_key()
     {

@@ -2,6 +2,7 @@ using DevExtreme.AspNet.Mvc;
 using DocumentFormat.OpenXml.Packaging;
 using IxroNex.Models;
 using LandeLor.Interfaces;
+using LandeLor.Models;
 using LandeLor.Models.DocumentManageement;
 using LandeLor.Services;
 using Microsoft.AspNetCore.Mvc;
@@ -111,6 +112,16 @@ namespace LandeLor.Endpoints
                 using (var doc = WordprocessingDocument.Open(stream, true)) ExtendedMetadataDocument.InsertTable(doc.MainDocumentPart!.Document!.Body!, name, value, configuration);
                 return Results.File(stream.ToArray(), "application/vnd.openxmlformats-officedocument.wordprocessingml.document", file.FileName);
             }).DisableAntiforgery();
+
+            // C18 perspectives (saved file views)
+            var v = app.MapGroup("/api/perspectives").RequireDmsUser();
+            v.MapGet("/", (HttpContext h, IPerspectiveService s) => s.GetPerspectivesForUserAsync(Unit(h), h.DmsUser()!.Id));
+            v.MapPost("/", (HttpContext h, IPerspectiveService s, CreatePerspectiveRequest request) => s.CreatePerspectiveAsync(request, Unit(h), h.DmsUser()!.Id));
+            v.MapGet("/{id:int}", (HttpContext h, IPerspectiveService s, int id) => s.GetPerspectiveByIdAsync(Unit(h), h.DmsUser()!.Id, id));
+            v.MapPut("/{id:int}", (HttpContext h, IPerspectiveService s, int id, UpdatePerspectiveRequest request) => s.UpdatePerspectiveAsync(Unit(h), h.DmsUser()!.Id, id, request));
+            v.MapDelete("/{id:int}", (HttpContext h, IPerspectiveService s, int id) => s.DeletePerspectiveAsync(id, h.DmsUser()!.Id));
+            v.MapGet("/{id:int}/tree", (HttpContext h, IPerspectiveService s, int id) => s.GetFilesByPerspectiveAsync(Unit(h), h.DmsUser()!.Id, id));
+            v.MapGet("/{id:int}/files", (HttpContext h, IPerspectiveService s, int id) => s.GetFilesFlatForPerspectiveAsync(Unit(h), h.DmsUser()!.Id, id));
             return app;
         }
     }

@@ -193,5 +193,34 @@ namespace LandeLor.Services
             return tree;
         }
 
+        /// <summary>A listed file with its category and tags (in the user's language) and preview rights.</summary>
+        private static FilesFolderListDTO MapLeaf(DmsFilesFolder f, int languageId) => new()
+        {
+            Id = f.Id, ParentId = f.ParentId, Name = f.Name, IsFolder = f.IsFolder == true, FileId = f.FileId, CategoryId = f.CategoryId,
+            CategoryName = f.Category?.Name, UserId = f.UserId, EntryDate = f.EntryDate, LastWriteTime = f.LastWriteTime,
+            Tags = f.Tags.Select(t => t.DmsFileTagsTranslations.FirstOrDefault(tr => tr.LanguageId == languageId)?.Name ?? t.Name ?? "").ToList(),
+            CanPreview = true, CanDownload = true
+        };
+
+        /// <summary>The leaves sorted by the named member (by name when none is given); ties by name.</summary>
+        private static List<FilesFolderListDTO> SortLeaves(List<FilesFolderListDTO> leaves, LeafSortPayload? sort)
+        {
+            var member = string.IsNullOrWhiteSpace(sort?.Field) ? null
+                : typeof(FilesFolderListDTO).GetProperty(sort.Field, System.Reflection.BindingFlags.IgnoreCase | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance);
+            if (member == null) return leaves.OrderBy(x => x.Name).ToList();
+            var ordered = sort!.Desc ? leaves.OrderByDescending(x => member.GetValue(x)) : leaves.OrderBy(x => member.GetValue(x));
+            return ordered.ThenBy(x => x.Name).ToList();
+        }
+
+        /// <summary>One node per category (by name), holding its leaves sorted by the category's own sort, else the overall one.</summary>
+        private static List<FilesFolderListDTO> BuildTreeByCategory(List<FilesFolderListDTO> leaves, Dictionary<string, LeafSortPayload>? perCategory, LeafSortPayload? leafSort) =>
+            leaves.GroupBy(x => (x.CategoryId, x.CategoryName))
+                .OrderBy(g => g.Key.CategoryName)
+                .Select(g => new FilesFolderListDTO
+                {
+                    Id = g.Key.CategoryId ?? 0, CategoryId = g.Key.CategoryId, Name = g.Key.CategoryName ?? "Fără categorie", IsFolder = true,
+                    Items = SortLeaves(g.ToList(), perCategory != null && perCategory.TryGetValue((g.Key.CategoryId ?? 0).ToString(), out var s) ? s : leafSort)
+                })
+                .ToList();
     }
 }

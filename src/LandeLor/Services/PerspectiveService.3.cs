@@ -30,22 +30,22 @@ namespace LandeLor.Services
             if (perspective == null)
                 return Enumerable.Empty<FilesFolderListDTO>();
 
-            // Only entries with a department id are kept, because the permission checks below call
+            // Only the user's entries with a department id are kept, because the permission checks below call
             // DepartmentId.Value.
             var userDepartmentIds = (await _authDirectory.GetUserDepartmentsAsync(unitId))
-                .Where(x => x.DepartmentId.HasValue)
+                .Where(x => x.UserId == userId && x.DepartmentId.HasValue)
                 .Select(x => x.DepartmentId)
                 .ToList();
 
             // Group ids are filtered the same way, so GroupId.Value below is never read from a
             // null.
             var userGroupIds = (await _authDirectory.GetUserGroupsAsync(unitId))
-                .Where(x => x.GroupId.HasValue)
+                .Where(x => x.UserId == userId && x.GroupId.HasValue)
                 .Select(x => x.GroupId)
                 .ToList();
 
             bool isAdmin = await IsAdminAsync(userId);
-            var systemIds = await GetSystemTreeIdsAsync(unitId);
+            var systemIds = await GetExcludedThreadIdsAsync(unitId);
 
             // Only current, undeleted files are selected, never folders. Files in the system tree
             // are dropped for non-admins, while admins keep them.
@@ -213,5 +213,6 @@ namespace LandeLor.Services
 
             return list;
         }
+        private FilesFolderListDTO ToListDTO(DmsFilesFolder f) => MapLeaf(f, 0);
     }
 }

@@ -17,6 +17,7 @@ namespace LandeLor.Configurations.DependencyInjection
             services.AddScoped<ExtraFieldsService>();
             services.AddScoped<IExtraFieldsService>(sp => sp.GetRequiredService<ExtraFieldsService>());
             services.AddScoped<ICategoryInfoService, CategoryInfoService>();
+            services.AddScoped<IPerspectiveService, PerspectiveService>();
             services.AddSingleton<EnvironmentUnitStorageSettingsProvider>();
             services.AddScoped<IUnitStorageSettingsProvider, AuthenticatorUnitStorageSettingsProvider>();
             return services;
