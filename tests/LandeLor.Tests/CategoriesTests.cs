@@ -262,12 +262,15 @@ public class CategoriesTests(AppFixture app)
     {
         var source = await Category("Sursa");
         var target = await Category("Tinta", unit: 2);
-        await Field(source.Id, "Număr contract", 1);
+        var amount = await Field(source.Id, "Valoare", 3);
+        await Field(source.Id, "Total", 9, $"[{amount.Id}]");
         var client = await app.SignInAsync();
 
         var copied = await client.PostAsJsonAsync("/api/extrafields/initialize", new { sourceUnitId = 1, sourceCategoryId = source.Id, targetUnitId = 2, targetCategoryId = target.Id });
         Assert.True(await copied.Content.ReadFromJsonAsync<bool>());
-        Assert.Equal(["Număr contract"], await Db(db => db.DmsExtraFields.Where(f => f.CategoryId == target.Id && f.UnitId == 2).Select(f => f.Name).ToListAsync()));
+        var copies = await Db(db => db.DmsExtraFields.Where(f => f.CategoryId == target.Id && f.UnitId == 2).ToDictionaryAsync(f => f.Name!));
+        Assert.Equal(["Total", "Valoare"], copies.Keys.Order());
+        Assert.Equal($"[{copies["Valoare"].Id}]", copies["Total"].DataSourceProperties);
     }
 
     [Fact] // C14

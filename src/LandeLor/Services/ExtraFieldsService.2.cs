@@ -96,6 +96,7 @@ public partial class ExtraFieldsService : IExtraFieldsService
             }
         }
 
+        var copies = new Dictionary<int, DmsExtraField>();
         foreach (var sourceField in sourceFields)
         {
             var newField = new DmsExtraField
@@ -137,6 +138,7 @@ public partial class ExtraFieldsService : IExtraFieldsService
 
             _dmsDB.DmsExtraFields.Add(newField);
             await _dmsDB.Instance.SaveChangesAsync();
+            copies[sourceField.Id] = newField;
 
             foreach (var tr in sourceField.DmsExtraFieldsTranslations ?? new List<DmsExtraFieldsTranslation>())
             {
@@ -148,6 +150,10 @@ public partial class ExtraFieldsService : IExtraFieldsService
                 });
             }
         }
+
+        // A Sum field's sources point at the copies in the target category.
+        foreach (var sum in copies.Values.Where(f => f.TypeCode == ExtendedMetadata.Sum))
+            sum.DataSourceProperties = JsonSerializer.Serialize(CalculatedMetadata.SourceIds(sum.DataSourceProperties).Select(id => copies.TryGetValue(id, out var f) ? f.Id : id));
 
         await _dmsDB.Instance.SaveChangesAsync();
 
