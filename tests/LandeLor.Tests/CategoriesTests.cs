@@ -217,6 +217,12 @@ public class CategoriesTests(AppFixture app)
         Assert.Equal(12, values[value.Id].IntValue);
         Assert.Null(values[value.Id].StringValue);
         Assert.Null(values[other.Id].IntValue);
+
+        // The batch pair: values of a folder saved with their fields, then listed.
+        var batchSaved = await client.PostAsJsonAsync($"/api/extrafields/values-batch/{folder.Id}", new[] { new { name = "Nr. dosar", typeId = 1, value = "D-7" } });
+        Assert.True(await batchSaved.Content.ReadFromJsonAsync<bool>());
+        var batch = await client.GetFromJsonAsync<JsonElement>($"/api/extrafields/values-batch/{folder.Id}");
+        Assert.Contains(batch.EnumerateArray(), v => v.GetProperty("name").GetString() == "Nr. dosar" && v.GetProperty("value").GetString() == "D-7");
     }
 
     [Fact] // C12

@@ -92,7 +92,7 @@ namespace LandeLor.Services
 
             foreach (var item in extraList)
             {
-                if (existingFields.TryGetValue(item.ExtraFieldId, out var existing))
+                if (existingFields.TryGetValue(item.ExtraFieldId ?? 0, out var existing))
                 {
                     // === EDITAR existente ===
                     var extra = await _dmsDB.DmsExtraFields.FirstOrDefaultAsync(x => x.Id == existing.ExtraFieldId);

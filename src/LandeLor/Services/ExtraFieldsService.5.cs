@@ -3,7 +3,10 @@ using LandeLor.Interfaces;
 using LandeLor.Models;
 using LandeLor.Models.Common;
 using LandeLor.Models.DocumentManageement;
+using LandeLor.Models.Store;
+using LandeLor.Utilities;
 using SyviTecDB.Models.ContextGeneral;
+using TNTKronosys.Authenticator.Client;
 
 namespace LandeLor.Services;
 

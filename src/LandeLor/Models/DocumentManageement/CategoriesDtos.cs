@@ -173,8 +173,7 @@ public class PublicFieldOptionDto
 
 public enum ConfigCategoryStatus
 {
-    ACTIVE,
-    INACTIVE
+    ACTIVE
 }
 
 /// <summary>One choice of a data-source field (a person, user, building, address or company).</summary>
@@ -226,7 +225,6 @@ public static class GeneralStatuses
     /// <summary>How a workflow rule gives a metadata value: a range rule or one of the choices.</summary>
     public enum RangeType
     {
-        Range = 1,
         Choice = 2
     }
 }
@@ -240,35 +238,23 @@ public static class AppConstants
 /// <summary>The metadata field types (DmsExtraField.TypeCode).</summary>
 public enum ExtraFieldTypeCode
 {
-    Text = 1,
     Integer = 2,
     Decimal = 3,
     DateTime = 4,
-    File = 5,
     YesNo = 6,
-    List = 7,
-    DataSource = 8,
     Calculated = 9,
-    Multiline = 10,
     Table = 11
 }
 
 /// <summary>The extended metadata types (see ExtendedMetadata).</summary>
 public enum ExtendedMetadataTypeCode
 {
-    Sum = 9,
-    Multiline = 10,
-    Table = 11
+    Sum = 9
 }
 
 /// <summary>The value types of a workflow's metadata list; Number is the calculated (Sum) number.</summary>
 public enum DynamicListDataType
 {
-    Text = 1,
-    Integer = 2,
-    Decimal = 3,
-    DateTime = 4,
-    YesNo = 6,
     Number = 9
 }
 
