@@ -1,4 +1,3 @@
-using DevExpress.Data.Filtering.Exceptions;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
 using Newtonsoft.Json.Linq;
@@ -97,6 +96,7 @@ public partial class ExtraFieldsService : IExtraFieldsService
             }
         }
 
+        var copies = new Dictionary<int, DmsExtraField>();
         foreach (var sourceField in sourceFields)
         {
             var newField = new DmsExtraField
@@ -138,6 +138,7 @@ public partial class ExtraFieldsService : IExtraFieldsService
 
             _dmsDB.DmsExtraFields.Add(newField);
             await _dmsDB.Instance.SaveChangesAsync();
+            copies[sourceField.Id] = newField;
 
             foreach (var tr in sourceField.DmsExtraFieldsTranslations ?? new List<DmsExtraFieldsTranslation>())
             {
@@ -149,6 +150,10 @@ public partial class ExtraFieldsService : IExtraFieldsService
                 });
             }
         }
+
+        // A Sum field's sources point at the copies in the target category.
+        foreach (var sum in copies.Values.Where(f => f.TypeCode == ExtendedMetadata.Sum))
+            sum.DataSourceProperties = JsonSerializer.Serialize(CalculatedMetadata.SourceIds(sum.DataSourceProperties).Select(id => copies.TryGetValue(id, out var f) ? f.Id : id));
 
         await _dmsDB.Instance.SaveChangesAsync();
 
@@ -338,7 +343,7 @@ public partial class ExtraFieldsService : IExtraFieldsService
 
         var sourceFields = currentFields != null && currentFields.Any()
             ? currentFields
-            : await GetExtraFieldByCategory(categoryId, unitId, fileFolderId ?? 0);
+            : await GetExtraFieldsByCategoryAsync(unitId, categoryId, null, fileFolderId ?? 0);
 
         foreach (var field in sourceFields)
         {
@@ -467,7 +472,7 @@ public partial class ExtraFieldsService : IExtraFieldsService
             ? ExtendedMetadata.Normalize(extraField.TypeCode!.Value,
                                          extractedValue,
                                          extraField.DataSourceProperties,
-                                         strict: false)
+                                         false)
             : NormalizeApiValueForFieldType(extractedValue, extraField.TypeCode ?? 1);
         return normalizedValue;
     }
