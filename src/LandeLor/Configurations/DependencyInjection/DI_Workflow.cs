@@ -1,3 +1,5 @@
+using LandeLor.Interfaces;
+using LandeLor.Services;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 
@@ -8,6 +10,8 @@ namespace LandeLor.Configurations.DependencyInjection
         /// <summary>Workflow engine: the services of the area.</summary>
         public static IServiceCollection AddWorkflowModule(this IServiceCollection services, IConfiguration configuration)
         {
+            services.AddScoped<IEmailTextService, EmailTextService>();
+            services.AddScoped<IClientSyncService, ClientSyncService>();
             AddWorkFlowServices(services);
             return services;
         }
