@@ -105,7 +105,7 @@ namespace LandeLor.Services
                 bool isAssigned = currentStep.UserId == userId
                     || (currentStep.StepGroup?.Assignees.Any(a => a.UserId == userId) ?? false);
                 if (!isAssigned)
-                    return new CompleteStepResult { Success = false, Message = "Ați completat task-ul cu succes!", Status = ExecuteStatus.Ok };
+                    return new CompleteStepResult { Success = false, Message = "Nu sunteți asignat pe acest pas.", Status = ExecuteStatus.Ok };
             }
             else
             {
@@ -276,7 +276,7 @@ namespace LandeLor.Services
                 }
 
                 var nextStepRoutes = await _dmsDB.DmsFlowStepRoutes
-                    .Where(r => r.FlowTemplateStepId == flowTemplateStepId
+                    .Where(r => r.FromStepId == flowTemplateStepId
                         && (incomingTemplateStepId == null || r.FromStepId == incomingTemplateStepId))
                     .ToListAsync();
 
@@ -940,9 +940,6 @@ namespace LandeLor.Services
                 step.CompletionDate = now;
                 await FileUpload.SaveFileStep(_dmsDB, step);
             }
-            currentFileSteps = await _dmsDB.DmsFilesSteps
-                .Where(s => s.FileFolderId == currentFolder.Id && s.Status == StepStatusType.InProgress)
-                .ToListAsync();
 
             // ── Find steps that led to current ─────────────────────────────────
             var currentTemplateStepIds = currentFileSteps
@@ -1260,7 +1257,7 @@ namespace LandeLor.Services
                 .ToListAsync();
 
             if (existingPositions.Count != 0)
-                pos = (uint)(existingPositions.Max() + 1);
+                pos = (uint)((existingPositions.Max() ?? 0) + 1);
 
             foreach (var fromStep in fromFilesSteps)
             {

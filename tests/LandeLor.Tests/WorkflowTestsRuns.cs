@@ -1,0 +1,86 @@
+using System.Net.Http.Json;
+using System.Text.Json.Nodes;
+using Microsoft.Extensions.DependencyInjection;
+using SyviTecDB.Models;
+using SyviTecDB.Models.ContextGeneral;
+
+namespace LandeLor.Tests;
+
+// Flows started by rows (the starts register the file, W6-W8, and wait with RegistrationService).
+[Collection(nameof(AppCollection))]
+public class WorkflowTestsRuns(AppFixture app)
+{
+    private async Task<T> AddAsync<T>(T row) where T : class
+    {
+        using var scope = app.Factory.Services.CreateScope();
+        var db = scope.ServiceProvider.GetRequiredService<ApplicationDbContext>();
+        db.Add(row);
+        await db.SaveChangesAsync();
+        return row;
+    }
+
+    private static async Task<JsonNode> JsonAsync(HttpResponseMessage response)
+    {
+        Assert.True(response.IsSuccessStatusCode, await response.Content.ReadAsStringAsync());
+        return JsonNode.Parse(await response.Content.ReadAsStringAsync())!;
+    }
+
+    // A template of two steps routed one after the other, and a folder whose first step is in progress for the admin.
+    private async Task<(HttpClient Client, int Folder, int[] Steps)> RunningAsync()
+    {
+        var client = await app.SignInAsync();
+        var category = await AddAsync(new DmsCategory { UnitId = 1, Name = "Avize" });
+        var template = (int)await JsonAsync(await client.PostAsJsonAsync("/api/workflow/templates", new
+        {
+            name = "Aviz",
+            categoryIds = new[] { category.Id },
+            steps = new[]
+            {
+                new { clientKey = "s1", name = "Verificare", stepType = "System", orderIndex = 1, isMainPath = true, personId = 1 },
+                new { clientKey = "s2", name = "Aprobare", stepType = "System", orderIndex = 2, isMainPath = true, personId = 2 },
+            }
+        }));
+        var steps = (await JsonAsync(await client.GetAsync($"/api/workflow/templates/{template}")))["steps"]!.AsArray().Select(s => (int)s!["id"]!).ToArray();
+        await AddAsync(new DmsFlowStepRoute { FromStepId = steps[0], FlowTemplateStepId = steps[1] });
+        var folder = await AddAsync(new DmsFilesFolder { UnitId = 1, Name = "Cerere", FlowTemplateId = template, CategoryId = category.Id, UserId = 1 });
+        await AddAsync(new DmsFilesStep { FileFolderId = folder.Id, FlowTamplateId = template, FlowTamplateStepId = steps[0], UserId = 1, Status = "In Progress", EntryDate = DateTime.Now });
+        return (client, folder.Id, steps);
+    }
+
+    [Fact]
+    public async Task Completing_the_current_step_enters_the_next_one()
+    {
+        var (client, folder, _) = await RunningAsync();
+        Assert.True((bool)await JsonAsync(await client.GetAsync($"/api/workflow/flows/{folder}/active")));
+        var result = await JsonAsync(await client.PostAsJsonAsync("/api/workflow/flows/complete", new { newFileFolderId = folder, previousFileFolderId = folder, comments = "ok" }));
+        Assert.True((bool)result["success"]!, result.ToJsonString());
+        var progress = (await JsonAsync(await client.GetAsync($"/api/workflow/flows/{folder}/progress"))).AsArray();
+        Assert.Equal(new[] { "Verificare:Completed", "Aprobare:In Progress" }, progress.Select(p => $"{p!["stepName"]}:{p["status"]}"));
+        // The next step belongs to ana.popescu (person 2): the admin has nothing left to complete.
+        Assert.False((bool)(await JsonAsync(await client.PostAsJsonAsync("/api/workflow/flows/complete", new { newFileFolderId = folder, previousFileFolderId = folder })))["success"]!);
+    }
+
+    [Fact]
+    public async Task A_running_flow_shows_its_history_status_and_work_list()
+    {
+        var (client, folder, steps) = await RunningAsync();
+        var history = Assert.Single((await JsonAsync(await client.GetAsync($"/api/workflow/flows/{folder}/history"))).AsArray())!;
+        Assert.Equal(("Verificare", "In Progress", "admin"), ((string)history["stepName"]!, (string)history["status"]!, (string)history["userFullName"]!));
+        Assert.Equal("Verificare", (string)Assert.Single((await JsonAsync(await client.GetAsync($"/api/workflow/flows/{folder}/preview"))).AsArray())!["stepName"]!);
+        Assert.Equal("In Progress", await (await client.GetAsync($"/api/workflow/flows/{folder}/status")).Content.ReadAsStringAsync());
+        Assert.Contains((await JsonAsync(await client.GetAsync("/api/workflow/files?scope=assigned"))).AsArray(), f => (int)f!["fileFolderId"]! == folder);
+        Assert.DoesNotContain((await JsonAsync(await (await app.SignInAsync("ana.popescu", "parola123")).GetAsync("/api/workflow/files?scope=assigned"))).AsArray(), f => (int)f!["fileFolderId"]! == folder);
+    }
+
+    [Fact]
+    public async Task A_step_is_returned_to_the_previous_one()
+    {
+        var (client, folder, _) = await RunningAsync();
+        await JsonAsync(await client.PostAsJsonAsync("/api/workflow/flows/complete", new { newFileFolderId = folder, previousFileFolderId = folder, comments = "ok" }));
+        var ana = await app.SignInAsync("ana.popescu", "parola123");
+        Assert.True((bool)await JsonAsync(await ana.PostAsJsonAsync($"/api/workflow/flows/{folder}/return", new { reason = "incomplet" })));
+        var progress = (await JsonAsync(await client.GetAsync($"/api/workflow/flows/{folder}/progress"))).AsArray().Select(p => $"{p!["stepName"]}:{p["status"]}").ToList();
+        Assert.Contains("Aprobare:Canceled", progress);
+        Assert.Contains("Verificare:In Progress", progress);
+    }
+}
