@@ -83,4 +83,24 @@ public class WorkflowTestsRuns(AppFixture app)
         Assert.Contains("Aprobare:Canceled", progress);
         Assert.Contains("Verificare:In Progress", progress);
     }
+
+    [Fact]
+    public async Task An_individual_step_is_added_for_each_assignee_and_notified()
+    {
+        var client = await app.SignInAsync();
+        var folder = await AddAsync(new DmsFilesFolder { UnitId = 1, Name = "Memoriu", UserId = 1 });
+        Assert.True((bool)await JsonAsync(await client.PostAsJsonAsync("/api/workflow/flows/individual/steps", new
+        {
+            fileFolderId = folder.Id, tags = "urgent; intern, urgent", comments = "de analizat",
+            assignees = new[] { new { userId = 2, requireComment = true }, new { userId = 3, requireComment = false } }
+        })));
+        using var scope = app.Factory.Services.CreateScope();
+        var db = scope.ServiceProvider.GetRequiredService<ApplicationDbContext>();
+        var steps = db.DmsFilesSteps.Where(s => s.FileFolderId == folder.Id).OrderBy(s => s.UserId).ToList();
+        Assert.Equal(new int?[] { 2, 3 }, steps.Select(s => s.UserId));
+        Assert.All(steps, s => Assert.Equal(("In Progress", "urgent, intern", "de analizat"), (s.Status, s.Tags, s.Comments)));
+        Assert.Equal(new[] { true, false }, steps.Select(s => s.RequireComment));
+        Assert.Equal(2, steps.Select(s => s.ManualStepKey).Distinct().Count());
+        Assert.Equal(new int?[] { 2, 3 }, db.DmsNotifications.Where(n => n.FileFolderId == folder.Id).Select(n => n.UserId).OrderBy(u => u));
+    }
 }
