@@ -103,4 +103,23 @@ public class WorkflowTestsRuns(AppFixture app)
         Assert.Equal(2, steps.Select(s => s.ManualStepKey).Distinct().Count());
         Assert.Equal(new int?[] { 2, 3 }, db.DmsNotifications.Where(n => n.FileFolderId == folder.Id).Select(n => n.UserId).OrderBy(u => u));
     }
+
+    [Fact]
+    public async Task Directory_lookups_for_flows_list_the_callers_unit_and_match_the_search()
+    {
+        var client = await app.SignInAsync();
+        foreach (var row in new object[]
+        {
+            new DepartmentsView { Id = 87001, UnitId = 1, Name = "Juridic WF" }, new DepartmentsView { Id = 87002, UnitId = 1, Name = "Contabilitate WF" },
+            new DepartmentsView { Id = 87003, UnitId = 2, Name = "Juridic WF" }, new GroupsView { Id = 87001, UnitId = 1, Name = "Comisia WF" },
+            new UsersView { Id = 87001, UnitId = 1, UserName = "wf.juridic", EmailAddress = "j@wf.ro" }, new UsersView { Id = 87002, UnitId = 2, UserName = "wf.altul" },
+        })
+            await AddAsync(row);
+
+        var departments = (await JsonAsync(await client.GetAsync("/api/workflow/directory/departments?search=Juridic WF"))).AsArray();
+        Assert.Equal(87001, (int)Assert.Single(departments)!["id"]!);
+        Assert.Contains((await JsonAsync(await client.GetAsync("/api/workflow/directory/groups?search=Comisia"))).AsArray(), g => (int)g!["id"]! == 87001);
+        var persons = (await JsonAsync(await client.GetAsync("/api/workflow/directory/persons?search=wf."))).AsArray();
+        Assert.Equal("wf.juridic", (string)Assert.Single(persons)!["userName"]!);
+    }
 }
