@@ -122,4 +122,21 @@ public class WorkflowTestsRuns(AppFixture app)
         var persons = (await JsonAsync(await client.GetAsync("/api/workflow/directory/persons?search=wf."))).AsArray();
         Assert.Equal("wf.juridic", (string)Assert.Single(persons)!["userName"]!);
     }
+
+    [Fact]
+    public async Task The_files_and_subfolders_of_a_flow_folder_are_listed()
+    {
+        var client = await app.SignInAsync();
+        var root = await AddAsync(new DmsFilesFolder { UnitId = 1, Name = "Dosar", IsFolder = true, IsCurrentVersion = true });
+        await AddAsync(new DmsFilesFolder { UnitId = 1, Name = "Anexe", IsFolder = true, IsCurrentVersion = true, ParentId = root.Id });
+        var file = await AddAsync(new DmsFile { Name = "cerere.pdf", UnitId = 1 });
+        var entry = await AddAsync(new DmsFilesFolder { UnitId = 1, Name = "cerere.pdf", FileId = file.Id, IsFolder = false, IsCurrentVersion = true, ParentId = root.Id });
+        await AddAsync(new DmsFilesFolder { UnitId = 1, Name = "veche.pdf", FileId = file.Id, IsCurrentVersion = true, ParentId = root.Id, DeletedDate = DateTime.Now });
+
+        var tree = await JsonAsync(await client.GetAsync($"/api/workflow/folders/{root.Id}/tree"));
+        Assert.Equal("Anexe", (string)Assert.Single(tree["children"]!.AsArray())!["name"]!);
+        var files = (await JsonAsync(await client.GetAsync($"/api/workflow/folders/{root.Id}/files"))).AsArray();
+        Assert.Equal(entry.Id, (int)Assert.Single(files)!["fileFolderId"]!);
+        Assert.Equal("cerere.pdf", (string)(await JsonAsync(await client.GetAsync($"/api/workflow/filefolders/{entry.Id}")))["fileName"]!);
+    }
 }

@@ -254,7 +254,7 @@ namespace LandeLor.Services
     }
     public class TreeNodeDTO
     {
-        public List<TreeNodeDTO> Children { get; set; }
+        public List<TreeNodeDTO> Children { get; set; } = new();
         public int Id { get; set; }
         public bool IsFolder { get; set; }
         public string Name { get; set; }
