@@ -1,3 +1,4 @@
+using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json.Nodes;
 using Microsoft.Extensions.DependencyInjection;
@@ -42,7 +43,7 @@ public class WorkflowTestsRuns(AppFixture app)
         }));
         var steps = (await JsonAsync(await client.GetAsync($"/api/workflow/templates/{template}")))["steps"]!.AsArray().Select(s => (int)s!["id"]!).ToArray();
         await AddAsync(new DmsFlowStepRoute { FromStepId = steps[0], FlowTemplateStepId = steps[1] });
-        var folder = await AddAsync(new DmsFilesFolder { UnitId = 1, Name = "Cerere", FlowTemplateId = template, CategoryId = category.Id, UserId = 1 });
+        var folder = await AddAsync(new DmsFilesFolder { UnitId = 1, Name = "Cerere", FlowTemplateId = template, CategoryId = category.Id, UserId = 1, IsCurrentVersion = true });
         await AddAsync(new DmsFilesStep { FileFolderId = folder.Id, FlowTamplateId = template, FlowTamplateStepId = steps[0], UserId = 1, Status = "In Progress", EntryDate = DateTime.Now });
         return (client, folder.Id, steps);
     }
@@ -102,6 +103,9 @@ public class WorkflowTestsRuns(AppFixture app)
         Assert.Equal(new[] { true, false }, steps.Select(s => s.RequireComment));
         Assert.Equal(2, steps.Select(s => s.ManualStepKey).Distinct().Count());
         Assert.Equal(new int?[] { 2, 3 }, db.DmsNotifications.Where(n => n.FileFolderId == folder.Id).Select(n => n.UserId).OrderBy(u => u));
+        // An individual step has no template step; it is still on the assignee's work list.
+        var ana = await app.SignInAsync("ana.popescu", "parola123");
+        Assert.Contains((await JsonAsync(await ana.GetAsync("/api/workflow/files?scope=assigned"))).AsArray(), f => (int)f!["fileFolderId"]! == folder.Id);
     }
 
     [Fact]
@@ -138,5 +142,21 @@ public class WorkflowTestsRuns(AppFixture app)
         var files = (await JsonAsync(await client.GetAsync($"/api/workflow/folders/{root.Id}/files"))).AsArray();
         Assert.Equal(entry.Id, (int)Assert.Single(files)!["fileFolderId"]!);
         Assert.Equal("cerere.pdf", (string)(await JsonAsync(await client.GetAsync($"/api/workflow/filefolders/{entry.Id}")))["fileName"]!);
+    }
+
+    [Fact]
+    public async Task A_flow_is_restarted_from_its_current_step_with_a_reason()
+    {
+        var (client, folder, _) = await RunningAsync();
+        var state = await JsonAsync(await client.GetAsync($"/api/workflow/flows/{folder}/restart"));
+        Assert.True((bool)state["canRestart"]!, state.ToJsonString());
+        var current = (int)state["currentStepId"]!;
+        Assert.Equal(HttpStatusCode.BadRequest, (await client.PostAsJsonAsync($"/api/workflow/flows/{folder}/restart", new { expectedStepId = current, reason = " " })).StatusCode);
+        Assert.Equal(HttpStatusCode.BadRequest, (await client.PostAsJsonAsync($"/api/workflow/flows/{folder}/restart", new { expectedStepId = current + 1000, reason = "greșit" })).StatusCode);
+        Assert.True((await client.PostAsJsonAsync($"/api/workflow/flows/{folder}/restart", new { expectedStepId = current, reason = "date greșite" })).IsSuccessStatusCode);
+        var progress = (await JsonAsync(await client.GetAsync($"/api/workflow/flows/{folder}/progress"))).AsArray();
+        Assert.Equal("Restarted", (string)progress[0]!["status"]!);
+        Assert.Equal("In Progress", (string)progress[^1]!["status"]!);
+        Assert.False((bool)(await JsonAsync(await client.GetAsync($"/api/workflow/flows/{folder}/restart")))["canRestart"]!);
     }
 }

@@ -145,7 +145,7 @@ namespace LandeLor.Services
                 // A step without a template id falls back to the template it was generated for;
                 // steps with neither are left out.
                 var activeTemplateIds = steps
-                    .Select(s => s.FlowTamplateStep.FlowTamplateId ?? s.FlowTamplateStep.SystemForTemplateId)
+                    .Select(s => s.FlowTamplateStep?.FlowTamplateId ?? s.FlowTamplateStep?.SystemForTemplateId)
                     .Where(id => id.HasValue)
                     .Select(id => id!.Value)
                     .Distinct()
@@ -189,7 +189,7 @@ namespace LandeLor.Services
                     {
                         // Uses the same fallback as above, so planned templates match the ids
                         // gathered from the open steps.
-                        var templateId = s.FlowTamplateStep.FlowTamplateId ?? s.FlowTamplateStep.SystemForTemplateId;
+                        var templateId = s.FlowTamplateStep?.FlowTamplateId ?? s.FlowTamplateStep?.SystemForTemplateId;
                         return templateId.HasValue && plannedTemplateIds.Contains(templateId.Value);
                     })
                     .Select(s => s.FileFolderId)
@@ -233,7 +233,7 @@ namespace LandeLor.Services
                     // The file's template is taken from its most recent open step, so a file with
                     // several open steps reports one template.
                     var latest = g.OrderByDescending(fs => fs.EntryDate).First();
-                    return latest.FlowTamplateStep.FlowTamplateId ?? latest.FlowTamplateStep.SystemForTemplateId;
+                    return latest.FlowTamplateStep?.FlowTamplateId ?? latest.FlowTamplateStep?.SystemForTemplateId;
                 });
             // Distinct template ids of the visible files, skipping files without one.
             var templateIds = templateIdByFolder.Values.Where(x => x.HasValue).Select(x => x!.Value).Distinct().ToList();
@@ -337,13 +337,13 @@ namespace LandeLor.Services
                 {
                     StepGroupId = s.StepGroupId,
                     Id = s.FlowTamplateStepId,
-                    Position = s.FlowTamplateStep.ActiveStepId,
-                    Type = s.FlowTamplateStep.StepType,
-                    IssuedTo = s.FlowTamplateStep.IssuedTo,
-                    Name = s.FlowTamplateStep.Name,
-                    Prerequisites = s.FlowTamplateStep.Prerequisites,
-                    IsCertified = s.FlowTamplateStep.IsCertified,
-                    AllRequiredToApprove = s.FlowTamplateStep.AllRequiredToApprove ?? true,
+                    Position = s.FlowTamplateStep?.ActiveStepId,
+                    Type = s.FlowTamplateStep?.StepType,
+                    IssuedTo = s.FlowTamplateStep?.IssuedTo,
+                    Name = s.FlowTamplateStep?.Name,
+                    Prerequisites = s.FlowTamplateStep?.Prerequisites,
+                    IsCertified = s.FlowTamplateStep?.IsCertified,
+                    AllRequiredToApprove = s.FlowTamplateStep?.AllRequiredToApprove ?? true,
                 };
                 // Register fields are null when the file has no register row. The petent name is
                 // resolved only when a petent id is present.
@@ -366,7 +366,7 @@ namespace LandeLor.Services
                     Date = s.EntryDate,
                     InitiatorUserId = initiatorUserId,
                     InitiatorUserName = initiatorUserId.HasValue ? users.GetValueOrDefault(initiatorUserId) : null,
-                    FlowTamplateStep_Name = s.FlowTamplateStep.Name,
+                    FlowTamplateStep_Name = s.FlowTamplateStep?.Name,
                     DueDate = s.CurrentDeadline,
                     DeadlineDays = regByFolder.TryGetValue(s.FileFolderId, out var reg)
                         ? reg.DeadlineDays : null,
