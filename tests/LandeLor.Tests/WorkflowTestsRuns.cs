@@ -159,4 +159,15 @@ public class WorkflowTestsRuns(AppFixture app)
         Assert.Equal("In Progress", (string)progress[^1]!["status"]!);
         Assert.False((bool)(await JsonAsync(await client.GetAsync($"/api/workflow/flows/{folder}/restart")))["canRestart"]!);
     }
+
+    [Fact]
+    public async Task A_file_of_a_flow_is_shown_to_the_flows_users_only()
+    {
+        var (client, folder, _) = await RunningAsync();
+        var file = await AddAsync(new DmsFile { Name = "anexa.pdf", UnitId = 1 });
+        var entry = await AddAsync(new DmsFilesFolder { UnitId = 1, Name = "anexa.pdf", FileId = file.Id, ParentId = folder, IsCurrentVersion = true });
+        Assert.Equal(entry.Id, (int)(await JsonAsync(await client.GetAsync($"/api/workflow/files/{entry.Id}")))["filesFolderId"]!);
+        var other = await (await app.SignInAsync("ana.popescu", "parola123")).GetAsync($"/api/workflow/files/{entry.Id}");
+        Assert.Equal("null", await other.Content.ReadAsStringAsync());
+    }
 }
