@@ -1,13 +1,14 @@
 using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json.Nodes;
+using LandeLor.Interfaces;
 using Microsoft.Extensions.DependencyInjection;
 using SyviTecDB.Models;
 using SyviTecDB.Models.ContextGeneral;
 
 namespace LandeLor.Tests;
 
-// Flows started by rows (the starts register the file, W6-W8, and wait with RegistrationService).
+// Most flows here are started by rows; the starts through their endpoints register the file (RegistrationService).
 [Collection(nameof(AppCollection))]
 public class WorkflowTestsRuns(AppFixture app)
 {
@@ -169,5 +170,30 @@ public class WorkflowTestsRuns(AppFixture app)
         Assert.Equal(entry.Id, (int)(await JsonAsync(await client.GetAsync($"/api/workflow/files/{entry.Id}")))["filesFolderId"]!);
         var other = await (await app.SignInAsync("ana.popescu", "parola123")).GetAsync($"/api/workflow/files/{entry.Id}");
         Assert.Equal("null", await other.Content.ReadAsStringAsync());
+    }
+
+    [Fact]
+    public async Task A_file_is_registered_and_its_template_flow_started_in_a_copy_of_it()
+    {
+        var client = await app.SignInAsync();
+        var category = await AddAsync(new DmsCategory { UnitId = 1, Name = "Petiții", Abbreviation = "PET" });
+        var template = (int)await JsonAsync(await client.PostAsJsonAsync("/api/workflow/templates", new
+        {
+            name = "Petiție", categoryIds = new[] { category.Id },
+            steps = new[] { new { clientKey = "s1", name = "Analiză", stepType = "System", orderIndex = 1, isMainPath = true, personId = 2 } }
+        }));
+        string url;
+        using (var scope = app.Factory.Services.CreateScope())
+            url = await scope.ServiceProvider.GetRequiredService<IAzureBlobService>().UploadFileToBlob("petitie.pdf", "%PDF-1.4"u8.ToArray(), 1);
+        var file = await AddAsync(new DmsFile { Name = "petitie.pdf", Url = url, UnitId = 1, CategoryId = category.Id });
+        var entry = await AddAsync(new DmsFilesFolder { UnitId = 1, Name = "petitie.pdf", FileId = file.Id, CategoryId = category.Id, UserId = 1, IsCurrentVersion = true });
+
+        var started = await JsonAsync(await client.PostAsJsonAsync("/api/workflow/flows/start", new { fileFolderId = entry.Id, flowTemplateId = template }));
+        Assert.True((bool)started["success"]!);
+        var root = (int)started["flowRootFileFolderId"]!;
+        Assert.Contains("Analiză:In Progress", (await JsonAsync(await client.GetAsync($"/api/workflow/flows/{root}/progress"))).AsArray().Select(p => $"{p!["stepName"]}:{p["status"]}"));
+        Assert.Equal("petitie.pdf", (string)Assert.Single((await JsonAsync(await client.GetAsync($"/api/workflow/folders/{root}/files"))).AsArray())!["fileName"]!);
+        // A template not offered for the file's category is refused.
+        Assert.Equal(HttpStatusCode.BadRequest, (await client.PostAsJsonAsync("/api/workflow/flows/start", new { fileFolderId = entry.Id, flowTemplateId = template + 1000 })).StatusCode);
     }
 }
