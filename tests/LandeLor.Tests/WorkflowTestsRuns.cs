@@ -196,4 +196,15 @@ public class WorkflowTestsRuns(AppFixture app)
         // A template not offered for the file's category is refused.
         Assert.Equal(HttpStatusCode.BadRequest, (await client.PostAsJsonAsync("/api/workflow/flows/start", new { fileFolderId = entry.Id, flowTemplateId = template + 1000 })).StatusCode);
     }
+
+    [Fact]
+    public async Task A_registered_flow_is_cancelled_with_its_open_steps()
+    {
+        var (client, folder, _) = await RunningAsync();
+        await AddAsync(new DmsRegister { FileFolderId = folder, UnitId = 1, Number = 1, Year = 2026, Date = DateTime.Now });
+        Assert.True((bool)await JsonAsync(await client.PostAsJsonAsync($"/api/workflow/flows/{folder}/cancel", new { comment = "retras" })));
+        var step = Assert.Single((await JsonAsync(await client.GetAsync($"/api/workflow/flows/{folder}/progress"))).AsArray())!;
+        Assert.Equal(("Canceled", "retras"), ((string)step["status"]!, (string)step["comments"]!));
+        Assert.False((bool)await JsonAsync(await client.GetAsync($"/api/workflow/flows/{folder}/active")));
+    }
 }
