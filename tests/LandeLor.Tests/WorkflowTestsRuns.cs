@@ -27,6 +27,16 @@ public class WorkflowTestsRuns(AppFixture app)
         return JsonNode.Parse(await response.Content.ReadAsStringAsync())!;
     }
 
+    // A PDF entry of unit 1 in the category, its bytes in blob storage.
+    private async Task<DmsFilesFolder> FileAsync(int categoryId)
+    {
+        string url;
+        using (var scope = app.Factory.Services.CreateScope())
+            url = await scope.ServiceProvider.GetRequiredService<IAzureBlobService>().UploadFileToBlob("petitie.pdf", "%PDF-1.4"u8.ToArray(), 1);
+        var file = await AddAsync(new DmsFile { Name = "petitie.pdf", Url = url, UnitId = 1, CategoryId = categoryId });
+        return await AddAsync(new DmsFilesFolder { UnitId = 1, Name = "petitie.pdf", FileId = file.Id, CategoryId = categoryId, UserId = 1, IsCurrentVersion = true });
+    }
+
     // A template of two steps routed one after the other, and a folder whose first step is in progress for the admin.
     private async Task<(HttpClient Client, int Folder, int[] Steps)> RunningAsync()
     {
@@ -182,11 +192,7 @@ public class WorkflowTestsRuns(AppFixture app)
             name = "Petiție", categoryIds = new[] { category.Id },
             steps = new[] { new { clientKey = "s1", name = "Analiză", stepType = "System", orderIndex = 1, isMainPath = true, personId = 2 } }
         }));
-        string url;
-        using (var scope = app.Factory.Services.CreateScope())
-            url = await scope.ServiceProvider.GetRequiredService<IAzureBlobService>().UploadFileToBlob("petitie.pdf", "%PDF-1.4"u8.ToArray(), 1);
-        var file = await AddAsync(new DmsFile { Name = "petitie.pdf", Url = url, UnitId = 1, CategoryId = category.Id });
-        var entry = await AddAsync(new DmsFilesFolder { UnitId = 1, Name = "petitie.pdf", FileId = file.Id, CategoryId = category.Id, UserId = 1, IsCurrentVersion = true });
+        var entry = await FileAsync(category.Id);
 
         var started = await JsonAsync(await client.PostAsJsonAsync("/api/workflow/flows/start", new { fileFolderId = entry.Id, flowTemplateId = template }));
         Assert.True((bool)started["success"]!);
@@ -206,5 +212,29 @@ public class WorkflowTestsRuns(AppFixture app)
         var step = Assert.Single((await JsonAsync(await client.GetAsync($"/api/workflow/flows/{folder}/progress"))).AsArray())!;
         Assert.Equal(("Canceled", "retras"), ((string)step["status"]!, (string)step["comments"]!));
         Assert.False((bool)await JsonAsync(await client.GetAsync($"/api/workflow/flows/{folder}/active")));
+    }
+
+    [Fact]
+    public async Task An_individual_flow_and_an_official_registration_start_from_a_file()
+    {
+        var client = await app.SignInAsync();
+        var category = await AddAsync(new DmsCategory { UnitId = 1, Name = "Adrese", Abbreviation = "ADR" });
+        var individual = await JsonAsync(await client.PostAsJsonAsync("/api/workflow/flows/individual", new
+        {
+            fileFolderId = (await FileAsync(category.Id)).Id, comments = "vă rog", advancePolicy = "all", categoryId = category.Id,
+            assignees = new[] { new { userId = 2 } }
+        }));
+        using (var scope = app.Factory.Services.CreateScope())
+        {
+            // The in-progress registration reads the caller's unit from the users view.
+            var db = scope.ServiceProvider.GetRequiredService<ApplicationDbContext>();
+            if (!db.UsersViews.Any(u => u.Id == 1)) { db.UsersViews.Add(new UsersView { Id = 1, UnitId = 1, UserName = "admin" }); await db.SaveChangesAsync(); }
+        }
+        Assert.Contains("Flux individual:In Progress", (await JsonAsync(await client.GetAsync($"/api/workflow/flows/{(int)individual["flowRootFileFolderId"]!}/progress"))).AsArray().Select(p => $"{p!["stepName"]}:{p["status"]}"));
+
+        // An official registration is finalized at once, or kept in progress.
+        var finalized = (int)(await JsonAsync(await client.PostAsJsonAsync($"/api/workflow/flows/{(await FileAsync(category.Id)).Id}/finalize", new { })))["flowRootFileFolderId"]!;
+        var kept = (int)(await JsonAsync(await client.PostAsJsonAsync($"/api/workflow/flows/{(await FileAsync(category.Id)).Id}/official", new { })))["flowRootFileFolderId"]!;
+        Assert.Equal((false, true), ((bool)await JsonAsync(await client.GetAsync($"/api/workflow/flows/{finalized}/active")), (bool)await JsonAsync(await client.GetAsync($"/api/workflow/flows/{kept}/active"))));
     }
 }
