@@ -12,7 +12,6 @@ namespace LandeLor.Endpoints
         public record IndividualFlowRequest(int FileFolderId, int? DepartmentId, int? PersonId, string Tags, string Comments, PetentDataDTO PetentData,
             List<IndividualAssigneeDTO> Assignees, string AdvancePolicy, int? CategoryId, bool? SendEmailOnEnter, bool PublicManualResponse = false);
         public record CompleteStepRequest(int NewFileFolderId, int PreviousFileFolderId, string Comments, string Tags, List<WorkflowExternalSigningRecipient>? ExternalSigningRecipients);
-        public record ExternalSigningRequest(string Comment, List<WorkflowExternalSigningRecipient>? Recipients);
         public record ReturnRequest(string Reason, int? TargetFlowTemplateStepId);
         public record RestartRequest(int ExpectedStepId, string Reason);
         public record CommentRequest(string Comment);
@@ -22,6 +21,7 @@ namespace LandeLor.Endpoints
         private static bool IsAdmin(HttpContext http) => http.DmsUser()!.IsAdmin || http.DmsUser()!.IsSuperAdmin;
 
         // W6-W13 (start, complete, return, restart, cancel), W15-W18 (views, work lists, directory, files of a flow).
+        // W10 (CompleteExternalSigningAsync) is reached through ExternalSigningService's public signing route.
         static partial void MapRuns(IEndpointRouteBuilder app)
         {
             var wf = app.MapGroup("/api/workflow").RequireDmsUser();
@@ -35,7 +35,6 @@ namespace LandeLor.Endpoints
             wf.MapPost("/flows/{fileFolderId:int}/official", (int fileFolderId, HttpContext http, PetentDataDTO b, IWorkFlowService s) => s.RegisterOfficialFlowInProgressAsync(fileFolderId, UserId(http), b));
             wf.MapPost("/flows/complete", (HttpContext http, CompleteStepRequest b, IWorkFlowService s) =>
                 s.CompleteCurrentStep(b.NewFileFolderId, b.PreviousFileFolderId, UserId(http), b.Comments, b.Tags, b.ExternalSigningRecipients));
-            wf.MapPost("/steps/{filesStepId:int}/externalsigning", (int filesStepId, ExternalSigningRequest b, IWorkFlowService s) => s.CompleteExternalSigningAsync(filesStepId, b.Comment, b.Recipients));
             wf.MapGet("/flows/{fileFolderId:int}/return", (int fileFolderId, int targetFlowTemplateStepId, IWorkFlowService s) => s.ValidateReturnTargetAsync(fileFolderId, targetFlowTemplateStepId));
             wf.MapPost("/flows/{fileFolderId:int}/return", (int fileFolderId, HttpContext http, ReturnRequest b, IWorkFlowService s) => s.ReturnToPreviousStep(fileFolderId, UserId(http), b.Reason, b.TargetFlowTemplateStepId));
             wf.MapGet("/flows/{fileFolderId:int}/restart", (int fileFolderId, HttpContext http, IWorkFlowService s) => s.GetRestartStateAsync(fileFolderId, UserId(http), UnitId(http), IsAdmin(http)));
