@@ -460,7 +460,7 @@ namespace LandeLor.Services
                 var assignedUsers = new List<int>();
 
                 // Under Any, at most one user is assigned. The order tried is the step's person,
-                // the first active department user, the first admin of type 1 for System steps,
+                // the first active department user, the first admin of type 1 of the folder's unit for System steps,
                 // and otherwise the admin of the folder's unit. If none is found, the group is
                 // kept with no assignees and no file steps.
                 if (mergeStrategy == DmsFlowMergeKind.Any)
@@ -481,7 +481,7 @@ namespace LandeLor.Services
                     else if (step.StepType == StepTypeStatus.System)
                     {
                         var admins = await _dmsDB.DmsUsers
-                            .Where(u => u.AdminType == 1)
+                            .Where(u => u.AdminType == 1 && u.UnitId == fileFolder.UnitId)
                             .Select(u => u.Id)
                             .ToListAsync();
 
@@ -531,9 +531,10 @@ namespace LandeLor.Services
 
                 // Each step is saved on its own, so every one has its Id before the approvals
                 // below are built.
+                var stepByUser = new Dictionary<int, DmsFilesStep>();
                 foreach (var uid in assignedUsers.Distinct())
                 {
-                    var fileStep = new DmsFilesStep
+                    var fileStep = stepByUser[uid] = new DmsFilesStep
                     {
                         FileFolderId = newFileFolderId,
                         FlowTamplateStepId = step.Id,
@@ -550,7 +551,7 @@ namespace LandeLor.Services
 
                 if (fileFolder.UnitId != null)
                 {
-                    var isFullyRejectable = step.StepType.ToLower() switch
+                    var isFullyRejectable = step.StepType switch
                     {
                         StepTypeStatus.System or StepTypeStatus.Initiator => true,
                         _ => false
@@ -575,7 +576,7 @@ namespace LandeLor.Services
                         {
                             FileFolderId = newFileFolderId,
                             UserId = sgUser,
-                            FileStepId = _dmsDB.DmsFilesSteps.Local.Last().Id,
+                            FileStepId = stepByUser[sgUser].Id,
                             ExpirationDate = now.AddDays(15),
                             IsFullyRejectable = isFullyRejectable,
                             Decision = null
