@@ -1362,9 +1362,8 @@ namespace LandeLor.Services
                     var externalulUser = await _dmsDB.DmsExternalSigningListUsers.FirstOrDefaultAsync(x => x.Id == pending.ExternalSigningUserId);
 
                     pending.Token = token;
-                    // The selected list user replaces the signer Id only when it is positive.
-                    // Name, email and phone are replaced only when the list user has a value.
-                    pending.ExternalSigningUserId = externalulUser?.SelectedUserId > 0 ? externalulUser.SelectedUserId ?? 0 : pending.ExternalSigningUserId;
+                    // Name, email and phone are replaced only when the list user has a value; the signer
+                    // Id stays the key of the list user.
                     pending.UserName = externalulUser?.Name != null ? externalulUser?.Name : pending.UserName;
                     pending.UserEmail = externalulUser?.Email != null ? externalulUser?.Email : pending.UserEmail;
                     pending.UserPhone = externalulUser?.Phone != null ? externalulUser?.Phone : pending.UserPhone;
