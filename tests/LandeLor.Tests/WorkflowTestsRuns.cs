@@ -76,8 +76,15 @@ public class WorkflowTestsRuns(AppFixture app)
     public async Task A_running_flow_shows_its_history_status_and_work_list()
     {
         var (client, folder, steps) = await RunningAsync();
+        using (var scope = app.Factory.Services.CreateScope())
+        {
+            // The step names the next step chosen for it.
+            var db = scope.ServiceProvider.GetRequiredService<ApplicationDbContext>();
+            db.DmsFilesSteps.Single(s => s.FileFolderId == folder).NextStepTemplateIds = $"|{steps[1]}|";
+            await db.SaveChangesAsync();
+        }
         var history = Assert.Single((await JsonAsync(await client.GetAsync($"/api/workflow/flows/{folder}/history"))).AsArray())!;
-        Assert.Equal(("Verificare", "In Progress", "admin"), ((string)history["stepName"]!, (string)history["status"]!, (string)history["userFullName"]!));
+        Assert.Equal(("Verificare", "In Progress", "admin", "Aprobare"), ((string)history["stepName"]!, (string)history["status"]!, (string)history["userFullName"]!, (string)history["chosenNextStepTemplateName"]!));
         Assert.Equal("Verificare", (string)Assert.Single((await JsonAsync(await client.GetAsync($"/api/workflow/flows/{folder}/preview"))).AsArray())!["stepName"]!);
         Assert.Equal("In Progress", await (await client.GetAsync($"/api/workflow/flows/{folder}/status")).Content.ReadAsStringAsync());
         Assert.Contains((await JsonAsync(await client.GetAsync("/api/workflow/files?scope=assigned"))).AsArray(), f => (int)f!["fileFolderId"]! == folder);

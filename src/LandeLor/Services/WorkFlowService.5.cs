@@ -311,11 +311,11 @@ namespace LandeLor.Services
                 var chosenName = !string.IsNullOrWhiteSpace(s.NextStepTemplateNames)
                     ? s.NextStepTemplateNames
                     : (s.NextStepTemplateIds != null && s.NextStepTemplateIds.Contains("|") && s.FlowTamplate != null
-                        ? await _dmsDB.DmsFlowTamplateSteps
-                            .Where(fs => fs.FlowTamplateId == s.FlowTamplate.Id)
+                        ? string.Join(", ", await _dmsDB.DmsFlowTamplateSteps
+                            .Where(fs => fs.FlowTamplateId == s.FlowTamplate.Id && s.NextStepTemplateIds.Split('|', StringSplitOptions.RemoveEmptyEntries).Contains(fs.Id.ToString()))
                             .OrderBy(fs => fs.Id)
                             .Select(fs => fs.Name)
-                            .FirstOrDefaultAsync() ?? s.NextStepTemplateNames ?? s.NextStepTemplateIds
+                            .ToListAsync())
                         : (s.NextStepTemplateNames ?? s.NextStepTemplateIds));
                 // Manual feedback is ordered by UpdatedAt, with placeholder text for missing names
                 // and empty text for missing feedback.
