@@ -229,7 +229,7 @@ public class WorkflowTestsRuns(AppFixture app)
         var individual = await JsonAsync(await client.PostAsJsonAsync("/api/workflow/flows/individual", new
         {
             fileFolderId = (await FileAsync(category.Id)).Id, comments = "vă rog", advancePolicy = "all", categoryId = category.Id,
-            assignees = new[] { new { userId = 2 } }
+            assignees = new[] { new { personId = 2 } }
         }));
         using (var scope = app.Factory.Services.CreateScope())
         {
@@ -243,5 +243,23 @@ public class WorkflowTestsRuns(AppFixture app)
         var finalized = (int)(await JsonAsync(await client.PostAsJsonAsync($"/api/workflow/flows/{(await FileAsync(category.Id)).Id}/finalize", new { })))["flowRootFileFolderId"]!;
         var kept = (int)(await JsonAsync(await client.PostAsJsonAsync($"/api/workflow/flows/{(await FileAsync(category.Id)).Id}/official", new { })))["flowRootFileFolderId"]!;
         Assert.Equal((false, true), ((bool)await JsonAsync(await client.GetAsync($"/api/workflow/flows/{finalized}/active")), (bool)await JsonAsync(await client.GetAsync($"/api/workflow/flows/{kept}/active"))));
+    }
+
+    [Fact]
+    public async Task After_an_individual_flow_starts_the_background_work_notifies_its_participants()
+    {
+        var client = await app.SignInAsync();
+        var category = await AddAsync(new DmsCategory { UnitId = 1, Name = "Note", Abbreviation = "NOT" });
+        var root = (int)(await JsonAsync(await client.PostAsJsonAsync("/api/workflow/flows/individual", new
+        {
+            fileFolderId = (await FileAsync(category.Id)).Id, comments = "spre știință", advancePolicy = "any", categoryId = category.Id,
+            assignees = new[] { new { personId = 2 } }
+        })))["flowRootFileFolderId"]!;
+        using var scope = app.Factory.Services.CreateScope();
+        var db = scope.ServiceProvider.GetRequiredService<ApplicationDbContext>();
+        List<int?> notified = [];
+        for (var i = 0; i < 40 && notified.Count == 0; i++, await Task.Delay(250))
+            notified = db.DmsNotifications.Where(n => n.FileFolderId == root && n.Title == "Pas nou în flux").Select(n => n.UserId).ToList();
+        Assert.Equal(new int?[] { 2 }, notified);
     }
 }

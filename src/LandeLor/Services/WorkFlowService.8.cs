@@ -224,6 +224,9 @@ namespace LandeLor.Services
                 await _dmsDB.Instance.SaveChangesAsync();
 
                 await transaction.CommitAsync();
+                // The collected notifications run once the rows are committed.
+                foreach (var action in postCommitActions)
+                    await action();
 
                 var clientPublicBaseUrl = ResolveClientPublicBaseUrl();
                 // The job is queued only after the commit, so it never runs against rows that
