@@ -12,6 +12,10 @@ public static class StandInHosts
         if (string.IsNullOrEmpty(builder.Configuration["urls"])) builder.WebHost.UseUrls(url);
         var app = builder.Build();
         app.MapSignInHost();
+        app.MapAnafHost();
+        app.MapTaxModuleHost();
+        app.MapNetopiaHost();
+        app.MapAlopHost();
         return app;
     }
 
