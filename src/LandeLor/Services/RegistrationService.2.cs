@@ -2,14 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using LandeLor.Helpers;
 using LandeLor.Interfaces;
 using SyviTecDB.Models.ContextGeneral;
-using PELVAVIOKronosys.Authenticator.Client.Models;
-using PELVAVIOKronosys.Authenticator.Client.Services;
-using PELVAVIOKronosys.Authenticator.Client.DTOs;
 using Microsoft.EntityFrameworkCore;
-using PELVAVIOKronosys.Authenticator.TokenValidation.TokenValidation;
 
 namespace LandeLor.Services
 {
@@ -68,12 +63,12 @@ namespace LandeLor.Services
                         if (content == null || content.Length == 0) continue;
 
                         var stamped = _signatureService.AddTextAndQrCodeToPdf(
-                            originalBytes: content,
+                            pdfBytes: content,
                             lines: lines,
-                            qrUrl: qrUrl,
+                            qrText: qrUrl,
                             fontSize: 8,
-                            leftX: leftX,
-                            bottomY: bottomY,
+                            customX: leftX,
+                            customY: bottomY,
                             qrSize: 54
                         );
 
@@ -130,12 +125,12 @@ namespace LandeLor.Services
                     var (leftX, bottomY) = await GetPdfStampPositionAsync(file.CategoryId);
 
                     var stamped = _signatureService.AddTextAndQrCodeToPdf(
-                        originalBytes: content,
+                        pdfBytes: content,
                         lines: lines,
-                        qrUrl: qrUrl,
+                        qrText: qrUrl,
                         fontSize: 8,
-                        leftX: leftX,
-                        bottomY: bottomY,
+                        customX: leftX,
+                        customY: bottomY,
                         qrSize: 54
                     );
 

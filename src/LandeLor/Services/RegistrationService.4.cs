@@ -1,10 +1,9 @@
 using System;
 using System.Linq;
 using System.Threading.Tasks;
-using LandeLor.DTOs.Portocol;
+using LandeLor.Models.DocumentManageement;
 using LandeLor.Interfaces;
 using SyviTecDB.Models.ContextGeneral;
-using LandeLor.Extensions;
 using Microsoft.EntityFrameworkCore;
 
 namespace LandeLor.Services;
@@ -21,7 +20,7 @@ public partial class RegistrationService : IRegistrationService
 	public async Task<RegisterStatsDTO> FilesStatisticsAsync(int? unitId, int currentUserId)
 	{
 		// Dates are compared in Romanian local time, date part only.
-		var today = DateTime.Now.OraRomaniei().Date;
+		var today = OraRomaniei().Date;
 
 		var rootIds = await _dmsDB.DmsRegisters
 			.Where(r => r.UnitId == unitId && r.SecoundaryRegisterId == null)
@@ -114,7 +113,7 @@ public partial class RegistrationService : IRegistrationService
 
 		var myVisibleRaw =
 			openSteps
-			.Where(fs => fs.FlowTamplateStep != null && stepIdsAssignedToUser.Contains(fs.FlowTamplateStepId))
+			.Where(fs => fs.FlowTamplateStep != null && stepIdsAssignedToUser.Contains(fs.FlowTamplateStepId!.Value))
 			.Select(fs => fs.FileFolderId)
 			.Distinct()
 			.ToList();
@@ -124,7 +123,7 @@ public partial class RegistrationService : IRegistrationService
 
 		// Counts distinct folders, not steps: a user with two open steps on one folder adds one.
 		var myAssignedCount = openSteps
-			.Where(fs => fs.FlowTamplateStep != null && stepIdsAssignedToUser.Contains(fs.FlowTamplateStepId))
+			.Where(fs => fs.FlowTamplateStep != null && stepIdsAssignedToUser.Contains(fs.FlowTamplateStepId!.Value))
 			.Select(fs => fs.FileFolderId)
 			.Distinct()
 			.Count();

@@ -1,8 +1,6 @@
 using Microsoft.EntityFrameworkCore;
 using LandeLor.Authenticator;
-using LandeLor.Classes;
 using LandeLor.Interfaces;
-using LandeLor.Models.Dashboard.Admin;
 using LandeLor.Models.DocumentManageement;
 using SyviTecDB.Models.ContextGeneral;
 
@@ -134,7 +132,7 @@ namespace LandeLor.Services
                 var statusInfo = ResolveRegisterStatus(r.StatusId, hasCancel, hasClars, hasInProgress,
                                                        r.DeadlineDate, today, statusMeta, byCode);
                 // The three most recent steps, fewer if the folder has less.
-                var topActions = allSteps.Take(3).Select(WorkflowService.ConvertStepToWorkflowActionDTO).ToList();
+                var topActions = allSteps.Take(3).Select(ConvertStepToWorkflowActionDTO).ToList();
 
                 // Petitioner details via the directory.
                 // Prefer the explicit type/id pair; fall back to a person petitioner.
@@ -183,7 +181,7 @@ namespace LandeLor.Services
                     RegistrationNumber = r.RegistrationNumber ?? "",
                     SecondaryRegistrationNumber = r.RegistrationNumber ?? "",
                     PrimaryRegistrationNumber = primaryNumberByFolder.TryGetValue(r.FileFolderId, out var primaryNumber)? primaryNumber: null,
-                    RegistrationSortNumber = r.Number ?? int.MaxValue,
+                    RegistrationSortNumber = r.Number,
                     Date = r.Date,
                     DeadlineDays = r.DeadlineDays,
                     DeadlineDate = r.DeadlineDate,

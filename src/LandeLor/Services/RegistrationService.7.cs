@@ -1,10 +1,6 @@
 using Microsoft.EntityFrameworkCore;
 using SyviTecDB.Models.ContextGeneral;
-using SyviTecDB.ModelsExtra.ConfigurationClasses;
-using LandeLor.ModelsExtra.ConfigurationClasses;
-using LandeLor.ModelsExtra.RequestHandling;
-using LandeLor.ModelsExtra.SpecialObjects;
-using LandeLor.ModelsExtra.SpecialObjects.Registration;
+using LandeLor.Models.DocumentManageement;
 using LandeLor.Interfaces;
 
 namespace LandeLor.Services

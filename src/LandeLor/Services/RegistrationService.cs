@@ -6,9 +6,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using LandeLor.Interfaces;
 using iText.Kernel.Pdf;
-using LandeLor.Models.DTO;
 using SyviTecDB.Models.ContextGeneral;
-using SyviTecDB.Models.ContextSql;
 using System.Security.Cryptography;
 
 namespace LandeLor.Services
