@@ -1,3 +1,7 @@
+using LandeLor.Authenticator;
+using LandeLor.Services;
+using SyviTecDB.Models.ContextGeneral;
+
 namespace LandeLor.Endpoints
 {
     public static class RegistrationEndpoints
@@ -5,7 +9,22 @@ namespace LandeLor.Endpoints
         /// <summary>Registration and online forms: routes under /api/...</summary>
         public static IEndpointRouteBuilder MapRegistrationEndpoints(this IEndpointRouteBuilder app)
         {
+            var forms = app.MapGroup("/api/onlineforms").RequireDmsUser();
+            forms.MapGet("/tax/options", (HttpContext http, OnlineFormTaxService tax) => tax.GetOptions(http.DmsUser()!.UnitId));
+            forms.MapGet("/tax/taxes", async (HttpContext http, OnlineFormTaxService tax) =>
+            {
+                var (enabled, taxes, useAmount) = await tax.GetTaxes(http.DmsUser()!.UnitId);
+                return new { enabled, taxes, useAmount };
+            });
+            forms.MapPost("/tax/validate", async (HttpContext http, OnlineFormTaxService tax, bool requireEnabled = true) =>
+            {
+                await tax.ValidatePaymentConfiguration(http.DmsUser()!.UnitId, requireEnabled);
+                return Results.Ok();
+            });
+            forms.MapPost("/tax/confirm", (TaxConfirmRequest body, OnlineFormTaxService tax) => tax.Confirm(body.Payment, body.Netopia));
             return app;
         }
+
+        public record TaxConfirmRequest(DmsOnlineFormPayment Payment, DirectoryNetopiaPayment Netopia);
     }
 }

@@ -1,3 +1,4 @@
+using LandeLor.Models.DocumentManageement;
 using System.Data;
 using System.Globalization;
 using System.Net.Http.Json;
@@ -7,11 +8,9 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
 using Newtonsoft.Json;
 using LandeLor.Authenticator;
-using LandeLor.Files;
 using LandeLor.Interfaces;
 using SyviTecDB.Models;
 using SyviTecDB.Models.ContextGeneral;
-using SyviTecDB.ViewModels;
 using UglyToad.PdfPig;
 
 namespace LandeLor.Services
@@ -65,20 +64,20 @@ namespace LandeLor.Services
                     && !netopiaUri.Host.EndsWith(".netopia-payments.com", StringComparison.OrdinalIgnoreCase)))
                 throw new InvalidOperationException("Adresa procesatorului NETOPIA nu este validă.");
             var (taxesLoaded, taxes, _) = await _onlineFormTaxService.GetTaxes(unitId);
-            var selectedTax = taxes.FirstOrDefault(x => x.Id == fee.Id);
+            var selectedTax = taxes.FirstOrDefault(x => x.TaxCode == fee.Code);
             // When the tax module could not be loaded, the payment proceeds without a tax code. A
             // loaded list that lacks this fee is an error.
             if (taxesLoaded && selectedTax == null) throw new InvalidOperationException("Codul taxei nu există în modulul de taxe.");
             if (selectedTax != null) await _onlineFormTaxService.ValidatePaymentConfiguration(unitId, true);
             using var http = _httpClientFactory.CreateClient("PelvavioAuthServiceClient");
             http.Timeout = TimeSpan.FromMinutes(2);
-            var unitIdentifier = (await _authDirectory.GetUnitsAsync(unitId)).FirstOrDefault(x => x.IdUnit == category.UnitId)?.Uniqueidentifier;
+            var unitIdentifier = (await _authDirectory.GetUnitsAsync(unitId)).FirstOrDefault(x => x.Id == category.UnitId)?.Uniqueidentifier;
             if (string.IsNullOrWhiteSpace(unitIdentifier)) throw new InvalidOperationException("UnitIdentifier lipsește.");
             // The first non-blank value wins: the unit-specific setting, the global setting, the
             // environment value, and last the auth service's own confirm endpoint.
             var notifyUrlValue = new[] { _configuration[$"AppSettings:OnlineForms:Units:{unitId}:Netopia:NotifyUrl"],
                 _configuration["AppSettings:OnlineForms:Netopia:NotifyUrl"], _configuration["NETOPIA_NOTIFY_URL"],
-                new Uri(http.BaseAddress!, "api/Netopia/confirm").AbsoluteUri }
+                http.BaseAddress == null ? null : new Uri(http.BaseAddress, "api/Netopia/confirm").AbsoluteUri }
                 .First(value => !string.IsNullOrWhiteSpace(value));
             if (!Uri.TryCreate(notifyUrlValue, UriKind.Absolute, out var notifyUri) || notifyUri.Scheme is not ("http" or "https")
                 || !string.IsNullOrEmpty(notifyUri.UserInfo))
@@ -100,8 +99,7 @@ namespace LandeLor.Services
                     if (previous.CompletedAt != null) return new { confirmed = true };
                     if (previous.PaymentUrl != null) return new { payment = new { paymentUrl = previous.PaymentUrl } };
                     var externalPayments = await _authDirectory.GetNetopiaPaymentsAsync(unitId);
-                    var hasExternalPayment = externalPayments.Any(x => x.OrderId == previous.OrderId && x.CategoryId == previous.CategoryId
-                        && x.UnitId == previous.UnitId);
+                    var hasExternalPayment = externalPayments.Any(x => x.OrderId == previous.OrderId && x.UnitId == previous.UnitId);
                     var paymentStartRejected = previous.LastError?.StartsWith("PAYMENT_START_REJECTED:", StringComparison.Ordinal) == true;
                     // A retry is refused while the processor may already know the order or while
                     // an earlier start less than 5 minutes old has not been rejected. Example:

@@ -1,9 +1,9 @@
+using LandeLor.Models.DocumentManageement;
 using Microsoft.AspNetCore.DataProtection; 
 using Microsoft.EntityFrameworkCore;
 using System.Text.Json;
 using LandeLor.Authenticator;
 using LandeLor.Interfaces;
-using LandeLor.Services.ActionPermission;
 using SyviTecDB.Models.ContextGeneral;
 
 namespace LandeLor.Services
@@ -92,7 +92,7 @@ namespace LandeLor.Services
                     fields: fields,
                     valuesByNormalizedKey: normalizedIn);
 
-                var (petentId, petentRepresentativeId) = await ResolvePetentFromValuesAsync(
+                var (petentId, petentRepresentativeId) = await ResolvePetentAsync(
                      categoryId, unitId, normalizedIn, pending.PetentFullName,
                      pending.PetentEmail, pending.PetentPhone, pending.PetentContactCnp);
 

@@ -1,3 +1,4 @@
+using LandeLor.Models.DocumentManageement;
 using LandeLor.Interfaces;
 
 namespace LandeLor.Services

@@ -1,3 +1,4 @@
+using LandeLor.Models.DocumentManageement;
 using Hangfire;
 using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;

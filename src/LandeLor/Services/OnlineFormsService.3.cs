@@ -1,3 +1,4 @@
+using LandeLor.Models.DocumentManageement;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -18,7 +19,6 @@ using Microsoft.Extensions.Options;
 using SkiaSharp;
 using SyviTecDB.Models.ContextGeneral;
 using LandeLor.Models.Common;
-using LandeLor.Models.OnlineForms;
 using ZXing;
 
 namespace LandeLor.Services;
@@ -72,7 +72,7 @@ public partial class OnlineFormsService : IOnlineFormsService
         var payments = await _authDirectory.GetNetopiaPaymentsAsync(unitId);
 
         var confirmedOrderIds = payments
-            .Where(x => x.ApprovalCode == 1 && x.OrderId != null)
+            .Where(x => x.IsPayed == true && x.OrderId != null)
             .Select(x => x.OrderId)
             .ToHashSet();
 
@@ -96,7 +96,7 @@ public partial class OnlineFormsService : IOnlineFormsService
             await _dmsDB.Instance.SaveChangesAsync();
             _dmsDB.Instance.ChangeTracker.Clear();
 
-            await HardDeletePendingFilesFoldersAsync(tempRootFolderId);
+            await CleanUpAsync(tempRootFolderId);
         }
 
         await _dmsDB.Instance.SaveChangesAsync();

@@ -1,3 +1,4 @@
+using LandeLor.Models.DocumentManageement;
 using System;
 using System.Linq;
 using System.Net.Http;
@@ -17,7 +18,7 @@ namespace LandeLor.Services
         // ANAF v9 lookup; phone/email/address come from date_generale on the
         // found row when present.
         // ------------------------------------------------------------------
-        private async Task<(DirectoryCompany, string)?> FetchCompanyFromAnafAsync(string cif, int unitId)
+        private async Task<(DirectoryCompany Company, string Address)?> FetchCompanyFromAnafAsync(string cif, int unitId)
         {
             // A null code is treated as empty, so a missing code yields null rather than an
             // exception.

@@ -1,7 +1,6 @@
+using LandeLor.Models.DocumentManageement;
 using Microsoft.EntityFrameworkCore;
 using System.Threading.Tasks;
-using LandeLor.Dbcontext;
-using LandeLor.DTO.Forms;
 using LandeLor.Interfaces;
 using LandeLor.Models;
 using SyviTecDB.Models.ContextGeneral;

@@ -1,19 +1,14 @@
+using LandeLor.Models.DocumentManageement;
 using System.Security.Cryptography;
 using DocumentFormat.OpenXml.Packaging;
 using LandeLor.Authenticator;
 using SendGrid.Helpers.Mail;
-using LandeLor.Controllers.API.Webportal;
-using LandeLor.Helpers;
 using Microsoft.EntityFrameworkCore;
 using UglyToad.PdfPig;
 using UglyToad.PdfPig.Writer;
 using Newtonsoft.Json;
 using LandeLor.Interfaces;
 using IxroNex.Models.DocumentManageement;
-using IxroNex.Models.DTOs;
-using IxroNex.Services.Encryption.DocumentSigning;
-using IxroNex.Services.Encryption.PDFSealingService;
-using IxroNex.Services.Encryption.SealEmbedding.SealPlacementService;
 using SyviTecDB.Models.ContextGeneral;
 
 namespace LandeLor.Services
@@ -77,7 +72,7 @@ namespace LandeLor.Services
                     {
                         // The cleanup stamp is still set when there is no temporary folder, so a
                         // payment without uploads counts as cleaned.
-                        if (payment.TempRootFolderId > 0) await HardDeletePendingFilesFoldersAsync(payment.TempRootFolderId.Value);
+                        if (payment.TempRootFolderId > 0) await CleanUpAsync(payment.TempRootFolderId.Value);
                         payment.TempCleanedAt = DateTime.UtcNow;
                     }
                     break;

@@ -1,3 +1,4 @@
+using LandeLor.Models.DocumentManageement;
 using DocumentFormat.OpenXml.Drawing.Diagrams;
 using DocumentFormat.OpenXml.EMMA;
 using DocumentFormat.OpenXml.Office2013.Word;
@@ -5,7 +6,6 @@ using DocumentFormat.OpenXml.Office2016.Drawing.ChartDrawing;
 using DocumentFormat.OpenXml.Office2019.Presentation;
 using Hangfire;
 using Microsoft.AspNetCore.Hosting;
-using Microsoft.Data.SqlClient;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
@@ -26,13 +26,8 @@ using System.Threading.Tasks;
 using LandeLor.Authenticator;
 using LandeLor.Interfaces;
 using LandeLor.Models;
-using LandeLor.ReportingRepositories;
-using SyviTecDB.Migrations.ContextAdmin;
-using SyviTecDB.Migrations.ContextGeneral;
 using SyviTecDB.Models;
-using SyviTecDB.Models.ContextAdmin;
 using SyviTecDB.Models.ContextGeneral;
-using SyviTecDB.Repositories;
 using UglyToad.PdfPig.Graphics.Operations.TextPositioning;
 using SyviTecDB;
 using OnlineFormPendingSnapshot = System.Collections.Generic.Dictionary<string, object?>;
@@ -61,7 +56,7 @@ public partial class OnlineFormsService : IOnlineFormsService
             var payments = await _authDirectory.GetNetopiaPaymentsAsync(unit.Key);
             // Only confirmed payments are adopted; order ids are compared exactly, with case
             // respected.
-            HashSet<string> confirmed = payments.Where(x => x.Confirmed).Select(x => x.OrderId).ToHashSet(StringComparer.Ordinal);
+            HashSet<string> confirmed = payments.Where(x => x.IsPayed == true).Select(x => x.OrderId).ToHashSet(StringComparer.Ordinal);
 
             foreach (var pending in unit.Where(x => confirmed.Contains(x.OrderId)))
             {

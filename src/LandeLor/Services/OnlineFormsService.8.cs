@@ -1,3 +1,4 @@
+using LandeLor.Models.DocumentManageement;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -18,7 +19,6 @@ using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json;
 using SkiaSharp;
-using SyviTecDB.DbContextFiles;
 using SyviTecDB.Models.ContextGeneral;
 using LandeLor.Interfaces;
 using LandeLor.Authenticator;
@@ -153,7 +153,7 @@ namespace LandeLor.Services
                 {
                     // A company not yet known to the unit is fetched from ANAF and saved, so the
                     // next lookup finds it locally.
-                    company = await FetchCompanyFromAnafAsync(normalizedCif, unitId)
+                    company = (await FetchCompanyFromAnafAsync(normalizedCif, unitId))?.Company
                         ?? throw new Exception("ANAF_LOOKUP_FAILED");
                     await _authDirectory.SaveCompanyAsync(company, unitId);
                 }

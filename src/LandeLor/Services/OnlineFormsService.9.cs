@@ -1,3 +1,4 @@
+using LandeLor.Models.DocumentManageement;
 using Azure.Core;
 using DevExtreme.AspNet.Data;
 using Hangfire;
@@ -6,11 +7,8 @@ using Microsoft.EntityFrameworkCore;
 using Newtonsoft.Json.Linq;
 using System.Security.Claims;
 using LandeLor.Interfaces;
-using LandeLor.Jobs;
-using LandeLor.ModelsDTO;
 using SyviTecDB.Models;
 using SyviTecDB.Models.ContextGeneral;
-using LandeLor.Constants;
 using System.Linq;
 
 namespace LandeLor.Services
@@ -152,7 +150,7 @@ namespace LandeLor.Services
                         }
                         else
                         {
-                            var mainFfId = await UploadSingleFileToFolderPublic(
+                            var mainFfId = await UploadSingleFileToFolder(
                                 mainTemp.Id, unitId, req.SignedFile, categoryId);
 
                             mainTempFileFolderId = mainFfId;
@@ -199,7 +197,7 @@ namespace LandeLor.Services
                                 await _dmsDB.Instance.SaveChangesAsync();
                             }
 
-                            var ffId = await UploadSingleFileToFolderPublic(mainTemp.Id, unitId, file, catId);
+                            var ffId = await UploadSingleFileToFolder(mainTemp.Id, unitId, file, catId);
                             extraFilesToLink.Add((ffId, catId));
                         }
                     }

@@ -1,3 +1,4 @@
+using LandeLor.Models.DocumentManageement;
 using Hangfire;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
@@ -147,7 +148,7 @@ namespace LandeLor.Services
 
                 var companies = await _authDirectory.GetCompaniesAsync(unitId);
                 var company = companies.FirstOrDefault(c =>
-                    string.Equals((c.IdentificationNumber ?? "").Replace(" ", "").Replace("RO", "", StringComparison.OrdinalIgnoreCase).Trim(),
+                    string.Equals((c.Cif ?? "").Replace(" ", "").Replace("RO", "", StringComparison.OrdinalIgnoreCase).Trim(),
                         normalizedCif, StringComparison.OrdinalIgnoreCase));
 
                 if (company == null)
@@ -155,7 +156,7 @@ namespace LandeLor.Services
                     // Only a CIF the directory does not know triggers the external lookup. The
                     // fetched company is saved, so later submits with the same CIF find it
                     // locally.
-                    company = await FetchCompanyFromAnafAsync(normalizedCif, unitId) ?? throw new Exception("ANAF_LOOKUP_FAILED");
+                    company = (await FetchCompanyFromAnafAsync(normalizedCif, unitId))?.Company ?? throw new Exception("ANAF_LOOKUP_FAILED");
                     await _authDirectory.SaveCompanyAsync(company, unitId);
                 }
 
@@ -184,7 +185,7 @@ namespace LandeLor.Services
                     {
                         var peopleForUnit = await _authDirectory.GetPersonsAsync(unitId);
                         existingRep = peopleForUnit.FirstOrDefault(p =>
-                            string.Equals((p.IdentificationNumber ?? "").Trim(), repCnp, StringComparison.OrdinalIgnoreCase));
+                            string.Equals((p.PersonalIdentificationNumber ?? "").Trim(), repCnp, StringComparison.OrdinalIgnoreCase));
                     }
 
                     if (existingRep != null)
@@ -318,7 +319,7 @@ namespace LandeLor.Services
                 // tracked.
                 _dmsDB.Instance.ChangeTracker.Clear();
 
-                await HardDeletePendingFilesFoldersAsync(tempRootFolderId);
+                await CleanUpAsync(tempRootFolderId);
 
                 // The draft entity is still readable in memory after its row is deleted, so its
                 // e-mail is used here.

@@ -1,10 +1,10 @@
+using IxroNex.Services.Contracts;
+using LandeLor.Models.DocumentManageement;
 using System.Text.Json;
 using Microsoft.AspNetCore.Http;
-using IxroNex.Models.AccessControl;
 using IxroNex.Models.DocumentManageement;
 using LandeLor.Authenticator;
 using LandeLor.Interfaces;
-using LandeLor.Services.Dtos.Payment;
 using System.Net.Http.Headers;
 
 namespace LandeLor.Services
@@ -376,7 +376,7 @@ namespace LandeLor.Services
 
                 if (company == null)
                 {
-                    var anafCompany = await FetchCompanyFromAnafWithAddressAsync(normalizedCif, unitId)
+                    var anafCompany = await FetchCompanyFromAnafAsync(normalizedCif, unitId)
                         ?? throw new Exception("ANAF_LOOKUP_FAILED");
 
                     company = anafCompany.Company;
@@ -393,7 +393,7 @@ namespace LandeLor.Services
                     {
                         try
                         {
-                            var anafCompany = await FetchCompanyFromAnafWithAddressAsync(normalizedCif, unitId);
+                            var anafCompany = await FetchCompanyFromAnafAsync(normalizedCif, unitId);
                             anafAddress = anafCompany?.Address;
                         }
                         catch

@@ -1,3 +1,4 @@
+using LandeLor.Services;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 
@@ -8,6 +9,7 @@ namespace LandeLor.Configurations.DependencyInjection
         /// <summary>Registration and online forms: the services of the area.</summary>
         public static IServiceCollection AddRegistrationModule(this IServiceCollection services, IConfiguration configuration)
         {
+            services.AddScoped<OnlineFormTaxService>();
             return services;
         }
     }
