@@ -184,6 +184,8 @@ namespace LandeLor.Services
         /// <summary>Stamps the registered files' PDFs and saves the new sizes.</summary>
         private async Task ApplyRegistrationNumberToPdfAsync(List<DmsFilesFolder> files)
         {
+            foreach (var file in files.Where(f => f.File == null && f.FileId != null))
+                await _dmsDB.Instance.Entry(file).Reference(f => f.File).LoadAsync();
             await StampPdfsInRegistryForRegisteredFile(files);
             await _dmsDB.Instance.SaveChangesAsync();
         }
