@@ -1,0 +1,141 @@
+using System.Net;
+using System.Net.Http.Json;
+using System.Text.Json;
+using LandeLor.Authenticator;
+using LandeLor.Interfaces;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
+using SyviTecDB.Models;
+using SyviTecDB.Models.ContextGeneral;
+
+namespace LandeLor.Tests;
+
+/// <summary>Online forms of unit 1: petitioners (ANAF), drafts, payment, cleanup.</summary>
+[Collection(nameof(AppCollection))]
+public class RegistrationTestsOnlineForms(AppFixture app)
+{
+    private const string Public = "/api/public/onlineforms";
+
+    /// <summary>A paid form category (fee 25 RON) with a signed draft whose PDF sits in blob storage.</summary>
+    private async Task<(int CategoryId, DmsOnlineFormPending Pending, byte[] Pdf)> SeedDraftAsync(DateTime? expiresAt = null)
+    {
+        using var scope = app.Factory.Services.CreateScope();
+        var db = scope.ServiceProvider.GetRequiredService<ApplicationDbContext>();
+        var fee = new DmsPaymentFee { UnitId = 1, Code = "101", Name = "Taxă certificat de urbanism", Amount = 25m };
+        db.DmsPaymentFees.Add(fee);
+        await db.SaveChangesAsync();
+        var category = new DmsCategory { UnitId = 1, Name = "Certificat de urbanism", Abbreviation = "CU", HasOnlineForm = true, OnlineFormRequiresPayment = true, OnlineFormPaymentFeeId = fee.Id };
+        db.DmsCategories.Add(category);
+        var root = new DmsFilesFolder { Name = "pending", UnitId = 1, IsFolder = true };
+        db.DmsFilesFolders.Add(root);
+        await db.SaveChangesAsync();
+        var pdf = "%PDF-1.4 formular semnat"u8.ToArray();
+        var blobs = scope.ServiceProvider.GetRequiredService<IAzureBlobService>();
+        var url = await blobs.UploadFileToBlob(blobs.GenerateFileName(["pending"], "formular.pdf", true), pdf, 1);
+        var file = new DmsFile { Name = "formular.pdf", Url = url, Type = "application/pdf", UnitId = 1 };
+        db.DmsFiles.Add(file);
+        await db.SaveChangesAsync();
+        var signed = new DmsFilesFolder { Name = "formular.pdf", UnitId = 1, ParentId = root.Id, FileId = file.Id, IsFolder = false };
+        db.DmsFilesFolders.Add(signed);
+        await db.SaveChangesAsync();
+        var pending = new DmsOnlineFormPending
+        {
+            UnitId = 1, CategoryId = category.Id, OrderId = Guid.NewGuid().ToString(), CreatedAt = DateTime.Now,
+            ExpiresAt = expiresAt ?? DateTime.Now.AddDays(1), TempRootFolderId = root.Id, TempMainFileFolderId = signed.Id,
+            ValuesJson = """{"Nume":"Ana Popescu"}""", PetentFullName = "Ana Popescu", PetentEmail = "ana@exemplu.ro", PetentContactCnp = "2850202123457"
+        };
+        db.DmsOnlineFormPendings.Add(pending);
+        await db.SaveChangesAsync();
+        return (category.Id, pending, pdf);
+    }
+
+    [Fact]
+    public async Task A_company_petitioner_is_looked_up_at_ANAF_and_created_once()
+    {
+        var exists = await app.Client.GetFromJsonAsync<JsonElement>($"{Public}/petent/exists?type=company&identifier=RO14837428&unitId=1");
+        Assert.False(exists.GetProperty("exists").GetBoolean());
+
+        var request = new { type = "company", cif = "RO 14837428" };
+        var created = await (await app.Client.PostAsJsonAsync($"{Public}/petent?unitId=1", request)).Content.ReadFromJsonAsync<JsonElement>();
+        Assert.Equal("EXEMPLU CONSTRUCT SRL", created.GetProperty("name").GetString());
+        Assert.Equal("14837428", created.GetProperty("cif").GetString());
+
+        exists = await app.Client.GetFromJsonAsync<JsonElement>($"{Public}/petent/exists?type=company&identifier=14837428&unitId=1");
+        Assert.True(exists.GetProperty("exists").GetBoolean());
+        var again = await (await app.Client.PostAsJsonAsync($"{Public}/petent?unitId=1", request)).Content.ReadFromJsonAsync<JsonElement>();
+        Assert.Equal(created.GetProperty("petentId").GetInt32(), again.GetProperty("petentId").GetInt32());
+    }
+
+    [Fact]
+    public async Task A_draft_is_read_and_its_signed_form_downloaded_until_it_expires()
+    {
+        var (categoryId, pending, pdf) = await SeedDraftAsync();
+        var draft = await app.Client.GetFromJsonAsync<JsonElement>($"{Public}/{categoryId}/pending?unitId=1&orderId={pending.OrderId}");
+        Assert.True(draft.GetProperty("hasSignedFile").GetBoolean());
+        Assert.Equal("Ana Popescu", draft.GetProperty("petentFullName").GetString());
+        Assert.Equal(pdf, await app.Client.GetByteArrayAsync($"{Public}/{categoryId}/pending/signed?unitId=1&orderId={pending.OrderId}"));
+
+        var (expiredCategory, expired, _) = await SeedDraftAsync(DateTime.Now.AddMinutes(-1));
+        Assert.Equal(HttpStatusCode.NotFound, (await app.Client.GetAsync($"{Public}/{expiredCategory}/pending/signed?unitId=1&orderId={expired.OrderId}")).StatusCode);
+    }
+
+    [Fact]
+    public async Task A_payment_is_started_left_unpaid_and_refused_until_the_processor_reports_it_paid()
+    {
+        var (categoryId, pending, _) = await SeedDraftAsync();
+        using (var scope = app.Factory.Services.CreateScope())
+        {
+            var views = scope.ServiceProvider.GetRequiredService<DmsAuthViewsContext>();
+            if (!await views.Set<DirectoryUnit>().AnyAsync(u => u.Id == 1))
+                await views.Database.ExecuteSqlRawAsync("INSERT INTO dms_auth_units_view (\"Id\", \"Uniqueidentifier\", \"IsActive\") VALUES (1, 'unit-primaria-exemplu', true)");
+        }
+        var start = await app.Client.PostAsJsonAsync($"{Public}/{categoryId}/payment", new { orderId = pending.OrderId, returnUrl = "https://formulare.exemplu.ro/gata" });
+        Assert.True(start.IsSuccessStatusCode, await start.Content.ReadAsStringAsync());
+        var paymentUrl = (await start.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("payment").GetProperty("paymentUrl").GetString();
+        Assert.EndsWith("/pay/" + pending.OrderId, paymentUrl);
+
+        // The processor has the order, unpaid: confirming it is refused.
+        using var hosts = new HttpClient { BaseAddress = new Uri(app.HostsAddress) };
+        var order = (await hosts.GetFromJsonAsync<JsonElement>($"/api/Netopia/payments?orderId={pending.OrderId}"))[0];
+        Assert.False(order.GetProperty("isPayed").GetBoolean());
+        var refused = await app.Client.PostAsync($"{Public}/{categoryId}/confirm?orderId={pending.OrderId}", null);
+        Assert.Equal(HttpStatusCode.BadRequest, refused.StatusCode);
+        Assert.Contains("PAYMENT_NOT_CONFIRMED", await refused.Content.ReadAsStringAsync());
+
+        // The test pays the order; the authenticator's NETOPIA view then shows it paid.
+        var paid = await (await hosts.PostAsync($"/api/Netopia/markPaid?orderId={pending.OrderId}", null)).Content.ReadFromJsonAsync<JsonElement>();
+        using (var scope = app.Factory.Services.CreateScope())
+            await scope.ServiceProvider.GetRequiredService<DmsAuthViewsContext>().Database.ExecuteSqlInterpolatedAsync($"""
+                INSERT INTO dms_auth_netopiapayments_view ("Id", "UnitId", "Date", "TranzactionId", "IsPayed", "OrderId", "Value", "Currency")
+                VALUES ({paid.GetProperty("tranzactionId").GetInt32()}, 1, {DateTime.UtcNow}, {paid.GetProperty("tranzactionId").GetInt32()}, true, {pending.OrderId}, {paid.GetProperty("value").GetDecimal()}, 'RON')
+                """);
+        // Once the paid form is submitted (CompletedAt), its effects run: the confirmation e-mail carries the receipt.
+        using (var scope = app.Factory.Services.CreateScope())
+        {
+            var db = scope.ServiceProvider.GetRequiredService<ApplicationDbContext>();
+            (await db.DmsOnlineFormPayments.SingleAsync(p => p.OrderId == pending.OrderId)).CompletedAt = DateTime.UtcNow;
+            await db.SaveChangesAsync();
+        }
+        var client = await app.SignInAsync();
+        for (int i = 0; i < 2; i++)
+            Assert.True((await client.PostAsync($"/api/onlineforms/payment/{pending.OrderId}/effects/email", null)).IsSuccessStatusCode);
+        var mails = (await hosts.GetFromJsonAsync<JsonElement>("/v3/mail/send?to=ana@exemplu.ro")).EnumerateArray()
+            .Where(m => m.GetProperty("attachments").EnumerateArray().Any(a => a.GetString() == $"dovada-plata-{pending.OrderId}.pdf"));
+        Assert.Single(mails);
+    }
+
+    [Fact]
+    public async Task Expired_drafts_are_cleaned_with_their_files()
+    {
+        var (_, expired, _) = await SeedDraftAsync(DateTime.Now.AddMinutes(-1));
+        var (_, live, _) = await SeedDraftAsync();
+        var client = await app.SignInAsync();
+        Assert.True((await client.PostAsync("/api/onlineforms/cleanup-expired?clientBaseUrl=https://formulare.exemplu.ro", null)).IsSuccessStatusCode);
+
+        using var scope = app.Factory.Services.CreateScope();
+        var db = scope.ServiceProvider.GetRequiredService<ApplicationDbContext>();
+        Assert.False(await db.DmsOnlineFormPendings.AnyAsync(p => p.Id == expired.Id));
+        Assert.False(await db.DmsFilesFolders.AnyAsync(f => f.Id == expired.TempRootFolderId));
+        Assert.True(await db.DmsOnlineFormPendings.AnyAsync(p => p.Id == live.Id));
+    }
+}
