@@ -1,4 +1,3 @@
-using LandeLor.Models.DocumentManageement;
 using LandeLor.Interfaces;
 
 namespace LandeLor.Services

@@ -1,4 +1,3 @@
-using LandeLor.Models.DocumentManageement;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,4 +1,3 @@
-using LandeLor.Models.DocumentManageement;
 using Microsoft.EntityFrameworkCore;
 using System.Threading.Tasks;
 using LandeLor.Interfaces;

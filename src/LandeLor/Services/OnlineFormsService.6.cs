@@ -1,8 +1,8 @@
-using LandeLor.Models.DocumentManageement;
 using System.Security.Cryptography;
 using DocumentFormat.OpenXml.Packaging;
 using LandeLor.Authenticator;
 using SendGrid.Helpers.Mail;
+using LandeLor.Helpers;
 using Microsoft.EntityFrameworkCore;
 using UglyToad.PdfPig;
 using UglyToad.PdfPig.Writer;

@@ -1,4 +1,3 @@
-using LandeLor.Models.DocumentManageement;
 using DocumentFormat.OpenXml.Drawing.Diagrams;
 using DocumentFormat.OpenXml.EMMA;
 using DocumentFormat.OpenXml.Office2013.Word;

@@ -1,4 +1,3 @@
-using LandeLor.Models.DocumentManageement;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;

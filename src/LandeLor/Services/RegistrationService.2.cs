@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
+using LandeLor.Helpers;
 using LandeLor.Interfaces;
 using SyviTecDB.Models.ContextGeneral;
 using Microsoft.EntityFrameworkCore;
