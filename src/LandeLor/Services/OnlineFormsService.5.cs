@@ -1,7 +1,5 @@
 using Microsoft.EntityFrameworkCore;
 using System.Threading.Tasks;
-using LandeLor.Dbcontext;
-using LandeLor.DTO.Forms;
 using LandeLor.Interfaces;
 using LandeLor.Models;
 using SyviTecDB.Models.ContextGeneral;
