@@ -262,4 +262,15 @@ public class WorkflowTestsRuns(AppFixture app)
             notified = db.DmsNotifications.Where(n => n.FileFolderId == root && n.Title == "Pas nou în flux").Select(n => n.UserId).ToList();
         Assert.Equal(new int?[] { 2 }, notified);
     }
+
+    [Fact]
+    public async Task The_current_step_moves_to_another_folder_once()
+    {
+        var (client, folder, _) = await RunningAsync();
+        var copy = await AddAsync(new DmsFilesFolder { UnitId = 1, Name = "Cerere v2", IsCurrentVersion = true });
+        var move = $"/api/workflow/steps/filefolder?oldFileFolderId={folder}&newFileFolderId={copy.Id}";
+        Assert.True((bool)await JsonAsync(await client.PostAsync(move, null)));
+        Assert.Equal((false, true), ((bool)await JsonAsync(await client.GetAsync($"/api/workflow/flows/{folder}/active")), (bool)await JsonAsync(await client.GetAsync($"/api/workflow/flows/{copy.Id}/active"))));
+        Assert.False((bool)await JsonAsync(await client.PostAsync(move, null)));
+    }
 }
