@@ -1,5 +1,7 @@
 using SyviTecDB.Models;
 using SyviTecDB.Models.ContextGeneral;
+using IxroNex.Models.DocumentManageement;
+using LandeLor.Workflow;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Configuration;

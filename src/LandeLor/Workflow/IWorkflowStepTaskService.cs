@@ -1,4 +1,5 @@
 using SyviTecDB.Models.ContextGeneral;
+using IxroNex.Models.DocumentManageement;
 
 namespace LandeLor.Workflow;
 

@@ -1,3 +1,6 @@
+using LandeLor.Interfaces;
+using LandeLor.Services;
+using LandeLor.Workflow;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 
@@ -8,6 +11,10 @@ namespace LandeLor.Configurations.DependencyInjection
         /// <summary>Services around the workflow: the services of the area.</summary>
         public static IServiceCollection AddWorkflowSideModule(this IServiceCollection services, IConfiguration configuration)
         {
+            services.AddScoped<IWorkflowStepTaskService, WorkflowStepTaskService>();
+            services.AddScoped<IWorkflowApiTriggerService, WorkflowApiTriggerService>();
+            services.AddScoped<PublicDocumentStatusService>();
+            services.AddScoped<UnitDocumentHeaderService>();
             return services;
         }
     }

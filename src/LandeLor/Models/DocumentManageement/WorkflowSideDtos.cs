@@ -1,0 +1,63 @@
+namespace IxroNex.Models.DocumentManageement
+{
+    /// <summary>A task that a workflow step makes in the tasks module (DmsFlowStepTask).</summary>
+    public class FlowStepTaskDTO
+    {
+        public int Id { get; set; }
+        public int FlowTemplateStepId { get; set; }
+        public string? Trigger { get; set; }
+        public string? NameTemplate { get; set; }
+        public string? DescriptionTemplate { get; set; }
+        public List<int> AssigneeIds { get; set; } = new();
+        public int? PriorityId { get; set; }
+        public int? ProgressId { get; set; }
+        public int? TaskSolutionTypeId { get; set; }
+        public string? SolutionHintTemplate { get; set; }
+        public int? DueInHours { get; set; }
+    }
+
+    public class UpsertFlowStepTaskRequest : FlowStepTaskDTO
+    {
+        public new int? Id { get; set; }
+    }
+
+    /// <summary>A unit's letterhead or footer band: the cropped PNG image.</summary>
+    public class UnitDocumentHeaderDto
+    {
+        public string? FileName { get; set; }
+        public string? ImageBase64 { get; set; }
+        public bool FirstPageOnly { get; set; }
+    }
+
+    /// <summary>A unit's watermark: a text or an image, with opacity (percent) and angle.</summary>
+    public class UnitDocumentWatermarkDto
+    {
+        public string? Kind { get; set; }
+        public string? Text { get; set; }
+        public string? ImageBase64 { get; set; }
+        public string? FileName { get; set; }
+        public int Opacity { get; set; } = 15;
+        public float Angle { get; set; }
+        public bool FirstPageOnly { get; set; }
+    }
+}
+
+namespace LandeLor.Services
+{
+    /// <summary>What a citizen sees of a registered document.</summary>
+    public class PublicDocumentStatusResult
+    {
+        public string? RegistrationNumber { get; set; }
+        public DateTime? RegisteredAt { get; set; }
+        public string? CategoryName { get; set; }
+        public string? Status { get; set; }
+        public string? StatusCode { get; set; }
+        public DateTime? LastUpdatedAt { get; set; }
+    }
+
+    /// <summary>An upload refused by UploadFileSecurity; Code names the rule.</summary>
+    public class InvalidFileException(string code, string message) : ArgumentException(message)
+    {
+        public string Code { get; } = code;
+    }
+}
