@@ -112,3 +112,107 @@ public class WorkflowSideTests(AppFixture app)
         Assert.EndsWith("/#/public/document-status/1", await app.Client.GetFromJsonAsync<string>("/api/public/WorkflowSide/document-status-link/1?actionType=documentStatus"));
     }
 }
+
+[Collection(nameof(AppCollection))]
+public class WorkflowSideDocumentTests(AppFixture app)
+{
+    private static byte[] Pdf(Action<PdfSharpCore.Pdf.PdfDocument, PdfSharpCore.Pdf.PdfPage>? edit = null)
+    {
+        using var doc = new PdfSharpCore.Pdf.PdfDocument();
+        var page = doc.AddPage();
+        using (var gfx = PdfSharpCore.Drawing.XGraphics.FromPdfPage(page))
+            gfx.DrawString("Cerere de informatii", new PdfSharpCore.Drawing.XFont("Arial", 12), PdfSharpCore.Drawing.XBrushes.Black, 72, 100);
+        edit?.Invoke(doc, page);
+        using var ms = new MemoryStream();
+        doc.Save(ms);
+        return ms.ToArray();
+    }
+
+    private static byte[] Docx()
+    {
+        using var ms = new MemoryStream();
+        using (var doc = DocumentFormat.OpenXml.Packaging.WordprocessingDocument.Create(ms, DocumentFormat.OpenXml.WordprocessingDocumentType.Document))
+        {
+            var main = doc.AddMainDocumentPart();
+            main.Document = new DocumentFormat.OpenXml.Wordprocessing.Document(new DocumentFormat.OpenXml.Wordprocessing.Body(
+                new DocumentFormat.OpenXml.Wordprocessing.Paragraph(new DocumentFormat.OpenXml.Wordprocessing.Run(new DocumentFormat.OpenXml.Wordprocessing.Text("Decizie"))),
+                new DocumentFormat.OpenXml.Wordprocessing.SectionProperties()));
+            main.AddNewPart<DocumentFormat.OpenXml.Packaging.DocumentSettingsPart>().Settings = new DocumentFormat.OpenXml.Wordprocessing.Settings();
+        }
+        return ms.ToArray();
+    }
+
+    private static MultipartFormDataContent Form(byte[] bytes, string name, string contentType, string field = "file")
+    {
+        var file = new ByteArrayContent(bytes);
+        file.Headers.ContentType = new System.Net.Http.Headers.MediaTypeHeaderValue(contentType);
+        return new MultipartFormDataContent { { file, field, name } };
+    }
+
+    [Fact]
+    public async Task Unit_letterhead_is_applied_once_to_docx_and_pdf()
+    {
+        var client = await app.SignInAsync("ion.ionescu", "parola123");
+        using (var bitmap = new SkiaSharp.SKBitmap(600, 100))
+        using (var canvas = new SkiaSharp.SKCanvas(bitmap))
+        using (var scope = app.Factory.Services.CreateScope())
+        {
+            canvas.Clear(SkiaSharp.SKColors.Navy);
+            var png = Convert.ToBase64String(bitmap.Encode(SkiaSharp.SKEncodedImageFormat.Png, 100).ToArray());
+            var header = LandeLor.Services.UnitDocumentHeaderService.Serialize(new UnitDocumentHeaderDto { FileName = "antet.png", ImageBase64 = png });
+            var db = scope.ServiceProvider.GetRequiredService<ApplicationDbContext>();
+            db.TblSetups.Add(new TblSetup { Entity = "UnitDocumentHeader", Description = "2", Value1 = header });
+            await db.SaveChangesAsync();
+        }
+        Assert.Equal("antet.png", (await client.GetFromJsonAsync<UnitDocumentHeaderDto>("/api/WorkflowSide/unit-header"))!.FileName);
+
+        var docx = await (await client.PostAsync("/api/WorkflowSide/unit-header/apply-docx", Form(Docx(), "d.docx", "application/vnd.openxmlformats-officedocument.wordprocessingml.document"))).Content.ReadAsByteArrayAsync();
+        Assert.NotNull(LandeLor.Services.UnitDocumentHeaderService.DocxMarker(docx));
+        var again = await (await client.PostAsync("/api/WorkflowSide/unit-header/apply-docx", Form(docx, "d.docx", "application/vnd.openxmlformats-officedocument.wordprocessingml.document"))).Content.ReadAsByteArrayAsync();
+        Assert.Equal(docx, again);
+
+        var pdf = await (await client.PostAsync("/api/WorkflowSide/unit-header/apply", Form(Pdf(), "p.pdf", "application/pdf"))).Content.ReadAsByteArrayAsync();
+        using var read = UglyToad.PdfPig.PdfDocument.Open(pdf);
+        Assert.True(read.Information.DocumentInformationDictionary.Data.ContainsKey(LandeLor.Services.UnitDocumentHeaderService.Marker));
+        Assert.NotEmpty(read.GetPage(1).GetImages());
+    }
+
+    [Fact]
+    public async Task Watermark_and_header_uploads_are_checked()
+    {
+        var client = await app.SignInAsync();
+        var render = await client.PostAsJsonAsync("/api/WorkflowSide/unit-watermark/render", new { kind = "text", text = "CONFIDENȚIAL", opacity = 20, angle = 30 });
+        Assert.Equal("image/png", render.Content.Headers.ContentType!.MediaType);
+        var tooOpaque = await client.PostAsJsonAsync("/api/WorkflowSide/unit-watermark/render", new { kind = "text", text = "X", opacity = 90 });
+        Assert.Equal(HttpStatusCode.BadRequest, tooOpaque.StatusCode);
+
+        using var bitmap = new SkiaSharp.SKBitmap(300, 200);
+        var image = await client.PostAsync("/api/WorkflowSide/unit-watermark/prepare", Form(bitmap.Encode(SkiaSharp.SKEncodedImageFormat.Png, 100).ToArray(), "sigla.png", "image/png"));
+        Assert.Equal("image", (await image.Content.ReadFromJsonAsync<UnitDocumentWatermarkDto>())!.Kind);
+        var template = await client.PostAsync("/api/WorkflowSide/unit-header/prepare", Form([1, 2, 3], "antet.txt", "text/plain"));
+        Assert.Equal(HttpStatusCode.BadRequest, template.StatusCode);
+    }
+
+    [Fact]
+    public async Task Uploads_are_renamed_and_pdfs_with_actions_refused()
+    {
+        var client = await app.SignInAsync();
+        var clean = await client.PostAsync("/api/WorkflowSide/upload-check?allowedExtensions=.pdf", Form(Pdf(), "cerere<1>.pdf", "application/pdf", "files"));
+        Assert.Equal(["cerere_1_.pdf"], await clean.Content.ReadFromJsonAsync<string[]>());
+
+        var script = Pdf((doc, page) =>
+        {
+            var action = new PdfSharpCore.Pdf.PdfDictionary(doc);
+            action.Elements["/S"] = new PdfSharpCore.Pdf.PdfName("/JavaScript");
+            action.Elements["/JS"] = new PdfSharpCore.Pdf.PdfString("app.alert(1)");
+            var aa = new PdfSharpCore.Pdf.PdfDictionary(doc);
+            aa.Elements["/O"] = action;
+            page.Elements["/AA"] = aa;
+        });
+        var refused = await client.PostAsync("/api/WorkflowSide/upload-check?allowedExtensions=.pdf", Form(script, "a.pdf", "application/pdf", "files"));
+        Assert.Equal(HttpStatusCode.BadRequest, refused.StatusCode);
+        var wrongType = await client.PostAsync("/api/WorkflowSide/upload-check?allowedExtensions=.pdf", Form([1], "a.exe", "application/octet-stream", "files"));
+        Assert.Equal(HttpStatusCode.BadRequest, wrongType.StatusCode);
+        Assert.Equal("Salut", await (await client.PostAsJsonAsync("/api/WorkflowSide/remove-html", "<b>Salut</b>")).Content.ReadAsStringAsync());
+    }
+}
