@@ -13,6 +13,7 @@ public static class StandInHosts
         var app = builder.Build();
         app.MapSignInHost();
         app.MapTasksHost();
+        app.MapDocumentIntelligenceHost();
         return app;
     }
 
