@@ -16,10 +16,10 @@ namespace LandeLor.Interfaces
         Task<DmsFilesFolder> GetOrCreateFolderForPublicAsync(int unitId, string name, int? parentId);
 
         /// <summary>
-        /// Persiste os ficheiros em Azure, extrai o texto de cada um
-        /// e regista o texto extraído na tabela de versões.
+        /// Persiste os ficheiros em Azure e regista o documento e a versão; devolve o ficheiro e
+        /// a linha do documento.
         /// </summary>
-        Task<(int? extractedTextVersionId, int? versionFileId)> UploadFilesToAzureForPublicAsync(
+        Task<(int? fileId, int? fileFolderId)> UploadFilesToAzureForPublicAsync(
             int folderId,
             int unitId,
             List<FormFileLikeDTO> files,

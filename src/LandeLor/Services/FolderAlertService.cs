@@ -49,9 +49,8 @@ public sealed class FolderAlertService : IFolderAlertService
         var configurations = await _dmsDB.DmsFolderAlertConfigurations.AsNoTracking()
             .Where(x => x.UnitId == unitId && ids.Contains(x.FolderId))
             .ToListAsync();
-        // Returns null, not an empty DTO, when none of the selected folders has a configuration
-        // yet.
-        if (configurations.Count == 0) return null;
+        // Folders with no configuration yet give an empty DTO: not being configured is the default.
+        if (configurations.Count == 0) return new FolderAlertConfigurationDto { FolderIds = ids };
 
         // Multi-folder view: Enabled is true only when every selected folder has a row and all
         // rows are enabled. Events, channels and recipients show only the values common to all

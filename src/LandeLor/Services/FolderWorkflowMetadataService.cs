@@ -37,6 +37,25 @@ namespace LandeLor.Services
             return folder;
         }
 
+        /// <summary>
+        /// The folder's files a user may take the category and metadata from: a file can be
+        /// chosen when it has a category. The folder needs a choice until it has both a category
+        /// and metadata values.
+        /// </summary>
+        public async Task<FolderWorkflowMetadataSelection> GetSelection(int folderId, int unitId, int userId)
+        {
+            DmsFilesFolder folder = await GetFolder(folderId, unitId, userId);
+            bool hasValues = await _db.DmsExtraFieldValues.AnyAsync(v => v.FileFolderId == folderId && v.UnitId == unitId);
+            List<FolderWorkflowMetadataFile> files = await _db.DmsFilesFolders
+                .Where(f => f.ParentId == folderId && f.UnitId == unitId && f.IsFolder != true && f.DeletedDate == null && f.IsCurrentVersion == true)
+                .OrderBy(f => f.Name)
+                .Select(f => new FolderWorkflowMetadataFile(f.Id, f.Name ?? "", folder.Name + "/" + f.Name, f.CategoryId,
+                    _db.DmsCategories.Where(c => c.Id == f.CategoryId).Select(c => c.Name).FirstOrDefault(),
+                    _db.DmsExtraFieldValues.Count(v => v.FileFolderId == f.Id && v.UnitId == unitId), f.CategoryId != null))
+                .ToListAsync();
+            return new FolderWorkflowMetadataSelection(folderId, folder.Name ?? "", folder.CategoryId == null || !hasValues, files);
+        }
+
         public async Task<FolderWorkflowMetadataFile> Apply(int folderId, int sourceFileFolderId, int unitId, int userId)
         {
             FolderWorkflowMetadataSelection selection = await GetSelection(folderId, unitId, userId);

@@ -61,3 +61,16 @@ namespace LandeLor.Services
         public string Code { get; } = code;
     }
 }
+
+namespace IxroNex.Models.DocumentManageement
+{
+    /// <summary>The alert settings of one or more folders (values common to all of them).</summary>
+    public class FolderAlertConfigurationDto
+    {
+        public List<int> FolderIds { get; set; } = new();
+        public bool Enabled { get; set; }
+        public List<string> Events { get; set; } = new();
+        public List<string> Channels { get; set; } = new();
+        public List<string> Recipients { get; set; } = new();
+    }
+}
