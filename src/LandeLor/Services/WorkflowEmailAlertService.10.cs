@@ -3,13 +3,10 @@ using System.Linq;
 using System.Threading.Tasks;
 using DocumentFormat.OpenXml.Packaging;
 using iText.Kernel.Pdf;
-using iText.Kernel.Utils;
 using Microsoft.EntityFrameworkCore;
 using LandeLor.DTOs;
 using LandeLor.Interfaces;
-using LandeLor.Interfaces.Common;
 using SyviTecDB.Models.ContextGeneral;
-using LandeLor.Url;
 using SyviTecDB;
 
 namespace LandeLor.Services

@@ -3,11 +3,9 @@ using System.Linq;
 using LandeLor.Authenticator;
 using LandeLor.Helpers;
 using LandeLor.Interfaces;
-using LandeLor.Repositories.Interfaces;
 using SyviTecDB.Models;
 using SyviTecDB.Models.ContextGeneral;
 
-using LandeLor.Filters;
 
 using System.IO;
 using System.IO.Compression;

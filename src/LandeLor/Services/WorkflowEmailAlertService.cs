@@ -10,7 +10,6 @@ using Microsoft.Extensions.Configuration;
 
 using SyviTecDB.Models;
 using SyviTecDB.Models.ContextGeneral;
-using SyviTecDB.Models.Helpers;
 
 using LandeLor.Authenticator;
 using LandeLor.Interfaces;

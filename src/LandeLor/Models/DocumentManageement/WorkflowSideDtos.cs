@@ -74,3 +74,22 @@ namespace IxroNex.Models.DocumentManageement
         public List<string> Recipients { get; set; } = new();
     }
 }
+
+namespace IxroNex.Models.DocumentManageement
+{
+    /// <summary>An e-mail a template step sends when it is completed (DmsFlowStepEmailAlert).</summary>
+    public class FlowStepEmailAlertDTO
+    {
+        public int Id { get; set; }
+        public int FlowTemplateStepId { get; set; }
+        public string? RecipientType { get; set; }
+        public string? SubjectTemplate { get; set; }
+        public string? BodyTemplate { get; set; }
+        public List<int> AttachCategoryIds { get; set; } = new();
+    }
+
+    public class UpsertFlowStepEmailAlertRequest : FlowStepEmailAlertDTO
+    {
+        public new int? Id { get; set; }
+    }
+}
