@@ -101,37 +101,6 @@ namespace LandeLor.Services
         }
 
         /// <summary>
-        /// Follows FileFolderId upward until it reaches a row whose ParentId is 0, and returns that
-        /// row's id. SingleAsync throws if an id in the chain has no row, and a ParentId that is
-        /// null fails on the int cast.
-        /// </summary>
-        private async Task<int> GetRegisteredSystemRootAsync(int anyFileFolderId)
-        {
-            // Mergem pe ParentId până ajungem la folder root și ULTIMUL FileFolderId este dosarul registru.
-            int registeredRootId = anyFileFolderId;
-            int parentId;
-
-            while (true)
-            {
-                var row = await _dmsDB.DmsFilesFolders
-                    .Where(f => f.Id == registeredRootId)
-                    .Select(f => new { f.Id, f.ParentId, f.FileFolderId })
-                    .SingleAsync();
-
-                parentId = (int)row.ParentId;
-
-                if (parentId == 0)
-                    break;
-
-                // The walk moves through FileFolderId, not ParentId; ParentId is only used as the
-                // stop test.
-                registeredRootId = row.FileFolderId;
-            }
-
-            return registeredRootId;
-        }
-
-        /// <summary>
         /// Walks up through ParentId to the top row, then gathers every descendant depth-first. For
         /// A→B→C with B as the input, the result holds all three ids.
         /// </summary>
@@ -218,30 +187,6 @@ namespace LandeLor.Services
         }
 
         /// <summary>
-        /// Breadth-first gathering of the root and all its descendants. A cycle in ParentId would
-        /// make this loop forever, because visited ids are not tracked.
-        /// </summary>
-        private async Task<List<int>> GetAllCurrentFileFolderIdsUnderFolderAsync(int rootFolderId)
-        {
-            var folders = new List<int> { rootFolderId };
-            var queue = new Queue<int>();
-            queue.Enqueue(rootFolderId);
-
-            while (queue.Count > 0)
-            {
-                var current = queue.Dequeue();
-                var children = await _dmsDB.DmsFilesFolders.Where(f => f.ParentId == current).Select(f => f.Id).ToListAsync();
-                foreach (var ch in children)
-                {
-                    folders.Add(ch);
-                    queue.Enqueue(ch);
-                }
-            }
-
-            return folders.Distinct().ToList();
-        }
-
-        /// <summary>
         /// Invalid filename characters become '_'. Example: "a/b?.pdf" becomes "a_b_.pdf" on
         /// platforms where those characters are invalid.
         /// </summary>
@@ -283,7 +228,7 @@ namespace LandeLor.Services
     int? actionUserId = null,
     string? clientPublicBaseUrl = null)
         {
-            var unitId = enteredStep.UnitId;
+            var (unitId, _) = await GetUnitAndNameAsync(enteredStep.FileFolderId);
 
             DirectApiClient dmsSettings = new(DirectApiClientName.PELVAVIOKronosysDMS);
             await dmsSettings.SetDB(unitId);
@@ -488,10 +433,9 @@ namespace LandeLor.Services
                     ccIds.Add((int)(initiatorUserId ?? 0));
                 }
 
-                // Both resolvers read from the blank step built above, so StepGroupId and UserId
-                // there are not the values from enteredStep.
-                var listAssignees = await ResolveStepEmailRecipientsAsync(step);
-                var listEmails = await ResolveCurrentStepAssigneesEmailsAsync(step);
+                // Both resolvers read the assignees (user or step group) of the entered step.
+                var listAssignees = await ResolveStepEmailRecipientsAsync(enteredStep);
+                var listEmails = await ResolveCurrentStepAssigneesEmailsAsync(enteredStep);
 
                 // In development both recipient lists are replaced with one fixed address, so real
                 // assignees never receive mail.
@@ -541,13 +485,11 @@ namespace LandeLor.Services
                 strBody = strBody.Replace("##FIELD:RegisterNumber##", registerNumber);
                 strBody = strBody.Replace("##FIELD:OutgoingNumber##", stepOutgoingNumber ?? "");
 
-                List<(string FileName, string StorageKey, string? ContentType)> filesToAttach = new();
+                var filesToAttach = await GetAllFilesToAttachAsync(enteredStep.FileFolderId, unitId);
 
                 string? folderName = null;
 
-                // filesToAttach is created empty just above, so only the default branch runs with
-                // the code as shown; the whole send/schedule block stays unreachable until the
-                // list is filled before this switch.
+                // The notice goes out only when the dossier has files to attach.
                 switch (filesToAttach)
                 {
                     case { Count: > 0 }:
@@ -581,7 +523,7 @@ namespace LandeLor.Services
                         {
                             foreach (var recp in listAssignees)
                             {
-                                var email = recp.EmailAddress?.Trim();
+                                var email = recp.Email?.Trim();
                                 if (string.IsNullOrWhiteSpace(email) || !email.Contains("@"))
                                     continue;
 
@@ -598,14 +540,13 @@ namespace LandeLor.Services
                                 // id is treated as not the initiator, but still gets no link.
                                 if (recipientIsNotInitiator && recp.UserId.HasValue)
                                 {
-                                    string personalActionLink = await BuildPersonalActionLinkAsync(
+                                    string personalActionLink = BuildPublicWorkflowActionLink(await CreatePublicWorkflowTokenAsync(
                                         unitId,
                                         enteredStep.FileFolderId,
                                         enteredStep.Id,
-                                        actorUserId,
-                                        recp.UserId.Value,
-                                        clientPublicBaseUrl
-                                    );
+                                        actorUserId ?? 0,
+                                        recp.UserId.Value
+                                    ), clientPublicBaseUrl);
 
                                     if (!string.IsNullOrWhiteSpace(personalActionLink))
                                     {
@@ -644,13 +585,12 @@ namespace LandeLor.Services
                                     if (ic.Contains("@")) ccAssigned.Add(ic);
                                 }
 
-                                await SendEmail.SendEmailAsync(
+                                await SendEmailLikeDmsAsync(
+                                    unitId,
                                     email,
                                     subjectLine,
                                     assignedBody,
-                                    attachments,
-                                    ccAssigned.Count > 0 ? ccAssigned : null,
-                                    unitId
+                                    attachments: attachments
                                 );
                             }
                         }
@@ -882,12 +822,12 @@ namespace LandeLor.Services
 
             var filesMeta = await _dmsDB.DmsFiles
                 .Where(f => fileIds.Contains(f.Id))
-                .Select(f => new { f.Id, f.Name, f.StorageKey, f.Type })
+                .Select(f => new { f.Id, f.Name, f.Url, f.Type })
                 .ToListAsync();
 
             // Entries with an empty storage key are dropped, since there is nothing to read from
             // storage for them.
-            return filesMeta.Select(x => (x.Name ?? $"file_{x.Id}", x.StorageKey ?? "", (string?)x.Type))
+            return filesMeta.Select(x => (x.Name ?? $"file_{x.Id}", x.Url ?? "", (string?)x.Type))
                             .Where(x => !string.IsNullOrWhiteSpace(x.Item2))
                             .ToList();
         }
@@ -1000,9 +940,9 @@ namespace LandeLor.Services
                 from f in _dmsDB.DmsFiles
                 join link in _dmsDB.DmsFilesFolderFiles on f.Id equals link.FileId
                 where folderIds.Contains(link.FileFolderId)
-                      && f.StorageKey != null
-                      && f.StorageKey != ""
-                select new { f.Id, f.Name, f.StorageKey, f.Type };
+                      && f.Url != null
+                      && f.Url != ""
+                select new { f.Id, f.Name, f.Url, f.Type };
 
             // With no categories, every stored file under the registered root is attached.
             // Otherwise a file needs at least one matching category.
@@ -1019,7 +959,7 @@ namespace LandeLor.Services
 
             // StorageKey is known to be non-empty here because of the filter in the query above. A
             // name that is null becomes file_{Id}.
-            return res.Select(x => (x.Name ?? $"file_{x.Id}", x.StorageKey!, (string?)x.Type)).ToList();
+            return res.Select(x => (x.Name ?? $"file_{x.Id}", x.Url!, (string?)x.Type)).ToList();
         }
 
         /// <summary>
@@ -1083,8 +1023,18 @@ namespace LandeLor.Services
             "next_step",
         };
 
+        /// <summary>In development every notice goes to one test address (AppSettings:OnDevelopment).</summary>
+        private bool OnDevelopment => _configuration.GetValue<bool>("AppSettings:OnDevelopment");
+
+        private sealed record StepEmailRecipient(int? UserId, string Email);
+
         private sealed partial class EnterStepEmailData
         {
+            public string FolderName { get; set; } = "-";
+            public string RegisterNumber { get; set; } = "-";
+            public string Initiator { get; set; } = "-";
+            public string Petent { get; set; } = "-";
+            public List<(string FileName, string StorageKey, string? ContentType)> AttachFiles { get; set; } = new();
             public int UnitId { get; set; }
             public int FileFolderId { get; set; }
 

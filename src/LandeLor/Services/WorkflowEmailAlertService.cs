@@ -13,6 +13,7 @@ using SyviTecDB.Models.ContextGeneral;
 
 using LandeLor.Authenticator;
 using LandeLor.Interfaces;
+using IxroNex.Models.DocumentManageement;
 
 // SendGrid
 using SendGrid.Helpers.Mail;
@@ -221,10 +222,10 @@ namespace LandeLor.Services
                         // toward this limit.
                         if (att.Count >= 15) break;
 
-                        if (!blobCache.TryGetValue(f.blobPath, out var bytes))
+                        if (!blobCache.TryGetValue(f.StorageKey, out var bytes))
                         {
-                            bytes = await _azureBlobService.ReadBlobInByteArray(f.blobPath) ?? Array.Empty<byte>();
-                            blobCache[f.blobPath] = bytes;
+                            bytes = await _azureBlobService.ReadBlobInByteArray(f.StorageKey) ?? Array.Empty<byte>();
+                            blobCache[f.StorageKey] = bytes;
                         }
 
                         // A blob that is missing or empty is skipped without stopping the loop. It
@@ -238,8 +239,8 @@ namespace LandeLor.Services
 
                         total += bytes.Length;
 
-                        var safeName = SafeFileName(f.fileName);
-                        var ct = GuessContentType(safeName, f.mime);
+                        var safeName = SafeFileName(f.FileName);
+                        var ct = GuessContentType(safeName, f.ContentType);
 
                         att.Add((safeName, ct, bytes));
 
@@ -298,9 +299,24 @@ namespace LandeLor.Services
                 return await ResolveAllInFlowEmailsAsync(stepInstance.FileFolderId);
             }
 
-            if (type == "next_step_assignees")
+            if (type == "next_step")
             {
                 return await ResolveNextStepAssigneesEmailsAsync(stepInstance);
+            }
+
+            if (type == "initiator")
+            {
+                var initiatorUserId = await GetInitiatorUserIdAsync(stepInstance.FileFolderId);
+                return initiatorUserId.HasValue ? await GetUserEmailsAsync(new[] { initiatorUserId.Value }) : new List<string>();
+            }
+
+            if (type == "registratura_petent")
+            {
+                var rootId = await GetRegisteredSystemRootAsync(stepInstance.FileFolderId);
+                var register = await _dmsDB.DmsRegisters.Where(r => r.FileFolderId == rootId).OrderByDescending(r => r.Id).FirstOrDefaultAsync();
+                if (register == null) return new List<string>();
+                var directory = await PetentDirectory.LoadAsync(_authDirectory, register.UnitId);
+                return NormalizeEmails(new[] { directory.Recipient(register.PetentType, register.PetentId, register.PetentRepresentativeId)?.Email });
             }
 
             // 2) From a specific pos_index
@@ -314,12 +330,12 @@ namespace LandeLor.Services
                 // position within this folder.
                 var step = await _dmsDB.DmsFilesSteps
                     .Where(x => x.FileFolderId == stepInstance.FileFolderId &&
-                                x.FlowTamplateStep.PosIndex == alert.PosIndex)
+                                x.FlowTamplateStep.OrderIndex == alert.PosIndex)
                     .OrderByDescending(x => x.CreatedAt)
                     .Select(x => new { x.UserId })
                     .FirstOrDefaultAsync();
 
-                var emails = step != null ? await GetUserEmailsAsync(new[] { step.UserId }) : new List<string>();
+                var emails = step != null ? await GetUserEmailsAsync(new[] { step.UserId ?? 0 }) : new List<string>();
 
                 emails = emails
                     .Where(e => !string.IsNullOrWhiteSpace(e))
@@ -339,20 +355,20 @@ namespace LandeLor.Services
 
                 // The search starts after the completed step's position. If the navigation is not
                 // loaded, the search starts at position 1.
-                var fromIndex = (stepInstance.FlowTamplateStep?.PosIndex ?? 0) + 1;
+                var fromIndex = (stepInstance.FlowTamplateStep?.OrderIndex ?? 0) + 1;
 
-                // Picks the lowest pending ("Init") position at or after fromIndex, and the newest
+                // Picks the lowest pending ("In Progress") position at or after fromIndex, and the newest
                 // instance among steps at that same position.
                 var step = await _dmsDB.DmsFilesSteps
                     .Where(x => x.FileFolderId == stepInstance.FileFolderId &&
-                                x.Status == "Init" &&
-                                x.FlowTamplateStep.PosIndex >= fromIndex)
-                    .OrderBy(x => x.FlowTamplateStep.PosIndex)
+                                x.Status == "In Progress" &&
+                                x.FlowTamplateStep.OrderIndex >= fromIndex)
+                    .OrderBy(x => x.FlowTamplateStep.OrderIndex)
                     .ThenByDescending(x => x.CreatedAt)
                     .Select(x => new { x.UserId })
                     .FirstOrDefaultAsync();
 
-                var emails = step != null ? await GetUserEmailsAsync(new[] { step.UserId }) : new List<string>();
+                var emails = step != null ? await GetUserEmailsAsync(new[] { step.UserId ?? 0 }) : new List<string>();
 
                 emails = emails
                     .Where(e => !string.IsNullOrWhiteSpace(e))
@@ -367,7 +383,7 @@ namespace LandeLor.Services
             return new List<string>();
         }
 
-        // "Next steps" = pașii care NU sunt finalizați, i.e. status == "Init".
+        // "Next steps" = pașii care NU sunt finalizați, i.e. status == "In Progress".
         // Rule:
         // - Dacă pas-FORK: UN singur email per parent (assignee-ul forkului).
         // - Dacă step normal: UN email per step (duplicatele exacte sunt eliminate la final).
@@ -375,13 +391,13 @@ namespace LandeLor.Services
         {
             // Every pending step in this folder is considered, whichever position it is at.
             var pendingSteps = await _dmsDB.DmsFilesSteps
-                .Where(x => x.FileFolderId == completedStep.FileFolderId && x.Status == "Init")
+                .Where(x => x.FileFolderId == completedStep.FileFolderId && x.Status == "In Progress")
                 .Select(x => new
                 {
                     StepId = x.Id,
                     x.UserId,
                     ParentFileStepId = x.ParentFileStepId,
-                    FlowAssigneeUnitId = (int?)x.FlowTamplateStep.ForkedFlowTamplate.FlowAssignee.UnitId
+                    FlowAssigneeUnitId = (int?)null
                 })
                 .ToListAsync();
 
@@ -405,12 +421,12 @@ namespace LandeLor.Services
                     if (isGeneric)
                     {
                         parentId = p.StepId;
-                        forkingUserId = p.UserId;
+                        forkingUserId = p.UserId ?? 0;
                     }
                     else
                     {
                         parentId = p.StepId;
-                        forkingUserId = p.UserId;
+                        forkingUserId = p.UserId ?? 0;
                     }
 
                     if (!spawnedParentIds.Add(parentId))
@@ -422,7 +438,7 @@ namespace LandeLor.Services
                 else
                 {
                     // Normal step: UN email per step.
-                    result.AddRange(await GetUserEmailsAsync(new[] { p.UserId }));
+                    result.AddRange(await GetUserEmailsAsync(new[] { p.UserId ?? 0 }));
                 }
             }
 
@@ -474,7 +490,7 @@ namespace LandeLor.Services
                     (string.Equals(s.StepName, "Automatizare", StringComparison.OrdinalIgnoreCase)
                      || (!string.IsNullOrEmpty(s.StepDescription) && s.StepDescription!.StartsWith("R|", StringComparison.OrdinalIgnoreCase)));
 
-                var emails = await GetUserEmailsAsync(new[] { s.UserId });
+                var emails = await GetUserEmailsAsync(new[] { s.UserId ?? 0 });
                 result.AddRange(emails);
             }
 
@@ -655,19 +671,18 @@ namespace LandeLor.Services
 
         private async Task<(int unitId, string fileName)> GetUnitAndNameAsync(int fileFolderId)
         {
-            var doc = await _dmsDB.DmsFileFolders
+            var doc = await _dmsDB.DmsFilesFolders
                 .Where(x => x.Id == fileFolderId)
                 .Select(x => new
                 {
-                    UnitId = (int?)x.EnterpriseUnitId,
-                    x.BlobPath,
-                    FilterType = x.UserEntFilter == null ? (int?)null : x.UserEntFilter.FilterType,
-                    FilterName = x.UserEntFilter == null ? null : x.UserEntFilter.Name,
+                    UnitId = x.UnitId,
+                    BlobPath = x.Name,
+                    FilterName = (string?)null,
                 })
                 .FirstOrDefaultAsync();
 
-            // A missing folder yields unit 0, which callers treat as "stop".
-            if (doc == null) return (0, "-");
+            // A missing folder or one without a unit yields unit 0, which callers treat as "stop".
+            if (doc?.UnitId == null) return (0, "-");
 
             // BlobPath poate fi sub-arbore (parent/child path) — extragem ultimul segment după '/'.
             var blobFileName = doc.BlobPath;
@@ -706,8 +721,8 @@ namespace LandeLor.Services
 
             // wrapper DMS
             var html = BuildModernEmailHtml(
-                subject: subject,
-                bodyHtmlContent: bodyHtml,
+                title: subject,
+                bodyHtml: bodyHtml,
                 primaryButtonText: primaryButtonText,
                 primaryButtonUrl: primaryButtonUrl
             );
