@@ -2,7 +2,6 @@ using System.Net;
 using System.Text.Json;
 using Hangfire;
 using Microsoft.EntityFrameworkCore;
-using DevExpress.Docs;
 using Microsoft.AspNetCore.DataProtection;
 using Microsoft.Extensions.Options;
 using SkiaSharp;
@@ -11,6 +10,7 @@ using LandeLor.Configurations;
 using LandeLor.Helpers;
 using LandeLor.Interfaces;
 using IxroNex.Models.DocumentManageement;
+using IxroNex.Services.Contracts;
 using SyviTecDB.Models;
 using SyviTecDB.Models.ContextGeneral;
 
@@ -259,7 +259,7 @@ public sealed class ExternalSigningService
         try
         {
             JsonElement result = JsonSerializer.SerializeToElement(
-                await signatures.VerifyPdfSignatureAsync(signedPdf, "advanced"));
+                await signatures.VerifyPdfSignatureAsync(signedPdf, "advanced"), new JsonSerializerOptions(JsonSerializerDefaults.Web));
             if (!result.TryGetProperty("ok", out JsonElement ok) || ok.ValueKind != JsonValueKind.True)
                 return new ExternalElectronicSignatureValidation
                 {

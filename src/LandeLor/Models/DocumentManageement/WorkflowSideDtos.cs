@@ -93,3 +93,42 @@ namespace IxroNex.Models.DocumentManageement
         public new int? Id { get; set; }
     }
 }
+
+namespace IxroNex.Models.DocumentManageement
+{
+    /// <summary>An external signer's signature on one page: a stamp box or drawn strokes (0..1 page coordinates).</summary>
+    public class ExternalSigningSubmission
+    {
+        public int DocumentId { get; set; }
+        public string? FullName { get; set; }
+        public int PageIndex { get; set; }
+        public string? Mode { get; set; }
+        public double X { get; set; }
+        public double Y { get; set; }
+        public double? Width { get; set; }
+        public double? Height { get; set; }
+        public List<List<ExternalSigningPoint>>? Strokes { get; set; }
+    }
+
+    public class ExternalSigningPoint
+    {
+        public double X { get; set; }
+        public double Y { get; set; }
+    }
+
+    /// <summary>The check of a PDF the external signer signed electronically.</summary>
+    public class ExternalElectronicSignatureValidation
+    {
+        public bool Ok { get; set; }
+        public string? Error { get; set; }
+    }
+}
+
+namespace LandeLor.Configurations
+{
+    /// <summary>The DMS settings section (AppSettings) the external-signing invitation reads.</summary>
+    public class DMSAppSettings
+    {
+        public string? SMSAPIKey { get; set; }
+    }
+}
