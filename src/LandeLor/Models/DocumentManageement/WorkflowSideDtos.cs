@@ -54,12 +54,6 @@ namespace LandeLor.Services
         public string? StatusCode { get; set; }
         public DateTime? LastUpdatedAt { get; set; }
     }
-
-    /// <summary>An upload refused by UploadFileSecurity; Code names the rule.</summary>
-    public class InvalidFileException(string code, string message) : ArgumentException(message)
-    {
-        public string Code { get; } = code;
-    }
 }
 
 namespace IxroNex.Models.DocumentManageement
