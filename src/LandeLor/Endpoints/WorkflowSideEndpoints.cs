@@ -16,6 +16,23 @@ namespace LandeLor.Endpoints
         {
             var api = app.MapGroup("/api/WorkflowSide").RequireDmsUser().DisableAntiforgery();
 
+            // S1, S2, S3: e-mails of a step
+            api.MapGet("/email-alerts", (int flowTemplateStepId, HttpContext http, IWorkflowEmailAlertService s) => s.GetStepEmailAlertsAsync(flowTemplateStepId, http.DmsUser()!.UnitId));
+            api.MapPost("/email-alerts", (UpsertFlowStepEmailAlertRequest req, HttpContext http, IWorkflowEmailAlertService s) => s.UpsertStepEmailAlertAsync(req, http.DmsUser()!.UnitId));
+            api.MapDelete("/email-alerts/{id:int}", (int id, HttpContext http, IWorkflowEmailAlertService s) => s.DeleteStepEmailAlertAsync(id, http.DmsUser()!.UnitId));
+            api.MapPost("/email-alerts/step-completed/{filesStepId:int}", async (int filesStepId, HttpContext http, IApplicationDbContext db, IWorkflowEmailAlertService s) =>
+                await s.SendAlertsOnStepCompletedAsync(await FilesStep(db, filesStepId), http.DmsUser()!.Id));
+            api.MapPost("/email-alerts/step-entered/{filesStepId:int}", async (int filesStepId, HttpContext http, IApplicationDbContext db, IWorkflowEmailAlertService s) =>
+                await s.SendEmailOnStepEnteredAsync(await FilesStep(db, filesStepId), http.DmsUser()!.Id));
+
+            // S14: folder alerts
+            api.MapPost("/folder-alerts/get", (List<int> folderIds, HttpContext http, IFolderAlertService s) => s.GetAsync(http.DmsUser()!.UnitId, http.DmsUser()!.Id, folderIds));
+            api.MapPost("/folder-alerts", (FolderAlertConfigurationDto configuration, HttpContext http, IFolderAlertService s) => s.SaveAsync(http.DmsUser()!.UnitId, http.DmsUser()!.Id, configuration));
+            api.MapPost("/folder-alerts/dispatch/{folderId:int}", (int folderId, string eventName, string itemName, int? itemFileFolderId, HttpContext http, IFolderAlertService s) =>
+                s.DispatchAsync(http.DmsUser()!.UnitId, http.DmsUser()!.Id, folderId, eventName, itemName, itemFileFolderId));
+            api.MapPost("/folder-alerts/dispatch-item/{fileFolderId:int}", (int fileFolderId, string eventName, HttpContext http, IFolderAlertService s) =>
+                s.DispatchForItemAsync(http.DmsUser()!.UnitId, http.DmsUser()!.Id, fileFolderId, eventName));
+
             // S4, S5: tasks that a step makes in the tasks module
             api.MapGet("/step-tasks", (int flowTemplateStepId, HttpContext http, IWorkflowStepTaskService s) => s.GetStepTasksAsync(flowTemplateStepId, http.DmsUser()!.UnitId));
             api.MapPost("/step-tasks", (UpsertFlowStepTaskRequest req, HttpContext http, IWorkflowStepTaskService s) => s.UpsertStepTaskAsync(req, http.DmsUser()!.UnitId));
@@ -50,8 +67,18 @@ namespace LandeLor.Endpoints
                 (await UploadFileSecurity.ValidateAndSanitizeFiles(files.ToList(), allowedExtensions.Split(','))).Select(f => f.FileName));
             api.MapPost("/remove-html", ([FromBody] string text) => UploadFileSecurity.RemoveHtmlFromText(text));
 
-            // S10: public document status
-            var open = app.MapGroup("/api/public/WorkflowSide");
+            // S10: public document status; S11: public upload
+            var open = app.MapGroup("/api/public/WorkflowSide").DisableAntiforgery();
+            open.MapPost("/folder", async (int unitId, string name, int? parentId, IPublicDocumentManagementService s) => (await s.GetOrCreateFolderForPublicAsync(unitId, name, parentId)).Id);
+            open.MapPost("/upload/{unitId:int}/{folderId:int}", (int unitId, int folderId, int categoryId, IFormFile file, IPublicDocumentManagementService s) =>
+                s.UploadSingleFileToFolderPublicAsync(folderId, unitId, file, categoryId));
+            open.MapPost("/upload-files/{unitId:int}/{folderId:int}", async (int unitId, int folderId, int? categoryId, int? fileFolderId, IFormFileCollection files, IPublicDocumentManagementService s) =>
+            {
+                var list = new List<FormFileLikeDTO>();
+                foreach (var f in files) list.Add(new FormFileLikeDTO { FileBytes = await Bytes(f), FileName = f.FileName, Name = f.Name, ContentType = f.ContentType, Length = f.Length, Exists = true });
+                var (fileId, newFileFolderId) = await s.UploadFilesToAzureForPublicAsync(folderId, unitId, list, categoryId, fileFolderId);
+                return new { fileId, fileFolderId = newFileFolderId };
+            });
             open.MapGet("/document-status", async (int unitId, string? registrationNumber, string? cnp, PublicDocumentStatusService s) =>
                 await s.FindAsync(unitId, registrationNumber, cnp) is { } found ? Results.Ok(found) : Results.NotFound());
             open.MapGet("/document-status-link/{unitId:int}", (int unitId, string? actionType, IConfiguration c, IHttpContextAccessor h) =>

@@ -117,9 +117,9 @@ namespace LandeLor.Services
                     .Select(f => f.ParentId)
                     .FirstOrDefaultAsync();
 
-                // A missing row gives the default of 0 here, so an unknown id stops the climb and
-                // the walk downward starts from that id.
-                if (parent == 0)
+                // A top row (no parent) or a missing row stops the climb, and the walk downward
+                // starts from that id.
+                if (parent == null || parent == 0)
                     break;
 
                 current = (int)parent;

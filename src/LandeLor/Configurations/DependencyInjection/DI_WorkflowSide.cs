@@ -15,6 +15,9 @@ namespace LandeLor.Configurations.DependencyInjection
             services.AddScoped<IWorkflowApiTriggerService, WorkflowApiTriggerService>();
             services.AddScoped<PublicDocumentStatusService>();
             services.AddScoped<UnitDocumentHeaderService>();
+            services.AddScoped<IWorkflowEmailAlertService, WorkflowEmailAlertService>();
+            services.AddScoped<IFolderAlertService, FolderAlertService>();
+            services.AddScoped<IPublicDocumentManagementService, PublicDocumentManagementService>();
             return services;
         }
     }
