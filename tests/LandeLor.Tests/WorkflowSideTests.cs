@@ -211,6 +211,7 @@ public class WorkflowSideDocumentTests(AppFixture app)
         });
         var refused = await client.PostAsync("/api/WorkflowSide/upload-check?allowedExtensions=.pdf", Form(script, "a.pdf", "application/pdf", "files"));
         Assert.Equal(HttpStatusCode.BadRequest, refused.StatusCode);
+        Assert.Contains("scripts or actions", await refused.Content.ReadAsStringAsync());
         var wrongType = await client.PostAsync("/api/WorkflowSide/upload-check?allowedExtensions=.pdf", Form([1], "a.exe", "application/octet-stream", "files"));
         Assert.Equal(HttpStatusCode.BadRequest, wrongType.StatusCode);
         Assert.Equal("Salut", await (await client.PostAsJsonAsync("/api/WorkflowSide/remove-html", "<b>Salut</b>")).Content.ReadAsStringAsync());
