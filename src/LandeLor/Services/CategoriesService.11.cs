@@ -3,12 +3,8 @@ using System.Linq.Expressions;
 using LandeLor.Interfaces;
 using LandeLor.Models;
 using LandeLor.Models.DocumentManageement;
-using LandeLor.Models.QueryParams;
-using LandeLor.Models.TrackConfig;
-using LandeLor.Utilities;
 using SyviTecDB.Models;
 using SyviTecDB.Models.ContextGeneral;
-using PELVAVIOKronosys.Authenticator.TokenValidation;
 
 namespace LandeLor.Services
 {
@@ -31,6 +27,7 @@ namespace LandeLor.Services
                 .Include(c => c.Classification)
                 .Include(c => c.FlowTamplate)
                 .Include(c => c.DmsFilesFolders)
+                .Include(c => c.DmsExtraFields)
                 .Include(c => c.TemplateFile)
                 .Include(x => x.OnlineFormPaymentFee)
                 .FirstOrDefaultAsync(c => c.Id == categId && c.UnitId == unitId);

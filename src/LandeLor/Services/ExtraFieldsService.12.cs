@@ -9,8 +9,6 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Caching.Memory;
 using LandeLor.Interfaces;
 using LandeLor.Models.DocumentManageement;
-using LandeLor.Models.DocumentManagement;
-using LandeLor.Models.DTOs;
 using SyviTecDB.Models.ContextGeneral;
 
 namespace LandeLor.Services
@@ -348,8 +346,9 @@ namespace LandeLor.Services
                         _dmsDB.DmsExtraFieldValues.Add(newValue);
                     }
                 }
-                // Everything staged in the loop is committed in one save. No recalculation of
-                // derived values runs in this overload.
+                // Sum fields are recalculated from the staged values, then everything staged in the
+                // loop is committed in one save.
+                await CalculatedMetadata.UpdateStoredAsync(_dmsDB, fileFolderId, unitId, extraFieldsList.Select(x => x.Id));
                 await _dmsDB.SaveChangesAsync();
                 return true;
             }
@@ -359,6 +358,20 @@ namespace LandeLor.Services
                 // repeated for logs.
                 throw new Exception($"ModifyExtraFieldsValues: eroare la salvarea metadatelor. FileFolderId={fileFolderId}, UnitId={unitId}. Message: {e.Message}. InnerException: {e.InnerException?.Message}", e);
             }
+        }
+        /// <summary>
+        /// Sets the pending alert of a date value to the due date less the field's lead days; an
+        /// alert-enabled field without one gets it.
+        /// </summary>
+        private async Task UpdatePendingAlertAsync(int extraFieldId, int fileFolderId, int unitId, DateTime dueDate)
+        {
+            var field = await _dmsDB.DmsExtraFields.AsNoTracking().FirstOrDefaultAsync(x => x.Id == extraFieldId && x.UnitId == unitId);
+            if (field?.AlertEnabled != true) return;
+            var pending = await _dmsDB.DmsExtraFieldPendingAlerts.FirstOrDefaultAsync(a => a.ExtraFieldId == extraFieldId && a.FileFolderId == fileFolderId);
+            if (pending == null)
+                _dmsDB.DmsExtraFieldPendingAlerts.Add(pending = new DmsExtraFieldPendingAlert { UnitId = unitId, ExtraFieldId = extraFieldId, FileFolderId = fileFolderId, Channels = field.AlertChannels });
+            pending.AlertDate = dueDate.Date.AddDays(-(field.AlertDaysBefore ?? 0));
+            pending.UpdatedAt = DateTime.UtcNow;
         }
     }
 }

@@ -1,4 +1,3 @@
-using DevExpress.Data.ExpressionEditor;
 using DocumentFormat.OpenXml.Math;
 using DocumentFormat.OpenXml.Spreadsheet;
 using Microsoft.EntityFrameworkCore;
@@ -6,14 +5,10 @@ using Microsoft.Extensions.Configuration;
 using SendGrid.Helpers.Mail;
 using SixLabors.ImageSharp;
 using System.Net.Mail;
-using LandeLor.Common.DL;
 using LandeLor.Interfaces;
 using LandeLor.Models.DocumentManageement;
-using LandeLor.Models.UsersManagement;
 using SyviTecDB;
-using SyviTecDB.Interfaces;
 using SyviTecDB.Models.ContextGeneral;
-using PELVAVIOKronosys.Authenticator.Client.Models.IPSecurityManger;
 
 namespace LandeLor.Services
 {
@@ -138,6 +133,14 @@ namespace LandeLor.Services
                 }
             }
             return list;
+        }
+        /// <summary>An empty value takes the field's default: today for a date field set so, else its default value.</summary>
+        private static void ApplyDefaultToDto(ExtraFieldDTO dto)
+        {
+            if (!string.IsNullOrEmpty(dto.Value)) return;
+            dto.Value = dto.DefaultUseCurrentDate == true && dto.TypeCode == (int)ExtraFieldTypeCode.DateTime
+                ? DateTime.Today.ToString("yyyy-MM-dd")
+                : dto.DefaultValue;
         }
     }
 }
