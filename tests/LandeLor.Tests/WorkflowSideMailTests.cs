@@ -42,13 +42,20 @@ public class WorkflowSideMailTests(AppFixture app)
     public async Task Step_email_alerts_are_saved_and_mailed_when_the_step_is_completed()
     {
         var client = await app.SignInAsync();
-        var (stepId, filesStepId, _) = await SeedDossierAsync("Viza juridica");
+        var (stepId, filesStepId, folderId) = await SeedDossierAsync("Viza juridica");
+        using (var scope = app.Factory.Services.CreateScope())
+        {
+            var db = scope.ServiceProvider.GetRequiredService<ApplicationDbContext>();
+            db.Add(new DmsFilesStep { FileFolderId = folderId, UserId = 1, Status = "Completed", FlowTamplateStep = new DmsFlowTamplateStep { Name = "Automatizare" } });
+            await db.SaveChangesAsync();
+        }
         var save = await client.PostAsJsonAsync("/api/WorkflowSide/email-alerts", new { flowTemplateStepId = stepId, recipientType = "all_in_flow", subjectTemplate = "Finalizat {{StepName}} T1", bodyTemplate = "Documentul {{FileName}} a trecut de {{StepName}}." });
         var id = await save.Content.ReadFromJsonAsync<int>();
         Assert.Equal("all_in_flow", Assert.Single((await client.GetFromJsonAsync<List<FlowStepEmailAlertDTO>>($"/api/WorkflowSide/email-alerts?flowTemplateStepId={stepId}"))!).RecipientType);
 
         (await client.PostAsync($"/api/WorkflowSide/email-alerts/step-completed/{filesStepId}", null)).EnsureSuccessStatusCode();
         Assert.Contains(await MailsTo("ana.popescu@primaria.example"), m => HasSubject(m, "Finalizat Viza juridica T1"));
+        Assert.DoesNotContain(await MailsTo("admin@primaria.example"), m => HasSubject(m, "Finalizat Viza juridica T1"));
 
         Assert.True(await (await client.DeleteAsync($"/api/WorkflowSide/email-alerts/{id}")).Content.ReadFromJsonAsync<bool>());
         var unknownType = await client.PostAsJsonAsync("/api/WorkflowSide/email-alerts", new { flowTemplateStepId = stepId, recipientType = "pos_index", subjectTemplate = "x", bodyTemplate = "y" });

@@ -486,9 +486,10 @@ namespace LandeLor.Services
                 }
 
                 // Se exclud pașii "Automatizare" și redirecționările ("R|...").
-                SkippedStepCache[$"{s.StepName}||{s.StepDescription}"] =
+                if (SkippedStepCache[$"{s.StepName}||{s.StepDescription}"] =
                     (string.Equals(s.StepName, "Automatizare", StringComparison.OrdinalIgnoreCase)
-                     || (!string.IsNullOrEmpty(s.StepDescription) && s.StepDescription!.StartsWith("R|", StringComparison.OrdinalIgnoreCase)));
+                     || (!string.IsNullOrEmpty(s.StepDescription) && s.StepDescription!.StartsWith("R|", StringComparison.OrdinalIgnoreCase))))
+                    continue;
 
                 var emails = await GetUserEmailsAsync(new[] { s.UserId ?? 0 });
                 result.AddRange(emails);
