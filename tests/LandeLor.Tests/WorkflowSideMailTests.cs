@@ -46,6 +46,7 @@ public class WorkflowSideMailTests(AppFixture app)
         using (var scope = app.Factory.Services.CreateScope())
         {
             var db = scope.ServiceProvider.GetRequiredService<ApplicationDbContext>();
+            if (!await db.UsersViews.AnyAsync(u => u.Id == 1)) db.UsersViews.Add(new UsersView { Id = 1, UnitId = 1, PersonId = 1, UserName = "admin" });
             db.Add(new DmsFilesStep { FileFolderId = folderId, UserId = 1, Status = "Completed", FlowTamplateStep = new DmsFlowTamplateStep { Name = "Automatizare" } });
             await db.SaveChangesAsync();
         }
