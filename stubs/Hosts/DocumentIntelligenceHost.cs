@@ -1,7 +1,8 @@
 // Stand-in for Azure AI Document Intelligence, prebuilt-read model (api-version 2024-11-30): POST
 // .../prebuilt-read:analyze takes a PDF and answers 202 with an Operation-Location; a GET of that
-// location answers the read result: the PDF's words, read with PdfPig, each with its polygon in
-// inches from the page's top-left corner, as the service gives them for PDFs. A key is required.
+// location answers the read result: the PDF's text and lines, and its words read with PdfPig, each
+// with its polygon in inches from the page's top-left corner, as the service gives them for PDFs.
+// A key is required.
 using System.Collections.Concurrent;
 using UglyToad.PdfPig;
 
@@ -35,11 +36,17 @@ public static class DocumentIntelligenceHost
         return app;
     }
 
+    /// <summary>The page's words grouped into lines (same baseline, left to right), top to bottom.</summary>
+    private static IEnumerable<string> Lines(UglyToad.PdfPig.Content.Page page) =>
+        page.GetWords().GroupBy(w => Math.Round(w.BoundingBox.Bottom)).OrderByDescending(g => g.Key)
+            .Select(g => string.Join(" ", g.OrderBy(w => w.BoundingBox.Left).Select(w => w.Text)));
+
     private static object Read(byte[] pdf)
     {
         using var document = PdfDocument.Open(pdf);
         var pages = document.GetPages().Select(page => new
         {
+            lines = Lines(page).Select(line => new { content = line }).ToList(),
             pageNumber = page.Number,
             width = page.Width / 72,
             height = page.Height / 72,
@@ -55,7 +62,7 @@ public static class DocumentIntelligenceHost
         return new
         {
             status = "succeeded",
-            analyzeResult = new { apiVersion = "2024-11-30", modelId = "prebuilt-read", content = string.Join("\n", pages.SelectMany(p => p.words.Select(w => w.content))), pages }
+            analyzeResult = new { apiVersion = "2024-11-30", modelId = "prebuilt-read", content = string.Join("\n", pages.SelectMany(p => p.lines.Select(l => l.content))), pages }
         };
     }
 }
