@@ -8,7 +8,6 @@ using SyviTecDB.Models.ContextGeneral;
 using Microsoft.EntityFrameworkCore;
 using Hangfire;
 using LandeLor.Models;
-using LandeLor.Services.Infrastructure.Storage;
 using Microsoft.AspNetCore.Http;
 
 namespace LandeLor.Services
@@ -272,7 +271,7 @@ namespace LandeLor.Services
             }
 
             // Notify
-            var (_, docName) = await GetUnitAndNameAsync(fileFolderId);
+            var (_, docName) = await GetUnitAndNameForFolderAsync(fileFolderId);
             foreach (var uid in recipients.Distinct())
             {
                 await NotifyAsync(

@@ -1,3 +1,4 @@
+using LandeLor.Models.DocumentManageement;
 using Hangfire;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
@@ -7,19 +8,10 @@ using Newtonsoft.Json;
 using System;
 using System.Threading.Tasks;
 using LandeLor.Authenticator;
-using LandeLor.DTO;
 using LandeLor.Interfaces;
-using LandeLor.Jobs;
-using LandeLor.Middleware;
-using LandeLor.Scheduling;
-using LandeLor.Validators;
 using SyviTecDB.Models;
 using SyviTecDB.Models.ContextGeneral;
-using SyviTecDB.Models.MB_DATA;
-using SyviTecDB.Models.SuportTables;
 using PELVAVIOKronosys.Authenticator.Client;
-using PELVAVIOKronosys.Authenticator.Client.Claims;
-using LandeLor.Configuration;
 using Microsoft.EntityFrameworkCore.Infrastructure;
 using System.Linq;
 using System.Collections.Generic;
@@ -148,7 +140,7 @@ namespace LandeLor.Services
                     .Select(a => a.UserId).Distinct().ToListAsync()
                 : new List<int>();
             if (assignees.Count == 0)
-                assignees = await ResolveAssigneesAsync(targetStep, userId, fileFolderId);
+                assignees = await ResolveAssigneeUserIdsAsync(targetStep, userId, fileFolderId);
             if (assignees == null || assignees.Count == 0)
                 assignees = new List<int> { targetStep.PersonId ?? targetInstance.UserId ?? userId };
             await CreateReturnedAssignmentAsync(fileFolderId, targetStep, assignees, reason, now, targetInstance.ManualStepKey);
@@ -157,7 +149,7 @@ namespace LandeLor.Services
 
             // Saving before notifying means a failed save sends no notifications.
             await _dmsDB.Instance.SaveChangesAsync();
-            var (_, fileName) = await GetUnitAndNameAsync(fileFolderId);
+            var (_, fileName) = await GetUnitAndNameForFolderAsync(fileFolderId);
             // Distinct avoids duplicate notifications when the fallback lists repeat a user.
             foreach (var assignee in assignees.Distinct())
             {
@@ -182,9 +174,9 @@ namespace LandeLor.Services
                 return new ReturnStepValidationDTO { Success = false, Message = "Nu există pas activ pentru returnare." };
 
             var templateStep = currentStep.FlowTamplateStep;
-            var templateId = currentStep.FlowTemplateId ?? templateStep.FlowTemplateId
+            var templateId = currentStep.FlowTamplateId ?? templateStep.FlowTamplateId
                 ?? await _dmsDB.DmsFlowTamplateSteps.Where(step => step.Id == targetFlowTemplateStepId)
-                    .Select(step => step.FlowTemplateId).FirstOrDefaultAsync();
+                    .Select(step => step.FlowTamplateId).FirstOrDefaultAsync();
             // Merged steps are validated against their branch source instead of the step itself.
             var source = templateStep.MergeWithPreviousStepId.HasValue || templateStep.MergeWithNextStepId.HasValue
                 ? await ResolveBranchSourceStepAsync(templateStep, templateId)
@@ -197,7 +189,7 @@ namespace LandeLor.Services
             var nodeIds = new HashSet<int> { source.Id };
             if (source.MergeWithNextStepId.HasValue) nodeIds.Add(source.MergeWithNextStepId.Value);
             else if (source.MergeWithPreviousStepId.HasValue) nodeIds.Add(source.MergeWithPreviousStepId.Value);
-            var branchSteps = await _dmsDB.DmsFlowTamplateSteps.Where(step => step.FlowTemplateId == templateId && nodeIds.Contains(step.Id))
+            var branchSteps = await _dmsDB.DmsFlowTamplateSteps.Where(step => step.FlowTamplateId == templateId && nodeIds.Contains(step.Id))
                 .Select(step => new { step.Id, step.Name }).ToListAsync();
             // Returned rows receive a completion date when closed, so they pass this filter and
             // still cut the route.
@@ -232,9 +224,9 @@ namespace LandeLor.Services
         /// Walks previous-merge links back to the first node that has a next link and returns that
         /// next step. A node with neither link, or a cycle detected through visited, yields null.
         /// </summary>
-        private async Task<DmsFlowTamplateStep?> ResolveBranchSourceStepAsync(DmsFlowTamplateStep currentStep, int templateId)
+        private async Task<DmsFlowTamplateStep?> ResolveBranchSourceStepAsync(DmsFlowTamplateStep currentStep, int? templateId)
         {
-            var steps = await _dmsDB.DmsFlowTamplateSteps.Where(step => step.FlowTemplateId == templateId)
+            var steps = await _dmsDB.DmsFlowTamplateSteps.Where(step => step.FlowTamplateId == templateId)
                 .Select(step => new { step.Id, step.MergeWithPreviousStepId, step.MergeWithNextStepId }).ToListAsync();
             
             var stepMap = steps.ToDictionary(step => step.Id);
@@ -282,7 +274,7 @@ namespace LandeLor.Services
 
             var users = (await _authDirectory.GetUsersAsync(new DirectoryQuery
                 { IncludeInactive = true, Ids = userIds.Count > 0 ? userIds : null }))
-                .ToDictionary(u => u.Id, u => $"{u.FirstName} {u.LastName}".Trim());
+                .ToDictionary(u => u.Id, u => u.UserName);
 
             // Precedence: a time-limited group that is past due and completed shows
             // "Auto-advanced". Otherwise a completed step shows its assignee's decision only for
@@ -319,11 +311,11 @@ namespace LandeLor.Services
                 var chosenName = !string.IsNullOrWhiteSpace(s.NextStepTemplateNames)
                     ? s.NextStepTemplateNames
                     : (s.NextStepTemplateIds != null && s.NextStepTemplateIds.Contains("|") && s.FlowTamplate != null
-                        ? await _dmsDB.DmsFlowTamplateSteps
-                            .Where(fs => fs.FlowTemplateId == s.FlowTamplate.Id)
+                        ? string.Join(", ", await _dmsDB.DmsFlowTamplateSteps
+                            .Where(fs => fs.FlowTamplateId == s.FlowTamplate.Id && s.NextStepTemplateIds.Split('|', StringSplitOptions.RemoveEmptyEntries).Contains(fs.Id.ToString()))
                             .OrderBy(fs => fs.Id)
                             .Select(fs => fs.Name)
-                            .FirstOrDefaultAsync() ?? s.NextStepTemplateNames ?? s.NextStepTemplateIds
+                            .ToListAsync())
                         : (s.NextStepTemplateNames ?? s.NextStepTemplateIds));
                 // Manual feedback is ordered by UpdatedAt, with placeholder text for missing names
                 // and empty text for missing feedback.
@@ -336,8 +328,8 @@ namespace LandeLor.Services
                 {
                     Id = s.Id,
                     FileFolderId = s.FileFolderId,
-                    FlowTemplateId = s.FlowTemplateId,
-                    FlowTemplateStepId = s.FlowTemplateStepId,
+                    FlowTemplateId = s.FlowTamplateId,
+                    FlowTemplateStepId = s.FlowTamplateStepId,
                     StepName = s.FlowTamplateStep?.Name,
                     DepartmentId = s.FlowTamplateStep?.DmsDepartmentId,
                     DepartmentName = s.FlowTamplateStep?.DmsDepartment?.Name,
@@ -349,7 +341,7 @@ namespace LandeLor.Services
                     CompletionDate = s.CompletionDate,
                     Comments = s.Comments,
                     Status = s.Status,
-                    StepKey = s.StepGroupId.HasValue ? $"group:{s.StepGroupId}:{s.UserId}" : s.ManualStepKey,
+                    StepKey = s.StepGroupId.HasValue ? $"group:{s.StepGroupId}:{s.UserId}" : s.ManualStepKey?.ToString(),
                     StepState = s.Status == "DeclinedStep" ? "Bypassed" : await resolveStepState(s, _dmsDB, users),
                     ChosenNextStepTemplateName = chosenName,
                     ManualFeedbacks = manualRows
@@ -379,7 +371,7 @@ namespace LandeLor.Services
                 .ToList();
             var users = (await _authDirectory.GetUsersAsync(new DirectoryQuery
                 { IncludeInactive = true, Ids = userIds.Count > 0 ? userIds : null }))
-                .ToDictionary(u => u.Id, u => $"{u.FirstName} {u.LastName}".Trim());
+                .ToDictionary(u => u.Id, u => u.UserName);
 
             var result = new List<WorkflowStepPreviewDTO>();
             foreach (var s in steps)
@@ -388,8 +380,8 @@ namespace LandeLor.Services
                 {
                     Id = s.Id,
                     FileFolderId = s.FileFolderId,
-                    FlowTemplateId = s.FlowTemplateId,
-                    FlowTemplateStepId = s.FlowTemplateStepId,
+                    FlowTemplateId = s.FlowTamplateId,
+                    FlowTemplateStepId = s.FlowTamplateStepId,
                     StepName = s.FlowTamplateStep?.Name,
                     DepartmentId = s.FlowTamplateStep?.DmsDepartmentId,
                     DepartmentName = s.FlowTamplateStep?.DmsDepartment?.Name,
@@ -528,13 +520,13 @@ namespace LandeLor.Services
             // Previous contributions are manual-keyed steps, minus those closed as Canceled or
             // DeclinedStep.
             var previousContributions = await _dmsDB.DmsFilesSteps
-                .Where(s => s.FileFolderId == fileFolderId && !string.IsNullOrEmpty(s.ManualStepKey)
+                .Where(s => s.FileFolderId == fileFolderId && s.ManualStepKey != null
                     && !(s.CompletionDate != null && (s.Status == "Canceled" || s.Status == "DeclinedStep")))
                 .ToListAsync();
             // The publish handoff row is kept out of the choice of start date. It is used only
             // when it is the sole previous contribution.
             var previousContributionsBeforeSubmission = previousContributions
-                .Where(s => s.ManualStepKey != $"handoff:{fileFolderId}:publish")
+                .Where(s => s.ManualStepKey != WorkflowSubmissionLink.HandoffKey(fileFolderId))
                 .ToList();
             // New steps reuse the entry date of an existing contribution so they line up with the
             // earlier round. With no usable row, the current Bucharest time set above is kept.
@@ -723,20 +715,20 @@ namespace LandeLor.Services
                 // argument and skip the superseded check.
                 var isDistributedReplica = !published && assignee.DistributedStepGroupId != null && assignee.Required;
                 var isLeadChainStep = !published && assignee.ChildDistributedStepName != null && chainIds.Contains(assigneeUserId);
-                var request = new FlowStep
+                var request = new DmsFilesStep
                 {
                     FlowTamplateStepId = null,
                     FileFolderId = fileFolderId,
-                    FlowTemplateId = null,
+                    FlowTamplateId = null,
                     UserId = assigneeUserId,
                     DmsDepartmentId = departmentId ?? assignee.DepartmentId,
-                    DepartmentLevelId = personId ?? assignee.LevelId,
+                    DepartmentLevelId = personId ?? assignee.PersonId,
                     BypassPermissionValidation = assignee.BypassPermissionValidation.GetValueOrDefault(),
                     EntryDate = startedAt,
                     Status = "In Progress",
                     Tags = tagList.Count > 0 ? string.Join(", ", tagList) : null,
                     Comments = comments,
-                    PersonId = (isDistributedReplica || isLeadChainStep) ? personId ?? assignee.LevelId : assignee.LevelId.GetValueOrDefault(),
+                    PersonId = (isDistributedReplica || isLeadChainStep) ? personId ?? assignee.PersonId : assignee.PersonId.GetValueOrDefault(),
                     AdvancePolicy = normalizedPolicy,
                     RequireComment = assignee.RequireComment || publicManualResponse,
                     AllowOthersToAdd = !published &&
@@ -806,8 +798,8 @@ namespace LandeLor.Services
                 }
             }
 
-            // The chosen user gets a separate manual-action assignment. The tick-based key
-            // separates it from keys built in other calls.
+            // The chosen user gets a separate manual-action assignment. A new key separates it
+            // from keys built in other calls.
             if (chosenChildGroupId is int observedChildGroupId)
             {
                 await CreateAssignmentTaskAndNotifyAsync(steps, new DmsFilesStep
@@ -820,7 +812,7 @@ namespace LandeLor.Services
                     EntryDate = startedAt,
                     Status = "In Progress",
                     RequireComment = publicManualResponse,
-                    ManualStepKey = $"manual-action:{fileFolderId}:{DateTime.UtcNow.Ticks}"
+                    ManualStepKey = Guid.NewGuid()
                 }, fileFolderId, chosenChildGroupId.Value, null, observedGroupIds);
             }
             // Required observed assignees other than the chosen one are advanced and declined.
@@ -853,7 +845,7 @@ namespace LandeLor.Services
                         .FirstOrDefaultAsync(a => a.StepGroupId == distributedGroupId && a.Required);
                     if (obligatoryAssignee != null)
                     {
-                        var (directoryId, documentName) = await GetUnitAndNameAsync(fileFolderId);
+                        var (directoryId, documentName) = await GetUnitAndNameForFolderAsync(fileFolderId);
                         var attributions = await GetRequiredAttributionsAsync([distributedGroupId], refreshedUserId);
                         await DisableRequiredDistributedStepsAsync(refreshGroups);
                         await DecideMissedRequiredReplicasAsync(fileFolderId, documentName, directoryId);
@@ -877,7 +869,7 @@ namespace LandeLor.Services
                         EntryDate = startedAt,
                         Status = "In Progress",
                         RequireComment = publicManualResponse,
-                        ManualStepKey = $"manual-action:{fileFolderId}:{DateTime.UtcNow.Ticks}"
+                        ManualStepKey = Guid.NewGuid()
                     }, parentFileFolderId, refreshedUserId, null, [distributedGroupId]);
                 }
             }

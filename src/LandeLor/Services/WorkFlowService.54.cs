@@ -1,9 +1,9 @@
+using LandeLor.Models.DocumentManageement;
 using Microsoft.AspNetCore.Http.HttpResults;
 using Microsoft.EntityFrameworkCore;
 using Newtonsoft.Json;
 using System.Collections.Generic;
 using System.Threading.Tasks;
-using LandeLor.Helpers;
 using LandeLor.Interfaces;
 using SyviTecDB.Models.ContextGeneral;
 
@@ -126,7 +126,7 @@ namespace LandeLor.Services
                 {
                     // A branch still matches only if resolving its source step today picks the
                     // same target. A resolution that throws counts as no match.
-                    var resolved = await ResolveConditionalTargetStepAsync(
+                    var resolved = await TryResolveNextStepAsync(
                         transition.SourceFlowTemplateStepId,
                         fileFolderId,
                         fileFolderId);
