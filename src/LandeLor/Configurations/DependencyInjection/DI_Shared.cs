@@ -13,6 +13,7 @@ namespace LandeLor.Configurations.DependencyInjection
             services.AddScoped<IMessagingService, MessagingService>();
             services.AddScoped<INotificationService, NotificationService>();
             services.AddScoped<IAiUsageService, AiUsageService>();
+            services.AddScoped<ISignatureService, SignatureService>();
             services.AddScoped<IPermissionsService, PermissionsService>();
             services.AddSingleton<IAzureBlobService, AzureBlobService>();
             services.AddScoped<IDocumentManagementServices, DocumentManagementServices>();
