@@ -102,6 +102,20 @@ namespace SyviTecDB.Models.ContextGeneral
 
         public int? FlowTemplateRuleSnapshotId { get; set; }
 
+        // Individual (manual) step options.
+        public bool? BypassPermissionValidation { get; set; }
+        public string? AdvancePolicy { get; set; }
+        public bool? AllowOthersToAdd { get; set; }
+        public bool? NeedHelp { get; set; }
+        public string? OtherFeedback { get; set; }
+        public string? Commentt3 { get; set; }
+        public DateTime? EndDate { get; set; }
+        public int? MaxNumberOfJobs { get; set; }
+        public int? IntervalValueHours { get; set; }
+
+        [System.ComponentModel.DataAnnotations.Schema.ForeignKey(nameof(FlowTemplateRuleSnapshotId))]
+        public virtual DmsFlowTemplateRuleSnapshot? OwnedRuleSnapshot { get; set; }
+
         public virtual DmsFilesFolder FileFolder { get; set; } = null!;
 
         public virtual DmsFlowTamplate? FlowTamplate { get; set; }
@@ -596,6 +610,58 @@ namespace SyviTecDB.Models.ContextGeneral
 
         public string ButtonType { get; set; } = null!;
     }
+
+    public partial class DmsStepGroup
+    {
+        public virtual List<DmsFilesStep> DmsFilesSteps { get; set; } = new List<DmsFilesStep>();
+    }
+
+    /// <summary>An occasional approver configured on a template step.</summary>
+    public partial class DmsOccasionalApproversByStep
+    {
+        public int Id { get; set; }
+        public int FlowTemplateStepId { get; set; }
+        public int? OccasionalApproverId { get; set; }
+        public bool? IsActive { get; set; }
+    }
+
+    /// <summary>A user of a distributed (parallel) manual step group and the user's decision.</summary>
+    public partial class DmsDistributedWorkflowAssignee
+    {
+        public int Id { get; set; }
+        public int DistributedWorkflowId { get; set; }
+        public int UserId { get; set; }
+        public bool? IsInitialized { get; set; }
+        public string? Decision { get; set; }
+        public DateTime? DecisionDate { get; set; }
+        public string? Comments { get; set; }
+    }
+
+    /// <summary>A calendar year row of the registry.</summary>
+    public partial class DmsYear
+    {
+        public int Id { get; set; }
+        public int Year { get; set; }
+    }
+
+    /// <summary>The external signer of one file version at an external signing step, with the link token.</summary>
+    public partial class DmsExternalSigningUser
+    {
+        public int Id { get; set; }
+        public int FileFolderId { get; set; }
+        public int FlowTemplateStepId { get; set; }
+        public int? FileVersionId { get; set; }
+        public int ExternalSigningUserId { get; set; }
+        public string? UserName { get; set; }
+        public string? UserEmail { get; set; }
+        public string? UserPhone { get; set; }
+        public string? Token { get; set; }
+        public DateTime? ExpirationDate { get; set; }
+        public string? Status { get; set; }
+        public int? SignedFileVersionId { get; set; }
+        public DateTime? SignedAt { get; set; }
+        public string? CloudSignAccessCode { get; set; }
+    }
 }
 
 namespace SyviTecDB.Models
@@ -610,6 +676,10 @@ namespace SyviTecDB.Models
         DbSet<DmsRegisterUnitSecondaryRegister> DmsRegisterUnitSecondaryRegisters { get; set; }
         DbSet<DmsNotification> DmsNotifications { get; set; }
         DbSet<DmsExternalSigningListUser> DmsExternalSigningListUsers { get; set; }
+        DbSet<DmsOccasionalApproversByStep> DmsOccasionalApproversByStep { get; set; }
+        DbSet<DmsYear> DmsYears { get; set; }
+        DbSet<DmsDistributedWorkflowAssignee> DmsDistributedWorkflowAssignees { get; set; }
+        DbSet<DmsExternalSigningUser> DmsExternalSigningUsers { get; set; }
         DbSet<DmsPublicWorkflowAction> DmsPublicWorkflowActions { get; set; }
         DbSet<DmsFowSignFlow> DmsFowSignFlows { get; set; }
         DbSet<DmsManualStepFeedback> DmsManualStepFeedbacks { get; set; }
@@ -633,6 +703,10 @@ namespace SyviTecDB.Models
         public DbSet<DmsRegisterUnitSecondaryRegister> DmsRegisterUnitSecondaryRegisters { get; set; }
         public DbSet<DmsNotification> DmsNotifications { get; set; }
         public DbSet<DmsExternalSigningListUser> DmsExternalSigningListUsers { get; set; }
+        public DbSet<DmsOccasionalApproversByStep> DmsOccasionalApproversByStep { get; set; }
+        public DbSet<DmsYear> DmsYears { get; set; }
+        public DbSet<DmsDistributedWorkflowAssignee> DmsDistributedWorkflowAssignees { get; set; }
+        public DbSet<DmsExternalSigningUser> DmsExternalSigningUsers { get; set; }
         public DbSet<DmsPublicWorkflowAction> DmsPublicWorkflowActions { get; set; }
         public DbSet<DmsFowSignFlow> DmsFowSignFlows { get; set; }
         public DbSet<DmsManualStepFeedback> DmsManualStepFeedbacks { get; set; }

@@ -4,14 +4,8 @@ using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using Microsoft.EntityFrameworkCore;
 using LandeLor.Authenticator;
-using LandeLor.Echad;
 using LandeLor.Interfaces;
 using SyviTecDB.Models.ContextGeneral;
-using LandeLor.Transform;
-using LandeLor.Transform.FileSaveServicesProviders;
-using LandeLor.Transform.FileViewServicesProviders;
-using static LandeLor.FileAccess.FileSessionManager;
-using static LandeLor.Interfaces.ICounterService;
 namespace LandeLor.Services
 {
     public partial class WorkFlowService:IWorkFlowService
@@ -20,7 +14,7 @@ namespace LandeLor.Services
         /// Builds the task list for one user. Only the value "initiated" widens it; "current" and
         /// any other value return just the open steps assigned to that user, and their files.
         /// </summary>
-        public async Task<List<WorkflowFileDTO>> GetWorkflowFilesAsync(int currentUserId, string scope = "current")
+        public async Task<List<WorkflowFileDTO>> GetFilesInWorkflowAsync(int currentUserId, string scope = "current")
         {
             var languageId = await _authUserService.GetUserLanguageIdAsync(currentUserId);
             var steps = await _dmsDB.DmsFilesSteps
@@ -81,8 +75,8 @@ namespace LandeLor.Services
             var assignedByPlan = steps.Where(fs => !fs.StepGroupId.HasValue
                     && (fs.UserId == currentUserId
                         || (!fs.UserId.HasValue
-                            && stepIdsAssignedToUser.Contains(fs.FlowTamplateStepId)
-                            && !initiatorStepIds.Contains(fs.FlowTamplateStepId))))
+                            && stepIdsAssignedToUser.Contains(fs.FlowTamplateStepId ?? 0)
+                            && !initiatorStepIds.Contains(fs.FlowTamplateStepId ?? 0))))
                 .Select(fs => fs.Id).ToHashSet();
             // Groups of all open steps, not only mine, so pending and full membership can be
             // looked up for any visible step.
@@ -151,7 +145,7 @@ namespace LandeLor.Services
                 // A step without a template id falls back to the template it was generated for;
                 // steps with neither are left out.
                 var activeTemplateIds = steps
-                    .Select(s => s.FlowTamplateStep.FlowTamplateId ?? s.FlowTamplateStep.SystemForTemplateId)
+                    .Select(s => s.FlowTamplateStep?.FlowTamplateId ?? s.FlowTamplateStep?.SystemForTemplateId)
                     .Where(id => id.HasValue)
                     .Select(id => id!.Value)
                     .Distinct()
@@ -195,7 +189,7 @@ namespace LandeLor.Services
                     {
                         // Uses the same fallback as above, so planned templates match the ids
                         // gathered from the open steps.
-                        var templateId = s.FlowTamplateStep.FlowTamplateId ?? s.FlowTamplateStep.SystemForTemplateId;
+                        var templateId = s.FlowTamplateStep?.FlowTamplateId ?? s.FlowTamplateStep?.SystemForTemplateId;
                         return templateId.HasValue && plannedTemplateIds.Contains(templateId.Value);
                     })
                     .Select(s => s.FileFolderId)
@@ -239,7 +233,7 @@ namespace LandeLor.Services
                     // The file's template is taken from its most recent open step, so a file with
                     // several open steps reports one template.
                     var latest = g.OrderByDescending(fs => fs.EntryDate).First();
-                    return latest.FlowTamplateStep.FlowTamplateId ?? latest.FlowTamplateStep.SystemForTemplateId;
+                    return latest.FlowTamplateStep?.FlowTamplateId ?? latest.FlowTamplateStep?.SystemForTemplateId;
                 });
             // Distinct template ids of the visible files, skipping files without one.
             var templateIds = templateIdByFolder.Values.Where(x => x.HasValue).Select(x => x!.Value).Distinct().ToList();
@@ -332,7 +326,7 @@ namespace LandeLor.Services
                 var d = s.StepGroupId == null ? null : allByGroup.GetValueOrDefault(s.StepGroupId.Value);
                 // Plain steps list every person named on the template step. Group steps list only
                 // the members who have not decided yet, so the names shrink as decisions come in.
-                var assignees = s.StepGroupId == null ? assigneesByStep.GetValueOrDefault(s.FlowTamplateStepId) : pendingByGroup.GetValueOrDefault(s.StepGroupId.Value);
+                var assignees = s.StepGroupId == null ? assigneesByStep.GetValueOrDefault(s.FlowTamplateStepId ?? 0) : pendingByGroup.GetValueOrDefault(s.StepGroupId.Value);
                 var templateId = templateIdByFolder.GetValueOrDefault(s.FileFolderId);
                 // Null when the file has no template or the template row was not found. Version
                 // and current version are then both null.
@@ -343,13 +337,13 @@ namespace LandeLor.Services
                 {
                     StepGroupId = s.StepGroupId,
                     Id = s.FlowTamplateStepId,
-                    Position = s.FlowTamplateStep.ActiveStepId,
-                    Type = s.FlowTamplateStep.StepType,
-                    IssuedTo = s.FlowTamplateStep.IssuedTo,
-                    Name = s.FlowTamplateStep.Name,
-                    Prerequisites = s.FlowTamplateStep.Prerequisites,
-                    IsCertified = s.FlowTamplateStep.IsCertified,
-                    AllRequiredToApprove = s.FlowTamplateStep.AllRequiredToApprove ?? true,
+                    Position = s.FlowTamplateStep?.ActiveStepId,
+                    Type = s.FlowTamplateStep?.StepType,
+                    IssuedTo = s.FlowTamplateStep?.IssuedTo,
+                    Name = s.FlowTamplateStep?.Name,
+                    Prerequisites = s.FlowTamplateStep?.Prerequisites,
+                    IsCertified = s.FlowTamplateStep?.IsCertified,
+                    AllRequiredToApprove = s.FlowTamplateStep?.AllRequiredToApprove ?? true,
                 };
                 // Register fields are null when the file has no register row. The petent name is
                 // resolved only when a petent id is present.
@@ -372,7 +366,7 @@ namespace LandeLor.Services
                     Date = s.EntryDate,
                     InitiatorUserId = initiatorUserId,
                     InitiatorUserName = initiatorUserId.HasValue ? users.GetValueOrDefault(initiatorUserId) : null,
-                    FlowTamplateStep_Name = s.FlowTamplateStep.Name,
+                    FlowTamplateStep_Name = s.FlowTamplateStep?.Name,
                     DueDate = s.CurrentDeadline,
                     DeadlineDays = regByFolder.TryGetValue(s.FileFolderId, out var reg)
                         ? reg.DeadlineDays : null,
@@ -385,7 +379,7 @@ namespace LandeLor.Services
                     RegisterPetentType = regByFolder.TryGetValue(s.FileFolderId, out reg)
                         ? reg.PetentType : null,
                     RegisterPetentName = regByFolder.TryGetValue(s.FileFolderId, out reg) && reg.PetentId.HasValue
-                        ? petentDirectory.GetDisplayName(reg.PetentId.Value, reg.PetentType) : null,
+                        ? petentDirectory.Resolve(reg.PetentType, reg.PetentId.Value)?.Name : null,
                 };
             }
         }

@@ -1,21 +1,15 @@
 using DevExtreme.AspNet.Data;
 using Microsoft.AspNetCore.Components.Forms;
 using Microsoft.AspNetCore.Http;
-using Microsoft.Data.SqlClient;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.ChangeTracking;
 using System.Linq.Expressions;
 using System.Reflection.Metadata.Ecma335;
 using System.Security.Claims;
-using PELVAVIOAuthenticationApi.DataExchange.Response.IdentityModel;
-using SyviTecDB.Context.Overrides;
 using SyviTecDB.Models.ContextGeneral;
 using LandeLor.DTOs;
-using LandeLor.Enums;
 using LandeLor.Interfaces;
-using PELVAVIOKronosys.Authenticator.Client.Models;
 using DocumentFormat.OpenXml.Spreadsheet;
-using DocumentFormat.OpenXml.Office.SpreadSheetML.Y2024.ThreadedComments;
 using DocumentFormat.OpenXml.VariantTypes;
 using Microsoft.AspNetCore.Razor.TagHelpers;
 using DocumentFormat.OpenXml.InkML;
@@ -25,7 +19,7 @@ namespace LandeLor.Services
 {
     public partial class WorkFlowService : IWorkFlowService
     {
-        public async Task<List<MetadataPermissionDTO>> LoadWorkFlowStepMetaData(int stepId)
+        public async Task<List<MetadataPermissionDTO>> GetMetadataPermissionsByStepIdAsync(int stepId)
         {
             // Inner join: permissions whose extra field no longer exists are dropped. An unknown
             // stepId yields an empty list, not null.
