@@ -380,14 +380,11 @@ public class CategoriesTests(AppFixture app)
             var views = scope.ServiceProvider.GetRequiredService<DmsAuthViewsContext>();
             await views.Database.ExecuteSqlRawAsync("INSERT INTO dms_auth_units_view (\"Id\", \"Uniqueidentifier\", \"CompanyId\", \"IsActive\", \"LanguageId\") VALUES (1, 'unit-primaria-exemplu', 1, true, 1), (2, 'unit-consiliul-exemplu', 2, true, 1) ON CONFLICT DO NOTHING");
         }
-        var signedIn = await app.SignInAsync();
-        using var factory = app.Factory.WithWebHostBuilder(b => b.UseSetting("DMS_LOCAL_STORAGE_UNITS", """{"1":"/tmp/unit1"}"""));
-        var client = factory.CreateClient();
-        client.DefaultRequestHeaders.Authorization = signedIn.DefaultRequestHeaders.Authorization;
+        var client = await app.SignInAsync();
 
         var azure = await client.GetFromJsonAsync<JsonElement>("/api/categories/unit-storage/1");
         Assert.False(azure.GetProperty("local").GetBoolean());
-        Assert.Equal("/tmp/unit1", azure.GetProperty("root").GetString());
+        Assert.Equal("/mnt/dms", azure.GetProperty("root").GetString());
         Assert.False((await client.GetFromJsonAsync<JsonElement>("/api/categories/unit-storage/2")).GetProperty("local").GetBoolean());
         Assert.Equal(HttpStatusCode.BadRequest, (await client.GetAsync("/api/categories/unit-storage/99")).StatusCode);
     }
