@@ -13,7 +13,6 @@ using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
 using LandeLor.Interfaces;
 using IxroNex.Models.Announcements;
-using IxroNex.Utils;
 using SyviTecDB.Models;
 using SyviTecDB.Models.ContextGeneral;
 
@@ -43,9 +42,10 @@ public partial class AnnouncementService : IAnnouncementService
 
         try
         {
-            // With a cover image the post goes to the photos endpoint with the message as caption;
-            // without one it goes to the feed as plain text.
-            var cover = announcement.DmsAnnouncementAttachments.FirstOrDefault(x => x.IsCoverImage);
+            // With a cover image (the chosen CoverAttachmentId, else one flagged as cover) the post goes
+            // to the photos endpoint with the message as caption; without one it goes to the feed as plain text.
+            var cover = announcement.DmsAnnouncementAttachments.FirstOrDefault(x => x.Id == announcement.CoverAttachmentId)
+                ?? announcement.DmsAnnouncementAttachments.FirstOrDefault(x => x.IsCoverImage);
             var client = _httpClientFactory.CreateClient("Facebook");
             HttpResponseMessage response;
             if (cover == null)
@@ -299,7 +299,7 @@ public partial class AnnouncementService : IAnnouncementService
         var result = new List<AnnouncementAttachmentDto>();
         for (var index = 0; index < files.Count; index++)
         {
-            var attachment = await UploadSingleAttachmentAsync(
+            var attachment = await AddAttachmentV2Async(
                 userId,
                 announcementId,
                 announcementFolder.Id,

@@ -92,14 +92,7 @@ namespace IxroNex.Services
                 AllowSearch = category.AllowSearch,
                 IsActive = category.IsActive,
                 DisplayMode = NormalizeDisplayMode(category.DisplayMode),
-                Announcements = list.Select(a => MapToDto(
-                    a,
-                    apiBaseUrl,
-                    string.IsNullOrWhiteSpace(a.PreviewImageUrl) && string.IsNullOrWhiteSpace(a.ImageUrl)
-                        ? null
-                        : $"{apiBaseUrl}/api/Announcements/preview/{a.Id}",
-                    $"{apiBaseUrl}/api/Announcements/download/{a.Id}",
-                    fileIdsByUrl)).ToList()
+                Announcements = list.Select(a => MapPublicAnnouncement(a, apiBaseUrl, fileIdsByUrl)).ToList()
             };
         }
 

@@ -51,16 +51,16 @@ namespace IxroNex.Services
             return new PublicAnnouncementCategoryDto
             {
                 Id = category.Id,
-                Title = category.Title,
+                Name = category.Name,
                 Description = category.Description,
                 FooterText = category.FooterText,
                 Announcements = announcements.Select(a => new PublicAnnouncementDto
                 {
                     Id = a.Id,
                     Title = a.Title,
-                    DescriptionHtml = a.DescriptionHtml,
-                    StartDate = a.StartDate,
-                    EndDate = a.EndDate,
+                    ContentHtml = a.ContentHtml,
+                    PublishFrom = a.PublishFrom,
+                    ExpiresAt = a.ExpiresAt,
                     ViewCount = a.ViewCount,
                     CreatedAt = a.CreatedAt,
                     UpdatedAt = a.UpdatedAt,
@@ -78,8 +78,8 @@ namespace IxroNex.Services
                             DownloadUrl = string.IsNullOrWhiteSpace(apiBaseUrl) ? null : $"{apiBaseUrl.TrimEnd('/')}/announcements/public/{category.EmbedKey}/attachments/{x.Id}"
                         })
                         .ToList(),
-                    CreatedByName = ResolveUserName(users, a.CreatedByUserId),
-                    UpdatedByName = ResolveUserName(users, a.UpdatedByUserId)
+                    CreatedByName = GetUserName(users, a.CreatedByUserId),
+                    UpdatedByName = GetUserName(users, a.UpdatedByUserId)
                 }).ToList()
             };
         }

@@ -1,5 +1,8 @@
+using IxroNex.Services;
+using LandeLor.Interfaces;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.DependencyInjection.Extensions;
 
 namespace LandeLor.Configurations.DependencyInjection
 {
@@ -8,6 +11,10 @@ namespace LandeLor.Configurations.DependencyInjection
         /// <summary>Announcements: the services of the area.</summary>
         public static IServiceCollection AddAnnouncementsModule(this IServiceCollection services, IConfiguration configuration)
         {
+            services.TryAddSingleton<IEncryptKeysService, EncryptKeysService>();
+            services.AddSingleton<AnnouncementImageModels>();
+            services.AddScoped<AnnouncementService>();
+            services.AddScoped<IAnnouncementService>(sp => sp.GetRequiredService<AnnouncementService>());
             return services;
         }
     }
