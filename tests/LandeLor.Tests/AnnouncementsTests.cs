@@ -1,0 +1,173 @@
+using System.Net;
+using System.Net.Http.Json;
+using System.Text.Json;
+using Microsoft.Extensions.DependencyInjection;
+using SyviTecDB.Models;
+using SyviTecDB.Models.ContextGeneral;
+
+namespace LandeLor.Tests;
+
+[Collection(nameof(AppCollection))]
+public class AnnouncementsTests(AppFixture app)
+{
+    static DateTime RoNow() => TimeZoneInfo.ConvertTimeFromUtc(DateTime.UtcNow, TimeZoneConverter.TZConvert.GetTimeZoneInfo("Europe/Bucharest"));
+
+    static async Task<JsonElement> Json(HttpResponseMessage response)
+    {
+        Assert.True(response.IsSuccessStatusCode, await response.Content.ReadAsStringAsync());
+        return await response.Content.ReadFromJsonAsync<JsonElement>();
+    }
+
+    async Task<(HttpClient admin, int categoryId)> CategoryAsync(string displayMode = "cards")
+    {
+        var admin = await app.SignInAsync();
+        var category = await Json(await admin.PostAsJsonAsync("/api/announcements/categories",
+            new { name = "Cat " + Guid.NewGuid().ToString("N")[..6], allowSearch = true, isActive = true, displayMode }));
+        return (admin, category.GetProperty("id").GetInt32());
+    }
+
+    static async Task<int> AnnouncementAsync(HttpClient client, int categoryId, string title = "Anunt", object? publishFrom = null) =>
+        (await Json(await client.PostAsJsonAsync($"/api/announcements/categories/{categoryId}/announcements",
+            new { title, contentHtml = "<p>Text <b>important</b></p>", publishFrom }))).GetProperty("id").GetInt32();
+
+    [Fact]
+    public async Task Categories_are_created_listed_updated_and_deleted_by_their_owner_only()
+    {
+        var (admin, id) = await CategoryAsync();
+        var updated = await Json(await admin.PutAsJsonAsync($"/api/announcements/categories/{id}", new { name = " Noutati ", displayMode = " List ", isActive = true }));
+        Assert.Equal("Noutati", updated.GetProperty("name").GetString());
+        Assert.Equal("list", updated.GetProperty("displayMode").GetString());
+        Assert.True(updated.GetProperty("rights").GetProperty("canManagePermissions").GetBoolean());
+
+        var ana = await app.SignInAsync("ana.popescu", "parola123");
+        Assert.Equal(HttpStatusCode.Forbidden, (await ana.DeleteAsync($"/api/announcements/categories/{id}")).StatusCode);
+        Assert.Equal(HttpStatusCode.BadRequest, (await admin.PutAsJsonAsync($"/api/announcements/categories/{id}", new { name = "x", displayMode = "grid" })).StatusCode);
+
+        Assert.True((await admin.DeleteAsync($"/api/announcements/categories/{id}")).IsSuccessStatusCode);
+        var list = await Json(await admin.GetAsync("/api/announcements/categories"));
+        Assert.DoesNotContain(list.EnumerateArray(), c => c.GetProperty("id").GetInt32() == id);
+    }
+
+    [Fact]
+    public async Task Saved_user_permissions_are_honoured()
+    {
+        var (admin, id) = await CategoryAsync();
+        var ana = await app.SignInAsync("ana.popescu", "parola123");
+        Assert.Equal(HttpStatusCode.Forbidden, (await ana.PostAsJsonAsync($"/api/announcements/categories/{id}/announcements", new { title = "t", contentHtml = "c" })).StatusCode);
+
+        var saved = await Json(await admin.PutAsJsonAsync($"/api/announcements/categories/{id}/permissions", new
+        {
+            permissions = new object[] { new { principalType = "user", principalId = 2, canAdd = true }, new { principalType = "User", principalId = 2, canAdd = true, canEdit = true }, new { principalId = 0, canAdd = true } }
+        }));
+        var row = Assert.Single(saved.EnumerateArray());
+        Assert.Equal("User", row.GetProperty("principalType").GetString());
+        Assert.True(row.GetProperty("canEdit").GetBoolean());
+
+        var announcementId = await AnnouncementAsync(ana, id);
+        Assert.Equal(HttpStatusCode.Forbidden, (await ana.DeleteAsync($"/api/announcements/{announcementId}")).StatusCode);
+        Assert.Equal(HttpStatusCode.Forbidden, (await ana.PutAsJsonAsync($"/api/announcements/categories/{id}/permissions", new { permissions = Array.Empty<object>() })).StatusCode);
+    }
+
+    [Fact]
+    public async Task Announcements_are_created_edited_listed_and_deleted()
+    {
+        var (admin, id) = await CategoryAsync();
+        var announcementId = await AnnouncementAsync(admin, id);
+        await AnnouncementAsync(admin, id, "Viitor", RoNow().AddDays(2));
+        var edited = await Json(await admin.PutAsJsonAsync($"/api/announcements/{announcementId}", new { title = "Ședință anuală", contentHtml = "nou", isPermanent = true, expiresAt = RoNow().AddDays(-1) }));
+        Assert.Equal("Ședință anuală", edited.GetProperty("title").GetString());
+        Assert.Equal(JsonValueKind.Null, edited.GetProperty("expiresAt").ValueKind);
+        Assert.Equal(HttpStatusCode.BadRequest, (await admin.PutAsJsonAsync($"/api/announcements/{announcementId}", new { title = "t", contentHtml = "c", coverAttachmentId = 999999 })).StatusCode);
+
+        var visible = await Json(await admin.GetAsync($"/api/announcements/categories/{id}/announcements?search=sedinta"));
+        Assert.Equal(announcementId, Assert.Single(visible.EnumerateArray()).GetProperty("id").GetInt32());
+        Assert.Equal(2, (await Json(await admin.GetAsync($"/api/announcements/categories/{id}/announcements?includeInactive=true"))).GetArrayLength());
+
+        Assert.True((await admin.DeleteAsync($"/api/announcements/{announcementId}")).IsSuccessStatusCode);
+        Assert.Equal(0, (await Json(await admin.GetAsync($"/api/announcements/categories/{id}/announcements"))).GetArrayLength());
+    }
+
+    [Fact]
+    public async Task Facebook_settings_are_saved_tested_and_an_expired_token_is_refused()
+    {
+        var admin = await app.SignInAsync("ion.ionescu", "parola123");
+        Assert.Equal(HttpStatusCode.BadRequest, (await admin.PutAsJsonAsync("/api/announcements/facebook", new { isEnabled = true, facebookPageId = "p1" })).StatusCode);
+        var saved = await Json(await admin.PutAsJsonAsync("/api/announcements/facebook", new { isEnabled = true, facebookPageId = "unit2page", facebookPageAccessToken = "tok", graphApiVersion = "V21.0" }));
+        Assert.True(saved.GetProperty("hasAccessToken").GetBoolean());
+        Assert.Equal("v21.0", saved.GetProperty("graphApiVersion").GetString());
+        Assert.Equal("Pagina unit2page", (await Json(await admin.PostAsync("/api/announcements/facebook/test", null))).GetProperty("name").GetString());
+
+        await admin.PutAsJsonAsync("/api/announcements/facebook", new { isEnabled = true, facebookPageId = "unit2page", tokenExpiresAt = RoNow().AddMinutes(-1) });
+        var error = await admin.PostAsync("/api/announcements/facebook/test", null);
+        Assert.Equal(HttpStatusCode.BadRequest, error.StatusCode);
+        Assert.Contains("expirat", await error.Content.ReadAsStringAsync());
+    }
+
+    [Fact]
+    public async Task Announcements_are_published_to_Facebook_now_and_on_schedule()
+    {
+        var (admin, id) = await CategoryAsync();
+        var page = "page" + id;
+        await Json(await admin.PutAsJsonAsync("/api/announcements/facebook", new { isEnabled = true, facebookPageId = page, facebookPageAccessToken = "tok" }));
+        var now = await AnnouncementAsync(admin, id, "Acum");
+        var published = await Json(await admin.PostAsJsonAsync($"/api/announcements/{now}/facebook", new { }));
+        Assert.Equal("Published", published.GetProperty("status").GetString());
+        Assert.Equal($"https://www.facebook.com/{page}/posts/1", published.GetProperty("facebookPostUrl").GetString());
+        Assert.Equal("Published", (await Json(await admin.PostAsJsonAsync($"/api/announcements/{now}/facebook", new { message = "again" }))).GetProperty("status").GetString());
+
+        var later = await AnnouncementAsync(admin, id, "Mai tarziu", RoNow().AddSeconds(2));
+        Assert.Equal("Scheduled", (await Json(await admin.PostAsJsonAsync($"/api/announcements/{later}/facebook", new { message = "Programat" }))).GetProperty("status").GetString());
+
+        using var hosts = new HttpClient { BaseAddress = new Uri(app.HostsAddress) };
+        JsonElement posts = default;
+        for (var i = 0; i < 60 && (i == 0 || posts.GetArrayLength() < 2); i++, await Task.Delay(1000))
+            posts = (await hosts.GetFromJsonAsync<JsonElement>($"/v25.0/{page}/feed")).GetProperty("data");
+        Assert.Equal(["📢 Acum\n\nText important", "Programat"], posts.EnumerateArray().Select(p => p.GetProperty("message").GetString()));
+    }
+
+    [Fact]
+    public async Task Embed_script_widget_and_public_feed_are_served_and_views_counted()
+    {
+        var (admin, id) = await CategoryAsync();
+        var announcementId = await AnnouncementAsync(admin, id, "Public");
+        await AnnouncementAsync(admin, id, "Ascuns", RoNow().AddDays(3));
+        var js = await Json(await admin.PostAsync($"/api/announcements/categories/{id}/js", null));
+        var key = js.GetProperty("embedKey").GetString()!;
+        Assert.Contains($"/api/AnnouncementPublic/widget.js?key={key}", js.GetProperty("js").GetString());
+        Assert.Equal(key, (await Json(await admin.PostAsync($"/api/announcements/categories/{id}/js", null))).GetProperty("embedKey").GetString());
+
+        var widget = await app.Client.GetStringAsync($"/api/AnnouncementPublic/widget.js?key={key}");
+        Assert.Contains($"\"embedKey\":\"{key}\"", widget);
+        Assert.DoesNotContain("__PELVAVIO_ANNOUNCEMENT_CONFIG__", widget);
+
+        var feed = await Json(await app.Client.GetAsync($"/api/AnnouncementPublic/public/{key}"));
+        Assert.Equal("cards", feed.GetProperty("displayMode").GetString());
+        Assert.Equal("Public", Assert.Single(feed.GetProperty("announcements").EnumerateArray()).GetProperty("title").GetString());
+        Assert.Equal(HttpStatusCode.NotFound, (await app.Client.GetAsync("/api/AnnouncementPublic/public/nokey")).StatusCode);
+        Assert.Equal(2, (await Json(await app.Client.GetAsync($"/api/AnnouncementPublic/category/{key}"))).GetProperty("announcements").GetArrayLength());
+        Assert.Equal(id, (await Json(await app.Client.GetAsync($"/api/AnnouncementPublic/category-by-id/{id}"))).GetProperty("id").GetInt32());
+
+        await app.Client.PostAsync($"/api/AnnouncementPublic/announcements/{announcementId}/view", null);
+        await app.Client.PostAsync($"/api/AnnouncementPublic/announcements/{announcementId}/view", null);
+        var stats = await Json(await admin.GetAsync($"/api/announcements/categories/{id}/analytics"));
+        Assert.Equal(2, stats.GetProperty("totalViews").GetInt64());
+        var ana = await app.SignInAsync("ana.popescu", "parola123");
+        Assert.Equal(HttpStatusCode.Forbidden, (await ana.GetAsync($"/api/announcements/categories/{id}/analytics")).StatusCode);
+    }
+
+    [Fact]
+    public async Task Author_names_come_from_the_author_or_its_user()
+    {
+        using (var scope = app.Factory.Services.CreateScope())
+        {
+            var db = scope.ServiceProvider.GetRequiredService<ApplicationDbContext>();
+            db.Users.Add(new User { UserId = 7101, Username = "ana.maria@x.ro", Email = "ana.maria.pop@x.ro" });
+            db.AuthorUsers.AddRange(new AuthorUser { Id = 7101, Name = " Autor Explicit " }, new AuthorUser { Id = 7102, UserId = 7101 });
+            await db.SaveChangesAsync();
+        }
+        var admin = await app.SignInAsync();
+        var names = await Json(await admin.PostAsJsonAsync("/api/announcements/authors", new int?[] { 7101, 7102, null, 0 }));
+        Assert.Equal("Autor Explicit", names.GetProperty("7101").GetString());
+        Assert.Equal("Ana Maria", names.GetProperty("7102").GetString());
+    }
+}
