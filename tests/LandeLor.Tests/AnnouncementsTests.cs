@@ -156,6 +156,50 @@ public class AnnouncementsTests(AppFixture app)
     }
 
     [Fact]
+    public async Task Attachments_are_uploaded_previewed_downloaded_posted_as_cover_and_deleted()
+    {
+        var (admin, id) = await CategoryAsync();
+        var announcementId = await AnnouncementAsync(admin, id, "Cu fisiere");
+        async Task<JsonElement> Upload(string name, string type, byte[] bytes, bool cover)
+        {
+            using var form = new MultipartFormDataContent();
+            var file = new ByteArrayContent(bytes);
+            file.Headers.ContentType = new(type);
+            form.Add(file, "files", name);
+            return Assert.Single((await Json(await admin.PostAsync($"/api/announcements/{announcementId}/attachments?isCoverImage={cover}", form))).EnumerateArray());
+        }
+        var cover = await Upload("coperta.png", "image/png", [137, 80, 78, 71, 1, 2, 3], true);
+        var text = await Upload("nota.txt", "text/plain", "Continut nota"u8.ToArray(), false);
+        var coverId = cover.GetProperty("id").GetInt32();
+        var textId = text.GetProperty("id").GetInt32();
+        Assert.Equal(coverId, (await Json(await admin.GetAsync($"/api/announcements/categories/{id}/announcements"))).EnumerateArray().Single().GetProperty("coverAttachmentId").GetInt32());
+
+        var preview = await admin.GetAsync($"/api/announcements/attachments/{textId}/preview");
+        Assert.Equal("application/pdf", preview.Content.Headers.ContentType?.MediaType);
+        Assert.StartsWith("%PDF", await preview.Content.ReadAsStringAsync());
+
+        var anonymous = app.Factory.CreateClient(new() { AllowAutoRedirect = false });
+        var download = await anonymous.GetAsync($"/api/AnnouncementPublic/attachments/{textId}/download");
+        Assert.Equal(HttpStatusCode.Redirect, download.StatusCode);
+        using (var blob = new HttpClient())
+            Assert.Equal("Continut nota", await blob.GetStringAsync(download.Headers.Location));
+        Assert.Equal(1, (await Json(await admin.GetAsync($"/api/announcements/categories/{id}/analytics"))).GetProperty("totalDownloads").GetInt64());
+
+        var page = "covers" + id;
+        await Json(await admin.PutAsJsonAsync("/api/announcements/facebook", new { isEnabled = true, facebookPageId = page, facebookPageAccessToken = "tok" }));
+        await Json(await admin.PostAsJsonAsync($"/api/announcements/{announcementId}/facebook", new { }));
+        using var hosts = new HttpClient { BaseAddress = new Uri(app.HostsAddress) };
+        var post = (await hosts.GetFromJsonAsync<JsonElement>($"/v25.0/{page}/feed")).GetProperty("data")[0];
+        Assert.Equal(("photos", "coperta.png", 7), (post.GetProperty("kind").GetString(), post.GetProperty("image").GetString(), post.GetProperty("imageBytes").GetInt32()));
+
+        Assert.True((await admin.DeleteAsync($"/api/announcements/attachments/{coverId}")).IsSuccessStatusCode);
+        var left = (await Json(await admin.GetAsync($"/api/announcements/categories/{id}/announcements"))).EnumerateArray().Single();
+        Assert.Equal(JsonValueKind.Null, left.GetProperty("coverAttachmentId").ValueKind);
+        Assert.Equal(textId, Assert.Single(left.GetProperty("attachments").EnumerateArray()).GetProperty("id").GetInt32());
+        Assert.Equal(HttpStatusCode.NotFound, (await anonymous.GetAsync($"/api/AnnouncementPublic/attachments/{coverId}/preview")).StatusCode);
+    }
+
+    [Fact]
     public async Task Author_names_come_from_the_author_or_its_user()
     {
         using (var scope = app.Factory.Services.CreateScope())
