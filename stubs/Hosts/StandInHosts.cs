@@ -16,6 +16,8 @@ public static class StandInHosts
         app.MapSendGridHost();
         app.MapOptivoiceHost();
         app.MapFacebookHost();
+        app.MapHikvisionHost();
+        app.MapGo2RtcHost();
         return app;
     }
 

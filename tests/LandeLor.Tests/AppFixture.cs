@@ -26,6 +26,8 @@ public sealed class AppFixture : IAsyncLifetime
 
     public async Task InitializeAsync()
     {
+        // As the program's start does; Npgsql reads the switch once, at its first use here.
+        AppContext.SetSwitch("Npgsql.EnableLegacyTimestampBehavior", true);
         await using (var connection = new NpgsqlConnection($"{Server};Database=postgres"))
         {
             await connection.OpenAsync();

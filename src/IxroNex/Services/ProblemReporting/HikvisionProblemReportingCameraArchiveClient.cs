@@ -4,12 +4,13 @@ using System.Net;
 using System.Text;
 using System.Xml.Linq;
 using IxroNex.Models.ProblemReporting;
+using LandeLor.Configurations;
 
 namespace IxroNex.Services.ProblemReporting;
 
 public sealed record ProblemReportingCameraArchiveSearch(string? PlaybackUrl, bool MotionTriggeredOnly, bool EventTriggeredOnly);
 
-public sealed class HikvisionProblemReportingCameraArchiveClient : IProblemReportingCameraArchiveClient
+public sealed class HikvisionProblemReportingCameraArchiveClient(IConfiguration configuration) : IProblemReportingCameraArchiveClient
 {
     public async Task<ProblemReportingCameraArchiveSearch> FindPlayback(
         ProblemReportCamera camera,
@@ -23,7 +24,8 @@ public sealed class HikvisionProblemReportingCameraArchiveClient : IProblemRepor
             Credentials = new NetworkCredential(camera.UserName, password),
             AllowAutoRedirect = false
         };
-        using var client = new HttpClient(handler) { Timeout = TimeSpan.FromSeconds(30) };
+        // The OutsideHosts setting may send the camera's requests to a stand-in.
+        using var client = new HttpClient(new OutsideHostsHandler(configuration) { InnerHandler = handler }) { Timeout = TimeSpan.FromSeconds(30) };
         var origin = new UriBuilder("http", camera.Host, 80).Uri;
         // Defaults to the caller's offset. It is replaced only when the camera's time endpoint
         // answers with a parseable localTime, and network failures fall through to this default.
