@@ -1,6 +1,9 @@
 using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
+using SyviTecDB.Models;
 
 namespace LandeLor.Tests;
 
@@ -93,4 +96,94 @@ public class ProblemReportingTests(AppFixture app)
         Assert.Equal("rtsp://op:pw@ipcam.local:8554/Streaming/tracks/101/?starttime=20240701T090000Z&endtime=20240701T100000Z", recording.GetProperty("url").GetString());
         await Json(await admin.DeleteAsync($"/api/problem-reporting/cameras/{id}"));
     }
+    [Fact]
+    public async Task Public_report_goes_from_emailed_code_through_statuses_photos_chat_and_feedback()
+    {
+        var admin = await app.SignInAsync();
+        var category = await Json(await admin.PostAsJsonAsync("/api/problem-reporting/categories", new
+        {
+            name = "Iluminat " + Guid.NewGuid().ToString("N")[..6], isActive = true, isPublicFormEnabled = true, isPublicMapEnabled = true, allowPhotos = true, askLocation = true
+        }));
+        var categoryId = category.GetProperty("id").GetInt32();
+        var fields = await Json(await admin.PutAsJsonAsync($"/api/problem-reporting/categories/{categoryId}/metadata", new
+        {
+            metadata = new object[] { new { label = "Numar stâlp", fieldType = "NUMBER", isRequired = true, isPublic = true }, new { label = " " } }
+        }));
+        Assert.Equal(("numar_stalp", "number"), (fields[0].GetProperty("fieldKey").GetString(), fields[0].GetProperty("fieldType").GetString()));
+        Assert.Equal(HttpStatusCode.BadRequest, (await admin.PutAsJsonAsync($"/api/problem-reporting/categories/{categoryId}/metadata", new { metadata = new[] { new { label = "x", fieldType = "culoare" } } })).StatusCode);
+        var alerts = await Json(await admin.PutAsJsonAsync($"/api/problem-reporting/categories/{categoryId}/alerts", new { alerts = new object[] { new { displayName = "Dispecer", email = "dispecer@primarie.ro", isActive = true }, new { displayName = "Fara contact" } } }));
+        Assert.Equal("Email", Assert.Single(alerts.EnumerateArray()).GetProperty("alertChannel").GetString());
+        await Json(await admin.PutAsJsonAsync($"/api/problem-reporting/categories/{categoryId}/permissions", new { permissions = new[] { new { principalType = "user", principalId = 2, canView = true } } }));
+
+        var key = (await Json(await admin.PostAsync($"/api/problem-reporting/categories/{categoryId}/js", null))).GetProperty("embedKey").GetString()!;
+        Assert.Contains($"\"embedKey\":\"{key}\"", await app.Client.GetStringAsync($"/api/public/problem-reporting/widget.js?key={key}"));
+        Assert.Contains((await Json(await app.Client.GetAsync($"/api/public/problem-reporting/categories/{key}"))).EnumerateArray(), c => c.GetProperty("id").GetInt32() == categoryId);
+
+        var email = $"cetatean{categoryId}@mail.ro";
+        await Json(await app.Client.PostAsJsonAsync("/api/public/problem-reporting/1/validation-code", new { problemReportCategoryId = categoryId, reporterName = "Ana", reporterEmail = email }));
+        using var hosts = new HttpClient { BaseAddress = new Uri(app.HostsAddress) };
+        async Task<JsonElement[]> Mails() => (await hosts.GetFromJsonAsync<JsonElement>($"/v3/mail/send?to={email}")).EnumerateArray().ToArray();
+        var code = System.Text.RegularExpressions.Regex.Match((await Mails())[0].GetProperty("text").GetString()!, @"validare este: (\w+)").Groups[1].Value;
+        object Report(string c) => new
+        {
+            problemReportCategoryId = categoryId, title = "Bec ars", reporterName = "Ana", reporterEmail = email, address = "Str. Mare 1", latitude = 45.5, longitude = 25.1, emailValidationCode = c,
+            metadataValues = new[] { new { fieldKey = "numar_stalp", label = "Numar stalp", fieldType = "number", valueNumber = 12 } }
+        };
+        Assert.Equal(HttpStatusCode.BadRequest, (await app.Client.PostAsJsonAsync("/api/public/problem-reporting/1/reports", Report(code))).StatusCode);
+        Assert.False((await Json(await app.Client.PostAsync("/api/public/problem-reporting/validate-email?token=000", null))).GetProperty("valid").GetBoolean());
+        Assert.True((await Json(await app.Client.PostAsync($"/api/public/problem-reporting/validate-email?token={code}", null))).GetProperty("valid").GetBoolean());
+        var report = await Json(await app.Client.PostAsJsonAsync("/api/public/problem-reporting/1/reports", Report(code)));
+        var reportId = report.GetProperty("id").GetInt32();
+        Assert.Equal("new", report.GetProperty("status").GetString());
+
+        Assert.Contains((await Json(await admin.PostAsJsonAsync("/api/problem-reporting/reports/search", new { categoryId }))).EnumerateArray(), r => r.GetProperty("id").GetInt32() == reportId);
+        Assert.Equal(1, (await Json(await admin.PostAsJsonAsync("/api/problem-reporting/reports/page?pageSize=5", new { categoryId }))).GetProperty("totalCount").GetInt32());
+        Assert.Single((await Json(await admin.PostAsJsonAsync("/api/problem-reporting/reports/map", new { categoryId }))).EnumerateArray());
+        Assert.Contains((await Json(await app.Client.GetAsync("/api/public/problem-reporting/1/map"))).EnumerateArray(), r => r.GetProperty("id").GetInt32() == reportId);
+        var other = await app.SignInAsync("ion.ionescu", "parola123");
+        Assert.Equal(HttpStatusCode.BadRequest, (await other.GetAsync($"/api/problem-reporting/reports/{reportId}")).StatusCode);
+
+        Assert.Equal(HttpStatusCode.BadRequest, (await admin.PutAsJsonAsync($"/api/problem-reporting/reports/{reportId}/status", new { status = "done" })).StatusCode);
+        Assert.Equal("inProgress", (await Json(await admin.PutAsJsonAsync($"/api/problem-reporting/reports/{reportId}/status", new { status = "INPROGRESS" }))).GetProperty("status").GetString());
+
+        using var form = new MultipartFormDataContent { { new ByteArrayContent([255, 216, 255, 1]), "files", "stalp.jpg" } };
+        var photo = (await Json(await admin.PostAsync($"/api/problem-reporting/reports/{reportId}/photos", form)))[0].GetProperty("id").GetInt32();
+        await Json(await admin.DeleteAsync($"/api/problem-reporting/photos/{photo}"));
+        using (var scope = app.Factory.Services.CreateScope())
+        {
+            var db = scope.ServiceProvider.GetRequiredService<ApplicationDbContext>();
+            if (!await db.UsersViews.AnyAsync(u => u.UnitId == 1)) { db.UsersViews.Add(new() { Id = 1, UnitId = 1, UserName = "admin" }); await db.SaveChangesAsync(); }
+        }
+        using var publicForm = new MultipartFormDataContent { { new ByteArrayContent([255, 216, 255, 2]), "files", "public.jpg" } };
+        Assert.Single((await Json(await app.Client.PostAsync($"/api/public/problem-reporting/1/reports/{reportId}/photos", publicForm))).EnumerateArray());
+        Assert.Single((await Json(await admin.GetAsync($"/api/problem-reporting/reports/{reportId}"))).GetProperty("photos").EnumerateArray());
+
+        await Json(await admin.PostAsJsonAsync($"/api/problem-reporting/reports/{reportId}/chat", new { message = "Venim maine." }));
+        string chatToken, feedbackToken;
+        using (var scope = app.Factory.Services.CreateScope())
+            chatToken = (await scope.ServiceProvider.GetRequiredService<ApplicationDbContext>().DmsProblemReports.SingleAsync(r => r.Id == reportId)).PublicChatToken!;
+        await Json(await app.Client.PostAsJsonAsync($"/api/public/problem-reporting/chat/{chatToken}", new { message = "Multumesc" }));
+        var chat = await Json(await app.Client.GetAsync($"/api/public/problem-reporting/chat/{chatToken}"));
+        Assert.Equal(2, chat.GetProperty("messages").GetArrayLength());
+        Assert.Equal(2, (await Json(await admin.GetAsync($"/api/problem-reporting/reports/{reportId}/chat"))).GetProperty("messages").GetArrayLength());
+
+        Assert.Equal("done", (await Json(await admin.PostAsJsonAsync($"/api/problem-reporting/reports/{reportId}/resolve", new { resolutionText = "Bec inlocuit" }))).GetProperty("status").GetString());
+        Assert.True((await Mails()).Length >= 4);
+        using (var scope = app.Factory.Services.CreateScope())
+            feedbackToken = (await scope.ServiceProvider.GetRequiredService<ApplicationDbContext>().DmsProblemReports.SingleAsync(r => r.Id == reportId)).FeedbackToken!;
+        await Json(await app.Client.PostAsJsonAsync($"/api/public/problem-reporting/feedback/{feedbackToken}", new { rating = 3, comment = "Rapid" }));
+        Assert.Equal(HttpStatusCode.BadRequest, (await app.Client.PostAsJsonAsync($"/api/public/problem-reporting/feedback/{feedbackToken}", new { rating = 2 })).StatusCode);
+        var dashboard = await Json(await admin.GetAsync($"/api/problem-reporting/feedback?categoryId={categoryId}"));
+        Assert.Equal((reportId, 3, true), (dashboard.GetProperty("items")[0].GetProperty("reportId").GetInt32(), dashboard.GetProperty("items")[0].GetProperty("rating").GetInt32(), dashboard.GetProperty("items")[0].GetProperty("feedbackSubmitted").GetBoolean()));
+
+        using (var scope = app.Factory.Services.CreateScope())
+        {
+            var db = scope.ServiceProvider.GetRequiredService<ApplicationDbContext>();
+            (await db.DmsProblemReportResolutions.SingleAsync(r => r.ProblemReportId == reportId)).ResolvedAt = DateTime.Now.AddDays(-10);
+            await db.SaveChangesAsync();
+        }
+        Assert.True((await Json(await admin.PostAsync("/api/problem-reporting/chat/cleanup", null))).GetProperty("deleted").GetInt32() >= 2);
+        Assert.Equal(0, (await Json(await admin.GetAsync($"/api/problem-reporting/reports/{reportId}/chat"))).GetProperty("messages").GetArrayLength());
+    }
+
 }

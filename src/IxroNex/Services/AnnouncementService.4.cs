@@ -202,7 +202,7 @@ namespace IxroNex.Services
         /// Uses the IANA zone id through TimeZoneConverter so the lookup works on both Windows and
         /// Linux hosts. The result has Kind Unspecified.
         /// </summary>
-        private static DateTime OraRomaniei()
+        internal static DateTime OraRomaniei()
         {
             var tz = TimeZoneConverter.TZConvert.GetTimeZoneInfo("Europe/Bucharest");
             return TimeZoneInfo.ConvertTimeFromUtc(DateTime.UtcNow, tz);
@@ -237,7 +237,7 @@ namespace IxroNex.Services
             };
         }
 
-        private static string NormalizePrincipalType(string? principalType)
+        internal static string NormalizePrincipalType(string? principalType)
         {
             // Null defaults to "User"; the canonical casing returned is the form compared against
             // elsewhere, as in the "User" filters above.
@@ -252,7 +252,7 @@ namespace IxroNex.Services
             };
         }
 
-        private static string? Trim(string? value, int maxLength)
+        internal static string? Trim(string? value, int maxLength)
         {
             // Blank input becomes null rather than an empty string. The cut happens after
             // trimming, so a 10-char limit on "  abcdefghijkl " gives "abcdefghij".
@@ -261,7 +261,7 @@ namespace IxroNex.Services
             return value.Length <= maxLength ? value : value[..maxLength];
         }
 
-        private static string SafeFolderName(string? value, string fallback)
+        internal static string SafeFolderName(string? value, string fallback)
         {
             var raw = string.IsNullOrWhiteSpace(value) ? fallback : value.Trim();
             var forbidden = new[] { '<', '>', ':', '"', '/', '\\', '|', '?', '*' };

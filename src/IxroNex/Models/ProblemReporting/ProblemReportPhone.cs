@@ -173,6 +173,12 @@ public class ProblemReportFeedbackItemDto
     public int? Rating { get; set; }
     public string Comment { get; set; }
     public DateTime? SubmittedAt { get; set; }
+    public string? AddressSummary { get; set; }
+    public ProblemReportCategorySummaryDto Category { get; set; } = new();
+    public DateTime? ResolvedAt { get; set; }
+    public DateTime? SentAt { get; set; }
+    public bool EmailSent { get; set; }
+    public bool FeedbackSubmitted { get; set; }
 }
 
 public class ProblemReportFeedbackCategorySummaryDto

@@ -1,3 +1,4 @@
+using static IxroNex.Services.AnnouncementService;
 using System.Security.Cryptography;
 using System.Text.Json;
 using Microsoft.EntityFrameworkCore;
@@ -6,11 +7,7 @@ using SixLabors.ImageSharp.Processing;
 using LandeLor.Interfaces;
 using IxroNex.Models;
 using IxroNex.Models.ProblemReporting;
-using IxroNex.Services.Email;
-using IxroNex.Services.Users;
 using SyviTecDB.Models;
-using SyviTecDB.Repositories;
-using SyviTecDB.Repositories.Interfaces;
 
 namespace IxroNex.Services.ProblemReporting;
 

@@ -5,14 +5,12 @@ using LandeLor.Interfaces;
 using IxroNex.Models.ProblemReporting;
 using SyviTecDB.Models;
 using SyviTecDB.Models.ContextGeneral;
-using static IxroNex.Helpers.DatabaseNowHelper;
+using static IxroNex.Services.AnnouncementService;
 
 namespace IxroNex.Services.ProblemReporting;
 
 public partial class ProblemReportingService : IProblemReportingService
 {
-    private readonly IApplicationDbContext _db;
-
     public async Task<List<ProblemReportCategoryPermissionDto>> SavePermissionsAsync(int unitId, int userId, int categoryId, SaveProblemReportCategoryPermissionsRequest request)
     {
         var category = await GetCategoryForWriteAsync(unitId, categoryId);

@@ -1,3 +1,4 @@
+using static IxroNex.Services.AnnouncementService;
 using Microsoft.EntityFrameworkCore;
 using SyviTecDB.Models;
 using SyviTecDB.Models.ContextGeneral;

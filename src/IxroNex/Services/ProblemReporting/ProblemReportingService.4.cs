@@ -1,3 +1,4 @@
+using static IxroNex.Services.AnnouncementService;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -200,7 +201,7 @@ namespace IxroNex.Services.ProblemReporting
 
             var items = reports.Select(r => new ProblemReportFeedbackItemDto
             {
-                ProblemReportId = r.Id,
+                ReportId = r.Id,
                 Code = r.Code,
                 RegistrationNumber = r.RegistrationNumber,
                 Title = r.Title,
@@ -209,7 +210,7 @@ namespace IxroNex.Services.ProblemReporting
                 ResolvedAt = r.DmsProblemReportResolution?.ResolvedAt,
                 SentAt = r.DmsProblemReportFeedback?.SentAt ?? r.DmsProblemReportFeedback?.SubmittedAt,
                 SubmittedAt = r.DmsProblemReportFeedback?.SubmittedAt ?? r.DmsProblemReportFeedback?.SentAt,
-                EmailSent = r.DmsProblemReportFeedback?.EmailSentAt != null || r.DmsProblemReportFeedback?.SentAt != null,
+                EmailSent = r.DmsProblemReportFeedback?.SentAt != null,
                 FeedbackSubmitted = r.DmsProblemReportFeedback != null,
                 Rating = r.DmsProblemReportFeedback?.Rating,
                 Comment = r.DmsProblemReportFeedback?.Comment

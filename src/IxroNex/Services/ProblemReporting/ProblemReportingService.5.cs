@@ -1,4 +1,5 @@
 #nullable enable
+using static IxroNex.Services.AnnouncementService;
 using System;
 using System.Collections.Generic;
 using System.Linq;

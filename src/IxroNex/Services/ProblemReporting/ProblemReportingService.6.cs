@@ -1,3 +1,4 @@
+using static IxroNex.Services.AnnouncementService;
 using System.Collections.Concurrent;
 using System.Security.Cryptography;
 using System.Text.Json;

@@ -1,8 +1,8 @@
+using static IxroNex.Services.AnnouncementService;
 using System.Linq;
 using System.Text.Json;
 using LandeLor.Interfaces;
 using IxroNex.Models.ProblemReporting;
-using SyviTecDB.Context;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
 using SyviTecDB.Models.ContextGeneral;

@@ -1,6 +1,6 @@
+using static IxroNex.Services.AnnouncementService;
 using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
-using LandeLor.Extensions;
 using LandeLor.Helpers;
 using LandeLor.Interfaces;
 using IxroNex.Models.DocumentManageement;

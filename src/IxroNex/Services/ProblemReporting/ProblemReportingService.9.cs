@@ -1,3 +1,4 @@
+using static IxroNex.Services.AnnouncementService;
 using System;
 using System.IO;
 using System.Linq;
@@ -13,20 +14,17 @@ using Azure;
 using Azure.Storage.Blobs;
 using Azure.Storage.Blobs.Models;
 using LandeLor.Interfaces;
-using IxroNex.Models.Common;
 using IxroNex.Models.DocumentManageement;
 using IxroNex.Models.ProblemReporting;
 using SyviTecDB.Models;
 using SyviTecDB.Models.ContextGeneral;
 using PELVAVIOKronosys.Authenticator.Client;
-using PELVAVIOKronosys.Authenticator.Client.IService;
-using PELVAVIOKronosys.Authenticator.Client.Models;
 
 namespace IxroNex.Services.ProblemReporting
 {
     public partial class ProblemReportingService : IProblemReportingService
     {
-        public async System.Threading.Tasks.Task<System.Collections.Generic.List<IxroNex.Models.ProblemReporting.ProblemReportPhotoDto>> UploadPhotosAsync(int unitId, int reportId, System.Collections.Generic.List<Microsoft.AspNetCore.Http.IFormFile> files, string actorEmail, int? actorUserId)
+        public async System.Threading.Tasks.Task<System.Collections.Generic.List<IxroNex.Models.ProblemReporting.ProblemReportPhotoDto>> UploadPublicPhotosAsync(int unitId, int reportId, System.Collections.Generic.List<Microsoft.AspNetCore.Http.IFormFile> files)
         {
             {
                 files = files?.Where(f => f != null && f.Length > 0).ToList() ?? new System.Collections.Generic.List<Microsoft.AspNetCore.Http.IFormFile>();

@@ -1,3 +1,4 @@
+using static IxroNex.Services.AnnouncementService;
 using System.Net;
 using Microsoft.EntityFrameworkCore;
 using SendGrid.Helpers.Mail;

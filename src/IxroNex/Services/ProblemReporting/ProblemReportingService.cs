@@ -1,10 +1,9 @@
+using static IxroNex.Services.AnnouncementService;
 using System.Text.Json;
 using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
 using LandeLor.Interfaces;
-using IxroNex.Models.DocumentManagementWrappers;
-using IxroNex.Models.Messaging;
 using IxroNex.Models.ProblemReporting;
 using SyviTecDB.Models;
 using SyviTecDB.Models.ContextGeneral;

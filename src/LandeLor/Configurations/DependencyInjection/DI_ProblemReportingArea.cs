@@ -15,6 +15,8 @@ namespace LandeLor.Configurations.DependencyInjection
         public static IServiceCollection AddProblemReportingAreaModule(this IServiceCollection services, IConfiguration configuration)
         {
             services.TryAddSingleton<IEncryptKeysService, EncryptKeysService>();
+            services.AddProblemReportingModule();
+            services.AddScoped<ProblemReportChatCleanupService>();
             services.AddProblemReportingGo2Rtc();
             services.AddScoped(sp => new ProblemReportingCameraContext(sp.GetRequiredService<IApplicationDbContext>()));
             services.AddSingleton<IProblemReportingCameraArchiveClient, HikvisionProblemReportingCameraArchiveClient>();
