@@ -1,4 +1,3 @@
-using static IxroNex.Services.AnnouncementService;
 using System.Security.Cryptography;
 using System.Text.Json;
 using Microsoft.EntityFrameworkCore;

@@ -1,5 +1,4 @@
 #nullable enable
-using static IxroNex.Services.AnnouncementService;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,4 +1,3 @@
-using static IxroNex.Services.AnnouncementService;
 using System.Linq;
 using System.Text.Json;
 using LandeLor.Interfaces;

@@ -1,4 +1,3 @@
-using static IxroNex.Services.AnnouncementService;
 using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
 using LandeLor.Interfaces;
