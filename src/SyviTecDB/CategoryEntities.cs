@@ -750,6 +750,26 @@ namespace SyviTecDB.Models.ContextGeneral
         public string? Description { get; set; }
         public string? Value1 { get; set; }
     }
+
+    /// <summary>One run of a daily operation (such as ProcessDailyAlerts) for a unit on a date.</summary>
+    public partial class DmsDmsDailyOperationLog
+    {
+        public int Id { get; set; }
+        public int UnitId { get; set; }
+        public string OperationType { get; set; } = "";
+        public DateOnly RunDate { get; set; }
+    }
+
+    /// <summary>A document type required (XetId) alongside a document type.</summary>
+    public partial class DmsDocumentTypeXed
+    {
+        public int Id { get; set; }
+        public int? DocumentTypeId { get; set; }
+        public int XetId { get; set; }
+        public bool? Archived { get; set; }
+
+        public virtual DmsDocumentType? DocumentType { get; set; }
+    }
 }
 
 namespace SyviTecDB.Models
@@ -789,6 +809,8 @@ namespace SyviTecDB.Models
         DbSet<DmsCustomer> DmsCustomers { get; set; }
         DbSet<GeneralSetting> GeneralSettings { get; set; }
         DbSet<TblSetup> TblSetups { get; set; }
+        DbSet<DmsDocumentTypeXed> DmsDocumentTypeXeds { get; set; }
+        DbSet<DmsDmsDailyOperationLog> DmsDmsDailyOperationLogs { get; set; }
     }
 
     public partial class ApplicationDbContext
@@ -826,6 +848,8 @@ namespace SyviTecDB.Models
         public DbSet<DmsCustomer> DmsCustomers { get; set; }
         public DbSet<GeneralSetting> GeneralSettings { get; set; }
         public DbSet<TblSetup> TblSetups { get; set; }
+        public DbSet<DmsDocumentTypeXed> DmsDocumentTypeXeds { get; set; }
+        public DbSet<DmsDmsDailyOperationLog> DmsDmsDailyOperationLogs { get; set; }
 
         partial void ConfigureCategories(ModelBuilder modelBuilder)
         {
