@@ -18,9 +18,9 @@ public class AnnouncementsTests(AppFixture app)
         return await response.Content.ReadFromJsonAsync<JsonElement>();
     }
 
-    async Task<(HttpClient admin, int categoryId)> CategoryAsync(string displayMode = "cards")
+    async Task<(HttpClient admin, int categoryId)> CategoryAsync(string displayMode = "cards", HttpClient? admin = null)
     {
-        var admin = await app.SignInAsync();
+        admin ??= await app.SignInAsync();
         var category = await Json(await admin.PostAsJsonAsync("/api/announcements/categories",
             new { name = "Cat " + Guid.NewGuid().ToString("N")[..6], allowSearch = true, isActive = true, displayMode }));
         return (admin, category.GetProperty("id").GetInt32());
@@ -158,7 +158,8 @@ public class AnnouncementsTests(AppFixture app)
     [Fact]
     public async Task Attachments_are_uploaded_previewed_downloaded_posted_as_cover_and_deleted()
     {
-        var (admin, id) = await CategoryAsync();
+        // Unit 2, so that the files it makes stay out of other tests' unit 1.
+        var (admin, id) = await CategoryAsync("cards", await app.SignInAsync("ion.ionescu", "parola123"));
         var announcementId = await AnnouncementAsync(admin, id, "Cu fisiere");
         async Task<JsonElement> Upload(string name, string type, byte[] bytes, bool cover)
         {

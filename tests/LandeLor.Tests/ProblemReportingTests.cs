@@ -99,7 +99,8 @@ public class ProblemReportingTests(AppFixture app)
     [Fact]
     public async Task Public_report_goes_from_emailed_code_through_statuses_photos_chat_and_feedback()
     {
-        var admin = await app.SignInAsync();
+        // Unit 2, so that the photos it files stay out of other tests' unit 1.
+        var admin = await app.SignInAsync("ion.ionescu", "parola123");
         var category = await Json(await admin.PostAsJsonAsync("/api/problem-reporting/categories", new
         {
             name = "Iluminat " + Guid.NewGuid().ToString("N")[..6], isActive = true, isPublicFormEnabled = true, isPublicMapEnabled = true, allowPhotos = true, askLocation = true
@@ -113,14 +114,14 @@ public class ProblemReportingTests(AppFixture app)
         Assert.Equal(HttpStatusCode.BadRequest, (await admin.PutAsJsonAsync($"/api/problem-reporting/categories/{categoryId}/metadata", new { metadata = new[] { new { label = "x", fieldType = "culoare" } } })).StatusCode);
         var alerts = await Json(await admin.PutAsJsonAsync($"/api/problem-reporting/categories/{categoryId}/alerts", new { alerts = new object[] { new { displayName = "Dispecer", email = "dispecer@primarie.ro", isActive = true }, new { displayName = "Fara contact" } } }));
         Assert.Equal("Email", Assert.Single(alerts.EnumerateArray()).GetProperty("alertChannel").GetString());
-        await Json(await admin.PutAsJsonAsync($"/api/problem-reporting/categories/{categoryId}/permissions", new { permissions = new[] { new { principalType = "user", principalId = 2, canView = true } } }));
+        await Json(await admin.PutAsJsonAsync($"/api/problem-reporting/categories/{categoryId}/permissions", new { permissions = new[] { new { principalType = "user", principalId = 1, canView = true } } }));
 
         var key = (await Json(await admin.PostAsync($"/api/problem-reporting/categories/{categoryId}/js", null))).GetProperty("embedKey").GetString()!;
         Assert.Contains($"\"embedKey\":\"{key}\"", await app.Client.GetStringAsync($"/api/public/problem-reporting/widget.js?key={key}"));
         Assert.Contains((await Json(await app.Client.GetAsync($"/api/public/problem-reporting/categories/{key}"))).EnumerateArray(), c => c.GetProperty("id").GetInt32() == categoryId);
 
         var email = $"cetatean{categoryId}@mail.ro";
-        await Json(await app.Client.PostAsJsonAsync("/api/public/problem-reporting/1/validation-code", new { problemReportCategoryId = categoryId, reporterName = "Ana", reporterEmail = email }));
+        await Json(await app.Client.PostAsJsonAsync("/api/public/problem-reporting/2/validation-code", new { problemReportCategoryId = categoryId, reporterName = "Ana", reporterEmail = email }));
         using var hosts = new HttpClient { BaseAddress = new Uri(app.HostsAddress) };
         async Task<JsonElement[]> Mails() => (await hosts.GetFromJsonAsync<JsonElement>($"/v3/mail/send?to={email}")).EnumerateArray().ToArray();
         var code = System.Text.RegularExpressions.Regex.Match((await Mails())[0].GetProperty("text").GetString()!, @"validare este: (\w+)").Groups[1].Value;
@@ -129,18 +130,18 @@ public class ProblemReportingTests(AppFixture app)
             problemReportCategoryId = categoryId, title = "Bec ars", reporterName = "Ana", reporterEmail = email, address = "Str. Mare 1", latitude = 45.5, longitude = 25.1, emailValidationCode = c,
             metadataValues = new[] { new { fieldKey = "numar_stalp", label = "Numar stalp", fieldType = "number", valueNumber = 12 } }
         };
-        Assert.Equal(HttpStatusCode.BadRequest, (await app.Client.PostAsJsonAsync("/api/public/problem-reporting/1/reports", Report(code))).StatusCode);
+        Assert.Equal(HttpStatusCode.BadRequest, (await app.Client.PostAsJsonAsync("/api/public/problem-reporting/2/reports", Report(code))).StatusCode);
         Assert.False((await Json(await app.Client.PostAsync("/api/public/problem-reporting/validate-email?token=000", null))).GetProperty("valid").GetBoolean());
         Assert.True((await Json(await app.Client.PostAsync($"/api/public/problem-reporting/validate-email?token={code}", null))).GetProperty("valid").GetBoolean());
-        var report = await Json(await app.Client.PostAsJsonAsync("/api/public/problem-reporting/1/reports", Report(code)));
+        var report = await Json(await app.Client.PostAsJsonAsync("/api/public/problem-reporting/2/reports", Report(code)));
         var reportId = report.GetProperty("id").GetInt32();
         Assert.Equal("new", report.GetProperty("status").GetString());
 
         Assert.Contains((await Json(await admin.PostAsJsonAsync("/api/problem-reporting/reports/search", new { categoryId }))).EnumerateArray(), r => r.GetProperty("id").GetInt32() == reportId);
         Assert.Equal(1, (await Json(await admin.PostAsJsonAsync("/api/problem-reporting/reports/page?pageSize=5", new { categoryId }))).GetProperty("totalCount").GetInt32());
         Assert.Single((await Json(await admin.PostAsJsonAsync("/api/problem-reporting/reports/map", new { categoryId }))).EnumerateArray());
-        Assert.Contains((await Json(await app.Client.GetAsync("/api/public/problem-reporting/1/map"))).EnumerateArray(), r => r.GetProperty("id").GetInt32() == reportId);
-        var other = await app.SignInAsync("ion.ionescu", "parola123");
+        Assert.Contains((await Json(await app.Client.GetAsync("/api/public/problem-reporting/2/map"))).EnumerateArray(), r => r.GetProperty("id").GetInt32() == reportId);
+        var other = await app.SignInAsync();
         Assert.Equal(HttpStatusCode.BadRequest, (await other.GetAsync($"/api/problem-reporting/reports/{reportId}")).StatusCode);
 
         Assert.Equal(HttpStatusCode.BadRequest, (await admin.PutAsJsonAsync($"/api/problem-reporting/reports/{reportId}/status", new { status = "done" })).StatusCode);
@@ -152,10 +153,10 @@ public class ProblemReportingTests(AppFixture app)
         using (var scope = app.Factory.Services.CreateScope())
         {
             var db = scope.ServiceProvider.GetRequiredService<ApplicationDbContext>();
-            if (!await db.UsersViews.AnyAsync(u => u.UnitId == 1)) { db.UsersViews.Add(new() { Id = 1, UnitId = 1, UserName = "admin" }); await db.SaveChangesAsync(); }
+            if (!await db.UsersViews.AnyAsync(u => u.UnitId == 2)) { db.UsersViews.Add(new() { Id = 3, UnitId = 2, UserName = "ion.ionescu" }); await db.SaveChangesAsync(); }
         }
         using var publicForm = new MultipartFormDataContent { { new ByteArrayContent([255, 216, 255, 2]), "files", "public.jpg" } };
-        Assert.Single((await Json(await app.Client.PostAsync($"/api/public/problem-reporting/1/reports/{reportId}/photos", publicForm))).EnumerateArray());
+        Assert.Single((await Json(await app.Client.PostAsync($"/api/public/problem-reporting/2/reports/{reportId}/photos", publicForm))).EnumerateArray());
         Assert.Single((await Json(await admin.GetAsync($"/api/problem-reporting/reports/{reportId}"))).GetProperty("photos").EnumerateArray());
 
         await Json(await admin.PostAsJsonAsync($"/api/problem-reporting/reports/{reportId}/chat", new { message = "Venim maine." }));
