@@ -1,19 +1,16 @@
+using LandeLor.DTOs;
 using System.ComponentModel.DataAnnotations;
 using LandeLor.Interfaces;
 using SyviTecDB.Models;
 using SyviTecDB.Models.ContextGeneral;
-using LandeLor.Services.Handlers;
 using LandeLor.Utilities;
-using LandeLor.Services.Models;
 using DevExtreme.AspNet.Data;
-using DevExpress.XtraSpreadsheet;
 using DocumentFormat.OpenXml.Office2010.Excel;
 using DocumentFormat.OpenXml;
 using Microsoft.EntityFrameworkCore;
 using System.Net.Mail;
 using System.Collections.Concurrent;
 using iText.Signatures;
-using Aspose.Words.MailMerging;
 
 namespace LandeLor.Services;
 
@@ -218,13 +215,31 @@ public partial class WorkFlowService : IWorkFlowService
             .Where(r => r.FlowTemplateId == current.Id)
             .ExecuteDeleteAsync();
 
-        // The template row itself is kept and only flagged. Versions are listed by this flag and
-        // by VersionRootId.
-        current.IsArchived = true;
+        // The live row keeps its id and goes on as the newest version; the archive is a copy of
+        // it and of its steps with their configuration. Versions are listed by this flag and by
+        // VersionRootId.
+        current.VersionRootId ??= current.Id;
+        var archive = CopyConfigurationRow(current);
+        archive.CategoryIds = current.CategoryIds.ToList();
+        archive.IsArchived = true;
         // Local server time is used, not UTC.
-        current.ArchivedAt = DateTime.Now;
+        archive.ArchivedAt = DateTime.Now;
+        _dmsDB.DmsFlowTamplates.Add(archive);
         await _dmsDB.Instance.SaveChangesAsync();
-        return current;
+        foreach (var step in await _dmsDB.DmsFlowTamplateSteps.Where(s => s.FlowTamplateId == current.Id).AsNoTracking().ToListAsync())
+        {
+            var sourceId = step.Id;
+            step.Id = 0;
+            step.FlowTamplateId = archive.Id;
+            _dmsDB.DmsFlowTamplateSteps.Add(step);
+            await _dmsDB.Instance.SaveChangesAsync();
+            foreach (var a in await _dmsDB.DmsFlowTamplateStepAssignees.Where(a => a.FlowTamplateStepId == sourceId).AsNoTracking().ToListAsync()) { a.Id = 0; a.FlowTamplateStepId = step.Id; _dmsDB.DmsFlowTamplateStepAssignees.Add(a); }
+            foreach (var p in await _dmsDB.DmsDocumentsPermissionsOnFlowSteps.Where(p => p.FlowTemplateStepId == sourceId).AsNoTracking().ToListAsync()) { p.Id = 0; p.FlowTemplateStepId = step.Id; _dmsDB.DmsDocumentsPermissionsOnFlowSteps.Add(p); }
+            foreach (var p in await _dmsDB.DmsMetadataPermissionsOnFlowSteps.Where(p => p.FlowTemplateStepId == sourceId).AsNoTracking().ToListAsync()) { p.Id = 0; p.FlowTemplateStepId = step.Id; _dmsDB.DmsMetadataPermissionsOnFlowSteps.Add(p); }
+            await CopyStepConfigurationAsync(sourceId, step.Id);
+        }
+        await _dmsDB.Instance.SaveChangesAsync();
+        return archive;
     }
 
     /// <summary>Stamps every in-flight document (a non-terminal DmsFilesStep) that
@@ -311,7 +326,7 @@ public partial class WorkFlowService : IWorkFlowService
                 CapturedAt = snapshotSource.CapturedAt,
                 FieldsRaw = snapshotSource.FieldsRaw,
                 IsOwned = true,
-                StepId = doc.SubstepId,
+                StepId = doc.FlowTamplateStepId,
                 FlowTamplateId = doc.FlowTamplateId!.Value
             };
             _dmsDB.DmsFlowTemplateRuleSnapshots.Add(snapshot);
@@ -359,7 +374,7 @@ public partial class WorkFlowService : IWorkFlowService
     }
 
     /// <summary>Copies the graph of a flow template version inside the caller's
-    /// transaction and returns the number of copied rows.</summary>
+    /// transaction and returns the id of the template the flow runs on.</summary>
     private async Task<int> FreezeTemplateGraphAsync(int templateId)
     {
         // created counts copied rows. A frozen step copy increments it twice: from 0,
@@ -393,6 +408,9 @@ public partial class WorkFlowService : IWorkFlowService
             for (var index = 0; index < newRuleHeaders.Count; index++)
             {
                 var (copy, rule) = newRuleHeaders[index];
+                var entityKind = rule.DefinitionScope == "FlowTemplateSubstep" ? Constants.FlowTemplateStepRuleKind
+                    : (string.Equals(rule.StepType, "signstp", StringComparison.OrdinalIgnoreCase) ? Constants.SemnaturiRuleKind : Constants.FlowTemplateRuleKind);
+                var entityId = rule.DefinitionScope == "FlowTemplateSubstep" ? targetStep.Id : targetStep.FlowTamplateId;
                 // Output bindings are copied for every rule.
                 foreach (var row in await _dmsDB.DmsRuleOutputBindings.Where(r => r.RuleDefinitionId == rule.Id).AsNoTracking().ToListAsync())
                     _dmsDB.DmsRuleOutputBindings.Add(new DmsRuleOutputBinding { RuleDefinitionId = copy.Id, RuleFieldId = row.RuleFieldId, DmsFieldName = row.DmsFieldName, RuleFieldInnerRequired = row.RuleFieldInnerRequired });
@@ -403,7 +421,7 @@ public partial class WorkFlowService : IWorkFlowService
                 if (blob == null)
                     throw new ValidationException($"Regulă containerstp #{rule.Id} ({(rule.DefinitionScope == "FlowTemplateSubstep" ? "la pas" : "la nivel de șablon")}) nu are programul kernel în baza de date; publicarea versiunii este blocată.");
                 _dmsDB.DmsRuleKernelPrograms.Add(new DmsRuleKernelProgram { RuleId = copy.Id, EntityKind = blob.EntityKind, ProgramFormatVersion = blob.ProgramFormatVersion, StructuralFormatVersion = blob.StructuralFormatVersion, ProgramCanonicalHash = blob.ProgramCanonicalHash, SchemaCompatibilityHash = blob.SchemaCompatibilityHash, DagBytes = blob.DagBytes, ProgramBytes = blob.ProgramBytes, KernelVersion = blob.KernelVersion, CompiledAtUtc = blob.CompiledAtUtc, CompilerIdentity = blob.CompilerIdentity, EntityId = copy.Id, EntityKind2 = entityKind, EntityId2 = entityId });
-                foreach (var value in await _dmsDB.DmsRuleFieldValues.Where(v => v.RuleDefinitionId == rule.Id).AsNoTracking().ToListAsync()) _dmsDB.DmsRuleFieldValues.Add(new DmsRuleFieldValue { RuleDefinitionId = copy.Id, FlowStepTamplateId = sourceStep.Id, RuleFieldId = value.RuleFieldId, RuleValuesDescription = value.RuleValuesDescription, RuleValuesDescriptionOrder = value.RuleValuesDescriptionOrder, RuleValuesDescriptionVisible = value.RuleValuesDescriptionVisible, RuleValuesFormat = value.RuleValuesFormat, Rulevalues = value.Rulevalues, RuleValuesOrder = value.RuleValuesOrder, RuleValuesVisible = value.RuleValuesVisible, RuleValues = value.RuleValues });
+                foreach (var value in await _dmsDB.DmsRuleFieldValues.Where(v => v.RuleDefinitionId == rule.Id).AsNoTracking().ToListAsync()) _dmsDB.DmsRuleFieldValues.Add(new DmsRuleFieldValue { RuleDefinitionId = copy.Id, FlowStepTamplateId = targetStep.Id, RuleFieldId = value.RuleFieldId, RuleValuesDescription = value.RuleValuesDescription, RuleValuesDescriptionOrder = value.RuleValuesDescriptionOrder, RuleValuesDescriptionVisible = value.RuleValuesDescriptionVisible, RuleValuesFormat = value.RuleValuesFormat, RuleValuesOrder = value.RuleValuesOrder, RuleValuesVisible = value.RuleValuesVisible, RuleValues = value.RuleValues });
                 created++;
             }
         }
@@ -418,7 +436,7 @@ public partial class WorkFlowService : IWorkFlowService
                     FlowTamplate = destination,
                     FlowTamplateId = destination.Id,
                     StepId = step.StepId,
-                    Order = step.Order,
+                    OrderIndex = step.OrderIndex,
                     FileTamplateId = step.FileTamplateId,
                     FileFolderId = step.FileFolderId,
                     MultipleDocumentsAllowed = step.MultipleDocumentsAllowed,
@@ -433,7 +451,7 @@ public partial class WorkFlowService : IWorkFlowService
                 // Panel steps carry no step configuration or container rules.
                 if (step.StepType != "panelstp")
                 {
-                    await CopyStepConfigurationAsync(step.StepId, copy.StepId);
+                    await CopyStepConfigurationAsync(step.Id, copy.Id);
                     if (step.StepType == "containerstp")
                         await CopyContainerRules(step, copy);
                 }
@@ -589,11 +607,12 @@ public partial class WorkFlowService : IWorkFlowService
                 value.RuleValuesStructure = ComputeStructure(remappedRaw);
                 await _dmsDB.Instance.SaveChangesAsync();
             }
-            return created;
+            return destination.Id;
         }
-        // The destination is the template of the newest entity body of templateId. It is null when
-        // there is no body.
-        return await CopyGraph(await _dmsDB.DmsFlowTamplates.SingleAsync(t => t.Id == templateId), await _dmsDB.DmsFlowTamplates.Where(t => t.Id == templateId).Select(t => t.DmsFlowTemplateEntityBodies.OrderByDescending(b => b.CreatedAt).Select(b => (DmsFlowTamplate?)b.FlowTamplate).FirstOrDefault()).SingleAsync());
+        // The destination is the template of the newest entity body of templateId. Without a body
+        // the flow runs on the template itself.
+        var frozen = await _dmsDB.DmsFlowTamplates.Where(t => t.Id == templateId).Select(t => t.DmsFlowTemplateEntityBodies.OrderByDescending(b => b.CreatedAt).Select(b => (DmsFlowTamplate?)b.FlowTamplate).FirstOrDefault()).SingleAsync();
+        return frozen == null ? templateId : await CopyGraph(await _dmsDB.DmsFlowTamplates.SingleAsync(t => t.Id == templateId), frozen);
     }
 
     /// <summary>Lists the versions of a template, one row per version number, newest first.</summary>
@@ -658,7 +677,8 @@ public partial class WorkFlowService : IWorkFlowService
         // Preservation runs under the unit lock, before the current version's associations are
         // deleted below.
         await PreserveLegacyDocumentsAsync(archived.Id, unitId);
-        await ArchiveCurrentTemplateAsync(oldCurrent);
+        // The current version is archived as it stands; the restored version takes its place.
+        oldCurrent.VersionRootId ??= oldCurrent.Id; oldCurrent.IsArchived = true; oldCurrent.ArchivedAt = DateTime.Now;
         // Activations of other versions that are still effective in the unit are reconciled.
         var supersedingActivationIds = await _dmsDB.DmsWorkflowTemplateActivations.Where(a => a.WholeEffectiveUnitId == unitId && a.FlowTamplateId != archived.Id && a.EffectiveThrough == null).OrderBy(a => a.Id).Select(a => a.Id).ToListAsync();
         var addedTax = LandeLor.Utilities.WorkflowTaxPointReconciliation.Reconcile(supersedingActivationIds);
@@ -679,21 +699,22 @@ public partial class WorkFlowService : IWorkFlowService
         }
         var currentFolders = await _dmsDB.FileFolders.Where(f => f.FlowTamplateId == oldCurrent.Id && f.Status != "Deleted").ToListAsync();
         var currentIds = currentFolders.Select(f => f.Id).ToHashSet();
+        // The root is the first of the version's top-level steps.
         var newRoot = await _dmsDB.DmsFlowTamplateSteps.Include(s => s.DmsFlowTamplateSteps)
-            .SingleAsync(s => s.FlowTamplateId == archived.Id && s.ParentFlowTamplateStepId == null);
-        newRoot.FileFolderId = oldCurrent.RootFolderId ?? currentIds.FirstOrDefault();
+            .Where(s => s.FlowTamplateId == archived.Id && s.ParentFlowTamplateStepId == null).OrderBy(s => s.OrderIndex).FirstAsync();
+        newRoot.FileFolderId = oldCurrent.RootFolderId ?? currentIds.Cast<int?>().FirstOrDefault();
         if (newRoot.FileFolderId == null)
         {
             var folder = new FileFolder { Status = "In Progress", CreatedAt = DateTime.Now }; _dmsDB.FileFolders.Add(folder); newRoot.FileFolder = folder;
         }
         var currentAnchors = oldCurrent.DmsFlowTamplateSteps.Where(s => s.FileTamplateId == null && s.ParentFlowTamplateStepId == null && s.FileFolderId != null && s.FileFolder!.Status != "Deleted").ToList();
         // ToDictionary throws if two anchors of the new root share an Order.
-        var newChildren = newRoot.DmsFlowTamplateSteps.Where(s => s.FileTamplateId == null && s.ParentFlowTamplateStepId == null && s.FileFolderId != null).ToDictionary(s => s.Order);
+        var newChildren = newRoot.DmsFlowTamplateSteps.Where(s => s.FileTamplateId == null && s.ParentFlowTamplateStepId == null && s.FileFolderId != null).ToDictionary(s => s.OrderIndex);
         foreach (var old in currentAnchors)
         {
             // Anchors with no counterpart of the same Order in the restored graph keep their
             // folder.
-            if (!newChildren.TryGetValue(old.Order, out var child)) continue;
+            if (!newChildren.TryGetValue(old.OrderIndex, out var child)) continue;
             child.FileFolderId = old.FileFolderId;
             var folder = currentFolders.Single(f => f.Id == old.FileFolderId);
             // The reused folder now points to the restored version.
@@ -705,25 +726,25 @@ public partial class WorkFlowService : IWorkFlowService
         {
             if (oldStep.FileTamplateId == null && oldStep.ParentFlowTamplateStepId == null)
             {
-                if (newChildren.TryGetValue(oldStep.Order, out var child))
+                if (newChildren.TryGetValue(oldStep.OrderIndex, out var child))
                 {
                     var newFolder = await _dmsDB.FileFolders.SingleAsync(f => f.Id == child.FileFolderId);
-                    newFolder.ParentFileFolderId = child.ParentFlowTamplateStep!.FileFolderId; newFolder.Level = child.Order + 1; newFolder.Order = child.Order;
+                    newFolder.ParentFileFolderId = child.ParentFlowTamplateStep!.FileFolderId; newFolder.Level = child.OrderIndex + 1; newFolder.Order = child.OrderIndex;
                     newFolder.Status = oldStep.FileFolder!.Status; newFolder.CurrentLevel = oldStep.FileFolder.CurrentLevel; newFolder.CompletedAt = oldStep.FileFolder.CompletedAt; newFolder.TemplatesStepsToCopy = oldStep.FileFolder.TemplatesStepsToCopy; newFolder.DmsProcessingClassifierId = oldStep.FileFolder.DmsProcessingClassifierId; newFolder.IsComplexProcessing = oldStep.FileFolder.IsComplexProcessing;
                     newFolder.IntrareDocumentId = oldStep.FileFolder.IntrareDocumentId; newFolder.DmsMetadata = oldStep.FileFolder.DmsMetadata;
                 }
                 continue;
             }
             var oldParent = currentSteps.Single(s => s.Id == oldStep.ParentFlowTamplateStepId);
-            var matches = newGraphSteps.Where(s => s.FileTamplateId == oldStep.FileTamplateId && s.Order == oldStep.Order &&
+            var matches = newGraphSteps.Where(s => s.FileTamplateId == oldStep.FileTamplateId && s.OrderIndex == oldStep.OrderIndex &&
                 s.ParentFlowTamplateStep!.FileTamplateId == (oldParent.FileTamplateId == null && oldParent.ParentFlowTamplateStepId == null ? null : oldParent.FileTamplateId) &&
-                s.ParentFlowTamplateStep.Order == Constants.AnchorOrder(s => s.FileTamplateId == null && s.ParentFlowTamplateStepId == null && s.FileFolderId != null && s.FileFolder!.Status != "Deleted")(currentSteps.Single(s => s.Id == oldParent.ParentFlowTamplateStepId) is var o ? o : null) && s.ParentFlowTamplateStep.ParentFlowTamplateStep?.Order == o.ParentFlowTamplateStep?.Order).ToList();
+                s.ParentFlowTamplateStep.OrderIndex == Constants.AnchorOrder(s => s.FileTamplateId == null && s.ParentFlowTamplateStepId == null && s.FileFolderId != null && s.FileFolder!.Status != "Deleted")(currentSteps.Single(s => s.Id == oldParent.ParentFlowTamplateStepId) is var o ? o : null) && s.ParentFlowTamplateStep.ParentFlowTamplateStep?.OrderIndex == o.ParentFlowTamplateStep?.OrderIndex).ToList();
             // When matching on the parent chain is not unique, matching falls back to template and
             // order alone. If that is not unique either, a ValidationException is thrown.
             if (matches.Count != 1)
             {
-                var templateMatches = newGraphSteps.Where(s => s.FileTamplateId == oldStep.FileTamplateId && s.Order == oldStep.Order).ToList();
-                if (templateMatches.Count != 1) throw new ValidationException($"Pasul versiunii {archived.VersionNumber} (șablon {oldStep.FileTamplateId}, ordine {oldStep.Order}) nu poate fi pereche unică în versiunea {oldCurrent.VersionNumber}.");
+                var templateMatches = newGraphSteps.Where(s => s.FileTamplateId == oldStep.FileTamplateId && s.OrderIndex == oldStep.OrderIndex).ToList();
+                if (templateMatches.Count != 1) throw new ValidationException($"Pasul versiunii {archived.VersionNumber} (șablon {oldStep.FileTamplateId}, ordine {oldStep.OrderIndex}) nu poate fi pereche unică în versiunea {oldCurrent.VersionNumber}.");
                 matches = templateMatches;
             }
             // A matched step is removed from the candidates, so no new step is paired with two old
@@ -738,7 +759,7 @@ public partial class WorkFlowService : IWorkFlowService
             // An expression containing a cycle blocks the restore.
             if (!await TrustedWorkflowExpressionLoader.ValidateAcyclicAsync(_dmsDB, expression.Fields ?? "[]")) throw new ValidationException("Expresia activă a versiunii restaurate conține ciclu.");
             DmsFlowTamplateRuleValue entity;
-            if (expression.StepId is int anchorId) { var stepEntity = await _dmsDB.DmsFlowTamplateSteps.Include(s => s.DmsRuleValues).SingleAsync(s => s.Id == newRoot.DmsFlowTamplateSteps.Single(c => c.ParentFlowTamplateStepId == null && c.FileTamplateId == null && c.FileFolderId != null && c.FileFolder!.Status != "Deleted" && c.Order == Constants.AnchorOrder(a => a.ParentFlowTamplateStepId == null && a.FileTamplateId == null && a.FileFolderId != null && a.FileFolder!.Status != "Deleted")(_dmsDB.DmsFlowTamplateSteps.Single(s => s.Id == anchorId))).Id); entity = await TrustedWorkflowExpressionLoader.GetSingleAsync(_dmsDB, stepEntity.DmsRuleValues); }
+            if (expression.StepId is int anchorId) { var stepEntity = await _dmsDB.DmsFlowTamplateSteps.Include(s => s.DmsRuleValues).SingleAsync(s => s.Id == newRoot.DmsFlowTamplateSteps.Single(c => c.ParentFlowTamplateStepId == null && c.FileTamplateId == null && c.FileFolderId != null && c.FileFolder!.Status != "Deleted" && c.OrderIndex == Constants.AnchorOrder(a => a.ParentFlowTamplateStepId == null && a.FileTamplateId == null && a.FileFolderId != null && a.FileFolder!.Status != "Deleted")(_dmsDB.DmsFlowTamplateSteps.Single(s => s.Id == anchorId))).Id); entity = await TrustedWorkflowExpressionLoader.GetSingleAsync(_dmsDB, stepEntity.DmsRuleValues); }
             else entity = await TrustedWorkflowExpressionLoader.GetSingleAsync(_dmsDB, _dmsDB.DmsFlowTamplateRuleValues.Where(v => v.FlowTemplateId == archived.Id));
             // The restored expression text replaces the current value, and its structure is
             // recomputed from it.
@@ -770,7 +791,7 @@ public partial class WorkFlowService : IWorkFlowService
         }
         else {
             // Without a donor, the new activation starts at the root step of the restored version.
-            var startStep = await _dmsDB.DmsFlowTamplateSteps.SingleAsync(s => s.FlowTamplateId == archived.Id && s.ParentFlowTamplateStepId == null);
+            var startStep = newRoot;
             _dmsDB.DmsFlowTemplateStepActivations.Add(new DmsFlowTemplateStepActivation { WorkflowActivationId = activation.Id, FlowTamplateStepId = startStep.Id, Order = 1, FileSessionKey = Guid.NewGuid(), VersionCreatedAt = startStep.VersionCreatedAt, VersionCreatedByUserId = startStep.VersionCreatedByUserId });
         }
         await _dmsDB.Instance.SaveChangesAsync();
@@ -803,9 +824,9 @@ public partial class WorkFlowService : IWorkFlowService
             .ToListAsync()).Where(value => localButtonColumns.Contains(value.RuleField.DmsFieldName)).ToList();
         var debuttonInstances = new List<int>();
         if (request.InapoiLocalModDocumentActive)
-            debuttonInstances.AddRange(await _dmsDB.DmsFlowTemplateRuleValues.Where(value => !value.DeclassifiedReferenceState && value.FlowTamplateStepId == stepId && value.RuleFieldId == Constants.WorkflowDebuttonInapoiRuleFieldId).Select(value => value.Id).ToListAsync());
+            debuttonInstances.AddRange(await _dmsDB.DmsFlowTamplateRuleValues.Where(value => !value.DeclassifiedReferenceState && value.FlowTamplateStepId == stepId && value.RuleFieldId == Constants.WorkflowDebuttonInapoiRuleFieldId).Select(value => value.Id).ToListAsync());
         if (request.TriftDocumentSelectorActive)
-            debuttonInstances.AddRange(await _dmsDB.DmsFlowTemplateRuleValues.Where(value => !value.DeclassifiedReferenceState && value.FlowTamplateStepId == stepId && value.RuleFieldId == Constants.WorkflowDebuttonTriftDocumentSelectorRuleFieldId).Select(value => value.Id).ToListAsync());
+            debuttonInstances.AddRange(await _dmsDB.DmsFlowTamplateRuleValues.Where(value => !value.DeclassifiedReferenceState && value.FlowTamplateStepId == stepId && value.RuleFieldId == Constants.WorkflowDebuttonTriftDocumentSelectorRuleFieldId).Select(value => value.Id).ToListAsync());
 
         // Rules of the step's button values are added to the step's own rules.
         var definitionRuleIds = (await definitionRules(stepId)).Concat(valueRows.Select(value => value.RuleDefinitionId)).ToList();

@@ -2,7 +2,6 @@ using System.Data;
 using Microsoft.EntityFrameworkCore;
 using SyviTecDB.Models.ContextGeneral;
 using LandeLor.Authenticator;
-using LandeLor.DataContractsDTO;
 using LandeLor.Interfaces;
 
 namespace LandeLor.Services;
@@ -44,7 +43,7 @@ public partial class WorkFlowService : IWorkFlowService
 		// together or not at all.
 		using var tx = await _dmsDB.Instance.Database.BeginTransactionAsync(IsolationLevel.Serializable);
 
-		var registeredRootId = await GetRegisteredSystemRootAsync(oldSystemRootId);
+		var registeredRootId = await GetEldestParentDirectoryIdForAnyFileFolderAsync(oldSystemRootId);
 
 		var oldRoot = await _dmsDB.DmsFilesFolders.Include(f => f.Category)
 			.FirstOrDefaultAsync(f => f.Id == registeredRootId);
@@ -147,7 +146,7 @@ public partial class WorkFlowService : IWorkFlowService
 				$"Chain link (auto) la pornire flux următor după finalizarea '{completedTemplateId}'",
 				"peer");
 
-		await StartFlowForFileInternal(newSystemRootId, nextTemplateId.Value, userId, null);
+		await InitiateFlowAsync(newSystemRootId, nextTemplateId.Value, userId, null);
 
 		await _dmsDB.Instance.SaveChangesAsync();
 		await tx.CommitAsync();

@@ -1,0 +1,265 @@
+using System.Net;
+using System.Net.Http.Json;
+using System.Text.Json.Nodes;
+using LandeLor.Interfaces;
+using Microsoft.Extensions.DependencyInjection;
+using SyviTecDB.Models;
+using SyviTecDB.Models.ContextGeneral;
+
+namespace LandeLor.Tests;
+
+// Most flows here are started by rows; the starts through their endpoints register the file (RegistrationService).
+[Collection(nameof(AppCollection))]
+public class WorkflowTestsRuns(AppFixture app)
+{
+    private async Task<T> AddAsync<T>(T row) where T : class
+    {
+        using var scope = app.Factory.Services.CreateScope();
+        var db = scope.ServiceProvider.GetRequiredService<ApplicationDbContext>();
+        db.Add(row);
+        await db.SaveChangesAsync();
+        return row;
+    }
+
+    private static async Task<JsonNode> JsonAsync(HttpResponseMessage response)
+    {
+        Assert.True(response.IsSuccessStatusCode, await response.Content.ReadAsStringAsync());
+        return JsonNode.Parse(await response.Content.ReadAsStringAsync())!;
+    }
+
+    // A PDF entry of unit 1 in the category, its bytes in blob storage.
+    private async Task<DmsFilesFolder> FileAsync(int categoryId)
+    {
+        string url;
+        using (var scope = app.Factory.Services.CreateScope())
+            url = await scope.ServiceProvider.GetRequiredService<IAzureBlobService>().UploadFileToBlob("petitie.pdf", "%PDF-1.4"u8.ToArray(), 1);
+        var file = await AddAsync(new DmsFile { Name = "petitie.pdf", Url = url, UnitId = 1, CategoryId = categoryId });
+        return await AddAsync(new DmsFilesFolder { UnitId = 1, Name = "petitie.pdf", FileId = file.Id, CategoryId = categoryId, UserId = 1, IsCurrentVersion = true });
+    }
+
+    // A template of two steps routed one after the other, and a folder whose first step is in progress for the admin.
+    private async Task<(HttpClient Client, int Folder, int[] Steps)> RunningAsync()
+    {
+        var client = await app.SignInAsync();
+        var category = await AddAsync(new DmsCategory { UnitId = 1, Name = "Avize" });
+        var template = (int)await JsonAsync(await client.PostAsJsonAsync("/api/workflow/templates", new
+        {
+            name = "Aviz",
+            categoryIds = new[] { category.Id },
+            steps = new[]
+            {
+                new { clientKey = "s1", name = "Verificare", stepType = "System", orderIndex = 1, isMainPath = true, personId = 1 },
+                new { clientKey = "s2", name = "Aprobare", stepType = "System", orderIndex = 2, isMainPath = true, personId = 2 },
+            }
+        }));
+        var steps = (await JsonAsync(await client.GetAsync($"/api/workflow/templates/{template}")))["steps"]!.AsArray().Select(s => (int)s!["id"]!).ToArray();
+        await AddAsync(new DmsFlowStepRoute { FromStepId = steps[0], FlowTemplateStepId = steps[1] });
+        var folder = await AddAsync(new DmsFilesFolder { UnitId = 1, Name = "Cerere", FlowTemplateId = template, CategoryId = category.Id, UserId = 1, IsCurrentVersion = true });
+        await AddAsync(new DmsFilesStep { FileFolderId = folder.Id, FlowTamplateId = template, FlowTamplateStepId = steps[0], UserId = 1, Status = "In Progress", EntryDate = DateTime.Now });
+        return (client, folder.Id, steps);
+    }
+
+    [Fact]
+    public async Task Completing_the_current_step_enters_the_next_one()
+    {
+        var (client, folder, _) = await RunningAsync();
+        Assert.True((bool)await JsonAsync(await client.GetAsync($"/api/workflow/flows/{folder}/active")));
+        var result = await JsonAsync(await client.PostAsJsonAsync("/api/workflow/flows/complete", new { newFileFolderId = folder, previousFileFolderId = folder, comments = "ok" }));
+        Assert.True((bool)result["success"]!, result.ToJsonString());
+        var progress = (await JsonAsync(await client.GetAsync($"/api/workflow/flows/{folder}/progress"))).AsArray();
+        Assert.Equal(new[] { "Verificare:Completed", "Aprobare:In Progress" }, progress.Select(p => $"{p!["stepName"]}:{p["status"]}"));
+        // The next step belongs to ana.popescu (person 2): the admin has nothing left to complete.
+        Assert.False((bool)(await JsonAsync(await client.PostAsJsonAsync("/api/workflow/flows/complete", new { newFileFolderId = folder, previousFileFolderId = folder })))["success"]!);
+    }
+
+    [Fact]
+    public async Task A_running_flow_shows_its_history_status_and_work_list()
+    {
+        var (client, folder, steps) = await RunningAsync();
+        using (var scope = app.Factory.Services.CreateScope())
+        {
+            // The step names the next step chosen for it.
+            var db = scope.ServiceProvider.GetRequiredService<ApplicationDbContext>();
+            db.DmsFilesSteps.Single(s => s.FileFolderId == folder).NextStepTemplateIds = $"|{steps[1]}|";
+            await db.SaveChangesAsync();
+        }
+        var history = Assert.Single((await JsonAsync(await client.GetAsync($"/api/workflow/flows/{folder}/history"))).AsArray())!;
+        Assert.Equal(("Verificare", "In Progress", "admin", "Aprobare"), ((string)history["stepName"]!, (string)history["status"]!, (string)history["userFullName"]!, (string)history["chosenNextStepTemplateName"]!));
+        Assert.Equal("Verificare", (string)Assert.Single((await JsonAsync(await client.GetAsync($"/api/workflow/flows/{folder}/preview"))).AsArray())!["stepName"]!);
+        Assert.Equal("In Progress", await (await client.GetAsync($"/api/workflow/flows/{folder}/status")).Content.ReadAsStringAsync());
+        Assert.Contains((await JsonAsync(await client.GetAsync("/api/workflow/files?scope=assigned"))).AsArray(), f => (int)f!["fileFolderId"]! == folder);
+        Assert.DoesNotContain((await JsonAsync(await (await app.SignInAsync("ana.popescu", "parola123")).GetAsync("/api/workflow/files?scope=assigned"))).AsArray(), f => (int)f!["fileFolderId"]! == folder);
+    }
+
+    [Fact]
+    public async Task A_step_is_returned_to_the_previous_one()
+    {
+        var (client, folder, _) = await RunningAsync();
+        await JsonAsync(await client.PostAsJsonAsync("/api/workflow/flows/complete", new { newFileFolderId = folder, previousFileFolderId = folder, comments = "ok" }));
+        var ana = await app.SignInAsync("ana.popescu", "parola123");
+        Assert.True((bool)await JsonAsync(await ana.PostAsJsonAsync($"/api/workflow/flows/{folder}/return", new { reason = "incomplet" })));
+        var progress = (await JsonAsync(await client.GetAsync($"/api/workflow/flows/{folder}/progress"))).AsArray().Select(p => $"{p!["stepName"]}:{p["status"]}").ToList();
+        Assert.Contains("Aprobare:Canceled", progress);
+        Assert.Contains("Verificare:In Progress", progress);
+    }
+
+    [Fact]
+    public async Task An_individual_step_is_added_for_each_assignee_and_notified()
+    {
+        var client = await app.SignInAsync();
+        var folder = await AddAsync(new DmsFilesFolder { UnitId = 1, Name = "Memoriu", UserId = 1 });
+        Assert.True((bool)await JsonAsync(await client.PostAsJsonAsync("/api/workflow/flows/individual/steps", new
+        {
+            fileFolderId = folder.Id, tags = "urgent; intern, urgent", comments = "de analizat",
+            assignees = new[] { new { userId = 2, requireComment = true }, new { userId = 3, requireComment = false } }
+        })));
+        using var scope = app.Factory.Services.CreateScope();
+        var db = scope.ServiceProvider.GetRequiredService<ApplicationDbContext>();
+        var steps = db.DmsFilesSteps.Where(s => s.FileFolderId == folder.Id).OrderBy(s => s.UserId).ToList();
+        Assert.Equal(new int?[] { 2, 3 }, steps.Select(s => s.UserId));
+        Assert.All(steps, s => Assert.Equal(("In Progress", "urgent, intern", "de analizat"), (s.Status, s.Tags, s.Comments)));
+        Assert.Equal(new[] { true, false }, steps.Select(s => s.RequireComment));
+        Assert.Equal(2, steps.Select(s => s.ManualStepKey).Distinct().Count());
+        Assert.Equal(new int?[] { 2, 3 }, db.DmsNotifications.Where(n => n.FileFolderId == folder.Id).Select(n => n.UserId).OrderBy(u => u));
+        // An individual step has no template step; it is still on the assignee's work list.
+        var ana = await app.SignInAsync("ana.popescu", "parola123");
+        Assert.Contains((await JsonAsync(await ana.GetAsync("/api/workflow/files?scope=assigned"))).AsArray(), f => (int)f!["fileFolderId"]! == folder.Id);
+    }
+
+    [Fact]
+    public async Task Directory_lookups_for_flows_list_the_callers_unit_and_match_the_search()
+    {
+        var client = await app.SignInAsync();
+        foreach (var row in new object[]
+        {
+            new DepartmentsView { Id = 87001, UnitId = 1, Name = "Juridic WF" }, new DepartmentsView { Id = 87002, UnitId = 1, Name = "Contabilitate WF" },
+            new DepartmentsView { Id = 87003, UnitId = 2, Name = "Juridic WF" }, new GroupsView { Id = 87001, UnitId = 1, Name = "Comisia WF" },
+            new UsersView { Id = 87001, UnitId = 1, UserName = "wf.juridic", EmailAddress = "j@wf.ro" }, new UsersView { Id = 87002, UnitId = 2, UserName = "wf.altul" },
+        })
+            await AddAsync(row);
+
+        var departments = (await JsonAsync(await client.GetAsync("/api/workflow/directory/departments?search=Juridic WF"))).AsArray();
+        Assert.Equal(87001, (int)Assert.Single(departments)!["id"]!);
+        Assert.Contains((await JsonAsync(await client.GetAsync("/api/workflow/directory/groups?search=Comisia"))).AsArray(), g => (int)g!["id"]! == 87001);
+        var persons = (await JsonAsync(await client.GetAsync("/api/workflow/directory/persons?search=wf."))).AsArray();
+        Assert.Equal("wf.juridic", (string)Assert.Single(persons)!["userName"]!);
+    }
+
+    [Fact]
+    public async Task The_files_and_subfolders_of_a_flow_folder_are_listed()
+    {
+        var client = await app.SignInAsync();
+        var root = await AddAsync(new DmsFilesFolder { UnitId = 1, Name = "Dosar", IsFolder = true, IsCurrentVersion = true });
+        await AddAsync(new DmsFilesFolder { UnitId = 1, Name = "Anexe", IsFolder = true, IsCurrentVersion = true, ParentId = root.Id });
+        var file = await AddAsync(new DmsFile { Name = "cerere.pdf", UnitId = 1 });
+        var entry = await AddAsync(new DmsFilesFolder { UnitId = 1, Name = "cerere.pdf", FileId = file.Id, IsFolder = false, IsCurrentVersion = true, ParentId = root.Id });
+        await AddAsync(new DmsFilesFolder { UnitId = 1, Name = "veche.pdf", FileId = file.Id, IsCurrentVersion = true, ParentId = root.Id, DeletedDate = DateTime.Now });
+
+        var tree = await JsonAsync(await client.GetAsync($"/api/workflow/folders/{root.Id}/tree"));
+        Assert.Equal("Anexe", (string)Assert.Single(tree["children"]!.AsArray())!["name"]!);
+        var files = (await JsonAsync(await client.GetAsync($"/api/workflow/folders/{root.Id}/files"))).AsArray();
+        Assert.Equal(entry.Id, (int)Assert.Single(files)!["fileFolderId"]!);
+        Assert.Equal("cerere.pdf", (string)(await JsonAsync(await client.GetAsync($"/api/workflow/filefolders/{entry.Id}")))["fileName"]!);
+    }
+
+    [Fact]
+    public async Task A_flow_is_restarted_from_its_current_step_with_a_reason()
+    {
+        var (client, folder, _) = await RunningAsync();
+        var state = await JsonAsync(await client.GetAsync($"/api/workflow/flows/{folder}/restart"));
+        Assert.True((bool)state["canRestart"]!, state.ToJsonString());
+        var current = (int)state["currentStepId"]!;
+        Assert.Equal(HttpStatusCode.BadRequest, (await client.PostAsJsonAsync($"/api/workflow/flows/{folder}/restart", new { expectedStepId = current, reason = " " })).StatusCode);
+        Assert.Equal(HttpStatusCode.BadRequest, (await client.PostAsJsonAsync($"/api/workflow/flows/{folder}/restart", new { expectedStepId = current + 1000, reason = "greșit" })).StatusCode);
+        Assert.True((await client.PostAsJsonAsync($"/api/workflow/flows/{folder}/restart", new { expectedStepId = current, reason = "date greșite" })).IsSuccessStatusCode);
+        var progress = (await JsonAsync(await client.GetAsync($"/api/workflow/flows/{folder}/progress"))).AsArray();
+        Assert.Equal("Restarted", (string)progress[0]!["status"]!);
+        Assert.Equal("In Progress", (string)progress[^1]!["status"]!);
+        Assert.False((bool)(await JsonAsync(await client.GetAsync($"/api/workflow/flows/{folder}/restart")))["canRestart"]!);
+    }
+
+    [Fact]
+    public async Task A_file_of_a_flow_is_shown_to_the_flows_users_only()
+    {
+        var (client, folder, _) = await RunningAsync();
+        var file = await AddAsync(new DmsFile { Name = "anexa.pdf", UnitId = 1 });
+        var entry = await AddAsync(new DmsFilesFolder { UnitId = 1, Name = "anexa.pdf", FileId = file.Id, ParentId = folder, IsCurrentVersion = true });
+        Assert.Equal(entry.Id, (int)(await JsonAsync(await client.GetAsync($"/api/workflow/files/{entry.Id}")))["filesFolderId"]!);
+        var other = await (await app.SignInAsync("ana.popescu", "parola123")).GetAsync($"/api/workflow/files/{entry.Id}");
+        Assert.Equal("null", await other.Content.ReadAsStringAsync());
+    }
+
+    [Fact]
+    public async Task A_file_is_registered_and_its_template_flow_started_in_a_copy_of_it()
+    {
+        var client = await app.SignInAsync();
+        var category = await AddAsync(new DmsCategory { UnitId = 1, Name = "Petiții", Abbreviation = "PET" });
+        var template = (int)await JsonAsync(await client.PostAsJsonAsync("/api/workflow/templates", new
+        {
+            name = "Petiție", categoryIds = new[] { category.Id },
+            steps = new[] { new { clientKey = "s1", name = "Analiză", stepType = "System", orderIndex = 1, isMainPath = true, personId = 2 } }
+        }));
+        var entry = await FileAsync(category.Id);
+
+        var started = await JsonAsync(await client.PostAsJsonAsync("/api/workflow/flows/start", new { fileFolderId = entry.Id, flowTemplateId = template }));
+        Assert.True((bool)started["success"]!);
+        var root = (int)started["flowRootFileFolderId"]!;
+        Assert.Contains("Analiză:In Progress", (await JsonAsync(await client.GetAsync($"/api/workflow/flows/{root}/progress"))).AsArray().Select(p => $"{p!["stepName"]}:{p["status"]}"));
+        Assert.Equal("petitie.pdf", (string)Assert.Single((await JsonAsync(await client.GetAsync($"/api/workflow/folders/{root}/files"))).AsArray())!["fileName"]!);
+        // A template not offered for the file's category is refused.
+        Assert.Equal(HttpStatusCode.BadRequest, (await client.PostAsJsonAsync("/api/workflow/flows/start", new { fileFolderId = entry.Id, flowTemplateId = template + 1000 })).StatusCode);
+    }
+
+    [Fact]
+    public async Task A_registered_flow_is_cancelled_with_its_open_steps()
+    {
+        var (client, folder, _) = await RunningAsync();
+        await AddAsync(new DmsRegister { FileFolderId = folder, UnitId = 1, Number = 1, Year = 2026, Date = DateTime.Now });
+        Assert.True((bool)await JsonAsync(await client.PostAsJsonAsync($"/api/workflow/flows/{folder}/cancel", new { comment = "retras" })));
+        var step = Assert.Single((await JsonAsync(await client.GetAsync($"/api/workflow/flows/{folder}/progress"))).AsArray())!;
+        Assert.Equal(("Canceled", "retras"), ((string)step["status"]!, (string)step["comments"]!));
+        Assert.False((bool)await JsonAsync(await client.GetAsync($"/api/workflow/flows/{folder}/active")));
+    }
+
+    [Fact]
+    public async Task An_individual_flow_and_an_official_registration_start_from_a_file()
+    {
+        var client = await app.SignInAsync();
+        var category = await AddAsync(new DmsCategory { UnitId = 1, Name = "Adrese", Abbreviation = "ADR" });
+        var individual = await JsonAsync(await client.PostAsJsonAsync("/api/workflow/flows/individual", new
+        {
+            fileFolderId = (await FileAsync(category.Id)).Id, comments = "vă rog", advancePolicy = "all", categoryId = category.Id,
+            assignees = new[] { new { personId = 2 } }
+        }));
+        using (var scope = app.Factory.Services.CreateScope())
+        {
+            // The in-progress registration reads the caller's unit from the users view.
+            var db = scope.ServiceProvider.GetRequiredService<ApplicationDbContext>();
+            if (!db.UsersViews.Any(u => u.Id == 1)) { db.UsersViews.Add(new UsersView { Id = 1, UnitId = 1, UserName = "admin" }); await db.SaveChangesAsync(); }
+        }
+        Assert.Contains("Flux individual:In Progress", (await JsonAsync(await client.GetAsync($"/api/workflow/flows/{(int)individual["flowRootFileFolderId"]!}/progress"))).AsArray().Select(p => $"{p!["stepName"]}:{p["status"]}"));
+
+        // An official registration is finalized at once, or kept in progress.
+        var finalized = (int)(await JsonAsync(await client.PostAsJsonAsync($"/api/workflow/flows/{(await FileAsync(category.Id)).Id}/finalize", new { })))["flowRootFileFolderId"]!;
+        var kept = (int)(await JsonAsync(await client.PostAsJsonAsync($"/api/workflow/flows/{(await FileAsync(category.Id)).Id}/official", new { })))["flowRootFileFolderId"]!;
+        Assert.Equal((false, true), ((bool)await JsonAsync(await client.GetAsync($"/api/workflow/flows/{finalized}/active")), (bool)await JsonAsync(await client.GetAsync($"/api/workflow/flows/{kept}/active"))));
+    }
+
+    [Fact]
+    public async Task After_an_individual_flow_starts_the_background_work_notifies_its_participants()
+    {
+        var client = await app.SignInAsync();
+        var category = await AddAsync(new DmsCategory { UnitId = 1, Name = "Note", Abbreviation = "NOT" });
+        var root = (int)(await JsonAsync(await client.PostAsJsonAsync("/api/workflow/flows/individual", new
+        {
+            fileFolderId = (await FileAsync(category.Id)).Id, comments = "spre știință", advancePolicy = "any", categoryId = category.Id,
+            assignees = new[] { new { personId = 2 } }
+        })))["flowRootFileFolderId"]!;
+        using var scope = app.Factory.Services.CreateScope();
+        var db = scope.ServiceProvider.GetRequiredService<ApplicationDbContext>();
+        List<int?> notified = [];
+        for (var i = 0; i < 40 && notified.Count == 0; i++, await Task.Delay(250))
+            notified = db.DmsNotifications.Where(n => n.FileFolderId == root && n.Title == "Pas nou în flux").Select(n => n.UserId).ToList();
+        Assert.Equal(new int?[] { 2 }, notified);
+    }
+}
