@@ -21,6 +21,9 @@ public static class StandInHosts
         app.MapOptivoiceHost();
         app.MapTasksHost();
         app.MapDocumentIntelligenceHost();
+        app.MapFacebookHost();
+        app.MapHikvisionHost();
+        app.MapGo2RtcHost();
         return app;
     }
 

@@ -6,11 +6,7 @@ using SixLabors.ImageSharp.Processing;
 using LandeLor.Interfaces;
 using IxroNex.Models;
 using IxroNex.Models.ProblemReporting;
-using IxroNex.Services.Email;
-using IxroNex.Services.Users;
 using SyviTecDB.Models;
-using SyviTecDB.Repositories;
-using SyviTecDB.Repositories.Interfaces;
 
 namespace IxroNex.Services.ProblemReporting;
 
