@@ -19,6 +19,11 @@ public static class StandInHosts
         app.MapAlopHost();
         app.MapSendGridHost();
         app.MapOptivoiceHost();
+        app.MapTasksHost();
+        app.MapDocumentIntelligenceHost();
+        app.MapFacebookHost();
+        app.MapHikvisionHost();
+        app.MapGo2RtcHost();
         return app;
     }
 

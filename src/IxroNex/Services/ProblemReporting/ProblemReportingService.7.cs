@@ -2,7 +2,6 @@ using System.Linq;
 using System.Text.Json;
 using LandeLor.Interfaces;
 using IxroNex.Models.ProblemReporting;
-using SyviTecDB.Context;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
 using SyviTecDB.Models.ContextGeneral;
