@@ -1,5 +1,4 @@
 using LandeLor.Interfaces;
-using LandeLor.Models.General;
 using SyviTecDB.Models;
 using Microsoft.EntityFrameworkCore;
 using SyviTecDB.Models.ContextGeneral;

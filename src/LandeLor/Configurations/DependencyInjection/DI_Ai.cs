@@ -1,3 +1,5 @@
+using IxroNex.Services;
+using LandeLor.Interfaces;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 
@@ -8,6 +10,9 @@ namespace LandeLor.Configurations.DependencyInjection
         /// <summary>AI import, dossiers and keys: the services of the area.</summary>
         public static IServiceCollection AddAiModule(this IServiceCollection services, IConfiguration configuration)
         {
+            services.AddSingleton<IEncryptKeysService, EncryptKeysService>();
+            services.AddScoped<IKeysSettingsService, KeysSettingsService>();
+            services.AddScoped<IOcrUsageService, OcrUsageService>();
             return services;
         }
     }
