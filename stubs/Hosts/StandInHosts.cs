@@ -12,6 +12,7 @@ public static class StandInHosts
         if (string.IsNullOrEmpty(builder.Configuration["urls"])) builder.WebHost.UseUrls(url);
         var app = builder.Build();
         app.MapSignInHost();
+        app.MapOpenAiHost();
         return app;
     }
 

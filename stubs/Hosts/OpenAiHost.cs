@@ -1,0 +1,185 @@
+// Stand-in for the OpenAI API (api.openai.com): chat completions, json_schema answers included,
+// image generation and the model list. Chat answers are built from the request's own text: the JSON
+// the prompt asks for (its template or json_schema) filled with the first category the prompt offers
+// and, for each requested field, the value read after the field's label in the document text.
+using System.Text.Json;
+using System.Text.Json.Nodes;
+using System.Text.RegularExpressions;
+using SkiaSharp;
+
+namespace Stubs.Hosts;
+
+public static class OpenAiHost
+{
+    static readonly string[] Models = { "gpt-4o-mini", "gpt-4o", "gpt-4.1-mini", "gpt-image-1" };
+    static readonly string[] DocMarkers = { "TEXTUL DOCUMENTULUI:", "Text extras din document:", "TEXT DOCUMENT:", "Document text:", "Fragmente text (dacă există):" };
+
+    public static WebApplication MapOpenAiHost(this WebApplication app)
+    {
+        app.MapGet("/v1/models", () => Results.Ok(new
+        {
+            @object = "list",
+            data = Models.Select(id => new { id, @object = "model", created = 1700000000, owned_by = "openai" })
+        }));
+
+        app.MapPost("/v1/images/generations", (JsonObject body) =>
+        {
+            var words = string.Join(' ', (body["prompt"]?.GetValue<string>() ?? "").Split(' ', StringSplitOptions.RemoveEmptyEntries).Take(4));
+            using var bitmap = new SKBitmap(480, 320);
+            using var canvas = new SKCanvas(bitmap);
+            canvas.Clear(SKColors.White);
+            using var font = new SKFont(SKTypeface.Default, 24);
+            using var paint = new SKPaint { Color = SKColors.Black, IsAntialias = true };
+            canvas.DrawText(words, 20, 160, font, paint);
+            using var png = bitmap.Encode(SKEncodedImageFormat.Png, 100);
+            return Results.Ok(new { created = DateTimeOffset.UtcNow.ToUnixTimeSeconds(), data = new[] { new { b64_json = Convert.ToBase64String(png.ToArray()) } } });
+        });
+
+        app.MapPost("/v1/chat/completions", (JsonObject body) =>
+        {
+            var texts = (body["messages"] as JsonArray ?? new()).Select(m => m?["content"] switch
+            {
+                JsonValue v => v.GetValue<string>(),
+                JsonArray parts => string.Join("\n", parts.Select(p => p?["text"]?.GetValue<string>()).Where(t => t != null)),
+                _ => ""
+            }).ToList();
+            var all = string.Join("\n", texts);
+            var chat = new Chat(all, texts.LastOrDefault() ?? "");
+            var schema = body["response_format"]?["json_schema"]?["schema"];
+            string content = schema != null ? chat.FromSchema(schema, "")!.ToJsonString()
+                : chat.FindTemplate() is JsonNode template ? chat.Fill(template, "")!.ToJsonString()
+                : chat.PlainAnswer();
+            var promptTokens = all.Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries).Length;
+            var completionTokens = content.Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries).Length;
+            return Results.Ok(new
+            {
+                id = "chatcmpl-" + Guid.NewGuid().ToString("N"),
+                @object = "chat.completion",
+                created = DateTimeOffset.UtcNow.ToUnixTimeSeconds(),
+                model = body["model"]?.GetValue<string>() ?? Models[0],
+                choices = new[] { new { index = 0, message = new { role = "assistant", content }, finish_reason = "stop" } },
+                usage = new { prompt_tokens = promptTokens, completion_tokens = completionTokens, total_tokens = promptTokens + completionTokens, prompt_tokens_details = new { cached_tokens = 0 } }
+            });
+        });
+        return app;
+    }
+
+    sealed class Chat
+    {
+        readonly string _all;
+        readonly string _doc;
+        readonly List<(int Id, string Name)> _categories;
+        readonly List<(int Id, string Name)> _fields;
+        (int Id, string Name) _field;
+
+        public Chat(string all, string last)
+        {
+            _all = all;
+            var marker = DocMarkers.Select(m => (m, i: all.LastIndexOf(m, StringComparison.OrdinalIgnoreCase))).Where(x => x.i >= 0).OrderByDescending(x => x.i).FirstOrDefault();
+            _doc = marker.m != null ? all[(marker.i + marker.m.Length)..] : last;
+            _categories = Regex.Matches(all, @"(?:CategoryId\s*=\s*|#\.)(\d+)[;,]?\s*(?:Name\s*=\s*|- |\s)?([^\r\n;]*)", RegexOptions.IgnoreCase)
+                .Select(m => (int.Parse(m.Groups[1].Value), m.Groups[2].Value.Trim())).ToList();
+            _fields = Regex.Matches(all, @"fieldId\s*=\s*(\d+);\s*name\s*=\s*""([^""]+)""", RegexOptions.IgnoreCase)
+                .Select(m => (int.Parse(m.Groups[1].Value), m.Groups[2].Value)).ToList();
+            if (_fields.Count == 0)
+                _fields = Regex.Matches(_doc, @"^\s*([\p{L}][\p{L} .]{1,40}?)\s*:\s*\S", RegexOptions.Multiline)
+                    .Select((m, i) => (0, m.Groups[1].Value.Trim())).DistinctBy(f => f.Item2).ToList();
+        }
+
+        string FirstLine => _doc.Split('\n').Select(l => l.Trim()).FirstOrDefault(l => l.Length > 0) ?? "";
+
+        /// <summary>The value written after a label in the document text ("Label: value"), or null.</summary>
+        string? ValueAfter(string label)
+        {
+            var m = Regex.Match(_doc, Regex.Escape(label) + @"\s*[:=]?[ \t]*([^\r\n]+)", RegexOptions.IgnoreCase);
+            return m.Success ? m.Groups[1].Value.Trim() : null;
+        }
+
+        /// <summary>The first JSON object written in the prompt (its answer template).</summary>
+        public JsonNode? FindTemplate()
+        {
+            for (var start = _all.IndexOf('{'); start >= 0; start = _all.IndexOf('{', start + 1))
+            {
+                var depth = 0;
+                for (var i = start; i < _all.Length; i++)
+                {
+                    if (_all[i] == '{') depth++;
+                    else if (_all[i] == '}' && --depth == 0)
+                    {
+                        try { if (JsonNode.Parse(_all[start..(i + 1)]) is JsonObject o && o.Count > 0) return o; } catch (JsonException) { }
+                        break;
+                    }
+                }
+            }
+            return null;
+        }
+
+        public string PlainAnswer() => _categories.Count > 0 ? $"#.{_categories[0].Id}" : FirstLine.Length > 60 ? FirstLine[..60] : FirstLine;
+
+        JsonNode? Leaf(string key, string kind, string? sample)
+        {
+            var k = key.ToLowerInvariant();
+            var cat = _categories.FirstOrDefault();
+            if (kind == "number")
+                return k switch
+                {
+                    "categoryid" => cat.Id,
+                    "fieldid" => _field.Id,
+                    "confidence" => 0.9,
+                    _ => int.TryParse(Regex.Match(_all, Regex.Escape(key) + @"\W{0,3}(\d+)", RegexOptions.IgnoreCase).Groups[1].Value, out var n) ? n : 0
+                };
+            if (kind == "bool") return k == "ismatch" ? _categories.Count > 0 : true;
+            if (sample != null && sample.Contains('|')) return sample.Split('|')[0].Trim();
+            return k switch
+            {
+                "categoryname" => cat.Name ?? FirstLine,
+                "categorykey" => Regex.Replace((cat.Name ?? FirstLine).ToLowerInvariant(), "[^a-z0-9]+", "-").Trim('-'),
+                "name" or "fieldname" => _field.Name ?? cat.Name,
+                "value" => _field.Name is null ? null : ValueAfter(_field.Name),
+                "decision" => cat.Name != null ? $"#.{cat.Id}" : "NONE",
+                _ => ValueAfter(key) ?? FirstLine
+            };
+        }
+
+        JsonArray Items(Func<JsonNode?> one, JsonNode? itemShape)
+        {
+            var keys = itemShape is JsonObject o ? o.Select(p => p.Key.ToLowerInvariant()).ToList() : new();
+            var list = new JsonArray();
+            if (keys.Contains("fieldid") || keys.Contains("value") || (keys.Contains("name") && keys.Contains("type")))
+                foreach (var f in _fields) { _field = f; list.Add(one()); }
+            else if (keys.Contains("categoryid") && _categories.Count > 0)
+                list.Add(one());
+            else if (itemShape is JsonObject || itemShape is JsonValue)
+                list.Add(one());
+            _field = default;
+            return list;
+        }
+
+        /// <summary>Fills an answer template written in the prompt.</summary>
+        public JsonNode? Fill(JsonNode? t, string key) => t switch
+        {
+            JsonObject o => new JsonObject(o.Select(p => KeyValuePair.Create(p.Key, Fill(p.Value, p.Key)))),
+            JsonArray a => Items(() => Fill(a.FirstOrDefault(), key), a.FirstOrDefault()),
+            JsonValue v when v.GetValueKind() == JsonValueKind.Number => Leaf(key, "number", null),
+            JsonValue v when v.GetValueKind() is JsonValueKind.True or JsonValueKind.False => Leaf(key, "bool", null),
+            JsonValue v => Leaf(key, "string", v.GetValue<string>()),
+            _ => Leaf(key, "string", null)
+        };
+
+        /// <summary>Builds an answer that fits a json_schema response format.</summary>
+        public JsonNode? FromSchema(JsonNode s, string key)
+        {
+            var type = s["type"] is JsonArray ta ? ta[0]!.GetValue<string>() : s["type"]?.GetValue<string>();
+            if (s["enum"] is JsonArray e) return e[0]!.DeepClone();
+            return type switch
+            {
+                "object" => new JsonObject((s["properties"] as JsonObject ?? new()).Select(p => KeyValuePair.Create(p.Key, FromSchema(p.Value!, p.Key)))),
+                "array" => Items(() => FromSchema(s["items"]!, key), s["items"]?["properties"] ?? s["items"]),
+                "integer" or "number" => Leaf(key, "number", null),
+                "boolean" => Leaf(key, "bool", null),
+                "null" => null,
+                _ => Leaf(key, "string", null)
+            };
+        }
+    }
+}
