@@ -9,6 +9,8 @@ using LandeLor.Interfaces;
 using LandeLor.Models.DocumentManageement;
 using SyviTecDB.Models.ContextGeneral;
 
+namespace IxroNex.Services.ServiceImplementations;
+
 public partial class AIImportService : IAIImportService
 {
     private async Task<AIImportAiPickResult> AskAiToPickCategoryAndFillFieldsAsync(
@@ -421,10 +423,9 @@ Text extras din document:
         List<AIImportAiField> aiFields)
     {
         // metadata definitions for category
-        var defs = await _dmsDB.MetadatumDefinitions
+        var defs = await _dmsDB.DmsExtraFields
             .AsNoTracking()
             .Where(x => x.UnitId == unitId
-                     && x.EntityType == SyviTecDB.Models.MetadataFieldEntityType.CATEGORY
                      && x.CategoryId == categoryId)
             .ToListAsync();
 
@@ -442,7 +443,7 @@ Text extras din document:
             if (f.FieldId == null || f.FieldId.Value <= 0) continue;
             if (!defById.TryGetValue(f.FieldId.Value, out var def)) continue; // AI a ghicit un field care nu e valid
 
-            int typeCode = def.MetaTipDate;
+            int typeCode = def.TypeCode ?? 1;
             // The definition name wins over the AI-supplied name, so a misspelled name from the
             // model never reaches the saved DTO.
             var fieldName = def.Name ?? f.Name ?? $"fieldId:{def.Id}";
@@ -451,8 +452,9 @@ Text extras din document:
             // duplicate wins.
             dict[def.Id] = new ExtraFieldDTO
             {
-                FieldName = fieldName,
-                FieldValue = normalized,
+                Id = def.Id,
+                Name = fieldName,
+                Value = normalized,
                 TypeCode = typeCode
             };
         }
@@ -466,14 +468,15 @@ Text extras din document:
                 // definition of the category. These entries carry no TypeCode.
                 dict[d.Id] = new ExtraFieldDTO
                 {
-                    FieldName = d.Name,
-                    FieldValue = null
+                    Id = d.Id,
+                    Name = d.Name,
+                    Value = null
                 };
             }
         }
 
         // The output is ordered by field name, not by field id or the order the model returned.
-        return dict.Values.OrderBy(x => x.FieldName).ToList();
+        return dict.Values.OrderBy(x => x.Name).ToList();
     }
 
 

@@ -13,6 +13,8 @@ using SyviTecDB.Models.ContextGeneral;
 using LandeLor.Interfaces;
 using LandeLor.Models.DocumentManageement;
 
+namespace IxroNex.Services.ServiceImplementations;
+
 public partial class AIImportService : IAIImportService
 {
     /// <summary>
@@ -221,7 +223,7 @@ public partial class AIImportService : IAIImportService
     {
         if (values == null) values = new();
 
-        var exts = await _dmsDB.DmsCategoryExtraSpecifications
+        var exts = await _dmsDB.DmsExtraFields
             .Where(x => x.UnitId == unitId && x.CategoryId == categoryId)
             .ToListAsync();
 

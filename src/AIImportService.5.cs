@@ -7,13 +7,13 @@ using DocumentFormat.OpenXml.Wordprocessing;
 using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
 using Newtonsoft.Json;
-using SyviTecDB.ActionContext;
 using SyviTecDB.Models.ContextGeneral;
-using SyviTecDB.Scoping;
 using LandeLor.Interfaces;
 using IxroNex.Models.Plugin;
 using UglyToad.PdfPig;
 
+
+namespace IxroNex.Services.ServiceImplementations;
 
 public partial class AIImportService : IAIImportService
 {
@@ -212,31 +212,30 @@ public partial class AIImportService : IAIImportService
             .ToListAsync();
 
         var metas = await _dmsDB.DmsAiimportFileMetadata
-            .Where(m => m.UnitId == unitId && m.JobId == jobId)
+            .Where(m => m.ImportFile.JobId == jobId)
             .ToListAsync();
 
         // map file -> meta (latest)
         var metaByFile = new Dictionary<int, int>();
-        // Only rows with a FileId are mapped; when several rows share a file, the one enumerated
-        // last wins, and the query sets no order, so "latest" is not guaranteed.
+        // When several rows share a file, the one enumerated last wins, and the query sets no
+        // order, so "latest" is not guaranteed.
         foreach (var m in metas)
         {
-            if (m.FileId == null) continue;
-            metaByFile[m.FileId.Value] = m.Id;
+            metaByFile[m.ImportFileId] = m.Id;
         }
 
         var itemsReady = new List<AIImportJobFileItemDto>();
         foreach (var f in files)
         {
-            // Only files in READY state that also have a metadata row are listed.
-            if (f.Status != "READY") continue;
+            // Only done files that also have a metadata row are listed.
+            if (f.Status != "Done") continue;
             if (!metaByFile.TryGetValue(f.Id, out var metaId)) continue;
 
             itemsReady.Add(new AIImportJobFileItemDto
             {
                 FileId = f.Id,
                 MetadataId = metaId,
-                FileName = f.FileName,
+                FileName = f.OriginalFileName,
                 ContentType = f.ContentType,
                 DetectedLanguage = null,
                 DocumentType = null,
@@ -249,7 +248,7 @@ public partial class AIImportService : IAIImportService
         {
             JobId = job.Id,
             Status = job.Status,
-            Ready = job.Status == "DONE" && itemsReady.Count > 0,
+            Ready = job.Status == "Finished" && itemsReady.Count > 0,
 
             TotalFiles = job.TotalFiles ?? files.Count,
             ProcessedFiles = job.ProcessedFiles ?? 0,

@@ -16,6 +16,8 @@ using UglyToad.PdfPig;
 using UglyToad.PdfPig.Content;
 using UglyToad.PdfPig.Core;
 
+namespace IxroNex.Services.ServiceImplementations;
+
 public partial class AIImportService : LandeLor.Interfaces.IAIImportService
 {
     /// <summary>
@@ -269,10 +271,9 @@ public partial class AIImportService : LandeLor.Interfaces.IAIImportService
             userId,
             ms,
             config,
-            stampSig: null,
             cancellationToken: cancellationToken,
             contentType: contentType,
-            featureName: "ai-dossier-check-ocr");
+            operation: "ai-dossier-check-ocr");
 
         // An empty OCR result is an error here, unlike the import path, which returns an empty
         // string.
@@ -326,10 +327,9 @@ public partial class AIImportService : LandeLor.Interfaces.IAIImportService
                 userId,
                 ms,
                 cfg,
-                stampSig: null,
-                cancellationToken: default,
+                    cancellationToken: default,
                 contentType: "application/pdf",
-                featureName: "ai-import-text-extraction");
+                operation: "ai-import-text-extraction");
 
             return ocrText ?? "";
         }

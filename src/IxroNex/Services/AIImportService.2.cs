@@ -2,13 +2,12 @@ using DevExtreme.AspNet.Data.ResponseModel;
 using LandeLor.Interfaces;
 using LandeLor.Models;
 using LandeLor.Models.DocumentManageement;
-using IxroNex.Interfaces;
 using IxroNex.Models.Plugin;
 using SyviTecDB.Models.ContextGeneral;
 using Microsoft.EntityFrameworkCore;
 using System.Text.Json;
 
-namespace IxroNex.Services
+namespace IxroNex.Services.ServiceImplementations
 {
     public partial class AIImportService : IAIImportService
     {

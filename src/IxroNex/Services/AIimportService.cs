@@ -1,5 +1,3 @@
-using DevExpress.XtraRichEdit.Model.History;
-using DevExpress.XtraSpreadsheet.Import.Xls;
 using DocumentFormat.OpenXml.Presentation;
 using DocumentFormat.OpenXml.Wordprocessing;
 using iText.Kernel.Pdf;
@@ -17,13 +15,11 @@ using UglyToad.PdfPig;
 using Microsoft.AspNetCore.Http.Features;
 using System.Security.Cryptography;
 using System.Text;
-using LandeLor.Services.Manifest;
 using Microsoft.Extensions.Configuration;
-using DevExpress.Spreadsheet;
 using PdfSharpCore.Pdf.Annotations;
 using System.IO.Compression;
 
-namespace IxroNex.Services
+namespace IxroNex.Services.ServiceImplementations
 {
     public partial class AIImportService : IAIImportService
     {
@@ -230,7 +226,7 @@ namespace IxroNex.Services
                     // field names are skipped inside the list.
                     var fieldsList = c.Fields.Count == 0
                         ? "(fără metadate)"
-                        : string.Join(", ", c.Fields.Select(f => f.Name).Where(x => !string.IsNullOrWhiteSpace(x)));
+                        : string.Join(", ", c.Fields.Select(f => f.name).Where(x => !string.IsNullOrWhiteSpace(x)));
 
                     return
     $@"CategoryId={c.CategoryId}
@@ -382,139 +378,8 @@ TEXTUL DOCUMENTULUI:
       IxroNex.Models.Plugin.PluginAiExtractFieldsRequestDto req,
       IFormFile file)
         {
-            // Fields belong to the requested category, plus inherited ones when IncludeInherited
-            // is set. No check is made here that the category belongs to the unit.
-            var allFields = await LoadMetadataFieldsWithNotesAsync(
-                unitId,
-                req.CategoryId,
-                req.IncludeInherited);
-
-            var allowedFields = allFields.ToList();
-
-            var extractedText = await ExtractTextMvpAsync(unitId, userId, file);
-            extractedText ??= "";
-            // Line endings are normalised to \n so the sections appended below sit on consistent
-            // lines.
-            extractedText = extractedText.Replace("\r\n", "\n").Replace("\r", "\n");
-
-            var userMeta = req.UserMetadata ?? new List<IxroNex.Models.Plugin.PluginMetaUpdateDto>();
-
-            // An entry counts when it has non-blank text or is explicitly marked blank. A
-            // blank-marked entry contributes an empty value, and ids ≤0 are ignored.
-            var userTexts = userMeta
-                .Where(x => x != null && x.MetadatumId > 0)
-                .Select(x => new
-                {
-                    MetadatumId = x.MetadatumId,
-                    Value = (x.Value ?? "").Trim(),
-                    HasValue = !string.IsNullOrWhiteSpace(x.Value) || x.IsBlank
-                })
-                .Where(x => x.HasValue)
-                .ToList();
-
-            // The ids the user already filled are passed along with the allowed fields, so the
-            // field list sent to the model can treat them separately.
-            var pdfFields = BuildFieldsForPdf(allowedFields, userTexts.Select(x => x.MetadatumId));
-
-            var combinedText = extractedText;
-
-            // User values are appended under a heading so the model sees them as context. Ids not
-            // among the allowed fields are skipped.
-            if (userTexts.Count > 0)
-            {
-                combinedText += "\n\n=== TEXT COMPLETAT DE UTILIZATOR ===\n";
-
-                foreach (var u in userTexts)
-                {
-                    var meta = allowedFields.FirstOrDefault(x => x.MetadatumId == u.MetadatumId);
-                    if (meta == null) continue;
-
-                    combinedText += $"- {meta.Name}: {u.Value}\n";
-                }
-            }
-
-            var aiNew = await AskAiToFillOnlyNewFieldsAsync(
-                unitId,
-                userId,
-                req.Prompt,
-                combinedText,
-                pdfFields,
-                req.TargetType,
-                req.CategoryId);
-
-            var aiFinal = aiNew ?? new List<AIImportAiField>();
-            var finalValuesText = combinedText;
-
-            // The final per-field section is added only when the user supplied values. Otherwise
-            // grouping sees just the document text.
-            if (userTexts.Count > 0)
-            {
-                finalValuesText += "\n\n=== VALORILE FINALE ASOCIATE FIECĂRUI CAMP ===\n";
-
-                foreach (var f in aiFinal)
-                {
-                    var meta = allowedFields.FirstOrDefault(x => x.MetadatumId == f.MetadatumId);
-                    if (meta == null) continue;
-
-                    string vText = "(gol)";
-
-                    if (f.Value != null)
-                    {
-                        // For Category values the category name is shown instead of the text. A
-                        // null on either path prints "(gol)".
-                        if (f.Value.ValueType == "Category")
-                            vText = f.Value.CategoryName ?? "(gol)";
-                        else
-                            vText = f.Value.Text ?? "(gol)";
-                    }
-
-                    finalValuesText += $"- {meta.Name}: {vText}\n";
-                }
-            }
-
-            // Grouping is keyed by field name. Fields with the same name share a group, and an
-            // unknown field looks up "".
-            var grouping = await AskAiToGroupBySemanticAsync(
-                unitId,
-                userId,
-                finalValuesText);
-
-            var aiComplete = aiFinal.Select(f =>
-            {
-                var meta = allowedFields.FirstOrDefault(x => x.MetadatumId == f.MetadatumId);
-
-                // A field the user filled is reported with confidence 1 and IsFromUser set,
-                // whatever the model returned for it.
-                var isUser = userTexts.Any(u => u.MetadatumId == f.MetadatumId);
-
-                return new IxroNex.Models.Plugin.PluginAiMappedFieldDto
-                {
-                    MetadatumId = f.MetadatumId,
-                    MetadatumName = meta?.Name ?? "",
-                    Type = meta?.Type,
-                    Confidence = isUser ? 1 : f.Confidence,
-                    ValueType = f.Value != null ? f.Value.ValueType : null,
-                    Text = f.Value != null ? f.Value.Text : null,
-                    NumberValue = f.Value != null ? f.Value.NumberValue : null,
-                    DateValue = f.Value != null ? f.Value.DateValue : null,
-                    CategoryId = f.Value != null ? f.Value.CategoryId : null,
-                    CategoryName = f.Value != null ? f.Value.CategoryName : null,
-                    IsFromUser = isUser,
-                    SemanticGroup = grouping.GetValueOrDefault(meta?.Name ?? "")
-                };
-            }).ToList();
-
-            return new IxroNex.Models.Plugin.PluginAiExtractFieldsResponseDto
-            {
-                CategoryId = req.CategoryId,
-                AllowedFields = allowedFields.Select(x => new IxroNex.Models.Plugin.PluginAiAllowedFieldDto
-                {
-                    MetadatumId = x.MetadatumId,
-                    Name = x.Name,
-                    Type = x.Type
-                }).ToList(),
-                AiComplete = aiComplete
-            };
+            // The plugin's field extraction is the one written against the plugin DTOs.
+            return await ExtractFieldsFromFileAsync(unitId, userId, req, file);
         }
 
         private static readonly JsonSerializerOptions JsonOpts =
@@ -524,7 +389,7 @@ TEXTUL DOCUMENTULUI:
         {
             public int CategoryId { get; set; }
             public string CategoryName { get; set; } = "";
-            public List<(int Id, string Name, int Type)> Fields { get; set; }
+            public List<(int fieldId, string name, int typeCode)> Fields { get; set; }
                 = new();
         }
 

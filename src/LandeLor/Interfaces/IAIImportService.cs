@@ -2,6 +2,7 @@ using Microsoft.AspNetCore.Http;
 using System.Threading;
 using System.Threading.Tasks;
 using IxroNex.Models.Plugin;
+using IxroNex.Services.Contracts;
 
 namespace LandeLor.Interfaces
 {

@@ -1,7 +1,5 @@
-using DevExpress.XtraRichEdit.Layout.Engine;
 using DevExtreme.AspNet.Data;
 using DevExtreme.AspNet.Mvc;
-using DocumentFormat.OpenXml.Bibliography;
 using Hangfire;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
@@ -19,19 +17,14 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Threading.Channels;
 using System.Threading.Tasks;
-using LandeLor.CustomActionFilters;
-using LandeLor.Data;
 using LandeLor.Interfaces;
-using LandeLor.ViewModels.Base;
-using LandeLor.ViewModels;
-using LandeLor.Utils;
+using IxroNex.Services.Contracts;
 using SyviTecDB.Models.ContextGeneral;
 using PELVAVIOPelrelin.Authenticator.Client;
 using PELVAVIOPelrelin.Authenticator.TokenValidation;
-using LandeLor.GlobalModels.SendEmail_AzureFunc;
 using Azure.Storage.Blobs;
 
-namespace LandeLor.Services
+namespace IxroNex.Services.ServiceImplementations
 {
     public partial class AIImportService : IAIImportService
     {

@@ -6,21 +6,13 @@ using DocumentFormat.OpenXml.Wordprocessing;
 using Hangfire;
 using Hangfire.Storage;
 using Microsoft.EntityFrameworkCore;
-using LandeLor.Dto;
-using LandeLor.Helpers.ZIP;
 using LandeLor.Interfaces;
-using LandeLor.Models.AIImport;
-using LandeLor.Models.CommunicationSystem;
-using LandeLor.Models.DataCapture;
-using LandeLor.Models.DataCapture.Filters;
 using LandeLor.Models.DocumentManageement;
-using LandeLor.Models.DocumentManageement.Filters;
-using LandeLor.Models.RepositoryViewModels;
 using UglyToad.PdfPig;
 using SyviTecDB.Models.ContextGeneral;
 using System.IO.Compression;
 
-namespace LandeLor.Services;
+namespace IxroNex.Services.ServiceImplementations;
 
 public partial class AIImportService : IAIImportService
 {

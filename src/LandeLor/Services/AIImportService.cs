@@ -11,7 +11,6 @@ using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
-using DevExpress.Spreadsheet;
 using DocumentFormat.OpenXml.Office.CustomUI;
 using Microsoft.AspNetCore.DataProtection.KeyManagement;
 using Microsoft.AspNetCore.Http;
@@ -25,21 +24,17 @@ using UglyToad.PdfPig.Content;
 using Microsoft.EntityFrameworkCore;
 using LandeLor.Interfaces;
 using SyviTecDB.Models.ContextGeneral;
-using MiriMex.Authenticator.TokenValidation;
 using System.Globalization;
 using System.Reflection.Metadata;
 using UglyToad.PdfPig.Writer;
 using Microsoft.Extensions.Configuration;
 using System.Net.Http.Json;
-using Aspose.Words;
 using Azure;
 using SyviTecDB.Models;
 using LandeLor.Services;
-using MiriMex.Authenticator.Client;
-using MiriMex.Authenticator.Client.Models;
 using TimeZoneConverter;
 
-namespace LandeLor.Services
+namespace IxroNex.Services.ServiceImplementations
 {
     public partial class AIImportService : IAIImportService
     {
@@ -97,7 +92,7 @@ namespace LandeLor.Services
               maxTokens: 350,
                timeoutSeconds: 120);
 
-            await _ocrUsageService.RecordAsync(unitId, userId, config.openApiModel, "category-classification");
+            await _aiUsageService.RecordAsync(unitId, userId, config.openApiModel, "category-classification", aiResult.Response);
 
             // 5) strict parse
             string decision;
@@ -125,6 +120,84 @@ namespace LandeLor.Services
         }
 
 
+
+        private sealed class AiTextResponse
+        {
+            public string Content { get; set; } = "";
+            public JsonElement Response { get; set; }
+        }
+
+        /// <summary>
+        /// One chat completion with a single user prompt; returns the answer text and the raw
+        /// response (for the usage ledger).
+        /// </summary>
+        private async Task<AiTextResponse> GetAIResponseAsync(string apiKey, string model, string prompt, decimal temperature, int maxTokens, int timeoutSeconds)
+        {
+            var http = _httpClientFactory.CreateClient("OpenAI");
+            http.Timeout = TimeSpan.FromSeconds(timeoutSeconds);
+            http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", apiKey);
+
+            var body = new { model, messages = new object[] { new { role = "user", content = prompt } }, temperature, max_tokens = maxTokens };
+            using var resp = await http.PostAsJsonAsync("https://api.openai.com/v1/chat/completions", body);
+            var json = await resp.Content.ReadAsStringAsync();
+            if (!resp.IsSuccessStatusCode)
+                throw new Exception($"OpenAI error: {(int)resp.StatusCode} {resp.StatusCode}. Body: {json}");
+
+            using var doc = JsonDocument.Parse(json);
+            return new AiTextResponse
+            {
+                Response = doc.RootElement.Clone(),
+                Content = doc.RootElement.GetProperty("choices")[0].GetProperty("message").GetProperty("content").GetString() ?? ""
+            };
+        }
+
+        /// <summary>
+        /// Prompt that asks for exactly one of the offered "#.ID" codes, or NONE, as JSON.
+        /// </summary>
+        private static string BuildStrictCategoryIdPrompt(List<string>? availableCategories, string documentText)
+        {
+            return $$"""
+                Clasifică documentul într-una dintre categoriile permise.
+                Răspunde STRICT cu JSON valid, fără text adițional:
+                { "decision": "#.ID" }
+                unde "#.ID" este EXACT codul uneia dintre categoriile permise, sau "NONE" dacă documentul nu aparține niciuneia.
+
+                CATEGORII PERMISE:
+                {{string.Join("\n", availableCategories ?? new List<string>())}}
+
+                TEXTUL DOCUMENTULUI:
+                {{documentText}}
+                """;
+        }
+
+        /// <summary>
+        /// The decision ("#.ID" or NONE) from the AI's JSON answer; throws when there is none.
+        /// </summary>
+        private static string ExtractJsonFromAiResponse(string content)
+        {
+            using var doc = JsonDocument.Parse(ExtractJsonFromAi(content));
+            var decision = doc.RootElement.GetProperty("decision").GetString();
+            if (string.IsNullOrWhiteSpace(decision))
+                throw new FormatException("No decision in AI output.");
+            return decision;
+        }
+
+        /// <summary>
+        /// A pharmacy owner's document goes to the offered pharmacy category without asking the AI.
+        /// </summary>
+        private static AIImportClassifyResponse? TryResolvePharmacyOwnerCategoryFromOcr(string ocrText, List<string>? availableCategories)
+        {
+            if (string.IsNullOrWhiteSpace(ocrText) || !ocrText.Contains("farmaci", StringComparison.OrdinalIgnoreCase))
+                return null;
+
+            var entry = (availableCategories ?? new List<string>())
+                .FirstOrDefault(c => c.Contains("farmaci", StringComparison.OrdinalIgnoreCase));
+            var code = entry == null ? null : Regex.Match(entry, @"#\.\d+").Value;
+            if (string.IsNullOrEmpty(code))
+                return null;
+
+            return new AIImportClassifyResponse { Success = true, Decision = code, IsHardcodedMatch = true };
+        }
 
         /// <summary>
         /// Extrage primul candidat de e-mail (inclusiv format cu spații accidentale) și primul număr de telefon mobil
@@ -623,7 +696,7 @@ namespace LandeLor.Services
                 maxTokens: 350,
                 timeoutSeconds: 120);
 
-            await _ocrUsageService.RecordAsync(req.UnitId, null, config.openApiModel, "category-classification-public");
+            await _aiUsageService.RecordAsync(req.UnitId, null, config.openApiModel, "category-classification-public", aiResult.Response);
 
             string decision;
             try
@@ -663,93 +736,6 @@ namespace LandeLor.Services
             }
 
             return currentParentId;
-        }
-
-        public async Task<List<DuplicateCheckResultDto>> CheckDuplicatesAsync(
-      int unitId,
-      int userId,
-      CheckDuplicatesRequest req)
-        {
-            var results = new List<DuplicateCheckResultDto>();
-
-            if (req.Items == null || req.Items.Count == 0)
-                return results;
-
-            string supAltName = null;
-            string supAltCif = null;
-
-            var modernState = await _dmsDB.Files
-        .FirstOrDefaultAsync(f => f.UnitId == unitId && f.Id == req.ModernFileId);
-
-            if (!string.IsNullOrWhiteSpace(modernState?.Lead))
-            {
-                var leadParts = modernState.Lead.Split('|').Select(s => s.Trim()).ToArray();
-                if (leadParts.Length > 0) supAltName = leadParts[0];
-                if (leadParts.Length > 1) supAltCif = leadParts[1];
-            }
-
-            foreach (var item in req.Items)
-            {
-                var r = new DuplicateCheckResultDto { ItemId = item.ItemId };
-
-                if (string.IsNullOrWhiteSpace(item.VendorName) || string.IsNullOrWhiteSpace(item.InvoiceNumber))
-                {
-                    r.Status = "NEW";
-                    r.Reason = "VendorName or InvoiceNumber missing — cannot check.";
-                    results.Add(r);
-                    continue;
-                }
-
-                decimal? parsedAmount = null;
-                var normalizedAmount = NormalizeInvoiceAmount(item.Amount);
-                if (normalizedAmount.HasValue)
-                    parsedAmount = normalizedAmount.Value;
-
-                if (parsedAmount == null && !string.IsNullOrWhiteSpace(item.TemplateRowJson))
-                {
-                    try
-                    {
-                        var doc = System.Text.Json.JsonDocument.Parse(item.TemplateRowJson);
-                        if (doc.RootElement.TryGetProperty("pdf_amount", out var prop))
-                        {
-                            var raw = prop.GetString();
-                            if (!string.IsNullOrWhiteSpace(raw))
-                            {
-                                var normalized = raw.Replace(".", "").Replace(",", ".").Trim();
-                                normalized = normalized.Replace("RON", "", StringComparison.OrdinalIgnoreCase)
-                                                       .Replace(" ", "").Trim();
-                                if (decimal.TryParse(normalized, NumberStyles.Any,
-                                        CultureInfo.InvariantCulture, out var fromJson))
-                                    parsedAmount = fromJson;
-                            }
-                        }
-                    }
-                    catch { }
-                }
-
-                var isSupAlt = !string.IsNullOrWhiteSpace(supAltName) &&
-                               !string.IsNullOrWhiteSpace(item.VendorName) &&
-                               item.VendorName.Trim().Equals(supAltName.Trim(), StringComparison.OrdinalIgnoreCase);
-
-                var match = await _documentManagementServices.CheckInvoiceDuplicateAsync(
-                    unitId,
-                    item.VendorName,
-                    item.InvoiceNumber,
-                    parsedAmount,
-                    isSupAlt ? string.Empty : item.VendorCif,
-                    isSupAlt ? supAltCif : null);
-
-                r.Status = match.Status;
-                r.Reason = match.Reason;
-                r.ExistingFileId = match.ExistingFileId;
-                r.ExistingItemId = item.ItemId;
-                r.BoxFolderId = match.BoxFolderId;
-                r.BoxFolderName = match.BoxFolderName;
-
-                results.Add(r);
-            }
-
-            return results;
         }
 
     }

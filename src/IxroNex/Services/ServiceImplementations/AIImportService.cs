@@ -1,18 +1,13 @@
-using DevExpress.XtraSpreadsheet.Model;
 using Microsoft.EntityFrameworkCore;
 using System.Security.Cryptography;
 using System.IO.Compression;
 using System.Linq;
 using System.Text.Json;
 using System.Text.RegularExpressions;
-using PELVAVIO_DocumentManagementSystem_Backend_Service.BindingModel.DocumentManagementBindingModels;
-using PELVAVIO_DocumentManagementSystem_Backend_Service.Helper;
-using PELVAVIO_DocumentManagementSystem_Backend_Service.Models.DocumentManageement;
 using LandeLor;
-using LandeLor.BindingModel.DocumentManagementBindingModels;
 using LandeLor.Interfaces;
 using LandeLor.Models.DocumentManageement;
-using SyviTecDB.Entities.ContextGeneral;
+using IxroNex.Models.DocumentManageement;
 using SyviTecDB.Models;
 using SyviTecDB.Models.ContextGeneral;
 using UglyToad.PdfPig;
@@ -427,7 +422,7 @@ namespace IxroNex.Services.ServiceImplementations
 
                             var typeCode = MapTypeToTypeCode(f.Type);
 
-                            await GetOrCreateExtraFieldAsync(
+                            await EnsureFieldForCategoryAsync(
                                 unitId,
                                 catId,
                                 f.Name,
@@ -587,6 +582,31 @@ namespace IxroNex.Services.ServiceImplementations
             };
         }
 
+
+        /// <summary>
+        /// The categories offered to the AI, each with its extra fields (id, name, type code).
+        /// </summary>
+        private async Task<List<CategoryMeta>> LoadCategoriesMetaAsync(int unitId, List<int> categoryIds)
+        {
+            var categories = await _dmsDB.DmsCategories.AsNoTracking()
+                .Where(c => c.UnitId == unitId && categoryIds.Contains(c.Id))
+                .Select(c => new { c.Id, c.Name })
+                .ToListAsync();
+
+            var fields = await _dmsDB.DmsExtraFields.AsNoTracking()
+                .Where(x => x.UnitId == unitId && x.CategoryId != null && categoryIds.Contains(x.CategoryId.Value) && !x.IsDeleted)
+                .OrderBy(x => x.DisplayOrder).ThenBy(x => x.Id)
+                .Select(x => new { x.Id, x.Name, x.TypeCode, x.CategoryId })
+                .ToListAsync();
+
+            return categories.Select(c => new CategoryMeta
+            {
+                CategoryId = c.Id,
+                CategoryName = c.Name ?? "",
+                Fields = fields.Where(f => f.CategoryId == c.Id)
+                    .Select(f => (f.Id, f.Name ?? "", f.TypeCode ?? 1)).ToList()
+            }).ToList();
+        }
     }
 
 }

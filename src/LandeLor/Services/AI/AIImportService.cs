@@ -10,7 +10,7 @@ using A = DocumentFormat.OpenXml.Drawing;
 using Path = System.IO.Path;
 
 
-namespace LandeLor.Services.AI;
+namespace IxroNex.Services.ServiceImplementations;
 
 public partial class AIImportService : IAIImportService
 {

@@ -16,18 +16,15 @@ using SixLabors.ImageSharp;
 using LandeLor.Interfaces;
 using SyviTecDB.Models;
 using SyviTecDB.Models.ContextGeneral;
-using Aspose.Words; // pentru .doc / .rtf
-using DevExpress.Docs;// pentru .doc / .rtf
 using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Wordprocessing;
 using PELVAVIOPelrelin.Authenticator.TokenValidation;
 using UglyToad.PdfPig; // pentru PDF digital
 using ZXing;
 using ZXing.Common;
-using ZXing.ImageSharp;
 using Path = System.IO.Path;
 
-namespace LandeLor.Services.DocumentManagement
+namespace IxroNex.Services.ServiceImplementations
 {
     public partial class AIImportService : IAIImportService
     {
