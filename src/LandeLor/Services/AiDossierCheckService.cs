@@ -2,7 +2,6 @@ using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
 using System.Text.Json;
 using LandeLor.Interfaces;
-using LandeLor.Models.ContextGeneral;
 using IxroNex.Models.DocumentManageement;
 
 namespace LandeLor.Services

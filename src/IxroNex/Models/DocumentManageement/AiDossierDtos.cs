@@ -50,3 +50,43 @@ public class AiDossierResponseContextDto : AiDossierContextDto
 {
     public string FileName { get; set; } = "";
 }
+
+/// <summary>The dossier the AI may read: its folder, category, default prompt and visible documents.</summary>
+public class AiDossierContextDto
+{
+    public int FolderId { get; set; }
+    public string FolderName { get; set; } = "";
+    public int? CategoryId { get; set; }
+    public string? CategoryName { get; set; }
+    public string? Prompt { get; set; }
+    public int RestrictedFileCount { get; set; }
+    public List<AiDossierDocumentDto> Documents { get; set; } = new();
+}
+
+public class AiDossierDocumentDto
+{
+    public int FileFolderId { get; set; }
+    public string Name { get; set; } = "";
+    public string Path { get; set; } = "";
+    public string? Status { get; set; }
+    public string? Warning { get; set; }
+}
+
+public class AiDossierResponsePreviewDto
+{
+    public string DraftToken { get; set; } = "";
+    public string Title { get; set; } = "";
+    public string Text { get; set; } = "";
+    public string FileName { get; set; } = "";
+    public string PdfBase64 { get; set; } = "";
+    public List<string> Warnings { get; set; } = new();
+}
+
+public class AiDossierResponseResultDto
+{
+    public int FileId { get; set; }
+    public int FileFolderId { get; set; }
+    public string FileName { get; set; } = "";
+    public string Model { get; set; } = "";
+    public List<string> Warnings { get; set; } = new();
+}
