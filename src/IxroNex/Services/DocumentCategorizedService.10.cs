@@ -9,6 +9,7 @@ using LandeLor.Authenticator;
 using PELVAVIOPelrelin.Authenticator;
 using SyviTecDB.Models;
 using Microsoft.EntityFrameworkCore;
+using LandeLor.Models.DocumentManageement;
 using LandeLor.Models;
 using LandeLor.Interfaces;
 using SyviTecDB.Models.ContextGeneral;

@@ -9,7 +9,6 @@ using Microsoft.Extensions.Http;
 using Microsoft.Extensions.Primitives;
 using LandeLor.Interfaces;
 using LandeLor.Services;
-using IxroNex.Extensions;
 
 namespace IxroNex.Services
 {

@@ -3,7 +3,6 @@ using DevExtreme.AspNet.Data.ResponseModel;
 using DevExtreme.AspNet.Mvc;
 using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Wordprocessing;
-using iText.Bouncycastle.X509;
 using Microsoft.EntityFrameworkCore;
 using Org.BouncyCastle.Utilities;
 using System;
@@ -19,34 +18,19 @@ using System.Text.Json;
 using System.Threading.Tasks;
 using System.Transactions;
 using LandeLor.Interfaces;
-using IxroNex.Core.Security;
 
-using LandeLor.Models.DTO;
-using IxroNex.Helper;
 using IxroNex.Models;
-using IxroNex.Security;
-using IxroNex.Services.Core;
-using IxroNex.Services.Core.Storage;
 using SyviTecDB.Models.ContextGeneral;
 using SyviTecDB.Models;
-using static DevExpress.Data.Mask.DateTimeMaskManager;
-using PELVAVIOPelrelin.Authenticator.EventLogging.Remote;
 using Microsoft.Extensions.Caching.Distributed;
 using static System.Net.Mime.MediaTypeNames;
-using SyviTecDB.DTO;
-using static SyviTecDB.DTO.FilesFolderViewDTO;
 using Microsoft.Extensions.Configuration;
 using Newtonsoft.Json;
 using System.Text.Json.Nodes;
 using Azure;
-using static LandeLor.DTO.DTOSEDataSourceLoadOptions;
-using static IxroNex.Services.StorageResolver;
 using Microsoft.AspNetCore.Http;
-using static IxroNex.Services.DmsProviders;
 using static IxroNex.Services.DocumentCategorizedService;
 using Microsoft.AspNetCore.Mvc;
-using DevExtreme.AspNet.Data.Extensions.Metadata;
-using DevExpress.Xpo;
 
 namespace IxroNex.Services
 {
@@ -83,6 +67,100 @@ namespace IxroNex.Services
                     break;
             }
         }
+        /// <summary>
+        /// Keeps the documents that have a value of the field among vals; the query is left
+        /// unfiltered when vals is null (value unreadable or operator not supported).
+        /// </summary>
+        private void ApplyMetaValueFilter(ref IQueryable<DmsFilesFolder> q, IQueryable<DmsExtraFieldValue>? vals)
+        {
+            if (vals == null) return;
+            q = q.Where(ff => vals.Any(v => v.FileFolderId == ff.Id));
+        }
+
+        private void ApplyDateMetaFilter(ref IQueryable<DmsFilesFolder> q, int extraFieldId, string op, object value)
+        {
+            if (!TryParseDate(value, out var d)) return;
+            var day = d.Date; var next = day.AddDays(1);
+            var v0 = _dmsDB.DmsExtraFieldValues.Where(v => v.ExtraFieldId == extraFieldId && v.DateTimeValue.HasValue);
+            ApplyMetaValueFilter(ref q, op switch
+            {
+                "=" or "==" => v0.Where(v => v.DateTimeValue >= day && v.DateTimeValue < next),
+                "<>" or "!=" => v0.Where(v => v.DateTimeValue < day || v.DateTimeValue >= next),
+                ">" => v0.Where(v => v.DateTimeValue >= next),
+                ">=" => v0.Where(v => v.DateTimeValue >= day),
+                "<" => v0.Where(v => v.DateTimeValue < day),
+                "<=" => v0.Where(v => v.DateTimeValue < next),
+                _ => null
+            });
+        }
+
+        private void ApplyIntMetaFilter(ref IQueryable<DmsFilesFolder> q, int extraFieldId, string op, object value)
+        {
+            if (!TryParseInt(value, out var n)) return;
+            var v0 = _dmsDB.DmsExtraFieldValues.Where(v => v.ExtraFieldId == extraFieldId && v.IntValue.HasValue);
+            ApplyMetaValueFilter(ref q, op switch
+            {
+                "=" or "==" => v0.Where(v => v.IntValue == n),
+                "<>" or "!=" => v0.Where(v => v.IntValue != n),
+                ">" => v0.Where(v => v.IntValue > n),
+                ">=" => v0.Where(v => v.IntValue >= n),
+                "<" => v0.Where(v => v.IntValue < n),
+                "<=" => v0.Where(v => v.IntValue <= n),
+                _ => null
+            });
+        }
+
+        private void ApplyNumberMetaFilter(ref IQueryable<DmsFilesFolder> q, int extraFieldId, string op, object value)
+        {
+            if (!TryParseDouble(value, out var dbl)) return;
+            var n = (decimal)dbl;
+            var v0 = _dmsDB.DmsExtraFieldValues.Where(v => v.ExtraFieldId == extraFieldId && v.NumberValue.HasValue);
+            ApplyMetaValueFilter(ref q, op switch
+            {
+                "=" or "==" => v0.Where(v => v.NumberValue == n),
+                "<>" or "!=" => v0.Where(v => v.NumberValue != n),
+                ">" => v0.Where(v => v.NumberValue > n),
+                ">=" => v0.Where(v => v.NumberValue >= n),
+                "<" => v0.Where(v => v.NumberValue < n),
+                "<=" => v0.Where(v => v.NumberValue <= n),
+                _ => null
+            });
+        }
+
+        /// <summary>Text criteria compare without regard to case.</summary>
+        private void ApplyStringMetaFilter(ref IQueryable<DmsFilesFolder> q, int extraFieldId, string op, object value)
+        {
+            var s = (value?.ToString() ?? "").Trim().ToLower();
+            var v0 = _dmsDB.DmsExtraFieldValues.Where(v => v.ExtraFieldId == extraFieldId && v.StringValue != null);
+            ApplyMetaValueFilter(ref q, op switch
+            {
+                "=" or "==" => v0.Where(v => v.StringValue!.ToLower() == s),
+                "<>" or "!=" => v0.Where(v => v.StringValue!.ToLower() != s),
+                "contains" => v0.Where(v => v.StringValue!.ToLower().Contains(s)),
+                "notcontains" => v0.Where(v => !v.StringValue!.ToLower().Contains(s)),
+                "startswith" => v0.Where(v => v.StringValue!.ToLower().StartsWith(s)),
+                "endswith" => v0.Where(v => v.StringValue!.ToLower().EndsWith(s)),
+                _ => null
+            });
+        }
+
+        /// <summary>A yes/no text read as TryParseBool reads it; anything else is null.</summary>
+        private static bool? ParseBoolLoose(string raw) => TryParseBool(raw, out var b) ? b : null;
+
+        /// <summary>Adds every folder and file below parentId (not parentId itself) to ids.</summary>
+        private async Task CollectDescendantsAsync(int parentId, HashSet<int> ids)
+        {
+            var level = new List<int> { parentId };
+            while (level.Count > 0)
+            {
+                var children = await _dmsDB.DmsFilesFolders.AsNoTracking()
+                    .Where(f => f.ParentId != null && level.Contains(f.ParentId.Value))
+                    .Select(f => f.Id)
+                    .ToListAsync();
+                level = children.Where(ids.Add).ToList();
+            }
+        }
+
         /// <summary>
         /// Typed numbers are taken as they are. Anything else goes through its string form.
         /// </summary>
@@ -568,7 +646,7 @@ namespace IxroNex.Services
 
             // rădăcina unității: folder care are People.Code == unit.IntegrationToken
             var unitFolderIds = await _dmsDB.DmsFilesFolders.AsNoTracking()
-                .Where(f => f.IsFolder && f.People.Any(p => p.IsUnit && p.Code == unit.IntegrationToken))
+                .Where(f => f.IsFolder == true && f.People.Any(p => p.IsUnit && p.Code == unit.IntegrationToken))
                 .Select(f => f.Id)
                 .ToListAsync();
 

@@ -10,6 +10,8 @@ using Microsoft.EntityFrameworkCore;
 using LandeLor.Interfaces;
 using LandeLor.Models;
 using IxroNex.DTOs;
+using IxroNex.Services.Contracts;
+using SyviTecDB.Models.ContextGeneral;
 
 namespace IxroNex.Services
 {
@@ -25,7 +27,7 @@ namespace IxroNex.Services
     int categoryId,
     DataSourceLoadOptionsBase loadOptions)
         {
-            using var db = new PelvavioDmsContext(_configuration);
+            var db = _dmsDB;
 
             // ============================================================
             // 1) RESTRICTII DATA
@@ -73,7 +75,7 @@ namespace IxroNex.Services
                     _rowId = d.Id,
                     _Name = d.Name,
                     _CountProiect = 0,
-                    _IsTmp = d.IsTmp == true || d.IsTmp == null || d.IsTmp == false ? 0 : (d.IsTmp == true ? 1 : 0),
+                    _IsTmp = d.IsTmp == true ? 1 : 0,
                     _DocumentsTypeId = d.DocumentsTypeId,
                     _LocationId = d.LocationId,
                     _PartitionTemplate = "INREG_databazafolderuld",
@@ -148,7 +150,7 @@ namespace IxroNex.Services
                     _Archives = da,
                     _rowId = d.Id,
                     _Name = (j != null && j.JustificationMandatory == 1 && j.JustificationId == 1) ? "(DECLASIFICAT) " + d.Name : d.Name,
-                    _IsTmp = d.IsTmp == true || d.IsTmp == null || d.IsTmp == false ? 0 : (d.IsTmp == true ? 1 : 0),
+                    _IsTmp = d.IsTmp == true ? 1 : 0,
                     _DocumentsTypeId = d.DocumentsTypeId,
                     _LocationId = d.LocationId,
                     _DocumentsToId = d.DocumentsToId,
@@ -325,7 +327,7 @@ namespace IxroNex.Services
     int categoryId,
     DataSourceLoadOptionsBase loadOptions)
         {
-            using var db = new PelvavioDmsContext(_configuration);
+            var db = _dmsDB;
 
             // ========= 1) DATE RANGE (dateMin/dateMax) =========
             DateTime? dateMin = ReadDateParam("dateMin");
@@ -349,7 +351,7 @@ namespace IxroNex.Services
                 {
                     _rowId = d.Id,
                     _Name = d.Name,
-                    _IsTmp = d.IsTmp == true || d.IsTmp == null || d.IsTmp == false ? 0 : (d.IsTmp == true ? 1 : 0),
+                    _IsTmp = d.IsTmp == true ? 1 : 0,
                     _DocumentsTypeId = d.DocumentsTypeId,
                     _Workflows = dw,
                     _LocationId = d.LocationId,
@@ -361,9 +363,7 @@ namespace IxroNex.Services
                     _CountProiect = 0
                 };
 
-            // Document dates here fall back only to CreatedAt, while the grid query tries
-            // UpdatedAt first, so a document can be inside the date range in one method and
-            // outside it in the other.
+            // Document dates fall back to UpdatedAt, then CreatedAt, as in the grid query.
             var documentsBase =
                 from d in db.Dmsdocuments.AsNoTracking()
                 where d.UnitId == unitId
@@ -392,7 +392,7 @@ namespace IxroNex.Services
                     _Justifications = j,
                     _rowId = d.Id,
                     _Name = (j != null && j.JustificationMandatory == 1 && j.JustificationId == 1) ? "(DECLASIFICAT) " + d.Name : d.Name,
-                    _IsTmp = d.IsTmp == true || d.IsTmp == null || d.IsTmp == false ? 0 : (d.IsTmp == true ? 1 : 0),
+                    _IsTmp = d.IsTmp == true ? 1 : 0,
                     _DocumentsTypeId = d.DocumentsTypeId,
                     _DocumentsToId = d.DocumentsToId,
                     _Workflows = wf,
@@ -400,7 +400,9 @@ namespace IxroNex.Services
                     _CountProiect = 0,
                     _CreatedAt = pPred != null
                                 ? ParseDateOrNull(pPred.Value)
-                                : d.CreatedAt != default ? d.CreatedAt : (DateTimeOffset?)null,
+                                : d.UpdatedAt != default
+                                    ? d.UpdatedAt
+                                    : (d.CreatedAt != default ? d.CreatedAt : (DateTimeOffset?)null),
                     _Archives = da,
                     _PartitionTemplate = pFold != null ? pFold.Value : ""
                 };

@@ -1,7 +1,7 @@
 using Microsoft.CSharp.RuntimeBinder;
 using Microsoft.EntityFrameworkCore;
+using LandeLor.Models.DocumentManageement;
 using Microsoft.Extensions.Caching.Memory;
-using LandeLor.Dtos;
 using LandeLor.Interfaces;
 using LandeLor.Authenticator;
 
@@ -34,15 +34,15 @@ namespace IxroNex.Services
                 })
                 .ToListAsync();
 
-            // Only non-null department and group ids are kept, so the Contains checks in the
-            // queries compare plain values.
+            // Only this user's non-null department and group ids are kept, so the Contains checks
+            // in the queries compare plain values.
             var userDepartmentIds = (await _authDirectory.GetUserDepartmentsAsync(unitId))
-                .Where(x => x.DepartmentId != null)
+                .Where(x => x.UserId == userId && x.DepartmentId != null)
                 .Select(x => x.DepartmentId)
                 .ToList();
 
             var userGroupIds = (await _authDirectory.GetUserGroupsAsync(unitId))
-                .Where(x => x.GroupId != null)
+                .Where(x => x.UserId == userId && x.GroupId != null)
                 .Select(x => x.GroupId)
                 .ToList();
 

@@ -1,17 +1,15 @@
 using Hangfire;
 using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
+using LandeLor.Models.DocumentManageement;
 using Newtonsoft.Json;
 using System.Linq.Expressions;
 using System.Text.Json;
 using LandeLor.Authenticator;
 using LandeLor.Interfaces;
 using LandeLor.Models;
-using IxroNex.Interfaces;
-using IxroNex.Util;
 using SyviTecDB.Models;
 using SyviTecDB.Models.ContextGeneral;
-using SyviTecDB.Models.ContextLog;
 
 namespace IxroNex.Services
 {
@@ -43,14 +41,14 @@ namespace IxroNex.Services
             var userDepartments = await _authDirectory.GetUserDepartmentsAsync(unitId);
 
             var userDepartmentIds = userDepartments
-                  .Where(x => x.DepartmentId != null)
+                  .Where(x => x.UserId == userId && x.DepartmentId != null)
                   .Select(x => x.DepartmentId)
                   .ToList();
 
             var userGroups = await _authDirectory.GetUserGroupsAsync(unitId);
 
             var userGroupIds = userGroups
-                .Where(x => x.GroupId != null)
+                .Where(x => x.UserId == userId && x.GroupId != null)
                 .Select(x => x.GroupId)
                 .ToList();
 
@@ -106,8 +104,9 @@ namespace IxroNex.Services
 
             // Meta filters, then tag filters, are applied to baseQuery in place through ref, so
             // they must run before the count and the id projection.
-            ApplyMetaFiltersAndStripFromLoadOptions(ref baseQuery, metaList, loadOptions: loadOptions);
-            ApplyTagFiltersAndStripFromLoadOptions(ref baseQuery, loadOptions);
+            var options = string.IsNullOrWhiteSpace(loadOptions) ? new DevExtreme.AspNet.Data.DataSourceLoadOptionsBase() : Newtonsoft.Json.JsonConvert.DeserializeObject<DevExtreme.AspNet.Data.DataSourceLoadOptionsBase>(loadOptions)!;
+            ApplyMetaFiltersAndStripFromLoadOptions(ref baseQuery, metaList, loadOptions: options);
+            ApplyTagFiltersAndStripFromLoadOptions(ref baseQuery, options);
 
             // This stays an unexecuted query, so the file filter is composed into the sum query
             // rather than loaded into memory.
@@ -142,7 +141,7 @@ namespace IxroNex.Services
                 field = m.DataField,
                 name = m.Name,
                 sum = sumsById.TryGetValue(m.Id, out var s)
-                    ? (object)(m.TypeCode == 9 ? s.SumNumber : (decimal)s.SumInt)
+                    ? (object)(m.TypeCode == 2 ? (decimal)s.SumInt : s.SumNumber)
                     : 0m
             }).ToList();
 

@@ -2,6 +2,7 @@ using DevExtreme.AspNet.Data;
 using DevExtreme.AspNet.Mvc;
 using Microsoft.CSharp.RuntimeBinder;
 using Microsoft.EntityFrameworkCore;
+using LandeLor.Models.DocumentManageement;
 using System;
 using System.Collections.Generic;
 using System.Dynamic;
@@ -36,12 +37,12 @@ namespace IxroNex.Services
                 .ToListAsync();
 
             var userDepIds = (await _authDirectory.GetUserDepartmentsAsync(unitId))
-                .Where(d => d.User == userId)
+                .Where(d => d.UserId == userId)
                 .Select(d => d.DepartmentId)
                 .ToList();
 
             var userGroupIds = (await _authDirectory.GetUserGroupsAsync(unitId))
-                .Where(g => g.User == userId)
+                .Where(g => g.UserId == userId)
                 .Select(g => g.GroupId)
                 .ToList();
 
@@ -248,7 +249,7 @@ namespace IxroNex.Services
                 .ToDictionary(
                     g => g.Key,
                     g => g.GroupBy(x => x.ExtraFieldId)
-                          .ToDictionary(gg => gg.Key, gg => gg.Select(x => (object?)x.StringValue ?? x.NumberValue ?? x.DateTimeValue ?? x.BooleanValue ?? x.IntValue).FirstOrDefault()));
+                          .ToDictionary(gg => gg.Key, gg => gg.Select(x => (object?)x.StringValue ?? (object?)x.NumberValue ?? (object?)x.DateTimeValue ?? (object?)x.BooleanValue ?? x.IntValue).FirstOrDefault()));
 
             var shaped = new List<ExpandoObject>(pageList.Count);
             // The date is taken once for the whole page.

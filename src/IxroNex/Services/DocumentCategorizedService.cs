@@ -1,15 +1,11 @@
 using DevExtreme.AspNet.Data;
 using DevExtreme.AspNet.Data.ResponseModel;
 using DocumentFormat.OpenXml;
-using iText.Commons.Actions;
-using iText.Forms;
 using iText.Kernel.Pdf;
-using iText.Layout;
-using iText.Layout.Element;
-using iText.Layout.Properties;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Http.HttpResults;
 using Microsoft.EntityFrameworkCore;
+using LandeLor.Models.DocumentManageement;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using System.Drawing.Printing;
@@ -18,19 +14,11 @@ using System.Text;
 using System.Web;
 using LandeLor.Authenticator;
 using LandeLor.Interfaces;
-using LandeLor.Models.DMSDb_Backend_Service.Dto;
-using LandeLor.Models.DMSDb_Backend_Service.Dto.Queries;
-using LandeLor.Models.DMSDb_Backend_Service.Dto.Request;
-using LandeLor.Models.DMSDb_Backend_Service.Dto.Response;
-using LandeLor.Models.DMSDb_Backend_Service.Dto.Response.Mobile;
 using LandeLor.Services;
 using SyviTecDB.Models;
 using SyviTecDB.Models.ContextGeneral;
 using PELVAVIOKronosys.Authenticator.Client;
-using static iText.IO.Util.IntHashtable;
-using static iText.Signatures.SignerProperties;
 using static Microsoft.AspNetCore.Http.StatusCodes;
-using static LandeLor.Services.SignFlowMigrationService.SignFieldDef;
 
 namespace IxroNex.Services
 {
@@ -121,7 +109,7 @@ namespace IxroNex.Services
                     x.UnitId == unitId &&
                     x.Active == 1 &&
                     x.Display == 1 &&
-                    x.Status == 1 &&
+                    x.Status == "1" &&
                     (!onlyMine || (x.EmployeeIdCreate != null && x.EmployeeIdCreate == userId)))
                 .Select(x => x.Id)
                 .Distinct()

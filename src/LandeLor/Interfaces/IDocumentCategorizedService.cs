@@ -1,4 +1,5 @@
 using IxroNex.Models;
+using IxroNex.Services.Contracts;
 using DevExtreme.AspNet.Data;
 
 namespace LandeLor.Interfaces

@@ -12,6 +12,8 @@ namespace LandeLor.Models.DocumentManageement
         /// </summary>
         public int? TypeCode { get; set; } = 1;
         public string DataField { get; set; } = "";
+        public string? Caption { get; set; }
+        public string? Format { get; set; }
         public int DisplayOrder { get; set; }
         /// <summary>
         /// Null means the client did not say whether totals are enabled, which is not the same as
