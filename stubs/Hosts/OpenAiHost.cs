@@ -68,8 +68,10 @@ public static class OpenAiHost
     {
         readonly string _all;
         readonly string _doc;
-        readonly List<(int Id, string Name)> _categories;
+        readonly List<(int Id, string Name, List<(int Id, string Name)> Fields)> _categories = new();
         readonly List<(int Id, string Name)> _fields;
+        readonly (int Id, string Name) _pick;
+        readonly bool _found;
         (int Id, string Name) _field;
 
         public Chat(string all, string last)
@@ -77,22 +79,47 @@ public static class OpenAiHost
             _all = all;
             var marker = DocMarkers.Select(m => (m, i: all.LastIndexOf(m, StringComparison.OrdinalIgnoreCase))).Where(x => x.i >= 0).OrderByDescending(x => x.i).FirstOrDefault();
             _doc = marker.m != null ? all[(marker.i + marker.m.Length)..] : last;
-            _categories = Regex.Matches(all, @"(?:CategoryId\s*=\s*|#\.)(\d+)[;,]?\s*(?:Name\s*=\s*|- |\s)?([^\r\n;]*)", RegexOptions.IgnoreCase)
-                .Select(m => (int.Parse(m.Groups[1].Value), m.Groups[2].Value.Trim())).ToList();
-            _fields = Regex.Matches(all, @"fieldId\s*=\s*(\d+);\s*name\s*=\s*""([^""]+)""", RegexOptions.IgnoreCase)
-                .Select(m => (int.Parse(m.Groups[1].Value), m.Groups[2].Value)).ToList();
-            if (_fields.Count == 0)
-                _fields = Regex.Matches(_doc, @"^\s*([\p{L}][\p{L} .]{1,40}?)\s*:\s*\S", RegexOptions.Multiline)
-                    .Select((m, i) => (0, m.Groups[1].Value.Trim())).DistinctBy(f => f.Item2).ToList();
+            var prompt = marker.m != null ? all[..marker.i] : all;
+            // Categories offered ("CategoryId=7; Name=Facturi", "categoryId=7, name=\"Facturi\"", "#.7 Facturi"),
+            // each with the fields listed after it ("fieldId=3; name=\"Total\"").
+            var cats = Regex.Matches(prompt, @"(?:CategoryId\s*=\s*|#\.)(\d+)[;,]?\s*(?:Name\s*=\s*|- |\s)?([^\r\n;]*)", RegexOptions.IgnoreCase).ToList();
+            var fields = Regex.Matches(prompt, @"fieldId\s*=\s*(\d+);\s*name\s*=\s*""([^""]+)""", RegexOptions.IgnoreCase).ToList();
+            foreach (var c in cats)
+                _categories.Add((int.Parse(c.Groups[1].Value), c.Groups[2].Value.Trim().Trim('"'), new()));
+            var loose = new List<(int, string)>();
+            foreach (var f in fields)
+            {
+                var owner = cats.FindLastIndex(c => c.Index < f.Index);
+                (owner >= 0 ? _categories[owner].Fields : loose).Add((int.Parse(f.Groups[1].Value), f.Groups[2].Value));
+            }
+            var found = _categories.FindIndex(c => c.Name.Length > 0 && _doc.Contains(c.Name, StringComparison.OrdinalIgnoreCase));
+            _found = found >= 0;
+            var pick = _categories.Count == 0 ? default : _categories[Math.Max(found, 0)];
+            _pick = (pick.Id, pick.Name);
+            _fields = pick.Fields?.Count > 0 ? pick.Fields : loose;
+            // Without fields in the prompt, the document's own "Label: value" lines are the fields.
+            if (_fields.Count == 0 && _categories.Count == 0)
+                _fields = Regex.Matches(_doc, @"(?:^|\s)([\p{Lu}][\p{L}]{1,30}(?: [\p{L}]{2,30})?)\s*:\s*\S", RegexOptions.Multiline)
+                    .Select(m => (0, m.Groups[1].Value.Trim())).DistinctBy(f => f.Item2).ToList();
         }
 
         string FirstLine => _doc.Split('\n').Select(l => l.Trim()).FirstOrDefault(l => l.Length > 0) ?? "";
 
-        /// <summary>The value written after a label in the document text ("Label: value"), or null.</summary>
+        /// <summary>
+        /// The value written after a label in the document text ("Label: value"), up to the line's
+        /// end or the next field's label, or null.
+        /// </summary>
         string? ValueAfter(string label)
         {
-            var m = Regex.Match(_doc, Regex.Escape(label) + @"\s*[:=]?[ \t]*([^\r\n]+)", RegexOptions.IgnoreCase);
-            return m.Success ? m.Groups[1].Value.Trim() : null;
+            var m = Regex.Match(_doc, Regex.Escape(label) + @"\s*[:=][ \t]*([^\r\n]+)", RegexOptions.IgnoreCase);
+            if (!m.Success) return null;
+            var value = Regex.Split(m.Groups[1].Value, @"\s+(?=\p{Lu}[\p{L}]*(?: \p{L}+)?\s*:)")[0];
+            foreach (var other in _fields.Select(f => f.Name).Where(n => !n.Equals(label, StringComparison.OrdinalIgnoreCase)))
+            {
+                var at = value.IndexOf(other, StringComparison.OrdinalIgnoreCase);
+                if (at >= 0) value = value[..at];
+            }
+            return value.Trim().TrimEnd(',', ';').Trim();
         }
 
         /// <summary>The first JSON object written in the prompt (its answer template).</summary>
@@ -114,29 +141,31 @@ public static class OpenAiHost
             return null;
         }
 
-        public string PlainAnswer() => _categories.Count > 0 ? $"#.{_categories[0].Id}" : FirstLine.Length > 60 ? FirstLine[..60] : FirstLine;
+        public string PlainAnswer() => _categories.Count > 0 ? $"#.{_pick.Id}" : FirstLine.Length > 60 ? FirstLine[..60] : FirstLine;
 
         JsonNode? Leaf(string key, string kind, string? sample)
         {
             var k = key.ToLowerInvariant();
-            var cat = _categories.FirstOrDefault();
+            var inField = _field.Name != null;
+            var name = _pick.Name ?? FirstLine;
             if (kind == "number")
                 return k switch
                 {
-                    "categoryid" => cat.Id,
+                    "categoryid" => _pick.Id,
                     "fieldid" => _field.Id,
-                    "confidence" => 0.9,
-                    _ => int.TryParse(Regex.Match(_all, Regex.Escape(key) + @"\W{0,3}(\d+)", RegexOptions.IgnoreCase).Groups[1].Value, out var n) ? n : 0
+                    _ when k.Contains("confidence") => inField ? (ValueAfter(_field.Name!) != null ? 0.9 : 0.0) : (_found ? 0.9 : 0.3),
+                    _ => int.TryParse(Regex.Match(_doc, Regex.Escape(key) + @"\W{0,3}(\d+)", RegexOptions.IgnoreCase).Groups[1].Value, out var n) ? n : 0
                 };
-            if (kind == "bool") return k == "ismatch" ? _categories.Count > 0 : true;
+            if (kind == "bool") return k == "ismatch" ? _found : true;
             if (sample != null && sample.Contains('|')) return sample.Split('|')[0].Trim();
             return k switch
             {
-                "categoryname" => cat.Name ?? FirstLine,
-                "categorykey" => Regex.Replace((cat.Name ?? FirstLine).ToLowerInvariant(), "[^a-z0-9]+", "-").Trim('-'),
-                "name" or "fieldname" => _field.Name ?? cat.Name,
-                "value" => _field.Name is null ? null : ValueAfter(_field.Name),
-                "decision" => cat.Name != null ? $"#.{cat.Id}" : "NONE",
+                "categoryname" => name,
+                "categorykey" => Regex.Replace(name.ToLowerInvariant(), "[^a-z0-9]+", "-").Trim('-'),
+                "name" or "fieldname" => inField ? _field.Name : name,
+                "value" => inField ? ValueAfter(_field.Name!) : null,
+                "decision" => _categories.Count > 0 ? $"#.{_pick.Id}" : "NONE",
+                "reason" => _found ? $"Documentul menționează {name}." : "Nicio categorie nu apare în document.",
                 _ => ValueAfter(key) ?? FirstLine
             };
         }
