@@ -40,7 +40,6 @@ namespace IxroNex.Services
             IDmsAuthDirectory authDB,
             IAzureBlobService azureBlobService,
             IHttpContextAccessor httpContextAccessor,
-            IFileService fileService,
             IConfiguration configuration,
             IMessagingService messagingService,
             IServiceScopeFactory scopeFactory,
@@ -52,7 +51,6 @@ namespace IxroNex.Services
             _authDirectory = authDB;
             _azureBlobService = azureBlobService;
             _httpContextAccessor = httpContextAccessor;
-            _fileService = fileService;
             _configuration = configuration;
             _messagingService = messagingService;
             _scopeFactory = scopeFactory;
