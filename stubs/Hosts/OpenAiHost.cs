@@ -96,7 +96,8 @@ public static class OpenAiHost
             _found = found >= 0;
             var pick = _categories.Count == 0 ? default : _categories[Math.Max(found, 0)];
             _pick = (pick.Id, pick.Name);
-            _fields = pick.Fields?.Count > 0 ? pick.Fields : loose;
+            var pickFields = _categories.Where(c => c.Id == pick.Id).SelectMany(c => c.Fields).DistinctBy(f => f.Id).ToList();
+            _fields = pickFields.Count > 0 ? pickFields : loose;
             // Without fields in the prompt, the document's own "Label: value" lines are the fields.
             if (_fields.Count == 0 && _categories.Count == 0)
                 _fields = Regex.Matches(_doc, @"(?:^|\s)([\p{Lu}][\p{L}]{1,30}(?: [\p{L}]{2,30})?)\s*:\s*\S", RegexOptions.Multiline)
@@ -113,7 +114,7 @@ public static class OpenAiHost
         {
             var m = Regex.Match(_doc, Regex.Escape(label) + @"\s*[:=][ \t]*([^\r\n]+)", RegexOptions.IgnoreCase);
             if (!m.Success) return null;
-            var value = Regex.Split(m.Groups[1].Value, @"\s+(?=\p{Lu}[\p{L}]*(?: \p{L}+)?\s*:)")[0];
+            var value = Regex.Split(m.Groups[1].Value, @"\s+(?=\p{Lu}[\p{L}]*(?: \p{Ll}+)?\s*:)")[0];
             foreach (var other in _fields.Select(f => f.Name).Where(n => !n.Equals(label, StringComparison.OrdinalIgnoreCase)))
             {
                 var at = value.IndexOf(other, StringComparison.OrdinalIgnoreCase);

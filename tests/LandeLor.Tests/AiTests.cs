@@ -19,7 +19,7 @@ public class AiTests(AppFixture app)
             openAiEnabled = true, openAiApiKey = " sk-test ", azureOcrEnabled = true, azureOcrEndpoint = app.HostsAddress,
             azureOcrKey = "ocr-key", azureOcrUseOcr = true, azureOcrPricePer1000PagesUsd = 2m, chatbotAssistantEnabled = false
         });
-        saved.EnsureSuccessStatusCode();
+        Assert.True(saved.IsSuccessStatusCode, await saved.Content.ReadAsStringAsync());
 
         using (var scope = app.Factory.Services.CreateScope())
         {

@@ -9,6 +9,9 @@ namespace DevExtreme.AspNet.Mvc
     [ModelBinder(BinderType = typeof(DataSourceLoadOptionsBinder))]
     public class DataSourceLoadOptions : DataSourceLoadOptionsBase
     {
+        /// <summary>Minimal APIs bind the grid's parameters from the query string the same way.</summary>
+        public static ValueTask<DataSourceLoadOptions?> BindAsync(Microsoft.AspNetCore.Http.HttpContext context) =>
+            ValueTask.FromResult<DataSourceLoadOptions?>(DataSourceLoadOptionsBinder.Read(key => context.Request.Query[key].FirstOrDefault()));
     }
 
     /// <summary>Reads the grid's parameters from the query string or form; sort, filter and
@@ -23,15 +26,10 @@ namespace DevExtreme.AspNet.Mvc
                 return v == ValueProviderResult.None ? null : v.FirstValue;
             }
 
-            var options = new DataSourceLoadOptions();
+            DataSourceLoadOptions options;
             try
             {
-                if (int.TryParse(Get("skip"), out var skip)) options.Skip = skip;
-                if (int.TryParse(Get("take"), out var take)) options.Take = take;
-                if (bool.TryParse(Get("requireTotalCount"), out var rtc)) options.RequireTotalCount = rtc;
-                options.Sort = DxJson.ParseSort(Get("sort"));
-                options.Filter = DxJson.AsList(DxJson.Parse(Get("filter")));
-                options.TotalSummary = DxJson.ParseSummary(Get("totalSummary"));
+                options = Read(Get);
             }
             catch (System.Text.Json.JsonException ex)
             {
@@ -41,6 +39,18 @@ namespace DevExtreme.AspNet.Mvc
             }
             bindingContext.Result = ModelBindingResult.Success(options);
             return Task.CompletedTask;
+        }
+
+        internal static DataSourceLoadOptions Read(Func<string, string?> get)
+        {
+            var options = new DataSourceLoadOptions();
+            if (int.TryParse(get("skip"), out var skip)) options.Skip = skip;
+            if (int.TryParse(get("take"), out var take)) options.Take = take;
+            if (bool.TryParse(get("requireTotalCount"), out var rtc)) options.RequireTotalCount = rtc;
+            options.Sort = DxJson.ParseSort(get("sort"));
+            options.Filter = DxJson.AsList(DxJson.Parse(get("filter")));
+            options.TotalSummary = DxJson.ParseSummary(get("totalSummary"));
+            return options;
         }
     }
 }
