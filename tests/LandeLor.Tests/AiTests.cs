@@ -36,7 +36,6 @@ public class AiTests(AppFixture app)
 
         (await client.PostAsync("/api/ai-keys/reset", null)).EnsureSuccessStatusCode();
         Assert.True(await client.GetFromJsonAsync<bool>("/api/ai-keys/chatbot-enabled"));
-        await SaveKeysAsync(client);
     }
 
     [Fact]
@@ -56,12 +55,4 @@ public class AiTests(AppFixture app)
         var rows = await scope.ServiceProvider.GetRequiredService<ApplicationDbContext>().DmsOcrUsages.Where(x => x.Operation == "ocr-usage-test").ToListAsync();
         Assert.Equal(3.75m, Assert.Single(rows).CostUsd);
     }
-
-    /// <summary>Keys pointing both AI and OCR at the stand-in hosts.</summary>
-    internal async Task SaveKeysAsync(HttpClient client) =>
-        (await client.PostAsJsonAsync("/api/ai-keys/save", new
-        {
-            openAiEnabled = true, openAiApiKey = "sk-test", azureOcrEnabled = true, azureOcrEndpoint = app.HostsAddress,
-            azureOcrKey = "ocr-key", azureOcrUseOcr = true, azureOcrPricePer1000PagesUsd = 1.5m
-        })).EnsureSuccessStatusCode();
 }
