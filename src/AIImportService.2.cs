@@ -536,26 +536,25 @@ Text extras din document:
         switch (typeCode)
         {
             case 2: // INT
-                // Valid integers are reformatted with ro-RO digit grouping, so 1234567 is stored
-                // as "1.234.567" and not as plain digits. Text that int.TryParse rejects, such as
-                // "12,5" or "1.250", yields null and not a partial number.
-                if (int.TryParse(v, out var i)) return i.ToString("N0", new System.Globalization.CultureInfo("ro-RO"));
+                // Valid integers are stored as plain digits, as the extra-field save reads them.
+                // Text that int.TryParse rejects, such as "12,5" or "1.250", yields null and not a
+                // partial number.
+                if (int.TryParse(v, out var i)) return i.ToString(System.Globalization.CultureInfo.InvariantCulture);
                 // ex "12,5"? -> nu e INT
                 return null;
 
 
             case 3:
-                // Parsing uses the invariant culture with NumberStyles.Any, matching the prompt's
-                // dot-decimal rule: "1250.50" parses to 1250.50 and becomes "1.250,50" in ro-RO
-                // "N" format (two decimals). A comma is read as a thousands separator here, so
-                // "1,5" parses as 15.
+                // Parsing follows the prompt's dot-decimal rule; a lone comma is read as the
+                // decimal separator, so "1,5" is 1.5. The value is stored in invariant form
+                // ("1250.50"), as the extra-field save reads it.
                 if (decimal.TryParse(
-                        v,
-                        System.Globalization.NumberStyles.Any,
+                        v.Contains('.') ? v : v.Replace(',', '.'),
+                        System.Globalization.NumberStyles.Float,
                         System.Globalization.CultureInfo.InvariantCulture,
                         out var dec))
                 {
-                    return dec.ToString("N", new System.Globalization.CultureInfo("ro-RO"));
+                    return dec.ToString(System.Globalization.CultureInfo.InvariantCulture);
                 }
                 return null;
             case 4: // DATETIME (formatăm yyyy-MM-dd)
