@@ -327,7 +327,7 @@ public partial class AIImportService : LandeLor.Interfaces.IAIImportService
                 userId,
                 ms,
                 cfg,
-                    cancellationToken: default,
+                cancellationToken: default,
                 contentType: "application/pdf",
                 operation: "ai-import-text-extraction");
 
