@@ -14,6 +14,10 @@ public static class StandInHosts
         var app = builder.Build();
         app.MapSignInHost();
         app.MapOpenAiHost();
+        app.MapAnafHost();
+        app.MapTaxModuleHost();
+        app.MapNetopiaHost();
+        app.MapAlopHost();
         app.MapSendGridHost();
         app.MapOptivoiceHost();
         return app;
