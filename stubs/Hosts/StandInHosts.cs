@@ -20,6 +20,8 @@ public static class StandInHosts
         app.MapAlopHost();
         app.MapSendGridHost();
         app.MapOptivoiceHost();
+        app.MapTasksHost();
+        app.MapDocumentIntelligenceHost();
         return app;
     }
 

@@ -1,17 +1,13 @@
-using LandeLor.Exceptions;
 using LandeLor.Interfaces;
-using LandeLor.ModelsDTO;
 using SyviTecDB.Models;
 using SyviTecDB.Models.ContextGeneral;
 using Microsoft.EntityFrameworkCore;
 using System.IO.Compression;
 using System.Text.Json;
 using System.Threading.Tasks;
-using LandeLor.Helpers;
 using Hangfire;
 using System.Data;
 using System.Threading.Channels;
-using TNTKronosys.Authenticator.Client.Helpers;
 using LandeLor.Authenticator;
 
 namespace LandeLor.Services
@@ -95,7 +91,7 @@ namespace LandeLor.Services
                 // is written.
                 var petentDirectory = await PetentDirectory.LoadAsync(_authDirectory, await DirectoryUnitForUserAsync(userId));
                 petentDirectory.Validate(petentData);
-                var groupedFiles = await ValidateGroupedFilesAsync(fileFolderId, userId, petentData);
+                var groupedFiles = await SendToStepOpenFlow(fileFolderId, userId, petentData);
 
                 var fileFolder = await _dmsDB.DmsFilesFolders.FirstOrDefaultAsync(f => f.Id == fileFolderId);
 
@@ -228,6 +224,9 @@ namespace LandeLor.Services
                 await _dmsDB.Instance.SaveChangesAsync();
 
                 await transaction.CommitAsync();
+                // The collected notifications run once the rows are committed.
+                foreach (var action in postCommitActions)
+                    await action();
 
                 var clientPublicBaseUrl = ResolveClientPublicBaseUrl();
                 // The job is queued only after the commit, so it never runs against rows that

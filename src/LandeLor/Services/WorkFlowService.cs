@@ -11,7 +11,6 @@ using System.Xml.Linq;
 using UglyToad.PdfPig;
 using UglyToad.PdfPig.Content;
 using DocumentFormat.OpenXml.Packaging;
-using LandeLor.Utils;
 using DevExtreme.AspNet.Data;
 
 namespace LandeLor.Services
@@ -73,7 +72,7 @@ namespace LandeLor.Services
                 // newFileFolderId.
                 if (targetStepType == "Initiator")
                 {
-                    var childExists = await _dmsDB.DmsFileFolders
+                    var childExists = await _dmsDB.DmsFilesFolders
                         .AnyAsync(ff => ff.PreviousFileFolderId == previousFileFolderId
                                      && ff.FlowTemplateId == newFileFolderId
                                      && ff.UnitId == null);
@@ -106,7 +105,7 @@ namespace LandeLor.Services
                 bool isAssigned = currentStep.UserId == userId
                     || (currentStep.StepGroup?.Assignees.Any(a => a.UserId == userId) ?? false);
                 if (!isAssigned)
-                    return new CompleteStepResult { Success = false, Message = "Ați completat task-ul cu succes!", Status = ExecuteStatus.Ok };
+                    return new CompleteStepResult { Success = false, Message = "Nu sunteți asignat pe acest pas.", Status = ExecuteStatus.Ok };
             }
             else
             {
@@ -135,7 +134,7 @@ namespace LandeLor.Services
 
                     if (initiatorSteps.Count > 0)
                     {
-                        var childExists = await _dmsDB.DmsFileFolders
+                        var childExists = await _dmsDB.DmsFilesFolders
                             .AnyAsync(ff => ff.PreviousFileFolderId == previousFileFolderId
                                          && ff.FlowTemplateId == newFileFolderId
                                          && ff.UnitId == null);
@@ -201,7 +200,7 @@ namespace LandeLor.Services
             // routing. "Redirect" is reported only when initiator steps were auto-completed.
             if (currentStep.FileFolder.UnitId == null)
             {
-                _dmsDB.DmsFileFolders.Remove(currentStep.FileFolder);
+                _dmsDB.DmsFilesFolders.Remove(currentStep.FileFolder);
                 await _dmsDB.Instance.SaveChangesAsync();
                 await SendOddNotifications(currentStep, fileFolder, userId, comments);
                 return new CompleteStepResult
@@ -277,7 +276,7 @@ namespace LandeLor.Services
                 }
 
                 var nextStepRoutes = await _dmsDB.DmsFlowStepRoutes
-                    .Where(r => r.FlowTemplateStepId == flowTemplateStepId
+                    .Where(r => r.FromStepId == flowTemplateStepId
                         && (incomingTemplateStepId == null || r.FromStepId == incomingTemplateStepId))
                     .ToListAsync();
 
@@ -360,7 +359,7 @@ namespace LandeLor.Services
 
             if (!hasPending)
             {
-                var file = await _dmsDB.DmsFileFolders
+                var file = await _dmsDB.DmsFilesFolders
                     .FirstOrDefaultAsync(f => f.Id == newFileFolderId);
 
                 if (file != null)
@@ -407,14 +406,14 @@ namespace LandeLor.Services
 
             // FirstAsync throws when the folder does not exist. The unit-less lookup below throws
             // the same way when no folder has a matching PreviousFileFolderId.
-            var fileFolder = await _dmsDB.DmsFileFolders
+            var fileFolder = await _dmsDB.DmsFilesFolders
                 .FirstAsync(f => f.Id == newFileFolderId);
 
-            DmsFileFolder? newFileFolder = null;
+            DmsFilesFolder? newFileFolder = null;
 
             if (fileFolder.UnitId == null)
             {
-                newFileFolder = await _dmsDB.DmsFileFolders
+                newFileFolder = await _dmsDB.DmsFilesFolders
                     .FirstAsync(ff => ff.PreviousFileFolderId == previousFileFolderId);
             }
 
@@ -461,7 +460,7 @@ namespace LandeLor.Services
                 var assignedUsers = new List<int>();
 
                 // Under Any, at most one user is assigned. The order tried is the step's person,
-                // the first active department user, the first admin of type 1 for System steps,
+                // the first active department user, the first admin of type 1 of the folder's unit for System steps,
                 // and otherwise the admin of the folder's unit. If none is found, the group is
                 // kept with no assignees and no file steps.
                 if (mergeStrategy == DmsFlowMergeKind.Any)
@@ -482,7 +481,7 @@ namespace LandeLor.Services
                     else if (step.StepType == StepTypeStatus.System)
                     {
                         var admins = await _dmsDB.DmsUsers
-                            .Where(u => u.AdminType == 1)
+                            .Where(u => u.AdminType == 1 && u.UnitId == fileFolder.UnitId)
                             .Select(u => u.Id)
                             .ToListAsync();
 
@@ -532,9 +531,10 @@ namespace LandeLor.Services
 
                 // Each step is saved on its own, so every one has its Id before the approvals
                 // below are built.
+                var stepByUser = new Dictionary<int, DmsFilesStep>();
                 foreach (var uid in assignedUsers.Distinct())
                 {
-                    var fileStep = new DmsFilesStep
+                    var fileStep = stepByUser[uid] = new DmsFilesStep
                     {
                         FileFolderId = newFileFolderId,
                         FlowTamplateStepId = step.Id,
@@ -551,7 +551,7 @@ namespace LandeLor.Services
 
                 if (fileFolder.UnitId != null)
                 {
-                    var isFullyRejectable = step.StepType.ToLower() switch
+                    var isFullyRejectable = step.StepType switch
                     {
                         StepTypeStatus.System or StepTypeStatus.Initiator => true,
                         _ => false
@@ -576,7 +576,7 @@ namespace LandeLor.Services
                         {
                             FileFolderId = newFileFolderId,
                             UserId = sgUser,
-                            FileStepId = _dmsDB.DmsFilesSteps.Local.Last().Id,
+                            FileStepId = stepByUser[sgUser].Id,
                             ExpirationDate = now.AddDays(15),
                             IsFullyRejectable = isFullyRejectable,
                             Decision = null
@@ -619,10 +619,10 @@ namespace LandeLor.Services
                     foreach (var positiveApproverId in groupSteps.Select(fs => fs.UserId).Distinct().Where(x => x.HasValue))
                     {
                         // The user Id is appended to a pipe-separated string unless the string
-                        // already contains it. A null value plus user 5 gives "|5", and then user
+                        // already lists it. A null value plus user 5 gives "|5", and then user
                         // 8 gives "|5|8".
                         fileFolder.CurrentPelvavioTeSystemUserAdmins = positiveApproverId.HasValue
-                            ? fileFolder.CurrentPelvavioTeSystemUserAdmins?.Contains(positiveApproverId.Value) == true
+                            ? fileFolder.CurrentPelvavioTeSystemUserAdmins?.Split('|').Contains(positiveApproverId.Value.ToString()) == true
                                 ? fileFolder.CurrentPelvavioTeSystemUserAdmins
                                 : $"{fileFolder.CurrentPelvavioTeSystemUserAdmins}|{positiveApproverId.Value}"
                             : fileFolder.CurrentPelvavioTeSystemUserAdmins;
@@ -732,7 +732,7 @@ namespace LandeLor.Services
 
             await _dmsDB.Instance.SaveChangesAsync();
 
-            var (_, fileName) = await GetUnitAndNameAsync(fileFolderId);
+            var (_, fileName) = await GetUnitAndNameForFolderAsync(fileFolderId);
             await NotifyAsync(initiatorUserId, fileFolderId, "Document returnat la inițiator",
                 $"Documentul '{fileName}' a fost returnat pentru corecții. Motiv: {reason}");
         }
@@ -818,7 +818,7 @@ namespace LandeLor.Services
 
             await _dmsDB.Instance.SaveChangesAsync();
 
-            var (_, fileName) = await GetUnitAndNameAsync(fileFolderId);
+            var (_, fileName) = await GetUnitAndNameForFolderAsync(fileFolderId);
             await NotifyAsync(initiatorUserId, fileFolderId, "Document returnat la inițiator",
                 $"Documentul '{fileName}' a fost returnat pentru corecții. Motiv: {reason}");
         }
@@ -829,14 +829,14 @@ namespace LandeLor.Services
         /// </summary>
         private async Task<List<int>> GetChainFolderIdsAsync(int fileFolderId)
         {
-            var headId = await _dmsDB.DmsFileFolders
+            var headId = await _dmsDB.DmsFilesFolders
                 .Where(f => f.Id == fileFolderId)
                 .Select(f => (int?)f.HeadFileFolderId)
                 .FirstOrDefaultAsync();
             if (headId is null)
                 return new List<int> { fileFolderId };
 
-            return await _dmsDB.DmsFileFolders
+            return await _dmsDB.DmsFilesFolders
                 .Where(f => f.HeadFileFolderId == headId)
                 .Select(f => f.Id)
                 .ToListAsync();
@@ -871,14 +871,14 @@ namespace LandeLor.Services
 
             // Only chain folders that have a unit take part in a return. If there are none, the
             // method returns false.
-            var workingChain = await _dmsDB.DmsFileFolders
+            var workingChain = await _dmsDB.DmsFilesFolders
                 .Where(f => chainIds.Contains(f.Id) && f.UnitId != null)
                 .ToListAsync();
             if (workingChain.Count == 0)
                 return false;
 
             // ── Explicit target: the folder flow we came from ─────────────────
-            DmsFileFolder? currentFolder;
+            DmsFilesFolder? currentFolder;
             if (targetFlowTemplateStepId.HasValue)
             {
                 var ownFile = workingChain.FirstOrDefault(f => f.FlowTemplateId == fileFolderId
@@ -900,7 +900,7 @@ namespace LandeLor.Services
                 if (targetFileStep != null && (ownFile == null || targetFileStep.FileFolderId != ownFile.Id))
                 {
                     currentFolder = targetFileStep.FileFolder;
-                    workingChain = new List<DmsFileFolder> { currentFolder };
+                    workingChain = new List<DmsFilesFolder> { currentFolder };
                     chainIds = new List<int> { currentFolder.Id };
                 }
                 else
@@ -941,9 +941,6 @@ namespace LandeLor.Services
                 step.CompletionDate = now;
                 await FileUpload.SaveFileStep(_dmsDB, step);
             }
-            currentFileSteps = await _dmsDB.DmsFilesSteps
-                .Where(s => s.FileFolderId == currentFolder.Id && s.Status == StepStatusType.InProgress)
-                .ToListAsync();
 
             // ── Find steps that led to current ─────────────────────────────────
             var currentTemplateStepIds = currentFileSteps
@@ -1261,7 +1258,7 @@ namespace LandeLor.Services
                 .ToListAsync();
 
             if (existingPositions.Count != 0)
-                pos = (uint)(existingPositions.Max() + 1);
+                pos = (uint)((existingPositions.Max() ?? 0) + 1);
 
             foreach (var fromStep in fromFilesSteps)
             {
@@ -1365,9 +1362,8 @@ namespace LandeLor.Services
                     var externalulUser = await _dmsDB.DmsExternalSigningListUsers.FirstOrDefaultAsync(x => x.Id == pending.ExternalSigningUserId);
 
                     pending.Token = token;
-                    // The selected list user replaces the signer Id only when it is positive.
-                    // Name, email and phone are replaced only when the list user has a value.
-                    pending.ExternalSigningUserId = externalulUser?.SelectedUserId > 0 ? externalulUser.SelectedUserId ?? 0 : pending.ExternalSigningUserId;
+                    // Name, email and phone are replaced only when the list user has a value; the signer
+                    // Id stays the key of the list user.
                     pending.UserName = externalulUser?.Name != null ? externalulUser?.Name : pending.UserName;
                     pending.UserEmail = externalulUser?.Email != null ? externalulUser?.Email : pending.UserEmail;
                     pending.UserPhone = externalulUser?.Phone != null ? externalulUser?.Phone : pending.UserPhone;

@@ -1,5 +1,6 @@
 using SyviTecDB.Models;
 using SyviTecDB.Models.ContextGeneral;
+using IxroNex.Models.DocumentManageement;
 using LandeLor.Workflow;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.AspNetCore.Http;
