@@ -13,6 +13,7 @@ namespace LandeLor.Configurations.DependencyInjection
             services.AddSingleton<IEncryptKeysService, EncryptKeysService>();
             services.AddScoped<IKeysSettingsService, KeysSettingsService>();
             services.AddScoped<IOcrUsageService, OcrUsageService>();
+            services.AddScoped<IAIImportService, IxroNex.Services.ServiceImplementations.AIImportService>();
             return services;
         }
     }

@@ -8,6 +8,7 @@ namespace LandeLor.Configurations.DependencyInjection
         /// <summary>Category listings: the services of the area.</summary>
         public static IServiceCollection AddCategoryListingsModule(this IServiceCollection services, IConfiguration configuration)
         {
+            services.AddScoped<LandeLor.Interfaces.IDocumentCategorizedService, IxroNex.Services.DocumentCategorizedService>();
             return services;
         }
     }
