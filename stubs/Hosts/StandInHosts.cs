@@ -13,6 +13,7 @@ public static class StandInHosts
         if (url != null || string.IsNullOrEmpty(builder.Configuration["urls"])) builder.WebHost.UseUrls(url ?? DefaultUrl);
         var app = builder.Build();
         app.MapSignInHost();
+        app.MapOpenAiHost();
         app.MapAnafHost();
         app.MapTaxModuleHost();
         app.MapNetopiaHost();
