@@ -215,4 +215,20 @@ public class AnnouncementsTests(AppFixture app)
         Assert.Equal("Autor Explicit", names.GetProperty("7101").GetString());
         Assert.Equal("Ana Maria", names.GetProperty("7102").GetString());
     }
+
+    [Fact]
+    public async Task OpenAI_key_and_image_model_are_saved_and_a_cover_is_generated()
+    {
+        var (admin, id) = await CategoryAsync();
+        Assert.Equal(HttpStatusCode.BadRequest, (await admin.PutAsJsonAsync("/api/announcements/openai", new { openAiEnabled = true, removeApiKey = true })).StatusCode);
+        var preview = await Json(await admin.PostAsJsonAsync("/api/announcements/openai/models", new { apiKey = "sk-preview" }));
+        Assert.Equal(("ready", "gpt-image-1"), (preview.GetProperty("modelsStatus").GetString(), preview.GetProperty("openAiImageModel").GetString()));
+
+        var saved = await Json(await admin.PutAsJsonAsync("/api/announcements/openai", new { openAiEnabled = true, openAiApiKey = "sk-unit", openAiImageModel = "dall-e-2" }));
+        Assert.Equal(("gpt-image-1", true, "••••••••••••••••"), (saved.GetProperty("openAiImageModel").GetString(), saved.GetProperty("hasApiKey").GetBoolean(), saved.GetProperty("maskedApiKey").GetString()));
+
+        var cover = await admin.PostAsJsonAsync("/api/announcements/cover", new { categoryId = id, title = "Ședință anuală!", content = "Consiliul se intruneste joi." });
+        Assert.Equal(("image/png", "sedinta-anuala.png"), (cover.Content.Headers.ContentType?.MediaType, cover.Content.Headers.ContentDisposition?.FileName));
+        Assert.Equal([137, 80, 78, 71], (await cover.Content.ReadAsByteArrayAsync())[..4]);
+    }
 }
