@@ -12,9 +12,9 @@ namespace LandeLor.Services
 {
     /// <summary>
     /// PDF signature checks (signature fields and their CMS data, through iText.Signatures) and PDF
-    /// stamping (text and QR code, with PdfSharpCore and ZXing). Trusted lists and revocation are
+    /// stamping (text and QR code, with PdfSharpCore and ZXing; a QR code as PNG). Trusted lists and revocation are
     /// not checked here, so no signature is confirmed as qualified. The Gov.pt/STS signing and the
-    /// image members are called by no job.
+    /// other image members are called by no job.
     /// </summary>
     public class SignatureService : ISignatureService
     {
@@ -130,7 +130,17 @@ namespace LandeLor.Services
         public Task<byte[]> AddMultipleImagesToPdfAsync(byte[] pdfBytes, List<byte[]> imageBytes, List<int> xs, List<int> ys, List<int> widths, List<int> heights, List<int> pageIndexes, List<int> renderedWidths, List<int> renderedHeights) => throw NotUsed();
         public byte[] GenerateBarcodeImage(string text, int width = 300, int height = 50) => throw NotUsed();
         public byte[] AddTextAndBarcodeToPdf(byte[] pdfBytes, List<string> lines, string barcodeText, int fontSize = 8, int customX = 10, int customY = 0, int barcodeWidth = 150, int barcodeHeight = 40) => throw NotUsed();
-        public byte[] GenerateQrCodeImage(string text, int size = 120) => throw NotUsed();
+        public byte[] GenerateQrCodeImage(string text, int size = 120)
+        {
+            var matrix = new QRCodeWriter().encode(text, BarcodeFormat.QR_CODE, size, size);
+            using var image = new SixLabors.ImageSharp.Image<SixLabors.ImageSharp.PixelFormats.L8>(matrix.Width, matrix.Height);
+            for (int y = 0; y < matrix.Height; y++)
+                for (int x = 0; x < matrix.Width; x++)
+                    image[x, y] = new SixLabors.ImageSharp.PixelFormats.L8(matrix[x, y] ? (byte)0 : (byte)255);
+            using var output = new MemoryStream();
+            SixLabors.ImageSharp.ImageExtensions.SaveAsPng(image, output);
+            return output.ToArray();
+        }
         public Task<byte[]> AddImageToPdfAtTokenAsync(byte[] pdfBytes, byte[] imageBytes, string token, float? targetWidth, float? targetHeight, bool allMatches) => throw NotUsed();
         public Task<AddImageToPdfAtTokenTryResult> TryAddImageToPdfAtTokenAsync(byte[] pdfBytes, byte[] imageBytes, string token, float? targetWidth, float? targetHeight, bool allMatches) => throw NotUsed();
 
