@@ -19,6 +19,8 @@ public static class StandInHosts
         app.MapAlopHost();
         app.MapSendGridHost();
         app.MapOptivoiceHost();
+        app.MapTasksHost();
+        app.MapDocumentIntelligenceHost();
         return app;
     }
 
