@@ -294,7 +294,7 @@ namespace LandeLor.Services
                     petentData
                 );
 
-                var flowRootFileFolderId = result.FlowRootFileFolderId;
+                var flowRootFileFolderId = (int)result.FlowRootFileFolderId;
 
                 // Move attachments into flow root folder
                 foreach (var att in pending.DmsOnlineFormPendingAttachments ?? new List<DmsOnlineFormPendingAttachment>())
