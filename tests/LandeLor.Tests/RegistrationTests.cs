@@ -124,6 +124,22 @@ public class RegistrationTests(AppFixture app)
     }
 
     [Fact]
+    public async Task A_registered_file_routed_to_a_secondary_register_gets_its_number_once()
+    {
+        var client = await app.SignInAsync();
+        var (id, _, _) = await SeedFileAsync("RGR");
+        var (_, _, secondaryId) = await SeedFileAsync("RGT", secondary: true);
+        await client.PostAsJsonAsync($"/api/registration/register/{id}", Petent);
+
+        var url = $"/api/registration/register/{id}/secondary/{secondaryId}?observations=rezolutie";
+        Assert.True(await (await client.PostAsync(url, null)).Content.ReadFromJsonAsync<bool>());
+        Assert.False(await (await client.PostAsync(url, null)).Content.ReadFromJsonAsync<bool>());
+        using var scope = app.Factory.Services.CreateScope();
+        var entry = await scope.ServiceProvider.GetRequiredService<ApplicationDbContext>().DmsRegisters.SingleAsync(r => r.FileFolderId == id && r.SecoundaryRegisterId == secondaryId);
+        Assert.Equal(("S1-RGT", "rezolutie"), (entry.RegistrationNumber, entry.PetentObservations));
+    }
+
+    [Fact]
     public async Task Status_and_label_refuse_unknown_codes_and_unregistered_files()
     {
         var client = await app.SignInAsync();
