@@ -17,14 +17,14 @@ public class RegistrationTestsOnlineForms(AppFixture app)
     private const string Public = "/api/public/onlineforms";
 
     /// <summary>A paid form category (fee 25 RON) with a signed draft whose PDF sits in blob storage.</summary>
-    private async Task<(int CategoryId, DmsOnlineFormPending Pending, byte[] Pdf)> SeedDraftAsync(DateTime? expiresAt = null)
+    private async Task<(int CategoryId, DmsOnlineFormPending Pending, byte[] Pdf)> SeedDraftAsync(DateTime? expiresAt = null, bool paid = true)
     {
         using var scope = app.Factory.Services.CreateScope();
         var db = scope.ServiceProvider.GetRequiredService<ApplicationDbContext>();
         var fee = new DmsPaymentFee { UnitId = 1, Code = "101", Name = "Taxă certificat de urbanism", Amount = 25m };
         db.DmsPaymentFees.Add(fee);
         await db.SaveChangesAsync();
-        var category = new DmsCategory { UnitId = 1, Name = "Certificat de urbanism", Abbreviation = "CU", HasOnlineForm = true, OnlineFormRequiresPayment = true, OnlineFormPaymentFeeId = fee.Id };
+        var category = new DmsCategory { UnitId = 1, Name = "Certificat de urbanism", Abbreviation = "CU", HasOnlineForm = true, OnlineFormRequiresPayment = paid, OnlineFormPaymentFeeId = fee.Id };
         db.DmsCategories.Add(category);
         var root = new DmsFilesFolder { Name = "pending", UnitId = 1, IsFolder = true };
         db.DmsFilesFolders.Add(root);
@@ -79,6 +79,33 @@ public class RegistrationTestsOnlineForms(AppFixture app)
         Assert.Equal(HttpStatusCode.NotFound, (await app.Client.GetAsync($"{Public}/{expiredCategory}/pending/signed?unitId=1&orderId={expired.OrderId}")).StatusCode);
     }
 
+    /// <summary>A one-step workflow template of the category.</summary>
+    private static async Task TemplateAsync(HttpClient client, int categoryId) =>
+        Assert.True((await client.PostAsJsonAsync("/api/workflow/templates", new
+        {
+            name = "Certificat", categoryIds = new[] { categoryId },
+            steps = new[] { new { clientKey = "s1", name = "Verificare", stepType = "System", orderIndex = 1, isMainPath = true, personId = 1 } }
+        })).IsSuccessStatusCode);
+
+    [Fact]
+    public async Task A_signed_draft_is_submitted_into_the_categorys_workflow_and_registered()
+    {
+        var (categoryId, pending, _) = await SeedDraftAsync(paid: false);
+        await TemplateAsync(await app.SignInAsync(), categoryId);
+        var body = new { orderId = pending.OrderId, valuesJson = pending.ValuesJson, petentPersonId = 1 };
+        var response = await app.Client.PostAsJsonAsync($"{Public}/{categoryId}/submit", body);
+        Assert.True(response.IsSuccessStatusCode, await response.Content.ReadAsStringAsync());
+        var result = await response.Content.ReadFromJsonAsync<JsonElement>();
+        Assert.EndsWith($"/CU/{DateTime.Now.Year}", result.GetProperty("registrationNumber").GetString());
+
+        using var scope = app.Factory.Services.CreateScope();
+        var db = scope.ServiceProvider.GetRequiredService<ApplicationDbContext>();
+        Assert.False(await db.DmsOnlineFormPendings.AnyAsync(p => p.Id == pending.Id));
+        Assert.True(await db.DmsRegisters.AnyAsync(r => r.FileFolderId == result.GetProperty("flowRootFileFolderId").GetInt32()));
+        // The draft is gone: a second submit finds nothing.
+        Assert.False((await app.Client.PostAsJsonAsync($"{Public}/{categoryId}/submit", body)).IsSuccessStatusCode);
+    }
+
     [Fact]
     public async Task A_payment_is_started_left_unpaid_and_refused_until_the_processor_reports_it_paid()
     {
@@ -109,6 +136,10 @@ public class RegistrationTestsOnlineForms(AppFixture app)
                 INSERT INTO dms_auth_netopiapayments_view ("Id", "UnitId", "Date", "TranzactionId", "IsPayed", "OrderId", "Value", "Currency")
                 VALUES ({paid.GetProperty("tranzactionId").GetInt32()}, 1, {DateTime.UtcNow}, {paid.GetProperty("tranzactionId").GetInt32()}, true, {pending.OrderId}, {paid.GetProperty("value").GetDecimal()}, 'RON')
                 """);
+        await TemplateAsync(await app.SignInAsync(), categoryId);
+        var confirmed = await app.Client.PostAsync($"{Public}/{categoryId}/confirm?orderId={pending.OrderId}", null);
+        Assert.True(confirmed.IsSuccessStatusCode, await confirmed.Content.ReadAsStringAsync());
+        Assert.EndsWith($"/CU/{DateTime.Now.Year}", (await confirmed.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("registrationNumber").GetString());
         // Once the paid form is submitted (CompletedAt), its effects run: the confirmation e-mail carries the receipt.
         using (var scope = app.Factory.Services.CreateScope())
         {
