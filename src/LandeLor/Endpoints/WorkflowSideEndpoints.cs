@@ -62,6 +62,9 @@ namespace LandeLor.Endpoints
                 Results.File(await s.ApplyGeneratedFileAsync(await Bytes(file), file.ContentType, http.DmsUser()!.UnitId), file.ContentType, file.FileName));
             api.MapPost("/unit-header/mark-pdf", async (IFormFile file, string marker) => Results.File(UnitDocumentHeaderService.MarkPdf(await Bytes(file), marker), "application/pdf", file.FileName));
 
+            // S12: PDF anonymisation
+            api.MapPost("/anonymize", async (IFormFile file, HttpContext http, IPublicDocumentAnonymizationService s) => Results.File(await s.AnonymizePdfAsync(await Bytes(file), http.DmsUser()!.UnitId), "application/pdf", file.FileName));
+
             // S17: upload check
             api.MapPost("/upload-check", async (IFormFileCollection files, string allowedExtensions) =>
                 (await UploadFileSecurity.ValidateAndSanitizeFiles(files.ToList(), allowedExtensions.Split(','))).Select(f => f.FileName));

@@ -18,6 +18,7 @@ namespace LandeLor.Configurations.DependencyInjection
             services.AddScoped<IWorkflowEmailAlertService, WorkflowEmailAlertService>();
             services.AddScoped<IFolderAlertService, FolderAlertService>();
             services.AddScoped<IPublicDocumentManagementService, PublicDocumentManagementService>();
+            services.AddScoped<IPublicDocumentAnonymizationService, PublicDocumentAnonymizationService>();
             return services;
         }
     }
