@@ -19,6 +19,7 @@ namespace LandeLor.Configurations.DependencyInjection
             services.AddScoped<IFolderAlertService, FolderAlertService>();
             services.AddScoped<IPublicDocumentManagementService, PublicDocumentManagementService>();
             services.AddScoped<IPublicDocumentAnonymizationService, PublicDocumentAnonymizationService>();
+            services.Configure<DMSAppSettings>(configuration.GetSection("AppSettings"));
             return services;
         }
     }
