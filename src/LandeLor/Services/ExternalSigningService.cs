@@ -366,7 +366,7 @@ public sealed class ExternalSigningService
             // Workflow completion can ask for recipients for a following signing step; rolling
             // back here leaves the step and this request open so the call can be repeated with
             // them.
-            if (result.RequiredExternalSigningRecipients.Count > 0)
+            if (result.RequiredExternalSigningRecipients?.Count > 0)
             {
                 // Do not finalize the current signing run.
                 await tx.RollbackAsync();
