@@ -18,6 +18,8 @@ namespace LandeLor.Configurations.DependencyInjection
             services.AddScoped<IWorkflowEmailAlertService, WorkflowEmailAlertService>();
             services.AddScoped<IFolderAlertService, FolderAlertService>();
             services.AddScoped<IPublicDocumentManagementService, PublicDocumentManagementService>();
+            services.AddScoped<IPublicDocumentAnonymizationService, PublicDocumentAnonymizationService>();
+            services.Configure<DMSAppSettings>(configuration.GetSection("AppSettings"));
             return services;
         }
     }
