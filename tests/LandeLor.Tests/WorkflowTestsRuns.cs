@@ -27,12 +27,23 @@ public class WorkflowTestsRuns(AppFixture app)
         return JsonNode.Parse(await response.Content.ReadAsStringAsync())!;
     }
 
-    // A PDF entry of unit 1 in the category, its bytes in blob storage.
+    // A one-page PDF entry of unit 1 in the category, its bytes in blob storage; unit 1 has a register.
     private async Task<DmsFilesFolder> FileAsync(int categoryId)
     {
         string url;
         using (var scope = app.Factory.Services.CreateScope())
-            url = await scope.ServiceProvider.GetRequiredService<IAzureBlobService>().UploadFileToBlob("petitie.pdf", "%PDF-1.4"u8.ToArray(), 1);
+        {
+            var db = scope.ServiceProvider.GetRequiredService<ApplicationDbContext>();
+            foreach (var code in new[] { "IN_PROGRESS", "CANCELED", "FINALIZED" })
+                if (!db.DmsRegisterStatuses.Any(r => r.Code == code)) db.DmsRegisterStatuses.Add(new DmsRegisterStatus { Code = code, Name = code });
+            if (!db.DmsConfigs.Any(c => c.UnitId == 1)) db.DmsConfigs.Add(new DmsConfig { UnitId = 1, RegistryFormat = "{nr}/{tip}/{an}" });
+            await db.SaveChangesAsync();
+            using var pdf = new PdfSharpCore.Pdf.PdfDocument();
+            pdf.AddPage();
+            using var stream = new MemoryStream();
+            pdf.Save(stream);
+            url = await scope.ServiceProvider.GetRequiredService<IAzureBlobService>().UploadFileToBlob("petitie.pdf", stream.ToArray(), 1);
+        }
         var file = await AddAsync(new DmsFile { Name = "petitie.pdf", Url = url, UnitId = 1, CategoryId = categoryId });
         return await AddAsync(new DmsFilesFolder { UnitId = 1, Name = "petitie.pdf", FileId = file.Id, CategoryId = categoryId, UserId = 1, IsCurrentVersion = true });
     }
@@ -214,6 +225,7 @@ public class WorkflowTestsRuns(AppFixture app)
     public async Task A_registered_flow_is_cancelled_with_its_open_steps()
     {
         var (client, folder, _) = await RunningAsync();
+        await FileAsync((await AddAsync(new DmsCategory { UnitId = 1, Name = "Anulări" })).Id);
         await AddAsync(new DmsRegister { FileFolderId = folder, UnitId = 1, Number = 1, Year = 2026, Date = DateTime.Now });
         Assert.True((bool)await JsonAsync(await client.PostAsJsonAsync($"/api/workflow/flows/{folder}/cancel", new { comment = "retras" })));
         var step = Assert.Single((await JsonAsync(await client.GetAsync($"/api/workflow/flows/{folder}/progress"))).AsArray())!;
