@@ -54,3 +54,8 @@ public sealed class AiDocumentField
     public List<string> EnumValues { get; set; } = new();
     public string Hint { get; set; } = "";
 }
+
+/// <summary>One field of an AI metadata extraction; nothing reads its members yet.</summary>
+public sealed class AiExtractedMetadataField
+{
+}
