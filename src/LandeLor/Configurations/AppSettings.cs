@@ -10,4 +10,13 @@ namespace LandeLor.Configurations
         public string? ConnectionStringDocumentManagementMS { get; set; }
         public STS? STS { get; set; }
     }
+
+    // Sections of AppSettings, which nothing reads.
+    public class JWT
+    {
+    }
+
+    public class STS
+    {
+    }
 }

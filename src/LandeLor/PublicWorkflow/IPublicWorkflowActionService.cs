@@ -1,3 +1,4 @@
+using LandeLor.Models.DocumentManageement;
 using SyviTecDB.Models.ContextGeneral;
 
 namespace LandeLor.PublicWorkflow;

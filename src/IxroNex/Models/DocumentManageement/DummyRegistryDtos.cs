@@ -16,3 +16,24 @@ public class DummyRegistryUserDTO
     public int Id { get; set; }
     public string Name { get; set; } = "";
 }
+
+// The shapes named by IDummyRegistryService, which nothing implements or calls.
+public class DummyRegistryConfigDTO
+{
+}
+
+public class DummyRegistryPoolItemDTO
+{
+}
+
+public class DummyRegistryDailySlotDTO
+{
+}
+
+public class TodayStatusDTO
+{
+}
+
+public class SeedResultDTO
+{
+}

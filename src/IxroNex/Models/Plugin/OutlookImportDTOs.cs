@@ -44,3 +44,12 @@ public class CreateOutlookImportFolderRequestDTO
     public string FolderName { get; set; }
     public int CategoryId { get; set; }
 }
+
+// Named by IPluginService and DocumentDTO, which nothing implements or reads.
+public class StagedSessionResultDTO
+{
+}
+
+public class CategoryDTO
+{
+}

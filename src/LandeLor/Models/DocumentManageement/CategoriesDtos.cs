@@ -268,3 +268,8 @@ public enum ExtraFieldDataSource
     Companies = 5,
     GpsLocation = 6
 }
+
+// Named by IShareConfigService, which nothing implements or calls.
+public class UnitShareConfigDto
+{
+}

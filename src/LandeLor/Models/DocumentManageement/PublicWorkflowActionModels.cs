@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using LandeLor.Services;
 
 namespace LandeLor.Models.DocumentManageement
 {
@@ -52,5 +53,14 @@ namespace LandeLor.Models.DocumentManageement
         /// Used when Action is "send_to_email".
         /// </summary>
         public List<WorkflowExternalSigningRecipient> ExternalSigningRecipients { get; set; } = new();
+    }
+
+    // Named by IPublicWorkflowActionService, which nothing implements or calls.
+    public class PublicWorkflowRecipientDto
+    {
+    }
+
+    public class PublicWorkflowActionResultDto
+    {
     }
 }
