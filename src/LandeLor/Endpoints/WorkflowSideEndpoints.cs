@@ -65,6 +65,14 @@ namespace LandeLor.Endpoints
             // S12: PDF anonymisation
             api.MapPost("/anonymize", async (IFormFile file, HttpContext http, IPublicDocumentAnonymizationService s) => Results.File(await s.AnonymizePdfAsync(await Bytes(file), http.DmsUser()!.UnitId), "application/pdf", file.FileName));
 
+            // S8: external signing invitation; S15: folder metadata from a file; S16: a unit's configuration cloned
+            api.MapPost("/external-signing/prepare/{filesStepId:int}", (int filesStepId, string? publicBaseUrl, ExternalSigningService s) => s.PrepareAsync(filesStepId, publicBaseUrl));
+            api.MapPost("/external-signing/prepare-for/{filesStepId:int}", (int filesStepId, string? publicBaseUrl, ExternalSigningConfiguration recipient, ExternalSigningService s) => s.PrepareForRecipientAsync(filesStepId, publicBaseUrl, recipient));
+            api.MapPost("/external-signing/send/{filesStepId:int}", (int filesStepId, ExternalSigningService s) => s.SendInvitationAsync(filesStepId));
+            api.MapGet("/folder-metadata/{folderId:int}", (int folderId, HttpContext http, FolderWorkflowMetadataService s) => s.GetSelection(folderId, http.DmsUser()!.UnitId, http.DmsUser()!.Id));
+            api.MapPost("/folder-metadata/{folderId:int}/apply/{sourceFileFolderId:int}", (int folderId, int sourceFileFolderId, HttpContext http, FolderWorkflowMetadataService s) => s.Apply(folderId, sourceFileFolderId, http.DmsUser()!.UnitId, http.DmsUser()!.Id));
+            api.MapPost("/admin-clone/{sourceUnitId:int}/{targetUnitId:int}", (int sourceUnitId, int targetUnitId, IAdminCloneService s) => s.CloneGeneralConfigAsync(sourceUnitId, targetUnitId));
+
             // S17: upload check
             api.MapPost("/upload-check", async (IFormFileCollection files, string allowedExtensions) =>
                 (await UploadFileSecurity.ValidateAndSanitizeFiles(files.ToList(), allowedExtensions.Split(','))).Select(f => f.FileName));
@@ -86,6 +94,18 @@ namespace LandeLor.Endpoints
                 await s.FindAsync(unitId, registrationNumber, cnp) is { } found ? Results.Ok(found) : Results.NotFound());
             open.MapGet("/document-status-link/{unitId:int}", (int unitId, string? actionType, IConfiguration c, IHttpContextAccessor h) =>
                 actionType is null || DocumentStatusLinks.IsDocumentStatus(actionType) ? Results.Ok(DocumentStatusLinks.ForUnit(unitId, c, h)) : Results.NotFound());
+            // S9: the external signer's public actions
+            open.MapGet("/external-signing/{token}", (string token, ExternalSigningService s) => s.GetInfoAsync(token));
+            open.MapGet("/external-signing/{token}/documents/{documentId:int}", async (string token, int documentId, ExternalSigningService s) =>
+            {
+                var (bytes, name) = await s.GetDocumentAsync(token, documentId);
+                return Results.File(bytes, "application/pdf", name);
+            });
+            open.MapPost("/external-signing/{token}/sign", (string token, ExternalSigningSubmission request, HttpContext http, ExternalSigningService s) => s.SignAsync(token, request, http.Connection.RemoteIpAddress?.ToString() ?? ""));
+            open.MapPost("/external-signing/{token}/verify/{documentId:int}", async (string token, int documentId, IFormFile file, ExternalSigningService s) => await s.VerifyElectronicAsync(token, documentId, await Bytes(file)));
+            open.MapPost("/external-signing/{token}/upload/{documentId:int}", async (string token, int documentId, string fullName, IFormFile file, HttpContext http, ExternalSigningService s) =>
+                await s.UploadElectronicAsync(token, documentId, fullName, await Bytes(file), http.Connection.RemoteIpAddress?.ToString() ?? ""));
+            open.MapPost("/external-signing/{token}/complete", (string token, List<WorkflowExternalSigningRecipient>? recipients, ExternalSigningService s) => s.CompleteAsync(token, recipients));
             return app;
         }
 

@@ -20,6 +20,9 @@ namespace LandeLor.Configurations.DependencyInjection
             services.AddScoped<IPublicDocumentManagementService, PublicDocumentManagementService>();
             services.AddScoped<IPublicDocumentAnonymizationService, PublicDocumentAnonymizationService>();
             services.Configure<DMSAppSettings>(configuration.GetSection("AppSettings"));
+            services.AddScoped<ExternalSigningService>();
+            services.AddScoped<FolderWorkflowMetadataService>();
+            services.AddScoped<IAdminCloneService, AdminCloneService>();
             return services;
         }
     }
