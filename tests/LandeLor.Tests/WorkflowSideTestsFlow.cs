@@ -11,7 +11,7 @@ namespace LandeLor.Tests;
 public class WorkflowSideTestsFlow(AppFixture app)
 {
     [Fact]
-    public async Task Starting_a_flow_makes_the_first_steps_tasks_and_calls_its_trigger_after_the_commit()
+    public async Task Starting_a_flow_makes_the_first_steps_tasks_and_calls_its_trigger_after_the_commit_and_completing_it_finishes_them()
     {
         var client = await app.SignInAsync();
         using var hosts = new HttpClient { BaseAddress = new Uri(app.HostsAddress), DefaultRequestHeaders = { Authorization = client.DefaultRequestHeaders.Authorization } };
@@ -48,5 +48,8 @@ public class WorkflowSideTestsFlow(AppFixture app)
         for (var i = 0; i < 40 && !hooks.Any(h => h.GetProperty("path").GetString() == $"/flux-t9/{root}"); i++, await Task.Delay(250))
             hooks = (await hosts.GetFromJsonAsync<JsonElement[]>("/hooks"))!;
         Assert.Contains(hooks, h => h.GetProperty("path").GetString() == $"/flux-t9/{root}");
+        // Completing the step finishes its tasks.
+        (await client.PostAsJsonAsync("/api/workflow/flows/complete", new { newFileFolderId = root, previousFileFolderId = root, comments = "ok" })).EnsureSuccessStatusCode();
+        Assert.True(Assert.Single((await hosts.GetFromJsonAsync<JsonElement[]>("/tasks_api/api/Tasks"))!, t => t.GetProperty("subject").GetString() == "Sarcina T9").GetProperty("finished").GetBoolean());
     }
 }

@@ -195,6 +195,8 @@ namespace LandeLor.Services
             currentStep.Tags = tags;
 
             await FileUpload.SaveFileStep(_dmsDB, currentStep);
+            try { await _workflowEmailAlertService.SendAlertsOnStepCompletedAsync(currentStep, userId); } catch (Exception ex) { Console.WriteLine($"[WF_EMAIL_ALERT] {ex}"); }
+            try { await _workflowStepTaskService.CompleteTasksForStepAsync(currentStep); } catch (Exception ex) { Console.WriteLine($"[WF_STEP_TASK_COMPLETE] {ex}"); }
 
             // A unit-less folder is deleted once its step completes. It gets no approvals and no
             // routing. "Redirect" is reported only when initiator steps were auto-completed.
