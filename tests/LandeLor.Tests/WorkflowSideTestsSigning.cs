@@ -53,7 +53,7 @@ public class WorkflowSideTestsSigning(AppFixture app)
     }
 
     [Fact]
-    public async Task External_signer_named_at_the_previous_step_is_invited_shown_the_document_and_signs()
+    public async Task External_signer_named_at_the_previous_step_is_invited_shown_the_document_signs_and_completes()
     {
         var client = await app.SignInAsync();
         int categoryId, fileFolderId;
@@ -61,8 +61,6 @@ public class WorkflowSideTestsSigning(AppFixture app)
         {
             var db = scope.ServiceProvider.GetRequiredService<ApplicationDbContext>();
             var url = await scope.ServiceProvider.GetRequiredService<LandeLor.Interfaces.IAzureBlobService>().UploadFileToBlob("contract.pdf", Pdf(), 1);
-            // A signing step has no assignee of its own: the unit's admin stands for it.
-            if (!await db.DmsUsers.AnyAsync(u => u.Id == 1)) db.DmsUsers.Add(new DmsUser { Id = 1, UnitId = 1, AdminType = 1 });
             // Starting a flow registers the file: unit 1 needs a register.
             foreach (var code in new[] { "IN_PROGRESS", "CANCELED", "FINALIZED" })
                 if (!db.DmsRegisterStatuses.Any(r => r.Code == code)) db.DmsRegisterStatuses.Add(new DmsRegisterStatus { Code = code, Name = code });
@@ -111,6 +109,10 @@ public class WorkflowSideTestsSigning(AppFixture app)
             using var pdf = UglyToad.PdfPig.PdfDocument.Open(bytes);
             Assert.NotEmpty(pdf.GetPage(1).GetImages());
         }
+        // The signer completes the step (it is the flow's last): the flow ends.
+        var complete = await app.Client.PostAsJsonAsync($"/api/public/WorkflowSide/external-signing/{token}/complete", new object[0]);
+        Assert.True(complete.IsSuccessStatusCode, await complete.Content.ReadAsStringAsync());
+        Assert.False(await client.GetFromJsonAsync<bool>($"/api/workflow/flows/{root}/active"));
     }
 
     [Fact]

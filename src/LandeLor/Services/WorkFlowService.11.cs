@@ -27,7 +27,7 @@ namespace LandeLor.Services
                 var result = await CompleteCurrentStepCore(step.FileFolderId, step.FileFolderId, _publicActorUserId, comment, null, filesStepId);
                 // A failed result is still returned when it asks for external signing recipients,
                 // so the caller can collect them. Any other failure throws.
-                if (!result.Success && result.RequiredExternalSigningRecipients.Count == 0) throw new ArgumentException("Fluxul nu a putut continua după semnare.");
+                if (!result.Success && (result.RequiredExternalSigningRecipients?.Count ?? 0) == 0) throw new ArgumentException("Fluxul nu a putut continua după semnare.");
                 return result;
             }
             finally { _completingExternalSigning = false; _externalSigningRecipients.Clear(); }

@@ -462,8 +462,8 @@ namespace LandeLor.Services
                 var assignedUsers = new List<int>();
 
                 // Under Any, at most one user is assigned. The order tried is the step's person,
-                // the first active department user, the first admin of type 1 of the folder's unit for System steps,
-                // and otherwise the admin of the folder's unit. If none is found, the group is
+                // the first active department user, the public signer for external signing steps, the first admin
+                // of type 1 of the folder's unit for System steps, and otherwise the admin of the folder's unit. If none is found, the group is
                 // kept with no assignees and no file steps.
                 if (mergeStrategy == DmsFlowMergeKind.Any)
                 {
@@ -479,6 +479,10 @@ namespace LandeLor.Services
                             .ToListAsync();
 
                         if (deptUsers.Any()) assignedUsers.Add(deptUsers.First());
+                    }
+                    else if (step.StepType == ExternalSigningType)
+                    {
+                        assignedUsers.Add(_publicActorUserId);
                     }
                     else if (step.StepType == StepTypeStatus.System)
                     {
