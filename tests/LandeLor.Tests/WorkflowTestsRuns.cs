@@ -222,6 +222,27 @@ public class WorkflowTestsRuns(AppFixture app)
     }
 
     [Fact]
+    public async Task A_flow_started_from_a_saved_template_advances_along_its_main_path()
+    {
+        var client = await app.SignInAsync();
+        var category = await AddAsync(new DmsCategory { UnitId = 1, Name = "Sesizări" });
+        var template = (int)await JsonAsync(await client.PostAsJsonAsync("/api/workflow/templates", new
+        {
+            name = "Sesizare", categoryIds = new[] { category.Id },
+            steps = new[]
+            {
+                new { clientKey = "s1", name = "Înregistrare", stepType = "System", orderIndex = 1, isMainPath = true, personId = 1 },
+                new { clientKey = "s2", name = "Soluționare", stepType = "System", orderIndex = 2, isMainPath = true, personId = 2 },
+            }
+        }));
+        var entry = await FileAsync(category.Id);
+        var root = (int)(await JsonAsync(await client.PostAsJsonAsync("/api/workflow/flows/start", new { fileFolderId = entry.Id, flowTemplateId = template })))["flowRootFileFolderId"]!;
+        Assert.True((bool)(await JsonAsync(await client.PostAsJsonAsync("/api/workflow/flows/complete", new { newFileFolderId = root, previousFileFolderId = root, comments = "ok" })))["success"]!);
+        var progress = (await JsonAsync(await client.GetAsync($"/api/workflow/flows/{root}/progress"))).AsArray().Select(p => $"{p!["stepName"]}:{p["status"]}");
+        Assert.Contains("Soluționare:In Progress", progress);
+    }
+
+    [Fact]
     public async Task A_registered_flow_is_cancelled_with_its_open_steps()
     {
         var (client, folder, _) = await RunningAsync();

@@ -282,7 +282,11 @@ namespace LandeLor.Services
                         && (incomingTemplateStepId == null || r.FromStepId == incomingTemplateStepId))
                     .ToListAsync();
 
-                var stepsToEnter = await _dmsDB.DmsFlowTamplateSteps
+                // A template saved through the editor has no routes: its next steps come from its
+                // branches and main-path order.
+                var stepsToEnter = nextStepRoutes.Count == 0
+                    ? await ResolveNextCompletionStepsAsync(currentStep.FlowTamplateStep!, newFileFolderId, previousFileFolderId)
+                    : await _dmsDB.DmsFlowTamplateSteps
                     .Where(s => nextStepRoutes.Select(r => r.FlowTemplateStepId).Contains(s.Id))
                     .ToListAsync();
 
@@ -424,12 +428,8 @@ namespace LandeLor.Services
                 .Where(r => stepIdsToEnter.Contains(r.FlowTemplateStepId))
                 .ToListAsync();
 
-            // Only steps that are the target of at least one route are opened. A step to enter
-            // with no such route gets no group and no file step.
-            foreach (var routeGroup in routes.GroupBy(r => r.FlowTemplateStepId))
+            foreach (var step in stepsToEnter)
             {
-                var step = stepsToEnter.FirstOrDefault(s => s.Id == routeGroup.Key);
-                if (step == null) continue;
 
                 var group = new DmsStepGroup
                 {
