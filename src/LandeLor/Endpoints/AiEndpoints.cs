@@ -5,7 +5,7 @@ using Microsoft.AspNetCore.Mvc;
 
 namespace LandeLor.Endpoints
 {
-    public static class AiEndpoints
+    public static partial class AiEndpoints
     {
         /// <summary>AI import, dossiers and keys: routes under /api/...</summary>
         public static IEndpointRouteBuilder MapAiEndpoints(this IEndpointRouteBuilder app)
@@ -37,7 +37,11 @@ namespace LandeLor.Endpoints
             ai.MapPost("/dossier-text", (HttpContext h, IAIImportService s, IFormFile file, CancellationToken ct) => s.ExtractDossierTextAsync(h.DmsUser()!.UnitId, h.DmsUser()!.Id, file, ct));
 
             app.MapPost("/api/public/ai-import/classify-for-category", (IAIImportService s, [FromForm] AIImportClassifyForCategoryRequest req, IFormFile file) => s.ClassifyForCategoryPublicAsync(req, file)).DisableAntiforgery();
+            MapDossier(app);
             return app;
         }
+
+        /// <summary>The dossier check and reply letter routes (AiEndpoints.Dossier.cs, joined with IWorkFlowService).</summary>
+        static partial void MapDossier(IEndpointRouteBuilder app);
     }
 }

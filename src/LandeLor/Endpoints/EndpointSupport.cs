@@ -24,7 +24,7 @@ namespace LandeLor.Endpoints
                 var exception = context.Features.Get<IExceptionHandlerFeature>()?.Error;
                 context.Response.StatusCode = exception switch
                 {
-                    UnauthorizedAccessException => context.DmsUser() is null ? 401 : 403,
+                    UnauthorizedAccessException or System.Security.SecurityException => context.DmsUser() is null ? 401 : 403,
                     KeyNotFoundException => 404,
                     ArgumentException or InvalidOperationException or FormatException => 400,
                     _ => 500

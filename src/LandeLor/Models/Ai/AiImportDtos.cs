@@ -189,3 +189,8 @@ public class SystemArchiveFoldersResponse
     public int YearFolderId { get; set; }
     public int Year { get; set; }
 }
+
+/// <summary>One field the AI read for a category (AiMetadataExtractionResponse.Fields).</summary>
+public class AiExtractedMetadataField
+{
+}
