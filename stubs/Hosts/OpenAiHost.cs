@@ -68,6 +68,7 @@ public static class OpenAiHost
     {
         readonly string _all;
         readonly string _doc;
+        readonly string _numbers;
         readonly List<(int Id, string Name, List<(int Id, string Name)> Fields)> _categories = new();
         readonly List<(int Id, string Name)> _fields;
         readonly (int Id, string Name) _pick;
@@ -80,6 +81,10 @@ public static class OpenAiHost
             var marker = DocMarkers.Select(m => (m, i: all.LastIndexOf(m, StringComparison.OrdinalIgnoreCase))).Where(x => x.i >= 0).OrderByDescending(x => x.i).FirstOrDefault();
             _doc = marker.m != null ? all[(marker.i + marker.m.Length)..] : last;
             var prompt = marker.m != null ? all[..marker.i] : all;
+            _numbers = _doc;
+            // A dossier comes as JSON: its documents' texts are the document, its ids stay readable as numbers.
+            if (marker.m == null && last.TrimStart().StartsWith('{'))
+                try { if (JsonNode.Parse(last)?["documents"] is JsonArray docs) { _doc = string.Join("\n", docs.Select(d => (string?)d?["text"])); _numbers = last; } } catch (JsonException) { }
             // Categories offered ("CategoryId=7; Name=Facturi", "categoryId=7, name=\"Facturi\"", "#.7 Facturi"),
             // each with the fields listed after it ("fieldId=3; name=\"Total\"").
             var cats = Regex.Matches(prompt, @"(?:CategoryId\s*=\s*|#\.)(\d+)[;,]?\s*(?:Name\s*=\s*|- |\s)?([^\r\n;]*)", RegexOptions.IgnoreCase).ToList();
@@ -155,7 +160,7 @@ public static class OpenAiHost
                     "categoryid" => _pick.Id,
                     "fieldid" => _field.Id,
                     _ when k.Contains("confidence") => inField ? (ValueAfter(_field.Name!) != null ? 0.9 : 0.0) : (_found ? 0.9 : 0.3),
-                    _ => int.TryParse(Regex.Match(_doc, Regex.Escape(key) + @"\W{0,3}(\d+)", RegexOptions.IgnoreCase).Groups[1].Value, out var n) ? n : 0
+                    _ => int.TryParse(Regex.Match(_numbers, Regex.Escape(key) + @"\W{0,3}(\d+)", RegexOptions.IgnoreCase).Groups[1].Value, out var n) ? n : 0
                 };
             if (kind == "bool") return k == "ismatch" ? _found : true;
             if (sample != null && sample.Contains('|')) return sample.Split('|')[0].Trim();
