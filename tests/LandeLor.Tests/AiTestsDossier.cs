@@ -60,12 +60,12 @@ public class AiTestsDossier(AppFixture app)
     public async Task Dossier_check_answers_from_the_documents_with_verified_evidence()
     {
         var (client, folder, facturi) = await DossierAsync();
-        (await client.PostAsync($"/api/ai-dossier/category-prompt/{facturi}", Form(("prompt", " Cererea trebuie semnata. ")))).EnsureSuccessStatusCode();
-        Assert.Equal("Cererea trebuie semnata.", await client.GetFromJsonAsync<string>($"/api/ai-dossier/category-prompt/{facturi}"));
+        (await client.PostAsJsonAsync($"/api/ai-dossier/category-prompt/{facturi}", " Cererea trebuie semnata. ")).EnsureSuccessStatusCode();
+        Assert.Equal("Cererea trebuie semnata.", await client.GetStringAsync($"/api/ai-dossier/category-prompt/{facturi}"));
 
         var context = await Ok(await client.GetAsync($"/api/ai-dossier/context/{folder}"));
         Assert.Equal("Cererea trebuie semnata.", context.GetProperty("prompt").GetString());
-        var result = await Ok(await client.PostAsync($"/api/ai-dossier/check/{folder}", Form()));
+        var result = await Ok(await client.PostAsync($"/api/ai-dossier/check/{folder}", null));
         Assert.Equal("passed", result.GetProperty("status").GetString());
         var evidence = result.GetProperty("checks")[0].GetProperty("evidence")[0];
         Assert.Equal(context.GetProperty("documents")[0].GetProperty("fileFolderId").GetInt32(), evidence.GetProperty("fileFolderId").GetInt32());
@@ -77,14 +77,14 @@ public class AiTestsDossier(AppFixture app)
     public async Task Dossier_check_hides_what_the_step_does_not_show_and_stays_inconclusive()
     {
         var (client, folder, _) = await DossierAsync(hiddenAnnex: true);
-        var result = await Ok(await client.PostAsync($"/api/ai-dossier/check/{folder}", Form(("prompt", "Verifica anexele."))));
+        var result = await Ok(await client.PostAsync($"/api/ai-dossier/check/{folder}", JsonContent.Create("Verifica anexele.")));
         Assert.Equal(new[] { "cerere.docx" }, result.GetProperty("documents").EnumerateArray().Select(d => d.GetProperty("name").GetString()));
         Assert.Equal("inconclusive", result.GetProperty("status").GetString());
         Assert.Contains(result.GetProperty("warnings").EnumerateArray(), w => w.GetString()!.StartsWith("1 documente nu au fost incluse"));
 
-        Assert.Equal(HttpStatusCode.BadRequest, (await client.PostAsync($"/api/ai-dossier/check/{folder}", Form(("prompt", new string('x', 12001))))).StatusCode);
+        Assert.Equal(HttpStatusCode.BadRequest, (await client.PostAsync($"/api/ai-dossier/check/{folder}", JsonContent.Create(new string('x', 12001)))).StatusCode);
         var other = await app.SignInAsync("ion.ionescu", "parola123");
-        Assert.Equal(HttpStatusCode.BadRequest, (await other.PostAsync($"/api/ai-dossier/check/{folder}", Form())).StatusCode);
+        Assert.Equal(HttpStatusCode.BadRequest, (await other.PostAsync($"/api/ai-dossier/check/{folder}", null)).StatusCode);
     }
 
     [Fact]

@@ -9,9 +9,9 @@ namespace LandeLor.Endpoints
         {
             var d = app.MapGroup("/api/ai-dossier").RequireDmsUser().DisableAntiforgery();
             d.MapGet("/category-prompt/{categoryId:int}", (HttpContext h, AiDossierCheckService s, int categoryId, CancellationToken ct) => s.GetCategoryPrompt(categoryId, h.DmsUser()!.UnitId, ct));
-            d.MapPost("/category-prompt/{categoryId:int}", (HttpContext h, AiDossierCheckService s, int categoryId, [FromForm] string? prompt, CancellationToken ct) => s.SaveCategoryPrompt(categoryId, h.DmsUser()!.UnitId, prompt, ct));
+            d.MapPost("/category-prompt/{categoryId:int}", (HttpContext h, AiDossierCheckService s, int categoryId, [FromBody] string? prompt, CancellationToken ct) => s.SaveCategoryPrompt(categoryId, h.DmsUser()!.UnitId, prompt, ct));
             d.MapGet("/context/{folderId:int}", (HttpContext h, AiDossierCheckService s, int folderId, CancellationToken ct) => s.GetContext(folderId, h.DmsUser()!.UnitId, h.DmsUser()!.Id, ct));
-            d.MapPost("/check/{folderId:int}", (HttpContext h, AiDossierCheckService s, int folderId, [FromForm] string? prompt, CancellationToken ct) => s.Check(folderId, h.DmsUser()!.UnitId, h.DmsUser()!.Id, prompt, ct));
+            d.MapPost("/check/{folderId:int}", (HttpContext h, AiDossierCheckService s, int folderId, [FromBody] string? prompt, CancellationToken ct) => s.Check(folderId, h.DmsUser()!.UnitId, h.DmsUser()!.Id, prompt, ct));
             d.MapGet("/response-context/{folderId:int}", (HttpContext h, AiDossierResponseService s, int folderId, CancellationToken ct) => s.GetResponseContext(folderId, h.DmsUser()!.UnitId, h.DmsUser()!.Id, ct));
             d.MapPost("/response/{folderId:int}/generate", (HttpContext h, AiDossierResponseService s, int folderId, [FromForm] string? prompt, [FromForm] string? fileName, [FromForm] string? additionalInstructions, CancellationToken ct)
                 => s.GenerateResponse(folderId, h.DmsUser()!.UnitId, h.DmsUser()!.Id, prompt, fileName, additionalInstructions, ct));
