@@ -87,7 +87,7 @@ namespace LandeLor.Services
                 .FirstOrDefaultAsync(f => f.Id == folderId && f.UnitId == unitId && f.DeletedDate == null && f.IsCurrentVersion == true, ct)
                 ?? throw new ArgumentException("Dosarul nu există.");
 
-            var flow = await _workflow.GetWorkflowFileByFolderIdAsync(folderId, userId)
+            var flow = await _workflow.GetAssignedUserForFileFolderAsync(folderId, userId)
                 ?? throw new ArgumentException("Documentul nu este pe un flux.");
             var rights = await _permissions.GetEffectivePermissions(folderId, userId);
             var isAdmin = await _db.UsersViews.AnyAsync(u => u.Id == userId && (u.IsSuperAdmin == true || (u.UnitId == unitId && u.IsAdmin == true)), ct);

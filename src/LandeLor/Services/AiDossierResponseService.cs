@@ -49,7 +49,7 @@ public class AiDossierResponseService(AiDossierCheckService checks, IApplication
 		// FirstAsync throws if the folder id does not exist.
 		var folder = await _db.DmsFilesFolders.AsNoTracking().FirstAsync(f => f.Id == folderId, ct);
 		if (folder.IsFolder != true) throw new ArgumentException("Răspunsul poate fi generat doar pentru un dosar.");
-		var flow = await _workflow.GetWorkflowFileByFolderIdAsync(folderId, userId) ?? throw new ArgumentException("Dosarul nu este pe un flux.");
+		var flow = await _workflow.GetAssignedUserForFileFolderAsync(folderId, userId) ?? throw new ArgumentException("Dosarul nu este pe un flux.");
 		var user = await _db.UsersViews.AsNoTracking().FirstOrDefaultAsync(u => u.Id == userId, ct);
 		// A missing user gives null, which never equals unitId, so the request is refused.
 		if (user?.UnitId != unitId) throw new SecurityException("Unitatea utilizatorului nu corespunde dosarului.");
