@@ -27,12 +27,23 @@ public class WorkflowTestsRuns(AppFixture app)
         return JsonNode.Parse(await response.Content.ReadAsStringAsync())!;
     }
 
-    // A PDF entry of unit 1 in the category, its bytes in blob storage.
+    // A one-page PDF entry of unit 1 in the category, its bytes in blob storage; unit 1 has a register.
     private async Task<DmsFilesFolder> FileAsync(int categoryId)
     {
         string url;
         using (var scope = app.Factory.Services.CreateScope())
-            url = await scope.ServiceProvider.GetRequiredService<IAzureBlobService>().UploadFileToBlob("petitie.pdf", "%PDF-1.4"u8.ToArray(), 1);
+        {
+            var db = scope.ServiceProvider.GetRequiredService<ApplicationDbContext>();
+            foreach (var code in new[] { "IN_PROGRESS", "CANCELED", "FINALIZED" })
+                if (!db.DmsRegisterStatuses.Any(r => r.Code == code)) db.DmsRegisterStatuses.Add(new DmsRegisterStatus { Code = code, Name = code });
+            if (!db.DmsConfigs.Any(c => c.UnitId == 1)) db.DmsConfigs.Add(new DmsConfig { UnitId = 1, RegistryFormat = "{nr}/{tip}/{an}" });
+            await db.SaveChangesAsync();
+            using var pdf = new PdfSharpCore.Pdf.PdfDocument();
+            pdf.AddPage();
+            using var stream = new MemoryStream();
+            pdf.Save(stream);
+            url = await scope.ServiceProvider.GetRequiredService<IAzureBlobService>().UploadFileToBlob("petitie.pdf", stream.ToArray(), 1);
+        }
         var file = await AddAsync(new DmsFile { Name = "petitie.pdf", Url = url, UnitId = 1, CategoryId = categoryId });
         return await AddAsync(new DmsFilesFolder { UnitId = 1, Name = "petitie.pdf", FileId = file.Id, CategoryId = categoryId, UserId = 1, IsCurrentVersion = true });
     }
@@ -214,6 +225,7 @@ public class WorkflowTestsRuns(AppFixture app)
     public async Task A_registered_flow_is_cancelled_with_its_open_steps()
     {
         var (client, folder, _) = await RunningAsync();
+        await FileAsync((await AddAsync(new DmsCategory { UnitId = 1, Name = "Anulări" })).Id);
         await AddAsync(new DmsRegister { FileFolderId = folder, UnitId = 1, Number = 1, Year = 2026, Date = DateTime.Now });
         Assert.True((bool)await JsonAsync(await client.PostAsJsonAsync($"/api/workflow/flows/{folder}/cancel", new { comment = "retras" })));
         var step = Assert.Single((await JsonAsync(await client.GetAsync($"/api/workflow/flows/{folder}/progress"))).AsArray())!;
@@ -261,5 +273,16 @@ public class WorkflowTestsRuns(AppFixture app)
         for (var i = 0; i < 40 && notified.Count == 0; i++, await Task.Delay(250))
             notified = db.DmsNotifications.Where(n => n.FileFolderId == root && n.Title == "Pas nou în flux").Select(n => n.UserId).ToList();
         Assert.Equal(new int?[] { 2 }, notified);
+    }
+
+    [Fact]
+    public async Task The_current_step_moves_to_another_folder_once()
+    {
+        var (client, folder, _) = await RunningAsync();
+        var copy = await AddAsync(new DmsFilesFolder { UnitId = 1, Name = "Cerere v2", IsCurrentVersion = true });
+        var move = $"/api/workflow/steps/filefolder?oldFileFolderId={folder}&newFileFolderId={copy.Id}";
+        Assert.True((bool)await JsonAsync(await client.PostAsync(move, null)));
+        Assert.Equal((false, true), ((bool)await JsonAsync(await client.GetAsync($"/api/workflow/flows/{folder}/active")), (bool)await JsonAsync(await client.GetAsync($"/api/workflow/flows/{copy.Id}/active"))));
+        Assert.False((bool)await JsonAsync(await client.PostAsync(move, null)));
     }
 }

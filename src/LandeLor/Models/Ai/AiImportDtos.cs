@@ -189,8 +189,3 @@ public class SystemArchiveFoldersResponse
     public int YearFolderId { get; set; }
     public int Year { get; set; }
 }
-
-/// <summary>One field the AI read for a category (AiMetadataExtractionResponse.Fields).</summary>
-public class AiExtractedMetadataField
-{
-}
