@@ -21,12 +21,16 @@ public class RegistrationTestsOnlineForms(AppFixture app)
     {
         using var scope = app.Factory.Services.CreateScope();
         var db = scope.ServiceProvider.GetRequiredService<ApplicationDbContext>();
+        if (!await db.DmsRegisterStatuses.AnyAsync(s => s.Code == "IN_PROGRESS"))
+            db.DmsRegisterStatuses.Add(new DmsRegisterStatus { Code = "IN_PROGRESS", Name = "În lucru", SortOrder = 1 });
+        if (!await db.DmsConfigs.AnyAsync(c => c.UnitId == 1))
+            db.DmsConfigs.Add(new DmsConfig { UnitId = 1, RegistryFormat = "{nr}/{tip}/{an}" });
         var fee = new DmsPaymentFee { UnitId = 1, Code = "101", Name = "Taxă certificat de urbanism", Amount = 25m };
         db.DmsPaymentFees.Add(fee);
         await db.SaveChangesAsync();
         var category = new DmsCategory { UnitId = 1, Name = "Certificat de urbanism", Abbreviation = "CU", HasOnlineForm = true, OnlineFormRequiresPayment = paid, OnlineFormPaymentFeeId = fee.Id };
         db.DmsCategories.Add(category);
-        var root = new DmsFilesFolder { Name = "pending", UnitId = 1, IsFolder = true };
+        var root = new DmsFilesFolder { Name = "pending", UnitId = 1, IsFolder = true, IsCurrentVersion = true };
         db.DmsFilesFolders.Add(root);
         await db.SaveChangesAsync();
         var pdf = "%PDF-1.4 formular semnat"u8.ToArray();
@@ -35,7 +39,7 @@ public class RegistrationTestsOnlineForms(AppFixture app)
         var file = new DmsFile { Name = "formular.pdf", Url = url, Type = "application/pdf", UnitId = 1 };
         db.DmsFiles.Add(file);
         await db.SaveChangesAsync();
-        var signed = new DmsFilesFolder { Name = "formular.pdf", UnitId = 1, ParentId = root.Id, FileId = file.Id, IsFolder = false };
+        var signed = new DmsFilesFolder { Name = "formular.pdf", UnitId = 1, ParentId = root.Id, FileId = file.Id, IsFolder = false, CategoryId = category.Id };
         db.DmsFilesFolders.Add(signed);
         await db.SaveChangesAsync();
         var pending = new DmsOnlineFormPending
@@ -92,7 +96,7 @@ public class RegistrationTestsOnlineForms(AppFixture app)
     {
         var (categoryId, pending, _) = await SeedDraftAsync(paid: false);
         await TemplateAsync(await app.SignInAsync(), categoryId);
-        var body = new { orderId = pending.OrderId, valuesJson = pending.ValuesJson, petentPersonId = 1 };
+        var body = new { orderId = pending.OrderId, valuesJson = pending.ValuesJson, petentFullName = pending.PetentFullName, petentEmail = pending.PetentEmail, petentContactCnp = pending.PetentContactCnp };
         var response = await app.Client.PostAsJsonAsync($"{Public}/{categoryId}/submit", body);
         Assert.True(response.IsSuccessStatusCode, await response.Content.ReadAsStringAsync());
         var result = await response.Content.ReadFromJsonAsync<JsonElement>();
@@ -110,11 +114,12 @@ public class RegistrationTestsOnlineForms(AppFixture app)
     public async Task A_payment_is_started_left_unpaid_and_refused_until_the_processor_reports_it_paid()
     {
         var (categoryId, pending, _) = await SeedDraftAsync();
+        int addedUnit;
         using (var scope = app.Factory.Services.CreateScope())
         {
-            var views = scope.ServiceProvider.GetRequiredService<DmsAuthViewsContext>();
-            if (!await views.Set<DirectoryUnit>().AnyAsync(u => u.Id == 1))
-                await views.Database.ExecuteSqlRawAsync("INSERT INTO dms_auth_units_view (\"Id\", \"Uniqueidentifier\", \"IsActive\") VALUES (1, 'unit-primaria-exemplu', true)");
+            // The view has no key: the row is added only when missing, and taken away at the end.
+            addedUnit = await scope.ServiceProvider.GetRequiredService<DmsAuthViewsContext>().Database.ExecuteSqlRawAsync(
+                "INSERT INTO dms_auth_units_view (\"Id\", \"Uniqueidentifier\", \"CompanyId\", \"IsActive\", \"LanguageId\") SELECT 1, 'unit-primaria-exemplu', 1, true, 1 WHERE NOT EXISTS (SELECT 1 FROM dms_auth_units_view WHERE \"Id\" = 1)");
         }
         var start = await app.Client.PostAsJsonAsync($"{Public}/{categoryId}/payment", new { orderId = pending.OrderId, returnUrl = "https://formulare.exemplu.ro/gata" });
         Assert.True(start.IsSuccessStatusCode, await start.Content.ReadAsStringAsync());
@@ -153,6 +158,9 @@ public class RegistrationTestsOnlineForms(AppFixture app)
         var mails = (await hosts.GetFromJsonAsync<JsonElement>("/v3/mail/send?to=ana@exemplu.ro")).EnumerateArray()
             .Where(m => m.GetProperty("attachments").EnumerateArray().Any(a => a.GetString() == $"dovada-plata-{pending.OrderId}.pdf"));
         Assert.Single(mails);
+        if (addedUnit == 1)
+            using (var scope = app.Factory.Services.CreateScope())
+                await scope.ServiceProvider.GetRequiredService<DmsAuthViewsContext>().Database.ExecuteSqlRawAsync("DELETE FROM dms_auth_units_view WHERE \"Id\" = 1");
     }
 
     [Fact]
