@@ -127,5 +127,6 @@ namespace LandeLor.Interfaces
         Task<WorkflowContextMenuApiModel> GetItemDetailsForActions(int itemId, int unitId);
         Task<int> CloneFlowTemplateToUnitAsync(int sourceTemplateId, int targetUnitId);
         Task<IEnumerable<object>> GetFlowTemplatesByUnitAsync(int unitId);
+        Task<WorkflowFileDTO> GetAssignedUserForFileFolderAsync(int fileFolderId, int userId);
     }
 }

@@ -183,7 +183,6 @@ namespace LandeLor.Services
                 })
                 .ToList();
 
-            // Loaded but not placed in the returned DTO.
             var metadataPermissions = await _dmsDB.DmsMetadataPermissionsOnFlowSteps
                 .Where(p => p.FlowTemplateStepId == step.FlowTamplateStepId)
                 .ToListAsync();
@@ -211,6 +210,8 @@ namespace LandeLor.Services
                 .ToListAsync();
 
             var extraFields = extraFieldValues.Select(ExtraFieldHelper.BuildExtraFieldValueDTO).ToList();
+            foreach (var field in extraFields)
+                field.CanView = metadataPermissions.Any(p => p.ExtraFieldId == field.ExtraFieldId && p.CanView);
 
             var documentPermissions = await _dmsDB.DmsDocumentsPermissionsOnFlowSteps
                 .Join(_dmsDB.DmsCategories,
@@ -234,7 +235,9 @@ namespace LandeLor.Services
             // The registry entry belongs to the registered root of the chain, not to this folder;
             // only primary entries count, and the newest by date wins with the higher id breaking
             // ties.
-            var rootId = await GetRegisteredSystemRootAsync(fileFolderId);
+            int rootId;
+            try { rootId = await GetEldestParentDirectoryIdForAnyFileFolderAsync(fileFolderId); }
+            catch (Exception) { rootId = fileFolderId; }
 
             var reg = await _dmsDB.DmsRegisters
                 .Where(r => r.FileFolderId == rootId && r.SecoundaryRegisterId == null)
@@ -299,7 +302,7 @@ namespace LandeLor.Services
                 FlowTemplateId = flowTemplateId,
                 FlowTemplateName = flowTemplateName,
                 Comments = step.Comments,
-                Tags = tags,
+                Tags = tags.Select(t => t.Name).ToList(),
                 Operations = step.FlowTamplateStep.Observations,
                 ExtraFields = extraFields,
                 Registratura = registratura,
@@ -309,5 +312,14 @@ namespace LandeLor.Services
                 StepStatus = step.Status,
             };
         }
+    }
+
+    static class ExtraFieldHelper
+    {
+        public static ExtraFieldValueDTO BuildExtraFieldValueDTO(dynamic x) => new ExtraFieldValueDTO
+        {
+            ExtraFieldId = x.ExtraFieldId, ExtraFieldName = x.Name, StringValue = x.StringValue, NumberValue = x.NumberValue,
+            IntValue = x.IntValue, DateTimeValue = x.DateTimeValue, BooleanValue = x.BooleanValue,
+        };
     }
 }

@@ -76,6 +76,14 @@ namespace LandeLor.Services
     }
     public class ExtraFieldValueDTO
     {
+        public int? ExtraFieldId { get; set; }
+        public string ExtraFieldName { get; set; }
+        public string StringValue { get; set; }
+        public decimal? NumberValue { get; set; }
+        public long? IntValue { get; set; }
+        public DateTime? DateTimeValue { get; set; }
+        public bool? BooleanValue { get; set; }
+        public bool CanView { get; set; }
     }
     public class FilesStepDTO
     {
@@ -280,7 +288,7 @@ namespace LandeLor.Services
         public int? AddByUserId { get; set; }
         public DateTime? AddDate { get; set; }
         public string AssignedByName { get; set; }
-        public string AssignedUsers { get; set; }
+        public List<int> AssignedUsers { get; set; }
         public List<string> AssigneeNames { get; set; }
         public List<int> Assignees { get; set; }
         public bool BlockActions { get; set; }
@@ -314,7 +322,7 @@ namespace LandeLor.Services
         public bool? FromFileLocker { get; set; }
         public string ImportantInformations { get; set; }
         public string InWorkByName { get; set; }
-        public string InWorkUsers { get; set; }
+        public List<int> InWorkUsers { get; set; }
         public string Info { get; set; }
         public int? InitiatorUserId { get; set; }
         public string InitiatorUserName { get; set; }
@@ -328,12 +336,13 @@ namespace LandeLor.Services
         public string OriginalFileName { get; set; }
         public string OutgoingNumber { get; set; }
         public int? ParentId { get; set; }
+        public string PetentName { get; set; }
         public DateTime? ProtocolDate { get; set; }
         public string ProtocolNumber { get; set; }
         public int? RegisterPetentId { get; set; }
         public string RegisterPetentName { get; set; }
         public string RegisterPetentType { get; set; }
-        public string Registratura { get; set; }
+        public RegistrationDTO Registratura { get; set; }
         public long? Size { get; set; }
         public string Status { get; set; }
         public StepTemplateDetails Step { get; set; }
