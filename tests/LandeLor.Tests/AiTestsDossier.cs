@@ -3,6 +3,7 @@ using System.Net.Http.Json;
 using System.Text.Json;
 using IxroNex.Models.DocumentManageement;
 using LandeLor.Interfaces;
+using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using SyviTecDB.Models;
@@ -109,5 +110,23 @@ public class AiTestsDossier(AppFixture app)
         var db = scope.ServiceProvider.GetRequiredService<ApplicationDbContext>();
         Assert.Equal(new[] { "Raspuns.pdf" }, await db.DmsFilesFolders.Where(f => f.ParentId == folder && f.Name!.EndsWith(".pdf")).Select(f => f.Name!).ToListAsync());
         Assert.True(await db.DmsAiUsages.AnyAsync(u => u.Operation == "ai-dossier-response"));
+    }
+
+    [Fact]
+    public async Task Reply_letter_reads_only_the_fields_the_step_lets_view()
+    {
+        var (client, folder, facturi) = await DossierAsync();
+        using var scope = app.Factory.Services.CreateScope();
+        scope.ServiceProvider.GetRequiredService<IHttpContextAccessor>().HttpContext = new DefaultHttpContext { Request = { Headers = { Authorization = client.DefaultRequestHeaders.Authorization!.ToString() } } };
+        var db = scope.ServiceProvider.GetRequiredService<ApplicationDbContext>();
+        var step = await db.DmsFilesSteps.Where(s => s.FileFolderId == folder).Select(s => s.FlowTamplateStepId).FirstAsync();
+        var fields = await db.DmsExtraFields.Where(f => f.CategoryId == facturi).OrderBy(f => f.DisplayOrder).ToListAsync();
+        db.DmsExtraFieldValues.AddRange(fields.Select(f => new DmsExtraFieldValue { UnitId = 1, ExtraFieldId = f.Id, FileFolderId = folder, StringValue = f.Name }));
+        db.DmsMetadataPermissionsOnFlowSteps.Add(new DmsMetadataPermissionsOnFlowStep { FlowTemplateStepId = step!.Value, UnitId = 1, ExtraFieldId = fields[0].Id, CanView = true });
+        await db.SaveChangesAsync();
+
+        var flow = await scope.ServiceProvider.GetRequiredService<IWorkFlowService>().GetAssignedUserForFileFolderAsync(folder, 1);
+        Assert.Equal(new[] { "Furnizor" }, flow.ExtraFields.Where(f => f.CanView).Select(f => f.ExtraFieldName));
+        Assert.Equal(new[] { 1 }, flow.InWorkUsers);
     }
 }
