@@ -662,6 +662,42 @@ namespace SyviTecDB.Models.ContextGeneral
         public DateTime? SignedAt { get; set; }
         public string? CloudSignAccessCode { get; set; }
     }
+
+    /// <summary>
+    /// A petitioner kept with scanned folders (RegistrationService.SaveScannedFilesAsync): the
+    /// person's identity and contact fields as the scan intake receives them, found by PERS_ID.
+    /// </summary>
+    public partial class DmsPetentDirectory
+    {
+        public int Id { get; set; }
+        public int? PERS_ID { get; set; }
+        public string? FIRST_NAME { get; set; }
+        public string? FAM_NAME { get; set; }
+        public string? FATHER_NAME { get; set; }
+        public string? MOTHER_NAME { get; set; }
+        public string? BIRTHPLACE { get; set; }
+        public DateTime? BIRTHDATE { get; set; }
+        public string? GENDER { get; set; }
+        public string? GENDER_NAME { get; set; }
+        public string? GOVERNORATE { get; set; }
+        public string? GOVERNORATE_NAME { get; set; }
+        public string? REL_MANAGE_GOV { get; set; }
+        public string? REL_MANAGE_GOV_NAME { get; set; }
+        public string? NAT { get; set; }
+        public string? NAT_CODE { get; set; }
+        public string? NAT_NAME { get; set; }
+        public string? NUM_S { get; set; }
+        public string? RELIGION { get; set; }
+        public string? PHONE { get; set; }
+        public string? MOBILE_NUM { get; set; }
+        public string? HOME_TEL { get; set; }
+        public string? EMAIL { get; set; }
+        public string? PLACE { get; set; }
+        public string? POSITION { get; set; }
+        public string? ADDRESS { get; set; }
+        public string? ADDRESS_INFO_DESCRIPTION { get; set; }
+        public int BUILDING_NUMBER { get; set; }
+    }
 }
 
 namespace SyviTecDB.Models
@@ -691,6 +727,7 @@ namespace SyviTecDB.Models
         DbSet<DmsPublicationValidationRelatedTemplate> DmsPublicationValidationRelatedTemplates { get; set; }
         DbSet<DmsPublicationValidationTransition> DmsPublicationValidationTransitions { get; set; }
         DbSet<LocalButtonDraftToken> LocalButtonDraftTokens { get; set; }
+        DbSet<DmsPetentDirectory> DmsPetentDirectories { get; set; }
     }
 
     public partial class ApplicationDbContext
@@ -718,6 +755,7 @@ namespace SyviTecDB.Models
         public DbSet<DmsPublicationValidationRelatedTemplate> DmsPublicationValidationRelatedTemplates { get; set; }
         public DbSet<DmsPublicationValidationTransition> DmsPublicationValidationTransitions { get; set; }
         public DbSet<LocalButtonDraftToken> LocalButtonDraftTokens { get; set; }
+        public DbSet<DmsPetentDirectory> DmsPetentDirectories { get; set; }
 
         partial void ConfigureWorkflowRuns(ModelBuilder modelBuilder)
         {

@@ -119,6 +119,8 @@ public class RegistrationTests(AppFixture app)
 
         var inTray = await client.GetFromJsonAsync<JsonElement>($"/api/registration/secondary-registers/file/{id}");
         Assert.Equal("Registru RGS", Assert.Single(inTray.EnumerateArray()).GetProperty("secondaryRegisterName").GetString());
+        var registers = await client.GetFromJsonAsync<JsonElement>("/api/registration/registers");
+        Assert.Contains(registers.EnumerateArray(), r => r.GetProperty("id").GetInt32() == secondaryId && r.GetProperty("registryFormat").GetString() == "S{nr}-{tip}");
         var stats = await client.GetFromJsonAsync<JsonElement>("/api/registration/stats");
         Assert.True(stats.GetProperty("registered").GetInt32() >= 1);
     }
@@ -137,6 +139,56 @@ public class RegistrationTests(AppFixture app)
         using var scope = app.Factory.Services.CreateScope();
         var entry = await scope.ServiceProvider.GetRequiredService<ApplicationDbContext>().DmsRegisters.SingleAsync(r => r.FileFolderId == id && r.SecoundaryRegisterId == secondaryId);
         Assert.Equal(("S1-RGT", "rezolutie"), (entry.RegistrationNumber, entry.PetentObservations));
+    }
+
+    /// <summary>A scanned folder with a kept page and a page deleted from it, each with a blob and a metadata value.</summary>
+    private async Task<(int FolderId, int KeptId, int DeletedId, string DeletedUrl)> SeedScannedFolderAsync()
+    {
+        using var scope = app.Factory.Services.CreateScope();
+        var db = scope.ServiceProvider.GetRequiredService<ApplicationDbContext>();
+        var blobs = scope.ServiceProvider.GetRequiredService<IAzureBlobService>();
+        var folder = new DmsFilesFolder { Name = "Scanare", UnitId = Unit, IsFolder = true };
+        db.DmsFilesFolders.Add(folder);
+        await db.SaveChangesAsync();
+        DmsFilesFolder Page(string name, DateTime? deleted) => new()
+        {
+            Name = name, ParentId = folder.Id, UnitId = Unit, UserId = 1, IsFolder = false, DeletedDate = deleted,
+            FilePath = blobs.UploadFileToBlob(blobs.GenerateFileName(["scan"], name, true), [1, 2, 3], Unit).Result
+        };
+        var (kept, deleted) = (Page("pagina1.pdf", null), Page("pagina2.pdf", DateTime.Now));
+        db.DmsFilesFolders.AddRange(kept, deleted);
+        await db.SaveChangesAsync();
+        db.DmsExtraFieldValues.AddRange(new DmsExtraFieldValue { UnitId = Unit, FileFolderId = kept.Id, StringValue = "a" },
+            new DmsExtraFieldValue { UnitId = Unit, FileFolderId = deleted.Id, StringValue = "b" });
+        await db.SaveChangesAsync();
+        return (folder.Id, kept.Id, deleted.Id, deleted.FilePath!);
+    }
+
+    [Fact]
+    public async Task Saving_a_scanned_folder_keeps_the_petitioner_and_removes_the_deleted_pages()
+    {
+        var client = await app.SignInAsync();
+        var (folderId, keptId, deletedId, deletedUrl) = await SeedScannedFolderAsync();
+        var petent = new { tax_NUMBER = "4521", first_NAME = "Ana", fam_NAME = "Pop", building_NUMBER = "7" };
+        var r = await client.PostAsJsonAsync($"/api/registration/scanned/{folderId}", petent);
+        Assert.True(await r.Content.ReadFromJsonAsync<bool>(), await r.Content.ReadAsStringAsync());
+
+        using var scope = app.Factory.Services.CreateScope();
+        var db = scope.ServiceProvider.GetRequiredService<ApplicationDbContext>();
+        Assert.Equal([keptId], await db.DmsFilesFolders.Where(f => f.ParentId == folderId).Select(f => f.Id).ToListAsync());
+        Assert.False(await db.DmsExtraFieldValues.AnyAsync(v => v.FileFolderId == deletedId || v.FileFolderId == keptId));
+        Assert.Null(await scope.ServiceProvider.GetRequiredService<IAzureBlobService>().ReadBlobInByteArray(deletedUrl));
+        var person = await db.DmsPetentDirectories.SingleAsync(p => p.PERS_ID == 4521);
+        Assert.Equal(("Ana", "Pop", 7), (person.FIRST_NAME, person.FAM_NAME, person.BUILDING_NUMBER));
+        Assert.Equal(["DocumentDeleted", "FileDownload"], await db.DmsActivityLogs.Where(l => l.DocumentId == folderId)
+            .OrderBy(l => l.Id).Select(l => l.ActionType!).ToListAsync());
+
+        // A known personal number is not added twice; one that is not a number is refused.
+        var (again, _, _, _) = await SeedScannedFolderAsync();
+        Assert.True(await (await client.PostAsJsonAsync($"/api/registration/scanned/{again}", petent)).Content.ReadFromJsonAsync<bool>());
+        Assert.Equal(1, await db.DmsPetentDirectories.CountAsync(p => p.PERS_ID == 4521));
+        var refused = await client.PostAsJsonAsync($"/api/registration/scanned/{again}", new { tax_NUMBER = "X12" });
+        Assert.Equal(HttpStatusCode.BadRequest, refused.StatusCode);
     }
 
     [Fact]

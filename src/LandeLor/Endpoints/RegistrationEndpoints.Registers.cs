@@ -23,6 +23,9 @@ namespace LandeLor.Endpoints
             reg.MapGet("/items", (HttpContext http, RegistrationService service, int secondaryRegisterId, string? languageId) =>
                 service.GetGeneralRegRegisterItemsAsync(http.DmsUser()!.UnitId, languageId, secondaryRegisterId));
             reg.MapGet("/stats", (HttpContext http, RegistrationService service) => service.FilesStatisticsAsync(http.DmsUser()!.UnitId, http.DmsUser()!.Id));
+            reg.MapGet("/registers", (HttpContext http, RegistrationService service) => service.GetRegisters(http.DmsUser()!.UnitId));
+            reg.MapPost("/scanned/{fileFolderId:int}", (int fileFolderId, PetentDataDTO petent, RegistrationService service, bool isDummy = false, bool applyPdfStamp = false) =>
+                service.SaveScannedFilesAsync(fileFolderId, petent, isDummy, applyPdfStamp));
             reg.MapGet("/secondary-registers", (HttpContext http, RegistrationService service) => service.GetSecondaryRegisterForUnitTray2(http.DmsUser()!.UnitId));
             reg.MapGet("/secondary-registers/file/{fileFolderId:int}", (int fileFolderId, RegistrationService service) => service.GetSecondaryRegisterForFilesInTray(fileFolderId));
         }

@@ -17,4 +17,12 @@ public interface IAzureBlobService
     /// </summary>
     Task<string> UploadFileToBlob(string fileName, byte[] content, int unitId);
     string GetBlobSasUri(string url);
+    /// <summary>
+    /// Creates the container when missing; false when the storage cannot be reached.
+    /// </summary>
+    Task<bool> TryEnsureConnectionAsync();
+    /// <summary>
+    /// Removes the blob a URL names; a blob that is already gone is no error.
+    /// </summary>
+    Task DeleteBlobByUrlAsync(string url);
 }

@@ -76,6 +76,22 @@ namespace LandeLor.Services
         public string GetBlobSasUri(string url) =>
             Blob(url).GenerateSasUri(BlobSasPermissions.Read, DateTimeOffset.UtcNow.AddHours(1)).ToString();
 
+        public async Task<bool> TryEnsureConnectionAsync()
+        {
+            try
+            {
+                await _service.GetBlobContainerClient(_containerName).CreateIfNotExistsAsync();
+                return _containerReady = true;
+            }
+            catch (Exception ex) when (ex is Azure.RequestFailedException or HttpRequestException)
+            {
+                _logger.LogWarning(ex, "Blob container {Container} could not be reached.", _containerName);
+                return false;
+            }
+        }
+
+        public async Task DeleteBlobByUrlAsync(string url) => await Blob(url).DeleteIfExistsAsync();
+
         /// <summary>The blob a URL of this storage account names (its container and path).</summary>
         private BlobClient Blob(string url)
         {

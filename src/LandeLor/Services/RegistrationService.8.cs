@@ -1,11 +1,8 @@
-using Pelrelin.AuthenticatorLib.Classes.Model;
-using Pelrelin.AuthenticatorLib.Classes.Response;
 using Microsoft.EntityFrameworkCore;
 using LandeLor.Authenticator;
 using LandeLor.Constants;
 using LandeLor.Interfaces;
-using LandeLor.Services.Utilities;
-using LandeLor.Utches;
+using LandeLor.Models.DocumentManageement;
 using SyviTecDB.Models.ContextGeneral;
 
 
@@ -51,7 +48,7 @@ namespace LandeLor.Services
         public async Task<bool> SaveScannedFilesAsync(int fileFolderId, PetentDataDTO PetentData, bool isDummy, bool applyPdfStamp)
         {
             // 1. Start transaction ثم اقرأ القيم داخل الـ transaction
-            using var tx = await _dmsDB.Database.BeginTransactionAsync();
+            using var tx = await _dmsDB.Instance.Database.BeginTransactionAsync();
 
             // 2. اقرأ كل الـ files اللي متعلقين بالـ folder ده
             var newFolderFiles = _dmsDB.DmsFilesFolders
@@ -59,15 +56,15 @@ namespace LandeLor.Services
                 .IgnoreQueryFilters()
                 .ToList();
             // 3. Get the owner ID
-            var myFileFolderId = newFolderFiles.Where(x => x.IsDeleted == false).FirstOrDefault()?.FileFolderId;
+            var myFileFolderId = newFolderFiles.Where(x => x.DeletedDate == null).FirstOrDefault()?.ParentId;
             // The parent row is looked up only when at least one non-deleted file exists; with
             // none, parentFolder stays null and no access entries are written below.
             var parentFolder = myFileFolderId == null ? null: await _dmsDB.DmsFilesFolders
-                .Where(x => x.FileFolderId == myFileFolderId)
+                .Where(x => x.Id == myFileFolderId)
                 .IgnoreQueryFilters()
                 .FirstOrDefaultAsync();
 
-            PetentDirectory? _petent = null;
+            DmsPetentDirectory? _petent = null;
             // A TAX_NUMBER that is not a plain integer makes int.Parse throw before any files are
             // processed.
             if (!string.IsNullOrEmpty(PetentData.TAX_NUMBER))
@@ -78,7 +75,7 @@ namespace LandeLor.Services
             // person matched it.
             if (!string.IsNullOrEmpty(PetentData.TAX_NUMBER) && _petent == null)
             {
-                _petent = new PetentDirectory()
+                _petent = new DmsPetentDirectory()
                 {
                     BIRTHPLACE = PetentData.BIRTHPLACE,
                     BIRTHDATE = PetentData.BIRTHDATE,
@@ -108,7 +105,7 @@ namespace LandeLor.Services
                     HOME_TEL = PetentData.HOME_TEL,
                     BUILDING_NUMBER = int.TryParse(PetentData.BUILDING_NUMBER, out var BN) ? BN : 0,
                 };
-                _dbFactory.DmsDB.DmsPetentDirectories.Add(_petent);
+                _dmsDB.DmsPetentDirectories.Add(_petent);
 
             }
             // 4. Begin processing files
@@ -117,7 +114,7 @@ namespace LandeLor.Services
             int countDeleted = 0;
             // Files already flagged as deleted in the raw read are processed here; countDeleted
             // counts them.
-            foreach (var file in newFolderFiles.Where(x => x.IsDeleted == true))
+            foreach (var file in newFolderFiles.Where(x => x.DeletedDate != null))
             {
                 // Metadata rows for each deleted file are cleared inside the open transaction
                 // before its blob and log entry are handled.
@@ -130,27 +127,27 @@ namespace LandeLor.Services
                     && !file.FilePath.StartsWith("C:", StringComparison.OrdinalIgnoreCase)
                     && !file.FilePath.StartsWith("D:", StringComparison.OrdinalIgnoreCase))
                 {
-                    _dmsBlobStorage.TryEnsureConnectionAsync();
-                    await _dmsBlobStorage.DeleteBlobByUrlAsync(file.FilePath);
+                    await _azureBlobService.TryEnsureConnectionAsync();
+                    await _azureBlobService.DeleteBlobByUrlAsync(file.FilePath);
                 }
                 _dmsDB.DmsActivityLogs.Add(new DmsActivityLog
                 {
-                    UserId = (int)file.IncommingByUserId,
-                    UnitId = file.IncommingForUnitId,
+                    UserId = (int)file.UserId,
+                    UnitId = file.UnitId,
                     Action = "حذف ملف",
-                    Description = $"تم حذف ملف بالعنوان {file.FileName}",
+                    Description = $"تم حذف ملف بالعنوان {file.Name}",
                     ActionTime = DateTime.Now,
                     IsDeleted = false,
                     CreatedDate = DateTime.Now,
-                    CreatedByUserId = file.IncommingByUserId,
-                    DocumentId= file.FileFolderId,
+                    CreatedByUserId = file.UserId,
+                    DocumentId= file.ParentId,
                     ActionType = ConstantsActionType.DocumentDeleted.Type,
                 });
                 countDeleted++;
             }
             // Non-deleted files also have their metadata rows cleared, even ones skipped next for
             // having no path.
-            foreach (var file in newFolderFiles.Where(x => x.IsDeleted == false))
+            foreach (var file in newFolderFiles.Where(x => x.DeletedDate == null))
             {
                 var ensureIndex = await CleanupMetadataRowsForFileAsync(tx, file.Id);
 
@@ -160,7 +157,7 @@ namespace LandeLor.Services
                 // The default register is looked up per file from the parent folder's unit and
                 // category; with no parent both arguments are null.
                 var defaultSecondary = await GetDefaultSecondaryRegisterAsync(
-                    unitId: parentFolder?.IncommingToCenterUnitId,
+                    unitId: parentFolder?.UnitId,
                     categoryId: parentFolder?.CategoryId
                     );
 
@@ -169,34 +166,34 @@ namespace LandeLor.Services
                 {
                     _dmsDB.DmsActivityLogs.Add(new DmsActivityLog
                     {
-                        UserId = (int)file.IncommingByUserId,
-                        UnitId = file.IncommingForUnitId,
+                        UserId = (int)file.UserId,
+                        UnitId = file.UnitId,
                         Action = ConstantsActionType.DocumentAccessed.Type,
-                        Description = $"تم فتح ملف بالعنوان {file.FileName}",
+                        Description = $"تم فتح ملف بالعنوان {file.Name}",
                         ActionTime = DateTime.Now,
                         IsDeleted = false,
                         CreatedDate = DateTime.Now,
                         ActionType = ConstantsActionType.FileDownload.Type,
-                        CreatedByUserId = file.IncommingByUserId,
-                        DocumentId = file.FileFolderId
+                        CreatedByUserId = file.UserId,
+                        DocumentId = file.ParentId
                     });
                 }
             }
-            // If the commit fails, the transaction is rolled back and false is returned, so the
-            // delete below never runs.
+            // If saving, the delete or the commit fails, the transaction is rolled back and false
+            // is returned.
             try
             {
+                await _dmsDB.Instance.SaveChangesAsync();
+                // 10. Delete the rows of the files deleted from the folder
+                await _dmsDB.DmsFilesFolders
+                    .Where(ff => ff.ParentId == fileFolderId && ff.DeletedDate != null)
+                    .ExecuteDeleteAsync();
                 await tx.CommitAsync();
             }catch(Exception ex)
             {
                 tx.Rollback();
                 return false;
             }
-
-            // 10. Delete all متعلقهش الملف القديم من الجدول
-            await _dmsDB.DmsFilesFolders
-                .Where(ff => ff.FileFolderId == fileFolderId)
-                .ExecuteDeleteAsync();
 
             return true;
         }

@@ -1,4 +1,5 @@
 using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Storage;
 using LandeLor.Authenticator;
 using LandeLor.Interfaces;
 using LandeLor.Models.DocumentManageement;
@@ -152,6 +153,19 @@ namespace LandeLor.Services
             var register = await _dmsDB.DmsSecondaryRegisters.AsNoTracking().FirstOrDefaultAsync(r => r.CategoryId == categoryId.Value && r.IsActive);
             return (register?.StampX ?? 10, register?.StampY ?? 10);
         }
+
+        /// <summary>The category's active secondary register open to the unit (or to every unit); null without one.</summary>
+        private Task<DmsSecondaryRegister?> GetDefaultSecondaryRegisterAsync(int? unitId, int? categoryId) =>
+            _dmsDB.DmsSecondaryRegisters.AsNoTracking().OrderBy(r => r.Id)
+                .FirstOrDefaultAsync(r => r.CategoryId == categoryId && r.IsActive && (r.UnitId == null || r.UnitId == unitId));
+
+        /// <summary>Removes the entry's metadata values inside the open transaction; returns how many went.</summary>
+        private Task<int> CleanupMetadataRowsForFileAsync(IDbContextTransaction tx, int fileFolderId) =>
+            _dmsDB.DmsExtraFieldValues.Where(v => v.FileFolderId == fileFolderId).ExecuteDeleteAsync();
+
+        /// <summary>The petitioner kept under this personal number, or null.</summary>
+        private Task<DmsPetentDirectory?> GetPersonInfo(int persId) =>
+            _dmsDB.DmsPetentDirectories.FirstOrDefaultAsync(p => p.PERS_ID == persId);
 
         private static string FormatPdfRegistrationNumber(DmsRegister register) =>
             $"Nr. înreg. {register.RegistrationNumber} / {register.Date:dd.MM.yyyy}";

@@ -61,5 +61,34 @@ namespace LandeLor.Authenticator
         /// Base URL of the client public site.
         /// </summary>
         public string ClientPublicBaseUrl { get; set; }
+
+        /// <summary>
+        /// Petitioner's identity and contact fields from a scanned folder's intake form
+        /// (RegistrationService.SaveScannedFilesAsync keeps them in DmsPetentDirectories).
+        /// </summary>
+        public string? TAX_NUMBER { get; set; }
+        public string? FIRST_NAME { get; set; }
+        public string? FAM_NAME { get; set; }
+        public string? FATHER_NAME { get; set; }
+        public string? MOTHER_NAME { get; set; }
+        public string? BIRTHPLACE { get; set; }
+        public DateTime? BIRTHDATE { get; set; }
+        public string? GENDER { get; set; }
+        public string? GENDER_NAME { get; set; }
+        public string? GOVERNORATE { get; set; }
+        public string? GOVERNORATE_NAME { get; set; }
+        public string? NATIONALITY_CODE { get; set; }
+        public string? NATIONALITY_NAME { get; set; }
+        public string? ID_SAMPLE { get; set; }
+        public string? RELIGION { get; set; }
+        public string? PHONE { get; set; }
+        public string? MOBILE { get; set; }
+        public string? HOME_TEL { get; set; }
+        public string? EMAIL { get; set; }
+        public string? WORK_PLACE { get; set; }
+        public string? JOB { get; set; }
+        public string? Address { get; set; }
+        public string? ADDRESS_INFO_DESCRIPTION { get; set; }
+        public string? BUILDING_NUMBER { get; set; }
     }
 }
