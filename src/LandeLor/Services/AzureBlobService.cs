@@ -35,13 +35,8 @@ namespace LandeLor.Services
         {
             try
             {
-                var container = _service.GetBlobContainerClient(_containerName);
-                if (!_containerReady)
-                {
-                    await container.CreateIfNotExistsAsync();
-                    _containerReady = true;
-                }
-                var blob = container.GetBlobClient(fileName);
+                await TryEnsureConnectionAsync();
+                var blob = _service.GetBlobContainerClient(_containerName).GetBlobClient(fileName);
                 await blob.UploadAsync(BinaryData.FromBytes(content ?? Array.Empty<byte>()), overwrite: true);
                 return blob.Uri.ToString();
             }
@@ -78,6 +73,7 @@ namespace LandeLor.Services
 
         public async Task<bool> TryEnsureConnectionAsync()
         {
+            if (_containerReady) return true;
             try
             {
                 await _service.GetBlobContainerClient(_containerName).CreateIfNotExistsAsync();
