@@ -63,6 +63,9 @@ using (var scope = app.Services.CreateScope())
     foreach (var view in views.Model.GetRelationalModel().Views)
         views.Database.ExecuteSqlRaw("CREATE TABLE IF NOT EXISTS \"" + view.Name + "\" ("
             + string.Join(", ", view.Columns.Select(c => $"\"{c.Name}\" {c.StoreType}{(c.IsNullable ? "" : " NOT NULL")}")) + ")");
+    // The main database's directory sets read the same rows (views over the tables above).
+    foreach (var sql in ApplicationDbContext.DirectoryViewsSql)
+        views.Database.ExecuteSqlRaw(sql);
 }
 
 app.UseDmsErrors();

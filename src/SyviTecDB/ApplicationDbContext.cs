@@ -30,6 +30,7 @@ namespace SyviTecDB.Models
             ConfigureCategories(modelBuilder);
             ConfigureAi(modelBuilder);
             ConfigureAnnouncementsReports(modelBuilder);
+            ConfigureDirectory(modelBuilder);
         }
 
         partial void ConfigureFiles(ModelBuilder modelBuilder);
@@ -38,5 +39,6 @@ namespace SyviTecDB.Models
         partial void ConfigureCategories(ModelBuilder modelBuilder);
         partial void ConfigureAi(ModelBuilder modelBuilder);
         partial void ConfigureAnnouncementsReports(ModelBuilder modelBuilder);
+        partial void ConfigureDirectory(ModelBuilder modelBuilder);
     }
 }

@@ -1,8 +1,10 @@
 // Stand-in for the maker's sign-in (authenticator) server, which cannot be had here: login and
 // bearer tokens, who a token belongs to, and the directory the program reads and writes through
 // its PelvavioAuthServiceClient (persons, addresses, users, unit names, unit storage details).
-// Users, units, persons and addresses come from signin-seed.json and are kept in memory; adds and
-// edits change that memory. The unit of a directory call is the program's "unitId" header (else
+// Its directory (units, companies, users, persons, addresses, departments, groups, languages) lives
+// in the program's database (DirectoryDb), filled from signin-seed.json; adds and edits land there.
+// Passwords and unit storage details are the server's own, from the seed; tokens stay in memory.
+// Until the program has created its tables, the directory routes answer 503. The unit of a directory call is the program's "unitId" header (else
 // the unitId query value, else the caller's own unit); another unit than the caller's own is
 // refused with 403 unless the caller is super admin, and so is any call for an inactive unit.
 using System.Collections.Concurrent;
@@ -16,10 +18,13 @@ public static class SignInHost
 {
     public const string SeedFileName = "signin-seed.json";
 
-    public static IEndpointRouteBuilder MapSignInHost(this IEndpointRouteBuilder app)
+    public static JsonObject LoadSeed() =>
+        JsonNode.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, SeedFileName))) as JsonObject ?? new JsonObject();
+
+    public static IEndpointRouteBuilder MapSignInHost(this IEndpointRouteBuilder app, DirectoryDb directory, JsonObject seed)
     {
-        var store = SignInStore.Load(Path.Combine(AppContext.BaseDirectory, SeedFileName));
-        var api = app.MapGroup("/api");
+        var store = new SignInStore(directory, seed);
+        var api = app.MapGroup("/api").WithDirectory(directory);
 
         api.MapPost("/Auth/login", (LoginRequest body) =>
         {
@@ -27,7 +32,7 @@ public static class SignInHost
             {
                 var user = store.Users.FirstOrDefault(u =>
                     string.Equals(Str(u["userName"]), body.UserName?.Trim(), StringComparison.OrdinalIgnoreCase)
-                    && Str(u["password"]) == body.Password
+                    && store.Password(u) == body.Password
                     && Bool(u["isActive"]));
                 if (user is null)
                     return Results.Json(new { message = "Utilizator sau parolă greșită." }, statusCode: StatusCodes.Status401Unauthorized);
@@ -60,10 +65,9 @@ public static class SignInHost
             var person = Normalize(body);
             if (string.IsNullOrWhiteSpace(Str(person["firstName"])) && string.IsNullOrWhiteSpace(Str(person["lastName"])))
                 return Detail(true, "Numele persoanei este obligatoriu.", 0, "INVALID");
-            var id = NextId(store.Persons);
-            person["id"] = id;
+            person.Remove("id");
             person["unitId"] = unit;
-            store.Persons.Add(person);
+            var id = store.Db.Insert(DirectoryDb.Persons, person);
             return Detail(false, "Persoana a fost adăugată.", id, "SUCCESS");
         }));
 
@@ -73,7 +77,9 @@ public static class SignInHost
             if (person is null)
                 return Detail(true, "Persoana nu a fost găsită în unitate.", 0, "NOT_FOUND");
             // A person stays in its unit.
-            Merge(person, Normalize(body), "unitId");
+            var changes = Normalize(body);
+            changes.Remove("unitId");
+            store.Db.Update(DirectoryDb.Persons, id, changes);
             return Detail(false, "Persoana a fost actualizată.", id, "SUCCESS");
         }));
 
@@ -93,9 +99,7 @@ public static class SignInHost
             if (!address.Any(p => p.Key != "unitId" && !string.IsNullOrWhiteSpace(p.Value?.ToString())))
                 return Detail(true, "Adresa nu are date.", 0, "INVALID");
             address["unitId"] = Int(address["unitId"]) ?? RequestedUnit(request) ?? Int(user["unitId"]);
-            var id = NextId(store.Addresses);
-            address["id"] = id;
-            store.Addresses.Add(address);
+            var id = store.Db.Insert(DirectoryDb.Addresses, address);
             return Detail(false, "Adresa a fost adăugată.", id, "SUCCESS");
         }));
 
@@ -107,7 +111,7 @@ public static class SignInHost
             var changes = Normalize(body);
             // An address keeps its unit unless the edit names one.
             if (Int(changes["unitId"]) is null) changes.Remove("unitId");
-            Merge(address, changes);
+            store.Db.Update(DirectoryDb.Addresses, id, changes);
             return Detail(false, "Adresa a fost actualizată.", id, "SUCCESS");
         }));
 
@@ -125,17 +129,20 @@ public static class SignInHost
 
         // ── Units ────────────────────────────────────────────────
         api.MapGet("/Unit/GetAllUnitsNames", (HttpRequest request) => store.Signed(request, user =>
-            Results.Json(new JsonArray(store.Units
+        {
+            var companies = store.Db.Rows(DirectoryDb.Companies);
+            return Results.Json(new JsonArray(store.Units
                 .Where(u => Bool(user["isSuperAdmin"]) || Int(u["id"]) == Int(user["unitId"]))
                 .Select(u => (JsonNode?)new JsonObject
                 {
                     ["id"] = Int(u["id"]),
                     ["companyId"] = Int(u["companyId"]),
-                    ["companyName"] = Str(u["companyName"]),
+                    ["companyName"] = Str(companies.FirstOrDefault(c => Int(c["id"]) == Int(u["companyId"]))?["name"]),
                     ["uniqueidentifier"] = Str(u["uniqueidentifier"]),
                     ["isActive"] = Bool(u["isActive"]),
                     ["languageId"] = Int(u["languageId"]),
-                }).ToArray()))));
+                }).ToArray()));
+        }));
 
         // The program asks by the unit's key, in the path and in the query; no token is sent.
         api.MapGet("/UnitDetails/GetByUnitKey/{key?}", (string? key, HttpRequest request) =>
@@ -145,6 +152,7 @@ public static class SignInHost
             {
                 var unit = store.Units.FirstOrDefault(u => string.Equals(Str(u["uniqueidentifier"]), key, StringComparison.Ordinal));
                 if (unit is null) return Results.NotFound(new { message = $"Unitatea cu cheia '{key}' nu există." });
+                unit = store.SeedUnit(Int(unit["id"])) ?? unit;
                 var provider = Str(unit["fileStorageProvider"]);
                 return Results.Ok(new
                 {
@@ -184,10 +192,8 @@ public static class SignInHost
     internal static bool Bool(JsonNode? node) =>
         node is JsonValue value && value.TryGetValue<bool>(out var flag) && flag;
 
-    private static int NextId(List<JsonObject> rows) => rows.Count == 0 ? 1 : rows.Max(r => Int(r["id"]) ?? 0) + 1;
-
     /// <summary>A copy of the body with camelCase names, whatever casing the client wrote.</summary>
-    private static JsonObject Normalize(JsonObject body)
+    internal static JsonObject Normalize(JsonObject body)
     {
         var result = new JsonObject();
         foreach (var (name, value) in body)
@@ -195,40 +201,29 @@ public static class SignInHost
         return result;
     }
 
-    /// <summary>Writes the changed fields onto the record; its id, and the names in keep, stay.</summary>
-    private static void Merge(JsonObject target, JsonObject changes, params string[] keep)
-    {
-        foreach (var (name, value) in changes)
-            if (name != "id" && !keep.Contains(name))
-                target[name] = value?.DeepClone();
-    }
+    /// <summary>Answers 503 while the program has not created the directory tables yet; else fills them once from the seed.</summary>
+    public static TBuilder WithDirectory<TBuilder>(this TBuilder builder, DirectoryDb directory) where TBuilder : IEndpointConventionBuilder =>
+        builder.AddEndpointFilter(async (context, next) => directory.TryEnsureSeeded()
+            ? await next(context)
+            : Results.Json(new { message = "Directorul nu este încă pregătit: porniți programul, care îi creează tabelele." }, statusCode: StatusCodes.Status503ServiceUnavailable));
 
-    private sealed class SignInStore
+    private sealed class SignInStore(DirectoryDb db, JsonObject seed)
     {
         public readonly object Gate = new();
-        public List<JsonObject> Users { get; } = new();
-        public List<JsonObject> Units { get; } = new();
-        public List<JsonObject> Persons { get; } = new();
-        public List<JsonObject> Addresses { get; } = new();
+        public DirectoryDb Db => db;
+        public List<JsonObject> Users => db.Rows(DirectoryDb.Users);
+        public List<JsonObject> Units => db.Rows(DirectoryDb.Units);
+        public List<JsonObject> Persons => db.Rows(DirectoryDb.Persons);
+        public List<JsonObject> Addresses => db.Rows(DirectoryDb.Addresses);
         public ConcurrentDictionary<string, int> Tokens { get; } = new();
 
-        public static SignInStore Load(string path)
-        {
-            var store = new SignInStore();
-            if (!File.Exists(path)) return store;
-            var seed = JsonNode.Parse(File.ReadAllText(path)) as JsonObject ?? new JsonObject();
-            Fill(store.Users, seed["users"]);
-            Fill(store.Units, seed["units"]);
-            Fill(store.Persons, seed["persons"]);
-            Fill(store.Addresses, seed["addresses"]);
-            return store;
-        }
+        public string? Password(JsonObject user) => Str(SeedRow("users", Int(user["id"]))?["password"]);
 
-        private static void Fill(List<JsonObject> rows, JsonNode? source)
-        {
-            if (source is JsonArray array)
-                rows.AddRange(array.OfType<JsonObject>().Select(o => (JsonObject)o.DeepClone()));
-        }
+        /// <summary>The unit as the seed gives it, with its storage details.</summary>
+        public JsonObject? SeedUnit(int? id) => SeedRow("units", id);
+
+        private JsonObject? SeedRow(string key, int? id) =>
+            (seed[key] as JsonArray)?.OfType<JsonObject>().FirstOrDefault(r => Int(r["id"]) == id);
 
         public JsonObject? CurrentUser(HttpRequest request)
         {
@@ -240,11 +235,10 @@ public static class SignInHost
             return user is not null && Bool(user["isActive"]) ? user : null;
         }
 
-        /// <summary>The user as the host hands it out: no password, with its person.</summary>
+        /// <summary>The user as the host hands it out, with its person.</summary>
         public JsonObject PublicUser(JsonObject user)
         {
             var result = (JsonObject)user.DeepClone();
-            result.Remove("password");
             var person = Persons.FirstOrDefault(p => Int(p["id"]) == Int(user["personId"]));
             result["person"] = person?.DeepClone();
             return result;

@@ -11,12 +11,24 @@ public static class StandInHosts
         var builder = WebApplication.CreateBuilder(args);
         // An explicit address wins; else --urls; else the default.
         if (url != null || string.IsNullOrEmpty(builder.Configuration["urls"])) builder.WebHost.UseUrls(url ?? DefaultUrl);
+        var seed = SignInHost.LoadSeed();
+        var directory = DirectoryDb.FromConfiguration(builder.Configuration, seed);
         var app = builder.Build();
-        app.MapSignInHost();
+        // The directory is filled as soon as the program has made its tables, whether or not anyone calls first.
+        app.Lifetime.ApplicationStarted.Register(() => _ = Task.Run(async () =>
+        {
+            while (!app.Lifetime.ApplicationStopping.IsCancellationRequested)
+            {
+                try { if (directory.TryEnsureSeeded()) return; }
+                catch (Npgsql.NpgsqlException) { }
+                await Task.Delay(500);
+            }
+        }));
+        app.MapSignInHost(directory, seed);
         app.MapOpenAiHost();
         app.MapAnafHost();
         app.MapTaxModuleHost();
-        app.MapNetopiaHost();
+        app.MapNetopiaHost(directory);
         app.MapAlopHost();
         app.MapSendGridHost();
         app.MapOptivoiceHost();

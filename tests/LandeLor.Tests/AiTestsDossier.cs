@@ -24,8 +24,6 @@ public class AiTestsDossier(AppFixture app)
         using var scope = app.Factory.Services.CreateScope();
         var db = scope.ServiceProvider.GetRequiredService<ApplicationDbContext>();
         var documents = scope.ServiceProvider.GetRequiredService<IDocumentManagementServices>();
-        var admin = await db.UsersViews.FirstOrDefaultAsync(u => u.Id == 1) ?? db.UsersViews.Add(new UsersView { Id = 1, UnitId = 1, UserName = "admin" }).Entity;
-        admin.IsAdmin = admin.IsSuperAdmin = true;
         var folder = await documents.GetOrCreateFolderAsync(1, 1, "Dosar " + Guid.NewGuid().ToString("N")[..6]);
         folder.CategoryId = facturi;
         await Upload(documents, folder.Id, "cerere.docx", "Cerere de autorizare depusa de Ion Popescu", facturi);

@@ -68,9 +68,8 @@ public class AiTestsListings(AppFixture app)
         using (var scope = app.Factory.Services.CreateScope())
         {
             var db = scope.ServiceProvider.GetRequiredService<ApplicationDbContext>();
-            var unit = await db.DmsUnits.FirstOrDefaultAsync(u => u.Id == 1);
-            if (unit == null) db.DmsUnits.Add(unit = new DmsUnit { Id = 1, Name = "Primaria", Active = 1 });
-            unit.IntegrationToken ??= "UNIT-1";
+            // Unit 1 of the directory; its key names its root folder.
+            var unit = await db.DmsUnits.SingleAsync(u => u.Id == 1);
             var root = new DmsFilesFolder { Name = "Registratura", UnitId = 1, IsFolder = true };
             root.People.Add(new DmsFilesFolderPerson { Code = unit.IntegrationToken, IsUnit = true });
             db.DmsFilesFolders.Add(root);

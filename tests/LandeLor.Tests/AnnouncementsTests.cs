@@ -206,14 +206,14 @@ public class AnnouncementsTests(AppFixture app)
         using (var scope = app.Factory.Services.CreateScope())
         {
             var db = scope.ServiceProvider.GetRequiredService<ApplicationDbContext>();
-            db.Users.Add(new User { UserId = 7101, Username = "ana.maria@x.ro", Email = "ana.maria.pop@x.ro" });
-            db.AuthorUsers.AddRange(new AuthorUser { Id = 7101, Name = " Autor Explicit " }, new AuthorUser { Id = 7102, UserId = 7101 });
+            // User 2 is ana.popescu of the directory.
+            db.AuthorUsers.AddRange(new AuthorUser { Id = 7101, Name = " Autor Explicit " }, new AuthorUser { Id = 7102, UserId = 2 });
             await db.SaveChangesAsync();
         }
         var admin = await app.SignInAsync();
         var names = await Json(await admin.PostAsJsonAsync("/api/announcements/authors", new int?[] { 7101, 7102, null, 0 }));
         Assert.Equal("Autor Explicit", names.GetProperty("7101").GetString());
-        Assert.Equal("Ana Maria", names.GetProperty("7102").GetString());
+        Assert.Equal("ana.popescu", names.GetProperty("7102").GetString());
     }
 
     [Fact]

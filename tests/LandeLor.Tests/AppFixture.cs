@@ -35,16 +35,19 @@ public sealed class AppFixture : IAsyncLifetime
             await create.ExecuteNonQueryAsync();
         }
 
+        // The sign-in stand-in keeps its directory in the program's database (the same setting).
+        Environment.SetEnvironmentVariable("DB_PGSQL_SYVITEC_CONNECTION_STRING", ConnectionString);
         _hosts = StandInHosts.Build(Array.Empty<string>(), "http://127.0.0.1:0");
         await _hosts.StartAsync();
         HostsAddress = _hosts.Services.GetRequiredService<IServer>().Features
             .Get<IServerAddressesFeature>()!.Addresses.First();
         Environment.SetEnvironmentVariable("OutsideHosts__Address", HostsAddress);
         Environment.SetEnvironmentVariable("AuthService__BaseUrl", HostsAddress);
-
-        Environment.SetEnvironmentVariable("DB_PGSQL_SYVITEC_CONNECTION_STRING", ConnectionString);
         Factory = new WebApplicationFactory<Program>();
         Client = Factory.CreateClient();
+        // The program has made its tables; the stand-in's next call fills its directory.
+        using var hosts = new HttpClient { BaseAddress = new Uri(HostsAddress) };
+        await hosts.GetAsync("/api/Auth/me");
     }
 
     /// <summary>A client of the program signed in at the sign-in stand-in (seed users: see stubs/Hosts/signin-seed.json).</summary>

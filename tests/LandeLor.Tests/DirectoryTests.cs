@@ -27,29 +27,31 @@ public class DirectoryTests(AppFixture app)
     private HttpClient Server(HttpClient client) =>
         new() { BaseAddress = new Uri(app.HostsAddress), DefaultRequestHeaders = { Authorization = client.DefaultRequestHeaders.Authorization } };
 
-    [Fact]
-    public async Task Reads_merge_the_servers_persons_with_the_local_views()
+    [Fact] // The sign-in server and the local views are one store: one id names one record.
+    public async Task Persons_saved_on_the_server_and_locally_share_one_store_and_its_ids()
     {
         var client = await app.SignInAsync();
-        var id = await SaveAsync(client, "persons", new { firstName = "Elena", lastName = "Merge" });
-        await AddLocalAsync(new DirectoryPerson { Id = id, UnitId = 1, IsActive = false, PaperId = 7 },
-            new DirectoryPerson { Id = 900000 + id, UnitId = 1, FirstName = "Doar", LastName = "Local" });
+        var server = await SaveAsync(client, "persons", new { firstName = "Elena", lastName = "Server" });
+        // A local-only field (IsActive) takes the save past the server, into the same table.
+        var local = await SaveAsync(client, "persons", new { firstName = "Ion", lastName = "Inactiv", isActive = false });
+        Assert.NotEqual(server, local);
+        Assert.Equal(server, await SaveAsync(client, "persons", new { id = server, firstName = "Elena", lastName = "Editata" }));
 
         var persons = (await client.GetFromJsonAsync<List<DirectoryPerson>>("/api/directory/persons?unitId=1"))!;
-        var merged = persons.Single(p => p.Id == id);
-        Assert.Equal(("Merge", false, 7), (merged.LastName, merged.IsActive, merged.PaperId));
-        Assert.Contains(persons, p => p.LastName == "Local");
+        Assert.Equal(persons.Count, persons.DistinctBy(p => p.Id).Count());
+        Assert.Equal(("Popescu", "Editata", "Inactiv", false),
+            (persons.Single(p => p.Id == 2).LastName, persons.Single(p => p.Id == server).LastName, persons.Single(p => p.Id == local).LastName, persons.Single(p => p.Id == local).IsActive));
+        using var hosts = Server(client);
+        Assert.Contains((await hosts.GetFromJsonAsync<List<JsonElement>>("/api/Person/get-all-persons"))!, p => p.GetProperty("id").GetInt32() == local);
         Assert.Contains((await client.GetFromJsonAsync<List<DirectoryUser>>("/api/directory/users"))!, u => u.UserName == "ana.popescu");
     }
 
     [Fact]
     public async Task Reads_fall_back_to_the_local_views_when_the_server_answers_403()
     {
-        // Unit 3 is inactive: the sign-in server refuses its directory with 403.
-        await AddLocalAsync(new DirectoryPerson { Id = 800003, UnitId = 3, FirstName = "Din", LastName = "View" });
+        // Unit 3 is inactive: the sign-in server refuses its directory with 403; the views hold its persons.
         var persons = (await (await app.SignInAsync()).GetFromJsonAsync<List<DirectoryPerson>>("/api/directory/persons?unitId=3"))!;
-        Assert.Contains(persons, p => p.LastName == "View");
-        Assert.DoesNotContain(persons, p => p.LastName == "Marin");
+        Assert.Equal("Marin", Assert.Single(persons, p => p.UnitId == 3).LastName);
     }
 
     [Fact]
@@ -78,26 +80,14 @@ public class DirectoryTests(AppFixture app)
     }
 
     [Fact]
-    public async Task A_person_with_a_local_only_field_is_saved_locally_not_on_the_server()
-    {
-        var client = await app.SignInAsync();
-        var id = await SaveAsync(client, "persons", new { firstName = "Ion", lastName = "Inactiv", isActive = false });
-
-        using var scope = app.Factory.Services.CreateScope();
-        Assert.Equal("Inactiv", scope.ServiceProvider.GetRequiredService<DmsAuthViewsContext>().Find<DirectoryPerson>(id)?.LastName);
-        using var server = Server(client);
-        Assert.DoesNotContain((await server.GetFromJsonAsync<List<JsonElement>>("/api/Person/get-all-persons"))!, p => p.GetProperty("lastName").GetString() == "Inactiv");
-    }
-
-    [Fact]
     public async Task A_company_contact_needs_a_company_and_a_person_of_the_unit()
     {
         var client = await app.SignInAsync();
         var company = await SaveAsync(client, "companies", new { name = "SC Contact SRL" });
-        await AddLocalAsync(new DirectoryPerson { Id = 700001, UnitId = 1, FirstName = "Contact" });
 
-        Assert.True(await SaveAsync(client, "company-contacts", new { companyId = company, personId = 700001 }) > 0);
-        var refused = await client.PostAsJsonAsync("/api/directory/company-contacts", new { companyId = company, personId = 800003 });
+        // Person 2 is the server's (seed); person 4 is of unit 3.
+        Assert.True(await SaveAsync(client, "company-contacts", new { companyId = company, personId = 2 }) > 0);
+        var refused = await client.PostAsJsonAsync("/api/directory/company-contacts", new { companyId = company, personId = 4 });
         Assert.Equal(HttpStatusCode.BadRequest, refused.StatusCode);
     }
 

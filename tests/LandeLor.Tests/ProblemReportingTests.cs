@@ -150,11 +150,6 @@ public class ProblemReportingTests(AppFixture app)
         using var form = new MultipartFormDataContent { { new ByteArrayContent([255, 216, 255, 1]), "files", "stalp.jpg" } };
         var photo = (await Json(await admin.PostAsync($"/api/problem-reporting/reports/{reportId}/photos", form)))[0].GetProperty("id").GetInt32();
         await Json(await admin.DeleteAsync($"/api/problem-reporting/photos/{photo}"));
-        using (var scope = app.Factory.Services.CreateScope())
-        {
-            var db = scope.ServiceProvider.GetRequiredService<ApplicationDbContext>();
-            if (!await db.UsersViews.AnyAsync(u => u.UnitId == 2)) { db.UsersViews.Add(new() { Id = 3, UnitId = 2, UserName = "ion.ionescu" }); await db.SaveChangesAsync(); }
-        }
         using var publicForm = new MultipartFormDataContent { { new ByteArrayContent([255, 216, 255, 2]), "files", "public.jpg" } };
         Assert.Single((await Json(await app.Client.PostAsync($"/api/public/problem-reporting/2/reports/{reportId}/photos", publicForm))).EnumerateArray());
         Assert.Single((await Json(await admin.GetAsync($"/api/problem-reporting/reports/{reportId}"))).GetProperty("photos").EnumerateArray());

@@ -18,7 +18,6 @@ public class WorkflowSideMailTests(AppFixture app)
     {
         using var scope = app.Factory.Services.CreateScope();
         var db = scope.ServiceProvider.GetRequiredService<ApplicationDbContext>();
-        if (!await db.UsersViews.AnyAsync(u => u.Id == 2)) db.UsersViews.Add(new UsersView { Id = 2, UnitId = 1, PersonId = 2, UserName = "ana.popescu" });
         var step = new DmsFlowTamplateStep { Name = stepName, FlowTamplate = new DmsFlowTamplate { Name = "Flux" } };
         var folder = new DmsFilesFolder { Name = "Dosar " + stepName, UnitId = 1, IsFolder = true, IsCurrentVersion = true };
         db.AddRange(step, folder);
@@ -46,7 +45,6 @@ public class WorkflowSideMailTests(AppFixture app)
         using (var scope = app.Factory.Services.CreateScope())
         {
             var db = scope.ServiceProvider.GetRequiredService<ApplicationDbContext>();
-            if (!await db.UsersViews.AnyAsync(u => u.Id == 1)) db.UsersViews.Add(new UsersView { Id = 1, UnitId = 1, PersonId = 1, UserName = "admin" });
             db.Add(new DmsFilesStep { FileFolderId = folderId, UserId = 1, Status = "Completed", FlowTamplateStep = new DmsFlowTamplateStep { Name = "Automatizare" } });
             await db.SaveChangesAsync();
         }

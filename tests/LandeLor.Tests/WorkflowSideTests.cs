@@ -100,12 +100,12 @@ public class WorkflowSideTests(AppFixture app)
         {
             var db = scope.ServiceProvider.GetRequiredService<ApplicationDbContext>();
             var folder = new DmsFilesFolder { Name = "petitie.pdf", UnitId = 1, IsCurrentVersion = true };
-            db.AddRange(new PersonsView { Id = 9101, UnitId = 1, PersonalIdentificationNumber = "1900101123456" },
-                new DmsRegister { UnitId = 1, FileFolder = folder, Number = 731, Year = 2025, RegistrationNumber = "731/2025", Date = new DateTime(2025, 3, 4), PetentType = "person", PetentId = 9101, DeadlineDate = new DateTime(2025, 4, 3) });
+            // Petitioner: person 2 of the directory (CNP 2850202123457).
+            db.Add(new DmsRegister { UnitId = 1, FileFolder = folder, Number = 731, Year = 2025, RegistrationNumber = "731/2025", Date = new DateTime(2025, 3, 4), PetentType = "person", PetentId = 2, DeadlineDate = new DateTime(2025, 4, 3) });
             await db.SaveChangesAsync();
         }
 
-        var found = await app.Client.GetFromJsonAsync<JsonElement>("/api/public/WorkflowSide/document-status?unitId=1&registrationNumber=731/2025&cnp=1900101123456");
+        var found = await app.Client.GetFromJsonAsync<JsonElement>("/api/public/WorkflowSide/document-status?unitId=1&registrationNumber=731/2025&cnp=2850202123457");
         Assert.Equal("OVERDUE", found.GetProperty("statusCode").GetString());
         var wrongCnp = await app.Client.GetAsync("/api/public/WorkflowSide/document-status?unitId=1&registrationNumber=731/2025&cnp=1900101123457");
         Assert.Equal(HttpStatusCode.NotFound, wrongCnp.StatusCode);

@@ -141,19 +141,14 @@ public class WorkflowTestsRuns(AppFixture app)
     public async Task Directory_lookups_for_flows_list_the_callers_unit_and_match_the_search()
     {
         var client = await app.SignInAsync();
-        foreach (var row in new object[]
-        {
-            new DepartmentsView { Id = 87001, UnitId = 1, Name = "Juridic WF" }, new DepartmentsView { Id = 87002, UnitId = 1, Name = "Contabilitate WF" },
-            new DepartmentsView { Id = 87003, UnitId = 2, Name = "Juridic WF" }, new GroupsView { Id = 87001, UnitId = 1, Name = "Comisia WF" },
-            new UsersView { Id = 87001, UnitId = 1, UserName = "wf.juridic", EmailAddress = "j@wf.ro" }, new UsersView { Id = 87002, UnitId = 2, UserName = "wf.altul" },
-        })
-            await AddAsync(row);
-
-        var departments = (await JsonAsync(await client.GetAsync("/api/workflow/directory/departments?search=Juridic WF"))).AsArray();
-        Assert.Equal(87001, (int)Assert.Single(departments)!["id"]!);
-        Assert.Contains((await JsonAsync(await client.GetAsync("/api/workflow/directory/groups?search=Comisia"))).AsArray(), g => (int)g!["id"]! == 87001);
-        var persons = (await JsonAsync(await client.GetAsync("/api/workflow/directory/persons?search=wf."))).AsArray();
-        Assert.Equal("wf.juridic", (string)Assert.Single(persons)!["userName"]!);
+        // The directory's seed: department 1 (Registratură) and group 1 (Secretariat) of unit 1, ana.popescu in both.
+        var departments = (await JsonAsync(await client.GetAsync("/api/workflow/directory/departments?search=Registr"))).AsArray();
+        Assert.Equal(1, (int)Assert.Single(departments)!["id"]!);
+        Assert.Equal(1, (int)Assert.Single((await JsonAsync(await client.GetAsync("/api/workflow/directory/groups?search=Secret"))).AsArray())!["id"]!);
+        var persons = (await JsonAsync(await client.GetAsync("/api/workflow/directory/persons?search=popescu"))).AsArray();
+        Assert.Equal("ana.popescu", (string)Assert.Single(persons)!["userName"]!);
+        Assert.Equal("ana.popescu", (string)Assert.Single((await JsonAsync(await client.GetAsync("/api/workflow/directory/departments/1/persons"))).AsArray())!["userName"]!);
+        Assert.Empty((await JsonAsync(await client.GetAsync("/api/workflow/directory/persons?search=ion.ionescu"))).AsArray());
     }
 
     [Fact]
@@ -264,12 +259,6 @@ public class WorkflowTestsRuns(AppFixture app)
             fileFolderId = (await FileAsync(category.Id)).Id, comments = "vă rog", advancePolicy = "all", categoryId = category.Id,
             assignees = new[] { new { personId = 2 } }
         }));
-        using (var scope = app.Factory.Services.CreateScope())
-        {
-            // The in-progress registration reads the caller's unit from the users view.
-            var db = scope.ServiceProvider.GetRequiredService<ApplicationDbContext>();
-            if (!db.UsersViews.Any(u => u.Id == 1)) { db.UsersViews.Add(new UsersView { Id = 1, UnitId = 1, UserName = "admin" }); await db.SaveChangesAsync(); }
-        }
         Assert.Contains("Flux individual:In Progress", (await JsonAsync(await client.GetAsync($"/api/workflow/flows/{(int)individual["flowRootFileFolderId"]!}/progress"))).AsArray().Select(p => $"{p!["stepName"]}:{p["status"]}"));
 
         // An official registration is finalized at once, or kept in progress.
