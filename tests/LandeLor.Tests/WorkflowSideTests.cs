@@ -153,18 +153,17 @@ public class WorkflowSideDocumentTests(AppFixture app)
     public async Task Unit_letterhead_is_applied_once_to_docx_and_pdf()
     {
         var client = await app.SignInAsync("ion.ionescu", "parola123");
-        using (var bitmap = new SkiaSharp.SKBitmap(600, 100))
-        using (var canvas = new SkiaSharp.SKCanvas(bitmap))
+        var template = Pdf((doc, page) => { using var gfx = PdfSharpCore.Drawing.XGraphics.FromPdfPage(page); gfx.DrawRectangle(PdfSharpCore.Drawing.XBrushes.Navy, 72, 20, 450, 40); });
+        var prepared = (await (await client.PostAsync("/api/WorkflowSide/unit-header/prepare", Form(template, "antet.pdf", "application/pdf"))).Content.ReadFromJsonAsync<UnitDocumentHeaderDto>())!;
+        using (var band = SkiaSharp.SKBitmap.Decode(Convert.FromBase64String(prepared.ImageBase64!)))
+            Assert.Equal(SkiaSharp.SKColors.Navy, band.GetPixel(band.Width / 2, 20));
         using (var scope = app.Factory.Services.CreateScope())
         {
-            canvas.Clear(SkiaSharp.SKColors.Navy);
-            var png = Convert.ToBase64String(bitmap.Encode(SkiaSharp.SKEncodedImageFormat.Png, 100).ToArray());
-            var header = LandeLor.Services.UnitDocumentHeaderService.Serialize(new UnitDocumentHeaderDto { FileName = "antet.png", ImageBase64 = png });
             var db = scope.ServiceProvider.GetRequiredService<ApplicationDbContext>();
-            db.TblSetups.Add(new TblSetup { Entity = "UnitDocumentHeader", Description = "2", Value1 = header });
+            db.TblSetups.Add(new TblSetup { Entity = "UnitDocumentHeader", Description = "2", Value1 = LandeLor.Services.UnitDocumentHeaderService.Serialize(prepared) });
             await db.SaveChangesAsync();
         }
-        Assert.Equal("antet.png", (await client.GetFromJsonAsync<UnitDocumentHeaderDto>("/api/WorkflowSide/unit-header"))!.FileName);
+        Assert.Equal("antet.pdf", (await client.GetFromJsonAsync<UnitDocumentHeaderDto>("/api/WorkflowSide/unit-header"))!.FileName);
 
         var docx = await (await client.PostAsync("/api/WorkflowSide/unit-header/apply-docx", Form(Docx(), "d.docx", "application/vnd.openxmlformats-officedocument.wordprocessingml.document"))).Content.ReadAsByteArrayAsync();
         Assert.NotNull(LandeLor.Services.UnitDocumentHeaderService.DocxMarker(docx));

@@ -53,8 +53,13 @@ public class WorkflowSideTestsAnonymization(AppFixture app)
             { AzureOcrEnabled = true, AzureOcrUseOcr = true, AzureOcrEndpoint = app.HostsAddress, AzureOcrKey = "cheie-ocr", AzureOcrPricePer1000PagesUsd = 1.5m });
 
         Assert.Contains("Petitie fara date", await Text(await client.PostAsync("/api/WorkflowSide/anonymize", Form(Pdf("Petitie fara date", false)))));
-        var anonymised = await Text(await client.PostAsync("/api/WorkflowSide/anonymize", Form(Pdf("Contact: ion.ionescu@consiliu.example", true))));
+        var response = await client.PostAsync("/api/WorkflowSide/anonymize", Form(Pdf("Ion Popescu, ion.ionescu@consiliu.example, CNP 1850101223341, 0722123456", true)));
+        var anonymised = await Text(response);
         Assert.DoesNotContain("ion.ionescu@consiliu.example", anonymised);
+        Assert.DoesNotContain("1850101223341", anonymised);
+        using (var pdf = UglyToad.PdfPig.PdfDocument.Open(await response.Content.ReadAsByteArrayAsync()))
+        using (var page = SkiaSharp.SKBitmap.Decode(pdf.GetPage(1).GetImages().Single().RawBytes.ToArray()))
+            Assert.Contains(page.Pixels, p => p.Red < 100);
 
         using var check = app.Factory.Services.CreateScope();
         Assert.True(await check.ServiceProvider.GetRequiredService<ApplicationDbContext>().DmsOcrUsages.AnyAsync(u => u.UnitId == 2 && u.Operation == "public-document-anonymization"));

@@ -1,8 +1,7 @@
 // Stand-in for DevExpress PDF Document API (DevExpress.Pdf, DevExpress.Drawing; not served here):
-// opens a PDF with PdfPig for its page count and sizes. Rendering a page is a plain stand-in: a blank
-// white bitmap of the page's proportions (ImageSharp), no content drawn.
-using SixLabors.ImageSharp;
-using SixLabors.ImageSharp.PixelFormats;
+// opens a PDF with PdfPig for its page count and sizes; a page is rendered to a bitmap with PDFtoImage
+// (PDFium and SkiaSharp).
+using SkiaSharp;
 using DevExpress.Drawing;
 
 namespace DevExpress.Drawing
@@ -12,14 +11,11 @@ namespace DevExpress.Drawing
     /// <summary>A bitmap that can be written as PNG or JPEG.</summary>
     public class DXBitmap : IDisposable
     {
-        readonly Image<Rgba32> _image;
-        internal DXBitmap(Image<Rgba32> image) { _image = image; }
+        readonly SKBitmap _image;
+        internal DXBitmap(SKBitmap image) { _image = image; }
 
-        public void Save(Stream stream, DXImageFormat format)
-        {
-            if (format == DXImageFormat.Jpeg) _image.SaveAsJpeg(stream);
-            else _image.SaveAsPng(stream);
-        }
+        public void Save(Stream stream, DXImageFormat format) =>
+            _image.Encode(stream, format == DXImageFormat.Jpeg ? SKEncodedImageFormat.Jpeg : SKEncodedImageFormat.Png, 90);
 
         public void Dispose() => _image.Dispose();
     }
@@ -30,6 +26,7 @@ namespace DevExpress.Pdf
     public class PdfDocumentProcessor : IDisposable
     {
         PdfProcessorDocument? _document;
+        byte[]? _bytes;
 
         /// <summary>The loaded document's pages.</summary>
         public PdfProcessorDocument Document => _document ?? throw new InvalidOperationException("PdfDocumentProcessor: no document loaded.");
@@ -38,7 +35,8 @@ namespace DevExpress.Pdf
         {
             using var buffer = new MemoryStream();
             stream.CopyTo(buffer);
-            using var pdf = UglyToad.PdfPig.PdfDocument.Open(buffer.ToArray());
+            _bytes = buffer.ToArray();
+            using var pdf = UglyToad.PdfPig.PdfDocument.Open(_bytes);
             var pages = new List<PdfProcessorPage>();
             for (int i = 1; i <= pdf.NumberOfPages; i++)
             {
@@ -48,8 +46,8 @@ namespace DevExpress.Pdf
             _document = new PdfProcessorDocument(pages);
         }
 
-        /// <summary>Stand-in for page rendering: a blank white bitmap of the page's proportions whose
-        /// longer side is largestEdgeLength pixels. pageNumber counts from 1.</summary>
+        /// <summary>The page rendered (PDFtoImage, white background) to a bitmap of the page's proportions
+        /// whose longer side is largestEdgeLength pixels. pageNumber counts from 1.</summary>
         public DXBitmap CreateDXBitmap(int pageNumber, int largestEdgeLength)
         {
             var pages = Document.Pages;
@@ -58,10 +56,10 @@ namespace DevExpress.Pdf
             var page = pages[pageNumber - 1];
             double scale = largestEdgeLength / Math.Max(1.0, Math.Max(page.Width, page.Height));
             int w = Math.Max(1, (int)Math.Round(page.Width * scale)), h = Math.Max(1, (int)Math.Round(page.Height * scale));
-            return new DXBitmap(new Image<Rgba32>(w, h, Color.White.ToPixel<Rgba32>()));
+            return new DXBitmap(PDFtoImage.Conversion.ToImage(_bytes!, pageNumber - 1, options: new PDFtoImage.RenderOptions(Width: w, Height: h)));
         }
 
-        public void Dispose() => _document = null;
+        public void Dispose() { _document = null; _bytes = null; }
     }
 
     /// <summary>The pages of a loaded PDF.</summary>
