@@ -79,6 +79,19 @@ app.MapCategoryListingsEndpoints();
 app.MapAnnouncementsEndpoints();
 app.MapProblemReportingAreaEndpoints();
 
+// The periodic work as Hangfire recurring jobs: daily, per unit (the units known at start) where
+// the method takes one; the paid-form reconciliation every minute, as its retries wait minutes.
+var recurringJobs = app.Services.GetRequiredService<IRecurringJobManager>();
+recurringJobs.AddOrUpdate<LandeLor.Services.CategoriesService>("category-retention", s => s.ApplyCategoryRetentionPolicy(null), Cron.Daily());
+recurringJobs.AddOrUpdate<IxroNex.Services.ProblemReporting.ProblemReportChatCleanupService>("problem-report-chat-cleanup", s => s.CleanupExpiredMessagesAsync(), Cron.Daily());
+recurringJobs.AddOrUpdate<LandeLor.Services.OnlineFormsService>("online-payments-reconcile", s => s.ReconcilePaidOrphanPendingsAsync(), Cron.Minutely());
+using (var scope = app.Services.CreateScope())
+    foreach (var unit in await scope.ServiceProvider.GetRequiredService<IDmsAuthDirectory>().GetUnitsAsync())
+    {
+        recurringJobs.AddOrUpdate<LandeLor.Services.ExtraFieldsService>($"daily-alerts-{unit.Id}", s => s.ProcessDailyAlertsAsync(unit.Id), Cron.Daily());
+        recurringJobs.AddOrUpdate<LandeLor.Services.OnlineFormsService>($"online-forms-cleanup-{unit.Id}", s => s.CleanupExpiredFormsAsync(unit.Id, ""), Cron.Daily());
+    }
+
 app.Run();
 
 public partial class Program

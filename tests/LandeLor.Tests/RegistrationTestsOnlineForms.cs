@@ -114,13 +114,6 @@ public class RegistrationTestsOnlineForms(AppFixture app)
     public async Task A_payment_is_started_left_unpaid_and_refused_until_the_processor_reports_it_paid()
     {
         var (categoryId, pending, _) = await SeedDraftAsync();
-        int addedUnit;
-        using (var scope = app.Factory.Services.CreateScope())
-        {
-            // The view has no key: the row is added only when missing, and taken away at the end.
-            addedUnit = await scope.ServiceProvider.GetRequiredService<DmsAuthViewsContext>().Database.ExecuteSqlRawAsync(
-                "INSERT INTO dms_auth_units_view (\"Id\", \"Uniqueidentifier\", \"CompanyId\", \"IsActive\", \"LanguageId\") SELECT 1, 'unit-primaria-exemplu', 1, true, 1 WHERE NOT EXISTS (SELECT 1 FROM dms_auth_units_view WHERE \"Id\" = 1)");
-        }
         var start = await app.Client.PostAsJsonAsync($"{Public}/{categoryId}/payment", new { orderId = pending.OrderId, returnUrl = "https://formulare.exemplu.ro/gata" });
         Assert.True(start.IsSuccessStatusCode, await start.Content.ReadAsStringAsync());
         var paymentUrl = (await start.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("payment").GetProperty("paymentUrl").GetString();
@@ -134,33 +127,29 @@ public class RegistrationTestsOnlineForms(AppFixture app)
         Assert.Equal(HttpStatusCode.BadRequest, refused.StatusCode);
         Assert.Contains("PAYMENT_NOT_CONFIRMED", await refused.Content.ReadAsStringAsync());
 
-        // The test pays the order; the authenticator's NETOPIA view then shows it paid.
-        var paid = await (await hosts.PostAsync($"/api/Netopia/markPaid?orderId={pending.OrderId}", null)).Content.ReadFromJsonAsync<JsonElement>();
-        using (var scope = app.Factory.Services.CreateScope())
-            await scope.ServiceProvider.GetRequiredService<DmsAuthViewsContext>().Database.ExecuteSqlInterpolatedAsync($"""
-                INSERT INTO dms_auth_netopiapayments_view ("Id", "UnitId", "Date", "TranzactionId", "IsPayed", "OrderId", "Value", "Currency")
-                VALUES ({paid.GetProperty("tranzactionId").GetInt32()}, 1, {DateTime.UtcNow}, {paid.GetProperty("tranzactionId").GetInt32()}, true, {pending.OrderId}, {paid.GetProperty("value").GetDecimal()}, 'RON')
-                """);
+        // The test pays the order; confirming registers it, and the payment's effects run after the commit.
         await TemplateAsync(await app.SignInAsync(), categoryId);
+        Assert.True((await hosts.PostAsync($"/api/Netopia/markPaid?orderId={pending.OrderId}", null)).IsSuccessStatusCode);
         var confirmed = await app.Client.PostAsync($"{Public}/{categoryId}/confirm?orderId={pending.OrderId}", null);
         Assert.True(confirmed.IsSuccessStatusCode, await confirmed.Content.ReadAsStringAsync());
-        Assert.EndsWith($"/CU/{DateTime.Now.Year}", (await confirmed.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("registrationNumber").GetString());
-        // Once the paid form is submitted (CompletedAt), its effects run: the confirmation e-mail carries the receipt.
+        var result = await confirmed.Content.ReadFromJsonAsync<JsonElement>();
+        Assert.EndsWith($"/CU/{DateTime.Now.Year}", result.GetProperty("registrationNumber").GetString());
+        DmsOnlineFormPayment payment = null!;
+        for (var i = 0; i < 120 && (payment?.TempCleanedAt == null || payment.EmailSentAt == null || payment.WorkflowProcessedAt == null); i++, await Task.Delay(250))
+            using (var scope = app.Factory.Services.CreateScope())
+                payment = await scope.ServiceProvider.GetRequiredService<ApplicationDbContext>().DmsOnlineFormPayments.AsNoTracking().SingleAsync(p => p.OrderId == pending.OrderId);
+        Assert.True(payment.TempCleanedAt != null && payment.EmailSentAt != null && payment.WorkflowProcessedAt != null && payment.LastError == null);
         using (var scope = app.Factory.Services.CreateScope())
         {
             var db = scope.ServiceProvider.GetRequiredService<ApplicationDbContext>();
-            (await db.DmsOnlineFormPayments.SingleAsync(p => p.OrderId == pending.OrderId)).CompletedAt = DateTime.UtcNow;
-            await db.SaveChangesAsync();
+            Assert.True(await db.DmsFilesSteps.AnyAsync(s => s.FileFolderId == result.GetProperty("flowRootFileFolderId").GetInt32() && s.Status == "In Progress"));
+            Assert.False(await db.DmsFilesFolders.AnyAsync(f => f.Id == pending.TempRootFolderId));
         }
-        var client = await app.SignInAsync();
-        for (int i = 0; i < 2; i++)
-            Assert.True((await client.PostAsync($"/api/onlineforms/payment/{pending.OrderId}/effects/email", null)).IsSuccessStatusCode);
+        // The receipt mail carries the PDF proof; running the effect again sends nothing more.
+        Assert.True((await (await app.SignInAsync()).PostAsync($"/api/onlineforms/payment/{pending.OrderId}/effects/email", null)).IsSuccessStatusCode);
         var mails = (await hosts.GetFromJsonAsync<JsonElement>("/v3/mail/send?to=ana@exemplu.ro")).EnumerateArray()
             .Where(m => m.GetProperty("attachments").EnumerateArray().Any(a => a.GetString() == $"dovada-plata-{pending.OrderId}.pdf"));
         Assert.Single(mails);
-        if (addedUnit == 1)
-            using (var scope = app.Factory.Services.CreateScope())
-                await scope.ServiceProvider.GetRequiredService<DmsAuthViewsContext>().Database.ExecuteSqlRawAsync("DELETE FROM dms_auth_units_view WHERE \"Id\" = 1");
     }
 
     [Fact]

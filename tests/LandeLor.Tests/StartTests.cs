@@ -1,4 +1,6 @@
 using System.Net;
+using Hangfire;
+using Hangfire.Storage;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using SyviTecDB.Models;
@@ -18,5 +20,10 @@ public class StartTests(AppFixture app)
         var db = scope.ServiceProvider.GetRequiredService<ApplicationDbContext>();
         Assert.Equal(app.ConnectionString, db.Database.GetConnectionString());
         Assert.True(await db.Database.CanConnectAsync());
+
+        // The periodic work is started as recurring jobs, the per-unit ones for the directory's units.
+        using var hangfire = app.Factory.Services.GetRequiredService<JobStorage>().GetConnection();
+        Assert.Subset(hangfire.GetRecurringJobs().Select(j => j.Id).ToHashSet(), new HashSet<string> { "category-retention",
+            "problem-report-chat-cleanup", "online-payments-reconcile", "daily-alerts-1", "online-forms-cleanup-1" });
     }
 }

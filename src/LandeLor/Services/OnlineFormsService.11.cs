@@ -1,4 +1,5 @@
 using LandeLor.Models.DocumentManageement;
+using Hangfire;
 using Microsoft.AspNetCore.DataProtection; 
 using Microsoft.EntityFrameworkCore;
 using System.Text.Json;
@@ -58,6 +59,11 @@ namespace LandeLor.Services
                 // order then fails with PENDING_LOCKED instead of starting a second workflow.
                 pending.IsLocked = true;
                 await _dmsDB.Instance.SaveChangesAsync();
+
+                // The registration and the payment's record of it commit together. Inside this
+                // transaction the flow start leaves its post-commit job to the payment's
+                // "workflow" effect, queued below with the other effects after the commit.
+                await using var transaction = await _dmsDB.Instance.Database.BeginTransactionAsync();
 
                 // An anonymous submission has no user, so the flow is registered with owner 0.
                 var ownerUserId = userId ?? 0; 
@@ -170,7 +176,17 @@ namespace LandeLor.Services
 
                _dmsDB.DmsOnlineFormPendings.Remove(pending);
 
+                // What the payment's effects read: the order is completed, its flow and the
+                // temporary folder they clean up.
+                netopiaDb.CompletedAt = DateTime.UtcNow;
+                netopiaDb.FlowRootFileFolderId = (int)flowRootFolderId;
+                netopiaDb.TempRootFolderId = tempRootFolderId;
+
                 await _dmsDB.Instance.SaveChangesAsync();
+                await transaction.CommitAsync();
+
+                foreach (var effect in new[] { "workflow", "email", "tax", "cleanup" })
+                    BackgroundJob.Enqueue<OnlineFormsService>(service => service.ProcessPaidOnlinePaymentEffectsAsync(orderId, effect));
 
                 // The tracker is cleared so entities from this submission are not carried into
                 // later work on the same context.

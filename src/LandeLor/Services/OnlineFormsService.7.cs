@@ -39,7 +39,7 @@ public partial class OnlineFormsService : IOnlineFormsService
     /// Adopts pending paid forms that have no payment record but were confirmed by the provider,
     /// then retries paid records with unfinished steps.
     /// </summary>
-    private async Task ReconcilePaidOrphanPendingsAsync()
+    public async Task ReconcilePaidOrphanPendingsAsync()
     {
         var pendings = await _dmsDB.DmsOnlineFormPendings
             .AsNoTracking()

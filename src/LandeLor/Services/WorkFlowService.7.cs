@@ -262,8 +262,8 @@ namespace LandeLor.Services
 		private async Task<RegisterAndStartFlowResult> RegisterAndStartFrozenFlowAsync(int fileFolderId, int flowTemplateId, int userId, PetentDataDTO PetentData)
 		{
 			// Opens a serializable transaction only when none is active. With an outer
-			// transaction, the commit, the job enqueue and the post-commit actions are all left
-			// undone here.
+			// transaction, the commit and the job enqueue are left to the caller, and the first
+			// step's tasks are created at once instead of after the commit.
 			IDbContextTransaction transaction = _dmsDB.Instance.Database.CurrentTransaction == null
 				? await _dmsDB.Instance.Database.BeginTransactionAsync(IsolationLevel.Serializable)
 				: null;
@@ -330,7 +330,7 @@ namespace LandeLor.Services
 					await _dmsDB.Instance.SaveChangesAsync();
 				}
 				List<Func<Task>> postCommitActions = new List<Func<Task>>();
-				await InitiateFlowAsync(systemFolderId, flowTemplateId, userId, postCommitActions);
+				await InitiateFlowAsync(systemFolderId, flowTemplateId, userId, transaction != null ? postCommitActions : null);
 				await _registrationService.RegisterFileAsync(systemFolderId, PetentData, false, false);
 				await _dmsDB.Instance.SaveChangesAsync();
 				if (transaction != null) await transaction.CommitAsync();
