@@ -82,6 +82,14 @@ app.MapCategoryListingsEndpoints();
 app.MapAnnouncementsEndpoints();
 app.MapProblemReportingAreaEndpoints();
 
+// The periodic work as Hangfire recurring jobs: daily, the per-unit work for each unit of the
+// directory; the paid-form reconciliation every minute, as its retries wait minutes.
+var recurringJobs = app.Services.GetRequiredService<IRecurringJobManager>();
+recurringJobs.AddOrUpdate<LandeLor.Services.CategoriesService>("category-retention", s => s.ApplyCategoryRetentionPolicy(null), Cron.Daily());
+recurringJobs.AddOrUpdate<IxroNex.Services.ProblemReporting.ProblemReportChatCleanupService>("problem-report-chat-cleanup", s => s.CleanupExpiredMessagesAsync(), Cron.Daily());
+recurringJobs.AddOrUpdate<LandeLor.Services.OnlineFormsService>("online-payments-reconcile", s => s.ReconcilePaidOrphanPendingsAsync(), Cron.Minutely());
+recurringJobs.AddOrUpdate<DailyUnitJobs>("daily-unit-work", j => j.RunAsync(), Cron.Daily());
+
 app.Run();
 
 public partial class Program
