@@ -245,7 +245,7 @@ public partial class AIImportService : IAIImportService
                 value: v.Value,
                 match: "",   // IMPORTANT: NE-NULL
                 matchErrorMessage: ""
-            ));
+            ) { TypeCode = ex.TypeCode });
         }
 
         return outList;

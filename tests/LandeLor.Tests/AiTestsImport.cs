@@ -111,6 +111,19 @@ public class AiTestsImport(AppFixture app)
         var saved = Db(db => db.DmsExtraFieldValues.Where(v => v.FileFolderId == uploaded).Select(v => new { v.ExtraField!.Name, v.StringValue, v.NumberValue }).ToList());
         Assert.Contains(saved, v => v.Name == "Furnizor" && v.StringValue == "ACME SRL");
         Assert.Contains(saved, v => v.Name == "Total" && v.NumberValue == 150.50m);
+        var listed = await client.GetFromJsonAsync<JsonElement>($"/api/category-listings/documents/{facturi}?onlyMine=true");
+        Assert.Contains(listed.GetProperty("data").EnumerateArray(), d => d.GetProperty("id").GetInt32() == uploaded);
+    }
+
+    [Fact]
+    public async Task Import_that_makes_its_category_saves_the_values_in_its_fields()
+    {
+        var (client, _, _) = await SetUpAsync(app);
+        var started = await client.PostAsync("/api/ai-import/start", Form(new[] { ("aviz.pdf", Pdf("AVIZ nr 3", "Emitent: Primaria Exemplu")) }, "files", ("CreateCategories", true)));
+        Assert.True(started.IsSuccessStatusCode, await started.Content.ReadAsStringAsync());
+        var job = (await started.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("jobId").GetInt32();
+        var file = (await client.GetFromJsonAsync<JsonElement>($"/api/ai-import/status/{job}")).GetProperty("files")[0].GetProperty("dmsFileId").GetInt32();
+        Assert.Contains("Primaria Exemplu", Db(db => db.DmsExtraFieldValues.Where(v => v.FileFolderId == file).Select(v => v.StringValue).ToList()));
     }
 
     [Fact]

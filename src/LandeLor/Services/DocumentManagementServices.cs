@@ -122,10 +122,10 @@ namespace LandeLor.Services
             var now = OraRomaniei();
             var entry = new DmsFilesFolder
             {
-                UnitId = unitId, UserId = previous?.UserId ?? userId, AddByUserId = userId, FileId = stored!.Id,
+                UnitId = unitId, UserId = previous?.UserId ?? userId, EmployeeIdCreate = previous?.UserId ?? userId, AddByUserId = userId, FileId = stored!.Id,
                 ParentId = targetFolder.Id, Name = previous?.Name ?? stored.Name, IsFolder = false, IsPublic = false,
                 CategoryId = categoryId ?? previous?.CategoryId, IsCurrentVersion = true,
-                EntryDate = previous?.EntryDate ?? now, LastWriteTime = now
+                EntryDate = previous?.EntryDate ?? now, LastWriteTime = now, Active = 1, Display = 1, Status = "1"
             };
             foreach (var tag in previous?.Tags ?? new List<DmsFileTag>())
                 entry.Tags.Add(tag);
