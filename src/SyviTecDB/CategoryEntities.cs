@@ -871,11 +871,12 @@ namespace SyviTecDB.Models
                 e.HasMany(c => c.DmsPublicViewConfigs).WithOne(v => v.Category).HasForeignKey(v => v.CategoryId).OnDelete(DeleteBehavior.Cascade);
             });
 
-            // A field's translations, values and alerts go with it; a value's history, alerts and logs with the value.
+            // A field's translations, values and alerts go with it (its audit rows stay, unlinked); a value's history, alerts and logs with the value.
             modelBuilder.Entity<DmsExtraField>(e =>
             {
                 e.HasMany(f => f.DmsExtraFieldsTranslations).WithOne(t => t.ExtraField).HasForeignKey(t => t.ExtraFieldId).OnDelete(DeleteBehavior.Cascade);
                 e.HasMany(f => f.DmsExtraFieldValues).WithOne(v => v.ExtraField).HasForeignKey(v => v.ExtraFieldId).OnDelete(DeleteBehavior.Cascade);
+                e.HasMany<AuditLog>().WithOne(l => l.DmsExtraField).HasForeignKey(l => l.DmsExtraFieldId).OnDelete(DeleteBehavior.SetNull);
             });
             modelBuilder.Entity<DmsExtraFieldPendingAlert>(e =>
             {

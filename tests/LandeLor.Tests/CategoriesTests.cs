@@ -144,6 +144,7 @@ public class CategoriesTests(AppFixture app)
         var category = await Category("DeGolit");
         var folder = await Folder(category.Id);
         var client = await app.SignInAsync();
+        Assert.True(await (await client.PostAsJsonAsync($"/api/extrafields/create-batch/{category.Id}", new[] { new { name = "Cod", typeId = 1 } })).Content.ReadFromJsonAsync<bool>());
 
         Assert.True(await (await client.PostAsync($"/api/categories/{category.Id}/empty", null)).Content.ReadFromJsonAsync<bool>());
         Assert.False(await Db(db => db.DmsFilesFolders.AnyAsync(f => f.Id == folder.Id)));
@@ -169,9 +170,11 @@ public class CategoriesTests(AppFixture app)
         var a = await Field(category.Id, "A", 2);
         var b = await Field(category.Id, "B", 3);
         await Field(category.Id, "Total", 9, $"[{a.Id},{b.Id}]");
+        await Add(new DmsSecondaryRegister { UnitId = 1, CategoryId = category.Id, RegisterName = "R", IsActive = true });
         var client = await app.SignInAsync();
 
         Assert.True(await (await client.PostAsync($"/api/categories/{category.Id}/clone/2", null)).Content.ReadFromJsonAsync<bool>());
+        Assert.True(await Db(db => db.DmsSecondaryRegisters.AnyAsync(r => db.DmsCategories.Any(c => c.Id == r.CategoryId && c.UnitId == 2 && c.Name == category.Name) && r.UnitId == 2 && r.IsActive)));
         var fields = await Db(db => db.DmsExtraFields.Where(f => f.UnitId == 2 && f.Category!.Name == category.Name).ToListAsync());
         Assert.Equal(3, fields.Count);
         var total = fields.Single(f => f.Name == "Total");
@@ -223,6 +226,7 @@ public class CategoriesTests(AppFixture app)
         Assert.True(await batchSaved.Content.ReadFromJsonAsync<bool>());
         var batch = await client.GetFromJsonAsync<JsonElement>($"/api/extrafields/values-batch/{folder.Id}");
         Assert.Contains(batch.EnumerateArray(), v => v.GetProperty("name").GetString() == "Nr. dosar" && v.GetProperty("value").GetString() == "D-7");
+        Assert.True(await (await client.DeleteAsync($"/api/extrafields/{id}")).Content.ReadFromJsonAsync<bool>());
     }
 
     [Fact] // C12

@@ -97,6 +97,8 @@ public partial class CategoriesService : ICategoriesService
             this._dmsDB.DmsSecondaryRegisters.Add(new DmsSecondaryRegister
             {
                 CategoryId = clone.Id,
+                UnitId = targetUnitId,
+                IsActive = true,
                 RegisterName = register.RegisterName,
                 RegistryFormat = register.RegistryFormat,
                 RegistryStartNumber = register.RegistryStartNumber,
