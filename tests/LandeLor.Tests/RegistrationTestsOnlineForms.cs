@@ -83,6 +83,23 @@ public class RegistrationTestsOnlineForms(AppFixture app)
         Assert.Equal(HttpStatusCode.NotFound, (await app.Client.GetAsync($"{Public}/{expiredCategory}/pending/signed?unitId=1&orderId={expired.OrderId}")).StatusCode);
     }
 
+    [Fact]
+    public async Task A_draft_keeps_every_attachment_of_a_browser_form()
+    {
+        var (categoryId, _, _) = await SeedDraftAsync(paid: false);
+        var (otherId, _, _) = await SeedDraftAsync(paid: false);
+        var order = Guid.NewGuid().ToString();
+        var form = new MultipartFormDataContent { { new StringContent(order), "OrderId" }, { new StringContent("{}"), "ValuesJson" }, { new StringContent("ana@exemplu.ro"), "PetentEmail" } };
+        foreach (var id in new[] { categoryId, otherId })
+        {
+            form.Add(new ByteArrayContent([(byte)id]), "Attachments", $"anexa{id}.pdf");
+            form.Add(new StringContent(id.ToString()), "AttachmentCategoryIds");
+        }
+        (await app.Client.PostAsync($"{Public}/{categoryId}/finalize", form)).EnsureSuccessStatusCode();
+        var draft = await app.Client.GetFromJsonAsync<JsonElement>($"{Public}/{categoryId}/pending?unitId=1&orderId={order}");
+        Assert.Equal(2, draft.GetProperty("attachments").GetArrayLength());
+    }
+
     /// <summary>A one-step workflow template of the category.</summary>
     private static async Task TemplateAsync(HttpClient client, int categoryId) =>
         Assert.True((await client.PostAsJsonAsync("/api/workflow/templates", new

@@ -22,8 +22,12 @@ namespace LandeLor.Endpoints
                 await service.DownloadPendingSignedAsync(categoryId, unitId, orderId) is { } file ? Results.File(file.Bytes, file.ContentType, file.FileName) : Results.NotFound());
             pub.MapGet("/{categoryId:int}/pending/attachment/{tempFileFolderId:int}", async (int categoryId, int tempFileFolderId, int unitId, string orderId, OnlineFormsService service) =>
                 await service.DownloadPendingAttachmentAsync(categoryId, unitId, orderId, tempFileFolderId) is { } file ? Results.File(file.Bytes, file.ContentType, file.FileName) : Results.NotFound());
-            pub.MapPost("/{categoryId:int}/finalize", (int categoryId, [FromForm] FinalizeOnlinePaymentRequest request, OnlineFormsService service) =>
-                service.FinalizePaymentAsync(categoryId, request, null)).DisableAntiforgery();
+            pub.MapPost("/{categoryId:int}/finalize", (int categoryId, [FromForm] FinalizeOnlinePaymentRequest request, HttpContext http, OnlineFormsService service) =>
+            {
+                // The form binder keeps at most one file of a repeated (browser form) or indexed Attachments field.
+                request.Attachments = http.Request.Form.Files.Where(f => f.Name == "Attachments" || f.Name.StartsWith("Attachments[")).ToList();
+                return service.FinalizePaymentAsync(categoryId, request, null);
+            }).DisableAntiforgery();
             pub.MapPost("/{categoryId:int}/submit", (int categoryId, SubmitPendingRequestModel request, OnlineFormsService service) => service.SubmitPendingAsync(categoryId, request, null));
             pub.MapPost("/{categoryId:int}/confirm", (int categoryId, string orderId, OnlineFormsService service) => service.ConfirmPendingAsync(categoryId, orderId, null));
             pub.MapPost("/{categoryId:int}/payment", (int categoryId, OnlineFormPaymentStartRequest request, OnlineFormsService service) => service.StartPaymentAsync(categoryId, request));
