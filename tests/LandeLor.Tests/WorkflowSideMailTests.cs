@@ -163,6 +163,8 @@ public class WorkflowSideMailTests(AppFixture app)
         var upload = await app.Client.PostAsync($"/api/public/WorkflowSide/upload/1/{folder}?categoryId={categoryId}", new MultipartFormDataContent { { content, "file", "cerere.txt" } });
         Assert.True(upload.IsSuccessStatusCode, await upload.Content.ReadAsStringAsync());
         var fileFolderId = await upload.Content.ReadFromJsonAsync<int>();
+        var two = new MultipartFormDataContent { { new ByteArrayContent([1]), "files", "anexa1.txt" }, { new ByteArrayContent([2]), "files", "anexa2.txt" } };
+        (await app.Client.PostAsync($"/api/public/WorkflowSide/upload-files/1/{folder}", two)).EnsureSuccessStatusCode();
 
         using var scope = app.Factory.Services.CreateScope();
         var db = scope.ServiceProvider.GetRequiredService<ApplicationDbContext>();
@@ -170,5 +172,6 @@ public class WorkflowSideMailTests(AppFixture app)
         Assert.Equal((folder, categoryId), (row.ParentId!.Value, row.CategoryId!.Value));
         var bytes = await scope.ServiceProvider.GetRequiredService<IAzureBlobService>().ReadBlobInByteArray(row.File!.Url!);
         Assert.Equal("cerere online", System.Text.Encoding.UTF8.GetString(bytes!));
+        Assert.Equal(2, await db.DmsFilesFolders.CountAsync(f => f.ParentId == folder && f.Name!.StartsWith("anexa")));
     }
 }

@@ -79,6 +79,20 @@ namespace LandeLor.Services
             int? categoryId = null,
             int? fileFolderId = null)
         {
+            // Several files are stored one at a time, each with its own entry; the last one's ids
+            // are returned.
+            if (files?.Count > 1)
+            {
+                (int? fileId, int? fileFolderId) last = (null, null);
+                foreach (var one in files)
+                {
+                    last = await UploadFilesToAzureForPublicAsync(folderId, unitId, new List<FormFileLikeDTO> { one }, categoryId, fileFolderId);
+                    if (last.fileFolderId == null)
+                        break;
+                }
+                return last;
+            }
+
             try
             {
                 if (unitId <= 0)
@@ -150,8 +164,8 @@ namespace LandeLor.Services
                     }
                 }
 
-                // Every file is uploaded and stored, but only the last one in the list gets a
-                // DmsFilesFolder row, a version row, and the copied permissions and tags.
+                // One file reaches here (several are split above); it gets a DmsFilesFolder row, a
+                // version row, and the copied permissions and tags.
                 foreach (var file in files)
                 {
                     var fileNameWithoutExtension = Path.GetFileNameWithoutExtension(file.FileName);
@@ -186,9 +200,8 @@ namespace LandeLor.Services
                         unitId
                     );
 
-                    // An empty URL stops the whole upload. Blobs and files added earlier in the
-                    // same list are left uploaded or unsaved, and the earlier entry stays
-                    // non-current.
+                    // An empty URL stops the whole upload. Files of the same list stored before
+                    // it keep their entries, and the earlier entry stays non-current.
                     if (string.IsNullOrEmpty(azureUrl))
                         return (null, null);
 
