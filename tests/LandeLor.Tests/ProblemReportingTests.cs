@@ -117,7 +117,9 @@ public class ProblemReportingTests(AppFixture app)
         await Json(await admin.PutAsJsonAsync($"/api/problem-reporting/categories/{categoryId}/permissions", new { permissions = new[] { new { principalType = "user", principalId = 1, canView = true } } }));
 
         var key = (await Json(await admin.PostAsync($"/api/problem-reporting/categories/{categoryId}/js", null))).GetProperty("embedKey").GetString()!;
-        Assert.Contains($"\"embedKey\":\"{key}\"", await app.Client.GetStringAsync($"/api/public/problem-reporting/widget.js?key={key}"));
+        var widget = await app.Client.GetStringAsync($"/api/public/problem-reporting/widget.js?key={key}");
+        Assert.Contains($"\"embedKey\":\"{key}\"", widget);
+        Assert.Contains("metadataValues: values()", widget);
         Assert.Contains((await Json(await app.Client.GetAsync($"/api/public/problem-reporting/categories/{key}"))).EnumerateArray(), c => c.GetProperty("id").GetInt32() == categoryId);
 
         var email = $"cetatean{categoryId}@mail.ro";
