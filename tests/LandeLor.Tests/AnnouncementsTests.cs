@@ -160,7 +160,7 @@ public class AnnouncementsTests(AppFixture app)
     {
         // Unit 2, so that the files it makes stay out of other tests' unit 1.
         var (admin, id) = await CategoryAsync("cards", await app.SignInAsync("ion.ionescu", "parola123"));
-        var announcementId = await AnnouncementAsync(admin, id, "Cu fisiere");
+        var announcementId = await AnnouncementAsync(admin, id, "Cu fișiere");
         async Task<JsonElement> Upload(string name, string type, byte[] bytes, bool cover)
         {
             using var form = new MultipartFormDataContent();
@@ -185,6 +185,14 @@ public class AnnouncementsTests(AppFixture app)
         using (var blob = new HttpClient())
             Assert.Equal("Continut nota", await blob.GetStringAsync(download.Headers.Location));
         Assert.Equal(1, (await Json(await admin.GetAsync($"/api/announcements/categories/{id}/analytics"))).GetProperty("totalDownloads").GetInt64());
+        // The links of the public feeds: the PDF preview, the public page and its download link.
+        var key = (await Json(await admin.PostAsync($"/api/announcements/categories/{id}/js", null))).GetProperty("embedKey").GetString();
+        var feed = (await Json(await anonymous.GetAsync($"/api/AnnouncementPublic/public/{key}"))).GetProperty("announcements")[0];
+        var shown = (await Json(await anonymous.GetAsync($"/api/AnnouncementPublic/category/{key}"))).GetProperty("announcements")[0];
+        Assert.Equal(HttpStatusCode.OK, (await anonymous.GetAsync(shown.GetProperty("publicUrl").GetString())).StatusCode);
+        foreach (var link in new[] { feed.GetProperty("attachments")[0].GetProperty("previewUrl"), shown.GetProperty("attachments").EnumerateArray().Single(a => a.GetProperty("id").GetInt32() == textId).GetProperty("downloadUrl") })
+            using (var blob = new HttpClient())
+                Assert.Equal("Continut nota", await blob.GetStringAsync((await anonymous.GetAsync(link.GetString())).Headers.Location));
 
         var page = "covers" + id;
         await Json(await admin.PutAsJsonAsync("/api/announcements/facebook", new { isEnabled = true, facebookPageId = page, facebookPageAccessToken = "tok" }));

@@ -50,13 +50,18 @@ namespace LandeLor.Endpoints
             // Public (no user): the routes the widget script and the attachment links call.
             var p = app.MapGroup("/api/AnnouncementPublic");
             p.MapGet("/widget.js", (HttpContext h, string key) => Results.Text(AnnouncementService.BuildWidgetJavascript(Base(h), key), "application/javascript"));
-            p.MapGet("/public/{key}", async (HttpContext h, IApplicationDbContext db, AnnouncementService s, string key, string? search) =>
-                await db.DmsAnnouncementCategories.AsNoTracking().FirstOrDefaultAsync(c => c.EmbedKey == key && !c.IsDeleted) is { } c ? Results.Ok(await s.GetPublicAnnouncementsForPageAsync(c, Base(h), search)) : Results.NotFound());
+            var page = async (HttpContext h, IApplicationDbContext db, AnnouncementService s, string key, string? search) =>
+                await db.DmsAnnouncementCategories.AsNoTracking().FirstOrDefaultAsync(c => c.EmbedKey == key && !c.IsDeleted) is { } c ? Results.Ok(await s.GetPublicAnnouncementsForPageAsync(c, Base(h), search)) : Results.NotFound();
+            p.MapGet("/public/{key}", page);
             p.MapGet("/category/{key}", async (HttpContext h, AnnouncementService s, string key, string? search) => await s.GetPublicCategoryAsync(key, Base(h), search) is { } c ? Results.Ok(c) : Results.NotFound());
             p.MapGet("/category-by-id/{id:int}", async (HttpContext h, AnnouncementService s, int id, string? search) => await s.GetPublicCategoryByIdAsync(id, Base(h), search) is { } c ? Results.Ok(c) : Results.NotFound());
             p.MapPost("/announcements/{id:int}/view", (HttpContext h, AnnouncementService s, int id) => s.TrackAnnouncementViewAsync(id, h.Connection.RemoteIpAddress?.ToString(), h.Request.Headers.UserAgent));
-            p.MapGet("/attachments/{id:int}/{action:regex(^(preview|download)$)}", async (HttpContext h, AnnouncementService s, int id, string action) =>
+            p.MapGet("/attachments/{id:int}/{action:regex(^(preview|preview-pdf|download)$)}", async (HttpContext h, AnnouncementService s, int id, string action) =>
                 await s.GetAttachmentAccessAsync(id, action == "download", h.Connection.RemoteIpAddress?.ToString(), h.Request.Headers.UserAgent) is { } a ? Results.Redirect(a.Url) : Results.NotFound());
+            // The public page's links (PublicUrl, DownloadUrl of the category feed).
+            app.MapGet("/announcements/public/{key}", page);
+            app.MapGet("/announcements/public/{key}/attachments/{id:int}", async (HttpContext h, AnnouncementService s, int id) =>
+                await s.GetAttachmentAccessAsync(id, true, h.Connection.RemoteIpAddress?.ToString(), h.Request.Headers.UserAgent) is { } a ? Results.Redirect(a.Url) : Results.NotFound());
             return app;
         }
     }

@@ -38,7 +38,7 @@ namespace LandeLor.Services
                 await TryEnsureConnectionAsync();
                 var blob = _service.GetBlobContainerClient(_containerName).GetBlobClient(fileName);
                 await blob.UploadAsync(BinaryData.FromBytes(content ?? Array.Empty<byte>()), overwrite: true);
-                return blob.Uri.ToString();
+                return blob.Uri.AbsoluteUri;
             }
             catch (Exception ex)
             {
@@ -69,7 +69,7 @@ namespace LandeLor.Services
 
         /// <summary>A read-only link to the blob, valid for one hour.</summary>
         public string GetBlobSasUri(string url) =>
-            Blob(url).GenerateSasUri(BlobSasPermissions.Read, DateTimeOffset.UtcNow.AddHours(1)).ToString();
+            Blob(url).GenerateSasUri(BlobSasPermissions.Read, DateTimeOffset.UtcNow.AddHours(1)).AbsoluteUri;
 
         public async Task<bool> TryEnsureConnectionAsync()
         {
