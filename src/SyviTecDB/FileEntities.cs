@@ -47,7 +47,6 @@ namespace SyviTecDB.Models.ContextGeneral
         public int? PreviousFileFolderId { get; set; }
         public int? HeadFileFolderId { get; set; }
         public int? FlowTemplateId { get; set; }
-        public int? FlowControlFkMain { get; set; }
         public int? StepGroupId { get; set; }
         public int? FileVersionId { get; set; }
         public int? CurrentFileStepId { get; set; }

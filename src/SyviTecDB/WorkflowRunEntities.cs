@@ -340,15 +340,17 @@ namespace SyviTecDB.Models.ContextGeneral
 
         public int? Delay { get; set; }
 
-        /// <summary>Settings of the unit matching the given template step and step group; a null filter matches any.</summary>
+        /// <summary>Settings of the unit matching the given template step and step group; a null filter matches any.
+        /// Step groups are made as a flow runs, so a setting that names no group serves every group
+        /// of the unit; one naming the group comes first.</summary>
         public static async Task<List<DmsNotificationSetting>> GetByIdAsync(IDbContext db, int? unitId, int? flowTamplateStepId, int? stepGroupId)
         {
             return await db.Instance.Set<DmsNotificationSetting>()
                 .AsNoTracking()
                 .Where(s => s.UnitId == unitId
                     && (flowTamplateStepId == null || s.FlowTamplateStepId == flowTamplateStepId)
-                    && (stepGroupId == null || s.StepGroupId == stepGroupId))
-                .OrderBy(s => s.Id)
+                    && (stepGroupId == null || s.StepGroupId == null || s.StepGroupId == stepGroupId))
+                .OrderBy(s => s.StepGroupId == null).ThenBy(s => s.Id)
                 .ToListAsync();
         }
     }

@@ -23,7 +23,7 @@ public class WorkflowSideMailTests(AppFixture app)
         var folder = new DmsFilesFolder { Name = "Dosar " + stepName, UnitId = 1, IsFolder = true, IsCurrentVersion = true };
         db.AddRange(step, folder);
         await db.SaveChangesAsync();
-        folder.FlowControlFkMain = folder.Id;
+        folder.FlowTemplateId = folder.Id;
         var filesStep = new DmsFilesStep { FileFolderId = folder.Id, FlowTamplateStepId = step.Id, UserId = 2, Name = stepName, Status = "In Progress", EntryDate = DateTime.Now };
         db.Add(filesStep);
         await db.SaveChangesAsync();

@@ -222,25 +222,67 @@ public class WorkflowTestsRuns(AppFixture app)
     }
 
     [Fact]
-    public async Task A_flow_started_from_a_saved_template_advances_along_its_main_path()
+    public async Task A_flow_started_from_a_saved_template_enters_its_assignee_list_step_with_the_follow_ups_and_returns()
     {
         var client = await app.SignInAsync();
+        using var hosts = new HttpClient { BaseAddress = new Uri(app.HostsAddress), DefaultRequestHeaders = { Authorization = client.DefaultRequestHeaders.Authorization } };
         var category = await AddAsync(new DmsCategory { UnitId = 1, Name = "Sesizări" });
         var template = (int)await JsonAsync(await client.PostAsJsonAsync("/api/workflow/templates", new
         {
             name = "Sesizare", categoryIds = new[] { category.Id },
-            steps = new[]
+            steps = new object[]
             {
                 new { clientKey = "s1", name = "Înregistrare", stepType = "System", orderIndex = 1, isMainPath = true, personId = 1 },
-                new { clientKey = "s2", name = "Soluționare", stepType = "System", orderIndex = 2, isMainPath = true, personId = 2 },
+                new { clientKey = "s2", name = "Soluționare", stepType = "System", orderIndex = 2, isMainPath = true, sendEmailOnEnter = true, assignees = new[] { new { approvalType = "person", personId = 2 } } },
+                new { clientKey = "s3", name = "Arhivare", stepType = "System", orderIndex = 3, isMainPath = true, personId = 1 },
             }
         }));
+        var steps = (await JsonAsync(await client.GetAsync($"/api/workflow/templates/{template}/steps")))["steps"]!.AsArray();
+        Assert.Equal(new[] { "Înregistrare:System", "Soluționare:System", "Arhivare:System" }, steps.Select(s => $"{s!["name"]}:{s["stepType"]}"));
+        var (s1, s2) = ((int)steps[0]!["id"]!, (int)steps[1]!["id"]!);
+        await JsonAsync(await client.PostAsJsonAsync("/api/WorkflowSide/step-tasks", new { flowTemplateStepId = s2, trigger = "on_enter", nameTemplate = "Soluționează {{FileName}}", assigneeIds = new[] { 2 } }));
+        foreach (var (step, trigger) in new[] { (s2, "on_enter"), (s1, "on_complete") })
+            await JsonAsync(await client.PostAsJsonAsync("/api/WorkflowSide/api-triggers", new { flowTemplateStepId = step, trigger, isApiDriven = true, apiMethod = "POST", apiUrl = $"{app.HostsAddress}/hooks/sesizare-{trigger}/" + "{{FileFolderId}}", apiBodyTemplate = "{}" }));
+        await JsonAsync(await client.PostAsJsonAsync("/api/WorkflowSide/email-alerts", new { flowTemplateStepId = s1, recipientType = "next_step", subjectTemplate = "Sesizare după {{StepName}}", bodyTemplate = "b" }));
+        using (var scope = app.Factory.Services.CreateScope())
+        {
+            // The unit mails the people of an entered step.
+            var db = scope.ServiceProvider.GetRequiredService<ApplicationDbContext>();
+            if (!db.DmsModuleSetups.Any(m => m.UnitId == 1 && m.CodeName == "SendEmailOnStepEntered"))
+            {
+                var module = new DmsModuleSetup { UnitId = 1, CodeName = "SendEmailOnStepEntered", Status = StatusEnum.Activ };
+                db.Add(module);
+                await db.SaveChangesAsync();
+                db.AddRange(new DmsNotificationSetting { UnitId = 1 }, new DmsNotification { UnitId = 1, ModuleSetupId = module.Id, Body = "b", BodyAssigned = "Aveți un pas nou.", CreatedAt = DateTime.Now });
+                await db.SaveChangesAsync();
+            }
+        }
         var entry = await FileAsync(category.Id);
         var root = (int)(await JsonAsync(await client.PostAsJsonAsync("/api/workflow/flows/start", new { fileFolderId = entry.Id, flowTemplateId = template })))["flowRootFileFolderId"]!;
         Assert.True((bool)(await JsonAsync(await client.PostAsJsonAsync("/api/workflow/flows/complete", new { newFileFolderId = root, previousFileFolderId = root, comments = "ok" })))["success"]!);
-        var progress = (await JsonAsync(await client.GetAsync($"/api/workflow/flows/{root}/progress"))).AsArray().Select(p => $"{p!["stepName"]}:{p["status"]}");
-        Assert.Contains("Soluționare:In Progress", progress);
+        Assert.Contains("Soluționare:In Progress", await ProgressAsync(client, root));
+
+        // ana.popescu, from the assignee list, gets the step mail, the next_step alert and her task; both triggers ran.
+        var mails = (await hosts.GetFromJsonAsync<JsonArray>("/v3/mail/send?to=ana.popescu@primaria.example"))!.Select(m => (string)m!["subject"]!).ToList();
+        Assert.Contains("Sesizare după Înregistrare", mails);
+        Assert.Contains(mails, m => m.Contains("\"Soluționare\""));
+        var task = Assert.Single((await hosts.GetFromJsonAsync<JsonArray>("/tasks_api/api/Tasks"))!, t => ((string)t!["subject"]!).StartsWith("Soluționează"))!;
+        Assert.Equal(2, (int)task["assignees"]![0]!["id"]!);
+        var hooks = (await hosts.GetFromJsonAsync<JsonArray>("/hooks"))!.Select(h => (string)h!["path"]!).ToList();
+        Assert.Contains($"/sesizare-on_enter/{root}", hooks);
+        Assert.Contains($"/sesizare-on_complete/{root}", hooks);
+
+        // ana returns the file: the earlier step is offered and reopened once.
+        var ana = await app.SignInAsync("ana.popescu", "parola123");
+        var offered = await JsonAsync(await ana.GetAsync($"/api/workflow/flows/{root}/return?targetFlowTemplateStepId={s1}"));
+        Assert.Equal(s1, (int)Assert.Single(offered["executedSteps"]!.AsArray())!["templateStepId"]!);
+        Assert.True((bool)await JsonAsync(await ana.PostAsJsonAsync($"/api/workflow/flows/{root}/return", new { reason = "incomplet" })));
+        var progress = await ProgressAsync(client, root);
+        Assert.Equal(new[] { "Soluționare:Canceled", "Înregistrare:In Progress" }, progress.Where(p => p.EndsWith("Progress") || p.EndsWith("Canceled")));
     }
+
+    private async Task<List<string>> ProgressAsync(HttpClient client, int folder) =>
+        (await JsonAsync(await client.GetAsync($"/api/workflow/flows/{folder}/progress"))).AsArray().Select(p => $"{p!["stepName"]}:{p["status"]}").ToList();
 
     [Fact]
     public async Task A_registered_flow_is_cancelled_with_its_open_steps()

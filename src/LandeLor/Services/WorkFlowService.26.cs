@@ -116,6 +116,26 @@ namespace LandeLor.Services
             // created steps, so they run only after this.
             await _dmsDB.Instance.SaveChangesAsync();
 
+            await RunOnEnterFollowUpsAsync(createdSteps, actionUserId);
+
+            // Notify assigned users
+            var (unitIdNext, fileNameNext) = await GetUnitAndNameForFolderAsync(newFileFolderId);
+            // A user on several new steps gets a single notification.
+            var toNotifyNext = autoAssignedAll.Distinct();
+            foreach (var pid in toNotifyNext)
+            {
+                await NotifyAsync(pid, newFileFolderId,
+                    "Ai primit un pas de flux", $"Ți-a fost asignat documentul '{fileNameNext}'.");
+            }
+        }
+
+        /// <summary>
+        /// The follow-ups of entered steps: the on-enter e-mail of steps flagged SendEmailOnEnter,
+        /// the "on_enter" step tasks and the "on_enter" API triggers. Completion
+        /// (CreateNextStepsInstancesAsync) runs them too.
+        /// </summary>
+        private async Task RunOnEnterFollowUpsAsync(List<DmsFilesStep> createdSteps, int actionUserId)
+        {
             var stepIdsToCheck = createdSteps.Select(x => x.FlowTamplateStepId).Distinct().ToList();
 
             // Email alerts
@@ -161,16 +181,6 @@ namespace LandeLor.Services
             foreach (var newStep in createdSteps)
             {
                 await TryRunApiTriggerAsync(newStep, "on_enter", actionUserId, null);
-            }
-
-            // Notify assigned users
-            var (unitIdNext, fileNameNext) = await GetUnitAndNameForFolderAsync(newFileFolderId);
-            // A user on several new steps gets a single notification.
-            var toNotifyNext = autoAssignedAll.Distinct();
-            foreach (var pid in toNotifyNext)
-            {
-                await NotifyAsync(pid, newFileFolderId,
-                    "Ai primit un pas de flux", $"Ți-a fost asignat documentul '{fileNameNext}'.");
             }
         }
     }

@@ -296,6 +296,9 @@ namespace LandeLor.Services
                 {
                     Id = s.Id,
                     FlowTamplateId = s.FlowTamplateId,
+                    Name = s.Name,
+                    StepType = s.StepType,
+                    Tags = s.Tags,
                     OrderIndex = s.OrderIndex,
                     SignatureTypeId = s.SignatureTypeId,
                     SignatureCoordinates = s.SignatureCoordinates,

@@ -184,12 +184,9 @@ namespace LandeLor.Services
             if (source == null)
                 return new ReturnStepValidationDTO { Success = false, Message = "Nu se poate determina sursa mergerii." };
 
-            // Candidates are the source and one neighbour, at most two steps. The next link is
-            // preferred over the previous one.
-            var nodeIds = new HashSet<int> { source.Id };
-            if (source.MergeWithNextStepId.HasValue) nodeIds.Add(source.MergeWithNextStepId.Value);
-            else if (source.MergeWithPreviousStepId.HasValue) nodeIds.Add(source.MergeWithPreviousStepId.Value);
-            var branchSteps = await _dmsDB.DmsFlowTamplateSteps.Where(step => step.FlowTamplateId == templateId && nodeIds.Contains(step.Id))
+            // Candidates are the template's steps (the merge source and its neighbours among them);
+            // only those the file went through on its active route, the earlier steps, are offered.
+            var branchSteps = await _dmsDB.DmsFlowTamplateSteps.Where(step => step.FlowTamplateId == templateId)
                 .Select(step => new { step.Id, step.Name }).ToListAsync();
             // Returned rows receive a completion date when closed, so they pass this filter and
             // still cut the route.

@@ -195,7 +195,6 @@ namespace LandeLor.Services
             currentStep.Tags = tags;
 
             await FileUpload.SaveFileStep(_dmsDB, currentStep);
-            try { await _workflowEmailAlertService.SendAlertsOnStepCompletedAsync(currentStep, userId); } catch (Exception ex) { Console.WriteLine($"[WF_EMAIL_ALERT] {ex}"); }
             try { await _workflowStepTaskService.CompleteTasksForStepAsync(currentStep); } catch (Exception ex) { Console.WriteLine($"[WF_STEP_TASK_COMPLETE] {ex}"); }
 
             // A unit-less folder is deleted once its step completes. It gets no approvals and no
@@ -354,6 +353,11 @@ namespace LandeLor.Services
                 }
             }
 
+            // The completion alerts run once the next steps exist, so a "next_step" alert finds
+            // their people; the step's on_complete triggers run for every flow.
+            try { await _workflowEmailAlertService.SendAlertsOnStepCompletedAsync(currentStep, userId); } catch (Exception ex) { Console.WriteLine($"[WF_EMAIL_ALERT] {ex}"); }
+            await TryRunApiTriggerAsync(currentStep, "on_complete", userId, null);
+
             // This is keyed by newFileFolderId and counts only approvals that are undecided and
             // not yet expired. Expired ones never hold the file back. It runs whether or not the
             // group advanced.
@@ -427,6 +431,7 @@ namespace LandeLor.Services
             var routes = await _dmsDB.DmsFlowStepRoutes
                 .Where(r => stepIdsToEnter.Contains(r.FlowTemplateStepId))
                 .ToListAsync();
+            var enteredSteps = new List<DmsFilesStep>();
 
             foreach (var step in stepsToEnter)
             {
@@ -435,6 +440,7 @@ namespace LandeLor.Services
                 {
                     FileFolderId = newFileFolderId,
                     FlowTamplateStepId = step.Id,
+                    Name = step.Name,
                     EntryDate = now,
                     Status = "In Progress"
                 };
@@ -460,12 +466,14 @@ namespace LandeLor.Services
                 var mergeStrategy = mergeStrategies.Contains(DmsFlowMergeKind.All) ? DmsFlowMergeKind.All : DmsFlowMergeKind.Any;
 
                 var assignedUsers = new List<int>();
+                // People chosen in the editor's assignee list (DmsFlowTamplateStepAssignees) hold
+                // the step; the rules below apply only to a step without such a list.
+                var hasAssigneeList = await _dmsDB.DmsFlowTamplateStepAssignees.AnyAsync(a => a.FlowTamplateStepId == step.Id);
 
                 // Under Any, at most one user is assigned. The order tried is the step's person,
                 // the first active department user, the public signer for external signing steps, the first admin
-                // of type 1 of the folder's unit for System steps, and otherwise the admin of the folder's unit. If none is found, the group is
-                // kept with no assignees and no file steps.
-                if (mergeStrategy == DmsFlowMergeKind.Any)
+                // of type 1 of the folder's unit for System steps, and otherwise the admin of the folder's unit.
+                if (!hasAssigneeList && mergeStrategy == DmsFlowMergeKind.Any)
                 {
                     if (step.PersonId != null)
                     {
@@ -504,7 +512,7 @@ namespace LandeLor.Services
                         }
                     }
                 }
-                else
+                else if (!hasAssigneeList)
                 {
                     if (step.PersonId != null)
                     {
@@ -520,6 +528,11 @@ namespace LandeLor.Services
                         assignedUsers.AddRange(deptUsers);
                     }
                 }
+
+                // The assignee list, or when the rules find nobody the step's person or the acting
+                // user, as EnterNextStepsAsync does: no group is left without people.
+                if (assignedUsers.Count == 0)
+                    assignedUsers = await ResolveAssigneeUserIdsAsync(step, actionUserId, previousFileFolderId);
 
                 // Distinct keeps a user who is reached twice from getting duplicate assignee rows
                 // or duplicate steps.
@@ -554,6 +567,8 @@ namespace LandeLor.Services
                     _dmsDB.DmsFilesSteps.Add(fileStep);
                     await _dmsDB.Instance.SaveChangesAsync();
                 }
+                // One file step per entered template step carries its follow-ups.
+                enteredSteps.Add(stepByUser.Values.First());
 
                 if (fileFolder.UnitId != null)
                 {
@@ -660,6 +675,9 @@ namespace LandeLor.Services
                     }
                 }
             }
+
+            // The entered steps' on-enter mail, tasks and triggers, as EnterNextStepsAsync runs them.
+            await RunOnEnterFollowUpsAsync(enteredSteps, actionUserId);
         }
 
         /// <summary>
@@ -958,15 +976,22 @@ namespace LandeLor.Services
                 return false;
 
             // Routes that enter the current template steps give their FromStepId as the
-            // predecessors to reopen.
+            // predecessors to reopen. Without routes (a template saved through the editor), the
+            // predecessors are the completed steps whose next steps along the template's branches
+            // and main path (ResolveNextCompletionStepsAsync) hold a current step.
             var incomingRoutes = await _dmsDB.DmsFlowStepRoutes
                 .Where(r => currentTemplateStepIds.Contains(r.FlowTemplateStepId))
                 .ToListAsync();
 
-            if (incomingRoutes.Count == 0)
-                return false;
-
             var fromStepIds = incomingRoutes.Select(r => r.FromStepId).Distinct().ToList();
+            if (incomingRoutes.Count == 0)
+                foreach (var done in await _dmsDB.DmsFilesSteps.Where(s => s.FileFolderId == currentFolder.Id && s.Status == StepStatusType.Completed && s.FlowTamplateStep != null)
+                    .Select(s => s.FlowTamplateStep!).Distinct().ToListAsync())
+                    if ((await ResolveNextCompletionStepsAsync(done, currentFolder.Id, currentFolder.Id)).Any(n => currentTemplateStepIds.Contains(n.Id)))
+                        fromStepIds.Add(done.Id);
+
+            if (fromStepIds.Count == 0)
+                return false;
 
             var fromFilesSteps = await _dmsDB.DmsFilesSteps
                 .Where(s => s.FileFolderId == currentFolder.Id
@@ -1161,7 +1186,7 @@ namespace LandeLor.Services
                     // A grouped predecessor gets a fresh group, saved first for its Id. Each
                     // original assignee gets a retour record and a new assignee row.
                     var origGroup = fsFromStep.StepGroup;
-                    var newGroup = new DmsStepGroup();
+                    var newGroup = new DmsStepGroup { FileFolderId = currentFolder.Id, FlowTamplateStepId = fromTempStep.Id, Name = fromTempStep.Name, EntryDate = now, Status = "In Progress" };
 
                     _dmsDB.DmsStepGroups.Add(newGroup);
                     await _dmsDB.Instance.SaveChangesAsync();
@@ -1174,7 +1199,7 @@ namespace LandeLor.Services
                             FlowTemplateStepId = fromTempStep.Id,
                             ReturnForwardedUserId = _dmsDB.DmsGroupStepRetours.Where(x => x.FileFolderId == fileFolderId
                                     && x.FlowTemplateStepId == fromTempStep.Id)
-                                .MaxBy(x => x.EntryDate)?.ReturnForwardedUserId,
+                                .OrderByDescending(x => x.EntryDate).FirstOrDefault()?.ReturnForwardedUserId,
                             ReturnForwardedUserComments = $"Retur -> Fix: {reason}",
                             FileStepId = fsFromStep.Id,
                             UserId = assignee.UserId,
@@ -1304,7 +1329,7 @@ namespace LandeLor.Services
                 // A manual return applies only to an ungrouped predecessor whose reopened template
                 // step carried manual keys. Each key gets its own history and its own in-progress
                 // step, on top of the history added just above. Two keys give three histories and
-                // two steps. The continue skips the plain step added further down.
+                // two steps. The continue skips the external signer reset below.
                 var isManualReturn = fromStep.StepGroupId == null && itemKeys.Any();
 
                 if (isManualReturn)
@@ -1396,21 +1421,7 @@ namespace LandeLor.Services
                     }
                 }
 
-                _dmsDB.DmsFilesSteps.Add(new DmsFilesStep
-                {
-                    Name = fromStep.FlowTamplateStep.Name,
-                    Status = StepStatusType.InProgress,
-                    EntryDate = now,
-                    CompletionDate = null,
-                    CanFileBeDeleted = true,
-                    FileFolderId = currentFolder.Id,
-                    UserId = fromStep.UserId,
-                    FlowTamplateStepId = fromStep.FlowTamplateStep.Id,
-                    OrderInFlow = fromStep.FlowTamplateStep.OrderIndex,
-                    Comments = $"Retur -> Fix: {reason}",
-                    Tags = null,
-                });
-
+                // The step itself was reopened above, with its group when it had one.
                 pos = (uint)(pos + 1);
             }
 
@@ -1451,9 +1462,10 @@ namespace LandeLor.Services
                         .Where(r => r.FromStepId == step.FlowTamplateStepId)
                         .ToListAsync();
 
-                    // A step with any outgoing route waits for a user. Only routeless steps are
-                    // completed automatically.
-                    if (advanceRoutes.Count > 0)
+                    // A step with any outgoing route, or without routes a next step along the
+                    // template's branches and main path, waits for a user. Only steps leading
+                    // nowhere are completed automatically.
+                    if (advanceRoutes.Count > 0 || (step.FlowTamplateStep != null && (await ResolveNextCompletionStepsAsync(step.FlowTamplateStep, currentFolder.Id, currentFolder.Id)).Count > 0))
                         continue; // has outgoing routes — normal interactive flow, leave it
 
                     // No outgoing route — complete and auto-advance

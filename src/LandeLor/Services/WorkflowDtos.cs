@@ -441,6 +441,7 @@ namespace LandeLor.Services
         public bool IsMainPath { get; set; }
         public string LeaderMode { get; set; }
         public List<MetadataPermissionDTO> MetadataPermissions { get; set; }
+        public string Name { get; set; }
         public int OrderIndex { get; set; }
         public int? OrderIndexBeforeRevision { get; set; }
         public int? ParallelEndStepId { get; set; }
@@ -450,6 +451,8 @@ namespace LandeLor.Services
         public string SignatureCoordinates { get; set; }
         public int? SignatureTypeId { get; set; }
         public string StampCoordinates { get; set; }
+        public string StepType { get; set; }
+        public string Tags { get; set; }
         public string TargetDepartmentsRule { get; set; }
         public List<DmsFlowStepTransition> Transitions { get; set; }
         public string UserName { get; set; }

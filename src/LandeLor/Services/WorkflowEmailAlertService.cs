@@ -448,21 +448,21 @@ namespace LandeLor.Services
 
         private async Task<List<string>> ResolveAllInFlowEmailsAsync(int anyFileFolderIdInFlow)
         {
-            // Any step of this folder leads to the main flow id. All steps of all folders sharing
-            // that main flow are then gathered.
+            // Any step of this folder leads to the main flow id (the folder's FlowTemplateId, set
+            // when the flow starts). All steps of all folders sharing that main flow are then gathered.
             var parentStep = await _dmsDB.DmsFilesSteps
                 .Where(x => x.FileFolderId == anyFileFolderIdInFlow)
-                .Select(x => new { x.FileFolder.FlowControlFkMain })
+                .Select(x => new { x.FileFolder.FlowTemplateId })
                 .FirstOrDefaultAsync();
 
-            var mainId = parentStep?.FlowControlFkMain;
+            var mainId = parentStep?.FlowTemplateId;
 
             // A folder with no steps, or with no main flow, yields no recipients.
             if (mainId == null)
                 return new List<string>();
 
             var stepsForFlow = await _dmsDB.DmsFilesSteps
-                .Where(x => x.FileFolder.FlowControlFkMain == mainId.Value)
+                .Where(x => x.FileFolder.FlowTemplateId == mainId.Value)
                 .Select(x => new
                 {
                     x.UserId,
