@@ -183,6 +183,16 @@ namespace SyviTecDB.Models.ContextGeneral
         public virtual DmsFile? File { get; set; }
     }
 
+    /// <summary>A link between two file entries of a unit; an inactive link is kept, not deleted.</summary>
+    public partial class DmsLinkedDocument
+    {
+        public int Id { get; set; }
+        public int UnitId { get; set; }
+        public int SourceFileFolderId { get; set; }
+        public int TargetFileFolderId { get; set; }
+        public bool IsActive { get; set; }
+    }
+
     /// <summary>Rights of a user, department or group on a file entry.</summary>
     public partial class DmsFilesPermission
     {
@@ -376,6 +386,7 @@ namespace SyviTecDB.Models
         DbSet<DmsFilesFolder> DmsFilesFolders { get; set; }
         DbSet<DmsFile> DmsFiles { get; set; }
         DbSet<DmsFileVersion> DmsFileVersions { get; set; }
+        DbSet<DmsLinkedDocument> DmsLinkedDocuments { get; set; }
         DbSet<DmsFilesPermission> DmsFilesPermissions { get; set; }
         DbSet<DmsFileTag> DmsFileTags { get; set; }
         DbSet<DmsFileTagsTranslation> DmsFileTagsTranslations { get; set; }
@@ -396,6 +407,7 @@ namespace SyviTecDB.Models
         public DbSet<DmsFilesFolder> DmsFilesFolders { get; set; }
         public DbSet<DmsFile> DmsFiles { get; set; }
         public DbSet<DmsFileVersion> DmsFileVersions { get; set; }
+        public DbSet<DmsLinkedDocument> DmsLinkedDocuments { get; set; }
         public DbSet<DmsFilesPermission> DmsFilesPermissions { get; set; }
         public DbSet<DmsFileTag> DmsFileTags { get; set; }
         public DbSet<DmsFileTagsTranslation> DmsFileTagsTranslations { get; set; }

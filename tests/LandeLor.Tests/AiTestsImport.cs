@@ -196,9 +196,15 @@ public class AiTestsImport(AppFixture app)
         var suggested = await (await client.PostAsync("/api/ai-import/plugin/suggest-categories", Form(new[] { ("f.pdf", Pdf(Invoice)) }, "file", ("Top", 3))))
             .Content.ReadFromJsonAsync<JsonElement>();
         Assert.Contains(suggested.GetProperty("candidates").EnumerateArray(), c => c.GetProperty("categoryName").GetString() == "Facturi");
-        var fields = await (await client.PostAsync("/api/ai-import/plugin/extract-fields", Form(new[] { ("f.docx", Docx(Invoice)) }, "file", ("CategoryId", facturi))))
-            .Content.ReadFromJsonAsync<JsonElement>();
-        Assert.True(fields.GetProperty("mappedFields").EnumerateArray().Any(f => f.GetProperty("fieldName").GetString() == "Total" && f.GetProperty("value").GetString() == "150.50"), fields.ToString());
+        var furnizor = Db(db => db.DmsExtraFields.Single(f => f.CategoryId == facturi && f.Name == "Furnizor").Id);
+        var fields = await (await client.PostAsync("/api/ai-import/plugin/extract-fields", Form(new[] { ("f.docx", Docx(Invoice)) }, "file",
+            ("CategoryId", facturi), ("UserMetadata[0].MetadatumId", furnizor), ("UserMetadata[0].Value", "ACME SRL")))).Content.ReadFromJsonAsync<JsonElement>();
+        var complete = fields.GetProperty("aiComplete").EnumerateArray().ToDictionary(f => f.GetProperty("metadatumName").GetString()!);
+        Assert.Equal(2, fields.GetProperty("allowedFields").GetArrayLength());
+        Assert.Equal(150.50m, complete["Total"].GetProperty("numberValue").GetDecimal());
+        Assert.False(complete["Total"].GetProperty("isFromUser").GetBoolean());
+        Assert.True(complete["Furnizor"].GetProperty("isFromUser").GetBoolean());
+        Assert.Equal(1m, complete["Furnizor"].GetProperty("confidence").GetDecimal());
     }
 
     [Fact]

@@ -378,8 +378,287 @@ TEXTUL DOCUMENTULUI:
       IxroNex.Models.Plugin.PluginAiExtractFieldsRequestDto req,
       IFormFile file)
         {
-            // The plugin's field extraction is the one written against the plugin DTOs.
-            return await ExtractFieldsFromFileAsync(unitId, userId, req, file);
+            // Fields belong to the requested category, plus inherited ones when IncludeInherited
+            // is set. No check is made here that the category belongs to the unit.
+            var allFields = await LoadMetadataFieldsWithNotesAsync(
+                unitId,
+                req.CategoryId,
+                req.IncludeInherited);
+
+            var allowedFields = allFields.ToList();
+
+            var extractedText = await ExtractTextMvpAsync(unitId, userId, file);
+            extractedText ??= "";
+            // Line endings are normalised to \n so the sections appended below sit on consistent
+            // lines.
+            extractedText = extractedText.Replace("\r\n", "\n").Replace("\r", "\n");
+
+            var userMeta = req.UserMetadata ?? new List<IxroNex.Models.Plugin.PluginMetaUpdateDto>();
+
+            // An entry counts when it has non-blank text or is explicitly marked blank. A
+            // blank-marked entry contributes an empty value, and ids ≤0 are ignored.
+            var userTexts = userMeta
+                .Where(x => x != null && x.MetadatumId > 0)
+                .Select(x => new
+                {
+                    MetadatumId = x.MetadatumId,
+                    Value = (x.Value ?? "").Trim(),
+                    HasValue = !string.IsNullOrWhiteSpace(x.Value) || x.IsBlank
+                })
+                .Where(x => x.HasValue)
+                .ToList();
+
+            // The ids the user already filled are passed along with the allowed fields, so the
+            // field list sent to the model can treat them separately.
+            var pdfFields = BuildFieldsForPdf(allowedFields, userTexts.Select(x => x.MetadatumId));
+
+            var combinedText = extractedText;
+
+            // User values are appended under a heading so the model sees them as context. Ids not
+            // among the allowed fields are skipped.
+            if (userTexts.Count > 0)
+            {
+                combinedText += "\n\n=== TEXT COMPLETAT DE UTILIZATOR ===\n";
+
+                foreach (var u in userTexts)
+                {
+                    var meta = allowedFields.FirstOrDefault(x => x.MetadatumId == u.MetadatumId);
+                    if (meta == null) continue;
+
+                    combinedText += $"- {meta.Name}: {u.Value}\n";
+                }
+            }
+
+            var aiNew = await AskAiToFillOnlyNewFieldsAsync(
+                unitId,
+                userId,
+                req.Prompt,
+                combinedText,
+                pdfFields,
+                req.TargetType,
+                req.CategoryId);
+
+            var aiFinal = aiNew ?? new List<PluginAiFilledField>();
+            var finalValuesText = combinedText;
+
+            // The final per-field section is added only when the user supplied values. Otherwise
+            // grouping sees just the document text.
+            if (userTexts.Count > 0)
+            {
+                finalValuesText += "\n\n=== VALORILE FINALE ASOCIATE FIECĂRUI CAMP ===\n";
+
+                foreach (var f in aiFinal)
+                {
+                    var meta = allowedFields.FirstOrDefault(x => x.MetadatumId == f.MetadatumId);
+                    if (meta == null) continue;
+
+                    string vText = "(gol)";
+
+                    if (f.Value != null)
+                    {
+                        // For Category values the category name is shown instead of the text. A
+                        // null on either path prints "(gol)".
+                        if (f.Value.ValueType == "Category")
+                            vText = f.Value.CategoryName ?? "(gol)";
+                        else
+                            vText = f.Value.Text ?? "(gol)";
+                    }
+
+                    finalValuesText += $"- {meta.Name}: {vText}\n";
+                }
+            }
+
+            // Grouping is keyed by field name. Fields with the same name share a group, and an
+            // unknown field looks up "".
+            var grouping = await AskAiToGroupBySemanticAsync(
+                unitId,
+                userId,
+                finalValuesText);
+
+            var aiComplete = aiFinal.Select(f =>
+            {
+                var meta = allowedFields.FirstOrDefault(x => x.MetadatumId == f.MetadatumId);
+
+                // A field the user filled is reported with confidence 1 and IsFromUser set,
+                // whatever the model returned for it.
+                var isUser = userTexts.Any(u => u.MetadatumId == f.MetadatumId);
+
+                return new IxroNex.Models.Plugin.PluginAiMappedFieldDto
+                {
+                    MetadatumId = f.MetadatumId,
+                    MetadatumName = meta?.Name ?? "",
+                    Type = meta?.Type,
+                    Confidence = isUser ? 1 : (decimal?)f.Confidence,
+                    ValueType = f.Value != null ? f.Value.ValueType : null,
+                    Text = f.Value != null ? f.Value.Text : null,
+                    NumberValue = f.Value != null ? f.Value.NumberValue : null,
+                    DateValue = f.Value != null ? f.Value.DateValue : null,
+                    CategoryId = f.Value != null ? f.Value.CategoryId : null,
+                    CategoryName = f.Value != null ? f.Value.CategoryName : null,
+                    IsFromUser = isUser,
+                    SemanticGroup = grouping.GetValueOrDefault(meta?.Name ?? "")
+                };
+            }).ToList();
+
+            return new IxroNex.Models.Plugin.PluginAiExtractFieldsResponseDto
+            {
+                CategoryId = req.CategoryId,
+                AllowedFields = allowedFields.Select(x => new IxroNex.Models.Plugin.PluginAiAllowedFieldDto
+                {
+                    MetadatumId = x.MetadatumId,
+                    Name = x.Name,
+                    Type = x.Type
+                }).ToList(),
+                AiComplete = aiComplete
+            };
+        }
+
+        /// <summary>A field offered to the plugin: id, name, type code and its note for the model (the allowed values).</summary>
+        private sealed record PluginFieldMeta(int MetadatumId, string Name, int? Type, string? Notes);
+
+        /// <summary>A value the model filled for a field, typed by the field's type code.</summary>
+        private sealed class PluginAiFilledField
+        {
+            public int MetadatumId { get; set; }
+            public double? Confidence { get; set; }
+            public PluginAiFilledValue? Value { get; set; }
+        }
+
+        private sealed class PluginAiFilledValue
+        {
+            public string ValueType { get; set; } = "Text";
+            public string? Text { get; set; }
+            public decimal? NumberValue { get; set; }
+            public DateTime? DateValue { get; set; }
+            public int? CategoryId { get; set; }
+            public string? CategoryName { get; set; }
+        }
+
+        /// <summary>
+        /// The unit's fields of the category in display order; with includeInherited also those of
+        /// its parent categories, nearest first. A field's note is its list of allowed values.
+        /// </summary>
+        private async Task<List<PluginFieldMeta>> LoadMetadataFieldsWithNotesAsync(int unitId, int categoryId, bool includeInherited)
+        {
+            var categoryIds = new List<int> { categoryId };
+            // A parent already in the chain ends the walk, so a loop of parents cannot spin.
+            for (var id = categoryId; includeInherited;)
+            {
+                var parentId = await _dmsDB.DmsCategories.Where(c => c.Id == id && c.UnitId == unitId).Select(c => c.ParentId).FirstOrDefaultAsync();
+                if (parentId == null || categoryIds.Contains(parentId.Value)) break;
+                categoryIds.Add(id = parentId.Value);
+            }
+            var fields = await _dmsDB.DmsExtraFields.AsNoTracking()
+                .Where(f => f.UnitId == unitId && f.CategoryId != null && categoryIds.Contains(f.CategoryId.Value) && !f.IsDeleted && f.Name != null && f.Name != "")
+                .Select(f => new { f.Id, f.Name, f.TypeCode, f.ValueList, f.CategoryId, f.DisplayOrder })
+                .ToListAsync();
+            return fields
+                .OrderBy(f => categoryIds.IndexOf(f.CategoryId!.Value)).ThenBy(f => f.DisplayOrder ?? int.MaxValue).ThenBy(f => f.Id)
+                .Select(f => new PluginFieldMeta(f.Id, f.Name!.Trim(), f.TypeCode, string.IsNullOrWhiteSpace(f.ValueList) ? null : f.ValueList.Trim()))
+                .ToList();
+        }
+
+        /// <summary>The fields as listed for the model; FromUser marks the ones the user already filled.</summary>
+        private static List<(PluginFieldMeta Field, bool FromUser)> BuildFieldsForPdf(List<PluginFieldMeta> fields, IEnumerable<int> userFilledIds)
+        {
+            var fromUser = userFilledIds.ToHashSet();
+            return fields.Select(f => (f, fromUser.Contains(f.MetadatumId))).ToList();
+        }
+
+        /// <summary>
+        /// Asks the model for the fields' values: new ones read from the document text, the ones
+        /// the user filled kept as written in the text's user section. Answers for fields not in the
+        /// list are dropped; each value is typed by its field (see TypePluginValue).
+        /// </summary>
+        private async Task<List<PluginAiFilledField>> AskAiToFillOnlyNewFieldsAsync(int unitId, int? userId, string? prompt, string text,
+            List<(PluginFieldMeta Field, bool FromUser)> fields, string? targetType, int categoryId)
+        {
+            if (fields.Count == 0) return new List<PluginAiFilledField>();
+            var cfg = await GetAiRuntimeConfigAsync(unitId);
+            if (string.IsNullOrWhiteSpace(cfg.OpenAiApiKey))
+                throw new Exception("OpenAI ApiKey lipsă pentru unitatea curentă.");
+            var model = string.IsNullOrWhiteSpace(cfg.OpenAiModel) ? "gpt-4o-mini" : cfg.OpenAiModel;
+
+            var fieldsText = string.Join("\n", fields.Select(f => $"- fieldId={f.Field.MetadatumId}; name=\"{f.Field.Name}\"; typeCode={f.Field.Type}"
+                + (f.Field.Notes == null ? "" : $"; valori permise: {f.Field.Notes}") + (f.FromUser ? "; completat de utilizator" : "")));
+            var aiPrompt = $@"Returnează STRICT JSON valid, fără text adițional:
+{{ ""fields"": [ {{ ""fieldId"": 0, ""name"": """", ""value"": ""string or null"", ""confidence"": 0.0 }} ] }}
+
+Reguli:
+- Pentru fiecare câmp primit returnează un obiect în fields, cu fieldId EXACT.
+- Completează câmpurile noi din textul documentului; dacă nu găsești valoarea, value=null (NU inventa).
+- Un câmp marcat ""completat de utilizator"" păstrează valoarea din secțiunea TEXT COMPLETAT DE UTILIZATOR.
+- Datele în format yyyy-MM-dd, numerele cu punct zecimal, confidence între 0 și 1.
+
+Instrucțiuni (opțional): {(string.IsNullOrWhiteSpace(prompt) ? "(none)" : prompt.Trim())}
+Tipul țintă: {(string.IsNullOrWhiteSpace(targetType) ? "(nespecificat)" : targetType.Trim())}
+CategoryId={categoryId}
+Fields:
+{fieldsText}
+
+TEXTUL DOCUMENTULUI:
+{text}";
+            var ai = await GetAIResponseAsync(cfg.OpenAiApiKey, model, aiPrompt, 0.1m, 4000, 120);
+            await _aiUsageService.RecordAsync(unitId, userId, model, "plugin-extract-fields", ai.Response);
+
+            var parsed = System.Text.Json.JsonSerializer.Deserialize<AIImportAiFillOnlyResult>(ExtractJsonFromAi(ai.Content), JsonOpts);
+            var byId = fields.ToDictionary(f => f.Field.MetadatumId, f => f.Field);
+            return (parsed?.Fields ?? new List<AIImportAiField>())
+                .Where(f => f.FieldId != null && byId.ContainsKey(f.FieldId.Value))
+                .Select(f => new PluginAiFilledField { MetadatumId = f.FieldId!.Value, Confidence = f.Confidence, Value = TypePluginValue(byId[f.FieldId.Value].Type, f.Value) })
+                .ToList();
+        }
+
+        /// <summary>
+        /// The model's text as a value of the field's type: a number for codes 2, 3 and 9, a date
+        /// for 4 (when it parses), else text. Null when the text is blank.
+        /// </summary>
+        private static PluginAiFilledValue? TypePluginValue(int? typeCode, string? raw)
+        {
+            if (string.IsNullOrWhiteSpace(raw)) return null;
+            var value = new PluginAiFilledValue { Text = raw.Trim() };
+            var culture = System.Globalization.CultureInfo.InvariantCulture;
+            if (typeCode is 2 or 3 or 9 && decimal.TryParse(value.Text, System.Globalization.NumberStyles.Number, culture, out var number))
+            {
+                value.ValueType = "Number";
+                value.NumberValue = number;
+            }
+            else if (typeCode == 4 && DateTime.TryParse(value.Text, culture, System.Globalization.DateTimeStyles.None, out var date))
+            {
+                value.ValueType = "Date";
+                value.DateValue = date;
+            }
+            return value;
+        }
+
+        /// <summary>
+        /// Asks the model to group the fields named in the text ("Nume: valoare") by meaning;
+        /// returns field name to group, names compared ignoring case.
+        /// </summary>
+        private async Task<Dictionary<string, string>> AskAiToGroupBySemanticAsync(int unitId, int? userId, string text)
+        {
+            var cfg = await GetAiRuntimeConfigAsync(unitId);
+            if (string.IsNullOrWhiteSpace(cfg.OpenAiApiKey))
+                throw new Exception("OpenAI ApiKey lipsă pentru unitatea curentă.");
+            var model = string.IsNullOrWhiteSpace(cfg.OpenAiModel) ? "gpt-4o-mini" : cfg.OpenAiModel;
+
+            var aiPrompt = $@"Grupează după sens câmpurile (""Nume: valoare"") din textul de mai jos, de exemplu Identificare, Părți, Sume, Termene.
+Returnează STRICT JSON valid, fără text adițional:
+{{ ""groups"": [ {{ ""name"": ""numele câmpului"", ""group"": ""grupul"" }} ] }}
+
+TEXTUL DOCUMENTULUI:
+{text}";
+            var ai = await GetAIResponseAsync(cfg.OpenAiApiKey, model, aiPrompt, 0.1m, 2000, 120);
+            await _aiUsageService.RecordAsync(unitId, userId, model, "plugin-semantic-groups", ai.Response);
+
+            var groups = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+            using var doc = JsonDocument.Parse(ExtractJsonFromAi(ai.Content));
+            if (doc.RootElement.TryGetProperty("groups", out var list) && list.ValueKind == JsonValueKind.Array)
+                foreach (var g in list.EnumerateArray())
+                    if (g.TryGetProperty("name", out var name) && g.TryGetProperty("group", out var group)
+                        && !string.IsNullOrWhiteSpace(name.GetString()) && !string.IsNullOrWhiteSpace(group.GetString()))
+                        groups[name.GetString()!.Trim()] = group.GetString()!.Trim();
+            return groups;
         }
 
         private static readonly JsonSerializerOptions JsonOpts =

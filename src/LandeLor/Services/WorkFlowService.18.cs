@@ -166,7 +166,7 @@ namespace LandeLor.Services
             {
                 // Resolved IDs that are zero or negative are dropped; if none remain, the whole
                 // operation is undone.
-                var resolved = await ResolveAssigneesForIndividualAsync(assignees, starterUserId);
+                var resolved = await ResolveAssigneesForIndividualAsync(assignees.Select(id => new IndividualAssigneeDTO { PersonId = id }).ToList(), starterUserId);
                 recipients = resolved
                     .Where(x => x > 0)
                     .Distinct()

@@ -59,4 +59,21 @@ public partial class WorkFlowService : IWorkFlowService
             await _dmsDB.Instance.SaveChangesAsync();
             return next;
             }
+
+    /// <summary>
+    /// The current version of a template's lineage (the row that is neither archived nor deleted,
+    /// newest version first); the id itself when the lineage has none, null for null.
+    /// </summary>
+    private async Task<int?> ResolveCurrentHeadAsync(int? templateId)
+    {
+        if (templateId == null) return null;
+        // A version without VersionRootId is itself the root.
+        var rootId = await _dmsDB.DmsFlowTamplates.Where(t => t.Id == templateId).Select(t => (int?)(t.VersionRootId ?? t.Id)).FirstOrDefaultAsync();
+        if (rootId == null) return templateId;
+        var headId = await _dmsDB.DmsFlowTamplates
+            .Where(t => (t.Id == rootId || t.VersionRootId == rootId) && !t.IsArchived && t.IsDeleted != true)
+            .OrderByDescending(t => t.VersionNumber).ThenByDescending(t => t.Id)
+            .Select(t => (int?)t.Id).FirstOrDefaultAsync();
+        return headId ?? templateId;
+    }
 }

@@ -62,6 +62,24 @@ public sealed class PluginAiExtractFieldsRequestDto
 {
     public int CategoryId { get; set; }
     public string? Prompt { get; set; }
+    public bool IncludeInherited { get; set; }
+    public List<PluginMetaUpdateDto>? UserMetadata { get; set; }
+    public string? TargetType { get; set; }
+}
+
+/// <summary>A value the user already filled for a field; IsBlank marks a field deliberately left empty.</summary>
+public sealed class PluginMetaUpdateDto
+{
+    public int MetadatumId { get; set; }
+    public string? Value { get; set; }
+    public bool IsBlank { get; set; }
+}
+
+public sealed class PluginAiAllowedFieldDto
+{
+    public int MetadatumId { get; set; }
+    public string Name { get; set; } = "";
+    public int? Type { get; set; }
 }
 
 public sealed class PluginAiExtractFieldsResponseDto
@@ -73,6 +91,8 @@ public sealed class PluginAiExtractFieldsResponseDto
     public string? Warning { get; set; }
     public string? DetectedEmail { get; set; }
     public string? DetectedPhone { get; set; }
+    public List<PluginAiAllowedFieldDto> AllowedFields { get; set; } = new();
+    public List<PluginAiMappedFieldDto> AiComplete { get; set; } = new();
 }
 
 public sealed class PluginAiMappedFieldDto
@@ -88,4 +108,15 @@ public sealed class PluginAiMappedFieldDto
     public string FieldType { get; set; } = "text";
     public string? Value { get; set; }
     public decimal? Confidence { get; set; }
+    public int MetadatumId { get; set; }
+    public string MetadatumName { get; set; } = "";
+    public int? Type { get; set; }
+    public string? ValueType { get; set; }
+    public string? Text { get; set; }
+    public decimal? NumberValue { get; set; }
+    public DateTime? DateValue { get; set; }
+    public int? CategoryId { get; set; }
+    public string? CategoryName { get; set; }
+    public bool IsFromUser { get; set; }
+    public string? SemanticGroup { get; set; }
 }
