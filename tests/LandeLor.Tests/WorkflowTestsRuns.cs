@@ -274,6 +274,9 @@ public class WorkflowTestsRuns(AppFixture app)
         Assert.True((bool)await JsonAsync(await ana.PostAsJsonAsync($"/api/workflow/flows/{root}/return", new { reason = "incomplet" })));
         var progress = await ProgressAsync(client, root);
         Assert.Equal(new[] { "Soluționare:Canceled", "Înregistrare:In Progress" }, progress.Where(p => p.EndsWith("Progress") || p.EndsWith("Canceled")));
+        // The first step has nothing before it: the return is refused and the step stays open.
+        Assert.False((bool)await JsonAsync(await client.PostAsJsonAsync($"/api/workflow/flows/{root}/return", new { reason = "inapoi" })));
+        Assert.Equal(progress, await ProgressAsync(client, root));
     }
 
     private async Task<List<string>> ProgressAsync(HttpClient client, int folder) =>

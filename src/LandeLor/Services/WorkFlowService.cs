@@ -872,7 +872,15 @@ namespace LandeLor.Services
         /// </summary>
         public async Task<bool> ReturnToPreviousStep(int fileFolderId, int userId, string reason, int? targetFlowTemplateStepId = null)
         {
+            // A return that is refused part way (no step to go back to, a signing error) leaves the
+            // flow as it was: the cancelled current steps are rolled back.
+            await using var transaction = _dmsDB.Instance.Database.CurrentTransaction == null ? await _dmsDB.Instance.Database.BeginTransactionAsync() : null;
             var result = await ReturnToPreviousStepCore(fileFolderId, userId, reason, targetFlowTemplateStepId);
+            if (transaction != null)
+            {
+                if (result) await transaction.CommitAsync();
+                else await transaction.RollbackAsync();
+            }
 
             if (result)
             {
