@@ -40,20 +40,15 @@ public sealed class DirectoryDb(string connectionString, JsonObject seed)
         lock (_gate)
         {
             if (_ready) return true;
-            using var connection = Open();
-            foreach (var table in SeedTables.Values.Append(Payments))
-            {
-                using var exists = new NpgsqlCommand("SELECT to_regclass(quote_ident(@t)) IS NOT NULL", connection);
-                exists.Parameters.AddWithValue("t", table);
-                if (!(bool)exists.ExecuteScalar()!) return false;
-            }
+            if (SeedTables.Values.Append(Payments).Any(table => Scalar("SELECT to_regclass(quote_ident(@t)) IS NOT NULL", table) is not true))
+                return false;
             foreach (var (key, table) in SeedTables)
             {
                 if (seed[key] is not JsonArray rows || Scalar($"SELECT EXISTS (SELECT 1 FROM \"{table}\")") is true) continue;
                 var named = new JsonArray(rows.OfType<JsonObject>().Select(r => (JsonNode)ToColumns(table, r)).ToArray());
-                Execute($"INSERT INTO \"{table}\" SELECT * FROM json_populate_recordset(NULL::\"{table}\", @row::json)", named);
+                Scalar($"INSERT INTO \"{table}\" SELECT * FROM json_populate_recordset(NULL::\"{table}\", @row::json)", null, named);
                 // Seeded rows bring their ids; an identity column goes on after the highest.
-                Execute($"SELECT setval(pg_get_serial_sequence(quote_ident(@t), 'Id'), (SELECT max(\"Id\") FROM \"{table}\"))", null, table);
+                Scalar($"SELECT setval(pg_get_serial_sequence(quote_ident(@t), 'Id'), (SELECT max(\"Id\") FROM \"{table}\"))", table);
             }
             return _ready = true;
         }
@@ -90,7 +85,7 @@ public sealed class DirectoryDb(string connectionString, JsonObject seed)
         var set = string.Join(", ", values.Where(v => v.Key != "Id").Select(v => $"\"{v.Key}\" = r.\"{v.Key}\""));
         if (set.Length == 0) return;
         values["Id"] = id;
-        Execute($"UPDATE \"{table}\" t SET {set} FROM json_populate_record(NULL::\"{table}\", @row::json) r WHERE t.\"Id\" = r.\"Id\"", values);
+        Scalar($"UPDATE \"{table}\" t SET {set} FROM json_populate_record(NULL::\"{table}\", @row::json) r WHERE t.\"Id\" = r.\"Id\"", null, values);
     }
 
     private HashSet<string> Columns(string table)
@@ -115,22 +110,13 @@ public sealed class DirectoryDb(string connectionString, JsonObject seed)
         return connection;
     }
 
-    private object? Scalar(string sql, string? table = null, JsonObject? row = null)
+    private object? Scalar(string sql, string? table = null, JsonNode? row = null)
     {
         using var connection = Open();
         using var command = new NpgsqlCommand(sql, connection);
         if (table != null) command.Parameters.AddWithValue("t", table);
         if (row != null) command.Parameters.AddWithValue("row", row.ToJsonString());
         return command.ExecuteScalar();
-    }
-
-    private void Execute(string sql, JsonNode? row, string? table = null)
-    {
-        using var connection = Open();
-        using var command = new NpgsqlCommand(sql, connection);
-        if (table != null) command.Parameters.AddWithValue("t", table);
-        if (row != null) command.Parameters.AddWithValue("row", row.ToJsonString());
-        command.ExecuteNonQuery();
     }
 
     /// <summary>The fields that are columns of the table, under the columns' own names (matched whatever the casing).</summary>
