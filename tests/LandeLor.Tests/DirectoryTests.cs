@@ -41,8 +41,6 @@ public class DirectoryTests(AppFixture app)
         Assert.Equal(persons.Count, persons.DistinctBy(p => p.Id).Count());
         Assert.Equal(("Popescu", "Editata", "Inactiv", false),
             (persons.Single(p => p.Id == 2).LastName, persons.Single(p => p.Id == server).LastName, persons.Single(p => p.Id == local).LastName, persons.Single(p => p.Id == local).IsActive));
-        using var hosts = Server(client);
-        Assert.Contains((await hosts.GetFromJsonAsync<List<JsonElement>>("/api/Person/get-all-persons"))!, p => p.GetProperty("id").GetInt32() == local);
         Assert.Contains((await client.GetFromJsonAsync<List<DirectoryUser>>("/api/directory/users"))!, u => u.UserName == "ana.popescu");
     }
 

@@ -541,11 +541,10 @@ TEXTUL DOCUMENTULUI:
         private async Task<List<PluginFieldMeta>> LoadMetadataFieldsWithNotesAsync(int unitId, int categoryId, bool includeInherited)
         {
             var categoryIds = new List<int> { categoryId };
-            // A parent already in the chain ends the walk, so a loop of parents cannot spin.
             for (var id = categoryId; includeInherited;)
             {
                 var parentId = await _dmsDB.DmsCategories.Where(c => c.Id == id && c.UnitId == unitId).Select(c => c.ParentId).FirstOrDefaultAsync();
-                if (parentId == null || categoryIds.Contains(parentId.Value)) break;
+                if (parentId == null) break;
                 categoryIds.Add(id = parentId.Value);
             }
             var fields = await _dmsDB.DmsExtraFields.AsNoTracking()
