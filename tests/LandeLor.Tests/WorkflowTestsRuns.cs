@@ -279,6 +279,35 @@ public class WorkflowTestsRuns(AppFixture app)
         Assert.Equal(progress, await ProgressAsync(client, root));
     }
 
+    [Fact]
+    public async Task A_step_is_returned_to_the_earlier_step_its_holder_chose()
+    {
+        var client = await app.SignInAsync();
+        var category = await AddAsync(new DmsCategory { UnitId = 1, Name = "Autorizații" });
+        var template = (int)await JsonAsync(await client.PostAsJsonAsync("/api/workflow/templates", new
+        {
+            name = "Autorizare", categoryIds = new[] { category.Id },
+            steps = new[]
+            {
+                new { clientKey = "s1", name = "Verificare", stepType = "System", orderIndex = 1, isMainPath = true, personId = 1 },
+                new { clientKey = "s2", name = "Aviz arhitect", stepType = "System", orderIndex = 2, isMainPath = true, personId = 2 },
+                new { clientKey = "s3", name = "Aprobare", stepType = "System", orderIndex = 3, isMainPath = true, personId = 1 },
+            }
+        }));
+        var s1 = (int)(await JsonAsync(await client.GetAsync($"/api/workflow/templates/{template}/steps")))["steps"]![0]!["id"]!;
+        var root = (int)(await JsonAsync(await client.PostAsJsonAsync("/api/workflow/flows/start", new { fileFolderId = (await FileAsync(category.Id)).Id, flowTemplateId = template })))["flowRootFileFolderId"]!;
+        var ana = await app.SignInAsync("ana.popescu", "parola123");
+        foreach (var user in new[] { client, ana })
+            await JsonAsync(await user.PostAsJsonAsync("/api/workflow/flows/complete", new { newFileFolderId = root, previousFileFolderId = root, comments = "ok" }));
+
+        // From "Aprobare" the check offers "Verificare"; ana does not hold the step and is refused, the admin returns it there.
+        Assert.True((bool)(await JsonAsync(await client.GetAsync($"/api/workflow/flows/{root}/return?targetFlowTemplateStepId={s1}")))["success"]!);
+        var back = new { reason = "de reverificat", targetFlowTemplateStepId = s1 };
+        Assert.False((bool)await JsonAsync(await ana.PostAsJsonAsync($"/api/workflow/flows/{root}/return", back)));
+        Assert.True((bool)await JsonAsync(await client.PostAsJsonAsync($"/api/workflow/flows/{root}/return", back)));
+        Assert.Equal(new[] { "Aprobare:Returned", "Verificare:In Progress" }, (await ProgressAsync(client, root)).TakeLast(2));
+    }
+
     private async Task<List<string>> ProgressAsync(HttpClient client, int folder) =>
         (await JsonAsync(await client.GetAsync($"/api/workflow/flows/{folder}/progress"))).AsArray().Select(p => $"{p!["stepName"]}:{p["status"]}").ToList();
 

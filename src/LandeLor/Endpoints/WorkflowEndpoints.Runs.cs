@@ -36,7 +36,8 @@ namespace LandeLor.Endpoints
             wf.MapPost("/flows/complete", (HttpContext http, CompleteStepRequest b, IWorkFlowService s) =>
                 s.CompleteCurrentStep(b.NewFileFolderId, b.PreviousFileFolderId, UserId(http), b.Comments, b.Tags, b.ExternalSigningRecipients));
             wf.MapGet("/flows/{fileFolderId:int}/return", (int fileFolderId, int targetFlowTemplateStepId, IWorkFlowService s) => s.ValidateReturnTargetAsync(fileFolderId, targetFlowTemplateStepId));
-            wf.MapPost("/flows/{fileFolderId:int}/return", (int fileFolderId, HttpContext http, ReturnRequest b, IWorkFlowService s) => s.ReturnToPreviousStep(fileFolderId, UserId(http), b.Reason, b.TargetFlowTemplateStepId));
+            wf.MapPost("/flows/{fileFolderId:int}/return", (int fileFolderId, HttpContext http, ReturnRequest b, IWorkFlowService s) => b.TargetFlowTemplateStepId.HasValue
+                ? s.ReturnSelectedStepAsync(fileFolderId, UserId(http), b.Reason, b.TargetFlowTemplateStepId) : s.ReturnToPreviousStep(fileFolderId, UserId(http), b.Reason));
             wf.MapGet("/flows/{fileFolderId:int}/restart", (int fileFolderId, HttpContext http, IWorkFlowService s) => s.GetRestartStateAsync(fileFolderId, UserId(http), UnitId(http), IsAdmin(http)));
             wf.MapPost("/flows/{fileFolderId:int}/restart", async (int fileFolderId, HttpContext http, RestartRequest b, IWorkFlowService s) =>
             {

@@ -69,6 +69,7 @@ namespace LandeLor.Interfaces
         /// checks a named target.
         /// </summary>
         Task<bool> ReturnToPreviousStep(int fileFolderId, int userId, string reason, int? targetFlowTemplateStepId = null);
+        Task<bool> ReturnSelectedStepAsync(int fileFolderId, int userId, string? reason, int? targetFlowTemplateStepId);
         Task<ReturnStepValidationDTO> ValidateReturnTargetAsync(int fileFolderId, int targetFlowTemplateStepId);
         Task<List<FilesStepDTO>> GetFlowProgress(int fileFolderId);
         Task<bool> UpdateFlowTemplateAsync(int id, CreateFlowTemplateRequest request);

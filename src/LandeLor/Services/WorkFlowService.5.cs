@@ -133,8 +133,8 @@ namespace LandeLor.Services
 
             var targetStep = targetInstance.FlowTamplateStep;
             // Assignees are resolved in a fallback order: the target's group assignees, then
-            // ResolveAssigneesAsync, then the template person, the earlier instance's user, and
-            // finally the acting user. At least one recipient therefore always remains.
+            // ResolveAssigneeUserIdsAsync, then the template person, the earlier instance's user,
+            // and finally the acting user. At least one recipient therefore always remains.
             var assignees = targetInstance.StepGroupId.HasValue
                 ? await _dmsDB.DmsStepGroupAssignees.Where(a => a.StepGroupId == targetInstance.StepGroupId)
                     .Select(a => a.UserId).Distinct().ToListAsync()
@@ -188,14 +188,16 @@ namespace LandeLor.Services
             // only those the file went through on its active route, the earlier steps, are offered.
             var branchSteps = await _dmsDB.DmsFlowTamplateSteps.Where(step => step.FlowTamplateId == templateId)
                 .Select(step => new { step.Id, step.Name }).ToListAsync();
-            // Returned rows receive a completion date when closed, so they pass this filter and
-            // still cut the route.
-            var completed = await _dmsDB.DmsFilesSteps
+            // The open rows, the current one included, take part in the route as in the return
+            // itself, so a returned row cuts the route at the reopened step; only completed
+            // instances other than the current step are offered.
+            var history = await _dmsDB.DmsFilesSteps
                 .Include(step => step.FlowTamplateStep)
-                .Where(step => step.FileFolderId == fileFolderId && step.Id != currentStep.Id && step.CompletionDate != null && step.FlowTamplateStepId.HasValue)
+                .Where(step => step.FileFolderId == fileFolderId && step.FlowTamplateStepId.HasValue)
                 .OrderBy(step => step.EntryDate).ThenBy(step => step.Id)
                 .ToListAsync();
-            var activeRoute = BuildActiveReturnRoute(completed);
+            var activeRoute = BuildActiveReturnRoute(history)
+                .Where(step => step.Id != currentStep.Id && step.CompletionDate != null && step.Status == "Completed").ToList();
             var routePosition = new Dictionary<int, int>();
             // TryAdd keeps a step's first position if it appears more than once. Example: route
             // [A, B, C] gives execution orders 1, 2 and 3, listed newest first.

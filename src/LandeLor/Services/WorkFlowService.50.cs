@@ -43,13 +43,6 @@ namespace LandeLor.Services
 
             DmsFlowTamplateStep? branchSource = null;
 
-            // Returning from an initiator-fix step has no earlier target, so the active forms are
-            // cancelled.
-            if (string.Equals(currentStep.StepType, InitiatorFixStepType, StringComparison.OrdinalIgnoreCase))
-            {
-                return await CancelActiveFormsInFolderAsync(fileFolderId, userId);
-            }
-
             // Validate stakeholder
             if (!isPublicActor)
             {
@@ -65,6 +58,13 @@ namespace LandeLor.Services
                 {
                     return false;
                 }
+            }
+
+            // Returning from an initiator-fix step has no earlier target, so the active forms are
+            // cancelled.
+            if (string.Equals(currentStep.StepType, InitiatorFixStepType, StringComparison.OrdinalIgnoreCase))
+            {
+                return await CancelFlowAsync(fileFolderId, userId, reason);
             }
 
             if (targetFlowTemplateStepId == -1)
@@ -128,7 +128,7 @@ namespace LandeLor.Services
 
                     if (branchSource == null)
                     {
-                        return await CancelActiveFormsInFolderAsync(fileFolderId, userId);
+                        return await CancelFlowAsync(fileFolderId, userId, reason);
                     }
                 }
 
@@ -151,7 +151,7 @@ namespace LandeLor.Services
                     // First main path step: cancel the flow and create an Initiator Fix step
                     var initiatorUserId = await GetInitiatorUserIdAsync(fileFolderId);
                     if (initiatorUserId == null)
-                        return await CancelActiveFormsInFolderAsync(fileFolderId, userId);
+                        return await CancelFlowAsync(fileFolderId, userId, reason);
 
                     // All template steps sharing the current OrderIndex run in parallel. Their
                     // open instances are cancelled along with the return, so no parallel branch
@@ -159,7 +159,7 @@ namespace LandeLor.Services
                     var siblingStepIds = await _dmsDB.DmsFlowTamplateSteps
                         .Where(s => s.FlowTamplateId == templateId &&
                                     s.OrderIndex == currentStep.OrderIndex)
-                        .Select(s => s.Id)
+                        .Select(s => (int?)s.Id)
                         .ToListAsync();
 
                     var siblingsToCancel = await _dmsDB.DmsFilesSteps
@@ -197,7 +197,7 @@ namespace LandeLor.Services
                     fs.Status != "Started");
 
                 if (!anyEarlier)
-                    return await CancelActiveFormsInFolderAsync(fileFolderId, userId);
+                    return await CancelFlowAsync(fileFolderId, userId, reason);
             }
 
             // Runs for template steps too whenever ManualStepKey is null, so a template step
@@ -210,7 +210,7 @@ namespace LandeLor.Services
                     fs.Status != "Started");
 
                 if (!anyEarlierStep)
-                    return await CancelActiveFormsInFolderAsync(fileFolderId, userId);
+                    return await CancelFlowAsync(fileFolderId, userId, reason);
             }
 
             // Natural return with TEMPLATE flow
@@ -223,7 +223,7 @@ namespace LandeLor.Services
                                 (currentStep.IsMainPath
                                     ? s.IsMainPath && s.OrderIndex == currentStep.OrderIndex
                                     : s.Id == currentStep.Id))
-                    .Select(s => s.Id)
+                    .Select(s => (int?)s.Id)
                     .ToListAsync();
 
                 var siblingsToCancel = await _dmsDB.DmsFilesSteps
@@ -271,7 +271,7 @@ namespace LandeLor.Services
 
                     foreach (var prev in prevSteps)
                     {
-                        var assignees = await ResolveAssigneesAsync(prev, userId, fileFolderId);
+                        var assignees = await ResolveAssigneeUserIdsAsync(prev, userId, fileFolderId);
                         // If no assignee resolves, the step falls back to its fixed PersonId. If
                         // that is missing too, it goes to the acting user, so the assignment is
                         // never empty.
@@ -291,7 +291,7 @@ namespace LandeLor.Services
                     // Saved once, after all returned assignments and tags have been added.
                     await ((IDbContext)_dmsDB).Instance.SaveChangesAsync();
 
-                    var (_, documentName) = await GetUnitAndNameAsync(fileFolderId);
+                    var (_, documentName) = await GetUnitAndNameForFolderAsync(fileFolderId);
 
                     foreach (var notifiedUserId in notifiedUserIds.Distinct())
                     {
@@ -317,7 +317,7 @@ namespace LandeLor.Services
                     // The return and cancellations made above are saved before the forms are
                     // cancelled, so they are not lost.
                     await ((IDbContext)_dmsDB).Instance.SaveChangesAsync();
-                    return await CancelActiveFormsInFolderAsync(fileFolderId, userId);
+                    return await CancelFlowAsync(fileFolderId, userId, reason);
                 }
 
                 _dmsDB.DmsFilesSteps.Add(new DmsFilesStep
@@ -335,7 +335,7 @@ namespace LandeLor.Services
                 var returnedToUserId = lastActive.UserId;
                 if (returnedToUserId.HasValue)
                 {
-                    var (_, documentName) = await GetUnitAndNameAsync(lastActive.FileFolderId);
+                    var (_, documentName) = await GetUnitAndNameForFolderAsync(lastActive.FileFolderId);
 
                     await NotifyAsync(returnedToUserId.Value, lastActive.FileFolderId, "Un pas de flux s-a întors la tine",
                         "Documentul '" + documentName + "' a fost returnat pe flux la tine.");
@@ -348,7 +348,7 @@ namespace LandeLor.Services
             var currentKey = current.ManualStepKey;
             if (currentKey == null)
             {
-                return await CancelActiveFormsInFolderAsync(fileFolderId, userId);
+                return await CancelFlowAsync(fileFolderId, userId, reason);
             }
 
             var keySteps = await _dmsDB.DmsFilesSteps
@@ -381,7 +381,7 @@ namespace LandeLor.Services
             int keyIndex = flowKeys.FindIndex(x => x.Key == currentKey);
             if (keyIndex < 0)
             {
-                return await CancelActiveFormsInFolderAsync(fileFolderId, userId);
+                return await CancelFlowAsync(fileFolderId, userId, reason);
             }
 
             // Only the first manual flow with no completed step before the current one on its
@@ -404,7 +404,7 @@ namespace LandeLor.Services
 
                 if (initiatorUserIdManual == null)
                 {
-                    return await CancelActiveFormsInFolderAsync(fileFolderId, userId);
+                    return await CancelFlowAsync(fileFolderId, userId, reason);
                 }
 
                 var activeInChain = await _dmsDB.DmsFilesSteps
@@ -456,7 +456,7 @@ namespace LandeLor.Services
 
             if (lastCompleted == null)
             {
-                return await CancelActiveFormsInFolderAsync(fileFolderId, userId);
+                return await CancelFlowAsync(fileFolderId, userId, reason);
             }
 
             // Any open step already under the previous key means a return is already in progress
@@ -492,7 +492,7 @@ namespace LandeLor.Services
 
                 if (!stakeholders.Any())
                 {
-                    return await CancelActiveFormsInFolderAsync(fileFolderId, userId);
+                    return await CancelFlowAsync(fileFolderId, userId, reason);
                 }
 
                 var singleGroup = new DmsStepGroup
@@ -532,7 +532,7 @@ namespace LandeLor.Services
 
                 await ((IDbContext)_dmsDB).Instance.SaveChangesAsync();
 
-                var (_, singleDocumentName) = await GetUnitAndNameAsync(lastCompleted.FileFolderId);
+                var (_, singleDocumentName) = await GetUnitAndNameForFolderAsync(lastCompleted.FileFolderId);
 
                 await NotifyAsync(stakeholders[0], lastCompleted.FileFolderId, "Un pas de flux s-a întors la tine",
                     "Documentul '" + singleDocumentName + "' a fost returnat pe flux la tine.");
@@ -586,7 +586,7 @@ namespace LandeLor.Services
 
             await ((IDbContext)_dmsDB).Instance.SaveChangesAsync();
 
-            var (_, groupDocumentName) = await GetUnitAndNameAsync(lastCompleted.FileFolderId);
+            var (_, groupDocumentName) = await GetUnitAndNameForFolderAsync(lastCompleted.FileFolderId);
 
             foreach (var groupUserId in groupUserIds.Distinct())
             {
@@ -595,6 +595,13 @@ namespace LandeLor.Services
             }
 
             return true;
+        }
+
+        // The user is told the earlier step is already back in work; nothing changes.
+        private async Task<bool> NotifyAlreadyReturned(int userId, int fileFolderId)
+        {
+            await NotifyAsync(userId, fileFolderId, "Pas deja returnat", "Pasul anterior a fost deja returnat și este în lucru.");
+            return false;
         }
     }
 }
