@@ -1165,7 +1165,9 @@ namespace LandeLor.Services
                 : new Dictionary<int, DmsOccasionalApprover>();
 
             // ── Create history + FilesStep for each from-step ───────────────
-            foreach (var fsFromStep in fromFilesSteps)
+            // A template step is reopened once, from its newest entry (newest first above), with
+            // that entry's group: its other member rows and earlier entries add nothing.
+            foreach (var fsFromStep in fromFilesSteps.DistinctBy(s => s.FlowTamplateStepId))
             {
                 var fromTempStep = fsFromStep.FlowTamplateStep;
                 // Steps with no template and initiator-fix steps are never reopened.
