@@ -177,7 +177,8 @@ namespace LandeLor.Services
             var templateId = currentStep.FlowTamplateId ?? templateStep.FlowTamplateId
                 ?? await _dmsDB.DmsFlowTamplateSteps.Where(step => step.Id == targetFlowTemplateStepId)
                     .Select(step => step.FlowTamplateId).FirstOrDefaultAsync();
-            // Merged steps are validated against their branch source instead of the step itself.
+            // A merged step whose branch source cannot be found is refused; the source does not
+            // narrow the candidates below.
             var source = templateStep.MergeWithPreviousStepId.HasValue || templateStep.MergeWithNextStepId.HasValue
                 ? await ResolveBranchSourceStepAsync(templateStep, templateId)
                 : templateStep;
