@@ -133,6 +133,8 @@ public class CategoriesTests(AppFixture app)
         var recent = await Folder(category.Id, DateTime.Now.AddDays(-1));
         var client = await app.SignInAsync();
 
+        // The route runs for the category it is given only; without one it is refused.
+        Assert.False((await client.PostAsync("/api/categories/expired-files", null)).IsSuccessStatusCode);
         Assert.Equal(1, await (await client.PostAsync($"/api/categories/expired-files?categoryId={category.Id}", null)).Content.ReadFromJsonAsync<int>());
         Assert.NotNull(await Db(db => db.DmsFilesFolders.Where(f => f.Id == old.Id).Select(f => f.DeletedDate).SingleAsync()));
         Assert.Null(await Db(db => db.DmsFilesFolders.Where(f => f.Id == recent.Id).Select(f => f.DeletedDate).SingleAsync()));

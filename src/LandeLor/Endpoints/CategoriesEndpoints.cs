@@ -55,7 +55,7 @@ namespace LandeLor.Endpoints
             c.MapPost("/payment-fees/{id:int}/disable", (HttpContext h, CategoriesService s, int id) => s.DisablePaymentFeeAsync(id, Unit(h)));
             // C7 retention and expiry
             c.MapPost("/retention", (CategoriesService s, int? categoryId) => s.ApplyCategoryRetentionPolicy(categoryId));
-            c.MapPost("/expired-files", (CategoriesService s, int? categoryId) => s.DeleteExpiredFilesAsync(categoryId));
+            c.MapPost("/expired-files", (CategoriesService s, int categoryId) => s.DeleteExpiredFilesAsync(categoryId));
             // C8 empty or delete
             c.MapPost("/{id:int}/empty", (HttpContext h, CategoriesService s, int id) => s.EmptyCategoryAsync(id, Super(h)));
             c.MapDelete("/{id:int}", (HttpContext h, CategoriesService s, int id) => s.DeleteCategory(id, Unit(h), Super(h)));
