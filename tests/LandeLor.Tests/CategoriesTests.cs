@@ -375,6 +375,10 @@ public class CategoriesTests(AppFixture app)
         var notAdmin = await app.SignInAsync("ana.popescu", "parola123");
         Assert.Equal(HttpStatusCode.Forbidden, (await notAdmin.PostAsJsonAsync("/api/perspectives", new { name = "X" })).StatusCode);
         Assert.Empty((await notAdmin.GetFromJsonAsync<JsonElement>($"/api/perspectives/{id}/files")).EnumerateArray());
+        Assert.DoesNotContain((await notAdmin.GetFromJsonAsync<JsonElement>("/api/perspectives")).EnumerateArray(), p => p.GetProperty("id").GetInt32() == id);
+        // A right of her group (1, Secretariat) on the file brings ana.popescu the system's perspective.
+        await Add(new DmsFilesPermission { FileFolderId = file.Id, GroupId = 1, CanPreview = true });
+        Assert.Contains((await notAdmin.GetFromJsonAsync<JsonElement>("/api/perspectives")).EnumerateArray(), p => p.GetProperty("id").GetInt32() == id);
         Assert.True(await (await client.DeleteAsync($"/api/perspectives/{id}")).Content.ReadFromJsonAsync<bool>());
     }
 

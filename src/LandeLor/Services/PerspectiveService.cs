@@ -158,7 +158,8 @@ namespace LandeLor.Services
 
         /// <summary>
         /// The systems (top-level folders) whose perspectives can be shown: every one for an admin
-        /// (no unit given), else those holding an item the user owns or has a permission row on.
+        /// (no unit given), else those holding an item the user owns or has a permission row on
+        /// (hers, or one of her departments' or groups').
         /// </summary>
         private async Task<List<int>> DiscoverAccessibleSystemIdsAsync(int? unitId = null, int? userId = null)
         {
@@ -168,7 +169,11 @@ namespace LandeLor.Services
             var parents = items.ToDictionary(x => x.Id, x => x.ParentId);
             if (userId == null)
                 return items.Where(x => x.ParentId == null && x.IsFolder == true).Select(x => x.Id).ToList();
-            var granted = (await _dmsDB.DmsFilesPermissions.AsNoTracking().Where(x => x.UserId == userId).Select(x => x.FileFolderId).ToListAsync())
+            var departmentIds = (await _authDirectory.GetUserDepartmentsAsync(unitId)).Where(x => x.UserId == userId).Select(x => x.DepartmentId).ToList();
+            var groupIds = (await _authDirectory.GetUserGroupsAsync(unitId)).Where(x => x.UserId == userId).Select(x => x.GroupId).ToList();
+            var granted = (await _dmsDB.DmsFilesPermissions.AsNoTracking().Where(x => x.UserId == userId
+                    || (x.DepartmentId != null && departmentIds.Contains(x.DepartmentId.Value)) || (x.GroupId != null && groupIds.Contains(x.GroupId.Value)))
+                .Select(x => x.FileFolderId).ToListAsync())
                 .Concat(items.Where(x => x.UserId == userId).Select(x => x.Id));
             int Root(int id) { var seen = new HashSet<int>(); while (parents.TryGetValue(id, out var parent) && parent != null && seen.Add(id)) id = parent.Value; return id; }
             return granted.Where(parents.ContainsKey).Select(Root).Distinct().ToList();
