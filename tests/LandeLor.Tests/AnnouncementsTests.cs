@@ -185,14 +185,23 @@ public class AnnouncementsTests(AppFixture app)
         using (var blob = new HttpClient())
             Assert.Equal("Continut nota", await blob.GetStringAsync(download.Headers.Location));
         Assert.Equal(1, (await Json(await admin.GetAsync($"/api/announcements/categories/{id}/analytics"))).GetProperty("totalDownloads").GetInt64());
-        // The links of the public feeds: the PDF preview, the public page and its download link.
+        // The links of the public feeds: the PDF preview, the public page and its download link (with the blob's content type).
         var key = (await Json(await admin.PostAsync($"/api/announcements/categories/{id}/js", null))).GetProperty("embedKey").GetString();
         var feed = (await Json(await anonymous.GetAsync($"/api/AnnouncementPublic/public/{key}"))).GetProperty("announcements")[0];
         var shown = (await Json(await anonymous.GetAsync($"/api/AnnouncementPublic/category/{key}"))).GetProperty("announcements")[0];
-        Assert.Equal(HttpStatusCode.OK, (await anonymous.GetAsync(shown.GetProperty("publicUrl").GetString())).StatusCode);
-        foreach (var link in new[] { feed.GetProperty("attachments")[0].GetProperty("previewUrl"), shown.GetProperty("attachments").EnumerateArray().Single(a => a.GetProperty("id").GetInt32() == textId).GetProperty("downloadUrl") })
-            using (var blob = new HttpClient())
-                Assert.Equal("Continut nota", await blob.GetStringAsync((await anonymous.GetAsync(link.GetString())).Headers.Location));
+        var pdf = await anonymous.GetAsync(feed.GetProperty("attachments")[0].GetProperty("previewUrl").GetString());
+        Assert.Equal("application/pdf", pdf.Content.Headers.ContentType?.MediaType);
+        Assert.StartsWith("%PDF", await pdf.Content.ReadAsStringAsync());
+        var publicPage = await anonymous.GetAsync(shown.GetProperty("publicUrl").GetString());
+        Assert.Equal("text/html", publicPage.Content.Headers.ContentType?.MediaType);
+        Assert.Contains($"/api/AnnouncementPublic/widget.js?key={key}", await publicPage.Content.ReadAsStringAsync());
+        var downloadUrl = shown.GetProperty("attachments").EnumerateArray().Single(a => a.GetProperty("id").GetInt32() == textId).GetProperty("downloadUrl").GetString()!;
+        Assert.Equal(HttpStatusCode.NotFound, (await anonymous.GetAsync(downloadUrl.Replace(key!, "alta-cheie"))).StatusCode);
+        using (var blob = new HttpClient())
+        {
+            var stored = await blob.GetAsync((await anonymous.GetAsync(downloadUrl)).Headers.Location);
+            Assert.Equal(("text/plain", "Continut nota"), (stored.Content.Headers.ContentType?.MediaType, await stored.Content.ReadAsStringAsync()));
+        }
 
         var page = "covers" + id;
         await Json(await admin.PutAsJsonAsync("/api/announcements/facebook", new { isEnabled = true, facebookPageId = page, facebookPageAccessToken = "tok" }));

@@ -271,7 +271,7 @@ namespace IxroNex.Services
             return string.IsNullOrWhiteSpace(raw) ? fallback : raw;
         }
 
-        private static string BuildEmbedSnippet(string apiBaseUrl, string embedKey)
+        internal static string BuildEmbedSnippet(string apiBaseUrl, string embedKey)
         {
             // The key is escaped in the query string, but it is inserted into the data attribute
             // as it is.

@@ -212,7 +212,25 @@ namespace IxroNex.Services
             // delete right.
             var category = await GetCategoryAsync(unitId, attachment.Announcement.AnnouncementCategoryId);
             await EnsureAnyCategoryAccessAsync(category, userId);
+            return await BuildAttachmentPreviewAsync(attachment, unitId, userId);
+        }
 
+        /// <summary>
+        /// The public preview (the feed's preview-pdf link), under the public download's visibility
+        /// rules: the attachment converted as the staff preview converts it.
+        /// </summary>
+        public async Task<AnnouncementAttachmentPreviewDto?> GetPublicAttachmentPreviewAsync(int attachmentId)
+        {
+            var attachment = await _db.DmsAnnouncementAttachments
+                .Include(a => a.Announcement).ThenInclude(a => a.AnnouncementCategory)
+                .FirstOrDefaultAsync(a => a.Id == attachmentId && !a.IsDeleted && !a.Announcement.IsDeleted
+                    && a.Announcement.AnnouncementCategory.IsActive && !a.Announcement.AnnouncementCategory.IsDeleted);
+            return attachment == null ? null
+                : await BuildAttachmentPreviewAsync(attachment, attachment.Announcement.AnnouncementCategory.UnitId ?? 0, attachment.CreatedByUserId);
+        }
+
+        private async Task<AnnouncementAttachmentPreviewDto?> BuildAttachmentPreviewAsync(DmsAnnouncementAttachment attachment, int unitId, int userId)
+        {
             // The preview bytes come from the document store entry whose file URL equals the
             // attachment's blob URL, taking the first live match. With no such entry there is
             // nothing to preview.

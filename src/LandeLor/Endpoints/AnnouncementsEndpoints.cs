@@ -56,12 +56,19 @@ namespace LandeLor.Endpoints
             p.MapGet("/category/{key}", async (HttpContext h, AnnouncementService s, string key, string? search) => await s.GetPublicCategoryAsync(key, Base(h), search) is { } c ? Results.Ok(c) : Results.NotFound());
             p.MapGet("/category-by-id/{id:int}", async (HttpContext h, AnnouncementService s, int id, string? search) => await s.GetPublicCategoryByIdAsync(id, Base(h), search) is { } c ? Results.Ok(c) : Results.NotFound());
             p.MapPost("/announcements/{id:int}/view", (HttpContext h, AnnouncementService s, int id) => s.TrackAnnouncementViewAsync(id, h.Connection.RemoteIpAddress?.ToString(), h.Request.Headers.UserAgent));
-            p.MapGet("/attachments/{id:int}/{action:regex(^(preview|preview-pdf|download)$)}", async (HttpContext h, AnnouncementService s, int id, string action) =>
+            p.MapGet("/attachments/{id:int}/{action:regex(^(preview|download)$)}", async (HttpContext h, AnnouncementService s, int id, string action) =>
                 await s.GetAttachmentAccessAsync(id, action == "download", h.Connection.RemoteIpAddress?.ToString(), h.Request.Headers.UserAgent) is { } a ? Results.Redirect(a.Url) : Results.NotFound());
-            // The public page's links (PublicUrl, DownloadUrl of the category feed).
-            app.MapGet("/announcements/public/{key}", page);
-            app.MapGet("/announcements/public/{key}/attachments/{id:int}", async (HttpContext h, AnnouncementService s, int id) =>
-                await s.GetAttachmentAccessAsync(id, true, h.Connection.RemoteIpAddress?.ToString(), h.Request.Headers.UserAgent) is { } a ? Results.Redirect(a.Url) : Results.NotFound());
+            p.MapGet("/attachments/{id:int}/preview-pdf", async (AnnouncementService s, int id) =>
+                await s.GetPublicAttachmentPreviewAsync(id) is { } f ? Results.File(f.Content, f.ContentType) : Results.NotFound());
+            // The public page's links (PublicUrl, DownloadUrl of the category feed): a page holding the embed snippet of the key, and the
+            // download of an attachment of the key's category.
+            app.MapGet("/announcements/public/{key}", async (HttpContext h, IApplicationDbContext db, string key) =>
+                await db.DmsAnnouncementCategories.AnyAsync(c => c.EmbedKey == key && !c.IsDeleted)
+                    ? Results.Content($"<!DOCTYPE html><html><head><meta charset=\"utf-8\"></head><body>{AnnouncementService.BuildEmbedSnippet(Base(h), key)}</body></html>", "text/html")
+                    : Results.NotFound());
+            app.MapGet("/announcements/public/{key}/attachments/{id:int}", async (HttpContext h, IApplicationDbContext db, AnnouncementService s, string key, int id) =>
+                await db.DmsAnnouncementAttachments.AnyAsync(a => a.Id == id && a.Announcement.AnnouncementCategory.EmbedKey == key)
+                && await s.GetAttachmentAccessAsync(id, true, h.Connection.RemoteIpAddress?.ToString(), h.Request.Headers.UserAgent) is { } a ? Results.Redirect(a.Url) : Results.NotFound());
             return app;
         }
     }

@@ -13,9 +13,10 @@ public interface IAzureBlobService
     /// </summary>
     string GenerateFileName(string[] pathSegments, string fileName, bool includeTimestamp);
     /// <summary>
-    /// Returns the blob's URL, or an empty string when the upload failed.
+    /// Returns the blob's URL, or an empty string when the upload failed. The content type, when
+    /// given, is stored with the blob and answered when it is read through its link.
     /// </summary>
-    Task<string> UploadFileToBlob(string fileName, byte[] content, int unitId);
+    Task<string> UploadFileToBlob(string fileName, byte[] content, int unitId, string? contentType = null);
     string GetBlobSasUri(string url);
     /// <summary>
     /// Creates the container when missing; false when the storage cannot be reached.

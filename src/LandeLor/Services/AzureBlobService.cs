@@ -1,4 +1,5 @@
 using Azure.Storage.Blobs;
+using Azure.Storage.Blobs.Models;
 using Azure.Storage.Sas;
 using LandeLor.Interfaces;
 using Microsoft.Extensions.Configuration;
@@ -31,13 +32,13 @@ namespace LandeLor.Services
             return string.Join("/", pathSegments.Where(f => !string.IsNullOrWhiteSpace(f)).Select(f => f.Trim('/')).Append(name));
         }
 
-        public async Task<string> UploadFileToBlob(string fileName, byte[] content, int unitId)
+        public async Task<string> UploadFileToBlob(string fileName, byte[] content, int unitId, string? contentType = null)
         {
             try
             {
                 await TryEnsureConnectionAsync();
                 var blob = _service.GetBlobContainerClient(_containerName).GetBlobClient(fileName);
-                await blob.UploadAsync(BinaryData.FromBytes(content ?? Array.Empty<byte>()), overwrite: true);
+                await blob.UploadAsync(BinaryData.FromBytes(content ?? Array.Empty<byte>()), new BlobUploadOptions { HttpHeaders = new BlobHttpHeaders { ContentType = contentType } });
                 return blob.Uri.AbsoluteUri;
             }
             catch (Exception ex)

@@ -106,7 +106,7 @@ namespace LandeLor.Services
                 }
                 var fileName = UniqueName(Path.GetFileName(file.FileName ?? file.Name ?? "fisier"), targetFolder.Id);
                 var blobName = _azureBlobService.GenerateFileName(new[] { unitId.ToString(), targetFolder.Name ?? "" }, fileName, includeTimestamp: true);
-                var url = await _azureBlobService.UploadFileToBlob(blobName, bytes ?? Array.Empty<byte>(), unitId);
+                var url = await _azureBlobService.UploadFileToBlob(blobName, bytes ?? Array.Empty<byte>(), unitId, file.ContentType);
                 if (string.IsNullOrEmpty(url))
                     throw new InvalidOperationException($"Fișierul '{fileName}' nu a putut fi salvat.");
                 stored = new DmsFile
