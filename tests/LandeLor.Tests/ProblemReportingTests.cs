@@ -120,6 +120,7 @@ public class ProblemReportingTests(AppFixture app)
         var widget = await app.Client.GetStringAsync($"/api/public/problem-reporting/widget.js?key={key}");
         Assert.Contains($"\"embedKey\":\"{key}\"", widget);
         Assert.Contains("metadataValues: values()", widget);
+        Assert.Contains("cat().askLocation && !cat().metadata.some(m => m.fieldKey === 'address')", widget);
         Assert.Contains((await Json(await app.Client.GetAsync($"/api/public/problem-reporting/categories/{key}"))).EnumerateArray(), c => c.GetProperty("id").GetInt32() == categoryId);
 
         var email = $"cetatean{categoryId}@mail.ro";
