@@ -223,14 +223,15 @@ public class AnnouncementsTests(AppFixture app)
         using (var scope = app.Factory.Services.CreateScope())
         {
             var db = scope.ServiceProvider.GetRequiredService<ApplicationDbContext>();
-            // User 2 is ana.popescu of the directory.
-            db.AuthorUsers.AddRange(new AuthorUser { Id = 7101, Name = " Autor Explicit " }, new AuthorUser { Id = 7102, UserId = 2 });
+            // User 2 is ana.popescu of the directory; user 5 is named by its e-mail only (elena.dobre@consiliu.example).
+            db.AuthorUsers.AddRange(new AuthorUser { Id = 7101, Name = " Autor Explicit " }, new AuthorUser { Id = 7102, UserId = 2 }, new AuthorUser { Id = 7103, UserId = 5 });
             await db.SaveChangesAsync();
         }
         var admin = await app.SignInAsync();
-        var names = await Json(await admin.PostAsJsonAsync("/api/announcements/authors", new int?[] { 7101, 7102, null, 0 }));
+        var names = await Json(await admin.PostAsJsonAsync("/api/announcements/authors", new int?[] { 7101, 7102, 7103, null, 0 }));
         Assert.Equal("Autor Explicit", names.GetProperty("7101").GetString());
         Assert.Equal("ana.popescu", names.GetProperty("7102").GetString());
+        Assert.Equal("Elena Dobre", names.GetProperty("7103").GetString());
     }
 
     [Fact]
