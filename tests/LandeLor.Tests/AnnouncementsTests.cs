@@ -185,14 +185,23 @@ public class AnnouncementsTests(AppFixture app)
         using (var blob = new HttpClient())
             Assert.Equal("Continut nota", await blob.GetStringAsync(download.Headers.Location));
         Assert.Equal(1, (await Json(await admin.GetAsync($"/api/announcements/categories/{id}/analytics"))).GetProperty("totalDownloads").GetInt64());
-        // The links of the public feeds: the PDF preview, the public page and its download link.
+        // The links of the public feeds: the PDF preview, the public page and its download link (with the blob's content type).
         var key = (await Json(await admin.PostAsync($"/api/announcements/categories/{id}/js", null))).GetProperty("embedKey").GetString();
         var feed = (await Json(await anonymous.GetAsync($"/api/AnnouncementPublic/public/{key}"))).GetProperty("announcements")[0];
         var shown = (await Json(await anonymous.GetAsync($"/api/AnnouncementPublic/category/{key}"))).GetProperty("announcements")[0];
-        Assert.Equal(HttpStatusCode.OK, (await anonymous.GetAsync(shown.GetProperty("publicUrl").GetString())).StatusCode);
-        foreach (var link in new[] { feed.GetProperty("attachments")[0].GetProperty("previewUrl"), shown.GetProperty("attachments").EnumerateArray().Single(a => a.GetProperty("id").GetInt32() == textId).GetProperty("downloadUrl") })
-            using (var blob = new HttpClient())
-                Assert.Equal("Continut nota", await blob.GetStringAsync((await anonymous.GetAsync(link.GetString())).Headers.Location));
+        var pdf = await anonymous.GetAsync(feed.GetProperty("attachments")[0].GetProperty("previewUrl").GetString());
+        Assert.Equal("application/pdf", pdf.Content.Headers.ContentType?.MediaType);
+        Assert.StartsWith("%PDF", await pdf.Content.ReadAsStringAsync());
+        var publicPage = await anonymous.GetAsync(shown.GetProperty("publicUrl").GetString());
+        Assert.Equal("text/html", publicPage.Content.Headers.ContentType?.MediaType);
+        Assert.Contains($"/api/AnnouncementPublic/widget.js?key={key}", await publicPage.Content.ReadAsStringAsync());
+        var downloadUrl = shown.GetProperty("attachments").EnumerateArray().Single(a => a.GetProperty("id").GetInt32() == textId).GetProperty("downloadUrl").GetString()!;
+        Assert.Equal(HttpStatusCode.NotFound, (await anonymous.GetAsync(downloadUrl.Replace(key!, "alta-cheie"))).StatusCode);
+        using (var blob = new HttpClient())
+        {
+            var stored = await blob.GetAsync((await anonymous.GetAsync(downloadUrl)).Headers.Location);
+            Assert.Equal(("text/plain", "Continut nota"), (stored.Content.Headers.ContentType?.MediaType, await stored.Content.ReadAsStringAsync()));
+        }
 
         var page = "covers" + id;
         await Json(await admin.PutAsJsonAsync("/api/announcements/facebook", new { isEnabled = true, facebookPageId = page, facebookPageAccessToken = "tok" }));
@@ -214,14 +223,15 @@ public class AnnouncementsTests(AppFixture app)
         using (var scope = app.Factory.Services.CreateScope())
         {
             var db = scope.ServiceProvider.GetRequiredService<ApplicationDbContext>();
-            // User 2 is ana.popescu of the directory.
-            db.AuthorUsers.AddRange(new AuthorUser { Id = 7101, Name = " Autor Explicit " }, new AuthorUser { Id = 7102, UserId = 2 });
+            // User 2 is ana.popescu of the directory; user 5 is named by its e-mail only (elena.dobre@consiliu.example).
+            db.AuthorUsers.AddRange(new AuthorUser { Id = 7101, Name = " Autor Explicit " }, new AuthorUser { Id = 7102, UserId = 2 }, new AuthorUser { Id = 7103, UserId = 5 });
             await db.SaveChangesAsync();
         }
         var admin = await app.SignInAsync();
-        var names = await Json(await admin.PostAsJsonAsync("/api/announcements/authors", new int?[] { 7101, 7102, null, 0 }));
+        var names = await Json(await admin.PostAsJsonAsync("/api/announcements/authors", new int?[] { 7101, 7102, 7103, null, 0 }));
         Assert.Equal("Autor Explicit", names.GetProperty("7101").GetString());
         Assert.Equal("ana.popescu", names.GetProperty("7102").GetString());
+        Assert.Equal("Elena Dobre", names.GetProperty("7103").GetString());
     }
 
     [Fact]

@@ -133,6 +133,8 @@ public class CategoriesTests(AppFixture app)
         var recent = await Folder(category.Id, DateTime.Now.AddDays(-1));
         var client = await app.SignInAsync();
 
+        // The route runs for the category it is given only; without one it is refused.
+        Assert.False((await client.PostAsync("/api/categories/expired-files", null)).IsSuccessStatusCode);
         Assert.Equal(1, await (await client.PostAsync($"/api/categories/expired-files?categoryId={category.Id}", null)).Content.ReadFromJsonAsync<int>());
         Assert.NotNull(await Db(db => db.DmsFilesFolders.Where(f => f.Id == old.Id).Select(f => f.DeletedDate).SingleAsync()));
         Assert.Null(await Db(db => db.DmsFilesFolders.Where(f => f.Id == recent.Id).Select(f => f.DeletedDate).SingleAsync()));
@@ -373,6 +375,10 @@ public class CategoriesTests(AppFixture app)
         var notAdmin = await app.SignInAsync("ana.popescu", "parola123");
         Assert.Equal(HttpStatusCode.Forbidden, (await notAdmin.PostAsJsonAsync("/api/perspectives", new { name = "X" })).StatusCode);
         Assert.Empty((await notAdmin.GetFromJsonAsync<JsonElement>($"/api/perspectives/{id}/files")).EnumerateArray());
+        Assert.DoesNotContain((await notAdmin.GetFromJsonAsync<JsonElement>("/api/perspectives")).EnumerateArray(), p => p.GetProperty("id").GetInt32() == id);
+        // A right of her group (1, Secretariat) on the file brings ana.popescu the system's perspective.
+        await Add(new DmsFilesPermission { FileFolderId = file.Id, GroupId = 1, CanPreview = true });
+        Assert.Contains((await notAdmin.GetFromJsonAsync<JsonElement>("/api/perspectives")).EnumerateArray(), p => p.GetProperty("id").GetInt32() == id);
         Assert.True(await (await client.DeleteAsync($"/api/perspectives/{id}")).Content.ReadFromJsonAsync<bool>());
     }
 
