@@ -313,6 +313,21 @@ public class WorkflowTestsRuns(AppFixture app)
     }
 
     [Fact]
+    public async Task An_official_registration_kept_in_progress_is_finalized_by_its_check_out()
+    {
+        var client = await app.SignInAsync();
+        var category = await AddAsync(new DmsCategory { UnitId = 1, Name = "Oficiale", Abbreviation = "OFI" });
+        var kept = (int)(await JsonAsync(await client.PostAsJsonAsync($"/api/workflow/flows/{(await FileAsync(category.Id)).Id}/official", new { })))["flowRootFileFolderId"]!;
+        var done = await JsonAsync(await client.PostAsJsonAsync("/api/workflow/flows/complete", new { newFileFolderId = kept, previousFileFolderId = kept, comments = "gata" }));
+        Assert.True((bool)done["isFinalStep"]!, done.ToJsonString());
+        Assert.False((bool)await JsonAsync(await client.GetAsync($"/api/workflow/flows/{kept}/active")));
+        using var scope = app.Factory.Services.CreateScope();
+        var db = scope.ServiceProvider.GetRequiredService<ApplicationDbContext>();
+        var status = db.DmsRegisters.Where(r => r.FileFolderId == kept).Select(r => r.StatusId).Single();
+        Assert.Equal("FINALIZED", db.DmsRegisterStatuses.Single(s => s.Id == status).Code);
+    }
+
+    [Fact]
     public async Task After_an_individual_flow_starts_the_background_work_notifies_its_participants()
     {
         var client = await app.SignInAsync();

@@ -189,6 +189,12 @@ namespace LandeLor.Services
             if (flowTemplateStepId is null)
                 return new CompleteStepResult { Success = false, Message = "Template step-ul curent nu a fost găsit.", Status = ExecuteStatus.NotFound };
 
+            // ✅ hook pentru Check-out oficial: a step with no template, no system template and no
+            // group is handed off in full, so none of the logic below runs for it.
+            if (currentStep.FlowTamplateStep!.StepType == "Official" && currentStep.FlowTamplateStep.FlowTamplateId == null
+                && currentStep.FlowTamplateStep.SystemForTemplateId == null && currentStep.StepGroupId == null)
+                return await CompleteOfficialRegistrationAsync(currentStep, userId, comments, tags);
+
             currentStep.Status = StepStatusType.Completed;
             currentStep.CompletionDate = now;
             currentStep.Comments = comments;
