@@ -292,6 +292,9 @@ public class WorkflowTestsRuns(AppFixture app)
         var step = Assert.Single((await JsonAsync(await client.GetAsync($"/api/workflow/flows/{folder}/progress"))).AsArray())!;
         Assert.Equal(("Canceled", "retras"), ((string)step["status"]!, (string)step["comments"]!));
         Assert.False((bool)await JsonAsync(await client.GetAsync($"/api/workflow/flows/{folder}/active")));
+        // A flow with no registered folder is cancelled as well; it has no register status to set.
+        var (_, unregistered, _) = await RunningAsync();
+        Assert.True((bool)await JsonAsync(await client.PostAsJsonAsync($"/api/workflow/flows/{unregistered}/cancel", new { comment = "retras" })));
     }
 
     [Fact]

@@ -86,9 +86,12 @@ public partial class WorkFlowService : IWorkFlowService
         await _dmsDB.Instance.SaveChangesAsync();
 
         // The register status is set on the registered system root, which may differ from the
-        // folder passed in.
-        var registeredSystemRootId = await GetEldestParentDirectoryIdForAnyFileFolderAsync(fileFolderId);
-        await _registrationService.SetRegisterStatusAsync(registeredSystemRootId, "CANCELED");
+        // folder passed in; a flow with no registered folder has no register status to set.
+        int? registeredSystemRootId;
+        try { registeredSystemRootId = await GetEldestParentDirectoryIdForAnyFileFolderAsync(fileFolderId); }
+        catch (Exception) { registeredSystemRootId = null; }
+        if (registeredSystemRootId.HasValue)
+            await _registrationService.SetRegisterStatusAsync(registeredSystemRootId.Value, "CANCELED");
 
         var initiator = await GetInitiatorUserIdAsync(fileFolderId);
         var (unitId, fileName) = await GetUnitAndNameForFolderAsync(fileFolderId);
