@@ -82,10 +82,12 @@ namespace LandeLor.Services
             stepsToEnter.RemoveAll(s => merged.Contains(s.Id) && !seen.Add(s.Id));
         }
 
-        // Every user who now holds an open step of the folder, the actor excepted, is told.
+        // Every user who now holds an open step of the folder (of the given template step, when
+        // one is given), the actor excepted, is told.
         private async Task SendNotifications(DmsFilesFolder folder, int actionUserId, bool isGroup, string comments, DmsFlowTamplateStep templateStep = null)
         {
-            var open = _dmsDB.DmsFilesSteps.Where(s => s.FileFolderId == folder.Id && s.Status == StepStatusType.InProgress);
+            var open = _dmsDB.DmsFilesSteps.Where(s => s.FileFolderId == folder.Id && s.Status == StepStatusType.InProgress
+                && (templateStep == null || s.FlowTamplateStepId == templateStep.Id));
             var userIds = await open.Where(s => s.UserId != null).Select(s => s.UserId!.Value).ToListAsync();
             if (isGroup)
                 userIds.AddRange(await _dmsDB.DmsStepGroupAssignees.Where(a => open.Any(s => s.StepGroupId == a.StepGroupId)).Select(a => a.UserId).ToListAsync());
