@@ -118,6 +118,7 @@ namespace LandeLor.Services
             {
                 FileFolderId = fileFolderId,
                 FlowTamplateStepId = firstStep.Id,
+                Name = firstStep.Name,
                 EntryDate = now,
                 Status = "In Progress"
             };

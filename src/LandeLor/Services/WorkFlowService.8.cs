@@ -319,6 +319,7 @@ namespace LandeLor.Services
             {
                 FileFolderId = fileFolderId,
                 FlowTamplateStepId = dummyStep.Id,
+                Name = dummyStep.Name,
                 EntryDate = now,
                 Status = "In Progress"
             };
