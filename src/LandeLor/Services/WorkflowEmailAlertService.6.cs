@@ -57,8 +57,10 @@ namespace LandeLor.Services
         }
 
         /// <summary>
-        /// Climbs from the given row until it reaches a file row or a row with no parent. If a row
-        /// is missing, or no stop is found within 100 steps, the input id is returned unchanged.
+        /// Climbs from the given row to the nearest folder that has a register, the rule of
+        /// WorkFlowService.GetEldestParentDirectoryIdForAnyFileFolderAsync (a file row is never
+        /// that folder). If a row is missing, no registered folder is found, or none within 100
+        /// steps, the input id is returned unchanged.
         /// </summary>
         private async Task<int> GetRegisteredSystemRootAsync(int anyFileFolderId)
         {
@@ -80,13 +82,13 @@ namespace LandeLor.Services
                 if (row == null)
                     return anyFileFolderId;
 
-                // Found actual file-version row
-                if (row.FileId != null)
+                // Found the registered folder
+                if (row.FileId == null && await _dmsDB.DmsRegisters.AnyAsync(r => r.FileFolderId == row.Id))
                     return row.Id;
 
-                // Reached tree root
+                // Reached tree root without a registered folder
                 if (row.ParentId == null)
-                    return row.Id;
+                    return anyFileFolderId;
 
                 currentId = row.ParentId.Value;
             }
