@@ -360,8 +360,9 @@ namespace LandeLor.Services
             }
 
             // The completion alerts run once the next steps exist, so a "next_step" alert finds
-            // their people; the step's on_complete triggers run for every flow.
+            // their people; the step's on_complete tasks and triggers run for every flow.
             try { await _workflowEmailAlertService.SendAlertsOnStepCompletedAsync(currentStep, userId); } catch (Exception ex) { Console.WriteLine($"[WF_EMAIL_ALERT] {ex}"); }
+            try { await _workflowStepTaskService.CreateTasksForStepAsync(currentStep, userId, "on_complete"); } catch (Exception ex) { Console.WriteLine($"[WF_STEP_TASK] {ex}"); }
             await TryRunApiTriggerAsync(currentStep, "on_complete", userId, null);
 
             // This is keyed by newFileFolderId and counts only approvals that are undecided and
