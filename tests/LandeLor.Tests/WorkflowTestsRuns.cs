@@ -235,10 +235,12 @@ public class WorkflowTestsRuns(AppFixture app)
         var steps = (await JsonAsync(await client.GetAsync($"/api/workflow/templates/{template}/steps")))["steps"]!.AsArray();
         Assert.Equal(new[] { "Înregistrare:System", "Soluționare:System", "Arhivare:System" }, steps.Select(s => $"{s!["name"]}:{s["stepType"]}"));
         var (s1, s2) = ((int)steps[0]!["id"]!, (int)steps[1]!["id"]!);
-        await JsonAsync(await client.PostAsJsonAsync("/api/WorkflowSide/step-tasks", new { flowTemplateStepId = s2, trigger = "on_enter", nameTemplate = "Soluționează {{FileName}}", assigneeIds = new[] { 2 } }));
+        foreach (var (step, trigger, name) in new[] { (s2, "on_enter", "Soluționează"), (s1, "on_complete", "Înregistrată") })
+            await JsonAsync(await client.PostAsJsonAsync("/api/WorkflowSide/step-tasks", new { flowTemplateStepId = step, trigger, nameTemplate = name + " {{FileName}}", assigneeIds = new[] { 2 } }));
         foreach (var (step, trigger) in new[] { (s2, "on_enter"), (s1, "on_complete") })
             await JsonAsync(await client.PostAsJsonAsync("/api/WorkflowSide/api-triggers", new { flowTemplateStepId = step, trigger, isApiDriven = true, apiMethod = "POST", apiUrl = $"{app.HostsAddress}/hooks/sesizare-{trigger}/" + "{{FileFolderId}}", apiBodyTemplate = "{}" }));
-        await JsonAsync(await client.PostAsJsonAsync("/api/WorkflowSide/email-alerts", new { flowTemplateStepId = s1, recipientType = "next_step", subjectTemplate = "Sesizare după {{StepName}}", bodyTemplate = "b" }));
+        foreach (var type in new[] { "next_step", "registratura_petent" })
+            await JsonAsync(await client.PostAsJsonAsync("/api/WorkflowSide/email-alerts", new { flowTemplateStepId = s1, recipientType = type, subjectTemplate = "Sesizare după {{StepName}}", bodyTemplate = "b" }));
         using (var scope = app.Factory.Services.CreateScope())
         {
             // The unit mails the people of an entered step.
@@ -253,16 +255,27 @@ public class WorkflowTestsRuns(AppFixture app)
             }
         }
         var entry = await FileAsync(category.Id);
-        var root = (int)(await JsonAsync(await client.PostAsJsonAsync("/api/workflow/flows/start", new { fileFolderId = entry.Id, flowTemplateId = template })))["flowRootFileFolderId"]!;
+        var petentData = new { petentType = "person", petentId = 1 };
+        var root = (int)(await JsonAsync(await client.PostAsJsonAsync("/api/workflow/flows/start", new { fileFolderId = entry.Id, flowTemplateId = template, petentData })))["flowRootFileFolderId"]!;
         Assert.True((bool)(await JsonAsync(await client.PostAsJsonAsync("/api/workflow/flows/complete", new { newFileFolderId = root, previousFileFolderId = root, comments = "ok" })))["success"]!);
         Assert.Contains("Soluționare:In Progress", await ProgressAsync(client, root));
 
-        // ana.popescu, from the assignee list, gets the step mail, the next_step alert and her task; both triggers ran.
-        var mails = (await hosts.GetFromJsonAsync<JsonArray>("/v3/mail/send?to=ana.popescu@primaria.example"))!.Select(m => (string)m!["subject"]!).ToList();
-        Assert.Contains("Sesizare după Înregistrare", mails);
-        Assert.Contains(mails, m => m.Contains("\"Soluționare\""));
-        var task = Assert.Single((await hosts.GetFromJsonAsync<JsonArray>("/tasks_api/api/Tasks"))!, t => ((string)t!["subject"]!).StartsWith("Soluționează"))!;
+        // ana.popescu, from the assignee list, gets the step mail (the dossier's file only), the next_step alert, one notice and her
+        // tasks; the admin gets the first step's mail and, as the register's petitioner, the registratura_petent alert.
+        var mails = (await hosts.GetFromJsonAsync<JsonArray>("/v3/mail/send?to=ana.popescu@primaria.example"))!;
+        Assert.Contains("Sesizare după Înregistrare", mails.Select(m => (string)m!["subject"]!));
+        Assert.Equal("[\"petitie.pdf\"]", Assert.Single(mails, m => ((string)m!["subject"]!).Contains("\"Soluționare\""))!["attachments"]!.ToJsonString());
+        List<string> adminMails = [];
+        for (var i = 0; i < 40 && !adminMails.Any(m => m.Contains("pas \"Înregistrare\"")); i++, await Task.Delay(250))
+            adminMails = (await hosts.GetFromJsonAsync<JsonArray>("/v3/mail/send?to=admin@primaria.example"))!.Select(m => (string)m!["subject"]!).ToList();
+        Assert.Contains(adminMails, m => m.Contains("pas \"Înregistrare\""));
+        Assert.Contains("Sesizare după Înregistrare", adminMails);
+        using (var scope = app.Factory.Services.CreateScope())
+            Assert.Single(scope.ServiceProvider.GetRequiredService<ApplicationDbContext>().DmsNotifications, n => n.FileFolderId == root && n.UserId == 2 && n.Title == "Ai primit un pas de flux");
+        var tasks = (await hosts.GetFromJsonAsync<JsonArray>("/tasks_api/api/Tasks"))!;
+        var task = Assert.Single(tasks, t => ((string)t!["subject"]!).StartsWith("Soluționează"))!;
         Assert.Equal(2, (int)task["assignees"]![0]!["id"]!);
+        Assert.Single(tasks, t => ((string)t!["subject"]!).StartsWith("Înregistrată"));
         var hooks = (await hosts.GetFromJsonAsync<JsonArray>("/hooks"))!.Select(h => (string)h!["path"]!).ToList();
         Assert.Contains($"/sesizare-on_enter/{root}", hooks);
         Assert.Contains($"/sesizare-on_complete/{root}", hooks);
