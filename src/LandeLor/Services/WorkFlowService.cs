@@ -1443,8 +1443,8 @@ namespace LandeLor.Services
             // One save persists the histories and steps added in the loop above.
             await _dmsDB.Instance.SaveChangesAsync();
 
-            // ── Final sweep: auto-advance any step with no outgoing routes ───────────────────
-            // (covers Signature, Time Stamp, and any other routeless step types)
+            // ── Final sweep: auto-advance any step with no outgoing route and no next step ──
+            // (covers Signature, Time Stamp, and any other step type that leads nowhere)
             const int maxAutoAdvanceIterations = 10;
             // The pass count is capped at 10 so a chain of routeless steps cannot loop without
             // end. Each pass rereads the in-progress steps, because completing one step can add
@@ -1481,9 +1481,9 @@ namespace LandeLor.Services
                     // template's branches and main path, waits for a user. Only steps leading
                     // nowhere are completed automatically.
                     if (advanceRoutes.Count > 0 || (step.FlowTamplateStep != null && (await ResolveNextCompletionStepsAsync(step.FlowTamplateStep, currentFolder.Id, currentFolder.Id)).Count > 0))
-                        continue; // has outgoing routes — normal interactive flow, leave it
+                        continue; // has outgoing routes or a next step — normal interactive flow, leave it
 
-                    // No outgoing route — complete and auto-advance
+                    // No outgoing route and no next step — complete and auto-advance
                     step.Status = StepStatusType.Completed;
                     step.CompletionDate = now;
                     step.Comments = "Completat automat - redeschidere corecție";
