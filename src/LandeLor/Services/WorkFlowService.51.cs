@@ -29,7 +29,8 @@ namespace LandeLor.Services
             var now = OraRomaniei();
             // The folder is the main folder of its flow: the folder's FlowTemplateId holds it (the
             // code compares it with folder ids; return and the "all_in_flow" alerts read it).
-            (await _dmsDB.DmsFilesFolders.FirstAsync(f => f.Id == fileFolderId)).FlowTemplateId = fileFolderId;
+            var fileFolder = await _dmsDB.DmsFilesFolders.FirstAsync(f => f.Id == fileFolderId);
+            fileFolder.FlowTemplateId = fileFolderId;
             // Backdated by one second so this "Started" record sorts before the in-progress record
             // stamped with now.
             _dmsDB.DmsFilesSteps.Add(new DmsFilesStep

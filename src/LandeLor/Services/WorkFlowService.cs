@@ -1000,10 +1000,20 @@ namespace LandeLor.Services
 
             var fromStepIds = incomingRoutes.Select(r => r.FromStepId).Distinct().ToList();
             if (incomingRoutes.Count == 0)
-                foreach (var done in await _dmsDB.DmsFilesSteps.Where(s => s.FileFolderId == currentFolder.Id && s.Status == StepStatusType.Completed && s.FlowTamplateStep != null)
-                    .Select(s => s.FlowTamplateStep!).Distinct().ToListAsync())
-                    if ((await ResolveNextCompletionStepsAsync(done, currentFolder.Id, currentFolder.Id)).Any(n => currentTemplateStepIds.Contains(n.Id)))
+            {
+                var completedTemplateSteps = await _dmsDB.DmsFilesSteps
+                    .Where(s => s.FileFolderId == currentFolder.Id && s.Status == StepStatusType.Completed && s.FlowTamplateStep != null)
+                    .Select(s => s.FlowTamplateStep!)
+                    .Distinct()
+                    .ToListAsync();
+
+                foreach (var done in completedTemplateSteps)
+                {
+                    var nextSteps = await ResolveNextCompletionStepsAsync(done, currentFolder.Id, currentFolder.Id);
+                    if (nextSteps.Any(n => currentTemplateStepIds.Contains(n.Id)))
                         fromStepIds.Add(done.Id);
+                }
+            }
 
             if (fromStepIds.Count == 0)
                 return false;
