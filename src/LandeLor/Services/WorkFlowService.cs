@@ -189,6 +189,12 @@ namespace LandeLor.Services
             if (flowTemplateStepId is null)
                 return new CompleteStepResult { Success = false, Message = "Template step-ul curent nu a fost găsit.", Status = ExecuteStatus.NotFound };
 
+            // ✅ hook pentru Check-out oficial: a step with no template, no system template and no
+            // group is handed off in full, so none of the logic below runs for it.
+            if (currentStep.FlowTamplateStep!.StepType == "Official" && currentStep.FlowTamplateStep.FlowTamplateId == null
+                && currentStep.FlowTamplateStep.SystemForTemplateId == null && currentStep.StepGroupId == null)
+                return await CompleteOfficialRegistrationAsync(currentStep, userId, comments, tags);
+
             currentStep.Status = StepStatusType.Completed;
             currentStep.CompletionDate = now;
             currentStep.Comments = comments;
@@ -354,8 +360,9 @@ namespace LandeLor.Services
             }
 
             // The completion alerts run once the next steps exist, so a "next_step" alert finds
-            // their people; the step's on_complete triggers run for every flow.
+            // their people; the step's on_complete tasks and triggers run for every flow.
             try { await _workflowEmailAlertService.SendAlertsOnStepCompletedAsync(currentStep, userId); } catch (Exception ex) { Console.WriteLine($"[WF_EMAIL_ALERT] {ex}"); }
+            try { await _workflowStepTaskService.CreateTasksForStepAsync(currentStep, userId, "on_complete"); } catch (Exception ex) { Console.WriteLine($"[WF_STEP_TASK] {ex}"); }
             await TryRunApiTriggerAsync(currentStep, "on_complete", userId, null);
 
             // This is keyed by newFileFolderId and counts only approvals that are undecided and
@@ -993,10 +1000,20 @@ namespace LandeLor.Services
 
             var fromStepIds = incomingRoutes.Select(r => r.FromStepId).Distinct().ToList();
             if (incomingRoutes.Count == 0)
-                foreach (var done in await _dmsDB.DmsFilesSteps.Where(s => s.FileFolderId == currentFolder.Id && s.Status == StepStatusType.Completed && s.FlowTamplateStep != null)
-                    .Select(s => s.FlowTamplateStep!).Distinct().ToListAsync())
-                    if ((await ResolveNextCompletionStepsAsync(done, currentFolder.Id, currentFolder.Id)).Any(n => currentTemplateStepIds.Contains(n.Id)))
+            {
+                var completedTemplateSteps = await _dmsDB.DmsFilesSteps
+                    .Where(s => s.FileFolderId == currentFolder.Id && s.Status == StepStatusType.Completed && s.FlowTamplateStep != null)
+                    .Select(s => s.FlowTamplateStep!)
+                    .Distinct()
+                    .ToListAsync();
+
+                foreach (var done in completedTemplateSteps)
+                {
+                    var nextSteps = await ResolveNextCompletionStepsAsync(done, currentFolder.Id, currentFolder.Id);
+                    if (nextSteps.Any(n => currentTemplateStepIds.Contains(n.Id)))
                         fromStepIds.Add(done.Id);
+                }
+            }
 
             if (fromStepIds.Count == 0)
                 return false;
@@ -1438,8 +1455,8 @@ namespace LandeLor.Services
             // One save persists the histories and steps added in the loop above.
             await _dmsDB.Instance.SaveChangesAsync();
 
-            // ── Final sweep: auto-advance any step with no outgoing routes ───────────────────
-            // (covers Signature, Time Stamp, and any other routeless step types)
+            // ── Final sweep: auto-advance any step with no outgoing route and no next step ──
+            // (covers Signature, Time Stamp, and any other step type that leads nowhere)
             const int maxAutoAdvanceIterations = 10;
             // The pass count is capped at 10 so a chain of routeless steps cannot loop without
             // end. Each pass rereads the in-progress steps, because completing one step can add
@@ -1476,9 +1493,9 @@ namespace LandeLor.Services
                     // template's branches and main path, waits for a user. Only steps leading
                     // nowhere are completed automatically.
                     if (advanceRoutes.Count > 0 || (step.FlowTamplateStep != null && (await ResolveNextCompletionStepsAsync(step.FlowTamplateStep, currentFolder.Id, currentFolder.Id)).Count > 0))
-                        continue; // has outgoing routes — normal interactive flow, leave it
+                        continue; // has outgoing routes or a next step — normal interactive flow, leave it
 
-                    // No outgoing route — complete and auto-advance
+                    // No outgoing route and no next step — complete and auto-advance
                     step.Status = StepStatusType.Completed;
                     step.CompletionDate = now;
                     step.Comments = "Completat automat - redeschidere corecție";
