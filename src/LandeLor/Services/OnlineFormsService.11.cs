@@ -185,7 +185,7 @@ namespace LandeLor.Services
                 await _dmsDB.Instance.SaveChangesAsync();
                 await transaction.CommitAsync();
 
-                foreach (var effect in new[] { "workflow", "email", "tax", "cleanup" })
+                foreach (var effect in PaymentEffects)
                     BackgroundJob.Enqueue<OnlineFormsService>(service => service.ProcessPaidOnlinePaymentEffectsAsync(orderId, effect));
 
                 // The tracker is cleared so entities from this submission are not carried into

@@ -94,10 +94,12 @@ namespace LandeLor.Services
         private Task<OnlineFormSubmitResultDto> SubmitPaidOnlineFormAsync(int categoryId, string orderId) =>
             ConfirmPendingAsync(categoryId, orderId, null);
 
+        private static readonly string[] PaymentEffects = { "workflow", "email", "tax", "cleanup" };
+
         /// <summary>Runs every effect of a paid order that has not run yet.</summary>
         private async Task ProcessOnlineFormPaymentAsync(string orderId)
         {
-            foreach (var effect in new[] { "workflow", "email", "tax", "cleanup" })
+            foreach (var effect in PaymentEffects)
                 await ProcessPaidOnlinePaymentEffectsAsync(orderId, effect);
         }
 
