@@ -1,6 +1,7 @@
 using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
+using Hangfire;
 using LandeLor.Authenticator;
 using LandeLor.Interfaces;
 using Microsoft.EntityFrameworkCore;
@@ -167,6 +168,31 @@ public class RegistrationTestsOnlineForms(AppFixture app)
         var mails = (await hosts.GetFromJsonAsync<JsonElement>("/v3/mail/send?to=ana@exemplu.ro")).EnumerateArray()
             .Where(m => m.GetProperty("attachments").EnumerateArray().Any(a => a.GetString() == $"dovada-plata-{pending.OrderId}.pdf"));
         Assert.Single(mails);
+    }
+
+    [Fact]
+    public async Task A_draft_paid_at_the_processor_without_a_payment_record_is_adopted_by_the_reconciliation()
+    {
+        var (categoryId, pending, _) = await SeedDraftAsync();
+        await TemplateAsync(await app.SignInAsync(), categoryId);
+        // The order reaches the processor and is paid there, without the program's payment start.
+        using var hosts = new HttpClient { BaseAddress = new Uri(app.HostsAddress) };
+        var order = new { netopiaAccountData = new { netopiaUrl = "https://secure.mobilpay.ro/pay" }, paymentRequest = new { payment = new { amount = 25m, currency = "RON" } } };
+        (await hosts.PostAsJsonAsync($"/api/Netopia/addPayment?unitIdentifier=unit-primaria-exemplu&orderId={pending.OrderId}", order)).EnsureSuccessStatusCode();
+        (await hosts.PostAsync($"/api/Netopia/markPaid?orderId={pending.OrderId}", null)).EnsureSuccessStatusCode();
+
+        app.Factory.Services.GetRequiredService<IRecurringJobManager>().Trigger("online-payments-reconcile");
+        DmsOnlineFormPayment? payment = null;
+        for (var i = 0; i < 120 && payment?.CompletedAt == null; i++, await Task.Delay(250))
+            using (var scope = app.Factory.Services.CreateScope())
+                payment = await scope.ServiceProvider.GetRequiredService<ApplicationDbContext>().DmsOnlineFormPayments.AsNoTracking().SingleOrDefaultAsync(p => p.OrderId == pending.OrderId);
+        Assert.Equal((25m, "RON", "ana@exemplu.ro", "2850202123457", true), (payment!.Amount, payment.Currency, payment.Email, payment.PayerCode, payment.PaidAt != null));
+        using (var scope = app.Factory.Services.CreateScope())
+        {
+            var db = scope.ServiceProvider.GetRequiredService<ApplicationDbContext>();
+            Assert.False(await db.DmsOnlineFormPendings.AnyAsync(p => p.Id == pending.Id));
+            Assert.True(await db.DmsRegisters.AnyAsync(r => r.FileFolderId == payment.FlowRootFileFolderId));
+        }
     }
 
     [Fact]

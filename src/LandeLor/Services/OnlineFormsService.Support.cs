@@ -91,8 +91,29 @@ namespace LandeLor.Services
             return netopia;
         }
 
-        private Task<OnlineFormSubmitResultDto> SubmitPaidOnlineFormAsync(int categoryId, string orderId) =>
-            ConfirmPendingAsync(categoryId, orderId, null);
+        /// <summary>
+        /// Confirms a paid draft. A draft paid at the processor with no payment record here first
+        /// gets one, under the order's lock, from the draft and the processor's record.
+        /// </summary>
+        private async Task<OnlineFormSubmitResultDto> SubmitPaidOnlineFormAsync(int categoryId, string orderId)
+        {
+            await using (var transaction = await _dmsDB.Instance.Database.BeginTransactionAsync())
+            {
+                await LockOnlinePaymentAsync(orderId);
+                if (!await PaymentRecords.AnyAsync(x => x.OrderId == orderId))
+                {
+                    var pending = await _dmsDB.DmsOnlineFormPendings.AsNoTracking().FirstAsync(x => x.OrderId == orderId && x.CategoryId == categoryId);
+                    var netopia = (await _authDirectory.GetNetopiaPaymentsAsync(pending.UnitId)).First(x => x.OrderId == orderId && x.IsPayed == true);
+                    PaymentRecords.Add(new DmsOnlineFormPayment { OrderId = orderId, CategoryId = categoryId, UnitId = pending.UnitId,
+                        Amount = netopia.Value.GetValueOrDefault(), Currency = netopia.Currency ?? "RON", Email = pending.PetentEmail?.Trim(),
+                        FullName = pending.PetentFullName, Phone = pending.PetentPhone, PayerCode = await ResolveOnlinePaymentPayerCodeAsync(pending),
+                        PaidAt = netopia.Date, CreatedAt = DateTime.UtcNow });
+                    await _dmsDB.Instance.SaveChangesAsync();
+                }
+                await transaction.CommitAsync();
+            }
+            return await ConfirmPendingAsync(categoryId, orderId, null);
+        }
 
         private static readonly string[] PaymentEffects = { "workflow", "email", "tax", "cleanup" };
 
