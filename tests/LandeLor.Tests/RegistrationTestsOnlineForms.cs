@@ -200,13 +200,22 @@ public class RegistrationTestsOnlineForms(AppFixture app)
     {
         var (_, expired, _) = await SeedDraftAsync(DateTime.Now.AddMinutes(-1));
         var (_, live, _) = await SeedDraftAsync();
+        var (_, otherUnit, _) = await SeedDraftAsync(DateTime.Now.AddMinutes(-1));
+        using var scope = app.Factory.Services.CreateScope();
+        var db = scope.ServiceProvider.GetRequiredService<ApplicationDbContext>();
+        await db.DmsOnlineFormPendings.Where(p => p.Id == otherUnit.Id).ExecuteUpdateAsync(s => s.SetProperty(p => p.UnitId, 2));
         var client = await app.SignInAsync();
         Assert.True((await client.PostAsync("/api/onlineforms/cleanup-expired?clientBaseUrl=https://formulare.exemplu.ro", null)).IsSuccessStatusCode);
 
-        using var scope = app.Factory.Services.CreateScope();
-        var db = scope.ServiceProvider.GetRequiredService<ApplicationDbContext>();
         Assert.False(await db.DmsOnlineFormPendings.AnyAsync(p => p.Id == expired.Id));
         Assert.False(await db.DmsFilesFolders.AnyAsync(f => f.Id == expired.TempRootFolderId));
         Assert.True(await db.DmsOnlineFormPendings.AnyAsync(p => p.Id == live.Id));
+
+        // The daily work of every unit: unit 1's cleanup already ran today, unit 2's still runs.
+        app.Factory.Services.GetRequiredService<IRecurringJobManager>().Trigger("daily-unit-work");
+        for (var i = 0; i < 120 && await db.DmsOnlineFormPendings.AnyAsync(p => p.Id == otherUnit.Id); i++) await Task.Delay(250);
+        Assert.False(await db.DmsOnlineFormPendings.AnyAsync(p => p.Id == otherUnit.Id));
+        // The date-alert test runs unit 1's alerts of today itself: this run's log row goes.
+        await db.DmsDmsDailyOperationLogs.Where(l => l.UnitId == 1 && l.OperationType == "ProcessDailyAlerts").ExecuteDeleteAsync();
     }
 }

@@ -7,15 +7,18 @@ namespace LandeLor.Configurations
     /// The daily work that the services do per unit (date-field alerts, expired online-form
     /// drafts), run as one recurring job for every unit the directory has at that time.
     /// </summary>
-    public sealed class DailyUnitJobs(IDmsAuthDirectory directory, ExtraFieldsService extraFields, OnlineFormsService onlineForms)
+    public sealed class DailyUnitJobs(IDmsAuthDirectory directory, IServiceScopeFactory scopes)
     {
         public async Task RunAsync()
         {
             foreach (var unit in await directory.GetUnitsAsync())
             {
-                await extraFields.ProcessDailyAlertsAsync(unit.Id);
+                // Each unit has its own scope (and DbContext): what one unit's work leaves tracked,
+                // such as a refused cleanup-run row, is not saved again with the next unit's.
+                await using var scope = scopes.CreateAsyncScope();
+                await scope.ServiceProvider.GetRequiredService<ExtraFieldsService>().ProcessDailyAlertsAsync(unit.Id);
                 // An empty base URL: the configured one is used.
-                await onlineForms.CleanupExpiredFormsAsync(unit.Id, "");
+                await scope.ServiceProvider.GetRequiredService<OnlineFormsService>().CleanupExpiredFormsAsync(unit.Id, "");
             }
         }
     }
