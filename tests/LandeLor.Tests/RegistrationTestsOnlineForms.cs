@@ -1,6 +1,7 @@
 using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
+using Hangfire;
 using LandeLor.Authenticator;
 using LandeLor.Interfaces;
 using Microsoft.EntityFrameworkCore;
@@ -170,17 +171,51 @@ public class RegistrationTestsOnlineForms(AppFixture app)
     }
 
     [Fact]
+    public async Task A_draft_paid_at_the_processor_without_a_payment_record_is_adopted_by_the_reconciliation()
+    {
+        var (categoryId, pending, _) = await SeedDraftAsync();
+        await TemplateAsync(await app.SignInAsync(), categoryId);
+        // The order reaches the processor and is paid there, without the program's payment start.
+        using var hosts = new HttpClient { BaseAddress = new Uri(app.HostsAddress) };
+        var order = new { netopiaAccountData = new { netopiaUrl = "https://secure.mobilpay.ro/pay" }, paymentRequest = new { payment = new { amount = 25m, currency = "RON" } } };
+        (await hosts.PostAsJsonAsync($"/api/Netopia/addPayment?unitIdentifier=unit-primaria-exemplu&orderId={pending.OrderId}", order)).EnsureSuccessStatusCode();
+        (await hosts.PostAsync($"/api/Netopia/markPaid?orderId={pending.OrderId}", null)).EnsureSuccessStatusCode();
+
+        app.Factory.Services.GetRequiredService<IRecurringJobManager>().Trigger("online-payments-reconcile");
+        DmsOnlineFormPayment? payment = null;
+        for (var i = 0; i < 120 && payment?.CompletedAt == null; i++, await Task.Delay(250))
+            using (var scope = app.Factory.Services.CreateScope())
+                payment = await scope.ServiceProvider.GetRequiredService<ApplicationDbContext>().DmsOnlineFormPayments.AsNoTracking().SingleOrDefaultAsync(p => p.OrderId == pending.OrderId);
+        Assert.Equal((25m, "RON", "ana@exemplu.ro", "2850202123457", true), (payment!.Amount, payment.Currency, payment.Email, payment.PayerCode, payment.PaidAt != null));
+        using (var scope = app.Factory.Services.CreateScope())
+        {
+            var db = scope.ServiceProvider.GetRequiredService<ApplicationDbContext>();
+            Assert.False(await db.DmsOnlineFormPendings.AnyAsync(p => p.Id == pending.Id));
+            Assert.True(await db.DmsRegisters.AnyAsync(r => r.FileFolderId == payment.FlowRootFileFolderId));
+        }
+    }
+
+    [Fact]
     public async Task Expired_drafts_are_cleaned_with_their_files()
     {
         var (_, expired, _) = await SeedDraftAsync(DateTime.Now.AddMinutes(-1));
         var (_, live, _) = await SeedDraftAsync();
+        var (_, otherUnit, _) = await SeedDraftAsync(DateTime.Now.AddMinutes(-1));
+        using var scope = app.Factory.Services.CreateScope();
+        var db = scope.ServiceProvider.GetRequiredService<ApplicationDbContext>();
+        await db.DmsOnlineFormPendings.Where(p => p.Id == otherUnit.Id).ExecuteUpdateAsync(s => s.SetProperty(p => p.UnitId, 2));
         var client = await app.SignInAsync();
         Assert.True((await client.PostAsync("/api/onlineforms/cleanup-expired?clientBaseUrl=https://formulare.exemplu.ro", null)).IsSuccessStatusCode);
 
-        using var scope = app.Factory.Services.CreateScope();
-        var db = scope.ServiceProvider.GetRequiredService<ApplicationDbContext>();
         Assert.False(await db.DmsOnlineFormPendings.AnyAsync(p => p.Id == expired.Id));
         Assert.False(await db.DmsFilesFolders.AnyAsync(f => f.Id == expired.TempRootFolderId));
         Assert.True(await db.DmsOnlineFormPendings.AnyAsync(p => p.Id == live.Id));
+
+        // The daily work of every unit: unit 1's cleanup already ran today, unit 2's still runs.
+        app.Factory.Services.GetRequiredService<IRecurringJobManager>().Trigger("daily-unit-work");
+        for (var i = 0; i < 120 && await db.DmsOnlineFormPendings.AnyAsync(p => p.Id == otherUnit.Id); i++) await Task.Delay(250);
+        Assert.False(await db.DmsOnlineFormPendings.AnyAsync(p => p.Id == otherUnit.Id));
+        // The date-alert test runs unit 1's alerts of today itself: this run's log row goes.
+        await db.DmsDmsDailyOperationLogs.Where(l => l.UnitId == 1 && l.OperationType == "ProcessDailyAlerts").ExecuteDeleteAsync();
     }
 }
