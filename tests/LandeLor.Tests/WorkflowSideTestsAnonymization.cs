@@ -52,7 +52,7 @@ public class WorkflowSideTestsAnonymization(AppFixture app)
             await scope.ServiceProvider.GetRequiredService<IKeysSettingsService>().SaveAsync(2, 3, new SaveUnitAiSettingsRequest
             { AzureOcrEnabled = true, AzureOcrUseOcr = true, AzureOcrEndpoint = app.HostsAddress, AzureOcrKey = "cheie-ocr", AzureOcrPricePer1000PagesUsd = 1.5m });
 
-        Assert.Contains("Petitie fara date", await Text(await client.PostAsync("/api/WorkflowSide/anonymize", Form(Pdf("Petitie fara date", false)))));
+        Assert.Contains("Catre Primaria Comunei Exemplu, Obiectul cererii: certificat de urbanism", await Text(await client.PostAsync("/api/WorkflowSide/anonymize", Form(Pdf("Catre Primaria Comunei Exemplu, Obiectul cererii: certificat de urbanism", false)))));
         var response = await client.PostAsync("/api/WorkflowSide/anonymize", Form(Pdf("Ion Popescu, ion.ionescu@consiliu.example, CNP 1850101223341, 0722123456", true)));
         var anonymised = await Text(response);
         Assert.DoesNotContain("ion.ionescu@consiliu.example", anonymised);

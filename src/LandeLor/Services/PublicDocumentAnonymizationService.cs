@@ -488,18 +488,7 @@ public sealed class PublicDocumentAnonymizationService : IPublicDocumentAnonymiz
         // need 9–12 digits, and international numbers need 9–15.
         AddMatches(PhoneRegex.Matches(text).Where(m => CountDigits(m.Value) >= 9 && CountDigits(m.Value) <= 12), matches);
         AddMatches(InternationalPhoneRegex.Matches(text).Where(m => CountDigits(m.Value) >= 9 && CountDigits(m.Value) <= 15), matches);
-        AddMatches(CnpCandidateRegex.Matches(text).Where(m => IsValidRomanianCnp(m.Value)), matches);
-        AddMatches(SocialSecurityNumberRegex.Matches(text), matches);
-        AddMatches(IpAddressRegex.Matches(text), matches);
-        AddMatches(IbanRegex.Matches(text), matches);
-        AddMatches(PersonNameRegex.Matches(text), matches);
-        AddMatches(SalaryRegex.Matches(text), matches);
-        AddMatches(EmployeeCardRegex.Matches(text), matches);
-        AddMatches(BirthDataRegex.Matches(text), matches);
-        AddMatches(VehicleRegistrationRegex.Matches(text), matches);
-        AddMatches(GpsCoordinatesRegex.Matches(text), matches);
-        AddMatches(ExtendedLabeledPersonalDataRegex.Matches(text), matches);
-        AddMatches(LabeledPersonalDataRegex.Matches(text), matches);
+        AddMatches(CnpCandidateRegex.Matches(text), matches);
         AddMatches(AddressRegex.Matches(text), matches);
         AddMatches(RomanianAddressRegex.Matches(text), matches);
         AddMatches(LabeledCnpRegex.Matches(text), matches);
@@ -509,11 +498,6 @@ public sealed class PublicDocumentAnonymizationService : IPublicDocumentAnonymiz
         AddLabeledMatches(EnglishAddressRegex, text, matches);
         AddLabeledMatches(EnglishIdentityDocumentRegex, text, matches);
         AddLabeledMatches(LabeledLocationRegex, text, matches);
-        AddLabeledMatches(IntroducedPersonNameRegex, text, matches);
-        AddLabeledMatches(EnglishLabeledNameRegex, text, matches);
-        AddLabeledMatches(EnglishBirthDataRegex, text, matches);
-        AddLabeledMatches(EnglishLabeledValueRegex, text, matches);
-        AddLabeledMatches(EnglishSalaryRegex, text, matches);
         return matches;
     }
 
