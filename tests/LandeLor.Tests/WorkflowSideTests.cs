@@ -157,12 +157,7 @@ public class WorkflowSideDocumentTests(AppFixture app)
         var prepared = (await (await client.PostAsync("/api/WorkflowSide/unit-header/prepare", Form(template, "antet.pdf", "application/pdf"))).Content.ReadFromJsonAsync<UnitDocumentHeaderDto>())!;
         using (var band = SkiaSharp.SKBitmap.Decode(Convert.FromBase64String(prepared.ImageBase64!)))
             Assert.Equal(SkiaSharp.SKColors.Navy, band.GetPixel(band.Width / 2, 20));
-        using (var scope = app.Factory.Services.CreateScope())
-        {
-            var db = scope.ServiceProvider.GetRequiredService<ApplicationDbContext>();
-            db.TblSetups.Add(new TblSetup { Entity = "UnitDocumentHeader", Description = "2", Value1 = LandeLor.Services.UnitDocumentHeaderService.Serialize(prepared) });
-            await db.SaveChangesAsync();
-        }
+        (await client.PostAsJsonAsync("/api/WorkflowSide/unit-header/save", prepared)).EnsureSuccessStatusCode();
         Assert.Equal("antet.pdf", (await client.GetFromJsonAsync<UnitDocumentHeaderDto>("/api/WorkflowSide/unit-header"))!.FileName);
 
         var docx = await (await client.PostAsync("/api/WorkflowSide/unit-header/apply-docx", Form(Docx(), "d.docx", "application/vnd.openxmlformats-officedocument.wordprocessingml.document"))).Content.ReadAsByteArrayAsync();

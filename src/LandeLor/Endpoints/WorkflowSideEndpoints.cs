@@ -55,6 +55,9 @@ namespace LandeLor.Endpoints
             api.MapGet("/unit-watermark", (HttpContext http, UnitDocumentHeaderService s) => s.GetWatermarkAsync(http.DmsUser()!.UnitId));
             api.MapPost("/unit-header/prepare", async (IFormFile file, bool? footer) => UnitDocumentHeaderService.Prepare(await Bytes(file), file.FileName, footer == true));
             api.MapPost("/unit-watermark/prepare", async (IFormFile file) => UnitDocumentWatermark.PrepareImage(await Bytes(file), file.FileName));
+            api.MapPost("/unit-header/save", (UnitDocumentHeaderDto header, HttpContext http, UnitDocumentHeaderService s) => s.SaveAsync("UnitDocumentHeader", http.DmsUser()!.UnitId, UnitDocumentHeaderService.Serialize(header)));
+            api.MapPost("/unit-footer/save", (UnitDocumentHeaderDto footer, HttpContext http, UnitDocumentHeaderService s) => s.SaveAsync("UnitDocumentFooter", http.DmsUser()!.UnitId, UnitDocumentHeaderService.Serialize(footer)));
+            api.MapPost("/unit-watermark/save", (UnitDocumentWatermarkDto watermark, HttpContext http, UnitDocumentHeaderService s) => s.SaveAsync("UnitDocumentWatermark", http.DmsUser()!.UnitId, UnitDocumentWatermark.Serialize(watermark)));
             api.MapPost("/unit-watermark/render", (UnitDocumentWatermarkDto watermark) => Results.File(UnitDocumentWatermark.Render(watermark), "image/png"));
             api.MapPost("/unit-header/apply-docx", async (IFormFile file, HttpContext http, UnitDocumentHeaderService s) =>
                 Results.File(await s.ApplyDocxAsync(await Bytes(file), http.DmsUser()!.UnitId), file.ContentType, file.FileName));

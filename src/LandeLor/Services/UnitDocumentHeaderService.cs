@@ -29,6 +29,14 @@ public class UnitDocumentHeaderService(IApplicationDbContext db)
             .Select(p => p.Value1).FirstOrDefaultAsync();
         return string.IsNullOrWhiteSpace(v) ? null : JsonSerializer.Deserialize<UnitDocumentWatermarkDto>(v);
     }
+    /// <summary>Stores a unit's setting (entity UnitDocumentHeader, UnitDocumentFooter or UnitDocumentWatermark), replacing the one it had.</summary>
+    public async Task SaveAsync(string entity, int unitId, string? value)
+    {
+        var row = await din.TblSetups.FirstOrDefaultAsync(p => p.Entity == entity && p.Description == unitId.ToString());
+        if (row is null) din.TblSetups.Add(row = new SyviTecDB.Models.ContextGeneral.TblSetup { Entity = entity, Description = unitId.ToString() });
+        row.Value1 = value;
+        await din.SaveChangesAsync();
+    }
     public static UnitDocumentHeaderDto? Deserialize(string? json) => string.IsNullOrWhiteSpace(json) ? null : JsonSerializer.Deserialize<UnitDocumentHeaderDto>(json);
     public static string? Serialize(UnitDocumentHeaderDto? header)
     {
