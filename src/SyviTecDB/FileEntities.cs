@@ -50,7 +50,7 @@ namespace SyviTecDB.Models.ContextGeneral
         public int? StepGroupId { get; set; }
         public int? FileVersionId { get; set; }
         public int? CurrentFileStepId { get; set; }
-        public string? Status { get; set; }
+        public string? Status { get; set; } = "1";
         public string? Stage { get; set; }
         public string? InitiatorTask { get; set; }
         public string? InitiatorTaskType { get; set; }
@@ -60,8 +60,9 @@ namespace SyviTecDB.Models.ContextGeneral
         public DateTime? CurrentInitiatorTaskAssignedTaskAt { get; set; }
         public string? CurrentPelvavioTeSystemUserAdmins { get; set; }
 
-        public int? Active { get; set; }
-        public int? Display { get; set; }
+        // A new entry is active, displayed and of status "1" (what the category grid selects), whoever writes it.
+        public int? Active { get; set; } = 1;
+        public int? Display { get; set; } = 1;
         public int? EmployeeIdCreate { get; set; }
         public bool IsInTrash { get; set; }
         public int? DmsDocumentTypeId { get; set; }

@@ -171,5 +171,7 @@ public class WorkflowSideMailTests(AppFixture app)
         var bytes = await scope.ServiceProvider.GetRequiredService<IAzureBlobService>().ReadBlobInByteArray(row.File!.Url!);
         Assert.Equal("cerere online", System.Text.Encoding.UTF8.GetString(bytes!));
         Assert.Equal(2, await db.DmsFilesFolders.CountAsync(f => f.ParentId == folder && f.Name!.StartsWith("anexa")));
+        var grid = await (await app.SignInAsync()).GetFromJsonAsync<JsonElement>($"/api/category-listings/documents/{categoryId}");
+        Assert.Equal(fileFolderId, grid.GetProperty("data").EnumerateArray().Single().GetProperty("id").GetInt32());
     }
 }

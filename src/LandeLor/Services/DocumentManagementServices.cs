@@ -125,7 +125,7 @@ namespace LandeLor.Services
                 UnitId = unitId, UserId = previous?.UserId ?? userId, EmployeeIdCreate = previous?.UserId ?? userId, AddByUserId = userId, FileId = stored!.Id,
                 ParentId = targetFolder.Id, Name = previous?.Name ?? stored.Name, IsFolder = false, IsPublic = false,
                 CategoryId = categoryId ?? previous?.CategoryId, IsCurrentVersion = true,
-                EntryDate = previous?.EntryDate ?? now, LastWriteTime = now, Active = 1, Display = 1, Status = "1"
+                EntryDate = previous?.EntryDate ?? now, LastWriteTime = now
             };
             foreach (var tag in previous?.Tags ?? new List<DmsFileTag>())
                 entry.Tags.Add(tag);
