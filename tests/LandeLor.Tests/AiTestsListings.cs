@@ -18,19 +18,14 @@ public class AiTestsListings(AppFixture app)
         var category = new DmsCategory { UnitId = 1, Name = "Lista " + Guid.NewGuid().ToString("N")[..6] };
         db.DmsCategories.Add(category);
         await db.SaveChangesAsync();
-        // The grid's meta columns and the values its filters read share the extra field's id.
-        var field = new DmsExtraField { UnitId = 1, CategoryId = category.Id, Name = "Suma", TypeCode = 3 };
-        db.DmsExtraFields.Add(field);
-        await db.SaveChangesAsync();
-        var meta = new DmsTypesExtraFieldsMetum { Id = field.Id, Categoryid = category.Id, Description = "Suma", TypeCode = 3, Active = 1 };
+        var meta = new DmsTypesExtraFieldsMetum { Categoryid = category.Id, Description = "Suma", TypeCode = 3, Active = 1 };
         db.DmsTypesExtraFieldsMeta.Add(meta);
         await db.SaveChangesAsync();
         foreach (var (name, sum, display) in new[] { ("A1", 50m, 1), ("B2", 150m, 1), ("C3", 250m, 1), ("D4", 500m, 0) })
         {
-            var file = new DmsFilesFolder { Name = name, UnitId = 1, CategoryId = category.Id, IsFolder = false, Active = 1, Display = display, Status = "1" };
+            var file = new DmsFilesFolder { Name = name, UnitId = 1, CategoryId = category.Id, IsFolder = false, Display = display };
             db.DmsFilesFolders.Add(file);
             await db.SaveChangesAsync();
-            db.DmsExtraFieldValues.Add(new DmsExtraFieldValue { UnitId = 1, ExtraFieldId = meta.Id, FileFolderId = file.Id, NumberValue = sum });
             db.DmsFilesMetaTypes.Add(new DmsFilesMetaType { Fileid = file.Id, TypeId = meta.Id, Value = sum.ToString(System.Globalization.CultureInfo.InvariantCulture) });
         }
         await db.SaveChangesAsync();

@@ -50,20 +50,12 @@ namespace IxroNex.Services
                 case "==":
                     // Only documents that have a stored, non-null value for this field can match.
                     // A document with no value is excluded by "=" and also by "!=".
-                    q = q.Where(ff => _dmsDB.DmsExtraFieldValues.Any(v =>
-                        v.FileFolderId == ff.Id &&
-                        v.ExtraFieldId == extraFieldId &&
-                        v.BooleanValue.HasValue &&
-                        v.BooleanValue.Value == b));
+                    ApplyMetaValueFilter(ref q, MetaValues(extraFieldId).Where(v => ParseBoolLoose(v.Value) == b));
                     break;
 
                 case "<>":
                 case "!=":
-                    q = q.Where(ff => _dmsDB.DmsExtraFieldValues.Any(v =>
-                        v.FileFolderId == ff.Id &&
-                        v.ExtraFieldId == extraFieldId &&
-                        v.BooleanValue.HasValue &&
-                        v.BooleanValue.Value != b));
+                    ApplyMetaValueFilter(ref q, MetaValues(extraFieldId).Where(v => ParseBoolLoose(v.Value) == !b));
                     break;
             }
         }
@@ -71,25 +63,35 @@ namespace IxroNex.Services
         /// Keeps the documents that have a value of the field among vals; the query is left
         /// unfiltered when vals is null (value unreadable or operator not supported).
         /// </summary>
-        private void ApplyMetaValueFilter(ref IQueryable<DmsFilesFolder> q, IQueryable<DmsExtraFieldValue>? vals)
+        private void ApplyMetaValueFilter<T>(ref IQueryable<DmsFilesFolder> q, IEnumerable<(int FileId, T Value)>? vals)
         {
             if (vals == null) return;
-            q = q.Where(ff => vals.Any(v => v.FileFolderId == ff.Id));
+            var ids = vals.Select(v => v.FileId).Distinct().ToList();
+            q = q.Where(ff => ids.Contains(ff.Id));
         }
+
+        /// <summary>
+        /// The values of a meta column as the grid shows them (DmsFilesMetaTypes): the value-list
+        /// entry, else the trimmed text; empty values are left out.
+        /// </summary>
+        private List<(int FileId, string Value)> MetaValues(int typeId) => _dmsDB.DmsFilesMetaTypes.AsNoTracking()
+            .Where(v => v.TypeId == typeId)
+            .Select(v => new { v.Fileid, Raw = (v.ValuelistId ?? 0) > 0 && v.Valuelist != null ? v.Valuelist.Description : v.Value })
+            .AsEnumerable().Where(v => !string.IsNullOrWhiteSpace(v.Raw)).Select(v => (v.Fileid, v.Raw!.Trim())).ToList();
 
         private void ApplyDateMetaFilter(ref IQueryable<DmsFilesFolder> q, int extraFieldId, string op, object value)
         {
             if (!TryParseDate(value, out var d)) return;
             var day = d.Date; var next = day.AddDays(1);
-            var v0 = _dmsDB.DmsExtraFieldValues.Where(v => v.ExtraFieldId == extraFieldId && v.DateTimeValue.HasValue);
+            var v0 = MetaValues(extraFieldId).Select(v => (v.FileId, Value: TryParseDate(v.Value, out var x) ? x : (DateTime?)null)).Where(v => v.Value.HasValue);
             ApplyMetaValueFilter(ref q, op switch
             {
-                "=" or "==" => v0.Where(v => v.DateTimeValue >= day && v.DateTimeValue < next),
-                "<>" or "!=" => v0.Where(v => v.DateTimeValue < day || v.DateTimeValue >= next),
-                ">" => v0.Where(v => v.DateTimeValue >= next),
-                ">=" => v0.Where(v => v.DateTimeValue >= day),
-                "<" => v0.Where(v => v.DateTimeValue < day),
-                "<=" => v0.Where(v => v.DateTimeValue < next),
+                "=" or "==" => v0.Where(v => v.Value >= day && v.Value < next),
+                "<>" or "!=" => v0.Where(v => v.Value < day || v.Value >= next),
+                ">" => v0.Where(v => v.Value >= next),
+                ">=" => v0.Where(v => v.Value >= day),
+                "<" => v0.Where(v => v.Value < day),
+                "<=" => v0.Where(v => v.Value < next),
                 _ => null
             });
         }
@@ -97,15 +99,15 @@ namespace IxroNex.Services
         private void ApplyIntMetaFilter(ref IQueryable<DmsFilesFolder> q, int extraFieldId, string op, object value)
         {
             if (!TryParseInt(value, out var n)) return;
-            var v0 = _dmsDB.DmsExtraFieldValues.Where(v => v.ExtraFieldId == extraFieldId && v.IntValue.HasValue);
+            var v0 = MetaValues(extraFieldId).Select(v => (v.FileId, Value: TryParseInt(v.Value, out var x) ? x : (int?)null)).Where(v => v.Value.HasValue);
             ApplyMetaValueFilter(ref q, op switch
             {
-                "=" or "==" => v0.Where(v => v.IntValue == n),
-                "<>" or "!=" => v0.Where(v => v.IntValue != n),
-                ">" => v0.Where(v => v.IntValue > n),
-                ">=" => v0.Where(v => v.IntValue >= n),
-                "<" => v0.Where(v => v.IntValue < n),
-                "<=" => v0.Where(v => v.IntValue <= n),
+                "=" or "==" => v0.Where(v => v.Value == n),
+                "<>" or "!=" => v0.Where(v => v.Value != n),
+                ">" => v0.Where(v => v.Value > n),
+                ">=" => v0.Where(v => v.Value >= n),
+                "<" => v0.Where(v => v.Value < n),
+                "<=" => v0.Where(v => v.Value <= n),
                 _ => null
             });
         }
@@ -114,15 +116,15 @@ namespace IxroNex.Services
         {
             if (!TryParseDouble(value, out var dbl)) return;
             var n = (decimal)dbl;
-            var v0 = _dmsDB.DmsExtraFieldValues.Where(v => v.ExtraFieldId == extraFieldId && v.NumberValue.HasValue);
+            var v0 = MetaValues(extraFieldId).Select(v => (v.FileId, Value: TryParseDouble(v.Value, out var x) ? (decimal)x : (decimal?)null)).Where(v => v.Value.HasValue);
             ApplyMetaValueFilter(ref q, op switch
             {
-                "=" or "==" => v0.Where(v => v.NumberValue == n),
-                "<>" or "!=" => v0.Where(v => v.NumberValue != n),
-                ">" => v0.Where(v => v.NumberValue > n),
-                ">=" => v0.Where(v => v.NumberValue >= n),
-                "<" => v0.Where(v => v.NumberValue < n),
-                "<=" => v0.Where(v => v.NumberValue <= n),
+                "=" or "==" => v0.Where(v => v.Value == n),
+                "<>" or "!=" => v0.Where(v => v.Value != n),
+                ">" => v0.Where(v => v.Value > n),
+                ">=" => v0.Where(v => v.Value >= n),
+                "<" => v0.Where(v => v.Value < n),
+                "<=" => v0.Where(v => v.Value <= n),
                 _ => null
             });
         }
@@ -131,15 +133,15 @@ namespace IxroNex.Services
         private void ApplyStringMetaFilter(ref IQueryable<DmsFilesFolder> q, int extraFieldId, string op, object value)
         {
             var s = (value?.ToString() ?? "").Trim().ToLower();
-            var v0 = _dmsDB.DmsExtraFieldValues.Where(v => v.ExtraFieldId == extraFieldId && v.StringValue != null);
+            var v0 = MetaValues(extraFieldId);
             ApplyMetaValueFilter(ref q, op switch
             {
-                "=" or "==" => v0.Where(v => v.StringValue!.ToLower() == s),
-                "<>" or "!=" => v0.Where(v => v.StringValue!.ToLower() != s),
-                "contains" => v0.Where(v => v.StringValue!.ToLower().Contains(s)),
-                "notcontains" => v0.Where(v => !v.StringValue!.ToLower().Contains(s)),
-                "startswith" => v0.Where(v => v.StringValue!.ToLower().StartsWith(s)),
-                "endswith" => v0.Where(v => v.StringValue!.ToLower().EndsWith(s)),
+                "=" or "==" => v0.Where(v => v.Value.ToLower() == s),
+                "<>" or "!=" => v0.Where(v => v.Value.ToLower() != s),
+                "contains" => v0.Where(v => v.Value.ToLower().Contains(s)),
+                "notcontains" => v0.Where(v => !v.Value.ToLower().Contains(s)),
+                "startswith" => v0.Where(v => v.Value.ToLower().StartsWith(s)),
+                "endswith" => v0.Where(v => v.Value.ToLower().EndsWith(s)),
                 _ => null
             });
         }
