@@ -119,6 +119,8 @@ public class AiTestsImport(AppFixture app)
     public async Task Import_that_makes_its_category_saves_the_values_in_its_fields()
     {
         var (client, _, _) = await SetUpAsync(app);
+        var onlyFiles = await client.PostAsync("/api/ai-import/start", Form(new[] { ("aviz.pdf", Pdf("AVIZ nr 3")) }, "files"));
+        Assert.Equal("Trebuie să selectezi cel puțin o categorie.", (await onlyFiles.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("message").GetString());
         var started = await client.PostAsync("/api/ai-import/start", Form(new[] { ("aviz.pdf", Pdf("AVIZ nr 3", "Emitent: Primaria Exemplu")) }, "files", ("CreateCategories", true)));
         Assert.True(started.IsSuccessStatusCode, await started.Content.ReadAsStringAsync());
         var job = (await started.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("jobId").GetInt32();

@@ -18,7 +18,7 @@ namespace LandeLor.Endpoints
             keys.MapGet("/chatbot-enabled", (HttpContext http, IKeysSettingsService s) => s.IsChatbotAssistantEnabledAsync(http.DmsUser()!.UnitId));
 
             var ai = app.MapGroup("/api/ai-import").RequireDmsUser().DisableAntiforgery();
-            ai.MapPost("/start", (HttpContext h, IAIImportService s, [FromForm] AIImportStartRequest req, IFormFileCollection files) => s.StartAsync(h.DmsUser()!.UnitId, h.DmsUser()!.Id, req, files.ToList()));
+            ai.MapPost("/start", (HttpContext h, IAIImportService s, [FromForm] AIImportStartRequest req, IFormFileCollection files) => s.StartAsync(h.DmsUser()!.UnitId, h.DmsUser()!.Id, req ?? new(), files.ToList()));
             ai.MapPost("/pdf-bytes", (HttpContext h, IAIImportService s, AIImportPdfBytesMinimalRequest req) => s.ImportPdfBytesAsync(h.DmsUser()!.UnitId, h.DmsUser()!.Id, req));
             ai.MapGet("/status/{jobId:int}", (HttpContext h, IAIImportService s, int jobId) => s.GetStatusAsync(jobId, h.DmsUser()!.UnitId, h.DmsUser()!.Id));
             ai.MapPost("/finalize/{jobId:int}", (HttpContext h, IAIImportService s, int jobId, AIImportFinalizeRequest req) => s.FinalizeAsync(jobId, h.DmsUser()!.UnitId, h.DmsUser()!.Id, req));
