@@ -23,12 +23,6 @@ public interface IDocumentManagementServices
     Task ChangeDocumentCategoryAsync(int fileFolderId, int newCategoryId, int unitId, int userId,
         bool logCategoryChanged = false, bool bypassAIRuleForThisSave = false);
     Task HardDeleteFileFolderAsync(int fileFolderId, int unitId, int userId, bool isSuperAdmin);
-    /// <summary>
-    /// Looks for a stored invoice of the unit with the same supplier (by name, CIF or the
-    /// alternative CIF), number and amount.
-    /// </summary>
-    Task<(string Status, string? Reason, int? ExistingFileId, int? BoxFolderId, string? BoxFolderName)> CheckInvoiceDuplicateAsync(
-        int unitId, string vendorName, string invoiceNumber, decimal? amount, string? vendorCif, string? alternativeCif);
     byte[] ConvertDocxToPdfWithDevExpress(byte[] docx);
     byte[] ConvertXlsxToPdfWithDevExpress(byte[] xlsx);
     byte[] ConvertTxtToPdfLandscape(byte[] txt);

@@ -235,10 +235,6 @@ namespace LandeLor.Services
             await _dmsDB.DmsFiles.Where(f => fileIds.Contains(f.Id) && !_dmsDB.DmsFilesFolders.Any(ff => ff.FileId == f.Id)).ExecuteDeleteAsync();
         }
 
-        public Task<(string Status, string? Reason, int? ExistingFileId, int? BoxFolderId, string? BoxFolderName)> CheckInvoiceDuplicateAsync(
-            int unitId, string vendorName, string invoiceNumber, decimal? amount, string? vendorCif, string? alternativeCif) =>
-            throw new NotSupportedException("Funcția nu este disponibilă în această versiune.");
-
         public byte[] ConvertDocxToPdfWithDevExpress(byte[] docx)
         {
             using var server = new RichEditDocumentServer();
