@@ -125,7 +125,7 @@ namespace LandeLor.Services
                 UnitId = unitId, UserId = previous?.UserId ?? userId, EmployeeIdCreate = previous?.UserId ?? userId, AddByUserId = userId, FileId = stored!.Id,
                 ParentId = targetFolder.Id, Name = previous?.Name ?? stored.Name, IsFolder = false, IsPublic = false,
                 CategoryId = categoryId ?? previous?.CategoryId, IsCurrentVersion = true,
-                EntryDate = previous?.EntryDate ?? now, LastWriteTime = now, Active = 1, Display = 1, Status = "1"
+                EntryDate = previous?.EntryDate ?? now, LastWriteTime = now
             };
             foreach (var tag in previous?.Tags ?? new List<DmsFileTag>())
                 entry.Tags.Add(tag);
@@ -234,10 +234,6 @@ namespace LandeLor.Services
             // A stored file still named by another entry (an earlier version) stays.
             await _dmsDB.DmsFiles.Where(f => fileIds.Contains(f.Id) && !_dmsDB.DmsFilesFolders.Any(ff => ff.FileId == f.Id)).ExecuteDeleteAsync();
         }
-
-        public Task<(string Status, string? Reason, int? ExistingFileId, int? BoxFolderId, string? BoxFolderName)> CheckInvoiceDuplicateAsync(
-            int unitId, string vendorName, string invoiceNumber, decimal? amount, string? vendorCif, string? alternativeCif) =>
-            throw new NotSupportedException("Funcția nu este disponibilă în această versiune.");
 
         public byte[] ConvertDocxToPdfWithDevExpress(byte[] docx)
         {
