@@ -197,7 +197,8 @@ namespace LandeLor.Services
                     var azureUrl = await _azureBlobService.UploadFileToBlob(
                         azureFileName,
                         file.FileBytes,
-                        unitId
+                        unitId,
+                        file.ContentType
                     );
 
                     // An empty URL stops the whole upload. Files of the same list stored before
