@@ -100,16 +100,7 @@ namespace IxroNex.Services
         {
             if (!TryParseInt(value, out var n)) return;
             var v0 = MetaValues(extraFieldId).Select(v => (v.FileId, Value: TryParseInt(v.Value, out var x) ? x : (int?)null)).Where(v => v.Value.HasValue);
-            ApplyMetaValueFilter(ref q, op switch
-            {
-                "=" or "==" => v0.Where(v => v.Value == n),
-                "<>" or "!=" => v0.Where(v => v.Value != n),
-                ">" => v0.Where(v => v.Value > n),
-                ">=" => v0.Where(v => v.Value >= n),
-                "<" => v0.Where(v => v.Value < n),
-                "<=" => v0.Where(v => v.Value <= n),
-                _ => null
-            });
+            ApplyMetaValueFilter(ref q, CompareMetaValues(v0, op, n));
         }
 
         private void ApplyNumberMetaFilter(ref IQueryable<DmsFilesFolder> q, int extraFieldId, string op, object value)
@@ -117,17 +108,21 @@ namespace IxroNex.Services
             if (!TryParseDouble(value, out var dbl)) return;
             var n = (decimal)dbl;
             var v0 = MetaValues(extraFieldId).Select(v => (v.FileId, Value: TryParseDouble(v.Value, out var x) ? (decimal)x : (decimal?)null)).Where(v => v.Value.HasValue);
-            ApplyMetaValueFilter(ref q, op switch
-            {
-                "=" or "==" => v0.Where(v => v.Value == n),
-                "<>" or "!=" => v0.Where(v => v.Value != n),
-                ">" => v0.Where(v => v.Value > n),
-                ">=" => v0.Where(v => v.Value >= n),
-                "<" => v0.Where(v => v.Value < n),
-                "<=" => v0.Where(v => v.Value <= n),
-                _ => null
-            });
+            ApplyMetaValueFilter(ref q, CompareMetaValues(v0, op, n));
         }
+
+        /// <summary>The values that compare with n as op says; null for an operator that does not compare.</summary>
+        private static IEnumerable<(int FileId, T? Value)>? CompareMetaValues<T>(IEnumerable<(int FileId, T? Value)> v0, string op, T n)
+            where T : struct, IComparable<T> => op switch
+        {
+            "=" or "==" => v0.Where(v => v.Value!.Value.CompareTo(n) == 0),
+            "<>" or "!=" => v0.Where(v => v.Value!.Value.CompareTo(n) != 0),
+            ">" => v0.Where(v => v.Value!.Value.CompareTo(n) > 0),
+            ">=" => v0.Where(v => v.Value!.Value.CompareTo(n) >= 0),
+            "<" => v0.Where(v => v.Value!.Value.CompareTo(n) < 0),
+            "<=" => v0.Where(v => v.Value!.Value.CompareTo(n) <= 0),
+            _ => null
+        };
 
         /// <summary>Text criteria compare without regard to case.</summary>
         private void ApplyStringMetaFilter(ref IQueryable<DmsFilesFolder> q, int extraFieldId, string op, object value)
