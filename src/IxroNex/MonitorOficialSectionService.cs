@@ -57,6 +57,7 @@ namespace IxroNex
         /// </summary>
         public async Task<MonitorOficialSectionConfigDto> SaveConfigAsync(int unitId, int userId, SaveMonitorOficialSectionRequest request)
         {
+            await using var transaction = await _db.Instance.Database.BeginTransactionAsync();
             var now = DateTime.UtcNow;
             var section = await _db.DmsMonitorOficialSections
                 .FirstOrDefaultAsync(s => s.UnitId == unitId);
@@ -97,8 +98,8 @@ namespace IxroNex
                 _db.DmsMonitorOficialCards.RemoveRange(
                     _db.DmsMonitorOficialCards.Where(c => c.MonitorOficialSectionId == section.Id));
 
-                // The deletions are committed before any insert. No transaction wraps this method,
-                // so a failure later leaves the unit with its old cards already gone.
+                // The deletions are saved before any insert. A transaction wraps this method,
+                // so a failure later rolls back and the unit keeps its old cards.
                 await _db.Instance.SaveChangesAsync();
             }
 
@@ -138,6 +139,8 @@ namespace IxroNex
                 var (cardId, parentSubCardId, dtos) = subCardTasks[i];
                 await SaveSubCardsAsync(dtos, cardId, parentSubCardId);
             }
+
+            await transaction.CommitAsync();
 
             // Read back from the store so the caller receives the new Ids and the resolved
             // status-page URLs; the section exists by now, so the result is not null.
