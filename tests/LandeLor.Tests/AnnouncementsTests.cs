@@ -153,6 +153,11 @@ public class AnnouncementsTests(AppFixture app)
         Assert.Equal(2, stats.GetProperty("totalViews").GetInt64());
         var ana = await app.SignInAsync("ana.popescu", "parola123");
         Assert.Equal(HttpStatusCode.Forbidden, (await ana.GetAsync($"/api/announcements/categories/{id}/analytics")).StatusCode);
+
+        // A category made inactive is no longer published, by key or by id.
+        await Json(await admin.PutAsJsonAsync($"/api/announcements/categories/{id}", new { name = "Inactiva", displayMode = "cards", isActive = false }));
+        Assert.Equal(HttpStatusCode.NotFound, (await app.Client.GetAsync($"/api/AnnouncementPublic/category/{key}")).StatusCode);
+        Assert.Equal(HttpStatusCode.NotFound, (await app.Client.GetAsync($"/api/AnnouncementPublic/category-by-id/{id}")).StatusCode);
     }
 
     [Fact]

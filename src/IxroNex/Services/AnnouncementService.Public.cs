@@ -10,7 +10,7 @@ namespace IxroNex.Services
         {
             var category = await _db.DmsAnnouncementCategories
                 .AsNoTracking()
-                .FirstOrDefaultAsync(c => c.EmbedKey == embedKey && !c.IsDeleted);
+                .FirstOrDefaultAsync(c => c.EmbedKey == embedKey && c.IsActive && !c.IsDeleted);
 
             return category == null ? null : await BuildPublicAnnouncementCategoryAsync(category, apiBaseUrl, search);
         }
@@ -19,7 +19,7 @@ namespace IxroNex.Services
         {
             var category = await _db.DmsAnnouncementCategories
                 .AsNoTracking()
-                .FirstOrDefaultAsync(c => c.Id == categoryId && !c.IsDeleted);
+                .FirstOrDefaultAsync(c => c.Id == categoryId && c.IsActive && !c.IsDeleted);
 
             return category == null ? null : await BuildPublicAnnouncementCategoryAsync(category, apiBaseUrl, search);
         }
