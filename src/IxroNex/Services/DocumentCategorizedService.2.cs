@@ -176,7 +176,7 @@ namespace IxroNex.Services
             var s = v.ToString();
 
             // încercăm invariant (.) și cultura curentă
-            return double.TryParse(s, NumberStyles.Any, CultureInfo.InvariantCulture, out result)
+            return double.TryParse(s, NumberStyles.Any & ~NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out result)
                 || double.TryParse(s, NumberStyles.Any, CultureInfo.CurrentCulture, out result);
         }
 
