@@ -157,11 +157,10 @@ namespace IxroNex.Services
                     _PartitionTemplate = pFold != null ? pFold.Value : "",
                     _CountProiect = 0,
                     // ✅ fallback: dacă nu e predefined, luăm UpdatedAt, apoi CreatedAt
-                    _CreatedAt = pPred != null
-                        ? ParseDateOrNull(pPred.Value)
-                        : d.UpdatedAt != default
+                    _CreatedAt = (pPred != null ? ParseDateOrNull(pPred.Value) : null)
+                        ?? (d.UpdatedAt != default
                             ? d.UpdatedAt
-                            : (d.CreatedAt != default ? d.CreatedAt : (DateTimeOffset?)null),
+                            : (d.CreatedAt != default ? d.CreatedAt : (DateTimeOffset?)null)),
                     _PricipalStatus = new Dmsdocumentsstatus
                     {
                         Id = s != null ? s.Id : 0,
@@ -398,11 +397,10 @@ namespace IxroNex.Services
                     _Workflows = wf,
                     _LocationId = d.LocationId,
                     _CountProiect = 0,
-                    _CreatedAt = pPred != null
-                                ? ParseDateOrNull(pPred.Value)
-                                : d.UpdatedAt != default
+                    _CreatedAt = (pPred != null ? ParseDateOrNull(pPred.Value) : null)
+                                ?? (d.UpdatedAt != default
                                     ? d.UpdatedAt
-                                    : (d.CreatedAt != default ? d.CreatedAt : (DateTimeOffset?)null),
+                                    : (d.CreatedAt != default ? d.CreatedAt : (DateTimeOffset?)null)),
                     _Archives = da,
                     _PartitionTemplate = pFold != null ? pFold.Value : ""
                 };
