@@ -105,7 +105,7 @@ LEFT JOIN LATERAL (
             var picked = executedRes.GroupBy(x => x.FileFolderId).Select(g=>new MyPermsDto
             {
                 CanPreview = g.Any(v => v.CanPreview.GetValueOrDefault()),
-                CanOpenExternally = g.Any(v => v.CanOpenExternally),
+                CanOpenExternally = g.Any(v => v.CanOpenExternally.GetValueOrDefault()),
                 CanDownload = g.Any(v => v.CanDownload.GetValueOrDefault()),
                 CanAddVersion = g.Any(v => v.CanAddVersion.GetValueOrDefault()),
                 CanEdit = g.Any(v => v.CanEdit.GetValueOrDefault()),
@@ -135,8 +135,9 @@ LEFT JOIN LATERAL (
 WITH RECURSIVE folder_parents AS (
     -- Base: Start with given folder
     SELECT id AS current_folder_id,
-           parent_id AS source_folder_id,
-           name AS source_folder_name
+           id AS source_folder_id,
+           name AS source_folder_name,
+           0 AS depth
     FROM "SystemContext"."file_folders"
     WHERE id = {0}
       AND is_folder = true
@@ -145,11 +146,13 @@ WITH RECURSIVE folder_parents AS (
     UNION ALL
 
     -- Recursive: Go up to parent folders
-    SELECT p.parent_id AS current_folder_id,
+    SELECT fp.current_folder_id,
            p.id AS source_folder_id,
-           p.name AS source_folder_name
+           p.name AS source_folder_name,
+           fp.depth + 1
     FROM "SystemContext"."file_folders" p
-    INNER JOIN folder_parents fp ON p.id = fp.current_folder_id
+    INNER JOIN "SystemContext"."file_folders" c ON p.id = c.parent_id
+    INNER JOIN folder_parents fp ON c.id = fp.source_folder_id
     WHERE p.is_folder = true
       AND p.is_deleted = false
 ),
@@ -163,6 +166,7 @@ has_fields AS (
     INNER JOIN "SystemContext"."folder_extra_field_selects" fefs
         ON fefs.file_folder_id = fp.source_folder_id
         AND (fefs.IsDeleted IS NULL OR fefs.IsDeleted != true) -- Optional soft delete check
+    ORDER BY fp.current_folder_id, fp.depth
 ),
 -- Get the actual fields, fallback to system-level fields if needed
 resolved_fields AS (
@@ -202,7 +206,8 @@ resolved_fields AS (
       AND (edefs.IsDeleted IS NULL OR edefs.IsDeleted != true)
       AND sys.name = 'System'
       AND sys.parent_id IS NULL
-      AND NOT EXISTS (SELECT 1 FROM has_fields hf WHERE hf.current_folder_id != fp.current_folder_id)
+      AND fp.depth = 0
+      AND NOT EXISTS (SELECT 1 FROM has_fields hf WHERE hf.current_folder_id = fp.current_folder_id)
 )
 SELECT target_folder_id,
        field_id,
@@ -371,14 +376,14 @@ ORDER BY target_folder_id, field_id;
 
         /// <summary>
         /// Properties are bound by name to the SQL aliases, so renaming one means renaming the
-        /// alias too. CanOpenExternally is non-nullable, so a null from the LEFT JOIN cannot be
-        /// read into it.
+        /// alias too. The permission flags are nullable, so a null from the LEFT JOIN can be
+        /// read into them.
         /// </summary>
         private sealed class FolderPermissionRow
         {
             public int FileFolderId { get; set; }
             public bool? CanPreview { get; set; }
-            public bool CanOpenExternally { get; set; }
+            public bool? CanOpenExternally { get; set; }
             public bool? CanDownload { get; set; }
             public bool? CanAddVersion { get; set; }
             public bool? CanEdit { get; set; }
