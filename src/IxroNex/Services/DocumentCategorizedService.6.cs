@@ -287,7 +287,7 @@ namespace IxroNex.Services
                             LastVersionContentType = f.LastVersionContentType,
 
                             OriginalFolder =
-                                f.ParentId == systemIds.First()
+                                f.ParentId != null && systemIds.Contains(f.ParentId.Value)
                                 ? " "
                                 : _context.DmsFiles
                                     .Where(df => df.Id == f.ParentId)
@@ -423,7 +423,7 @@ namespace IxroNex.Services
                                                 .FirstOrDefault()
                                             : null,
 
-                        Rights = new
+                        Rights = item.userAccess != null ? new
                         {
                             canPreview = item.userAccess!.CanPreview,
                             canOpenExtern = item.userAccess!.CanOpenExternally,
@@ -436,7 +436,7 @@ namespace IxroNex.Services
                             canSign = item.userAccess!.AuthorizedToSign,
                             canShareExtern = item.userAccess!.CanShareExtern,
                             canConnect = item.userAccess!.CanConnect
-                        },
+                        } : null,
                             LastVersionFileName      = item.f.LastVersionFileName,
                             LastVersionContentType   = item.f.LastVersionContentType
                 });
@@ -652,7 +652,7 @@ namespace IxroNex.Services
                 .Distinct()
                 .ToListAsync();
 
-            return new OkObjectResult(new List<MetaColumnDto>());
+            return new OkObjectResult(metaColumns);
         }
         
         public async Task<IActionResult> GetMetaColumnsByFolderIdAsync(int folderId, UserInfoToken userInfoToken)
@@ -721,7 +721,7 @@ namespace IxroNex.Services
                 join mtv in _context.MetaRecordValues.AsNoTracking()
                     on f.Id equals mtv.FileFolderId
                 join c in _context.MetaColumns.AsNoTracking()
-                    on mtv.ColumnId equals c.Id
+                    on mtv.ColumnId equals (int?)c.Id
                 where f.Id == folderId
                     && f.CategoryId == categoryId
                     && f.IsFolder == true
