@@ -110,6 +110,9 @@ namespace IxroNex.Services
             var loadResult = await DataSourceLoader.LoadAsync(summaryQuery, loadOptions);
 
             var pageList = loadResult.data.Cast<object>().ToList();
+            // Grouped results hold group objects rather than rows, so they go back as loaded.
+            if (pageList.Any(r => r.GetType().GetProperty("Id") == null))
+                return new { data = pageList, totalCount = loadResult.totalCount, summary = (object[])loadResult.summary, groupCount = loadResult.groupCount, metaColumns };
             // Rows are anonymous types, so Id is read by reflection; the cast assumes every row
             // has an int Id, which holds only while no grouping reshapes loadResult.data.
             var pageIds = pageList.Select(r => (int)r.GetType().GetProperty("Id").GetValue(r)).ToList();
