@@ -401,11 +401,10 @@ namespace IxroNex.Services
                         {
                             remittances = remIds[0];
 
-                            if (custTags.Count == 1)
+                            // The lookup uses the string form of KeyWordId because
+                            // customersById is keyed by c.Id.ToString().
+                            if (custTags.Count == 1 && customersById.TryGetValue(custTags[0].KeyWordId.ToString(), out var cust))
                             {
-                                // The lookup uses the string form of KeyWordId because
-                                // customersById is keyed by c.Id.ToString().
-                                var cust = customersById[custTags[0].KeyWordId.ToString()];
                                 remittances += $" -> <{cust.Code.Trim()}> {cust.NameComplete.Trim()}";
                             }
                         }
