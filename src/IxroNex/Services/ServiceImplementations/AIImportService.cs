@@ -397,7 +397,7 @@ namespace IxroNex.Services.ServiceImplementations
                             ? ai.CategoryKey!
                             : ai.CategoryName;
 
-                        var catId = await GetOrCreateJobCategoryAsync(
+                        var catId = req.DryRun ? 0 : await GetOrCreateJobCategoryAsync(
                             unitId,
                             categoryKey,
                             ai.CategoryName,
@@ -405,7 +405,7 @@ namespace IxroNex.Services.ServiceImplementations
                             jobCreatedCategoryNames
                         );
 
-                        fileEntity.CategoryId = catId;
+                        if (!req.DryRun) fileEntity.CategoryId = catId;
 
                         var actualCatName = await _dmsDB.DmsCategories
                             .AsNoTracking()
@@ -418,7 +418,7 @@ namespace IxroNex.Services.ServiceImplementations
                         // ExtraFields creation
                         foreach (var f in ai.FieldsSchema ?? new List<AiFieldSchema>())
                         {
-                            if (string.IsNullOrWhiteSpace(f.Name)) continue;
+                            if (string.IsNullOrWhiteSpace(f.Name) || req.DryRun) continue;
 
                             var typeCode = MapTypeToTypeCode(f.Type);
 
