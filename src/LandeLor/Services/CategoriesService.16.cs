@@ -19,7 +19,7 @@ namespace LandeLor.Services
         /// - DMS_Notifications deleted (filtered by file folders of the category)
         /// - DMS_StepGroups deleted (filtered by file folders of the category)
         /// - DMS_ClarificationUploadeds deleted (filtered by file folders of the category)
-        /// - DMS_ClarificationRequests deleted together with their links to the category (filtered by file folders of the category)
+        /// - DMS_ClarificationRequests deleted together with all their category links (filtered by file folders of the category)
         /// - DMS_AIImportFiles deleted (filtered by file folders of the category)
         /// - DMS_FilesFolders deleted (entire category)
         /// - DMS_Files deleted when no file folder references them any more
@@ -169,10 +169,10 @@ namespace LandeLor.Services
                     if (cr7.Count > 0)
                     {
                         var crIds = cr7.Select(x => x.Id).ToList();
-                        // Only the links between these requests and this category are removed;
-                        // links from the same requests to other categories are not loaded here.
+                        // Every link of these requests is removed, including links to other
+                        // categories.
                         var crCats = await _dmsDB.DmsClarificationRequestCategories
-                            .Where(x => crIds.Contains(x.RequestId) && x.CategoryId == categoryId)
+                            .Where(x => crIds.Contains(x.RequestId))
                             .ToListAsync();
                         if (crCats.Count > 0) _dmsDB.DmsClarificationRequestCategories.RemoveRange(crCats);
                         _dmsDB.DmsClarificationRequests.RemoveRange(cr7);
