@@ -50,6 +50,11 @@ public class CategoriesTests(AppFixture app)
 
         var page = await client.GetFromJsonAsync<JsonElement>("/api/categories/config-list?skip=0&take=50&search=" + Uri.EscapeDataString("_50%"));
         Assert.Equal([category.Id], page.GetProperty("data").EnumerateArray().Select(c => c.GetProperty("id").GetInt32()));
+        // Grid filters joined by "or" match either condition; "!" leaves out what its condition matches.
+        var either = await client.GetFromJsonAsync<JsonElement>("/api/categories/config-list?skip=0&take=50&filter=" + Uri.EscapeDataString("[[\"name\",\"=\",\"Registratura_50%\"],\"or\",[\"name\",\"=\",\"Registratura 500\"]]"));
+        Assert.Equal(2, either.GetProperty("data").GetArrayLength());
+        var not = await client.GetFromJsonAsync<JsonElement>("/api/categories/config-list?skip=0&take=50&search=Registratura&filter=" + Uri.EscapeDataString("[\"!\",[\"name\",\"=\",\"Registratura 500\"]]"));
+        Assert.Equal([category.Id], not.GetProperty("data").EnumerateArray().Select(c => c.GetProperty("id").GetInt32()));
         var simple = await client.GetFromJsonAsync<JsonElement>("/api/categories/simple");
         Assert.Contains(simple.EnumerateArray(), c => c.GetProperty("name").GetString() == category.Name);
         var byName = await client.GetFromJsonAsync<JsonElement>("/api/categories/by-name?name=" + Uri.EscapeDataString(category.Name!));

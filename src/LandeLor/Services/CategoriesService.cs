@@ -238,20 +238,14 @@ namespace LandeLor.Services
         /// </summary>
         private IQueryable<DmsCategory> ApplyCategoryDxFilter(IQueryable<DmsCategory> query, string filter)
         {
-            // Any exception here is swallowed. Conditions applied before the failure stay on the
-            // query, and the rest are dropped.
+            // Any exception here is swallowed, and the query is returned without the grid filter.
             try
             {
                 using var doc = JsonDocument.Parse(filter);
-                var conditions = new List<CategoryFilterCondition>();
-                CollectCategoryFilterConditions(doc.RootElement, conditions);
 
-                // Every collected condition is applied in turn; the "and" and "or" tokens are
-                // never read.
-                foreach (var cond in conditions)
-                {
-                    query = ApplyCategoryFilterCondition(query, cond);
-                }
+                // Groups joined by "and" narrow the query, groups joined by "or" match any
+                // operand, and ["!", ...] excludes the rows its operand matches.
+                query = ApplyCategoryDxFilterNode(query, doc.RootElement);
             }
             catch
             {
@@ -259,6 +253,64 @@ namespace LandeLor.Services
             }
 
             return query;
+        }
+
+        private IQueryable<DmsCategory> ApplyCategoryDxFilterNode(IQueryable<DmsCategory> query, JsonElement element)
+        {
+            if (element.ValueKind != JsonValueKind.Array || element.GetArrayLength() == 0)
+                return query;
+
+            if (element[0].ValueKind == JsonValueKind.String && element[0].GetString() == "!")
+            {
+                if (element.GetArrayLength() < 2)
+                    return query;
+                var excludedIds = ApplyCategoryDxFilterNode(query, element[1]).Select(c => c.Id);
+                return query.Where(o => !excludedIds.Contains(o.Id));
+            }
+
+            if (element.GetArrayLength() >= 3
+                && element[0].ValueKind == JsonValueKind.String
+                && element[1].ValueKind == JsonValueKind.String)
+            {
+                var conditions = new List<CategoryFilterCondition>();
+                CollectCategoryFilterConditions(element, conditions);
+                foreach (var cond in conditions)
+                {
+                    query = ApplyCategoryFilterCondition(query, cond);
+                }
+                return query;
+            }
+
+            bool isOr = false;
+            var operands = new List<JsonElement>();
+            foreach (var child in element.EnumerateArray())
+            {
+                if (child.ValueKind == JsonValueKind.String)
+                {
+                    if (string.Equals(child.GetString(), "or", StringComparison.OrdinalIgnoreCase))
+                        isOr = true;
+                }
+                else if (child.ValueKind == JsonValueKind.Array)
+                {
+                    operands.Add(child);
+                }
+            }
+
+            if (!isOr || operands.Count == 0)
+            {
+                foreach (var operand in operands)
+                {
+                    query = ApplyCategoryDxFilterNode(query, operand);
+                }
+                return query;
+            }
+
+            var matchedIds = ApplyCategoryDxFilterNode(query, operands[0]).Select(c => c.Id);
+            for (int i = 1; i < operands.Count; i++)
+            {
+                matchedIds = matchedIds.Union(ApplyCategoryDxFilterNode(query, operands[i]).Select(c => c.Id));
+            }
+            return query.Where(o => matchedIds.Contains(o.Id));
         }
 
         /// <summary>
