@@ -513,16 +513,18 @@ namespace IxroNex.Services.ServiceImplementations
             for (int i = 2; i <= 50; i++)
             {
                 // The name is sanitized again because adding the suffix can pass the 60-character
-                // limit. A 60-character base is cut back, so the suffix may be lost and the same
-                // name retried.
-                var candidate = SanitizeCategoryName($"{baseName} {i}");
+                // limit. A long base is shortened first, so the suffix is always kept.
+                var suffix = $" {i}";
+                var head = baseName.Length + suffix.Length > 60 ? baseName.Substring(0, 60 - suffix.Length).TrimEnd() : baseName;
+                var candidate = SanitizeCategoryName(head + suffix);
                 if (!jobCreatedNames.Contains(candidate) && !await CategoryNameExistsAsync(unitId, candidate))
                     return candidate;
             }
 
             // 3) fallback ultra-safe: adaugă timestamp scurt
-            var stamp = DateTime.UtcNow.ToString("yyyyMMdd");
-            return SanitizeCategoryName($"{baseName} {stamp}");
+            var stamp = " " + DateTime.UtcNow.ToString("yyyyMMdd");
+            var stampHead = baseName.Length + stamp.Length > 60 ? baseName.Substring(0, 60 - stamp.Length).TrimEnd() : baseName;
+            return SanitizeCategoryName(stampHead + stamp);
         }
 
         private async Task<int> GetOrCreateJobCategoryAsync(
