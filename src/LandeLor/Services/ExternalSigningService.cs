@@ -469,7 +469,7 @@ public sealed class ExternalSigningService
         surface.Canvas.Clear(SKColors.Transparent);
         using var baseFont = new SKFont(typeface, 30);
         using var paint = new SKPaint { Color = SKColors.Black, IsAntialias = true };
-        string[] lines = [name, email, Now.ToString("dd.MM.yyyy HH:mm:ss"), "IP: " + (ip ?? "-")];
+        string[] lines = [name, email ?? "-", Now.ToString("dd.MM.yyyy HH:mm:ss"), "IP: " + (ip ?? "-")];
         for (int i = 0; i < lines.Length; i++)
         {
             baseFont.Size = 30;
