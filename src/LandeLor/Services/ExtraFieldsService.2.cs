@@ -62,6 +62,8 @@ public partial class ExtraFieldsService : IExtraFieldsService
         if (!sourceFields.Any())
             throw new Exception("Categoria sursă nu are metadate.");
 
+        await using var transaction = await _dmsDB.Instance.Database.BeginTransactionAsync();
+
         if (model.ReplaceExisting)
         {
             var targetFields = await _dmsDB.DmsExtraFields
@@ -156,6 +158,7 @@ public partial class ExtraFieldsService : IExtraFieldsService
             sum.DataSourceProperties = JsonSerializer.Serialize(CalculatedMetadata.SourceIds(sum.DataSourceProperties).Select(id => copies.TryGetValue(id, out var f) ? f.Id : id));
 
         await _dmsDB.Instance.SaveChangesAsync();
+        await transaction.CommitAsync();
 
         return true;
     }
