@@ -58,7 +58,12 @@ public class ExtraFieldsService : IExtraFieldsService
                 query = query.OrderByDescending(x => x.RefId);
             }
 
-            var page = await query
+            // With a sort field other than Id, every filtered row is loaded so that the sort and
+            // the paging below cover the whole result rather than a single page.
+            var sortInMemory = !string.IsNullOrWhiteSpace(sortField) && sortField != nameof(ExtraFieldDTO.Id);
+            var page = sortInMemory
+                ? await query.OrderByDescending(x => x.RefId).ToListAsync()
+                : await query
                 .Skip(skip)
                 .Take(take)
                 .ToListAsync();
@@ -144,6 +149,11 @@ public class ExtraFieldsService : IExtraFieldsService
                 result = sortDesc
                     ? result.OrderByDescending(x => ReflectionHelper.TypeHelper(x, sortField!)?.ToString()).ToList()
                     : result.OrderBy(x => ReflectionHelper.TypeHelper(x, sortField!)?.ToString()).ToList();
+            }
+
+            if (sortInMemory)
+            {
+                result = result.Skip(skip).Take(take).ToList();
             }
 
             return new TNTDataSource<ExtraFieldDTO>
