@@ -22,7 +22,7 @@ namespace LandeLor.Services
                     ExtraFieldId = t.ExtraFieldId,
                     Language = new GeneralObjDTO()
                     {
-                        Id = (int)t.LanguageId,
+                        Id = t.LanguageId ?? 0,
                         Name = !t.LanguageId.HasValue ? null : _dmsDB.LanguagesViews.FirstOrDefault(l => l.Id == t.LanguageId).NativeName,
                     }
                 }).FirstOrDefaultAsync();
