@@ -18,6 +18,16 @@ public class RegistrationTestsOnlineForms(AppFixture app)
     private const string Public = "/api/public/onlineforms";
 
     /// <summary>A paid form category (fee 25 RON) with a signed draft whose PDF sits in blob storage.</summary>
+    /// <summary>Sets the draft's lock and returns the value it had.</summary>
+    private async Task<bool> SetLockedAsync(int pendingId, bool locked)
+    {
+        using var scope = app.Factory.Services.CreateScope();
+        var pending = await scope.ServiceProvider.GetRequiredService<ApplicationDbContext>().DmsOnlineFormPendings.SingleAsync(p => p.Id == pendingId);
+        (var was, pending.IsLocked) = (pending.IsLocked, locked);
+        await scope.ServiceProvider.GetRequiredService<ApplicationDbContext>().SaveChangesAsync();
+        return was;
+    }
+
     private async Task<(int CategoryId, DmsOnlineFormPending Pending, byte[] Pdf)> SeedDraftAsync(DateTime? expiresAt = null, bool paid = true)
     {
         using var scope = app.Factory.Services.CreateScope();
@@ -148,6 +158,10 @@ public class RegistrationTestsOnlineForms(AppFixture app)
         // The test pays the order; confirming registers it, and the payment's effects run after the commit.
         await TemplateAsync(await app.SignInAsync(), categoryId);
         Assert.True((await hosts.PostAsync($"/api/Netopia/markPaid?orderId={pending.OrderId}", null)).IsSuccessStatusCode);
+        // A confirmation refused because another one holds the lock leaves that lock in place.
+        await SetLockedAsync(pending.Id, true);
+        Assert.Contains("PENDING_LOCKED", await (await app.Client.PostAsync($"{Public}/{categoryId}/confirm?orderId={pending.OrderId}", null)).Content.ReadAsStringAsync());
+        Assert.True(await SetLockedAsync(pending.Id, false));
         var confirmed = await app.Client.PostAsync($"{Public}/{categoryId}/confirm?orderId={pending.OrderId}", null);
         Assert.True(confirmed.IsSuccessStatusCode, await confirmed.Content.ReadAsStringAsync());
         var result = await confirmed.Content.ReadFromJsonAsync<JsonElement>();

@@ -30,6 +30,7 @@ namespace LandeLor.Services
             if (unitId == 0) throw new Exception("Unit invalid.");
 
             DmsOnlineFormPending? pending = null;
+            var releaseLockOnError = false;
 
             try
             {
@@ -59,6 +60,7 @@ namespace LandeLor.Services
                 // order then fails with PENDING_LOCKED instead of starting a second workflow.
                 pending.IsLocked = true;
                 await _dmsDB.Instance.SaveChangesAsync();
+                releaseLockOnError = true;
 
                 // The registration and the payment's record of it commit together. Inside this
                 // transaction the flow start leaves its post-commit job to the payment's
@@ -202,10 +204,10 @@ namespace LandeLor.Services
             }
             catch (Exception)
             {
-                // Any failure after the pending record was loaded releases the lock, so the order
-                // can be confirmed again. When the failure happens earlier, pending is still null
-                // and there is nothing to release.
-                if (pending != null)
+                // A failure after this call locked the record releases the lock (the transaction
+                // has undone the registration), so the order can be confirmed again. A call that
+                // did not take the lock, such as one refused with PENDING_LOCKED, releases nothing.
+                if (pending != null && releaseLockOnError)
                 {
                     pending.IsLocked = false;
                     await _dmsDB.Instance.SaveChangesAsync();

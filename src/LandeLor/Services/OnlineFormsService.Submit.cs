@@ -227,6 +227,7 @@ namespace LandeLor.Services
 
             // 5) Persist from pending
             DmsOnlineFormPending? pending = null;
+            var releaseLockOnError = false;
 
             try
             {
@@ -257,6 +258,7 @@ namespace LandeLor.Services
                 // The lock is saved before any later work, so a second concurrent call that loads
                 // the draft after this point hits PENDING_LOCKED rather than registering twice.
                 await _dmsDB.Instance.SaveChangesAsync();
+                releaseLockOnError = true;
 
                 // Flow must be present (pending must have been signed and moved to workflow)
                 if (pending.TempMainFileFolderId == null || pending.TempMainFileFolderId <= 0)
@@ -351,8 +353,9 @@ namespace LandeLor.Services
             }
             catch
             {
-                // Unlock pending on error so it can be retried
-                if (pending != null)
+                // Unlock pending on error so it can be retried; a call refused before it took
+                // the lock (PENDING_LOCKED) leaves the other call's lock in place.
+                if (pending != null && releaseLockOnError)
                 {
                     // Every exception after the draft is loaded ends up here. This includes an
                     // unsigned draft, which stays locked until this reset clears it. If the draft
