@@ -485,8 +485,8 @@ public sealed class PublicDocumentAnonymizationService : IPublicDocumentAnonymiz
         var matches = new List<SensitiveTextRange>();
         AddMatches(EmailRegex.Matches(text), matches);
         // After the regex matches, the digit count further limits the candidates. Phone numbers
-        // need 9–12 digits, and international numbers need 9–15.
-        AddMatches(PhoneRegex.Matches(text).Where(m => CountDigits(m.Value) >= 9 && CountDigits(m.Value) <= 12), matches);
+        // need 9–13 digits, and international numbers need 9–15.
+        AddMatches(PhoneRegex.Matches(text).Where(m => CountDigits(m.Value) >= 9 && CountDigits(m.Value) <= 13), matches);
         AddMatches(InternationalPhoneRegex.Matches(text).Where(m => CountDigits(m.Value) >= 9 && CountDigits(m.Value) <= 15), matches);
         AddMatches(CnpCandidateRegex.Matches(text), matches);
         AddMatches(AddressRegex.Matches(text), matches);
