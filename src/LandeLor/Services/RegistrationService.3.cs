@@ -52,7 +52,7 @@ namespace LandeLor.Services
                                  orderby r.Income0 descending, r.Income1 descending
                                  select new
                                  {
-                                     // FileStepId is the step row with the highest StepId for this
+                                     // FileStepId is the step row with the highest FileStepId for this
                                      // register, of any step kind and finality, or null when there
                                      // is none. RoutingStepId is limited to non-final Routing
                                      // steps and is also null when none exists. A primary register
@@ -70,13 +70,13 @@ namespace LandeLor.Services
                                      FileStepId = (from s in allDmsFilesStep
                                                    where s.RefTableId == (int)FileType.Register
                                                    where s.RefRowId == r.RegisterId
-                                                   orderby s.StepId descending
+                                                   orderby s.FileStepId descending
                                                    select s.FileStepId as int?).FirstOrDefault(),
                                      RoutingStepId = (from s in allDmsFilesStep
                                                       where s.RefTableId == (int)FileType.Register
                                                       where s.RefRowId == r.RegisterId
                                                       where s.StepId == (int)FileProcedureType.Routing && s.IsFinal == false
-                                                      orderby s.StepId descending
+                                                      orderby s.FileStepId descending
                                                       select s.FileStepId as int?).FirstOrDefault()
                                  }).ToListAsync();
 
