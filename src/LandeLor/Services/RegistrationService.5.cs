@@ -160,11 +160,11 @@ namespace LandeLor.Services
             // This is the label for the copy option when no other option applies. It prefers
             // SecondaryName, then Name, and uses the literal text when the group is missing from
             // the status map.
-            var toCopyLabel = registerStatusMap.TryGetValue(Constants.DmsRegisterDistributionGroups.ToCopyGroup, out var toCopyStep)
+            var toCopyLabel = statusByName.TryGetValue(Constants.DmsRegisterDistributionGroups.ToCopyGroup, out var toCopyStep)
                 ? toCopyStep.SecondaryName ?? toCopyStep.Name
                 : "نسخ";
 
-            var copyToTakenActionLabel = registerStatusMap.TryGetValue(Constants.DmsRegisterDistributionGroups.CopyTaken, out var copyToTakenAction)
+            var copyToTakenActionLabel = statusByName.TryGetValue(Constants.DmsRegisterDistributionGroups.CopyTaken, out var copyToTakenAction)
                 ? copyToTakenAction.SecondaryName ?? copyToTakenAction.Name
                 : "نسخ";
 
@@ -592,9 +592,9 @@ namespace LandeLor.Services
                     DocumentBriefSummary = item.BriefSummary ?? "",
                     IsExported = item.IsExported ?? false,
                     EntryDate = item.CreatedAt!.Value.Date.ToString("dd-MM-yyyy"),
-                    EntryTime = item.CreatedAt!.Value.ToString("hh:mm"),
+                    EntryTime = item.CreatedAt!.Value.ToString("HH:mm"),
                     UpdatedDate = item.UpdatedAt!.Value.Date.ToString("dd-MM-yyyy"),
-                    UpdatedTime = item.UpdatedAt!.Value.ToString("hh:mm"),
+                    UpdatedTime = item.UpdatedAt!.Value.ToString("HH:mm"),
                     HasEditedTextFile = item.HasEditedTextFile!.Value,
                     FileContentExists = dmsFileContentExists,
                     IncomingEmpId = item.IncomingEmpId,
