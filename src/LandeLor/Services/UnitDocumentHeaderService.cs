@@ -187,6 +187,12 @@ public class UnitDocumentHeaderService(IApplicationDbContext db)
         server.LoadDocument(new MemoryStream(bytes), DevExpress.XtraRichEdit.DocumentFormat.OpenXml);
         server.Document.Unit = DevExpress.Office.DocumentUnit.Point;
         var document = server.Document;
+        // Later sections get their own copies of the original headers and footers before any
+        // section is changed, so first-page copies keep each section's original content.
+        if (header?.FirstPageOnly == true || footer?.FirstPageOnly == true || watermark?.FirstPageOnly == true)
+            for (int j = 1; j < document.Sections.Count; j++)
+                foreach (var type in new[] { HeaderFooterType.Primary, HeaderFooterType.First, HeaderFooterType.Even })
+                { document.Sections[j].UnlinkHeaderFromPrevious(type); document.Sections[j].UnlinkFooterFromPrevious(type); }
         for (int i = 0; i < document.Sections.Count; i++)
         {
             var section = document.Sections[i];
@@ -285,9 +291,19 @@ public class UnitDocumentHeaderService(IApplicationDbContext db)
     {
         var header = await GetAsync(unitId); var footer = await GetFooterAsync(unitId); var watermark = await GetWatermarkAsync(unitId);
         if (header is null && footer is null && watermark is null) return bytes;
+        if (contentType.Contains("msword", StringComparison.OrdinalIgnoreCase))
+            return ConvertWord(ApplyDocx(ConvertWord(bytes, DevExpress.XtraRichEdit.DocumentFormat.Doc, DevExpress.XtraRichEdit.DocumentFormat.OpenXml), header, footer, watermark), DevExpress.XtraRichEdit.DocumentFormat.OpenXml, DevExpress.XtraRichEdit.DocumentFormat.Doc);
         if (contentType.Contains("word", StringComparison.OrdinalIgnoreCase)) return ApplyDocx(bytes, header, footer, watermark);
         if (!contentType.Contains("pdf", StringComparison.OrdinalIgnoreCase)) return bytes;
         return ApplyPdf(bytes, header, footer, watermark);
+    }
+    static byte[] ConvertWord(byte[] bytes, DevExpress.XtraRichEdit.DocumentFormat from, DevExpress.XtraRichEdit.DocumentFormat to)
+    {
+        using var server = new RichEditDocumentServer();
+        server.LoadDocument(new MemoryStream(bytes), from);
+        using var output = new MemoryStream();
+        server.SaveDocument(output, to);
+        return output.ToArray();
     }
     public static byte[] ApplyPdf(byte[] bytes, UnitDocumentHeaderDto? header, UnitDocumentHeaderDto? footer = null, UnitDocumentWatermarkDto? watermark = null)
     {
