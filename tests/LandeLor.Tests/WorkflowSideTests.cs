@@ -206,6 +206,14 @@ public class WorkflowSideDocumentTests(AppFixture app)
         var refused = await client.PostAsync("/api/WorkflowSide/upload-check?allowedExtensions=.pdf", Form(script, "a.pdf", "application/pdf", "files"));
         Assert.Equal(HttpStatusCode.BadRequest, refused.StatusCode);
         Assert.Contains("scripts or actions", await refused.Content.ReadAsStringAsync());
+        var onOpen = Pdf((doc, page) =>
+        {
+            var action = new PdfSharpCore.Pdf.PdfDictionary(doc);
+            action.Elements["/S"] = new PdfSharpCore.Pdf.PdfName("/JavaScript");
+            action.Elements["/JS"] = new PdfSharpCore.Pdf.PdfString("app.alert(1)");
+            doc.Internals.Catalog.Elements["/OpenAction"] = action;
+        });
+        Assert.Equal(HttpStatusCode.BadRequest, (await client.PostAsync("/api/WorkflowSide/upload-check?allowedExtensions=.pdf", Form(onOpen, "b.pdf", "application/pdf", "files"))).StatusCode);
         var wrongType = await client.PostAsync("/api/WorkflowSide/upload-check?allowedExtensions=.pdf", Form([1], "a.exe", "application/octet-stream", "files"));
         Assert.Equal(HttpStatusCode.BadRequest, wrongType.StatusCode);
         Assert.Equal("Salut", await (await client.PostAsJsonAsync("/api/WorkflowSide/remove-html", "<b>Salut</b>")).Content.ReadAsStringAsync());

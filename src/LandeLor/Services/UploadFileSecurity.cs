@@ -24,8 +24,9 @@ namespace LandeLor.Services {
         }
 
         /// <summary>
-        /// Collects entries from annotation actions (/A, /AA), page-level /AA and the document's
-        /// named JavaScript; any result means the PDF is rejected.
+        /// Collects entries from annotation actions (/A, /AA), page-level /AA, the document's
+        /// named JavaScript (the whole name tree), a scripted /OpenAction and the catalog's /AA;
+        /// any result means the PDF is rejected.
         /// </summary>
         private static List<string> ExtractActionsAndScripts(byte[] bytes)
         {
@@ -95,7 +96,18 @@ namespace LandeLor.Services {
                     var javaScriptEntry = namesEntry.GetAsDictionary(PdfName.JavaScript);
                     if (javaScriptEntry != null)
                     {
-                        var namesArray = javaScriptEntry.GetAsArray(PdfName.Names);
+                        var nodes = new Stack<PdfDictionary>();
+                        var visited = new HashSet<PdfDictionary>();
+                        nodes.Push(javaScriptEntry);
+                        while (nodes.Count > 0)
+                        {
+                        var node = nodes.Pop();
+                        if (!visited.Add(node)) continue;
+                        var kids = node.GetAsArray(PdfName.Kids);
+                        if (kids != null)
+                            for (int k = 0; k < kids.Size(); k++)
+                                if (kids.GetAsDictionary(k) is PdfDictionary kid) nodes.Push(kid);
+                        var namesArray = node.GetAsArray(PdfName.Names);
                         if (namesArray != null)
                         {
                             // The name tree array alternates name and value, so it steps by two
@@ -111,6 +123,22 @@ namespace LandeLor.Services {
                                 }
                             }
                         }
+                        }
+                    }
+                }
+
+                // 4. Căutăm în Catalog - /OpenAction și /AA
+                var openAction = catalogDict.GetAsDictionary(PdfName.OpenAction);
+                if (openAction?.Get(PdfName.JS) != null)
+                {
+                    actionsAndScripts.Add($"{PdfName.OpenAction}: {openAction.Get(PdfName.JS)}");
+                }
+                var catalogAA = catalogDict.GetAsDictionary(PdfName.AA);
+                if (catalogAA != null)
+                {
+                    foreach (var key in catalogAA.KeySet())
+                    {
+                        actionsAndScripts.Add($"{key}: {catalogAA.Get(key)}");
                     }
                 }
                 return actionsAndScripts;

@@ -34,8 +34,10 @@ public sealed class PdfName : PdfObject, IEquatable<PdfName>
     public static readonly PdfName Annots = new("Annots");
     public static readonly PdfName JavaScript = new("JavaScript");
     public static readonly PdfName JS = new("JS");
+    public static readonly PdfName Kids = new("Kids");
     public static readonly PdfName Metadata = new("Metadata");
     public static readonly PdfName Names = new("Names");
+    public static readonly PdfName OpenAction = new("OpenAction");
 
     private readonly string value;
 
@@ -80,6 +82,10 @@ public sealed class PdfDictionary : PdfObject
     internal PdfDictionary(Sharp.PdfDictionary dictionary) : base(dictionary) { }
 
     internal Sharp.PdfDictionary Dictionary => (Sharp.PdfDictionary)Item;
+
+    /// <summary>Two views of one PDF dictionary are equal, as iText hands out one object per dictionary.</summary>
+    public override bool Equals(object? obj) => obj is PdfDictionary other && ReferenceEquals(other.Item, Item);
+    public override int GetHashCode() => System.Runtime.CompilerServices.RuntimeHelpers.GetHashCode(Item);
 
     public PdfObject? Get(PdfName key) => Wrap(Dictionary.Elements[key.Key]);
 
