@@ -38,6 +38,18 @@ namespace LandeLor.Services
                     throw new ArgumentException("Permisiunile conțin categorii care nu aparțin unității curente.");
             }
 
+            // Alert, task and API trigger elements are parsed here, before any delete, so a
+            // malformed or null element leaves every stored row of the step untouched.
+            var draftAlerts = request.DraftAlerts?.Select(a =>
+                System.Text.Json.JsonSerializer.Deserialize<DmsFlowStepEmailAlert>(a.GetRawText(), _dmsJsonOptions)
+                ?? throw new ArgumentException("Lista de alerte conține un element null.")).ToList();
+            var draftTasks = request.DraftTasks?.Select(t =>
+                System.Text.Json.JsonSerializer.Deserialize<DmsFlowStepTask>(t.GetRawText(), _dmsJsonOptions)
+                ?? throw new ArgumentException("Lista de task-uri conține un element null.")).ToList();
+            var draftApiTriggers = request.DraftApiTriggers?.Select(t =>
+                System.Text.Json.JsonSerializer.Deserialize<DmsFlowStepApiTrigger>(t.GetRawText(), _dmsJsonOptions)
+                ?? throw new ArgumentException("Lista de API triggers conține un element null.")).ToList();
+
             // Both ownership checks run before any delete, so a rejected request leaves every
             // existing permission of the step untouched.
             if (request.DraftMetadataPermissions != null)
@@ -79,14 +91,11 @@ namespace LandeLor.Services
                 await _dmsDB.DmsFlowStepEmailAlerts.Where(x => x.FlowTemplateStepId == stepId)
                     .ExecuteDeleteAsync();
                 await _dmsDB.DmsFlowStepEmailAlerts.AddRangeAsync(
-                    request.DraftAlerts.Select(a =>
+                    draftAlerts!.Select(el =>
                     {
                         // Each element is parsed as the entity type, but only the listed
                         // properties are copied, so an id or step id inside the JSON is never
-                        // used. A JSON null element yields null, and reading its properties then
-                        // throws.
-                        var el = System.Text.Json.JsonSerializer.Deserialize<DmsFlowStepEmailAlert>(
-                            a.GetRawText(), _dmsJsonOptions)!;
+                        // used. A JSON null element is rejected before any delete.
                         return new DmsFlowStepEmailAlert
                         {
                             FlowTemplateStepId = stepId,
@@ -105,11 +114,8 @@ namespace LandeLor.Services
                 await _dmsDB.DmsFlowStepTasks.Where(x => x.FlowTemplateStepId == stepId)
                     .ExecuteDeleteAsync();
                 await _dmsDB.DmsFlowStepTasks.AddRangeAsync(
-                    request.DraftTasks.Select(t =>
+                    draftTasks!.Select(el =>
                     {
-                        var el = System.Text.Json.JsonSerializer.Deserialize<DmsFlowStepTask>(
-                            t.GetRawText(), _dmsJsonOptions)!;
-
                         return new DmsFlowStepTask
                         {
                             FlowTemplateStepId = stepId,
@@ -126,13 +132,11 @@ namespace LandeLor.Services
                 await _dmsDB.DmsFlowStepApiTriggers.Where(x => x.FlowTemplateStepId == stepId)
                     .ExecuteDeleteAsync();
                 await _dmsDB.DmsFlowStepApiTriggers.AddRangeAsync(
-                    request.DraftApiTriggers.Select(t =>
+                    draftApiTriggers!.Select(el =>
                     {
                         // Copies the HTTP call settings and then the schedule settings; a property
                         // added to DmsFlowStepApiTrigger is lost unless it is also added to this
                         // initializer.
-                        var el = System.Text.Json.JsonSerializer.Deserialize<DmsFlowStepApiTrigger>(
-                            t.GetRawText(), _dmsJsonOptions)!;
 
 
                         return new DmsFlowStepApiTrigger
