@@ -28,7 +28,7 @@ namespace LandeLor.Services
                 // moves on only once every other member has. In both cases this completion changes
                 // nothing, so nothing is requested.
                 if ((mode == "ANY" && assignees.Any(a => !(a.PetentType == instance.PetentType && a.PetentId == instance.PetentId) && a.Decision == StepGroupDecisionEnum.Proceed))
-                    || (mode == "ALL" && assignees.All(a => (a.PetentType == instance.PetentType && a.PetentId == instance.PetentId) || a.Decision == StepGroupDecisionEnum.Proceed)))
+                    || (mode == "ALL" && assignees.Any(a => !(a.PetentType == instance.PetentType && a.PetentId == instance.PetentId) && a.Decision != StepGroupDecisionEnum.Proceed)))
                     return null;
                 // Under an ALL join, a reply already recorded by this user means the step is not
                 // advanced again.
