@@ -247,7 +247,8 @@ namespace LandeLor.Services
                                      fs.ManualStepKey == mk &&
                                      fs.Status != "Started" &&
                                      fs.FlowTamplateStep != null &&
-                                     !string.Equals(fs.FlowTamplateStep.StepType, InitiatorFixStepType, StringComparison.OrdinalIgnoreCase))
+                                     (fs.FlowTamplateStep.StepType == null ||
+                                      fs.FlowTamplateStep.StepType.ToUpper() != InitiatorFixStepType.ToUpper()))
                         .OrderBy(fs => fs.EntryDate)
                         .FirstOrDefaultAsync();
 
