@@ -74,6 +74,9 @@ namespace LandeLor.Services
 
             var destinationNewAdded = new List<SyviTecDB.Models.ContextGeneral.DmsFilesFolder>();
 
+            // Source folder id to the copy made for it.
+            var sourceToDestination = new Dictionary<int, SyviTecDB.Models.ContextGeneral.DmsFilesFolder>();
+
             // Basically use this loop to create a clone (without files) of the entire folder structure of the thing. just remember to correlate folders in source vs folders in destination [id and treepath]
             // deal with folders and backup folder tree only
 
@@ -104,7 +107,7 @@ namespace LandeLor.Services
 
                 // This branch gives the folder the new name and a dated description rather than
                 // the source name.
-                if(shouldCreate == true)
+                if(sourceFolder.FolderId == sourceSystemRootId)
                 {
                     // just for display purposes
                     string rootFolderDisplayName = GetFormattedDateInString() + " · " + newFolderName;
@@ -134,6 +137,7 @@ namespace LandeLor.Services
                     newTransformationsIdSets = await UpdateLiveNodeIdList(info, newTransformationsIdSets, rootFolderName, rootFolderCreatedDt, true, deliverableFileFolderIds, treePathPostRootFolder);
 
                     destinationNewAdded.Add(folderCreated);
+                    sourceToDestination[sourceFolder.FolderId] = folderCreated;
                 }
                 else
                 {
@@ -174,6 +178,7 @@ namespace LandeLor.Services
                     newTransformationsIdSets = await UpdateLiveNodeIdList(info, newTransformationsIdSets, rootFolderName, rootFolderCreatedDt, false, deliverableFileFolderIds, treePathPostRootFolder);
 
                     destinationNewAdded.Add(folderCreated);
+                    sourceToDestination[sourceFolder.FolderId] = folderCreated;
                 }
 
             }
@@ -211,11 +216,11 @@ namespace LandeLor.Services
                         // A parent id that points to no folder stops with 0.
                         if (sourceParent == null) { return 0; } // fail
 
-                        // Returns 0 unless an added folder has the same id as the source parent.
-                        destinationsFolderParent = destinationNewAdded.FirstOrDefault(x => x.FolderId == sourceParent.FolderId);
+                        // Returns 0 unless a copy was made for the source parent.
+                        destinationsFolderParent = sourceToDestination.GetValueOrDefault(sourceParent.FolderId);
                         if (destinationsFolderParent == null) { return 0; } // fail
 
-                        destinationFolder = destinationNewAdded.FirstOrDefault(x => x.FolderId == sourceFolder.FolderId);
+                        destinationFolder = sourceToDestination.GetValueOrDefault(sourceFolder.FolderId);
                         if (destinationFolder == null) { return 0; } // fail
 
                         // Reparents the copy, so the tree paths are rebuilt after the final save.
@@ -243,9 +248,9 @@ namespace LandeLor.Services
 
                     if (sourceFlowStepFolder != null)
                     {
-                        // An existing flow step create folder row must already point to the
-                        // destination folder, or the run stops with 0.
-                        if (sourceFlowStepFolder.RootFolderId != destinationFolder.FolderId)
+                        // An existing flow step create folder row that already points to the
+                        // destination folder stops the run with 0; otherwise it is pointed there.
+                        if (sourceFlowStepFolder.RootFolderId == destinationFolder.FolderId)
                         {
                             System.Console.WriteLine("madness factor 2:   wip came across an inconsistent flow step create folder root folder id ");
                             return 0;
@@ -259,7 +264,7 @@ namespace LandeLor.Services
                     if (sourceWorkFlowCreateFolder != null)
                     {
                         // Same rule for the workflow instance create folder row.
-                        if (sourceWorkFlowCreateFolder.RootFolderId != destinationFolder.FolderId)
+                        if (sourceWorkFlowCreateFolder.RootFolderId == destinationFolder.FolderId)
                         {
                             System.Console.WriteLine("madness factor 3:   wip came across an inconsistent workflow instance create folder root folder idid");
                             return 0;
