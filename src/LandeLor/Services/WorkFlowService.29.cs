@@ -38,6 +38,8 @@ namespace LandeLor.Services
                          && !t.IsArchived
                          && t.Category.UnitId == unitId)
                 .Include(t => t.DmsFlowTamplateSteps)
+                    .ThenInclude(s => s.DmsStepAction)
+                        .ThenInclude(a => a.DmsStepAction)
                 .Include(t => t.Category)
                 .AsQueryable();
 
