@@ -118,10 +118,15 @@ namespace LandeLor.Services
 
                 foreach (var source in originalTransitions)
                 {
+                    // A transition is copied only when both of its steps were copied.
+                    if (!stepMap.TryGetValue(source.SourceFlowTemplateStepId, out var sourceStepId)
+                        || !stepMap.TryGetValue(source.TargetFlowTemplateStepId, out var targetStepId))
+                        continue;
+
                     var copy = CopyConfigurationRow(source);
                     copy.FlowTemplateId = id;
-                    copy.SourceFlowTemplateStepId = stepMap[source.SourceFlowTemplateStepId];
-                    copy.TargetFlowTemplateStepId = stepMap[source.TargetFlowTemplateStepId];
+                    copy.SourceFlowTemplateStepId = sourceStepId;
+                    copy.TargetFlowTemplateStepId = targetStepId;
                     _dmsDB.DmsFlowStepTransitions.Add(copy);
                     // Save here so copy.Id exists before the transition's conditions are linked to
                     // it.
