@@ -114,6 +114,7 @@ public partial class WorkFlowService : IWorkFlowService
             foreach (var stepProp in s.GetType().GetProperties())
             {
                 if (!stepProp.CanWrite) continue;
+                if (db.Entry(s).Metadata.FindProperty(stepProp.Name) == null) continue;
 
                 // --- skip identity / audit ---
                 if (stepProp.Name == nameof(DmsFlowTamplateStep.FlowTamplateStepId)
@@ -162,6 +163,7 @@ public partial class WorkFlowService : IWorkFlowService
             foreach (var aProp in a.GetType().GetProperties())
             {
                 if (!aProp.CanWrite) continue;
+                if (db.Entry(a).Metadata.FindProperty(aProp.Name) == null) continue;
                 if (aProp.Name == nameof(DmsFlowTamplateStepAssignee.FlowTamplateStepAssigneeId) ||
                     aProp.Name == nameof(DmsFlowTamplateStepAssignee.FlowTamplateStepId) ||
                     aProp.Name == nameof(DmsFlowTamplateStepAssignee.UserAdded) ||
@@ -192,6 +194,7 @@ public partial class WorkFlowService : IWorkFlowService
             foreach (var dProp in d.GetType().GetProperties())
             {
                 if (!dProp.CanWrite) continue;
+                if (db.Entry(d).Metadata.FindProperty(dProp.Name) == null) continue;
                 if (dProp.Name == nameof(DmsFlowTemplateDeliverable.FlowTemplateDeliverableId) ||
                     dProp.Name == nameof(DmsFlowTemplateDeliverable.FlowTamplateId) ||
                     dProp.Name == nameof(DmsFlowTemplateDeliverable.UserAdded) ||
@@ -217,6 +220,7 @@ public partial class WorkFlowService : IWorkFlowService
             .Where(t => stepIdMap.Keys.Contains(t.FlowTamplateStepId))
             .ToListAsync();
 
+        var transitionEntityMap = new Dictionary<int, DmsFlowStepTransition>();
         // Transitions are loaded by source step ids only, so the lookup for FlowTamplateStepId
         // always succeeds.
         foreach (var t in transitions)
@@ -225,6 +229,7 @@ public partial class WorkFlowService : IWorkFlowService
             foreach (var tProp in t.GetType().GetProperties())
             {
                 if (!tProp.CanWrite) continue;
+                if (db.Entry(t).Metadata.FindProperty(tProp.Name) == null) continue;
                 if (tProp.Name == nameof(DmsFlowStepTransition.FlowStepTransitionId) ||
                     tProp.Name == nameof(DmsFlowStepTransition.FlowTamplateStepId) ||
                     tProp.Name == nameof(DmsFlowStepTransition.NextStepId) ||
@@ -251,6 +256,7 @@ public partial class WorkFlowService : IWorkFlowService
             newT.DateUpdated = DateTime.UtcNow;
 
             db.DmsFlowStepTransitions.Add(newT);
+            transitionEntityMap[t.FlowStepTransitionId] = newT;
         }
         await db.SaveChangesAsync();
 
@@ -261,7 +267,7 @@ public partial class WorkFlowService : IWorkFlowService
             .ToListAsync();
 
         // We need to map old transition IDs to new ones to map conditions properly
-        // We'll use deterministic order: transitions (old) and transitions (new) share same ordering by (FlowTamplateStepId, NextStepId)
+        // Each old transition is paired with the new transition created for it above.
         var oldTransitions = transitions.OrderBy(t => t.FlowTamplateStepId).ThenBy(t => t.NextStepId ?? -1).ToList();
         var newStepIds = stepIdMap.Values.Select(s => s.FlowTamplateStepId).ToList();
         // Reloaded from the database because the new transition keys are only known after the save
@@ -272,10 +278,9 @@ public partial class WorkFlowService : IWorkFlowService
             .ToListAsync();
 
         var transitionIdMap = new Dictionary<int, int>();
-        // Stops at the shorter list, so transitions beyond it get no entry in the map.
-        for (int i = 0; i < oldTransitions.Count && i < newTransitions.Count; i++)
+        foreach (var pair in transitionEntityMap)
         {
-            transitionIdMap[oldTransitions[i].FlowStepTransitionId] = newTransitions[i].FlowStepTransitionId;
+            transitionIdMap[pair.Key] = pair.Value.FlowStepTransitionId;
         }
 
         foreach (var c in conds)
@@ -288,6 +293,7 @@ public partial class WorkFlowService : IWorkFlowService
             foreach (var cProp in c.GetType().GetProperties())
             {
                 if (!cProp.CanWrite) continue;
+                if (db.Entry(c).Metadata.FindProperty(cProp.Name) == null) continue;
                 if (cProp.Name == nameof(DmsFlowStepTransitionCondition.FlowStepTransitionConditionId) ||
                     cProp.Name == nameof(DmsFlowStepTransitionCondition.FlowStepTransitionId) ||
                     cProp.Name == nameof(DmsFlowStepTransitionCondition.UserAdded) ||
