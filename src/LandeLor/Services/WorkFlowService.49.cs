@@ -149,13 +149,15 @@ namespace LandeLor.Services
                 .Where(t => t.FlowTemplateId == source.Id).ToListAsync();
             foreach (var transition in sourceTransitions)
             {
+                // An endpoint that is an initiator step or a filtered leader step has no entry in
+                // stepMap, so such a transition is not copied.
+                if (!stepMap.TryGetValue(transition.SourceFlowTemplateStepId, out var clonedSource) ||
+                    !stepMap.TryGetValue(transition.TargetFlowTemplateStepId, out var clonedTarget))
+                    continue;
                 var clone = CopyConfigurationRow(transition);
                 clone.FlowTemplateId = current.Id;
-                // Every transition is expected to link only copied steps; an endpoint that is an
-                // initiator step or a filtered leader step has no entry in stepMap, so the indexer
-                // throws KeyNotFoundException and the restore fails.
-                clone.SourceFlowTemplateStepId = stepMap[transition.SourceFlowTemplateStepId].Id;
-                clone.TargetFlowTemplateStepId = stepMap[transition.TargetFlowTemplateStepId].Id;
+                clone.SourceFlowTemplateStepId = clonedSource.Id;
+                clone.TargetFlowTemplateStepId = clonedTarget.Id;
                 _dmsDB.DmsFlowStepTransitions.Add(clone);
                 // The transition Id is needed before its conditions can point at it.
                 await _dmsDB.Instance.SaveChangesAsync();
