@@ -220,7 +220,7 @@ namespace LandeLor.Services
             var values = await BuildTemplateValuesAsync(step, actionUserId, encodedTicketId);
 
             var method = (row.ApiMethod ?? "GET").Trim().ToUpperInvariant();
-            var url = ResolveTemplate(row.ApiUrl, values);
+            var url = ResolveTemplate(row.ApiUrl, values, v => Uri.EscapeDataString(v));
 
             if (string.IsNullOrWhiteSpace(url))
                 throw new Exception("ApiUrl este gol după rezolvarea placeholderelor.");
@@ -248,7 +248,11 @@ namespace LandeLor.Services
 
             if (method == "POST")
             {
-                var body = ResolveTemplate(row.ApiBodyTemplate, values) ?? "{}";
+                var body = ResolveTemplate(row.ApiBodyTemplate, values, v =>
+                {
+                    var quoted = Newtonsoft.Json.JsonConvert.ToString(v);
+                    return quoted.Substring(1, quoted.Length - 2);
+                }) ?? "{}";
                 request.Content = new StringContent(body, Encoding.UTF8, "application/json");
             }
 
@@ -298,6 +302,11 @@ namespace LandeLor.Services
                 ["FlowTemplateId"] = tplStep?.FlowTemplateRootId?.ToString() ?? "",
                 ["OrderIndex"] = tplStep?.OrderIndex.ToString() ?? ""
             };
+        }
+
+        private static string? ResolveTemplate(string? template, Dictionary<string, string> values, Func<string, string> encode)
+        {
+            return ResolveTemplate(template, values.ToDictionary(kv => kv.Key, kv => encode(kv.Value ?? ""), StringComparer.OrdinalIgnoreCase));
         }
 
         private static string? ResolveTemplate(string? template, Dictionary<string, string> values)
