@@ -55,14 +55,14 @@ namespace LandeLor.Services
                 .Select(fs => fs.FlowTamplateStepId)
                 .FirstOrDefaultAsync();
 
-            if (firstTemplateStepId <= 0) return new List<string>();
+            if (firstTemplateStepId <= 0) return personIds.Count == 0 ? new List<string>() : await GetUserEmailsAsync(personIds);
 
             var templateId = await _dmsDB.DmsFlowTamplateSteps
                 .Where(s => s.Id == firstTemplateStepId)
                 .Select(s => s.FlowTamplateId)
                 .FirstOrDefaultAsync();
 
-            if (templateId <= 0) return new List<string>();
+            if (templateId <= 0) return personIds.Count == 0 ? new List<string>() : await GetUserEmailsAsync(personIds);
 
             if (templateId > 0)
             {
