@@ -136,8 +136,8 @@ namespace LandeLor.Services
                 attachFileBlobsList = await this.GetAttachmentsAsync(enteredStep);
             foreach (StepEmailRecipient i in recipients)
             {
-                // The body is rendered per recipient inside the loop; DOCUMENT_NUMBER,
-                // TOTAL_NUMBER and SUBJECT all receive TotalNumberText.
+                // The body is rendered per recipient inside the loop; DOCUMENT_NUMBER and
+                // TOTAL_NUMBER receive TotalNumberText, and SUBJECT receives Subject.
                 string renderedContent = this.RenderEmailTemplate(
                     enterStepEmailData.HtmlBody,
                     new Dictionary<string, string>
@@ -149,7 +149,7 @@ namespace LandeLor.Services
                         {"LINK_CLIENT", enterStepEmailData.LinkClient ?? ""},
                         {"TOKEN_LINK_CURRENT_USER", enterStepEmailData.TokenCurrentUser ?? ""},
                         {"TOKEN_LINK_CLIENT", enterStepEmailData.TokenClient ?? ""},
-                        {"SUBJECT", enterStepEmailData.TotalNumberText ?? ""}
+                        {"SUBJECT", enterStepEmailData.Subject ?? ""}
                     }, "", "");
                 List<DmsMailGenerate> mailStaticsGenerateList = new List<DmsMailGenerate>
                 {
