@@ -216,6 +216,7 @@ public partial class CategoriesService : ICategoriesService
 		// several registers.
 		loadOptions.PrimaryKey = new[] { "RegisterId" };
 		loadOptions.DefaultSort = null;
+		loadOptions.SortByPrimaryKey = false;
 
 		return DataSourceLoader.Load(queryable, loadOptions);
 	}

@@ -34,6 +34,9 @@ namespace DevExtreme.AspNet.Data
         /// <summary>Key members; used as the last sort key when the rows are sorted, so pages stay stable.</summary>
         public string[]? PrimaryKey { get; set; }
 
+        /// <summary>False: the primary key is not added as a sort key.</summary>
+        public bool? SortByPrimaryKey { get; set; }
+
         /// <summary>Totals over the filtered rows: count, sum, min, max, avg.</summary>
         public SummaryInfo[]? TotalSummary { get; set; }
 

@@ -50,7 +50,7 @@ namespace DevExtreme.AspNet.Data
                 if (s != null && !string.IsNullOrWhiteSpace(s.Selector) && !keys.Any(k => k.Selector == s.Selector)) keys.Add(s);
             if (!string.IsNullOrWhiteSpace(options.DefaultSort) && !keys.Any(k => k.Selector == options.DefaultSort))
                 keys.Add(new SortingInfo { Selector = options.DefaultSort! });
-            if (keys.Count > 0)
+            if (keys.Count > 0 && options.SortByPrimaryKey != false)
                 foreach (var pk in options.PrimaryKey ?? Array.Empty<string>())
                     if (!string.IsNullOrWhiteSpace(pk) && !keys.Any(k => k.Selector == pk)) keys.Add(new SortingInfo { Selector = pk });
 
