@@ -41,7 +41,7 @@ public class CategoriesTests(AppFixture app)
         return await response.Content.ReadFromJsonAsync<JsonElement>();
     }
 
-    [Fact] // C1
+    [Fact]
     public async Task Categories_are_listed_and_searched_literally()
     {
         var category = await Category("Registratura_50%");
@@ -61,7 +61,7 @@ public class CategoriesTests(AppFixture app)
         Assert.Single(byName.GetProperty("data").EnumerateArray());
     }
 
-    [Fact] // C2
+    [Fact]
     public async Task Category_configuration_is_read()
     {
         var category = await Category("Configurata");
@@ -72,7 +72,7 @@ public class CategoriesTests(AppFixture app)
         Assert.Equal(category.Id, numbering.GetProperty("categoryId").GetInt32());
     }
 
-    [Fact] // C3
+    [Fact]
     public async Task Category_translation_is_added_read_and_deleted()
     {
         var category = await Category("Tradusa");
@@ -87,7 +87,7 @@ public class CategoriesTests(AppFixture app)
         Assert.Equal(HttpStatusCode.InternalServerError, (await client.GetAsync($"/api/categories/translations/{id}")).StatusCode);
     }
 
-    [Fact] // C4
+    [Fact]
     public async Task Public_registry_view_is_configured_and_read_without_a_user()
     {
         var category = await Category("Publica");
@@ -105,7 +105,7 @@ public class CategoriesTests(AppFixture app)
         Assert.Equal(HttpStatusCode.BadRequest, bad.StatusCode);
     }
 
-    [Fact] // C5
+    [Fact]
     public async Task Lookups_list_units_and_document_types()
     {
         var client = await app.SignInAsync();
@@ -116,7 +116,7 @@ public class CategoriesTests(AppFixture app)
         Assert.Equal(HttpStatusCode.Forbidden, (await notSuper.GetAsync("/api/categories/units")).StatusCode);
     }
 
-    [Fact] // C6
+    [Fact]
     public async Task Payment_fee_is_saved_listed_and_disabled()
     {
         var client = await app.SignInAsync();
@@ -130,7 +130,7 @@ public class CategoriesTests(AppFixture app)
         Assert.DoesNotContain(fees.EnumerateArray(), f => f.GetProperty("id").GetInt32() == id);
     }
 
-    [Fact] // C7
+    [Fact]
     public async Task Files_past_the_retention_period_are_soft_deleted()
     {
         var category = await Category("Retentie", retention: 5);
@@ -145,7 +145,7 @@ public class CategoriesTests(AppFixture app)
         Assert.Null(await Db(db => db.DmsFilesFolders.Where(f => f.Id == recent.Id).Select(f => f.DeletedDate).SingleAsync()));
     }
 
-    [Fact] // C8
+    [Fact]
     public async Task Category_is_emptied_and_deleted_unless_its_register_is_used()
     {
         var category = await Category("DeGolit");
@@ -170,7 +170,7 @@ public class CategoriesTests(AppFixture app)
         Assert.Equal(HttpStatusCode.Forbidden, (await notSuper.PostAsync($"/api/categories/{used.Id}/empty", null)).StatusCode);
     }
 
-    [Fact] // C9
+    [Fact]
     public async Task Category_is_cloned_to_another_unit_with_its_sum_sources()
     {
         var category = await Category("Clonata");
@@ -188,7 +188,7 @@ public class CategoriesTests(AppFixture app)
         Assert.Equal($"[{fields.Single(f => f.Name == "A").Id},{fields.Single(f => f.Name == "B").Id}]", total.DataSourceProperties);
     }
 
-    [Fact] // C10
+    [Fact]
     public async Task Category_info_and_standard_form_are_saved_and_shown_publicly()
     {
         var category = await Category("CuInfo");
@@ -203,7 +203,7 @@ public class CategoriesTests(AppFixture app)
         Assert.Equal("Program", info.GetProperty("infoText").GetString());
     }
 
-    [Fact] // C11
+    [Fact]
     public async Task Fields_are_defined_listed_and_their_type_converted()
     {
         var category = await Category("CuMetadate");
@@ -236,7 +236,7 @@ public class CategoriesTests(AppFixture app)
         Assert.True(await (await client.DeleteAsync($"/api/extrafields/{id}")).Content.ReadFromJsonAsync<bool>());
     }
 
-    [Fact] // C12
+    [Fact]
     public async Task Saved_values_recalculate_the_sum_field()
     {
         var category = await Category("Suma");
@@ -259,7 +259,7 @@ public class CategoriesTests(AppFixture app)
         Assert.Equal(5.5m, await Total());
     }
 
-    [Fact] // C12: a Sum adds only numeric fields of its category, and its sources cannot be deleted
+    [Fact] // a Sum adds only numeric fields of its category, and its sources cannot be deleted
     public async Task Sum_sources_must_be_numeric_and_stay_while_summed()
     {
         var category = await Category("SumaReguli");
@@ -274,7 +274,7 @@ public class CategoriesTests(AppFixture app)
         Assert.True(await (await client.DeleteAsync($"/api/extrafields/{text.Id}")).Content.ReadFromJsonAsync<bool>());
     }
 
-    [Fact] // C13
+    [Fact]
     public async Task Metadata_is_copied_to_a_category_of_another_unit()
     {
         var source = await Category("Sursa");
@@ -290,7 +290,7 @@ public class CategoriesTests(AppFixture app)
         Assert.Equal($"[{copies["Valoare"].Id}]", copies["Total"].DataSourceProperties);
     }
 
-    [Fact] // C14
+    [Fact]
     public async Task Data_source_field_options_come_from_the_directory()
     {
         var client = await app.SignInAsync();
@@ -299,7 +299,7 @@ public class CategoriesTests(AppFixture app)
         Assert.All(persons.EnumerateArray(), p => Assert.Contains("Popescu", p.GetProperty("name").GetString()));
     }
 
-    [Fact] // C15
+    [Fact]
     public async Task Field_value_is_read_from_its_configured_api()
     {
         var category = await Category("CuApi");
@@ -310,7 +310,7 @@ public class CategoriesTests(AppFixture app)
         Assert.Equal("Azure", await value.Content.ReadAsStringAsync());
     }
 
-    [Fact] // C16
+    [Fact]
     public async Task Daily_date_alert_is_mailed_to_the_file_owner()
     {
         var category = await Category("CuAlerta");
@@ -327,7 +327,7 @@ public class CategoriesTests(AppFixture app)
         Assert.False(await Db(db => db.DmsExtraFieldPendingAlerts.AnyAsync(a => a.FileFolderId == folder.Id)));
     }
 
-    [Fact] // C17
+    [Fact]
     public async Task Table_metadata_is_written_into_a_docx_at_its_marker()
     {
         var response = await (await app.SignInAsync()).PostAsync("/api/extrafields/insert-table", Docx("Lista: <<Produse>>", """[{"Produs":"Mere","Cantitate":"1234.50","Data":"2024-03-05"}]"""));
@@ -340,7 +340,7 @@ public class CategoriesTests(AppFixture app)
         Assert.DoesNotContain("<<", body.InnerText);
     }
 
-    [Fact] // C17: a cell that does not fit its column's type is refused
+    [Fact] // a cell that does not fit its column's type is refused
     public async Task Table_value_not_matching_its_columns_is_refused()
     {
         var response = await (await app.SignInAsync()).PostAsync("/api/extrafields/insert-table", Docx("<<Produse>>", """[{"Cantitate":"multe"}]"""));
@@ -356,7 +356,7 @@ public class CategoriesTests(AppFixture app)
             { new StringContent("Produse"), "name" }, { new StringContent(value), "value" }, { new StringContent(Columns), "configuration" } };
     }
 
-    [Fact] // C18
+    [Fact]
     public async Task Perspective_is_made_listed_and_its_files_read_as_a_tree()
     {
         var category = await Category("Perspectiva");
@@ -387,7 +387,7 @@ public class CategoriesTests(AppFixture app)
         Assert.True(await (await client.DeleteAsync($"/api/perspectives/{id}")).Content.ReadFromJsonAsync<bool>());
     }
 
-    [Fact] // C19
+    [Fact]
     public async Task Unit_storage_is_read_from_the_authenticator_by_the_unit_key()
     {
         var client = await app.SignInAsync();
@@ -399,7 +399,7 @@ public class CategoriesTests(AppFixture app)
         Assert.Equal(HttpStatusCode.BadRequest, (await client.GetAsync("/api/categories/unit-storage/99")).StatusCode);
     }
 
-    [Fact] // C20 (nothing calls the converter, so it has no endpoint)
+    [Fact] // nothing calls the converter, so it has no endpoint
     public void Any_json_value_is_read_as_text()
     {
         var options = new JsonSerializerOptions { Converters = { new AnyToStringConverter() } };

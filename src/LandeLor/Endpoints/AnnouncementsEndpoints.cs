@@ -15,24 +15,24 @@ namespace LandeLor.Endpoints
             static int Unit(HttpContext h) => h.DmsUser()!.UnitId;
             static string Base(HttpContext h) => $"{h.Request.Scheme}://{h.Request.Host}";
 
-            // N1 categories and permissions
+            // categories and permissions
             g.MapGet("/categories", (HttpContext h, AnnouncementService s) => s.GetCategoriesAsync(Unit(h), U(h)));
             g.MapPost("/categories", (HttpContext h, AnnouncementService s, SaveAnnouncementCategoryRequest r) => s.CreateCategoryAsync(Unit(h), U(h), r));
             g.MapPut("/categories/{id:int}", (HttpContext h, AnnouncementService s, int id, SaveAnnouncementCategoryRequest r) => s.UpdateCategoryAsync(Unit(h), U(h), id, r));
             g.MapDelete("/categories/{id:int}", (HttpContext h, AnnouncementService s, int id) => s.DeleteCategoryAsync(Unit(h), U(h), id));
             g.MapPut("/categories/{id:int}/permissions", (HttpContext h, AnnouncementService s, int id, SaveAnnouncementCategoryPermissionsRequest r) => s.SavePermissionsAsync(Unit(h), U(h), id, r));
-            // N2 announcements
+            // announcements
             g.MapGet("/categories/{id:int}/announcements", (HttpContext h, AnnouncementService s, int id, bool? includeInactive, string? search) => s.GetAnnouncementsAsync(Unit(h), U(h), id, includeInactive ?? false, search));
             g.MapPost("/categories/{id:int}/announcements", (HttpContext h, AnnouncementService s, int id, SaveAnnouncementRequest r) => s.CreateAnnouncementAsync(Unit(h), U(h), id, r));
             g.MapPut("/{id:int}", (HttpContext h, AnnouncementService s, int id, SaveAnnouncementRequest r) => s.UpdateAnnouncementAsync(Unit(h), U(h), id, r));
             g.MapDelete("/{id:int}", (HttpContext h, AnnouncementService s, int id) => s.DeleteAnnouncementAsync(Unit(h), U(h), id));
-            // N3 attachments, N11 staff preview
+            // attachments, staff preview
             g.MapPost("/{id:int}/attachments", (HttpContext h, AnnouncementService s, int id, IFormFileCollection files, bool? isCoverImage, bool? isInlineImage) =>
                 s.UploadAttachmentsAsync(Unit(h), U(h), id, files.ToList(), isCoverImage ?? false, isInlineImage ?? false)).DisableAntiforgery();
             g.MapDelete("/attachments/{id:int}", (HttpContext h, AnnouncementService s, int id) => s.DeleteAttachmentAsync(Unit(h), U(h), id));
             g.MapGet("/attachments/{id:int}/preview", async (HttpContext h, AnnouncementService s, int id) =>
                 await s.GetAttachmentPreviewAsync(Unit(h), U(h), id) is { } p ? Results.File(p.Content, p.ContentType, p.FileName) : Results.NotFound());
-            // N4 cover, N5 OpenAI, N6 Facebook settings, N7 publishing
+            // cover, OpenAI, Facebook settings, publishing
             g.MapPost("/cover", async (HttpContext h, AnnouncementService s, GenerateAnnouncementCoverRequest r) =>
             { var c = await s.GenerateCoverAsync(Unit(h), U(h), r); return Results.File(c.Content, c.ContentType, c.FileName); });
             g.MapPost("/openai/models", (AnnouncementService s, PreviewAnnouncementOpenAiModelsRequest r) => s.PreviewOpenAiModelsAsync(r));
@@ -42,7 +42,7 @@ namespace LandeLor.Endpoints
             g.MapPut("/facebook", (HttpContext h, AnnouncementService s, SaveAnnouncementFacebookSettingsRequest r) => s.SaveFacebookSettingsAsync(Unit(h), U(h), r));
             g.MapPost("/facebook/test", async (HttpContext h, AnnouncementService s) => new { name = await s.TestFacebookConnectionAsync(Unit(h)) });
             g.MapPost("/{id:int}/facebook", (HttpContext h, AnnouncementService s, int id, PublishAnnouncementFacebookRequest? r) => s.PublishToFacebookAsync(Unit(h), U(h), id, Base(h), r));
-            // N8 embed snippet, N12 analytics, N13 author names
+            // embed snippet, analytics, author names
             g.MapPost("/categories/{id:int}/js", (HttpContext h, AnnouncementService s, int id) => s.GenerateJsAsync(Unit(h), U(h), id, Base(h)));
             g.MapGet("/categories/{id:int}/analytics", (HttpContext h, AnnouncementService s, int id) => s.GetAnalyticsAsync(Unit(h), U(h), id));
             g.MapPost("/authors", (AnnouncementService s, List<int?> ids) => s.GetAuthorNamesByUserIdsAsync(ids));

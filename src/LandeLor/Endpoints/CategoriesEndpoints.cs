@@ -18,7 +18,7 @@ namespace LandeLor.Endpoints
             static bool Super(HttpContext http) => http.DmsUser()!.IsSuperAdmin;
 
             var c = app.MapGroup("/api/categories").RequireDmsUser();
-            // C1 lists and search
+            // lists and search
             c.MapGet("/simple", (HttpContext h, CategoriesService s) => s.GetSimpleCategoryList(Unit(h)));
             c.MapGet("/config-list", (HttpContext h, CategoriesService s, int skip, int take, string? search, int? languageId, string? filter, string? sortField, bool? sortDesc) =>
                 s.GetConfigCategoryList(Unit(h), skip, take, search, languageId, filter, sortField ?? "name", sortDesc ?? false));
@@ -28,48 +28,48 @@ namespace LandeLor.Endpoints
             c.MapGet("/by-name", (HttpContext h, CategoriesService s, string name, int? languageId) => s.GetConfigCategoryByName(Unit(h), name, languageId));
             c.MapGet("/with-public-view", (HttpContext h, CategoriesService s) => s.GetCategoriesWithPublicViewAsync(Unit(h)));
             c.MapGet("/archive-nomenclatures", (HttpContext h, CategoriesService s) => s.GetAllArchiveNomenclatures(Unit(h)));
-            // C2 configuration
+            // configuration
             c.MapGet("/{id:int}/configuration", (HttpContext h, CategoriesService s, int id) => s.GetcategoryConfigurationByIdAsync(id, Unit(h)));
             c.MapGet("/{id:int}/configuration-any-unit", (CategoriesService s, int id) => s.GetCategoryConfigurationByIdAsync(id));
             c.MapGet("/{id:int}/numbering", (HttpContext h, CategoriesService s, int id) => s.GetConfigCategory(id, Unit(h)));
-            // C3 translations
+            // translations
             c.MapPost("/translations", (CategoriesService s, CategoryTrDTO dto) => s.InsertCategoryTrans(dto));
             c.MapDelete("/translations/{id:int}", (CategoriesService s, int id) => s.DeleteCategoryTrans(id));
             c.MapGet("/translations/{id:int}", (CategoriesService s, int id) => s.GetCategoryTranslationById(id));
             c.MapGet("/translations/{id:int}/row", (CategoriesService s, int id) => s.GetById(id));
             c.MapGet("/{id:int}/translations", (CategoriesService s, int id) => s.GetTranslationsForSelectedCategoryAsync(id));
-            // C4 public registry view
+            // public registry view
             c.MapPost("/public-view", (HttpContext h, CategoriesService s, PublicViewConfigDto dto) => s.UpsertPublicViewAsync(dto, Unit(h), h.DmsUser()!.Id));
             c.MapGet("/{id:int}/public-view", (HttpContext h, CategoriesService s, int id) => s.GetPublicViewConfigByCategoryAsync(id, Unit(h)));
             // The grid's filter is read by the service from the "filter" query parameter.
             c.MapPost("/{id:int}/public-preview", (HttpContext h, CategoriesService s, int id, int? skip, int? take, int? languageId, PublicPayloadPreviewRequest req) =>
                 s.GetPublicPayloadPreview(Unit(h), id, new DataSourceLoadOptions { Skip = skip ?? 0, Take = take ?? 0, RequireTotalCount = true }, languageId ?? 1, req));
-            // C5 lookups
+            // lookups
             c.MapGet("/document-types", (CategoriesService s) => s.GetDocumentTypesAsync());
             c.MapGet("/classifications", (CategoriesService s) => s.GetCategoryClassificationsAsync());
             c.MapGet("/units", (CategoriesService s) => s.GetAllUnitsForSuperAdminAsync());
             c.MapGet("/unit-info/{unitId:int}", (CategoriesService s, int unitId) => s.GetUnitInfoAsync(unitId));
-            // C6 payment fees
+            // payment fees
             c.MapGet("/payment-fees", (HttpContext h, CategoriesService s, bool? onlyActive) => s.GetPaymentFeesAsync(Unit(h), onlyActive ?? true));
             c.MapPost("/payment-fees", (HttpContext h, CategoriesService s, PaymentFeeDto dto) => s.UpsertPaymentFeeAsync(dto, Unit(h)));
             c.MapPost("/payment-fees/{id:int}/disable", (HttpContext h, CategoriesService s, int id) => s.DisablePaymentFeeAsync(id, Unit(h)));
-            // C7 retention and expiry
+            // retention and expiry
             c.MapPost("/retention", (CategoriesService s, int? categoryId) => s.ApplyCategoryRetentionPolicy(categoryId));
             c.MapPost("/expired-files", (CategoriesService s, int categoryId) => s.DeleteExpiredFilesAsync(categoryId));
-            // C8 empty or delete
+            // empty or delete
             c.MapPost("/{id:int}/empty", (HttpContext h, CategoriesService s, int id) => s.EmptyCategoryAsync(id, Super(h)));
             c.MapDelete("/{id:int}", (HttpContext h, CategoriesService s, int id) => s.DeleteCategory(id, Unit(h), Super(h)));
             c.MapDelete("/{id:int}/hard", (HttpContext h, CategoriesService s, int id) => s.HardDeleteCategoryAsync(id, Unit(h), Super(h)));
             c.MapDelete("/{id:int}/template-file", (HttpContext h, CategoriesService s, int id) => s.RemoveTemplateFileFromCategory(id, Unit(h)));
-            // C9 clone to another unit (the deep copy)
+            // clone to another unit (the deep copy)
             c.MapPost("/{id:int}/clone/{targetUnitId:int}", (HttpContext h, CategoriesService s, int id, int targetUnitId) => s.CloneCategoryToUnit(h.DmsUser()!.Id, id, targetUnitId, Super(h)));
-            // C10 category info and standard forms
+            // category info and standard forms
             c.MapGet("/{id:int}/info", (ICategoryInfoService s, int id) => s.GetCategoryInfoAsync(id));
             c.MapPut("/{id:int}/info", (ICategoryInfoService s, int id, CategoryInfoDto dto) => s.SaveCategoryInfoAsync(id, dto));
             c.MapPost("/{id:int}/standard-forms", (HttpContext h, ICategoryInfoService s, int id, [FromForm] string name, IFormFile file) =>
                 s.AddStandardFormAsync(id, name, file, Unit(h), h.DmsUser()!.Id)).DisableAntiforgery();
             c.MapDelete("/{id:int}/standard-forms/{formId:int}", (ICategoryInfoService s, int id, int formId) => s.DeleteStandardFormAsync(id, formId));
-            // C19 storage routing of a unit
+            // storage routing of a unit
             c.MapGet("/unit-storage/{unitId:int}", async (int unitId, IUnitStorageSettingsProvider storage) =>
                 new { local = await storage.UsesLocalStorageAsync(unitId), root = storage.GetLocalRoot(unitId) });
 
@@ -79,7 +79,7 @@ namespace LandeLor.Endpoints
             p.MapGet("/{unitId:int}/public-view/{key}", (CategoriesService s, int unitId, string key) => s.GetPublicViewByKeyAsync(key, unitId));
 
             var f = app.MapGroup("/api/extrafields").RequireDmsUser();
-            // C11 field definitions
+            // field definitions
             f.MapGet("/", (HttpContext h, ExtraFieldsService s, int? categoryId, int? languageId, int? skip, int? take, string? sortField, bool? sortDesc, string? filter) =>
                 s.GetExtraFieldsAsync(Unit(h), categoryId, languageId, skip ?? 0, take ?? 50, sortField, sortDesc ?? false, filter));
             f.MapGet("/by-category/{categoryId:int}", (HttpContext h, ExtraFieldsService s, int categoryId, int? languageId, int? fileFolderId) =>
@@ -90,22 +90,22 @@ namespace LandeLor.Endpoints
             f.MapGet("/for-category", (HttpContext h, ExtraFieldsService s, int? categoryId) => s.GetListExtraFieldForCategoryAsync(Unit(h), categoryId));
             f.MapPost("/values-batch/{fileFolderId:int}", (HttpContext h, ExtraFieldsService s, int fileFolderId, List<ExtraFieldDTO> list) => s.SaveExtraFieldForBatchAsync(fileFolderId, list, Unit(h)));
             f.MapGet("/values-batch/{fileFolderId:int}", (ExtraFieldsService s, int fileFolderId) => s.GetListExtraFieldForEntityAsync(fileFolderId));
-            // C12 values on a document
+            // values on a document
             f.MapPost("/values/{fileFolderId:int}", (HttpContext h, ExtraFieldsService s, int fileFolderId, List<ExtraFieldDTO> list) => s.ModifyExtraFieldsValues(fileFolderId, list, Unit(h)));
             f.MapPost("/workflow-values/{fileFolderId:int}", (HttpContext h, ExtraFieldsService s, int fileFolderId, List<ExtraFieldWorkflowDTO> list) => s.ModifyExtraFieldsValues(fileFolderId, list, Unit(h)));
             f.MapPost("/workflow-rule-values/{fileFolderId:int}", (HttpContext h, ExtraFieldsService s, int fileFolderId, List<ExtraFieldWorkflowDTO> list) => s.ModifyExtraFieldsValuesFromWorkflow(fileFolderId, list, Unit(h)));
             f.MapPost("/sync-values/{fileFolderId:int}", (HttpContext h, ExtraFieldsService s, int fileFolderId, List<ExtraFieldWorkflowDTO> list) => s.SyncExtraFieldsValues(fileFolderId, list, Unit(h)));
             f.MapPost("/entity-values", (HttpContext h, ExtraFieldsService s, int? fileFolderId, List<ExtraFieldDTO> list) => s.SaveExtraFieldValuesAsync(list, fileFolderId, h.DmsUser()!.Id));
-            // C13 copy metadata between categories and units
+            // copy metadata between categories and units
             f.MapPost("/initialize", (HttpContext h, ExtraFieldsService s, InitializeCategoryMetadataDTO model, int? languageId) => s.InitializeCategoryMetadataAsync(model, Super(h), languageId));
-            // C14 options of data-source fields
+            // options of data-source fields
             f.MapGet("/lookup/{dataSourceCode:int}", (HttpContext h, ExtraFieldsService s, int dataSourceCode, string? search, int? skip, int? take) =>
                 s.GetLookupOptions(Unit(h), dataSourceCode, search, skip ?? 0, take ?? 50));
-            // C15 value read from the field's configured API
+            // value read from the field's configured API
             f.MapPost("/resolve-api", (HttpContext h, ExtraFieldsService s, ResolveApiExtraFieldValueDTO model) => s.ResolveApiExtraFieldValueAsync(model, Unit(h)));
-            // C16 daily date alerts
+            // daily date alerts
             f.MapPost("/daily-alerts", (HttpContext h, ExtraFieldsService s) => s.ProcessDailyAlertsAsync(Unit(h)));
-            // C17: the table value of a metadata field written into the uploaded DOCX at its <<name>> marker.
+            // the table value of a metadata field written into the uploaded DOCX at its <<name>> marker.
             f.MapPost("/insert-table", async (IFormFile file, [FromForm] string name, [FromForm] string value, [FromForm] string configuration) =>
             {
                 var stream = new MemoryStream(); await file.CopyToAsync(stream);
@@ -113,7 +113,7 @@ namespace LandeLor.Endpoints
                 return Results.File(stream.ToArray(), "application/vnd.openxmlformats-officedocument.wordprocessingml.document", file.FileName);
             }).DisableAntiforgery();
 
-            // C18 perspectives (saved file views)
+            // perspectives (saved file views)
             var v = app.MapGroup("/api/perspectives").RequireDmsUser();
             v.MapGet("/", (HttpContext h, IPerspectiveService s) => s.GetPerspectivesForUserAsync(Unit(h), h.DmsUser()!.Id));
             v.MapPost("/", (HttpContext h, IPerspectiveService s, CreatePerspectiveRequest request) => s.CreatePerspectiveAsync(request, Unit(h), h.DmsUser()!.Id));

@@ -9,7 +9,7 @@ namespace LandeLor.Endpoints
         {
             var group = app.MapGroup("/api/directory").RequireDmsUser();
 
-            // D1 reads: the sign-in server merged with the local views, or the views alone.
+            // reads: the sign-in server merged with the local views, or the views alone.
             group.MapGet("/persons", (IDmsAuthDirectory d, int? unitId) => d.GetPersonsAsync(unitId));
             group.MapGet("/addresses", (IDmsAuthDirectory d, int? unitId) => d.GetAddressesAsync(unitId));
             group.MapGet("/users", (IDmsAuthDirectory d, int? unitId) => d.GetUsersAsync(unitId));
@@ -26,14 +26,14 @@ namespace LandeLor.Endpoints
             group.MapGet("/commun-buildings", (IDmsAuthDirectory d, int? unitId) => d.GetCommunBuildingsAsync(unitId));
             group.MapGet("/netopia-payments", (IDmsAuthDirectory d, int? unitId) => d.GetNetopiaPaymentsAsync(unitId));
 
-            // D2 writes: persons and addresses through the sign-in server, the rest locally; the saved id.
+            // writes: persons and addresses through the sign-in server, the rest locally; the saved id.
             group.MapPost("/persons", (IDmsAuthDirectory d, DirectoryPerson value, int? unitId) => d.SavePersonAsync(value, unitId));
             group.MapPost("/addresses", (IDmsAuthDirectory d, DirectoryAddress value, int? unitId) => d.SaveAddressAsync(value, unitId));
             group.MapPost("/companies", (IDmsAuthDirectory d, DirectoryCompany value, int? unitId) => d.SaveCompanyAsync(value, unitId));
             group.MapPost("/company-contacts", (IDmsAuthDirectory d, DirectoryCompanyContactPerson value, int? unitId) => d.SaveCompanyContactPersonAsync(value, unitId));
             group.MapPost("/company-locations", (IDmsAuthDirectory d, DirectoryCompanyLocation value, int? unitId) => d.SaveCompanyLocationAsync(value, unitId));
 
-            // D3 petitioners: the contact a petitioner (or its representative) resolves to; a petitioner choice checked.
+            // petitioners: the contact a petitioner (or its representative) resolves to; a petitioner choice checked.
             group.MapGet("/petent", async (IDmsAuthDirectory d, int? unitId, string? type, int? id, int? representativeId) =>
                 (await PetentDirectory.LoadAsync(d, unitId)).Recipient(type, id, representativeId) is { } contact ? Results.Ok(contact) : Results.NotFound());
             group.MapPost("/petent/validate", async (IDmsAuthDirectory d, int? unitId, PetentDataDTO data) =>

@@ -22,7 +22,7 @@ namespace LandeLor.Endpoints
             static int U(HttpContext h) => h.DmsUser()!.Id;
             static int Unit(HttpContext h) => h.DmsUser()!.UnitId;
 
-            // M1, M2 Monitor Oficial
+            // Monitor Oficial
             var m = app.MapGroup("/api/monitor-oficial").RequireDmsUser();
             m.MapGet("/", (HttpContext h, IMonitorOficialSectionService s) => s.GetConfigAsync(Unit(h)));
             m.MapPut("/", (HttpContext h, IMonitorOficialSectionService s, SaveMonitorOficialSectionRequest r) => s.SaveConfigAsync(Unit(h), U(h), r));
@@ -30,7 +30,7 @@ namespace LandeLor.Endpoints
             m.MapPost("/clone/{targetUnitId:int}", (HttpContext h, IMonitorOficialSectionService s, int targetUnitId) => s.CloneToUnitAsync(Unit(h), targetUnitId));
             app.MapGet("/api/public/monitor-oficial/{key}", async (IMonitorOficialSectionService s, string key) => await s.GetPublicConfigAsync(key) is { } c ? Results.Ok(c) : Results.NotFound());
 
-            // P1-P10 problem reports: staff under /api/problem-reporting, the public form, map, chat and feedback under /api/public/problem-reporting
+            // problem reports: staff under /api/problem-reporting, the public form, map, chat and feedback under /api/public/problem-reporting
             static string Base(HttpContext h) => $"{h.Request.Scheme}://{h.Request.Host}";
             static string Name(HttpContext h) => h.DmsUser()!.UserName ?? "";
             var r = app.MapGroup("/api/problem-reporting").RequireDmsUser();
@@ -70,7 +70,7 @@ namespace LandeLor.Endpoints
             p.MapGet("/feedback/{token}", (IProblemReportingService s, string token) => s.GetPublicFeedbackAsync(token));
             p.MapPost("/feedback/{token}", (IProblemReportingService s, string token, SubmitProblemReportFeedbackRequest q) => s.SubmitPublicFeedbackAsync(token, q));
 
-            // P11-P14 NVRs and cameras; the service's ValidationException is a broken rule (400).
+            // NVRs and cameras; the service's ValidationException is a broken rule (400).
             var c = app.MapGroup("/api/problem-reporting").RequireDmsUser().AddEndpointFilter(async (context, next) =>
             {
                 try { return await next(context); }

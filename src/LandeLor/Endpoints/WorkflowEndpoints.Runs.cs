@@ -20,8 +20,8 @@ namespace LandeLor.Endpoints
         private static int UnitId(HttpContext http) => http.DmsUser()!.UnitId;
         private static bool IsAdmin(HttpContext http) => http.DmsUser()!.IsAdmin || http.DmsUser()!.IsSuperAdmin;
 
-        // W6-W13 (start, complete, return, restart, cancel), W15-W18 (views, work lists, directory, files of a flow).
-        // W10 (CompleteExternalSigningAsync) is reached through ExternalSigningService's public signing route.
+        // Flow runs: start, complete, return, restart, cancel; views, work lists, directory, files of a flow.
+        // CompleteExternalSigningAsync is reached through ExternalSigningService's public signing route.
         static partial void MapRuns(IEndpointRouteBuilder app)
         {
             var wf = app.MapGroup("/api/workflow").RequireDmsUser();

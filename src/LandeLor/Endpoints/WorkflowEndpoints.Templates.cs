@@ -5,8 +5,8 @@ namespace LandeLor.Endpoints
 {
     public static partial class WorkflowEndpoints
     {
-        // W1-W5 (templates: lists, read, create/save/delete, clone/duplicate, versions), W19 (step permissions,
-        // template fields), W20 (action types).
+        // Templates: lists, read, create/save/delete, clone/duplicate, versions; step permissions,
+        // template fields; action types.
         static partial void MapTemplates(IEndpointRouteBuilder app)
         {
             var wf = app.MapGroup("/api/workflow").RequireDmsUser();

@@ -16,7 +16,7 @@ namespace LandeLor.Endpoints
         {
             var api = app.MapGroup("/api/WorkflowSide").RequireDmsUser().DisableAntiforgery();
 
-            // S1, S2, S3: e-mails of a step
+            // e-mails of a step
             api.MapGet("/email-alerts", (int flowTemplateStepId, HttpContext http, IWorkflowEmailAlertService s) => s.GetStepEmailAlertsAsync(flowTemplateStepId, http.DmsUser()!.UnitId));
             api.MapPost("/email-alerts", (UpsertFlowStepEmailAlertRequest req, HttpContext http, IWorkflowEmailAlertService s) => s.UpsertStepEmailAlertAsync(req, http.DmsUser()!.UnitId));
             api.MapDelete("/email-alerts/{id:int}", (int id, HttpContext http, IWorkflowEmailAlertService s) => s.DeleteStepEmailAlertAsync(id, http.DmsUser()!.UnitId));
@@ -25,7 +25,7 @@ namespace LandeLor.Endpoints
             api.MapPost("/email-alerts/step-entered/{filesStepId:int}", async (int filesStepId, HttpContext http, IApplicationDbContext db, IWorkflowEmailAlertService s) =>
                 await s.SendEmailOnStepEnteredAsync(await FilesStep(db, filesStepId), http.DmsUser()!.Id));
 
-            // S14: folder alerts
+            // folder alerts
             api.MapPost("/folder-alerts/get", (List<int> folderIds, HttpContext http, IFolderAlertService s) => s.GetAsync(http.DmsUser()!.UnitId, http.DmsUser()!.Id, folderIds));
             api.MapPost("/folder-alerts", (FolderAlertConfigurationDto configuration, HttpContext http, IFolderAlertService s) => s.SaveAsync(http.DmsUser()!.UnitId, http.DmsUser()!.Id, configuration));
             api.MapPost("/folder-alerts/dispatch/{folderId:int}", (int folderId, string eventName, string itemName, int? itemFileFolderId, HttpContext http, IFolderAlertService s) =>
@@ -33,7 +33,7 @@ namespace LandeLor.Endpoints
             api.MapPost("/folder-alerts/dispatch-item/{fileFolderId:int}", (int fileFolderId, string eventName, HttpContext http, IFolderAlertService s) =>
                 s.DispatchForItemAsync(http.DmsUser()!.UnitId, http.DmsUser()!.Id, fileFolderId, eventName));
 
-            // S4, S5: tasks that a step makes in the tasks module
+            // tasks that a step makes in the tasks module
             api.MapGet("/step-tasks", (int flowTemplateStepId, HttpContext http, IWorkflowStepTaskService s) => s.GetStepTasksAsync(flowTemplateStepId, http.DmsUser()!.UnitId));
             api.MapPost("/step-tasks", (UpsertFlowStepTaskRequest req, HttpContext http, IWorkflowStepTaskService s) => s.UpsertStepTaskAsync(req, http.DmsUser()!.UnitId));
             api.MapDelete("/step-tasks/{id:int}", (int id, HttpContext http, IWorkflowStepTaskService s) => s.DeleteStepTaskAsync(id, http.DmsUser()!.UnitId));
@@ -42,14 +42,14 @@ namespace LandeLor.Endpoints
             api.MapPost("/step-tasks/complete/{filesStepId:int}", async (int filesStepId, IApplicationDbContext db, IWorkflowStepTaskService s) =>
                 await s.CompleteTasksForStepAsync(await FilesStep(db, filesStepId)));
 
-            // S6, S7: API triggers of a step
+            // API triggers of a step
             api.MapGet("/api-triggers", (int flowTemplateStepId, HttpContext http, IWorkflowApiTriggerService s) => s.GetStepApiTriggersAsync(flowTemplateStepId, http.DmsUser()!.UnitId));
             api.MapPost("/api-triggers", (UpsertFlowStepApiTriggerRequest req, HttpContext http, IWorkflowApiTriggerService s) => s.UpsertStepApiTriggerAsync(req, http.DmsUser()!.UnitId));
             api.MapDelete("/api-triggers/{id:int}", (int id, HttpContext http, IWorkflowApiTriggerService s) => s.DeleteStepApiTriggerAsync(id, http.DmsUser()!.UnitId));
             api.MapPost("/api-triggers/run/{filesStepId:int}", async (int filesStepId, string trigger, string? encodedTicketId, HttpContext http, IApplicationDbContext db, IWorkflowApiTriggerService s) =>
                 await s.RunTriggersForStepAsync(await FilesStep(db, filesStepId), trigger, http.DmsUser()!.Id, encodedTicketId));
 
-            // S13: the unit's letterhead, footer and watermark
+            // the unit's letterhead, footer and watermark
             api.MapGet("/unit-header", (HttpContext http, UnitDocumentHeaderService s) => s.GetAsync(http.DmsUser()!.UnitId));
             api.MapGet("/unit-footer", (HttpContext http, UnitDocumentHeaderService s) => s.GetFooterAsync(http.DmsUser()!.UnitId));
             api.MapGet("/unit-watermark", (HttpContext http, UnitDocumentHeaderService s) => s.GetWatermarkAsync(http.DmsUser()!.UnitId));
@@ -65,10 +65,10 @@ namespace LandeLor.Endpoints
                 Results.File(await s.ApplyGeneratedFileAsync(await Bytes(file), file.ContentType, http.DmsUser()!.UnitId), file.ContentType, file.FileName));
             api.MapPost("/unit-header/mark-pdf", async (IFormFile file, string marker) => Results.File(UnitDocumentHeaderService.MarkPdf(await Bytes(file), marker), "application/pdf", file.FileName));
 
-            // S12: PDF anonymisation
+            // PDF anonymisation
             api.MapPost("/anonymize", async (IFormFile file, HttpContext http, IPublicDocumentAnonymizationService s) => Results.File(await s.AnonymizePdfAsync(await Bytes(file), http.DmsUser()!.UnitId), "application/pdf", file.FileName));
 
-            // S8: external signing invitation; S15: folder metadata from a file; S16: a unit's configuration cloned
+            // external signing invitation; folder metadata from a file; a unit's configuration cloned
             api.MapPost("/external-signing/prepare/{filesStepId:int}", (int filesStepId, string? publicBaseUrl, ExternalSigningService s) => s.PrepareAsync(filesStepId, publicBaseUrl));
             api.MapPost("/external-signing/prepare-for/{filesStepId:int}", (int filesStepId, string? publicBaseUrl, ExternalSigningConfiguration recipient, ExternalSigningService s) => s.PrepareForRecipientAsync(filesStepId, publicBaseUrl, recipient));
             api.MapPost("/external-signing/send/{filesStepId:int}", (int filesStepId, ExternalSigningService s) => s.SendInvitationAsync(filesStepId));
@@ -76,12 +76,12 @@ namespace LandeLor.Endpoints
             api.MapPost("/folder-metadata/{folderId:int}/apply/{sourceFileFolderId:int}", (int folderId, int sourceFileFolderId, HttpContext http, FolderWorkflowMetadataService s) => s.Apply(folderId, sourceFileFolderId, http.DmsUser()!.UnitId, http.DmsUser()!.Id));
             api.MapPost("/admin-clone/{sourceUnitId:int}/{targetUnitId:int}", (int sourceUnitId, int targetUnitId, IAdminCloneService s) => s.CloneGeneralConfigAsync(sourceUnitId, targetUnitId));
 
-            // S17: upload check
+            // upload check
             api.MapPost("/upload-check", async (IFormFileCollection files, string allowedExtensions) =>
                 (await UploadFileSecurity.ValidateAndSanitizeFiles(files.ToList(), allowedExtensions.Split(','))).Select(f => f.FileName));
             api.MapPost("/remove-html", ([FromBody] string text) => UploadFileSecurity.RemoveHtmlFromText(text));
 
-            // S10: public document status; S11: public upload
+            // public document status; public upload
             var open = app.MapGroup("/api/public/WorkflowSide").DisableAntiforgery();
             open.MapPost("/folder", async (int unitId, string name, int? parentId, IPublicDocumentManagementService s) => (await s.GetOrCreateFolderForPublicAsync(unitId, name, parentId)).Id);
             open.MapPost("/upload/{unitId:int}/{folderId:int}", (int unitId, int folderId, int categoryId, IFormFile file, IPublicDocumentManagementService s) =>
@@ -97,7 +97,7 @@ namespace LandeLor.Endpoints
                 await s.FindAsync(unitId, registrationNumber, cnp) is { } found ? Results.Ok(found) : Results.NotFound());
             open.MapGet("/document-status-link/{unitId:int}", (int unitId, string? actionType, IConfiguration c, IHttpContextAccessor h) =>
                 actionType is null || DocumentStatusLinks.IsDocumentStatus(actionType) ? Results.Ok(DocumentStatusLinks.ForUnit(unitId, c, h)) : Results.NotFound());
-            // S9: the external signer's public actions
+            // the external signer's public actions
             open.MapGet("/external-signing/{token}", (string token, ExternalSigningService s) => s.GetInfoAsync(token));
             open.MapGet("/external-signing/{token}/documents/{documentId:int}", async (string token, int documentId, ExternalSigningService s) =>
             {

@@ -82,8 +82,8 @@ public partial class ProblemReportingService : IProblemReportingService
         if (!canViewAnyCategory)
         {
             // This filter runs in the database so that Count, Skip and Take see only permitted
-            // rows. It admits the category creator and "User" permission rows with CanView, which
-            // is narrower than the in-memory HasCategoryRight check used by the unpaged methods.
+            // rows. It admits the category creator and "User" permission rows with CanView, the same
+            // rule as the in-memory HasCategoryRight check used by the unpaged methods.
             query = query.Where(r =>
                 r.ProblemReportCategory.CreatedByUserId == userId ||
                 r.ProblemReportCategory.DmsProblemReportCategoryPermissions.Any(p =>
