@@ -6,7 +6,7 @@ namespace SyviTecDB.Models.ContextGeneral
 {
     /// <summary>
     /// A registry folder (DocumentsTypeId 32) or document of the registratura listings; the
-    /// unmapped underscore members are the grid row built from it (DocumentCategorizedService.3).
+    /// unmapped underscore members are the grid row built from it (DocumentCategorizedService.RegistryGrid).
     /// </summary>
     public partial class Dmsdocuments
     {

@@ -161,7 +161,7 @@ namespace SyviTecDB.Models.ContextGeneral
         }
     }
 
-    /// <summary>A category's name in another language; the raw SQL of CategoriesService.2 names the table.</summary>
+    /// <summary>A category's name in another language; the raw SQL of CategoriesService.ConfigCategoryByName names the table.</summary>
     [Table("dms.CategoriesTranslations")]
     public partial class DmsCategoriesTranslation
     {

@@ -8,7 +8,7 @@ namespace SyviTecDB.Models.ContextGeneral
     /// A file or folder entry of a unit's document tree. A file keeps one entry per version
     /// (IsCurrentVersion marks the newest); the stored file itself is <see cref="File"/>.
     /// </summary>
-    [Table("dms_files_folder")] // named so by the raw SQL of RegistrationService.8 (file_folder_id = ParentId)
+    [Table("dms_files_folder")] // named so by the raw SQL of RegistrationService.ScannedFiles (file_folder_id = ParentId)
     public partial class DmsFilesFolder
     {
         public int Id { get; set; }
