@@ -155,34 +155,34 @@ namespace LandeLor.Services
                     if (stepGroups.Count > 0) _dmsDB.DmsStepGroups.RemoveRange(stepGroups);
 
                     // 8. Remove ClarificationUploadeds (references FileFolderId)
-                    var cl6 = await _dmsDB.DmsClarificationUploadeds
+                    var clarificationUploads = await _dmsDB.DmsClarificationUploadeds
                         .Where(x => fileFolderIds.Contains(x.FileFolderId))
                         .ToListAsync();
-                    if (cl6.Count > 0) _dmsDB.DmsClarificationUploadeds.RemoveRange(cl6);
+                    if (clarificationUploads.Count > 0) _dmsDB.DmsClarificationUploadeds.RemoveRange(clarificationUploads);
 
                     // 9. Remove ClarificationRequests (references SourceFileFolderId)
-                    var cr7 = await _dmsDB.DmsClarificationRequests
+                    var clarificationRequests = await _dmsDB.DmsClarificationRequests
                         .Where(x => fileFolderIds.Contains(x.SourceFileFolderId))
                         .ToListAsync();
                     // Link rows are removed along with their requests, so no link is left pointing
                     // to a deleted request.
-                    if (cr7.Count > 0)
+                    if (clarificationRequests.Count > 0)
                     {
-                        var crIds = cr7.Select(x => x.Id).ToList();
+                        var requestIds = clarificationRequests.Select(x => x.Id).ToList();
                         // Every link of these requests is removed, including links to other
                         // categories.
-                        var crCats = await _dmsDB.DmsClarificationRequestCategories
-                            .Where(x => crIds.Contains(x.RequestId))
+                        var requestCategoryLinks = await _dmsDB.DmsClarificationRequestCategories
+                            .Where(x => requestIds.Contains(x.RequestId))
                             .ToListAsync();
-                        if (crCats.Count > 0) _dmsDB.DmsClarificationRequestCategories.RemoveRange(crCats);
-                        _dmsDB.DmsClarificationRequests.RemoveRange(cr7);
+                        if (requestCategoryLinks.Count > 0) _dmsDB.DmsClarificationRequestCategories.RemoveRange(requestCategoryLinks);
+                        _dmsDB.DmsClarificationRequests.RemoveRange(clarificationRequests);
                     }
 
                     // 10. Remove AIImportFiles (references FileFolderId)
-                    var airifiles = await _dmsDB.DmsAiimportFiles
+                    var aiImportFiles = await _dmsDB.DmsAiimportFiles
                         .Where(x => x.FileFolderId != null && fileFolderIds.Contains(x.FileFolderId!.Value))
                         .ToListAsync();
-                    if (airifiles.Count > 0) _dmsDB.DmsAiimportFiles.RemoveRange(airifiles);
+                    if (aiImportFiles.Count > 0) _dmsDB.DmsAiimportFiles.RemoveRange(aiImportFiles);
 
                     // Folders are removed last in this block, after every row that references
                     // them, and saved together so the database sees the children gone before the

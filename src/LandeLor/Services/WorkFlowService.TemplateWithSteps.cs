@@ -435,14 +435,14 @@ namespace LandeLor.Services
                 var persIds = raw.Where(a => a.PersonId.HasValue).Select(a => a.PersonId!.Value).Distinct().ToList();
 
                 // Lookups
-                var deps2 = deptIds.Count == 0
+                var departmentNames = deptIds.Count == 0
                     ? new Dictionary<int, string>()
                     : await _dmsDB.DepartmentsViews.Where(d => deptIds.Contains(d.Id.Value))
                                              .ToDictionaryAsync(d => d.Id.Value, d => d.Name);
 
                 // An empty ID list gives an empty map instead of a query. Names are then attached
                 // only where a match exists.
-                var users2 = persIds.Count == 0
+                var userNames = persIds.Count == 0
                     ? new Dictionary<int, string>()
                     : await _dmsDB.UsersViews.Where(u => persIds.Contains(u.Id.Value))
                                             .ToDictionaryAsync(u => u.Id.Value, u => u.UserName);
@@ -455,8 +455,8 @@ namespace LandeLor.Services
                     DepartmentId = a.DepartmentId,
                     PersonId = a.PersonId,
                     CanEdit = a.CanEdit,
-                    DepartmentName = a.DepartmentId.HasValue && deps2.TryGetValue(a.DepartmentId.Value, out var d) ? d : null,
-                    UserName = a.PersonId.HasValue && users2.TryGetValue(a.PersonId.Value, out var u) ? u : null
+                    DepartmentName = a.DepartmentId.HasValue && departmentNames.TryGetValue(a.DepartmentId.Value, out var d) ? d : null,
+                    UserName = a.PersonId.HasValue && userNames.TryGetValue(a.PersonId.Value, out var u) ? u : null
                 }).ToList();
             }
         }

@@ -675,9 +675,7 @@ namespace LandeLor.Services
         /// </summary>
         private async Task<EnterStepEmailData> BuildEnterStepEmailDataAsync(int unitId, DmsFilesStep step, string folderName)
         {
-            DmsFilesFolder folder = new();
-            var folder2 = await _dmsDB.DmsFilesFolders.AsNoTracking().Where(a => a.Id == step.FileFolderId).SingleAsync();
-            folder = folder2;
+            var folder = await _dmsDB.DmsFilesFolders.AsNoTracking().Where(a => a.Id == step.FileFolderId).SingleAsync();
             return new EnterStepEmailData
             {
                 UnitId = unitId,
