@@ -131,7 +131,7 @@ namespace LandeLor.Services
                 foreach (var a in pending.DmsOnlineFormPendingAttachments ?? new List<DmsOnlineFormPendingAttachment>())
                 {
                     await CloneFileFolderToTargetFolderAsync(
-                        (int)a.TempFileFolderId,
+                        a.TempFileFolderId,
                         (int)flowRootFolderId,
                         a.CategoryId
                     );
@@ -149,7 +149,7 @@ namespace LandeLor.Services
                 // itself is not positive.
                 if (proofCatId > 0)
                 {
-                    var tempProofFolderId = (int)await UploadPaymentProofToFolderAsync(
+                    var tempProofFolderId = await UploadPaymentProofToFolderAsync(
                         pending.TempRootFolderId,
                         netopia,
                         unitId,
