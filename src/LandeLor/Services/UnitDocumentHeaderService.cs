@@ -189,7 +189,8 @@ public class UnitDocumentHeaderService(IApplicationDbContext db)
         var document = server.Document;
         // Later sections get their own copies of the original headers and footers before any
         // section is changed, so first-page copies keep each section's original content.
-        if (header?.FirstPageOnly == true || footer?.FirstPageOnly == true || watermark?.FirstPageOnly == true)
+        var firstPageOnly = header?.FirstPageOnly == true || footer?.FirstPageOnly == true || watermark?.FirstPageOnly == true;
+        if (firstPageOnly)
             for (int j = 1; j < document.Sections.Count; j++)
                 foreach (var type in new[] { HeaderFooterType.Primary, HeaderFooterType.First, HeaderFooterType.Even })
                 { document.Sections[j].UnlinkHeaderFromPrevious(type); document.Sections[j].UnlinkFooterFromPrevious(type); }
@@ -199,7 +200,7 @@ public class UnitDocumentHeaderService(IApplicationDbContext db)
             // For first-page-only bands the section is switched to a different first page, and its
             // existing primary header and footer are copied into the first-page slots so the first
             // page keeps its original content.
-            if ((header?.FirstPageOnly == true || footer?.FirstPageOnly == true || watermark?.FirstPageOnly == true) && !section.DifferentFirstPage)
+            if (firstPageOnly && !section.DifferentFirstPage)
             {
                 SubDocument primaryHeader = section.BeginUpdateHeader(HeaderFooterType.Primary);
                 string primaryHeaderRtf;

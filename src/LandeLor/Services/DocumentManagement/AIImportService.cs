@@ -509,22 +509,21 @@ namespace IxroNex.Services.ServiceImplementations
             if (!jobCreatedNames.Contains(baseName) && !await CategoryNameExistsAsync(unitId, baseName))
                 return baseName;
 
+            // The name is sanitized again because adding the suffix can pass the 60-character
+            // limit. A long base is shortened first, so the suffix is always kept.
+            string WithSuffix(string suffix) => SanitizeCategoryName(
+                (baseName.Length + suffix.Length > 60 ? baseName.Substring(0, 60 - suffix.Length).TrimEnd() : baseName) + suffix);
+
             // 2) altfel: Nume 2, Nume 3...
             for (int i = 2; i <= 50; i++)
             {
-                // The name is sanitized again because adding the suffix can pass the 60-character
-                // limit. A long base is shortened first, so the suffix is always kept.
-                var suffix = $" {i}";
-                var head = baseName.Length + suffix.Length > 60 ? baseName.Substring(0, 60 - suffix.Length).TrimEnd() : baseName;
-                var candidate = SanitizeCategoryName(head + suffix);
+                var candidate = WithSuffix($" {i}");
                 if (!jobCreatedNames.Contains(candidate) && !await CategoryNameExistsAsync(unitId, candidate))
                     return candidate;
             }
 
             // 3) fallback ultra-safe: adaugă timestamp scurt
-            var stamp = " " + DateTime.UtcNow.ToString("yyyyMMdd");
-            var stampHead = baseName.Length + stamp.Length > 60 ? baseName.Substring(0, 60 - stamp.Length).TrimEnd() : baseName;
-            return SanitizeCategoryName(stampHead + stamp);
+            return WithSuffix(" " + DateTime.UtcNow.ToString("yyyyMMdd"));
         }
 
         private async Task<int> GetOrCreateJobCategoryAsync(
