@@ -148,13 +148,14 @@ public class WorkflowSideMailTests(AppFixture app)
         var folder = await (await app.Client.PostAsync("/api/public/WorkflowSide/folder?unitId=1&name=Depuneri%20online", null)).Content.ReadFromJsonAsync<int>();
         Assert.Equal(folder, await (await app.Client.PostAsync("/api/public/WorkflowSide/folder?unitId=1&name=Depuneri%20online", null)).Content.ReadFromJsonAsync<int>());
 
-        int categoryId;
+        int categoryId, otherUnitCategoryId;
         using (var seed = app.Factory.Services.CreateScope())
         {
             var category = new DmsCategory { Name = "Cereri online", UnitId = 1 };
-            seed.ServiceProvider.GetRequiredService<ApplicationDbContext>().Add(category);
+            var otherUnitCategory = new DmsCategory { Name = "Cereri online", UnitId = 2 };
+            seed.ServiceProvider.GetRequiredService<ApplicationDbContext>().AddRange(category, otherUnitCategory);
             await seed.ServiceProvider.GetRequiredService<ApplicationDbContext>().SaveChangesAsync();
-            categoryId = category.Id;
+            (categoryId, otherUnitCategoryId) = (category.Id, otherUnitCategory.Id);
         }
         var content = new ByteArrayContent("cerere online"u8.ToArray());
         content.Headers.ContentType = new("text/plain");
@@ -163,6 +164,8 @@ public class WorkflowSideMailTests(AppFixture app)
         var fileFolderId = await upload.Content.ReadFromJsonAsync<int>();
         var two = new MultipartFormDataContent { { new ByteArrayContent([1]), "files", "anexa1.txt" }, { new ByteArrayContent([2]), "files", "anexa2.txt" } };
         (await app.Client.PostAsync($"/api/public/WorkflowSide/upload-files/1/{folder}", two)).EnsureSuccessStatusCode();
+        // A template upload of unit 1 leaves unit 2's category alone.
+        (await app.Client.PostAsync($"/api/public/WorkflowSide/upload/1/0?categoryId={otherUnitCategoryId}", new MultipartFormDataContent { { new ByteArrayContent([3]), "file", "sablon.txt" } })).EnsureSuccessStatusCode();
 
         using var scope = app.Factory.Services.CreateScope();
         var db = scope.ServiceProvider.GetRequiredService<ApplicationDbContext>();
@@ -171,6 +174,7 @@ public class WorkflowSideMailTests(AppFixture app)
         var bytes = await scope.ServiceProvider.GetRequiredService<IAzureBlobService>().ReadBlobInByteArray(row.File!.Url!);
         Assert.Equal("cerere online", System.Text.Encoding.UTF8.GetString(bytes!));
         Assert.Equal(2, await db.DmsFilesFolders.CountAsync(f => f.ParentId == folder && f.Name!.StartsWith("anexa")));
+        Assert.Null((await db.DmsCategories.SingleAsync(c => c.Id == otherUnitCategoryId)).TemplateFileId);
         var grid = await (await app.SignInAsync()).GetFromJsonAsync<JsonElement>($"/api/category-listings/documents/{categoryId}");
         Assert.Equal(fileFolderId, grid.GetProperty("data").EnumerateArray().Single().GetProperty("id").GetInt32());
     }

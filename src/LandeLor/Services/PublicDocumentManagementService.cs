@@ -283,7 +283,7 @@ namespace LandeLor.Services
                 if (folderId == 0 && categoryId.HasValue)
                 {
                     var category = await _dmsDB.DmsCategories
-                        .FirstOrDefaultAsync(c => c.Id == categoryId.Value);
+                        .FirstOrDefaultAsync(c => c.Id == categoryId.Value && c.UnitId == unitId);
 
                     if (category != null)
                     {
