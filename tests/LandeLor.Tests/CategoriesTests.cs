@@ -384,6 +384,7 @@ public class CategoriesTests(AppFixture app)
         // A right of her group (1, Secretariat) on the file brings ana.popescu the system's perspective.
         await Add(new DmsFilesPermission { FileFolderId = file.Id, GroupId = 1, CanPreview = true });
         Assert.Contains((await notAdmin.GetFromJsonAsync<JsonElement>("/api/perspectives")).EnumerateArray(), p => p.GetProperty("id").GetInt32() == id);
+        Assert.False((await notAdmin.GetFromJsonAsync<JsonElement>($"/api/perspectives/{id}/files")).EnumerateArray().Single(f => f.GetProperty("id").GetInt32() == file.Id).GetProperty("canDownload").GetBoolean());
         Assert.True(await (await client.DeleteAsync($"/api/perspectives/{id}")).Content.ReadFromJsonAsync<bool>());
     }
 

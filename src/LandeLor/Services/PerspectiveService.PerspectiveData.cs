@@ -191,8 +191,26 @@ namespace LandeLor.Services
             // PetentDirectory para el unitId del perspective
             var petentDirectory = await PetentDirectory.LoadAsync(_authDirectory, unitId);
 
-            // Rows keep the order the database returned them in until SortLeaves runs.
-            var list = leafRows.Select(this.ToListDTO).ToList();
+            // Rows keep the order the database returned them in until SortLeaves runs. The user's
+            // rights from permsMap replace the defaults when the file has permission rows for them.
+            var list = leafRows.Select(f =>
+            {
+                var dto = this.ToListDTO(f);
+                if (permsMap.TryGetValue(f.Id, out var p))
+                {
+                    dto.CanPreview = p.CanPreview;
+                    dto.CanDownload = p.CanDownload;
+                    dto.CanAddVersion = p.CanAddVersion;
+                    dto.CanEdit = p.CanEdit;
+                    dto.CanDelete = p.CanDelete;
+                    dto.CanViewVersion = p.CanViewVersion;
+                    dto.CanSendWorkflow = p.CanSendWorkflow;
+                    dto.CanSign = p.CanSign;
+                    dto.CanShareExtern = p.CanShareExtern;
+                    dto.CanConnect = p.CanConnect;
+                }
+                return dto;
+            }).ToList();
 
             // Sort en memoria desde perspective.ConfigJson.leafSort (ruta del leaf)
             LeafSortPayload? leafSort = null;
