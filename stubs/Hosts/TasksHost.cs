@@ -3,7 +3,7 @@
 // takes the multipart field "task" (the task JSON) and answers the new id; finish-task marks it
 // finished; GET /api/Tasks shows what was made. Every call needs a bearer token.
 // It also plays the HTTP APIs that a step's API triggers call: /hooks/... keeps each request it
-// gets (method, path, body, Authorization) and GET /hooks shows them.
+// gets (method, path, body, Authorization, X-Api-Key) and GET /hooks shows them.
 using System.Collections.Concurrent;
 using System.Text.Json.Nodes;
 
@@ -44,7 +44,7 @@ public static class TasksHost
         app.Map("/hooks/{**path}", async (HttpRequest request, string? path) =>
         {
             var body = await new StreamReader(request.Body).ReadToEndAsync();
-            hooks.Enqueue(new { method = request.Method, path = "/" + path + request.QueryString, body, authorization = request.Headers.Authorization.ToString() });
+            hooks.Enqueue(new { method = request.Method, path = "/" + path + request.QueryString, body, authorization = request.Headers.Authorization.ToString(), apiKey = request.Headers["X-Api-Key"].ToString() });
             return Results.Ok();
         });
         app.MapGet("/hooks", () => hooks.ToArray());

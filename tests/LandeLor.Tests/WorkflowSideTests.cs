@@ -80,7 +80,7 @@ public class WorkflowSideTests(AppFixture app)
         var (stepId, filesStepId, folderId) = await SeedStepAsync();
         var save = await client.PostAsJsonAsync("/api/WorkflowSide/api-triggers", new
         {
-            flowTemplateStepId = stepId, trigger = "on_complete", isApiDriven = true, apiMethod = "POST",
+            flowTemplateStepId = stepId, trigger = "on_complete", isApiDriven = true, apiMethod = "POST", apiKey = "cheie-1",
             apiUrl = app.HostsAddress + "/hooks/done/{{FileFolderId}}", apiBodyTemplate = "{\"file\":\"{{FileName}}\"}"
         });
         save.EnsureSuccessStatusCode();
@@ -91,6 +91,7 @@ public class WorkflowSideTests(AppFixture app)
         var calls = (await Hosts(client).GetFromJsonAsync<JsonElement[]>("/hooks"))!.Where(h => h.GetProperty("path").GetString() == $"/done/{folderId}").ToList();
         Assert.Equal("{\"file\":\"cerere.pdf\"}", Assert.Single(calls).GetProperty("body").GetString());
         Assert.StartsWith("Bearer ", calls[0].GetProperty("authorization").GetString());
+        Assert.Equal("cheie-1", calls[0].GetProperty("apiKey").GetString());
     }
 
     [Fact]

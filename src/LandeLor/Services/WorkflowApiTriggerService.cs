@@ -240,6 +240,11 @@ namespace LandeLor.Services
                 }
             }
 
+            if (!request.Headers.Contains("X-Api-Key") && !string.IsNullOrWhiteSpace(row.ApiKey))
+            {
+                request.Headers.TryAddWithoutValidation("X-Api-Key", row.ApiKey);
+            }
+
             var currentAuth = _httpContextAccessor.HttpContext?.Request?.Headers["Authorization"].FirstOrDefault();
             if (!request.Headers.Contains("Authorization") && !string.IsNullOrWhiteSpace(currentAuth))
             {
