@@ -139,6 +139,25 @@ public class RegistrationTestsOnlineForms(AppFixture app)
     }
 
     [Fact]
+    public async Task A_form_with_a_company_tax_code_is_registered_with_the_company_as_petitioner()
+    {
+        var (categoryId, pending, _) = await SeedDraftAsync(paid: false);
+        await TemplateAsync(await app.SignInAsync(), categoryId);
+        using var scope = app.Factory.Services.CreateScope();
+        var db = scope.ServiceProvider.GetRequiredService<ApplicationDbContext>();
+        db.DmsExtraFields.Add(new DmsExtraField { UnitId = 1, CategoryId = categoryId, Name = "CIF", TypeCode = 1 });
+        await db.SaveChangesAsync();
+        var body = new { orderId = pending.OrderId, valuesJson = """{"CIF":"RO14837428"}""", petentFullName = pending.PetentFullName, petentEmail = pending.PetentEmail };
+        var response = await app.Client.PostAsJsonAsync($"{Public}/{categoryId}/submit", body);
+        Assert.True(response.IsSuccessStatusCode, await response.Content.ReadAsStringAsync());
+        var folderId = (await response.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("flowRootFileFolderId").GetInt32();
+        var company = (await scope.ServiceProvider.GetRequiredService<IDmsAuthDirectory>().GetCompaniesAsync(1)).Single(c => c.Cif!.EndsWith("14837428"));
+        var entry = await db.DmsRegisters.FirstAsync(r => r.FileFolderId == folderId);
+        Assert.Equal(("company", company.Id), (entry.PetentType, entry.PetentId));
+        Assert.NotNull(entry.PetentRepresentativeId);
+    }
+
+    [Fact]
     public async Task A_payment_is_started_left_unpaid_and_refused_until_the_processor_reports_it_paid()
     {
         var (categoryId, pending, _) = await SeedDraftAsync();

@@ -121,7 +121,7 @@ namespace LandeLor.Services
                     new PetentDataDTO
                     {
                         PetentId = petentId,
-                        PetentType = petentId is not null ? "person" : null,
+                        PetentType = petentId is not null ? (petentRepresentativeId is not null ? "company" : "person") : null,
                         PetentRepresentativeId = petentRepresentativeId
                     }
                 );

@@ -28,7 +28,7 @@ namespace LandeLor.Services
     {
         /// <summary>
         /// Works out who submitted a form from its field values. Returns a person id for an
-        /// individual, or a contact person id (with a null petent id) for a company.
+        /// individual, or the company id with its contact person id for a company.
         /// </summary>
         private async Task<(int? PetentId, int? ContactPersonId)> ResolvePetentAsync(
             int categoryId,
@@ -180,8 +180,9 @@ namespace LandeLor.Services
                     throw new Exception("CONTACT_REQUIRED");
                 }
 
-                // Company submissions have no petent id; the contact person identifies them.
-                petentId = null;
+                // Company submissions have the company as petent and the contact person as its
+                // representative.
+                petentId = company.Id;
             }
             else
             {

@@ -159,6 +159,7 @@ namespace LandeLor.Services
                     company = (await FetchCompanyFromAnafAsync(normalizedCif, unitId))?.Company ?? throw new Exception("ANAF_LOOKUP_FAILED");
                     await _authDirectory.SaveCompanyAsync(company, unitId);
                 }
+                petentId = company.Id;
 
                 var contacts = await _authDirectory.GetCompanyContactPeopleAsync(unitId);
                 // Any active contact already linked to the company becomes the representative, and
@@ -283,7 +284,7 @@ namespace LandeLor.Services
                 var petentData = new PetentDataDTO
                 {
                     PetentId = petentId,
-                    PetentType = petentId.HasValue ? "person" : null,
+                    PetentType = petentId.HasValue ? (petentRepresentativeId.HasValue ? "company" : "person") : null,
                     PetentRepresentativeId = petentRepresentativeId,
                     PetentObservations = null,
                     DeliverableCategoryIds = null
