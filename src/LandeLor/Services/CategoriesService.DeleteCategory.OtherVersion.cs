@@ -66,7 +66,7 @@ namespace LandeLor.Services
 
                 var clarifications = folderIds.Count <= 0 ? new List<DmsFilesFolder>() : await _dmsDB.DmsFilesFolders
                     .AsNoTracking()
-                    .Where(x => folderIds.Contains(x.Id))
+                    .Where(x => folderIds.Contains(x.ParentId ?? 0) && !folderIds.Contains(x.Id))
                     .ToListAsync();
 
                 var filePermissions = folderIds.Count <= 0 ? new List<DmsFilesPermission>() : await _dmsDB.DmsFilesPermissions
@@ -106,7 +106,7 @@ namespace LandeLor.Services
                     .Where(x => x.CategoryId == category.Id)
                     .ToListAsync();
 
-                var aiImportFiles = folderIds.Count <= 0 ? new List<DmsAiimportFile>() : await _dmsDB.DmsAiimportFiles
+                var aiImportFiles = await _dmsDB.DmsAiimportFiles
                     .AsNoTracking()
                     .Where(x => x.CategoryId == category.Id)
                     .ToListAsync();
@@ -249,7 +249,7 @@ namespace LandeLor.Services
                 // Templates and steps are deleted after the triggers that reference them.
                 _dmsDB.DmsFlowTamplates.RemoveRange(flowTemplates);
                 await _dmsDB.SaveChangesAsync();
-                _dmsDB.DmsFlowTamplateSteps.RemoveRange(flowSteps);
+                _dmsDB.DmsFlowTamplateSteps.RemoveRange(flowSteps.Where(x => !parentFiles.Select(y => y.Id).Contains(x.Id)));
                 await _dmsDB.SaveChangesAsync();
 
                 // Child categories are kept and become top level rather than being deleted with
