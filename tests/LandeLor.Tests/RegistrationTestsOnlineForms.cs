@@ -158,6 +158,27 @@ public class RegistrationTestsOnlineForms(AppFixture app)
     }
 
     [Fact]
+    public async Task A_paid_form_with_a_company_tax_code_is_confirmed_with_the_company_as_petitioner()
+    {
+        var (categoryId, pending, _) = await SeedDraftAsync();
+        await TemplateAsync(await app.SignInAsync(), categoryId);
+        using var scope = app.Factory.Services.CreateScope();
+        var db = scope.ServiceProvider.GetRequiredService<ApplicationDbContext>();
+        db.DmsExtraFields.Add(new DmsExtraField { UnitId = 1, CategoryId = categoryId, Name = "CIF", TypeCode = 1 });
+        (await db.DmsOnlineFormPendings.SingleAsync(p => p.Id == pending.Id)).ValuesJson = """{"CIF":"RO14837428"}""";
+        await db.SaveChangesAsync();
+        (await app.Client.PostAsJsonAsync($"{Public}/{categoryId}/payment", new { orderId = pending.OrderId, returnUrl = "https://formulare.exemplu.ro/gata" })).EnsureSuccessStatusCode();
+        using var hosts = new HttpClient { BaseAddress = new Uri(app.HostsAddress) };
+        (await hosts.PostAsync($"/api/Netopia/markPaid?orderId={pending.OrderId}", null)).EnsureSuccessStatusCode();
+        var confirmed = await app.Client.PostAsync($"{Public}/{categoryId}/confirm?orderId={pending.OrderId}", null);
+        Assert.True(confirmed.IsSuccessStatusCode, await confirmed.Content.ReadAsStringAsync());
+        var folderId = (await confirmed.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("flowRootFileFolderId").GetInt32();
+        var company = (await scope.ServiceProvider.GetRequiredService<IDmsAuthDirectory>().GetCompaniesAsync(1)).Single(c => c.Cif!.EndsWith("14837428"));
+        var entry = await db.DmsRegisters.FirstAsync(r => r.FileFolderId == folderId);
+        Assert.Equal(("company", company.Id), (entry.PetentType, entry.PetentId));
+    }
+
+    [Fact]
     public async Task A_payment_is_started_left_unpaid_and_refused_until_the_processor_reports_it_paid()
     {
         var (categoryId, pending, _) = await SeedDraftAsync();
