@@ -233,6 +233,11 @@ public class CategoriesTests(AppFixture app)
         Assert.True(await batchSaved.Content.ReadFromJsonAsync<bool>());
         var batch = await client.GetFromJsonAsync<JsonElement>($"/api/extrafields/values-batch/{folder.Id}");
         Assert.Contains(batch.EnumerateArray(), v => v.GetProperty("name").GetString() == "Nr. dosar" && v.GetProperty("value").GetString() == "D-7");
+        // Saving the listed value back edits it instead of adding a second field.
+        var fieldId = batch.EnumerateArray().Single(v => v.GetProperty("name").GetString() == "Nr. dosar").GetProperty("extraFieldId").GetInt32();
+        Assert.True(await (await client.PostAsJsonAsync($"/api/extrafields/values-batch/{folder.Id}", new[] { new { extraFieldId = fieldId, name = "Nr. dosar", typeId = 1, value = "D-8" } })).Content.ReadFromJsonAsync<bool>());
+        batch = await client.GetFromJsonAsync<JsonElement>($"/api/extrafields/values-batch/{folder.Id}");
+        Assert.Equal(["D-8"], batch.EnumerateArray().Where(v => v.GetProperty("name").GetString() == "Nr. dosar").Select(v => v.GetProperty("value").GetString()));
         Assert.True(await (await client.DeleteAsync($"/api/extrafields/{id}")).Content.ReadFromJsonAsync<bool>());
     }
 

@@ -603,7 +603,7 @@ namespace LandeLor.Services
             {
                 result.Add(new ExtraFieldDTO
                 {
-                    ExtraFieldId = extra.Id,
+                    ExtraFieldId = extra.ExtraFieldId,
                     Name = extra.ExtraField.Name,
                     Value = extra.StringValue,
                     TypeId = extra.ExtraField.TypeCode,
