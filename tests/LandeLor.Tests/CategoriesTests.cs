@@ -213,6 +213,10 @@ public class CategoriesTests(AppFixture app)
         var field = listed.EnumerateArray().Single();
         Assert.Equal("Cod", field.GetProperty("name").GetString());
         var id = field.GetProperty("id").GetInt32();
+        // Fields created together without an order are numbered one after another.
+        Assert.True(await (await client.PostAsJsonAsync($"/api/extrafields/create-batch/{category.Id}", new[] { new { name = "An", typeId = 1 }, new { name = "Luna", typeId = 1 } })).Content.ReadFromJsonAsync<bool>());
+        var ordered = await client.GetFromJsonAsync<JsonElement>($"/api/extrafields/for-category?categoryId={category.Id}");
+        Assert.Equal([1, 2, 3], ordered.EnumerateArray().Select(f => f.GetProperty("displayOrder").GetInt32()));
 
         var folder = await Folder(category.Id);
         var value = await Add(new DmsExtraFieldValue { UnitId = 1, ExtraFieldId = id, FileFolderId = folder.Id, StringValue = "12" });

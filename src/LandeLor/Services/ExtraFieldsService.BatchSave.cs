@@ -20,9 +20,14 @@ namespace LandeLor.Services
                 .Select(e => e.DisplayOrder)
                 .FirstOrDefaultAsync();
 
-            // When no field has an order yet, FirstOrDefaultAsync yields null and numbering starts
-            // at 1; with a current maximum of 4 the next value is 5.
-            return (maxOrder ?? 0) + 1;
+            // Fields added earlier in the same batch are not saved yet, so the tracked ones count too.
+            var pendingMaxOrder = _dmsDB.DmsExtraFields.Local
+                .Where(e => e.UnitId == unitId && e.CategoryId == categoryId)
+                .Max(e => e.DisplayOrder);
+
+            // When no field has an order yet, both maxima are null and numbering starts at 1; with
+            // a current maximum of 4 the next value is 5.
+            return Math.Max(maxOrder ?? 0, pendingMaxOrder ?? 0) + 1;
         }
 
         /// <summary>
