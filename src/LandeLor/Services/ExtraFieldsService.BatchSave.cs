@@ -726,10 +726,9 @@ namespace LandeLor.Services
                 });
             }
 
-            if (getSummary != null && getSummary == true)
+            // A summary needs the field to summarise; without enableSummary none is returned.
+            if (getSummary != null && getSummary == true && enableSummary != null)
             {
-                // enableSummary must be set when a summary is requested (the default), or the cast
-                // throws.
                 List<SummaryExtraFieldForStatsDto>? statsDto = await GetExtraFieldForStatsAsync((int)enableSummary, unitId, orderEnableSummary);
                 return new DmsExtraFieldsExport()
                 {
