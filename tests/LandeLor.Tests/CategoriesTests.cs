@@ -209,6 +209,8 @@ public class CategoriesTests(AppFixture app)
         var category = await Category("CuMetadate");
         var client = await app.SignInAsync();
         Assert.True(await (await client.PostAsJsonAsync($"/api/extrafields/create-batch/{category.Id}", new[] { new { name = "Cod", typeId = 1 } })).Content.ReadFromJsonAsync<bool>());
+        // A soft-deleted field of the category is not listed.
+        await Add(new DmsExtraField { UnitId = 1, CategoryId = category.Id, Name = "Sters", TypeCode = 1, IsDeleted = true });
         var listed = await client.GetFromJsonAsync<JsonElement>($"/api/extrafields/by-category/{category.Id}");
         var field = listed.EnumerateArray().Single();
         Assert.Equal("Cod", field.GetProperty("name").GetString());

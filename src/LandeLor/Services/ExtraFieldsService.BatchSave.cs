@@ -628,7 +628,7 @@ namespace LandeLor.Services
         public async Task<List<ExtraFieldDTO>> GetListExtraFieldForEditAsync(int filesFolderId, int categoryId)
         {
             var metadataList = await _dmsDB.DmsExtraFields
-                .Where(x => x.CategoryId == categoryId)
+                .Where(x => x.CategoryId == categoryId && !x.IsDeleted)
                 .OrderBy(x => x.DisplayOrder ?? int.MaxValue)
                 .ToListAsync();
 
@@ -670,7 +670,7 @@ namespace LandeLor.Services
                 throw new Exception($"The unit with id {unitId} was not found");
             }
             return await _dmsDB.DmsExtraFields
-                .Where(x => x.UnitId == unitId && x.CategoryId == categoryId)
+                .Where(x => x.UnitId == unitId && x.CategoryId == categoryId && !x.IsDeleted)
                 .OrderBy(x => x.DisplayOrder ?? int.MaxValue)
                 .Select(x => new ExtraFieldDTO()
                 {

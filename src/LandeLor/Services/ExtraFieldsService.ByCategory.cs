@@ -24,7 +24,8 @@ namespace LandeLor.Services
                 .Include(cat => cat.Category)
                 .Include(ex => ex.DmsExtraFieldsTranslations)
                 .Where(c => c.UnitId == unitId
-                            && c.CategoryId == categId);
+                            && c.CategoryId == categId
+                            && !c.IsDeleted);
             var list = await query.Select(c => new ExtraFieldDTO
             {
                 Id = c.Id,
