@@ -60,12 +60,6 @@ namespace IxroNex.Services
             var numericDefs = allDefinitions
                 .Where(m => (m.TypeCode == 2 || m.TypeCode == 3 || m.TypeCode == 9) && m.SumEnabled == true)
                 .ToList();
-            // With no summable field there is nothing to aggregate, so the document count is
-            // skipped as well and totalCount stays 0 even if documents match.
-            if (numericDefs.Count == 0)
-            {
-                return new { totalCount = 0, summary = Array.Empty<object>() };
-            }
 
             // Documents count only when their direct parent is one of these tree ids; an empty
             // tree means no document can qualify.

@@ -58,10 +58,6 @@ namespace IxroNex.Services
                 .Where(m => (m.TypeCode == 2 || m.TypeCode == 3 || m.TypeCode == 9) && m.SumEnabled == true)
                 .ToList();
 
-            // With no summable field the method returns before any file query runs, so totalCount
-            // is 0 here even when matching files exist.
-            if (sumMetas.Count == 0) return new { totalCount = 0, rows = Array.Empty<object>() };
-
             bool isAdmin = await IsAdminAsync(userId);
 
             var systemIds = await GetSystemTreeIdsAsync(unitId);
