@@ -48,7 +48,7 @@ WITH RECURSIVE FolderHierarchy AS (
     JOIN FolderHierarchy fh ON f.""Id"" = fh.""ParentId""
 ),
 SelectedDepartmentsGroups AS (
-    SELECT * FROM (VALUES {1}) AS v(""DepartmentId"", ""GroupId"")
+    SELECT dm.""DepartmentId"", gm.""GroupId"" FROM {1}
 )
 SELECT
     fh.""Id"" AS ""FileFolderId"",
@@ -84,12 +84,11 @@ LEFT JOIN LATERAL (
     LIMIT 1
 ) AS ffp ON true";
 
-            // These membership subqueries limit the department and group pairs to those the
-            // current user belongs to. If either is empty, no pairs are left and the method
-            // returns null.
+            // These membership subqueries give the department and group pairs the current user
+            // belongs to. If either is empty, no pairs are left and the method returns null.
             var deptMembershipSql = _ac.GetDepartmentMembershipCte();
             var groupMembershipSql = _ac.GetGroupMembershipCte();
-            var deptGroupJoins= $"INNER JOIN ({deptMembershipSql}) dm ON deptGroup.\"DepartmentId\" = dm.\"DepartmentId\" INNER JOIN ({groupMembershipSql}) gm ON deptGroup.\"GroupId\" = gm.\"GroupId\"";
+            var deptGroupJoins= $"({deptMembershipSql}) dm CROSS JOIN ({groupMembershipSql}) gm";
             // Only folderId is passed as a parameter, so the {1} slot must be filled in as text
             // before running. Otherwise the SQL would still hold a {1} placeholder with no value
             // to bind it to.
