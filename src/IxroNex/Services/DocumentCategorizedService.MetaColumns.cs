@@ -898,7 +898,6 @@ namespace IxroNex.Services
 
                                       if (deleted.Any())
                                       {
-                                          _meta.RecordLinks.RemoveRange(deleted);
                                           foreach (var rl in deleted)
                                           {
                                               query = query.Where(a =>
@@ -906,7 +905,6 @@ namespace IxroNex.Services
                                                   (a.IdRand != null && a.IdRand != rl.TargetIdRand)
                                               );
                                           }
-                                          _meta.SaveChanges();
                                       }
                                   }
                                   else if (hasAttachmentColumn)
@@ -917,7 +915,6 @@ namespace IxroNex.Services
 
                                       if (deleted.Any())
                                       {
-                                          _meta.RecordLinks.RemoveRange(deleted);
                                           foreach (var rl in deleted)
                                           {
                                               query = query.Where(a =>
@@ -925,7 +922,6 @@ namespace IxroNex.Services
                                                   (a.IdRand != null && a.IdRand != rl.TargetIdRand)
                                               );
                                           }
-                                          _meta.SaveChanges();
                                       }
                                   }
                               }
