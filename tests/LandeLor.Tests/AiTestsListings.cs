@@ -55,6 +55,10 @@ public class AiTestsListings(AppFixture app)
         var filter = Uri.EscapeDataString($"[[\"ExtraField_{meta}\",\"<=\",150],\"and\",[\"Name\",\"contains\",\"A\"]]");
         var page = await client.GetFromJsonAsync<JsonElement>($"/api/category-listings/documents/{category}?requireTotalCount=true&filter={filter}");
         Assert.Equal(new[] { "A1" }, page.GetProperty("data").EnumerateArray().Select(r => r.GetProperty("name").GetString()));
+
+        filter = Uri.EscapeDataString($"[[\"ExtraField_{meta}\",\">\",200],\"or\",[\"Name\",\"contains\",\"A\"]]");
+        page = await client.GetFromJsonAsync<JsonElement>($"/api/category-listings/documents/{category}?requireTotalCount=true&filter={filter}&sort={Uri.EscapeDataString("[{\"selector\":\"Name\"}]")}");
+        Assert.Equal(new[] { "A1", "C3" }, page.GetProperty("data").EnumerateArray().Select(r => r.GetProperty("name").GetString()));
     }
 
     [Fact]

@@ -240,32 +240,35 @@ namespace IxroNex.Services
         /// <summary>
         /// Walks a grid filter in array form. A criterion is a three-item list [field, operator,
         /// value]; anything else is a group of criteria and "and"/"or" strings. Criteria whose
-        /// field is a key in metaFieldIds are moved into metaFilters and removed from the tree.
-        /// Returns null when nothing is left.
+        /// field is a key in metaFieldIds are moved into metaFilters and removed from the tree;
+        /// inside an "or" or "!" group one keeps its place as a slot the caller fills with the ids
+        /// it matches. Returns null when nothing is left.
         /// </summary>
-        private object StripMetaFilters(object filter, Dictionary<string, int> metaFieldIds, List<MetaFilter> metaFilters)
+        private object StripMetaFilters(object filter, Dictionary<string, int> metaFieldIds, List<MetaFilter> metaFilters, bool inOr = false)
         {
             if (filter is IList f && f.Count == 3 && f[0] is string fieldName && f[1] is string op)
             {
                 if (metaFieldIds.TryGetValue(fieldName, out var extraFieldId))
                 {
-                    metaFilters.Add(new MetaFilter(extraFieldId, op, f[2]));
-                    // Null tells the caller to drop this criterion. The caller then tidies the
-                    // operator that was left dangling.
-                    return null; // îndepărtăm acest criteriu
+                    var slot = inOr ? new List<object>() : null;
+                    metaFilters.Add(new MetaFilter(extraFieldId, op, f[2], slot));
+                    // Null (no slot) tells the caller to drop this criterion. The caller then tidies
+                    // the operator that was left dangling.
+                    return slot; // îndepărtăm acest criteriu
                 }
                 return filter;
             }
 
             if (filter is IList list)
             {
+                inOr = inOr || list.Cast<object>().Any(t => t is string o && (o == "or" || o == "!"));
                 List<object> newTokens = new List<object>();
                 for (int i = 0; i < list.Count; i++)
                 {
                     var item = list[i];
                     if (item is string s && (s == "and" || s == "or")) { newTokens.Add(s); continue; }
 
-                    var strip = StripMetaFilters(item, metaFieldIds, metaFilters);
+                    var strip = StripMetaFilters(item, metaFieldIds, metaFilters, inOr);
                     if (strip != null) newTokens.Add(strip);
                 }
 
@@ -312,6 +315,20 @@ namespace IxroNex.Services
                 clean.RemoveAt(clean.Count - 1);
 
             return clean;
+        }
+
+        /// <summary>
+        /// Fills a criterion's slot with the ids of matching, as ["Id","=",id] criteria joined by
+        /// "or"; with no id it holds a criterion no row passes.
+        /// </summary>
+        private static void FillIdSlot(List<object> slot, IQueryable<DmsFilesFolder> matching)
+        {
+            foreach (var id in matching.Select(x => x.Id).ToList())
+            {
+                if (slot.Count > 0) slot.Add("or");
+                slot.Add(new List<object> { "Id", "=", id });
+            }
+            if (slot.Count == 0) slot.AddRange(new object[] { "Id", "<", 0 });
         }
         /// <summary>
         /// An unknown user, or a user whose IsAdmin is null, counts as not an admin.
@@ -397,7 +414,8 @@ namespace IxroNex.Services
         /// <summary>
         /// Moves Tags/TagsText criteria out of the grid filter and applies them directly to q. Only
         /// the remaining criteria are written back to loadOptions.Filter, so the loader never sees
-        /// a field the entity does not have.
+        /// a field the entity does not have; one inside an "or" or "!" group is written back as
+        /// the ids it matches.
         /// </summary>
         private void ApplyTagFiltersAndStripFromLoadOptions(
           ref IQueryable<DmsFilesFolder> q,
@@ -415,9 +433,10 @@ namespace IxroNex.Services
                 // matching ignores case.
                 var val = (tf.Value?.ToString() ?? "").Trim().ToLower();
 
+                var unfiltered = q;
                 // An empty tag value removes the criterion without filtering anything.
                 if (string.IsNullOrWhiteSpace(val))
-                    continue;
+                    op = "";
 
                 // A criterion with any other operator is still stripped from the filter, but it is
                 // not applied.
@@ -450,6 +469,7 @@ namespace IxroNex.Services
                         q = q.Where(ff => ff.Tags.Any(t => (t.Name ?? "").ToLower().EndsWith(val)));
                         break;
                 }
+                if (tf.Slot != null) { FillIdSlot(tf.Slot, q); q = unfiltered; }
             }
 
             // ✅ setezi filter-ul rămas după strip
@@ -457,7 +477,8 @@ namespace IxroNex.Services
         }
 
         // ✅ Strip criterii Tags/TagsText + colectare
-        private object StripTagsFilters(object filter, List<TagFilter> tagFilters)
+        // A criterion inside an "or" or "!" group keeps its place as a slot filled with the ids it matches.
+        private object StripTagsFilters(object filter, List<TagFilter> tagFilters, bool inOr = false)
         {
             if (filter is IList f &&
                 f.Count == 3 &&
@@ -467,8 +488,9 @@ namespace IxroNex.Services
                 if (string.Equals(field, "TagsText", StringComparison.OrdinalIgnoreCase) ||
                     string.Equals(field, "Tags", StringComparison.OrdinalIgnoreCase))
                 {
-                    tagFilters.Add(new TagFilter(op, f[2]));
-                    return null;
+                    var slot = inOr ? new List<object>() : null;
+                    tagFilters.Add(new TagFilter(op, f[2], slot));
+                    return slot;
                 }
 
                 return filter;
@@ -476,6 +498,7 @@ namespace IxroNex.Services
 
             if (filter is IList list)
             {
+                inOr = inOr || list.Cast<object>().Any(t => t is string o && (o == "or" || o == "!"));
                 var newTokens = new List<object>();
 
                 for (int i = 0; i < list.Count; i++)
@@ -488,7 +511,7 @@ namespace IxroNex.Services
                         continue;
                     }
 
-                    var strip = StripTagsFilters(item, tagFilters);
+                    var strip = StripTagsFilters(item, tagFilters, inOr);
                     if (strip != null) newTokens.Add(strip);
                 }
 

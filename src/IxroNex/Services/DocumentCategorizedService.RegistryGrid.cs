@@ -583,8 +583,9 @@ namespace IxroNex.Services
             DateTime.TryParse(value, out var dt) ? dt : (DateTimeOffset?)null;
 
         // DTO/record
-        sealed record MetaFilter(int ExtraFieldId, string Op, object? Value);
-        sealed record TagFilter(string? Op, object? Value);
+        // Slot: the place the criterion keeps in an "or" or "!" group, filled with its matching ids.
+        sealed record MetaFilter(int ExtraFieldId, string Op, object? Value, List<object>? Slot = null);
+        sealed record TagFilter(string? Op, object? Value, List<object>? Slot = null);
 
         private sealed class MyPermsDto
         {

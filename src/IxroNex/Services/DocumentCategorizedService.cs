@@ -445,6 +445,7 @@ namespace IxroNex.Services
                 if (!idToDef.TryGetValue(mf.ExtraFieldId, out def))
                     continue;
 
+                var unfiltered = q;
                 var normalizedType = NormalizeTypeCode(def.TypeCode);
                 // The operator is trimmed and lower-cased, and a null operator becomes empty,
                 // before the typed filters see it.
@@ -474,6 +475,7 @@ namespace IxroNex.Services
                         ApplyStringMetaFilter(ref q, mf.ExtraFieldId, op, mf.Value);
                         break;
                 }
+                if (mf.Slot != null) { FillIdSlot(mf.Slot, q); q = unfiltered; }
             }
 
             // No queremos que DevExtreme intente filtrar por ExtraField_XXX
