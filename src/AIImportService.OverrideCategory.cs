@@ -93,7 +93,7 @@ public partial class AIImportService : IAIImportService
             ExtraFields = extraFields.Select(e => new CategoryExtraField { Id = e.Id, Name = e.Name, TypeCode = e.TypeCode }).ToList()
         };
 
-        // These rows stay tracked so the removals below delete them.
+        // These rows hold the extracted values and are kept, so a later override remaps them again.
         var metadataLines = await _dmsDB.DmsAiimportFileMetadata
             .Where(m => m.FileId == req.FileId)
             .ToListAsync();
@@ -120,9 +120,6 @@ public partial class AIImportService : IAIImportService
         // ValidationOk true.
         file.ValidationOk = !issues.Any(i => i.Type == "Error");
         file.Error        = null;
-
-        // Clear stale metadata rows
-        metadataLines.ForEach(m => _dmsDB.DmsAiimportFileMetadata.Remove(m));
 
         // Replace jobmeta: clear all then write the finalized extra fields
         var existingMeta = await _dmsDB.DmsAiimportJobMeta.Where(j => j.JobId == jobId).ToListAsync();
