@@ -95,6 +95,28 @@ public class WorkflowTests(AppFixture app)
     }
 
     [Fact]
+    public async Task Saving_keeps_the_old_trigger_expression_for_a_document_still_in_the_flow()
+    {
+        var client = await app.SignInAsync();
+        var category = await CategoryAsync();
+        var id = await CreateAsync(client, Template("Autorizație", category.Id));
+        using (var scope = app.Factory.Services.CreateScope())
+        {
+            var db = scope.ServiceProvider.GetRequiredService<ApplicationDbContext>();
+            if (!db.DmsRuleFields.Any(f => f.Id == 1)) db.DmsRuleFields.Add(new DmsRuleField { Id = 1, Name = "Expresie" });
+            db.DmsFlowTamplateRuleValues.Add(new DmsFlowTamplateRuleValue { FlowTemplateId = id, RuleFieldId = 1, RuleValues = "#1#" });
+            db.DmsFlowTemplateRuleSnapshots.Add(new DmsFlowTemplateRuleSnapshot { FlowTamplateId = id, FieldsRaw = "#1#", CapturedAt = DateTime.Now });
+            await db.SaveChangesAsync();
+        }
+        var folder = await AddAsync(new DmsFilesFolder { UnitId = 1, Name = "Cerere", FlowTemplateId = id, CategoryId = category.Id, UserId = 1, IsCurrentVersion = true });
+        var open = await AddAsync(new DmsFilesStep { FileFolderId = folder.Id, FlowTamplateId = id, UserId = 1, Status = "In Progress", EntryDate = DateTime.Now });
+        Assert.True((bool)await JsonAsync(await client.PutAsJsonAsync($"/api/workflow/templates/{id}", Template("Autorizație v2", category.Id))));
+
+        using var check = app.Factory.Services.CreateScope();
+        Assert.NotNull(check.ServiceProvider.GetRequiredService<ApplicationDbContext>().DmsFilesSteps.Single(s => s.Id == open.Id).FlowTemplateRuleSnapshotId);
+    }
+
+    [Fact]
     public async Task A_template_is_deleted_when_no_flow_uses_it()
     {
         var client = await app.SignInAsync();

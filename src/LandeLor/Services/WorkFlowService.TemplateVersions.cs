@@ -251,13 +251,13 @@ public partial class WorkFlowService : IWorkFlowService
     private async Task PreserveLegacyDocumentsAsync(int? publishingTemplateId = null, int? unitId = null)
     {
         // Only rows without a snapshot and whose template has a legacy trigger expression value
-        // are considered. Rows with one of the four open statuses and no completion date are left
-        // out by the last condition.
+        // are considered. Only rows with one of the four open statuses and no completion date are
+        // kept by the last condition.
         var cohort = await _dmsDB.DmsFilesSteps
             .Where(s => s.FlowTemplateRuleSnapshotId == null
                         && s.FlowTamplateId != null
                         && _dmsDB.DmsFlowTamplateRuleValues.Any(rv => rv.FlowTemplateId == s.FlowTamplateId && rv.RuleFieldId == Constants.WorkflowLegacyTriggerExpressionRuleFieldId)
-                        && !((s.Status == "Pending" || s.Status == "Waiting" || s.Status == "In Progress" || s.Status == "Returned")
+                        && ((s.Status == "Pending" || s.Status == "Waiting" || s.Status == "In Progress" || s.Status == "Returned")
                              && s.CompletionDate == null))
             .Select(s => new { Document = s, Template = s.FlowTamplate! })
             .ToListAsync();
