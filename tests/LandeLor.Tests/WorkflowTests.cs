@@ -95,6 +95,25 @@ public class WorkflowTests(AppFixture app)
     }
 
     [Fact]
+    public async Task Restoring_a_frozen_version_copies_its_expression_values()
+    {
+        var client = await app.SignInAsync();
+        var category = await CategoryAsync();
+        var id = await CreateAsync(client, Template("Aviz", category.Id));
+        Assert.True((bool)await JsonAsync(await client.PutAsJsonAsync($"/api/workflow/templates/{id}", Template("Aviz v2", category.Id))));
+        var old = (await JsonAsync(await client.GetAsync($"/api/workflow/templates/{id}/versions"))).AsArray().Single(v => !(bool)v!["isCurrent"]!)!;
+        var oldId = (int)old["id"]!;
+        await AddAsync(new DmsFlowTemplateEntityBody { FlowTamplateId = oldId, CreatedAt = DateTime.Now });
+        await AddAsync(new DmsRuleValue { FlowTamplateId = oldId, RuleValue = "#999999# > 3" });
+
+        await JsonAsync(await client.PostAsync($"/api/workflow/templates/{id}/versions/{oldId}/restore?expectedVersionNumber={(int)old["versionNumber"]!}", null));
+        using var scope = app.Factory.Services.CreateScope();
+        var values = scope.ServiceProvider.GetRequiredService<ApplicationDbContext>().DmsRuleValues.Where(v => v.FlowTamplateId == oldId).ToList();
+        Assert.Equal(2, values.Count);
+        Assert.All(values, v => Assert.Equal("#999999# > 3", v.RuleValue));
+    }
+
+    [Fact]
     public async Task Saving_keeps_the_old_trigger_expression_for_a_document_still_in_the_flow()
     {
         var client = await app.SignInAsync();

@@ -554,7 +554,7 @@ public partial class WorkFlowService : IWorkFlowService
             }
             // This save assigns the authority rule copy ids used by the shapes.
             await _dmsDB.Instance.SaveChangesAsync();
-            foreach (var shape in await _dmsDB.DmsAuthorityRuleShapes.Where(r => authorityRuleCopies.ContainsKey(r.AuthorityRuleId)).AsNoTracking().OrderBy(r => r.Id).ToListAsync())
+            foreach (var shape in await _dmsDB.DmsAuthorityRuleShapes.Where(r => authorityRuleCopies.Keys.Contains(r.AuthorityRuleId)).AsNoTracking().OrderBy(r => r.Id).ToListAsync())
                 _dmsDB.DmsAuthorityRuleShapes.Add(new DmsAuthorityRuleShape { AuthorityRuleId = authorityRuleCopies[shape.AuthorityRuleId].Id, Ordinal = shape.Ordinal, MergeUnitId = shape.MergeUnitId, MergeOrganization = shape.MergeOrganization, DecisionSteps = shape.DecisionSteps, ConsiderMergeEquality = shape.ConsiderMergeEquality, ConsiderRoleEquality = shape.ConsiderRoleEquality, ConsiderUnitIdEquality = shape.ConsiderUnitIdEquality, ConsiderOrganizationEquality = shape.ConsiderOrganizationEquality, SelectorsJson = shape.SelectorsJson });
 
             await _dmsDB.Instance.SaveChangesAsync();
@@ -564,7 +564,7 @@ public partial class WorkFlowService : IWorkFlowService
             var ruleValuesByOldId = new Dictionary<int, DmsRuleValue>();
             foreach (var row in await _dmsDB.DmsRuleValues.Where(r => r.FlowTamplateId == source.Id || r.FlowTamplate.VersionRootId == source.Id).OrderBy(r => r.Id).ToListAsync())
             {
-                var copy = new DmsRuleValue { FlowTamplate = destination, Rule = row.Rule, DisplayName = row.DisplayName, DisplayDescription = row.DisplayDescription, RuleFieldDescription = row.RuleFieldDescription, CreatedAt = destination.VersionCreatedAt, CreatedByUserId = destination.VersionCreatedByUserId };
+                var copy = new DmsRuleValue { FlowTamplate = destination, RuleId = row.RuleId, RuleValue = row.RuleValue, DisplayName = row.DisplayName, DisplayDescription = row.DisplayDescription, RuleFieldDescription = row.RuleFieldDescription, CreatedAt = destination.VersionCreatedAt, CreatedByUserId = destination.VersionCreatedByUserId };
                 _dmsDB.DmsRuleValues.Add(copy);
                 ruleValuesByOldId[row.Id] = copy;
             }
