@@ -66,6 +66,17 @@ public class WorkflowTests(AppFixture app)
     }
 
     [Fact]
+    public async Task The_template_grid_search_keeps_a_row_matching_either_column()
+    {
+        var client = await app.SignInAsync();
+        var byCategory = await CreateAsync(client, Template("Adeverință", (await CategoryAsync(name: "Zonare")).Id));
+        var byName = await CreateAsync(client, Template("Zonare teren", (await CategoryAsync(name: "Urbanism")).Id));
+        var filter = Uri.EscapeDataString("""[["name","contains","zonare"],"or",["categoryName","contains","zonare"]]""");
+        var ids = (await JsonAsync(await client.GetAsync($"/api/workflow/templates/dx?skip=0&take=50&filter={filter}")))["data"]!.AsArray().Select(t => (int)t!["id"]!).ToList();
+        Assert.Equal(new[] { byName, byCategory }, ids);
+    }
+
+    [Fact]
     public async Task A_template_needs_a_category_of_the_callers_unit()
     {
         var client = await app.SignInAsync();

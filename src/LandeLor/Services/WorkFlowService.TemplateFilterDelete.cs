@@ -9,7 +9,7 @@ namespace LandeLor.Services
     {
         /// <summary>
         /// Parses <c>DataSourceLoadOptionsBase.Filter</c> (DevExtreme serialization) and applies supported conditions to the FlowTamplate query.
-        /// In particular, se acceptă <c>category.name</c> / <c>categoryName</c> (string), potrivite cu categoria asociată; fără secțiuni <c>and</c>/<c>or</c>.
+        /// In particular, se acceptă <c>category.name</c> / <c>categoryName</c> (string), potrivite cu categoria asociată; secțiunile <c>and</c>/<c>or</c> se aplică.
         /// </summary>
         private System.Linq.IQueryable<DmsFlowTamplate> ApplyFlowTemplateDxFilter(
             System.Linq.IQueryable<DmsFlowTamplate> query,
@@ -25,6 +25,21 @@ namespace LandeLor.Services
 
                 foreach (var (property, op, valueRaw) in conditions)
                 {
+                    // The parts of an "or" group are filtered one by one and a template matching
+                    // any of them is kept; a part that applies no condition adds nothing.
+                    if (op == "or")
+                    {
+                        System.Linq.IQueryable<int>? ids = null;
+                        foreach (var part in System.Text.Json.JsonDocument.Parse(valueRaw).RootElement.EnumerateArray().Where(e => e.ValueKind == System.Text.Json.JsonValueKind.Array))
+                        {
+                            var partQuery = ApplyFlowTemplateDxFilter(query, part.GetRawText());
+                            if (ReferenceEquals(partQuery, query)) continue;
+                            ids = ids == null ? partQuery.Select(t => t.Id) : ids.Union(partQuery.Select(t => t.Id));
+                        }
+                        if (ids != null) query = query.Where(t => ids.Contains(t.Id));
+                        continue;
+                    }
+
                     // Both sides are lowercased so the match ignores case whatever the database
                     // collation is.
                     var search = valueRaw.Trim().ToLower();
@@ -90,7 +105,8 @@ namespace LandeLor.Services
             System.Collections.Generic.List<(string property, string op, string value)> conditions)
         {
             // Group operators such as "and" or "or" are strings, not arrays, so they are skipped
-            // here and every collected condition is applied together.
+            // here and every collected condition is applied together; a group joined by "or" is
+            // collected whole, as one condition.
             if (element.ValueKind != System.Text.Json.JsonValueKind.Array || element.GetArrayLength() == 0) return;
 
             // [columnName, operator, value] — DevExtreme format for a single condition
@@ -104,6 +120,10 @@ namespace LandeLor.Services
                     element[0].GetString() ?? "",
                     element[1].GetString() ?? "contains",
                     GetFlowTemplateJsonElementText(element[2])));
+            }
+            else if (element.EnumerateArray().Any(e => e.ValueKind == System.Text.Json.JsonValueKind.String && e.GetString() == "or"))
+            {
+                conditions.Add(("", "or", element.GetRawText()));
             }
             else
             {
