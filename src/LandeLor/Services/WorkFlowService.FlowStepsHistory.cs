@@ -150,15 +150,7 @@ namespace LandeLor.Services
 				.Where(a => groupIds.Contains(a.StepGroupId) && a.Decision != null)
 				.OrderBy(a => a.DecisionDate)
 				.ThenBy(a => a.Id)
-				.Select(a => new
-				{
-					Id = a.Id,
-					StepGroupId = a.StepGroupId,
-					UserId = a.UserId,
-					DecisionDate = a.DecisionDate,
-					Comments = a.Comments,
-					Decision = a.Decision
-				})
+				.Select(a => new StepGroupDecisionRow(a.Id, a.StepGroupId, a.UserId, a.DecisionDate, a.Decision, a.Comments))
 				.ToListAsync();
 			// decisionsByGroup => dict[groupId] = list of userIds (معتمدين/مرفوضين)
 			var completedByGroup = decisions
@@ -251,7 +243,8 @@ namespace LandeLor.Services
             var tagColorByName = effectiveTagColorByName;
 
             // 5) بناء النتيجة بصيغة الداشبورد
-            List<WorkflowStepHistoryDTO> result = orderedSteps.Select(s => BuildStepHistory(s)).ToList();
+            var builder = new StepHistoryBuilder { initStep = initStep, initiatorId = initiatorId, initiatorName = initiatorName, users = users, planByStep = planByStep, allByGroup = allByGroup, pendingByGroup = pendingByGroup, completedByGroup = completedByGroup, commentsByGroup = commentsByGroup, decisions = decisions, tagColorByName = tagColorByName };
+            List<WorkflowStepHistoryDTO> result = orderedSteps.Select(s => builder.BuildStepHistory(s)).ToList();
 
             return result;
         }
