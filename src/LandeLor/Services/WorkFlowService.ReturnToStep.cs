@@ -672,7 +672,12 @@ namespace LandeLor.Services
                     NeedHelp = g.Any(a => a.NeedHelp),
                     RequireComment = g.Any(a => a.RequireComment)
                 }).ToList();
-            Dictionary<int, int> targetGroupIds = [];
+            // A replica joins the step group of its distributed group.
+            Dictionary<int, int> targetGroupIds = assignees!
+                .Where(a => a.DistributedStepGroupId != null)
+                .Select(a => a.DistributedStepGroupId!.Value)
+                .Distinct()
+                .ToDictionary(id => id, id => id);
             var observedRequiredAssignees = new List<int>();
             var observedGroupIds = new List<int>();
             int? chosenChildGroupId = null;
