@@ -138,6 +138,40 @@ public class WorkflowTestsRuns(AppFixture app)
     }
 
     [Fact]
+    public async Task A_required_assignee_of_a_distributed_group_gets_a_step_in_that_group()
+    {
+        var client = await app.SignInAsync();
+        var folder = await AddAsync(new DmsFilesFolder { UnitId = 1, Name = "Referat", UserId = 1 });
+        var group = await AddAsync(new DmsStepGroup { FileFolderId = folder.Id, Name = "Avizare", Status = "In Progress" });
+        Assert.True((bool)await JsonAsync(await client.PostAsJsonAsync("/api/workflow/flows/individual/steps", new
+        {
+            fileFolderId = folder.Id, comments = "de avizat",
+            assignees = new[] { new { userId = 2, distributedStepGroupId = group.Id, required = true } }
+        })));
+        using var scope = app.Factory.Services.CreateScope();
+        var step = Assert.Single(scope.ServiceProvider.GetRequiredService<ApplicationDbContext>().DmsFilesSteps.Where(s => s.FileFolderId == folder.Id).ToList());
+        Assert.Equal((2, group.Id), (step.UserId!.Value, step.StepGroupId!.Value));
+    }
+
+    [Fact]
+    public async Task An_observed_group_without_a_choice_leaves_the_earlier_round_open()
+    {
+        var client = await app.SignInAsync();
+        var folder = await AddAsync(new DmsFilesFolder { UnitId = 1, Name = "Notă", UserId = 1 });
+        var earlier = await AddAsync(new DmsStepGroup { FileFolderId = folder.Id, Name = "Runda 1", Status = "In Progress" });
+        var observed = await AddAsync(new DmsStepGroup { FileFolderId = folder.Id, Name = "Observatori", Status = "In Progress" });
+        // A lead of department 9301 holds the earlier round's open step.
+        await AddAsync(new DmsFilesStep { FileFolderId = folder.Id, UserId = 4, DmsDepartmentId = 9301, StepGroupId = earlier.Id, ManualStepKey = Guid.NewGuid(), Status = "In Progress", EntryDate = DateTime.Now });
+        Assert.False((bool)await JsonAsync(await client.PostAsJsonAsync("/api/workflow/flows/individual/steps", new
+        {
+            fileFolderId = folder.Id, departmentId = 9301,
+            assignees = new[] { 2, 3 }.Select(userId => new { userId, distributedStepGroupId = observed.Id, bypassPermissionValidation = true, required = true })
+        })));
+        using var scope = app.Factory.Services.CreateScope();
+        Assert.Equal("In Progress", scope.ServiceProvider.GetRequiredService<ApplicationDbContext>().DmsStepGroups.Single(g => g.Id == earlier.Id).Status);
+    }
+
+    [Fact]
     public async Task Directory_lookups_for_flows_list_the_callers_unit_and_match_the_search()
     {
         var client = await app.SignInAsync();

@@ -607,10 +607,19 @@ namespace LandeLor.Services
                 .Distinct()
                 .ToListAsync();
 
+            // An observed group (distributed entries that bypass the permission check) with several
+            // users and no parsed choice naming it returns false here, before anything is written.
+            if (assignees!
+                .Where(a => a.DistributedStepGroupId != null && a.BypassPermissionValidation.GetValueOrDefault())
+                .GroupBy(a => a.DistributedStepGroupId!.Value)
+                .Any(g => g.Select(a => a.UserId).Distinct().Count() > 1
+                          && !(TryParseBranchChoice(comments, out var choice) && choice.ParentGroupId == g.Key)))
+                return false;
+
             // ExecuteUpdateAsync runs against the database at once and bypasses the change
-            // tracker. These cancellations and group completions stay in effect even if the method
-            // later returns false or the final SaveChanges fails. The timestamp is UTC, unlike the
-            // OraRomaniei values used for other timestamps in this method.
+            // tracker. These cancellations and group completions stay in effect even if the final
+            // SaveChanges fails. The timestamp is UTC, unlike the OraRomaniei values used for other
+            // timestamps in this method.
             if (chainIds.Count > 0)
             {
                 var reset = DateTime.UtcNow;
@@ -697,9 +706,9 @@ namespace LandeLor.Services
                     else if (group.Count() > 1)
                     {
                         comments = $"{group.Key}:{string.Join(",", group.Select(a => a.UserId).Order())}";
-                        // Returning here leaves the bulk updates above already applied, while any
-                        // tracked additions are never saved. Example of the text built: group 12
-                        // with users 7 and 4 gives "12:4,7".
+                        // Such a group already returned false before the bulk updates above, so
+                        // nothing is written. Example of the text built: group 12 with users 7 and
+                        // 4 gives "12:4,7".
                         return false;
                     }
                     else chosenChildGroupId = group.First().UserId;
