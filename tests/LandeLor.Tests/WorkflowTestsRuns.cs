@@ -172,6 +172,24 @@ public class WorkflowTestsRuns(AppFixture app)
     }
 
     [Fact]
+    public async Task A_new_round_cancels_the_leads_open_step_of_this_folder_only()
+    {
+        var client = await app.SignInAsync();
+        var folder = await AddAsync(new DmsFilesFolder { UnitId = 1, Name = "Adresă", UserId = 1 });
+        var other = await AddAsync(new DmsFilesFolder { UnitId = 1, Name = "Alt dosar", UserId = 1 });
+        var otherStep = await AddAsync(new DmsFilesStep { FileFolderId = other.Id, UserId = 3, Status = "In Progress", EntryDate = DateTime.Now });
+        // The lead's user id happens to equal the other folder's id.
+        var lead = await AddAsync(new DmsFilesStep { FileFolderId = folder.Id, UserId = other.Id, DmsDepartmentId = 9302, ManualStepKey = Guid.NewGuid(), Status = "In Progress", EntryDate = DateTime.Now });
+        Assert.True((bool)await JsonAsync(await client.PostAsJsonAsync("/api/workflow/flows/individual/steps", new
+        {
+            fileFolderId = folder.Id, departmentId = 9302, assignees = new[] { new { userId = 2 } }
+        })));
+        using var scope = app.Factory.Services.CreateScope();
+        var db = scope.ServiceProvider.GetRequiredService<ApplicationDbContext>();
+        Assert.Equal(("Canceled", "In Progress"), (db.DmsFilesSteps.Single(s => s.Id == lead.Id).Status, db.DmsFilesSteps.Single(s => s.Id == otherStep.Id).Status));
+    }
+
+    [Fact]
     public async Task Directory_lookups_for_flows_list_the_callers_unit_and_match_the_search()
     {
         var client = await app.SignInAsync();

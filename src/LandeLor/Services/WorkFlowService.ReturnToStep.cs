@@ -624,7 +624,7 @@ namespace LandeLor.Services
             {
                 var reset = DateTime.UtcNow;
                 await _dmsDB.DmsFilesSteps
-                    .Where(s => chainIds.Contains(s.FileFolderId) && s.Status == "In Progress")
+                    .Where(s => s.FileFolderId == fileFolderId && chainIds.Contains(s.UserId ?? 0) && s.Status == "In Progress")
                     .ExecuteUpdateAsync(s => s
                         .SetProperty(f => f.Status, "Canceled")
                         .SetProperty(f => f.CompletionDate, reset));
