@@ -106,7 +106,7 @@ namespace LandeLor.Services
                     )
                 )
                 .GroupBy(p => p.FileFolderId)
-                .Select(g => new
+                .Select(g => new FileRights
                 {
                     FileFolderId = g.Key,
                     CanPreview = g.Any(x => x.CanPreview == true),
@@ -196,19 +196,7 @@ namespace LandeLor.Services
             var list = leafRows.Select(f =>
             {
                 var dto = this.ToListDTO(f);
-                if (permsMap.TryGetValue(f.Id, out var p))
-                {
-                    dto.CanPreview = p.CanPreview;
-                    dto.CanDownload = p.CanDownload;
-                    dto.CanAddVersion = p.CanAddVersion;
-                    dto.CanEdit = p.CanEdit;
-                    dto.CanDelete = p.CanDelete;
-                    dto.CanViewVersion = p.CanViewVersion;
-                    dto.CanSendWorkflow = p.CanSendWorkflow;
-                    dto.CanSign = p.CanSign;
-                    dto.CanShareExtern = p.CanShareExtern;
-                    dto.CanConnect = p.CanConnect;
-                }
+                if (permsMap.TryGetValue(f.Id, out var p)) p.ApplyTo(dto);
                 return dto;
             }).ToList();
 

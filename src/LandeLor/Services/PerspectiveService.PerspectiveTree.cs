@@ -84,7 +84,7 @@ namespace LandeLor.Services
                              || (p.DepartmentId != null && userDepartmentIds.Contains(p.DepartmentId.Value))
                              || (p.GroupId != null && userGroupIds.Contains(p.GroupId.Value))))
                 .GroupBy(p => p.FileFolderId)
-                .Select(g => new {
+                .Select(g => new FileRights {
                     FileFolderId = g.Key,
                     CanPreview = g.Any(x => x.CanPreview == true),
                     CanDownload = g.Any(x => x.CanDownload == true),
@@ -169,19 +169,7 @@ namespace LandeLor.Services
                 // Files the user sees only because they own them may have no matching permission
                 // rows. They then keep whatever rights MapLeaf set, because these flags are only
                 // overwritten when a grouped row exists.
-                if (permsMap.TryGetValue(f.Id, out var p))
-                {
-                    dto.CanPreview = p.CanPreview;
-                    dto.CanDownload = p.CanDownload;
-                    dto.CanAddVersion = p.CanAddVersion;
-                    dto.CanEdit = p.CanEdit;
-                    dto.CanDelete = p.CanDelete;
-                    dto.CanViewVersion = p.CanViewVersion;
-                    dto.CanSendWorkflow = p.CanSendWorkflow;
-                    dto.CanSign = p.CanSign;
-                    dto.CanShareExtern = p.CanShareExtern;
-                    dto.CanConnect = p.CanConnect;
-                }
+                if (permsMap.TryGetValue(f.Id, out var p)) p.ApplyTo(dto);
                 return dto;
             }).ToList();
             // Leaves are sorted once here. The same LeafSort is also passed to the tree builder,
@@ -201,6 +189,37 @@ namespace LandeLor.Services
             Tags = f.Tags.Select(t => t.DmsFileTagsTranslations.FirstOrDefault(tr => tr.LanguageId == languageId)?.Name ?? t.Name ?? "").ToList(),
             CanPreview = true, CanDownload = true
         };
+
+        /// <summary>A user's rights on one file, aggregated from the permission rows that reach them.</summary>
+        private sealed class FileRights
+        {
+            public int FileFolderId { get; init; }
+            public bool CanPreview { get; init; }
+            public bool CanDownload { get; init; }
+            public bool CanAddVersion { get; init; }
+            public bool CanEdit { get; init; }
+            public bool CanDelete { get; init; }
+            public bool CanViewVersion { get; init; }
+            public bool CanSendWorkflow { get; init; }
+            public bool CanSign { get; init; }
+            public bool CanShareExtern { get; init; }
+            public bool CanConnect { get; init; }
+
+            /// <summary>Replaces the listed file's default rights with these.</summary>
+            public void ApplyTo(FilesFolderListDTO dto)
+            {
+                dto.CanPreview = CanPreview;
+                dto.CanDownload = CanDownload;
+                dto.CanAddVersion = CanAddVersion;
+                dto.CanEdit = CanEdit;
+                dto.CanDelete = CanDelete;
+                dto.CanViewVersion = CanViewVersion;
+                dto.CanSendWorkflow = CanSendWorkflow;
+                dto.CanSign = CanSign;
+                dto.CanShareExtern = CanShareExtern;
+                dto.CanConnect = CanConnect;
+            }
+        }
 
         /// <summary>The leaves sorted by the named member (by name when none is given); ties by name.</summary>
         private static List<FilesFolderListDTO> SortLeaves(List<FilesFolderListDTO> leaves, LeafSortPayload? sort)
