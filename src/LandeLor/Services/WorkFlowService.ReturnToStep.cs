@@ -681,12 +681,6 @@ namespace LandeLor.Services
                     NeedHelp = g.Any(a => a.NeedHelp),
                     RequireComment = g.Any(a => a.RequireComment)
                 }).ToList();
-            // A replica joins the step group of its distributed group.
-            Dictionary<int, int> targetGroupIds = assignees!
-                .Where(a => a.DistributedStepGroupId != null)
-                .Select(a => a.DistributedStepGroupId!.Value)
-                .Distinct()
-                .ToDictionary(id => id, id => id);
             var observedRequiredAssignees = new List<int>();
             var observedGroupIds = new List<int>();
             int? chosenChildGroupId = null;
@@ -755,7 +749,8 @@ namespace LandeLor.Services
                     ManualStepKey = WorkflowSubmissionLink.EffectiveManualStepKey(
                         published, previousContributions, assignee, fileFolderId, startedAt),
                     OtherFeedback = string.IsNullOrWhiteSpace(assignee.OtherFeedback) ? null : assignee.OtherFeedback.Trim(),
-                    StepGroupId = isDistributedReplica ? targetGroupIds[assignee.DistributedStepGroupId!.Value] : null,
+                    // A replica joins the step group of its distributed group.
+                    StepGroupId = isDistributedReplica ? assignee.DistributedStepGroupId : null,
                     EndDate = assignee.DistributedStepGroupId == null
                         ? new DateTime(1800, 1, 1)
                         : jobScheduleDefaults.EndDate,
