@@ -49,7 +49,7 @@ public class WorkflowTestsRuns(AppFixture app)
     }
 
     // A template of two steps routed one after the other, and a folder whose first step is in progress for the admin.
-    private async Task<(HttpClient Client, int Folder, int[] Steps)> RunningAsync()
+    private async Task<(HttpClient Client, int Folder, int[] Steps)> RunningAsync(string firstStepType = "System")
     {
         var client = await app.SignInAsync();
         var category = await AddAsync(new DmsCategory { UnitId = 1, Name = "Avize" });
@@ -59,7 +59,7 @@ public class WorkflowTestsRuns(AppFixture app)
             categoryIds = new[] { category.Id },
             steps = new[]
             {
-                new { clientKey = "s1", name = "Verificare", stepType = "System", orderIndex = 1, isMainPath = true, personId = 1 },
+                new { clientKey = "s1", name = "Verificare", stepType = firstStepType, orderIndex = 1, isMainPath = true, personId = 1 },
                 new { clientKey = "s2", name = "Aprobare", stepType = "System", orderIndex = 2, isMainPath = true, personId = 2 },
             }
         }));
@@ -112,6 +112,12 @@ public class WorkflowTestsRuns(AppFixture app)
         var progress = (await JsonAsync(await client.GetAsync($"/api/workflow/flows/{folder}/progress"))).AsArray().Select(p => $"{p!["stepName"]}:{p["status"]}").ToList();
         Assert.Contains("Aprobare:Canceled", progress);
         Assert.Contains("Verificare:In Progress", progress);
+
+        // An external signing step is returned to as well, though it has no signer record of the file's version to refresh.
+        (client, folder, _) = await RunningAsync("Semnare externă");
+        await JsonAsync(await client.PostAsJsonAsync("/api/workflow/flows/complete", new { newFileFolderId = folder, previousFileFolderId = folder, comments = "ok" }));
+        Assert.True((bool)await JsonAsync(await ana.PostAsJsonAsync($"/api/workflow/flows/{folder}/return", new { reason = "incomplet" })));
+        Assert.Contains("Verificare:In Progress", (await JsonAsync(await client.GetAsync($"/api/workflow/flows/{folder}/progress"))).AsArray().Select(p => $"{p!["stepName"]}:{p["status"]}"));
     }
 
     [Fact]

@@ -1407,13 +1407,15 @@ namespace LandeLor.Services
 
                 // For an external signing predecessor, the signer record gets a new token and
                 // expiry, EmailSent status and cleared signing data. An existing access code is
-                // kept.
+                // kept. Without a record for this file version there is nothing to refresh: the
+                // reopened step is queued for signing once the return is saved.
                 if (fromStep.FlowTamplateStep!.StepType == ExternalSigningType && fromStep.UserId != null)
                 {
                     var pending = await _dmsDB.DmsExternalSigningUsers
                         .FirstOrDefaultAsync(p => p.FileFolderId == currentFolder.Id
                                            && p.FlowTemplateStepId == fromStep.FlowTamplateStep.Id
                                            && p.FileVersionId == currentFolder.FileVersionId);
+                    if (pending == null) { pos = (uint)(pos + 1); continue; }
                     var token = GenerateSecureToken();
                     var expirationDate = GetDefaultExpirationDate(0);
 
