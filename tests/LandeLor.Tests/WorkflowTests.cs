@@ -174,6 +174,10 @@ public class WorkflowTests(AppFixture app)
             var copy = db.DmsFlowTamplates.Single(t => t.Id == clone);
             Assert.Equal((2, "Circulară"), (db.DmsCategories.Single(c => c.Id == copy.CategoryId).UnitId, copy.Name));
             Assert.Equal(3, db.DmsFlowTamplateSteps.Count(s => s.FlowTamplateId == clone));
+            // The branch step stays off the main path, resumes at the copy's second step and is entered through the copied branch.
+            var branch = db.DmsFlowTamplateSteps.Single(s => s.FlowTamplateId == clone && s.Name == "Corectare");
+            Assert.Equal((false, "Aprobare"), (branch.IsMainPath, db.DmsFlowTamplateSteps.Where(s => s.Id == branch.ResumeFlowTemplateStepId).Select(s => s.Name).SingleOrDefault()));
+            Assert.True(db.DmsFlowStepTransitions.Any(t => t.FlowTemplateId == clone && t.TargetFlowTemplateStepId == branch.Id && t.UnitId == 2));
         }
 
         var duplicate = (int)await JsonAsync(await client.PostAsync($"/api/workflow/templates/{id}/duplicate", null));

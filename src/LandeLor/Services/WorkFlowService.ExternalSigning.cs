@@ -63,6 +63,21 @@ namespace LandeLor.Services
                 mappedCategoryIds.Add(mappedId.Value);
             }
 
+            // Branches (transitions) are copied with their conditions; a condition's metadata field is
+            // mapped by field and category name into the target unit, before anything is saved.
+            var sourceTransitions = await _dmsDB.DmsFlowStepTransitions.AsNoTracking()
+                .Include(t => t.DmsFlowStepTransitionConditions).ThenInclude(c => c.ExtraField!.Category)
+                .Where(t => t.FlowTemplateId == source.Id).ToListAsync();
+            foreach (var condition in sourceTransitions.SelectMany(t => t.DmsFlowStepTransitionConditions))
+            {
+                var sourceField = condition.ExtraField!;
+                var mappedFieldId = await _dmsDB.DmsExtraFields
+                    .Where(f => f.UnitId == targetUnitId && !f.IsDeleted && f.Name == sourceField.Name && f.Category!.Name == sourceField.Category!.Name)
+                    .Select(f => (int?)f.Id).FirstOrDefaultAsync();
+                if (mappedFieldId == null) throw new ArgumentException($"Câmpul '{sourceField.Name}' nu există în unitatea destinație.");
+                condition.ExtraFieldId = mappedFieldId.Value;
+            }
+
             var newTemplate = new DmsFlowTamplate
             {
                 Name = source.Name,
@@ -80,9 +95,10 @@ namespace LandeLor.Services
             await _dmsDB.Instance.SaveChangesAsync();
 
             // Copy steps without assignees.
+            var stepMap = new Dictionary<int, DmsFlowTamplateStep>();
             foreach (var step in source.DmsFlowTamplateSteps.OrderBy(s => s.OrderIndex))
             {
-                _dmsDB.DmsFlowTamplateSteps.Add(new DmsFlowTamplateStep
+                _dmsDB.DmsFlowTamplateSteps.Add(stepMap[step.Id] = new DmsFlowTamplateStep
                 {
                     Name = step.Name,
                     OrderIndex = step.OrderIndex,
@@ -99,8 +115,29 @@ namespace LandeLor.Services
                     IsParallel = step.IsParallel,
                     AdvancePolicy = step.AdvancePolicy ?? "all",
                     ReturnPolicy = step.ReturnPolicy ?? "any",
-                    SendEmailOnEnter = step.SendEmailOnEnter
+                    SendEmailOnEnter = step.SendEmailOnEnter,
+                    IsMainPath = step.IsMainPath
                 });
+            }
+
+            // Resume links and branches point at the copied steps, so they are set once the copies
+            // have their Ids.
+            await _dmsDB.Instance.SaveChangesAsync();
+            foreach (var step in source.DmsFlowTamplateSteps)
+            {
+                if (step.ResumeFlowTemplateStepId is int sourceResumeId && stepMap.TryGetValue(sourceResumeId, out var clonedResume))
+                    stepMap[step.Id].ResumeFlowTemplateStepId = clonedResume.Id;
+            }
+            foreach (var transition in sourceTransitions)
+            {
+                var clonedTransition = CopyConfigurationRow(transition);
+                clonedTransition.UnitId = targetUnitId;
+                clonedTransition.FlowTemplateId = newTemplate.Id;
+                clonedTransition.SourceFlowTemplateStepId = stepMap[transition.SourceFlowTemplateStepId].Id;
+                clonedTransition.TargetFlowTemplateStepId = stepMap[transition.TargetFlowTemplateStepId].Id;
+                foreach (var condition in transition.DmsFlowStepTransitionConditions)
+                    clonedTransition.DmsFlowStepTransitionConditions.Add(CopyConfigurationRow(condition));
+                _dmsDB.DmsFlowStepTransitions.Add(clonedTransition);
             }
 
             // Copy deliverables — map categoryId by name in target unit.
