@@ -226,6 +226,7 @@ namespace LandeLor.Services
                         // Reparents the copy, so the tree paths are rebuilt after the final save.
                         destinationFolder.ParentFolderId = destinationsFolderParent.FolderId;
                     }
+                }
 
                     // update source folder to have the links to the new folder 
 
@@ -288,7 +289,6 @@ namespace LandeLor.Services
                             return 0;
                         }
                     }
-                }
 
             }
 
