@@ -14,7 +14,7 @@ namespace LandeLor.Services;
 /// Lists a unit's extra fields as data transfer objects and gives each category its title in the
 /// requested language.
 /// </summary>
-public class ExtraFieldsService : IExtraFieldsService
+public partial class ExtraFieldsService : IExtraFieldsService
 {
     public async Task<TNTDataSource<ExtraFieldDTO>> GetExtraFieldsDataSourceAsync(
         int unitId,
