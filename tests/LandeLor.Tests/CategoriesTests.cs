@@ -244,6 +244,16 @@ public class CategoriesTests(AppFixture app)
         Assert.True(await (await client.PostAsJsonAsync($"/api/extrafields/values-batch/{folder.Id}", new[] { new { extraFieldId = fieldId, name = "Nr. dosar", typeId = 1, value = "D-8" } })).Content.ReadFromJsonAsync<bool>());
         batch = await client.GetFromJsonAsync<JsonElement>($"/api/extrafields/values-batch/{folder.Id}");
         Assert.Equal(["D-8"], batch.EnumerateArray().Where(v => v.GetProperty("name").GetString() == "Nr. dosar").Select(v => v.GetProperty("value").GetString()));
+        // A value for a category field with none in this folder yet goes to that field, under the unit, so a later sync edits it.
+        var an = ordered.EnumerateArray().Single(f => f.GetProperty("name").GetString() == "An").GetProperty("extraFieldId").GetInt32();
+        Assert.True(await (await client.PostAsJsonAsync($"/api/extrafields/values-batch/{folder.Id}", new[] { new { extraFieldId = an, name = "An", typeId = 1, value = "2024" } })).Content.ReadFromJsonAsync<bool>());
+        Assert.True(await (await client.PostAsJsonAsync($"/api/extrafields/sync-values/{folder.Id}", new[] { new { extraFieldId = an, stringValue = "2025" } })).Content.ReadFromJsonAsync<bool>());
+        batch = await client.GetFromJsonAsync<JsonElement>($"/api/extrafields/values-batch/{folder.Id}");
+        Assert.Equal([an], batch.EnumerateArray().Where(v => v.GetProperty("name").GetString() == "An").Select(v => v.GetProperty("extraFieldId").GetInt32()));
+        // A batch with search options fills the category's columns up to three, after the column it already has.
+        await Db(db => db.DmsExtraFields.Where(f => f.Id == id).ExecuteUpdateAsync(s => s.SetProperty(f => f.ShowAsColumnInTable, true).SetProperty(f => f.AdvancedFilterOrder, 0)));
+        Assert.True(await (await client.PostAsJsonAsync($"/api/extrafields/values-batch/{folder.Id}", new[] { new { name = "Cautare", typeId = 1, value = "x", showInAdvancedSearch = true } })).Content.ReadFromJsonAsync<bool>());
+        Assert.Equal([0, 1, 2], await Db(db => db.DmsExtraFields.Where(f => f.CategoryId == category.Id && f.ShowAsColumnInTable).OrderBy(f => f.AdvancedFilterOrder).Select(f => f.AdvancedFilterOrder ?? -1).ToListAsync()));
         Assert.True(await (await client.DeleteAsync($"/api/extrafields/{id}")).Content.ReadFromJsonAsync<bool>());
     }
 

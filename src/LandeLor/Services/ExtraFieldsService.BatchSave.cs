@@ -202,12 +202,14 @@ namespace LandeLor.Services
                         };
                     }
 
-                    // A value with no match among the folder's existing values creates a new field
-                    // definition as well. That definition has no CategoryId and no DisplayOrder.
+                    // A value with no match among the folder's existing values is linked to the unit's
+                    // field it names; only when there is none is a new field definition created as
+                    // well. That definition has no CategoryId and no DisplayOrder.
                     var newField = new DmsExtraFieldValue
                     {
+                        UnitId = unitId,
                         FileFolderId = filesFolderId,
-                        ExtraField = new DmsExtraField
+                        ExtraField = await _dmsDB.DmsExtraFields.FirstOrDefaultAsync(x => x.Id == item.ExtraFieldId && x.UnitId == unitId) ?? new DmsExtraField
                         {
                             UnitId = unitId,
                             Name = item.Name,
@@ -793,13 +795,13 @@ namespace LandeLor.Services
                 }
             }
 
-            // Columns are filled in only when the category has fewer than three. Up to three
-            // fields not yet shown as columns are switched on, in query order, with
-            // AdvancedFilterOrder 0, 1 and 2.
+            // Columns are filled in only when the category has fewer than three. Fields not yet
+            // shown as columns are switched on, in query order, until the category has three; their
+            // AdvancedFilterOrder follows the existing columns' highest (0, 1 and 2 when there are none).
             if (tableColumnCount < 3)
             {
-                int extraIndex = 0;
-                int advancedFilterOrder = 0;
+                int extraIndex = tableColumnCount;
+                int advancedFilterOrder = extraFields.Where(x => x.ShowAsColumnInTable).Max(x => x.AdvancedFilterOrder) + 1 ?? 0;
                 foreach (var extraField in extraFields)
                 {
                     if (extraIndex == 3)
