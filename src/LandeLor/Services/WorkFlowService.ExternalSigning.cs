@@ -20,8 +20,8 @@ namespace LandeLor.Services
         private Dictionary<int, ExternalSigningConfiguration> _externalSigningRecipients = new();
 
         /// <summary>
-        /// The copy maps categories by name into the target unit and fails when a required category
-        /// has no match there. Assignees (person and department) and the SendWorkflow settings are
+        /// The copy maps categories, and the fields of branch conditions, by name into the target
+        /// unit and fails when a required one has no match there. Assignees (person and department) and the SendWorkflow settings are
         /// not copied.
         /// </summary>
         public async Task<int> CloneFlowTemplateToUnitAsync(int sourceTemplateId, int targetUnitId)
