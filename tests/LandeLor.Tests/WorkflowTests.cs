@@ -45,6 +45,17 @@ public class WorkflowTests(AppFixture app)
     private static async Task<int> CreateAsync(HttpClient client, object body) =>
         (int)await JsonAsync(await client.PostAsJsonAsync("/api/workflow/templates", body));
 
+    // Nests a version's later steps under its first one; the second step becomes an anchor with the given folder.
+    private async Task NestAsync(int templateId, FileFolder? anchorFolder = null)
+    {
+        using var scope = app.Factory.Services.CreateScope();
+        var db = scope.ServiceProvider.GetRequiredService<ApplicationDbContext>();
+        var steps = db.DmsFlowTamplateSteps.Where(s => s.FlowTamplateId == templateId).OrderBy(s => s.OrderIndex).ThenBy(s => s.Id).ToList();
+        foreach (var step in steps) step.ParentFlowTamplateStep = step == steps[0] ? null : steps[0];
+        if (anchorFolder != null) steps.Single(s => s.OrderIndex == 2).FileFolder = anchorFolder;
+        await db.SaveChangesAsync();
+    }
+
     [Fact]
     public async Task A_created_template_is_read_with_its_steps_and_listed_in_the_unit()
     {
@@ -91,18 +102,35 @@ public class WorkflowTests(AppFixture app)
         var client = await app.SignInAsync();
         var category = await CategoryAsync();
         var id = await CreateAsync(client, Template("Contract", category.Id));
+        await NestAsync(id);
         Assert.True((bool)await JsonAsync(await client.PutAsJsonAsync($"/api/workflow/templates/{id}", Template("Contract v2", category.Id, personId: 8))));
 
         var versions = (await JsonAsync(await client.GetAsync($"/api/workflow/templates/{id}/versions"))).AsArray();
         Assert.Equal(2, versions.Count);
         var old = versions.Single(v => !(bool)v!["isCurrent"]!);
         Assert.Equal(7, (int)(await JsonAsync(await client.GetAsync($"/api/workflow/templates/{(int)old!["id"]!}")))["steps"]![0]!["assignees"]![0]!["personId"]!);
+        // The kept version's steps hang under its own first step.
+        var oldId = (int)old["id"]!;
+        using (var scope = app.Factory.Services.CreateScope())
+        {
+            var kept = scope.ServiceProvider.GetRequiredService<ApplicationDbContext>().DmsFlowTamplateSteps.Where(s => s.FlowTamplateId == oldId).ToList();
+            Assert.Equal(kept.Count - 1, kept.Count(s => kept.Any(p => p.Id == s.ParentFlowTamplateStepId)));
+        }
+
+        // Both versions' second steps are anchors with a folder; the restored one takes over the current one's.
+        var anchorFolder = new FileFolder { FlowTamplateId = id, Status = "In Progress" };
+        await NestAsync(id, anchorFolder);
+        await NestAsync(oldId, new FileFolder { FlowTamplateId = oldId, Status = "In Progress" });
 
         var restore = $"/api/workflow/templates/{id}/versions/{(int)old["id"]!}/restore?expectedVersionNumber=";
         Assert.False((await client.PostAsync(restore + ((int)old["versionNumber"]! + 5), null)).IsSuccessStatusCode);
         await JsonAsync(await client.PostAsync(restore + (int)old["versionNumber"]!, null));
         var current = (await JsonAsync(await client.GetAsync($"/api/workflow/templates/{id}/versions"))).AsArray().Where(v => (bool)v!["isCurrent"]!).ToList();
         Assert.Equal("Contract", (string)Assert.Single(current)!["name"]!);
+        using var check = app.Factory.Services.CreateScope();
+        var checkDb = check.ServiceProvider.GetRequiredService<ApplicationDbContext>();
+        Assert.Equal(anchorFolder.Id, checkDb.DmsFlowTamplateSteps.Single(s => s.FlowTamplateId == oldId && s.OrderIndex == 2).FileFolderId);
+        Assert.Equal(oldId, checkDb.FileFolders.Single(f => f.Id == anchorFolder.Id).FlowTamplateId);
     }
 
     [Fact]
@@ -116,12 +144,20 @@ public class WorkflowTests(AppFixture app)
         var oldId = (int)old["id"]!;
         await AddAsync(new DmsFlowTemplateEntityBody { FlowTamplateId = oldId, CreatedAt = DateTime.Now });
         await AddAsync(new DmsRuleValue { FlowTamplateId = oldId, RuleValue = "#999999# > 3" });
+        await NestAsync(oldId);
+        int lastSourceStepId;
+        using (var nest = app.Factory.Services.CreateScope())
+            lastSourceStepId = nest.ServiceProvider.GetRequiredService<ApplicationDbContext>().DmsFlowTamplateSteps.Where(s => s.FlowTamplateId == oldId).Max(s => s.Id);
 
         await JsonAsync(await client.PostAsync($"/api/workflow/templates/{id}/versions/{oldId}/restore?expectedVersionNumber={(int)old["versionNumber"]!}", null));
         using var scope = app.Factory.Services.CreateScope();
         var values = scope.ServiceProvider.GetRequiredService<ApplicationDbContext>().DmsRuleValues.Where(v => v.FlowTamplateId == oldId).ToList();
         Assert.Equal(2, values.Count);
         Assert.All(values, v => Assert.Equal("#999999# > 3", v.RuleValue));
+        // The copied steps hang under the copy of their parent, not under the source step.
+        var copies = scope.ServiceProvider.GetRequiredService<ApplicationDbContext>().DmsFlowTamplateSteps.Where(s => s.FlowTamplateId == oldId && s.Id > lastSourceStepId).ToList();
+        Assert.NotEmpty(copies.Where(s => s.ParentFlowTamplateStepId != null));
+        Assert.All(copies.Where(s => s.ParentFlowTamplateStepId != null), s => Assert.Contains(copies, p => p.Id == s.ParentFlowTamplateStepId));
     }
 
     [Fact]
@@ -142,8 +178,13 @@ public class WorkflowTests(AppFixture app)
         var open = await AddAsync(new DmsFilesStep { FileFolderId = folder.Id, FlowTamplateId = id, UserId = 1, Status = "In Progress", EntryDate = DateTime.Now });
         Assert.True((bool)await JsonAsync(await client.PutAsJsonAsync($"/api/workflow/templates/{id}", Template("Autorizație v2", category.Id))));
 
+        // A document started afterwards is kept as well at the next save.
+        var later = await AddAsync(new DmsFilesStep { FileFolderId = folder.Id, FlowTamplateId = id, UserId = 1, Status = "In Progress", EntryDate = DateTime.Now });
+        Assert.True((bool)await JsonAsync(await client.PutAsJsonAsync($"/api/workflow/templates/{id}", Template("Autorizație v3", category.Id))));
+
         using var check = app.Factory.Services.CreateScope();
         Assert.NotNull(check.ServiceProvider.GetRequiredService<ApplicationDbContext>().DmsFilesSteps.Single(s => s.Id == open.Id).FlowTemplateRuleSnapshotId);
+        Assert.NotNull(check.ServiceProvider.GetRequiredService<ApplicationDbContext>().DmsFilesSteps.Single(s => s.Id == later.Id).FlowTemplateRuleSnapshotId);
     }
 
     [Fact]

@@ -226,6 +226,7 @@ public partial class WorkFlowService : IWorkFlowService
         archive.ArchivedAt = DateTime.Now;
         _dmsDB.DmsFlowTamplates.Add(archive);
         await _dmsDB.Instance.SaveChangesAsync();
+        var archivedSteps = new Dictionary<int, DmsFlowTamplateStep>();
         foreach (var step in await _dmsDB.DmsFlowTamplateSteps.Where(s => s.FlowTamplateId == current.Id).AsNoTracking().ToListAsync())
         {
             var sourceId = step.Id;
@@ -233,11 +234,15 @@ public partial class WorkFlowService : IWorkFlowService
             step.FlowTamplateId = archive.Id;
             _dmsDB.DmsFlowTamplateSteps.Add(step);
             await _dmsDB.Instance.SaveChangesAsync();
+            archivedSteps[sourceId] = step;
             foreach (var a in await _dmsDB.DmsFlowTamplateStepAssignees.Where(a => a.FlowTamplateStepId == sourceId).AsNoTracking().ToListAsync()) { a.Id = 0; a.FlowTamplateStepId = step.Id; _dmsDB.DmsFlowTamplateStepAssignees.Add(a); }
             foreach (var p in await _dmsDB.DmsDocumentsPermissionsOnFlowSteps.Where(p => p.FlowTemplateStepId == sourceId).AsNoTracking().ToListAsync()) { p.Id = 0; p.FlowTemplateStepId = step.Id; _dmsDB.DmsDocumentsPermissionsOnFlowSteps.Add(p); }
             foreach (var p in await _dmsDB.DmsMetadataPermissionsOnFlowSteps.Where(p => p.FlowTemplateStepId == sourceId).AsNoTracking().ToListAsync()) { p.Id = 0; p.FlowTemplateStepId = step.Id; _dmsDB.DmsMetadataPermissionsOnFlowSteps.Add(p); }
             await CopyStepConfigurationAsync(sourceId, step.Id);
         }
+        // Nested steps are hung under the archive's copy of their parent, not the live one.
+        foreach (var archivedStep in archivedSteps.Values)
+            if (archivedStep.ParentFlowTamplateStepId is int parentId && archivedSteps.TryGetValue(parentId, out var parentCopy)) archivedStep.ParentFlowTamplateStepId = parentCopy.Id;
         await _dmsDB.Instance.SaveChangesAsync();
         return archive;
     }
@@ -293,6 +298,7 @@ public partial class WorkFlowService : IWorkFlowService
         // that are copied.
         var snapshotSources = (await _dmsDB.DmsFlowTemplateRuleSnapshots
                 .Where(s => outgoingIds.Contains(s.FlowTamplateId))
+                .OrderBy(s => s.Id)
                 .ToListAsync())
             .Select(source => new
             {
@@ -301,9 +307,10 @@ public partial class WorkFlowService : IWorkFlowService
                 FieldsRaw = source.FieldsRaw
             })
             .ToList();
-        // ToDictionary throws if a version has more than one snapshot source. The lookups below
-        // throw KeyNotFoundException if a version has none.
-        var snapshotSourceByTemplate = snapshotSources.ToDictionary(s => s.FlowTamplateId);
+        // A version preserved before also holds the owned and shared copies of its source, all
+        // with the same captured values; the oldest row is taken. The lookups below throw
+        // KeyNotFoundException if a version has none.
+        var snapshotSourceByTemplate = snapshotSources.DistinctBy(s => s.FlowTamplateId).ToDictionary(s => s.FlowTamplateId);
 
         // All receipts of one call share this timestamp, so they can be recognized as one
         // publication.
@@ -429,6 +436,7 @@ public partial class WorkFlowService : IWorkFlowService
         {
             // This includes steps of the source template and of every version whose root is the
             // source.
+            var stepCopies = new Dictionary<int, DmsFlowTamplateStep>();
             foreach (var step in await _dmsDB.DmsFlowTamplateSteps.Where(s => s.FlowTamplateId == source.Id || s.FlowTamplate.VersionRootId == source.Id).ToListAsync())
             {
                 var copy = new DmsFlowTamplateStep
@@ -448,6 +456,7 @@ public partial class WorkFlowService : IWorkFlowService
                 // Saving per step gives copy.Id before the user and occupation rows below
                 // reference it.
                 _dmsDB.DmsFlowTamplateSteps.Add(copy); created++; await _dmsDB.Instance.SaveChangesAsync();
+                stepCopies[step.Id] = copy;
                 // Panel steps carry no step configuration or container rules.
                 if (step.StepType != "panelstp")
                 {
@@ -498,6 +507,9 @@ public partial class WorkFlowService : IWorkFlowService
                             CreatedByUserId = destination.VersionCreatedByUserId
                         });
             }
+            // Nested copies are hung under the copy of their parent, not the source step.
+            foreach (var copied in stepCopies.Values)
+                if (copied.ParentFlowTamplateStepId is int parentId && stepCopies.TryGetValue(parentId, out var parentCopy)) copied.ParentFlowTamplateStepId = parentCopy.Id;
             // Matrices, transaction templates and allowed transactions are re-pointed to the
             // destination, stamped with its version author and time.
             foreach (var r in await _dmsDB.DmsWorkflowMatrices.Where(r => r.FlowTamplateId == source.Id || r.FlowTamplate.VersionRootId == source.Id).ToListAsync())
@@ -653,7 +665,7 @@ public partial class WorkFlowService : IWorkFlowService
     {
         // A transaction begun here is rolled back on dispose if an exception skips the commit.
         using var transaction = await BeginTemplateVersionTransactionAsync();
-        var oldCurrent = await _dmsDB.DmsFlowTamplates.SingleOrDefaultAsync(t => t.Id == templateId && !t.IsArchived && t.Category != null && t.Category.UnitId == unitId)
+        var oldCurrent = await _dmsDB.DmsFlowTamplates.Include(t => t.DmsFlowTamplateSteps).ThenInclude(s => s.FileFolder).SingleOrDefaultAsync(t => t.Id == templateId && !t.IsArchived && t.Category != null && t.Category.UnitId == unitId)
             ?? throw new ValidationException("Versiunea curentă a șablonului nu a fost găsită.");
         // The archived version must belong to this template's lineage: either its root is
         // templateId or it is the root itself.
@@ -707,9 +719,10 @@ public partial class WorkFlowService : IWorkFlowService
         {
             var folder = new FileFolder { Status = "In Progress", CreatedAt = DateTime.Now }; _dmsDB.FileFolders.Add(folder); newRoot.FileFolder = folder;
         }
-        var currentAnchors = oldCurrent.DmsFlowTamplateSteps.Where(s => s.FileTamplateId == null && s.ParentFlowTamplateStepId == null && s.FileFolderId != null && s.FileFolder!.Status != "Deleted").ToList();
+        // An anchor is a folder step directly under a version's root step.
+        var currentAnchors = oldCurrent.DmsFlowTamplateSteps.Where(s => s.FileTamplateId == null && s.ParentFlowTamplateStep is { ParentFlowTamplateStepId: null } && s.FileFolderId != null && s.FileFolder!.Status != "Deleted").ToList();
         // ToDictionary throws if two anchors of the new root share an Order.
-        var newChildren = newRoot.DmsFlowTamplateSteps.Where(s => s.FileTamplateId == null && s.ParentFlowTamplateStepId == null && s.FileFolderId != null).ToDictionary(s => s.OrderIndex);
+        var newChildren = newRoot.DmsFlowTamplateSteps.Where(s => s.FileTamplateId == null && s.ParentFlowTamplateStep is { ParentFlowTamplateStepId: null } && s.FileFolderId != null).ToDictionary(s => s.OrderIndex);
         foreach (var old in currentAnchors)
         {
             // Anchors with no counterpart of the same Order in the restored graph keep their
@@ -724,9 +737,10 @@ public partial class WorkFlowService : IWorkFlowService
         var newGraphSteps = newRoot.DmsFlowTamplateSteps.ToList();
         foreach (var oldStep in currentSteps)
         {
-            if (oldStep.FileTamplateId == null && oldStep.ParentFlowTamplateStepId == null)
+            // A root has no counterpart among the new root's children; an anchor is paired by Order.
+            if (oldStep.FileTamplateId == null && (oldStep.ParentFlowTamplateStepId == null || oldStep.ParentFlowTamplateStep is { ParentFlowTamplateStepId: null }))
             {
-                if (newChildren.TryGetValue(oldStep.OrderIndex, out var child))
+                if (oldStep.ParentFlowTamplateStepId != null && newChildren.TryGetValue(oldStep.OrderIndex, out var child))
                 {
                     var newFolder = await _dmsDB.FileFolders.SingleAsync(f => f.Id == child.FileFolderId);
                     newFolder.ParentFileFolderId = child.ParentFlowTamplateStep!.FileFolderId; newFolder.Level = child.OrderIndex + 1; newFolder.Order = child.OrderIndex;
