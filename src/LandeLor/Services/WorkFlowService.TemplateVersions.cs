@@ -241,10 +241,17 @@ public partial class WorkFlowService : IWorkFlowService
             await CopyStepConfigurationAsync(sourceId, step.Id);
         }
         // Nested steps are hung under the archive's copy of their parent, not the live one.
-        foreach (var archivedStep in archivedSteps.Values)
-            if (archivedStep.ParentFlowTamplateStepId is int parentId && archivedSteps.TryGetValue(parentId, out var parentCopy)) archivedStep.ParentFlowTamplateStepId = parentCopy.Id;
+        HangUnderParentCopies(archivedSteps);
         await _dmsDB.Instance.SaveChangesAsync();
         return archive;
+    }
+
+    /// <summary>Points each copied step (keyed by its source step's id) at the copy of its parent,
+    /// where the parent was copied too.</summary>
+    private static void HangUnderParentCopies(Dictionary<int, DmsFlowTamplateStep> copies)
+    {
+        foreach (var copy in copies.Values)
+            if (copy.ParentFlowTamplateStepId is int parentId && copies.TryGetValue(parentId, out var parentCopy)) copy.ParentFlowTamplateStepId = parentCopy.Id;
     }
 
     /// <summary>Stamps every in-flight document (a non-terminal DmsFilesStep) that
@@ -508,8 +515,7 @@ public partial class WorkFlowService : IWorkFlowService
                         });
             }
             // Nested copies are hung under the copy of their parent, not the source step.
-            foreach (var copied in stepCopies.Values)
-                if (copied.ParentFlowTamplateStepId is int parentId && stepCopies.TryGetValue(parentId, out var parentCopy)) copied.ParentFlowTamplateStepId = parentCopy.Id;
+            HangUnderParentCopies(stepCopies);
             // Matrices, transaction templates and allowed transactions are re-pointed to the
             // destination, stamped with its version author and time.
             foreach (var r in await _dmsDB.DmsWorkflowMatrices.Where(r => r.FlowTamplateId == source.Id || r.FlowTamplate.VersionRootId == source.Id).ToListAsync())
